@@ -1,0 +1,16 @@
+namespace GarreRa.Core.Identity;
+
+/// <summary>
+/// AwaitingGameIdentity is zero, so it is what unset values read as.
+/// </summary>
+public enum IdentityVerificationState
+{
+    AwaitingGameIdentity,
+    BindingRequired,
+    VerificationPending,
+    Verified,
+    Mismatch,
+    ReverificationRequired,
+    Revoked,
+    Unavailable
+}

@@ -1,0 +1,10 @@
+namespace GarreRa.Core.Organizations;
+
+/// <summary>
+/// Available is zero, so an unset read state reads as available.
+/// </summary>
+public enum OrganizationPolicyReadState
+{
+    Available,
+    Unavailable
+}

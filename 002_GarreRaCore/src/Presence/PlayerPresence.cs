@@ -1,0 +1,51 @@
+namespace GarreRa.Core.Presence;
+
+public enum PlayerPresenceVisibilityMode
+{
+    Online,
+    Invisible,
+    Offline,
+    InGame,
+}
+
+/// <summary>
+/// Bit flags so a game ID can be shown in any combination of places.
+/// </summary>
+[Flags]
+public enum GameIdVisibilityLocations
+{
+    None = 0,
+    Fleet = 1,
+    PartyRoom = 2,
+    Friends = 4,
+    PersonalProfile = 8,
+    /// <summary>
+    /// All is 15, every defined location; a new location must be added here too.
+    /// </summary>
+    All = Fleet | PartyRoom | Friends | PersonalProfile,
+}
+
+public enum PlayerPresenceKind
+{
+    Offline,
+    AppOnline,
+    Away,
+    InGame,
+    Paused,
+}
+
+[Flags]
+public enum PlayerSharedStateFields
+{
+    None = 0,
+    Presence = 1,
+    Ship = 2,
+    Location = 4,
+    Server = 8,
+    SharedEvents = 16,
+    PersonalHangar = 32,
+    /// <summary>
+    /// All is 63; a new shared field must also be added to All or it stays unshared by All.
+    /// </summary>
+    All = Presence | Ship | Location | Server | SharedEvents | PersonalHangar,
+}

@@ -1,0 +1,6 @@
+namespace GarreRa.HostRuntime.Support;
+
+internal interface IApplicationDataLocationReader
+{
+    ApplicationDataLocation GetDataLocation();
+}

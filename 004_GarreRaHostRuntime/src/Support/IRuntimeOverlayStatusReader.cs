@@ -1,0 +1,7 @@
+namespace GarreRa.HostRuntime.Support;
+
+public interface IRuntimeOverlayStatusReader
+{
+    ValueTask<RuntimeOverlayStatus> ReadStatusAsync(
+        CancellationToken cancellationToken = default);
+}
