@@ -10,5 +10,8 @@ public enum FenlariaGameIdentityStatus
     Verified,
     ReverifyRequired,
     Revoked,
+    Missing,
+    Malformed,
+    ProviderError,
     Unknown
 }

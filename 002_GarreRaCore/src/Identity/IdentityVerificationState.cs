@@ -12,5 +12,9 @@ public enum IdentityVerificationState
     Mismatch,
     ReverificationRequired,
     Revoked,
-    Unavailable
+    Unavailable,
+    Mismatched,
+    NotChecked,
+    Pending,
+    ReverifyRequired
 }

@@ -7,5 +7,6 @@ public enum OrganizationMembershipState
 {
     Current,
     NotCurrent,
-    Unavailable
+    Unavailable,
+    Active
 }

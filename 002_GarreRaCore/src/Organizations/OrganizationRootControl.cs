@@ -7,5 +7,6 @@ public enum OrganizationRootControl
 {
     Activate,
     Recover,
-    Delegate
+    Delegate,
+    Repair
 }

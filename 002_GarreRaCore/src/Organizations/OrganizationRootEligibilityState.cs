@@ -8,5 +8,8 @@ public enum OrganizationRootEligibilityState
     Unconfigured,
     Unavailable,
     Ineligible,
+    NotCurrent,
+    ValidatedChair,
+    ValidatedCouncil,
     Eligible
 }

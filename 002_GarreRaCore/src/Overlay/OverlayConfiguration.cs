@@ -37,6 +37,10 @@ public enum OverlayEventNotificationTypes
         | PrimaryServer
         | DeathAndRespawn
         | LocalPlayReminder,
+    /// <summary>
+    /// Not part of All.
+    /// </summary>
+    PresenceChanged = 2048,
 }
 
 public enum OverlayFleetChatScope
@@ -77,4 +81,8 @@ public enum OverlaySourceMode
     Community,
     Local,
     Fleet,
+    Organization,
+    Channel,
+    Automatic,
+    Account,
 }

@@ -10,6 +10,7 @@ public enum OverlaySkin
     Verdict = 3,
     GaldaLia = 4,
     Visor = 5,
+    Aurora = 6,
 }
 
 public enum OverlayVisorSize
@@ -17,6 +18,8 @@ public enum OverlayVisorSize
     Small,
     Medium,
     Large,
+    Smallest,
+    Larger,
 }
 
 public enum OverlayNightShadowBloom
@@ -83,6 +86,7 @@ public enum OverlayChatDisplayMode
     /// stored or compared.
     /// </summary>
     SidePopups = 1,
+    Barrage = 2,
 }
 
 public enum OverlayStartupTransitionStyle
@@ -97,6 +101,9 @@ public enum OverlayStartupTransitionStyle
     /// Value 6 is skipped; keep numbers fixed for stored settings.
     /// </summary>
     VerdictProtocol = 7,
+    Lens = 8,
+    SlowZoom = 9,
+    CompositionBreak = 10,
 }
 
 public enum OverlayStartupTransitionFrameRate

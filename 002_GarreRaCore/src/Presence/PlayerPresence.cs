@@ -6,6 +6,10 @@ public enum PlayerPresenceVisibilityMode
     Invisible,
     Offline,
     InGame,
+    Hidden,
+    Public,
+    Visible,
+    FriendsOnly,
 }
 
 /// <summary>
@@ -32,6 +36,10 @@ public enum PlayerPresenceKind
     Away,
     InGame,
     Paused,
+    Missing,
+    InStation,
+    Online,
+    CityFlowParticipation,
 }
 
 [Flags]

@@ -1,0 +1,6 @@
+namespace GarreRa.Core.TrustSafety;
+
+/// <summary>
+/// One appeal against a sanction. No caller reads its members yet.
+/// </summary>
+public sealed record SanctionAppealRecordContract;
