@@ -91,8 +91,8 @@ sealed class AchievementIdeaImageBridge : IDisposable
     }
     internal async ValueTask<BridgeDispatchBatch> DispatchAsync(BridgeEnvelope request,CancellationToken token)
     {
-        if(request.Method=="ideaImage.clear")return new(BridgeEnvelope.Response(request,new{cleared=true}),[]);
-        if(request.Method!="ideaImage.choose")return Error(request,"invalidArgument");
+        if(request.Name=="ideaImage.clear")return new(BridgeEnvelope.Response(request,new{cleared=true}),[]);
+        if(request.Name!="ideaImage.choose")return Error(request,"invalidArgument");
         // Zero wait: a second choose while one is open gets "conflict" instead of queueing behind
         // the picker.
         if(!await _gate.WaitAsync(0,token).ConfigureAwait(false))return Error(request,"conflict");
@@ -121,7 +121,7 @@ sealed class AchievementIdeaImageBridge : IDisposable
                     // as unavailable.
                     if(handle.Length!=1)return Error(request,"transferUnavailable");
                     return new(BridgeEnvelope.Response(request,new{selected=true,transferState="staged"}),
-                        [BridgeEnvelope.Command("transfer.offer",request.SequenceId,
+                        [BridgeEnvelope.Event("transfer.offer",request.SessionGeneration,0,
                             new{roots=NodeFileAccess.Roots,handle=handle[0]})]);
                 }
             }

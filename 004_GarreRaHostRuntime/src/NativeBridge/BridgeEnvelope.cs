@@ -17,7 +17,10 @@ public sealed record BridgeEnvelope
     public long SessionGeneration { get; init; }
     public long Sequence { get; init; }
     public BridgeAccountContext? AccountContext { get; init; }
-    public JsonElement Payload { get; init; } = BridgePayload.Empty;
+    /// <summary>
+    /// Undefined when a request came without one.
+    /// </summary>
+    public JsonElement Payload { get; init; }
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? Status { get; init; }
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
@@ -60,6 +63,7 @@ public sealed record BridgeEnvelope
         CorrelationId = request.CorrelationId,
         SessionGeneration = request.SessionGeneration,
         AccountContext = request.AccountContext,
+        Payload = BridgePayload.Empty,
         Status = status,
     };
 }

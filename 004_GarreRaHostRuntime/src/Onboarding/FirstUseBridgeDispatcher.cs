@@ -70,7 +70,7 @@ public sealed class FirstUseBridgeDispatcher : IBridgeRequestDispatcher, IDispos
 
     public async ValueTask<BridgeDispatchBatch> DispatchAsync(BridgeEnvelope request, CancellationToken token = default)
     {
-        if (request.Type != "call" || !request.HasEmptyJournals || !Handles(request.Name))
+        if (request.MessageType != "request" || !Handles(request.Name))
             return Error(request, "onboarding.unsupported_method");
         try
         {

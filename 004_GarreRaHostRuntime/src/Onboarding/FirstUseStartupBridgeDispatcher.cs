@@ -94,13 +94,13 @@ public sealed class FirstUseStartupBridgeDispatcher : IBridgeRequestDispatcher
                     eligibility = observation.Eligibility,
                     reason = observation.Reason,
                     hasProgress = observation.HasProgress
-                })));
+                }), []));
         }
         catch (OperationCanceledException)
         {
             return ValueTask.FromResult(new BridgeDispatchBatch(
                 BridgeEnvelope.CancelledResponse(
-                    request with { AccountContext = null })));
+                    request with { AccountContext = null }), []));
         }
         catch
         {

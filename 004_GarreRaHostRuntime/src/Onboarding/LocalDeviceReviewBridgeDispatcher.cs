@@ -135,14 +135,14 @@ public sealed class LocalDeviceReviewBridgeDispatcher : IBridgeRequestDispatcher
     {
         // After disposal every request is refused without touching the runtime.
         if (_disposed) return Error(request, "start.instance_retired");
-        if (request.Type == ReadRequest)
+        if (request.Name == ReadRequest)
         {
             // A read takes no payload; any payload, even JSON null, is rejected.
-            if (request.Payload.HasValue) return Error(request, "onboarding.invalid_request");
+            if (request.Payload.ValueKind != JsonValueKind.Undefined) return Error(request, "onboarding.invalid_request");
             var observed = await _runtime.CollectAsync(_generation(), token);
-            return BridgeDispatchBatch.Responses(BridgeEnvelope.Response(request, Project(observed)));
+            return new(BridgeEnvelope.Response(request, Project(observed)), []);
         }
-        if (request.Type != ConfirmRequest || request.Payload is not { ValueKind: JsonValueKind.Object } payload)
+        if (request.Name != ConfirmRequest || request.Payload is not { ValueKind: JsonValueKind.Object } payload)
             return Error(request, "onboarding.invalid_request");
         // Both objects must carry exactly these property names, compared ordinally after sorting,
         // so missing, extra or differently cased names are rejected before any value is
@@ -159,7 +159,7 @@ public sealed class LocalDeviceReviewBridgeDispatcher : IBridgeRequestDispatcher
                 payload.GetProperty("review").GetProperty("operationId").Deserialize<string>(),
                 payload.GetProperty("review").GetProperty("savedAt").Deserialize<DateTimeOffset?>(),
                 payload.GetProperty("review").GetProperty("fingerprint").Deserialize<string>()), token);
-        return BridgeDispatchBatch.Responses(BridgeEnvelope.Response(request, Project(observation)));
+        return new(BridgeEnvelope.Response(request, Project(observation)), []);
     }
 
     public void Dispose()
