@@ -570,6 +570,10 @@ public sealed class NativeAccountRuntimeBinding : IBridgeRequestDispatcher, IDis
         return false;
     }
     internal bool OwnsRoot(AccountBridgeRuntime root) => !_disposed && ReferenceEquals(root, _root);
+    /// <summary>
+    /// The local read model is published only while the root itself owns the callbacks.
+    /// </summary>
+    internal bool CanPublishLocalReadModel => Read(owner => ReferenceEquals(owner, _root), false);
     public IBridgeRequestDispatcher? CreateModeDispatcher() => !_disposed && _root.FirstUseMode is { } mode
         ? new FirstUseModeBridgeDispatcher(mode, this) : null;
     internal RootOfflineCallbacks? CaptureRootOnlineCallbacks(AccountBridgeRuntime root, long generation)

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using GarreRa.Core.Security;
 
 namespace GarreRa.HostRuntime.Onboarding;
 

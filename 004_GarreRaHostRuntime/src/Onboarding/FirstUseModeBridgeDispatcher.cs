@@ -85,11 +85,11 @@ public sealed class FirstUseModeBridgeDispatcher : IBridgeRequestDispatcher, IDi
             // bridge, so a stale attempt never binds it.
             await _mode.Demand(request.Name == ReadRequest ? "onboarding.mode.read" : request.Name, async attempt =>
             {
-                if (observed != _mode.Current || attempt != request.AttemptId) throw new InvalidOperationException("firstUse.context_changed");
+                if (observed != _mode.Current || attempt != request.SessionGeneration) throw new InvalidOperationException("firstUse.context_changed");
                 dispatcher = request.Name == ReadRequest ? null : await _mode.PrepareAccountBridge(token);
                 if (dispatcher is not null) dispatcher.BindAttempt(request.SessionGeneration, attempt);
                 if (request.Name != ReadRequest && dispatcher is null) throw new InvalidOperationException("account.context_invalid");
-                if (observed != _mode.Current || attempt != request.AttemptId) throw new InvalidOperationException("firstUse.context_changed");
+                if (observed != _mode.Current || attempt != request.SessionGeneration) throw new InvalidOperationException("firstUse.context_changed");
             }, token, () => request.SessionGeneration);
             // Read requests answer from the observation taken before Demand; all others are handed
             // to the prepared dispatcher.

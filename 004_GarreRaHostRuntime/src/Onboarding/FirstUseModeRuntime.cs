@@ -9,7 +9,7 @@ using System.Text.Json;
 
 namespace GarreRa.HostRuntime.Onboarding;
 
-internal sealed class FirstUseModeRuntime
+internal sealed partial class FirstUseModeRuntime
 {
 	internal sealed class OnlineCommit
 	{

@@ -1,0 +1,252 @@
+using GarreRa.HostRuntime.Account;
+using GarreRa.HostRuntime.Achievements;
+using GarreRa.HostRuntime.Auth;
+using GarreRa.HostRuntime.Lifecycle;
+using GarreRa.HostRuntime.Onboarding;
+using GarreRa.NativeBridge;
+
+namespace GarreRa.HostRuntime;
+
+/// <summary>
+/// The account owner graph behind <see cref="NativeAccountRuntimeBinding"/>. The root instance also
+/// owns this device's first-use controls (mode, completion, local statistics) and the local sources
+/// they read. Account requests go to the account dispatcher when an account host is configured;
+/// without one no account can sign in and the account reports itself signed out.
+/// </summary>
+public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDisposable
+{
+    private readonly object _gate = new();
+    private long _generation = 1;
+    private bool _accountBlocked;
+    private bool _accountStopped;
+    private long _stoppedGeneration = -1;
+    private bool _sourcesRetired;
+    private Task? _sourcesExit;
+    private bool _disposed;
+
+    private AccountBridgeRuntime(bool deviceOnly)
+    {
+        IsDeviceOnlyFirstUseStopped = deviceOnly;
+    }
+
+    /// <summary>
+    /// Builds the root runtime of this device under <paramref name="root"/>. A device whose stored
+    /// first-use mode already left the online account behind starts device-only: its account owner
+    /// is never started.
+    /// </summary>
+    internal static AccountBridgeRuntime CreateRoot(string root, FirstUseOwners owners)
+    {
+        var modeStore = new FirstUseModeStore(root);
+        var deviceOnly = modeStore.Read().Phase is not ("unchosen" or "online");
+        var runtime = new AccountBridgeRuntime(deviceOnly);
+        var identities = new LocalFirstUseStore(root);
+        var mode = new FirstUseModeRuntime(modeStore, identities, runtime, deviceOnly);
+        mode.Initialize();
+        mode.ColdCompletionHistory = new FirstUseCompletionStore(root);
+        runtime.FirstUseMode = mode;
+        var reader = new LocalDeviceSetupReader(identities, () => runtime.FirstUseMode?.ControlGeneration ?? -1,
+            owners.Application, owners.Overlay, owners.Notifications, owners.Reminder);
+        runtime.DeviceReview = new LocalDeviceSetupReviewRuntime(reader, new LocalDeviceReviewStore(root));
+        runtime.FirstUseCompletion = new FirstUseCompletionRuntime(root, mode, runtime.DeviceReview);
+        runtime.FirstUseStatistics = new LocalGameplayTimeRuntime(identities, new LocalGameplayTimeStore(root),
+            owners.GameLog, () => mode.LocalMode());
+        return runtime;
+    }
+
+    public long Generation => Interlocked.Read(ref _generation);
+
+    public event Action<BridgeEnvelope>? EventReady;
+
+    internal FirstUseModeRuntime? FirstUseMode { get; private set; }
+    internal FirstUseCompletionRuntime? FirstUseCompletion { get; private set; }
+    internal LocalGameplayTimeRuntime? FirstUseStatistics { get; private set; }
+    internal LocalDeviceSetupReviewRuntime? DeviceReview { get; private set; }
+
+    /// <summary>
+    /// Host peer-network work follows the first-use mode; a runtime without one admits none.
+    /// </summary>
+    internal DeviceNetworkAdmission DeviceNetwork => FirstUseMode?.DeviceNetwork ?? DeviceNetworkAdmission.Unavailable;
+
+    /// <summary>
+    /// The account and generation that overlay sources and native notifications belong to. With no
+    /// signed-in account there is no context.
+    /// </summary>
+    internal (BridgeAccountContext? Context, long Generation) CurrentOverlaySourceScope => (null, Generation);
+    internal (BridgeAccountContext? Context, long Generation) NativeNotificationOwner => (null, Generation);
+
+    public ValueTask<BridgeDispatchBatch> DispatchAsync(BridgeEnvelope request, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        cancellationToken.ThrowIfCancellationRequested();
+        bool blocked;
+        lock (_gate) blocked = _disposed || _accountBlocked;
+        // Without an account host the account is signed out: getCurrent says so, and every other
+        // account request has no capability behind it.
+        if (!blocked && request.Name == "account.getCurrent")
+        {
+            BridgeEnvelopeValidator.ValidateWireShape(request);
+            BridgeEnvelopeValidator.RequireCurrentVersion(request);
+            if (request.SessionGeneration != Generation)
+                throw new BridgeStaleGenerationException(request.SessionGeneration, Generation);
+            return ValueTask.FromResult(new BridgeDispatchBatch(
+                BridgeEnvelope.Response(request, new { schemaVersion = 1, state = "signedOut" }, null, false), []));
+        }
+        return ValueTask.FromResult(new BridgeDispatchBatch(BridgeEnvelope.ErrorResponse(request,
+            new BridgeError("bridge.capability_unavailable", $"No account capability handles {request.Name}.")), []));
+    }
+
+    internal BridgeEnvelope NotificationActivation(long generation, object payload) => BridgeEnvelope.Event("notificationSettings.activated", generation, 0, payload);
+    internal BridgeEnvelope SocialNotification(long generation, object payload) => BridgeEnvelope.Event("social.notification", generation, 0, payload);
+    internal BridgeEnvelope MenuHotkeyIntent(long generation, object payload) => BridgeEnvelope.Event("menuHotkey.intent", generation, 0, payload);
+    internal BridgeEnvelope UpdateProgress(long generation, object payload) => BridgeEnvelope.Event("applicationUpdates.progress", generation, 0, payload);
+    internal BridgeEnvelope HostEvent(long generation, string name, object payload) => BridgeEnvelope.Event(name, generation, 0, payload);
+
+    /// <summary>
+    /// Raises an event of this owner; the binding forwards it while this owner is current.
+    /// </summary>
+    internal void Publish(BridgeEnvelope envelope) => EventReady?.Invoke(envelope);
+
+    /// <summary>
+    /// Privacy publication runs only for a signed-in account; with none there is nothing to stop.
+    /// </summary>
+    internal Task<bool> StopPrivacyPublicationAsync(CancellationToken token) => Task.FromResult(true);
+
+    internal Task RetireNativeBusinessConsumersAsync() => Task.CompletedTask;
+
+    /// <summary>
+    /// A root session can be preserved across offline only for the signed-in account of this
+    /// generation.
+    /// </summary>
+    internal bool CanPreserveRootSession(long generation, BridgeAccountContext context) => false;
+    internal bool HasPreservedRootSessionExit(long generation, BridgeAccountContext context) => false;
+    internal Task<bool> StopRootOnlinePreservingSessionAsync(NativeAccountRuntimeBinding.RootOfflineCallbacks callbacks) => Task.FromResult(false);
+
+    // ---- the account as first use sees it ----
+
+    /// <summary>
+    /// True for a device-only root: its account owner never started, so it is stopped.
+    /// </summary>
+    internal bool IsDeviceOnlyFirstUseStopped { get; }
+
+    /// <summary>
+    /// A restored signed-in account from an earlier run; without an account host there is none.
+    /// </summary>
+    internal bool HasColdFirstUseAccount => false;
+    internal FirstUseFenlariaIdentityFacts? CurrentColdFirstUseFacts() => null;
+    internal bool IsRestoredColdFirstUseSession(FirstUseFenlariaIdentityFacts? facts) => false;
+
+    /// <summary>
+    /// From now on account requests are refused; local mode is being entered.
+    /// </summary>
+    internal void BlockFirstUseAccountRequests()
+    {
+        lock (_gate) _accountBlocked = true;
+    }
+
+    internal bool IsLocalAccountStopped(long generation)
+    {
+        lock (_gate) return _accountStopped && generation == _stoppedGeneration && generation == Generation;
+    }
+
+    /// <summary>
+    /// Stops the account of <paramref name="generation"/> so local mode can start. With no signed-in
+    /// session there is no credential to clear, no publication and no session loop: stopping only
+    /// drains requests, which are already blocked.
+    /// </summary>
+    internal Task<LocalAccountStopObservation> StopAccountForLocalModeAsync(long generation, CancellationToken token,
+        Func<LocalAccountStopObservation, FenlariaCredentialRetirementStamp, Func<bool>, object?>? checkpoint)
+    {
+        token.ThrowIfCancellationRequested();
+        lock (_gate)
+        {
+            if (_disposed || generation != Generation || !_accountBlocked)
+                return Task.FromResult(new LocalAccountStopObservation("contextChanged", generation, false, false, false, false));
+            _accountStopped = true;
+            _stoppedGeneration = generation;
+        }
+        return Task.FromResult(new LocalAccountStopObservation("sessionStopped", generation, true, true, true, true));
+    }
+
+    internal FenlariaCredentialRetirementStamp? ReadRetainedCredentialVersion(BridgeAccountContext context, long generation) => null;
+
+    // ---- the offline account (a signed-in account kept for offline use) ----
+
+    internal void PinOfflineAccount(BridgeAccountContext context, long revision, Func<bool> current, FenlariaCredentialRetirementStamp? stamp) { }
+    internal void ReturnOfflineAccount(long fromRevision, long toRevision, Func<bool> current) { }
+    internal OfflineAccountDisplay? ReadOfflineAccount(long revision) => null;
+    internal LocalHangarSnapshot? ReadOfflineHangar(long revision) => null;
+    internal LocalProfileSnapshot? ReadOfflineProfile(long revision) => null;
+    internal OfflineAchievementDisplay? ReadOfflineAchievements(long revision) => null;
+    internal FenlariaAchievementCatalog? ReadOfflineFenlariaAchievements(long revision) => null;
+    internal OfflinePersonalProfileDisplay? ReadOfflineRemoteProfile(long revision) => null;
+    internal OfflineOrganizationDirectory? ReadOfflineOrganizations(long revision, Func<bool> current) => null;
+
+    // ---- first-use local sources (the game log and statistics readers of local mode) ----
+
+    /// <summary>
+    /// Local sources are current while they have not been retired and the mode is local at
+    /// <paramref name="epoch"/>.
+    /// </summary>
+    internal bool HasCurrentFirstUseLocalSources(long epoch)
+    {
+        lock (_gate) if (_disposed || _sourcesRetired) return false;
+        return FirstUseMode?.LocalMode() is (true, var current) && current == epoch;
+    }
+
+    internal Task RetireFirstUseLocalSourcesAsync()
+    {
+        lock (_gate)
+        {
+            _sourcesRetired = true;
+            return _sourcesExit = Task.CompletedTask;
+        }
+    }
+
+    internal bool OwnsSuccessfulFirstUseSourcesExit(Task exit)
+    {
+        lock (_gate) return !_disposed && _sourcesRetired && ReferenceEquals(exit, _sourcesExit) && exit.IsCompletedSuccessfully;
+    }
+
+    /// <summary>
+    /// Restores local sources only after the exact retirement <paramref name="sources"/> has
+    /// completed and while the mode is local at <paramref name="epoch"/>.
+    /// </summary>
+    internal async Task<bool> RestoreFirstUseLocalSourcesAsync(Task sources, long epoch)
+    {
+        await sources.ConfigureAwait(false);
+        lock (_gate)
+        {
+            if (_disposed || !ReferenceEquals(sources, _sourcesExit)) return false;
+            if (FirstUseMode?.LocalMode() is not (true, var current) || current != epoch) return false;
+            _sourcesRetired = false;
+            return true;
+        }
+    }
+
+    internal Task RetireFirstUseControlsAsync()
+    {
+        FirstUseMode?.Close();
+        return Task.CompletedTask;
+    }
+
+    public void Dispose()
+    {
+        lock (_gate)
+        {
+            if (_disposed) return;
+            _disposed = true;
+        }
+        FirstUseMode?.Close();
+    }
+}
+
+/// <summary>
+/// The device settings owners that the first-use device review reads, and the game log runtime of
+/// local statistics.
+/// </summary>
+internal sealed record FirstUseOwners(
+    Settings.ApplicationPreferencesBridgeDispatcher Application,
+    Overlay.OverlayBridgeDispatcher Overlay,
+    Notifications.NotificationSettingsBridgeDispatcher Notifications,
+    Reminders.ContinuousPlayReminderRuntime Reminder,
+    LocalGameLogRuntime GameLog);
