@@ -1,3 +1,5 @@
+using GarreRa.HostRuntime.Onboarding;
+
 namespace GarreRa.HostRuntime.Host;
 
 /// <summary>
@@ -21,6 +23,8 @@ internal sealed class HostComposition : IAsyncDisposable
     internal static HostComposition Create(HostSettings settings)
     {
         var composition = new HostComposition();
+        composition.Route(new NativeOverlayObservationBridgeDispatcher(new UnavailableNativeOverlayReader(), () => composition.Generation()),
+            static name => name == NativeOverlayObservationBridgeDispatcher.ReadRequest, NativeOverlayObservationBridgeDispatcher.Capability);
         return composition;
     }
 
