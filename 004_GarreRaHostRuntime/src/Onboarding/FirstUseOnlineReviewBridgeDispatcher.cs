@@ -182,7 +182,7 @@ public sealed class FirstUseOnlineReviewBridgeDispatcher :
         if (observation is null)
             return Error(request, "firstUse.context_changed");
         return new BridgeDispatchBatch(
-            BridgeEnvelope.Response(request, observation));
+            BridgeEnvelope.Response(request, observation), []);
     }
 
     /// <summary>
@@ -195,7 +195,7 @@ public sealed class FirstUseOnlineReviewBridgeDispatcher :
         new(BridgeEnvelope.ErrorResponse(
             request with { AccountContext = null },
             new BridgeError(
-                code, "Online identity review could not be confirmed.")));
+                code, "Online identity review could not be confirmed.")), []);
 
     public void Dispose()
     {
@@ -266,6 +266,6 @@ public sealed class FirstUseOnlineReviewBridgeDispatcher :
         if (!current() || revision != _mode.Current.Revision)
             return Error(request, "firstUse.context_changed");
         return new BridgeDispatchBatch(
-            BridgeEnvelope.Response(request, response));
+            BridgeEnvelope.Response(request, response), []);
     }
 }
