@@ -77,7 +77,7 @@ internal sealed class InstalledSetupStatisticsChoice
             return new LocalStatisticsChoice("unavailable", null, "unknown", null, false);
         var issued = new Issued(Guid.NewGuid().ToString("N"), scope, saved);
         _issued = issued;
-        return new LocalStatisticsChoice(saved.Consent == GameplayRecordingConsent.Unset ? "choiceRequired" : "saved",
+        return new LocalStatisticsChoice(saved.Consent == GameplayRecordingConsent.Unknown ? "choiceRequired" : "saved",
             issued.Key, saved.Consent.ToString().ToLowerInvariant(), saved.Seconds, false);
     }
 

@@ -266,7 +266,7 @@ internal sealed class LocalGameplayTimeRuntime
     {
         get
         {
-            using var work = _work.Enter();
+            using var work = _work.Enter(default);
             if (work is null)
             {
                 return new LocalGameplayTimeView("inactive", null, "unknown",
@@ -333,7 +333,7 @@ internal sealed class LocalGameplayTimeRuntime
     private LocalGameplayTimeView ChangeChoice(
         string sourceKey, bool? allowed, Func<bool>? admitted = null)
     {
-        using var work = _work.Enter()
+        using var work = _work.Enter(default)
             ?? throw new LocalFirstUseException("firstUse.context_changed");
         lock (_gate)
         {
@@ -402,7 +402,7 @@ internal sealed class LocalGameplayTimeRuntime
     /// </summary>
     internal void Sample()
     {
-        using var work = _work.Enter();
+        using var work = _work.Enter(default);
         if (work is null || !Monitor.TryEnter(_gate))
             return;
         try
@@ -792,7 +792,7 @@ internal sealed class LocalGameplayTimeRuntime
         HistoryScan scan, DateTimeOffset cutoff,
         DateTimeOffset? firstRecorded, Func<bool> scopeCurrent)
     {
-        using var work = _work.Enter();
+        using var work = _work.Enter(default);
         LocalHistoryImport result;
         if (work is null)
             result = new(
@@ -927,6 +927,74 @@ internal sealed class LocalGameplayTimeRuntime
                         "cancelled", null, null, 0, 0, 0, 0, null, null, 0, 0, 0)).Item2
                     : result;
             return Scanning(scan);
+        }
+    }
+
+    /// <summary>
+    /// Imports the previewed history once. The preview ticket is single-use; the previewed seconds
+    /// are added to the stored total and kept as its historical part.
+    /// </summary>
+    internal LocalHistoryImport ConfirmHistory(
+        string previewId, Func<bool> scopeCurrent,
+        CancellationToken token = default)
+    {
+        if (!LocalFirstUseValidation.Id(previewId))
+            throw new LocalFirstUseException("firstUse.invalid_request");
+        using var work = _work.Enter(token)
+            ?? throw new LocalFirstUseException("firstUse.context_changed");
+        lock (_gate)
+        {
+            work.Token.ThrowIfCancellationRequested();
+            HistoryTicket? ticket;
+            lock (_historySync)
+            {
+                ticket = _historyTicket;
+                _historyTicket = null;
+            }
+            if (!Scope(scopeCurrent) || Resolve() is not { } owner
+                || !IsCurrent(owner))
+                return new("contextChanged", null, null, 0, 0, 0, 0, null, null, 0, 0, 0);
+            var entry = EntryFor(owner);
+            ValidateSaved(owner, entry);
+            var current = statistics.Read(owner.Profile.Id);
+            if (current.HistoryImportedAt is not null)
+                return Imported(current);
+            // The preview must be this owner's, unexpired, and cut at the first-recorded time that
+            // is still stored, so no second is counted twice.
+            if (ticket is null || ticket.Id != previewId
+                || !SameHistoryOwner(ticket.Owner, owner)
+                || ticket.ExpiresAt <= _time.GetUtcNow()
+                || ticket.FirstRecordedAt != current.FirstRecordedAt)
+                return new("previewExpired", null, null, 0, 0, 0, 0, null, null, 0, 0, 0);
+            if (entry.Error is not null)
+                return new("unavailable", null, null, 0, 0, 0, 0, null, null, 0, 0, 0);
+            if (entry.PendingChoice || current.Consent != GameplayRecordingConsent.Allowed)
+                return new("recordingRequired", null, null, 0, 0, 0, 0, null, null, 0, 0, 0);
+            var historical = ticket.Preview.Seconds;
+            var seconds = Math.Max(current.Seconds, entry.Counter.Seconds) + historical;
+            try
+            {
+                entry.Lease ??= statistics.Open(
+                    owner.Profile.Id, () => IsCurrent(owner));
+                entry.Saved = entry.Lease.Save(current, current with
+                {
+                    Seconds = seconds,
+                    // The cutoff marks where the history ends and live recording begins.
+                    FirstRecordedAt = current.FirstRecordedAt ?? ticket.Cutoff,
+                    HistoryImportedAt = _time.GetUtcNow(),
+                    HistoricalSeconds = historical,
+                    ImportReceipt = ticket.Id,
+                }, () => !work.Token.IsCancellationRequested
+                         && Scope(scopeCurrent) && IsCurrent(owner));
+            }
+            catch (LocalFirstUseException error)
+            {
+                Fail(entry, error);
+                return new("unavailable", null, null, 0, 0, 0, 0, null, null, 0, 0, 0);
+            }
+            // Rebase keeps an open sample, so live counting goes on from the new total.
+            entry.Counter.Rebase(seconds);
+            return Imported(entry.Saved);
         }
     }
 

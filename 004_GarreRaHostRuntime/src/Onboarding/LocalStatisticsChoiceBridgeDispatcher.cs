@@ -36,6 +36,56 @@ _runtime=runtime;_generation=generation;_installed=installed;
 /// This dispatcher raises no events, so subscriptions are ignored.
 /// </summary>
 public event Action<BridgeEnvelope>? EventReady{add{}remove{}}
+public ValueTask<BridgeDispatchBatch> DispatchAsync(BridgeEnvelope request,CancellationToken token=default){
+try{
+token.ThrowIfCancellationRequested();
+BridgeEnvelopeValidator.ValidateWireShape(request);BridgeEnvelopeValidator.RequireCurrentVersion(request);
+// A request counts only while it carries the current, non-negative generation and the dispatcher
+// is not disposed; the check is repeated after the runtime call by each helper.
+bool Current()=>!_disposed&&request.SessionGeneration>=0&&request.SessionGeneration==_generation();
+if(!Current())return ValueTask.FromResult(Error(request,"firstUse.context_changed"));
+if(request.MessageType!="request"||request.AccountContext is not null||!Handles(request.Name))
+return ValueTask.FromResult(Error(request,"firstUse.invalid_request"));
+var runtime=_runtime();
+// An installed online account owns the choice; the local runtime is then left untouched.
+var installed=_installed?.Active==true;
+return ValueTask.FromResult(request.Name switch{
+ReadRequest or ConfirmRequest=>DispatchChoice(request,runtime,installed?_installed:null,Current,token),
+ResetPreviewRequest or ResetConfirmRequest=>DispatchReset(request,runtime,installed,Current,token),
+RecognitionReadRequest=>DispatchRecognition(request,runtime,installed,Current,token),
+_=>DispatchHistory(request,runtime,installed,Current,token)});
+}catch(LocalFirstUseException error){return ValueTask.FromResult(Error(request,error.Code));}
+catch(OperationCanceledException){return ValueTask.FromResult(new BridgeDispatchBatch(
+BridgeEnvelope.CancelledResponse(request with{AccountContext=null}),Array.Empty<BridgeEnvelope>()));}
+catch(Exception error)when(error is BridgeProtocolException or JsonException or InvalidOperationException
+or KeyNotFoundException or ArgumentException or FormatException)
+{return ValueTask.FromResult(Error(request,"firstUse.invalid_request"));}
+catch{return ValueTask.FromResult(Error(request,"firstUse.statistics_unavailable"));}
+}
+private static BridgeDispatchBatch DispatchChoice(BridgeEnvelope request,LocalGameplayTimeRuntime? runtime,
+InstalledSetupStatisticsChoice? installed,Func<bool> current,CancellationToken token){
+var confirm=request.Name==ConfirmRequest;
+var names=request.Payload.EnumerateObject().Select(p=>p.Name).ToArray();
+var expected=confirm?new[]{"schemaVersion","choiceKey","allowed"}:new[]{"schemaVersion"};
+// The same exact-names check as the history and reset requests; confirm adds a string choiceKey
+// and a boolean allowed.
+if(names.Length!=expected.Length||names.Distinct(StringComparer.Ordinal).Count()!=names.Length
+||names.Except(expected,StringComparer.Ordinal).Any()
+||!request.Payload.GetProperty("schemaVersion").TryGetInt32(out var version)||version!=1
+||(confirm&&(request.Payload.GetProperty("choiceKey").ValueKind!=JsonValueKind.String
+||request.Payload.GetProperty("allowed").ValueKind is not(JsonValueKind.True or JsonValueKind.False))))
+return Error(request,"firstUse.invalid_request");
+var key=confirm?request.Payload.GetProperty("choiceKey").GetString()!:null;
+var allowed=confirm&&request.Payload.GetProperty("allowed").GetBoolean();
+var outcome=installed is not null
+?confirm?installed.Confirm(key!,allowed,current,token):installed.Read(current,token)
+:runtime is null?new LocalStatisticsChoice("inactive")
+:confirm?runtime.ConfirmConsent(key!,allowed,current,token):runtime.ReadConsent(current,token);
+token.ThrowIfCancellationRequested();
+if(!current())return Error(request,"firstUse.context_changed");
+return new(BridgeEnvelope.Response(request,new{schemaVersion=1,outcome.State,outcome.ChoiceKey,
+outcome.Consent,outcome.SavedSeconds,outcome.Recording},null,false),Array.Empty<BridgeEnvelope>());
+}
 private static BridgeDispatchBatch DispatchHistory(BridgeEnvelope request,LocalGameplayTimeRuntime?runtime,
 bool installed,Func<bool>current,CancellationToken token){
 // Scan read and cancel are bound to a scanId, and confirm to a previewId. Read and scan start take

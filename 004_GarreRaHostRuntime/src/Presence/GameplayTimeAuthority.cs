@@ -13,6 +13,10 @@ internal sealed class GameplayTimeSampleCounter
     internal static readonly TimeSpan MaximumSampleGap = TimeSpan.FromSeconds(30);
     private DateTimeOffset? _last;
     internal long Seconds { get; private set; }
+    /// <summary>
+    /// True while a sample is open, that is between a running observation and the next suspend.
+    /// </summary>
+    internal bool IsRecording => _last is not null;
     internal void Restore(long seconds)
     {
         // A negative total throws with the counter left at zero and no open sample.

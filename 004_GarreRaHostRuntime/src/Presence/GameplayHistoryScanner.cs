@@ -1,0 +1,174 @@
+using System.Text;
+using GarreRa.Core.Parsing;
+
+namespace GarreRa.HostRuntime.Presence;
+
+/// <summary>
+/// How far a log scan has come. Phase is "discovering" while the files are listed and "reading"
+/// while they are read; the byte counts are the files' lengths as listed.
+/// </summary>
+internal sealed record GameplayHistoryProgress(
+    string Phase,
+    int ProcessedFiles,
+    int TotalFiles,
+    long ReadBytes,
+    long TotalBytes);
+
+/// <summary>
+/// Play time found in the logs before the cutoff. IncompleteSessions counts the sessions that went
+/// on past the cutoff, of which only the part before it is counted; SkippedFiles counts the logs
+/// that could not be read.
+/// </summary>
+internal sealed record GameplayHistoryPreview(
+    long Seconds,
+    int Sessions,
+    int IncompleteSessions,
+    int SkippedFiles);
+
+/// <summary>
+/// Reads the game's old logs (<c>&lt;CHANNEL&gt;/logbackups/*.log</c>) and the current
+/// <c>Game.log</c> for the play sessions of one handle. Each log file is one game launch: it is a
+/// session of the handle when the handle signed in there, and it lasts from the file's first to
+/// its last timestamp.
+/// </summary>
+internal static class GameplayHistoryScanner
+{
+    private const int MaximumArchives = 512;
+    private const long MaximumFileBytes = 64L * 1024 * 1024;
+    /// <summary>
+    /// Invalid UTF-8 throws instead of being replaced, so a damaged log is skipped rather than read
+    /// as wrong text.
+    /// </summary>
+    private static readonly UTF8Encoding Utf8 = new(encoderShouldEmitUTF8Identifier: false, throwOnInvalidBytes: true);
+
+    /// <summary>
+    /// Throws GameplayTimeException "gameplay.history_path" for an unusable log path,
+    /// "gameplay.history_limit" for more than 512 archives and "gameplay.history_empty" when no
+    /// session of the handle starts before the cutoff. Report is called when the listing starts and
+    /// after each file; an exception it throws ends the scan.
+    /// </summary>
+    internal static GameplayHistoryPreview Scan(
+        string logPath,
+        string handle,
+        DateTimeOffset cutoff,
+        CancellationToken token,
+        Action<GameplayHistoryProgress> report)
+    {
+        token.ThrowIfCancellationRequested();
+        report(new("discovering", 0, 0, 0, 0));
+        var files = List(logPath, token);
+        var totalBytes = files.Sum(static file => file.Length);
+        var now = DateTimeOffset.UtcNow;
+        var sessions = new List<(DateTimeOffset Start, DateTimeOffset End)>();
+        int incomplete = 0, skipped = 0, processed = 0;
+        long read = 0;
+        report(new("reading", 0, files.Count, 0, totalBytes));
+        foreach (var file in files)
+        {
+            token.ThrowIfCancellationRequested();
+            try
+            {
+                if (file.Length > MaximumFileBytes)
+                    skipped++;
+                else if (ReadSession(file.FullName, handle, now, token) is { } session
+                    && session.Start < cutoff)
+                {
+                    // Time at or after the cutoff was recorded live and is not counted again.
+                    if (session.End > cutoff) incomplete++;
+                    sessions.Add((session.Start, session.End < cutoff ? session.End : cutoff));
+                }
+            }
+            catch (Exception error)
+                when (error is IOException or UnauthorizedAccessException or DecoderFallbackException)
+            {
+                skipped++;
+            }
+            processed++;
+            read += file.Length;
+            report(new("reading", processed, files.Count, read, totalBytes));
+        }
+        if (sessions.Count == 0)
+            throw new GameplayTimeException("gameplay.history_empty");
+        return new(Seconds(sessions), sessions.Count, incomplete, skipped);
+    }
+
+    private static List<FileInfo> List(string logPath, CancellationToken token)
+    {
+        if (string.IsNullOrEmpty(logPath) || !Path.IsPathFullyQualified(logPath)
+            || !Path.GetFileName(logPath).Equals("Game.log", StringComparison.OrdinalIgnoreCase)
+            || Path.GetDirectoryName(logPath) is not { } channel || !Directory.Exists(channel))
+            throw new GameplayTimeException("gameplay.history_path");
+        var files = new List<FileInfo>();
+        var current = new FileInfo(logPath);
+        if (current.Exists && (current.Attributes & FileAttributes.ReparsePoint) == 0)
+            files.Add(current);
+        var backups = new DirectoryInfo(Path.Combine(channel, "logbackups"));
+        if (backups.Exists)
+        {
+            // A linked backup folder could lead anywhere, so it is refused rather than followed.
+            if ((backups.Attributes & FileAttributes.ReparsePoint) != 0)
+                throw new GameplayTimeException("gameplay.history_path");
+            var options = new EnumerationOptions
+            {
+                RecurseSubdirectories = false,
+                IgnoreInaccessible = false,
+                AttributesToSkip = FileAttributes.ReparsePoint,
+                MatchType = MatchType.Simple,
+                MatchCasing = MatchCasing.CaseInsensitive,
+            };
+            var archives = 0;
+            foreach (var archive in backups.EnumerateFiles("*.log", options))
+            {
+                token.ThrowIfCancellationRequested();
+                if (archives++ == MaximumArchives)
+                    throw new GameplayTimeException("gameplay.history_limit");
+                files.Add(archive);
+            }
+        }
+        return files;
+    }
+
+    /// <summary>
+    /// Returns the first and last timestamp of a log in which the handle signed in, or null.
+    /// </summary>
+    private static (DateTimeOffset Start, DateTimeOffset End)? ReadSession(
+        string path, string handle, DateTimeOffset now, CancellationToken token)
+    {
+        // The running game keeps writing Game.log, so writers are allowed.
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read,
+            FileShare.ReadWrite | FileShare.Delete);
+        using var reader = new StreamReader(stream, Utf8, detectEncodingFromByteOrderMarks: false);
+        DateTimeOffset? first = null, last = null;
+        var signedIn = false;
+        var lines = 0L;
+        while (reader.ReadLine() is { } line)
+        {
+            if (++lines % 4096 == 0) token.ThrowIfCancellationRequested();
+            if (!LocalGameIdentityLine.TryTimestamp(line, now, out var at, out _)) continue;
+            if (first is null || at < first) first = at;
+            if (last is null || at > last) last = at;
+            if (!signedIn && line.Contains("playerGEID", StringComparison.OrdinalIgnoreCase)
+                && LocalGameIdentityLine.Parse(line, now, out var record) == LocalGameIdentityLineState.Valid
+                && record!.Handle.Equals(handle, StringComparison.OrdinalIgnoreCase))
+                signedIn = true;
+        }
+        return signedIn && first is { } start && last is { } end ? (start, end) : null;
+    }
+
+    /// <summary>
+    /// Adds up the sessions' time, counting overlapping time (the same launch kept twice) once,
+    /// rounded half away from zero like the live counter.
+    /// </summary>
+    private static long Seconds(List<(DateTimeOffset Start, DateTimeOffset End)> sessions)
+    {
+        var total = TimeSpan.Zero;
+        DateTimeOffset? reach = null;
+        foreach (var (start, end) in sessions.OrderBy(static session => session.Start))
+        {
+            var from = reach is { } covered && covered > start ? covered : start;
+            if (end > from) total += end - from;
+            if (reach is null || end > reach) reach = end;
+        }
+        return (long)Math.Round(total.TotalSeconds, MidpointRounding.AwayFromZero);
+    }
+}
