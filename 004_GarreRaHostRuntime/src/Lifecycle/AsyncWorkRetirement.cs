@@ -12,7 +12,7 @@ internal sealed class AsyncWorkRetirement
     private bool _closed;
 
     internal bool IsClosed { get { lock (_gate) return _closed; } }
-    internal Lease? Enter(CancellationToken cancellationToken)
+    internal Lease? Enter(CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
         lock (_gate)
