@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
+using GarreRa.Core.Parsing;
 using GarreRa.HostRuntime.Presence;
 
 namespace GarreRa.HostRuntime.Onboarding;
@@ -92,6 +93,81 @@ internal sealed partial class FreshGameEvidenceReader(
         return Read(logPath, version,
             new(process.StartedAt!.Value, null, 0, null, SessionKey(process),
                 process.StartedAt), cancellation);
+    }
+
+    /// <summary>
+    /// Looks for the identity the running game wrote after the baseline was captured. The same
+    /// file is read on from the baseline's cursor once its prefix still hashes as captured, and a
+    /// replaced file from its start. One identity gives "candidate", more give "conflict", none
+    /// "waiting", and a file that no longer continues its baseline "changed".
+    /// </summary>
+    internal FreshGameEvidenceResult Read(string logPath, string version,
+        LocalGameEvidenceBaseline? baseline, CancellationToken cancellation = default)
+    {
+        var path = LocalGameEvidenceValidation.SelectionPath(logPath, version);
+        var observed = _clock.GetUtcNow();
+        var process = _probe();
+        if (!Matches(process, path, observed))
+        {
+            return new(process.State == "unknown" ? "processUnknown" : "notRunning");
+        }
+        var budget = new Budget(_clock, cancellation);
+        using var directories = CheckedGameLogAccess.PinnedDirectories
+            .Open(Path.GetDirectoryName(path)!, budget.Check);
+        // Without a baseline nothing is fresh yet.
+        if (baseline is null || !Exists(path)) return new("waiting");
+
+        using var handle = CheckedGameLogAccess.OpenChecked(path, false, true);
+        using var stream = new FileStream(handle, FileAccess.Read, 16 * 1024);
+        var stamp = CheckedGameLogAccess.Describe(handle, path);
+        if (stamp.Length > LocalGameEvidenceValidation.MaximumFileBytes)
+            throw new LocalFirstUseException("firstUse.evidence_limit");
+        var identity = CheckedGameLogAccess.PersistentIdentity(handle);
+        var start = 0L;
+        if (identity == baseline.FileIdentity)
+        {
+            if (stamp.Length < baseline.Cursor ||
+                Hash(stream, baseline.Cursor, budget.Check) != baseline.PrefixHash)
+            {
+                return new("changed");
+            }
+            start = baseline.Cursor;
+        }
+
+        // Only an identity written after the capture and during this game process counts; the
+        // latest sighting of each identity is kept.
+        var started = process.StartedAt!.Value;
+        var found = new Dictionary<(string, string), LocalGameIdentityRecord>();
+        using (var buffers = new Buffers())
+        {
+            CheckedGameLogAccess.ReadLines(stream, start, stamp.Length, buffers.Block, buffers.Line,
+                budget.Check, false, bytes =>
+                {
+                    string line;
+                    try { line = Utf8.GetString(bytes); }
+                    catch (DecoderFallbackException) { return true; }
+                    if (LocalGameIdentityLine.Parse(line, observed, out var record) ==
+                        LocalGameIdentityLineState.Valid &&
+                        LocalGameIdentityLine.MeetsSessionTime(record!, baseline.CapturedAt, started, observed))
+                    {
+                        var key = (record!.Handle.ToUpperInvariant(), record.PlayerGeid);
+                        if (!found.TryGetValue(key, out var known) || known.ObservedAt <= record.ObservedAt)
+                            found[key] = record;
+                    }
+                    return true;
+                });
+        }
+        // A game restarted during the read could have written another session's lines.
+        if (!SameSession(process, _probe(), path, _clock.GetUtcNow()))
+            throw new LocalFirstUseException("firstUse.evidence_changed");
+        budget.Check();
+        if (found.Count != 1) return new(found.Count == 0 ? "waiting" : "conflict");
+        var candidate = found.Values.Single();
+        // The stamp stays the same for as long as the same sighting in the same file and session
+        // is the latest.
+        return new("candidate", candidate.Handle, candidate.ObservedAt, TextHash(string.Join('\n',
+            identity, SessionKey(process), candidate.Handle, candidate.PlayerGeid,
+            candidate.ObservedAt.UtcTicks)));
     }
 
     internal static bool Matches(GameProcessSession process, string path,

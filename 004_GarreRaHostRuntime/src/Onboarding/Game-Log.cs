@@ -31,6 +31,44 @@ internal sealed class LocalGameLogSearch(
 	/// By default this is 5 seconds, the 2-second limit plus a 3-second grace.
 	/// </summary>
 	internal TimeSpan HardStop { get; set; } = MaximumDuration + TimeSpan.FromSeconds(3);
+	/// <summary>
+	/// Offers the previously chosen logs first, then the running game's, then those the locator
+	/// finds, each once and only if the selection would accept it. Every candidate is added to
+	/// collected under its lock as soon as it is found. Past MaximumDuration the search stops and
+	/// reports itself incomplete; live throws when the caller's context has changed.
+	/// </summary>
+	internal LocalGameLogSearchResult Find(IEnumerable<string> previous, Action live,
+		CancellationToken token, List<LocalGameLogCandidate> collected)
+	{
+		var clock = _time ?? TimeProvider.System;
+		var started = clock.GetTimestamp();
+		var process = (_process ?? GameLogIdentityReader.Probe)();
+		string[] running = process.State == "running" && process.LogPath is { } log ? [log] : [];
+		var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+		var found = new List<LocalGameLogCandidate>();
+		foreach (var path in previous.Concat(running).Concat((_locator ??= new GameLogLocator()).Logs()))
+		{
+			token.ThrowIfCancellationRequested();
+			live();
+			if (clock.GetElapsedTime(started) >= MaximumDuration) return new(found, false);
+			if (!seen.Add(path) || Candidate(path) is not { } candidate) continue;
+			found.Add(candidate);
+			lock (collected) collected.Add(candidate);
+			if (found.Count == MaximumCandidates) break;
+		}
+		live();
+		return new(found, true);
+	}
+	private static LocalGameLogCandidate? Candidate(string path)
+	{
+		if (GameLogLocator.ChannelOf(path) is not { } channel) return null;
+		try
+		{
+			var checkedPath = LocalGameEvidenceValidation.SelectionPath(path, channel);
+			return File.Exists(checkedPath) ? new(checkedPath, channel) : null;
+		}
+		catch (LocalFirstUseException) { return null; }
+	}
 }
 /// <summary>
 /// Owns the confirmed profile's log reader and publishes nothing after its work is retired.
@@ -124,7 +162,7 @@ internal sealed class LocalGameLogRuntime
 	internal LocalGameLogView ApplyListening(string sourceKey, bool enabled)
 	{
 		// A null operation means the work has been retired, so no store change is made.
-		using var operation = _work.Enter();
+		using var operation = _work.Enter(CancellationToken.None);
 		if (operation is null)
 			throw new LocalFirstUseException("firstUse.context_changed");
 		lock (_gate)
@@ -164,7 +202,7 @@ internal sealed class LocalGameLogRuntime
 	}
 	internal void Sample()
 	{
-		using var operation = _work.Enter();
+		using var operation = _work.Enter(CancellationToken.None);
 		if (operation is null) return;
 		// TryEnter lets an overlapping sample skip this round instead of waiting behind one that
 		// already holds the gate.
@@ -279,7 +317,7 @@ internal sealed class LocalGameLogRuntime
 	}
 	private static LocalGameLogView View(
 		string state,
-		LocalFirstUseSource? source,
+		LocalFirstUseSource? source = null,
 		DateTimeOffset? at = null,
 		string? handle = null,
 		GameLogSessionSnapshot? session = null) =>

@@ -1,6 +1,8 @@
 namespace GarreRa.HostRuntime.Onboarding;
 
+using System.Security.Cryptography;
 using System.Text;
+using GarreRa.Core.Parsing;
 using GarreRa.HostRuntime.Presence;
 
 internal sealed record LocalLogEvidenceObservation(
@@ -38,6 +40,99 @@ internal sealed class LocalIdentityDiscovery
     public LocalIdentityDiscovery(TimeProvider? timeProvider = null)
     {
         _clock = timeProvider ?? TimeProvider.System;
+    }
+
+    /// <summary>
+    /// Reads the selected log and every archive in its logbackups folder for the player's identity
+    /// lines. One identity gives "candidate". None gives "missing" and more than one "conflict",
+    /// both with a baseline at the current log's end, so that only a later game session can prove
+    /// the identity. A log that changes while read, an unsafe path, text that is not UTF-8 or a
+    /// scope past its limits ends the scan with that state and the scope unchecked.
+    /// </summary>
+    internal LocalIdentityDiscoveryResult Scan(string logPath, string version,
+        CancellationToken cancellation = default)
+    {
+        var path = ValidateSelection(logPath, version);
+        var started = _clock.GetTimestamp();
+        void Check()
+        {
+            cancellation.ThrowIfCancellationRequested();
+            if (_clock.GetElapsedTime(started) >= TimeBudget) throw new DiscoveryFailure("limit");
+        }
+
+        var logs = new List<OpenedLog>();
+        try
+        {
+            var capturedAt = _clock.GetUtcNow();
+            var directory = Path.GetDirectoryName(path)!;
+            var backups = Path.Combine(directory, "logbackups");
+            using var pinned = CheckedGameLogAccess.PinnedDirectories.Open(directory, Check);
+            var exists = BackupExists(backups);
+            using var pinnedBackups = exists ? CheckedGameLogAccess.PinnedDirectories.Open(backups, Check) : null;
+            var found = new Dictionary<(string, string), LocalGameIdentityRecord>();
+            var total = 0L;
+            using var buffers = new ScanBuffers();
+            foreach (var file in ListScope(path, backups, exists, Check))
+            {
+                Check();
+                OpenedLog log;
+                try
+                {
+                    var stream = new FileStream(CheckedGameLogAccess.OpenChecked(file, false, true), FileAccess.Read, 16 * 1024);
+                    try { log = new OpenedLog(file, stream, CheckedGameLogAccess.Describe(stream.SafeFileHandle, file)); }
+                    catch { stream.Dispose(); throw; }
+                }
+                // A link or folder among the logs makes the scope unsafe.
+                catch (LocalFirstUseException) { throw new DiscoveryFailure("unsafe"); }
+                logs.Add(log);
+                total += log.Stamp.Length;
+                if (log.Stamp.Length > MaximumFileBytes || total > MaximumTotalBytes) throw new DiscoveryFailure("limit");
+                using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+                CheckedGameLogAccess.ReadLines(log.Stream, 0, log.Stamp.Length, buffers.Block, buffers.Line, Check, true,
+                    bytes =>
+                    {
+                        if (LocalGameIdentityLine.Parse(Utf8.GetString(bytes), capturedAt, out var record) ==
+                            LocalGameIdentityLineState.Valid)
+                        {
+                            var key = (record!.Handle.ToUpperInvariant(), record.PlayerGeid);
+                            if (!found.TryGetValue(key, out var known) || known.ObservedAt <= record.ObservedAt)
+                                found[key] = record;
+                        }
+                        return true;
+                    }, hash);
+                log.ContentHash = hash.GetHashAndReset();
+                log.Verify();
+            }
+
+            // Every log is checked once more after the whole scope was read, and the scope stamp
+            // names each log with its length and content.
+            var scope = new StringBuilder();
+            foreach (var log in logs)
+            {
+                log.Verify();
+                scope.Append(log.Path).Append('\n').Append(log.Stamp.Length).Append('\n')
+                    .Append(Convert.ToHexString(log.ContentHash!)).Append('\n');
+            }
+            var scopeStamp = Convert.ToHexString(SHA256.HashData(Utf8.GetBytes(scope.ToString())));
+            if (found.Count == 1)
+            {
+                var candidate = found.Values.Single();
+                return new("candidate", true, candidate.Handle, candidate.ObservedAt, scopeStamp);
+            }
+
+            var current = logs.SingleOrDefault(log => log.Path == path);
+            var baseline = new LocalGameEvidenceBaseline(capturedAt,
+                current is null ? null : CheckedGameLogAccess.PersistentIdentity(current.Stream.SafeFileHandle),
+                current?.Stamp.Length ?? 0,
+                current is null ? null : Convert.ToHexString(current.ContentHash!), null, null);
+            return new(found.Count == 0 ? "missing" : "conflict", true, ScopeStamp: scopeStamp, Baseline: baseline);
+        }
+        catch (DiscoveryFailure failure) { return new(failure.State); }
+        catch (DecoderFallbackException) { return new("invalid"); }
+        finally
+        {
+            foreach (var log in logs) log.Dispose();
+        }
     }
 
     private sealed class OpenedLog(string path, FileStream stream, CheckedGameLogAccess.FileStamp stamp) : IDisposable

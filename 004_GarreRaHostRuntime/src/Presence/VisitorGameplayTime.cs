@@ -8,6 +8,15 @@ using GarreRa.NativeBridge;
 
 namespace GarreRa.HostRuntime.Presence;
 
+/// <summary>
+/// The own play time published to visitors: whole seconds and the revision of the local source
+/// it was read from, when known. Negative values are never sent.
+/// </summary>
+public sealed record VisitorGameplayTime(long Seconds,long? SourceRevision)
+{
+    internal bool IsValid=>Seconds>=0&&SourceRevision is null or >=0;
+}
+
 /// <summary>Redacted result retaining only whichever first-class authority fields are safe and present. Only success persists data.</summary>
 public sealed record VisitorGameplayTimeResult(VisitorGameplayTimeOutcome Outcome,string? Field=null,long? StoredRevision=null,
 TimeSpan? RetryAfter=null,DateTimeOffset? RetryAt=null)
@@ -139,7 +148,7 @@ internal sealed class VisitorGameplayTimePublisher:IDisposable
             // A result that arrives after the account or generation changed is discarded without
             // persisting or logging.
             if(!IsCurrent(session))return;
-            if(result.Outcome==VisitorGameplayTimeOutcome.Success)
+            if(result.Outcome==VisitorGameplayTimeOutcome.Ok)
             {
                 session.LastSuccess=value;session.Stale=null;
                 receipts.Save(session.Owner,value);
