@@ -5,7 +5,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using GarreRa.NativeBridge;
-using GuideScope = GarreRa.HostRuntime.FirstUseModeRuntime.GuideScope;
+using GuideScope = GarreRa.HostRuntime.Onboarding.FirstUseModeRuntime.GuideScope;
 
 namespace GarreRa.HostRuntime.Onboarding;
 

@@ -190,7 +190,7 @@ internal sealed class LocalDeviceReviewStore
         if (value.Revision <= 0 ||
             value.Revision >= long.MaxValue ||
             !LocalFirstUseValidation.Id(value.OperationId) ||
-            value.SavedAt is not { Offset: { TotalSeconds: 0 } saved } ||
+            value.SavedAt is not { Offset.TotalSeconds: 0 } saved ||
             saved < DateTimeOffset.UnixEpoch ||
             saved > DateTimeOffset.UtcNow ||
             !Hash(value.Fingerprint))

@@ -1,10 +1,7 @@
 using System.IO.Compression;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using GarreRa.HostRuntime.Backups;
-using GarreRa.HostRuntime.Diagnostics;
 using GarreRa.HostRuntime.Notifications;
-using GarreRa.HostRuntime.Persistence;
 using GarreRa.HostRuntime.Reminders;
 using GarreRa.HostRuntime.Settings;
 
@@ -14,7 +11,7 @@ namespace GarreRa.HostRuntime.Onboarding;
 /// Every field is JsonRequired, so stored progress missing any of them fails to deserialize instead
 /// of loading with defaults.
 /// </summary>
-internal sealed record LocalFirstUseProgress([property: JsonRequired] string Step, [property: JsonRequired] string Mode, [property: JsonRequired] string SourceKey, [property: JsonRequired] string EvidenceKey, [property: JsonRequired] string ProfileId);
+internal sealed record LocalFirstUseProgress([property: JsonRequired] string Step, [property: JsonRequired] string Mode, [property: JsonRequired] string SourceKey, [property: JsonRequired] string EvidenceKey, [property: JsonRequired] string? ProfileId = null);
 /// <summary>
 /// Id, Handle and ConfirmedAt must all be present for a stored profile to deserialize.
 /// </summary>

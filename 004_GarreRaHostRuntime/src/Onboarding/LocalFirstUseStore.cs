@@ -121,7 +121,7 @@ internal sealed class LocalFirstUseStore
             // Log paths compare case-insensitively; reselecting a known path keeps its key and
             // confirmation state.
             var source = old.Sources.SingleOrDefault(s => s.LogPath.Equals(path, StringComparison.OrdinalIgnoreCase)) ??
-                new LocalFirstUseSource(Guid.NewGuid().ToString("N"), path, version, false, null, null, null);
+                new LocalFirstUseSource(Guid.NewGuid().ToString("N"), path, version, false, null, null, null, null);
             return old with
             {
                 Sources = old.Sources.Any(s => s.SourceKey == source.SourceKey) ? old.Sources : [.. old.Sources, source],
