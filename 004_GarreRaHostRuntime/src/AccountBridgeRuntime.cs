@@ -1,8 +1,10 @@
 using GarreRa.HostRuntime.Account;
 using GarreRa.HostRuntime.Achievements;
 using GarreRa.HostRuntime.Auth;
+using GarreRa.HostRuntime.Hangar;
 using GarreRa.HostRuntime.Lifecycle;
 using GarreRa.HostRuntime.Onboarding;
+using GarreRa.HostRuntime.Profiles;
 using GarreRa.NativeBridge;
 
 namespace GarreRa.HostRuntime;

@@ -1,5 +1,7 @@
 using GarreRa.HostRuntime.Account;
 using GarreRa.HostRuntime.Achievements;
+using GarreRa.HostRuntime.Hangar;
+using GarreRa.HostRuntime.Profiles;
 
 namespace GarreRa.HostRuntime.Onboarding;
 
