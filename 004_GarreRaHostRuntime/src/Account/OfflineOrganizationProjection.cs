@@ -1,5 +1,4 @@
 using System.Text.Json;
-using GarreRa.HostRuntime.State;
 
 namespace GarreRa.HostRuntime.Account;
 
