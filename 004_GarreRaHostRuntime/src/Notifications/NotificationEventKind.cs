@@ -9,6 +9,7 @@ internal enum NotificationEventKind
     RoomInvitation,
     JoinRequest,
     OrganizationManagement,
+    TradeCompleted,
     OrganizationChat,
     PlayerOnline,
     PlayerOffline,
