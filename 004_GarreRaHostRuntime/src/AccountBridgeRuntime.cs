@@ -156,7 +156,7 @@ public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDi
     /// drains requests, which are already blocked.
     /// </summary>
     internal Task<LocalAccountStopObservation> StopAccountForLocalModeAsync(long generation, CancellationToken token,
-        Func<LocalAccountStopObservation, FenlariaCredentialRetirementStamp, Func<bool>, object?>? checkpoint)
+        Action<LocalAccountStopObservation, FenlariaCredentialRetirementStamp, Func<bool>> checkpoint)
     {
         token.ThrowIfCancellationRequested();
         lock (_gate)

@@ -2455,9 +2455,9 @@ internal sealed partial class FirstUseModeRuntime
 				if (!StillCurrent()) return false;
 				completions.Save(null, Guid.NewGuid().ToString("N"), "online",
 					local.Profile.Id, local.Source.SourceKey, StillCurrent,
-					confirmedByFenlaria: false, beforeReceiptCommit: ReceiptCommitGate(mode),
-					confirmationIsCurrent: StillCurrent,
-					repairProtectionOnly: false);
+					commitGate: ReceiptCommitGate(mode),
+					afterCommit: StillCurrent,
+					replaceUnreadable: false);
 				FirstUseIdentityDiagnostics.Note("history-backfilled");
 				return true;
 			}
@@ -2486,9 +2486,9 @@ internal sealed partial class FirstUseModeRuntime
 				completions.Save(existing, Guid.NewGuid().ToString("N"), "online",
 					value.Local.Profile.Id, value.Local.Source.SourceKey,
 					() => !_closed && !_changing && BindingCurrent(value),
-					confirmedByFenlaria: false, beforeReceiptCommit: ReceiptCommitGate(value.Mode),
-					confirmationIsCurrent: () => !_closed && !_changing
-						&& BindingCurrent(value), repairProtectionOnly: repairProtection);
+					commitGate: ReceiptCommitGate(value.Mode),
+					afterCommit: () => !_closed && !_changing
+						&& BindingCurrent(value), replaceUnreadable: repairProtection);
 				// The save is verified by reading it back. A mismatch counts as a failed write.
 				if (completions.Read() is not { } current || !ReceiptMatches(current, value.Local)
 					|| current.Unconfirmed) throw new LocalFirstUseException(

@@ -120,7 +120,7 @@ public sealed class FirstUseStartupBridgeDispatcher : IBridgeRequestDispatcher
         new(BridgeEnvelope.ErrorResponse(
             request with { AccountContext = null },
             new BridgeError(
-                code, "Setup display could not be checked.")));
+                code, "Setup display could not be checked.")), []);
 
     public void Dispose()
     {

@@ -33,6 +33,8 @@ internal sealed class LocalDeviceSetupReader
         this.overlay = overlay; this.notifications = notifications; this.reminder = reminder;
     }
 
+    internal long Generation => generation();
+
     internal async ValueTask<LocalDeviceSetupObservation> ReadAsync(CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();

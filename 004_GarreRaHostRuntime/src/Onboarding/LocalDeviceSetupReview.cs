@@ -6,7 +6,7 @@ namespace GarreRa.HostRuntime.Onboarding;
 
 internal sealed record LocalDeviceReviewObservation(string State, string? ReviewKey = null, LocalDeviceSetupChoices? Choices = null);
 
-internal sealed class LocalDeviceSetupReviewRuntime
+internal sealed partial class LocalDeviceSetupReviewRuntime
 {
     static readonly string[] Sections = ["application", "overlay", "notifications", "playReminder"];
     readonly LocalDeviceSetupReader reader;
