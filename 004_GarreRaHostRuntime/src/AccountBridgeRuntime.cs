@@ -22,7 +22,8 @@ public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDi
     private bool _accountBlocked;
     private bool _accountStopped;
     private long _stoppedGeneration = -1;
-    private bool _sourcesRetired;
+    private Func<LocalSources>? _createSources;
+    private LocalSources? _sources;
     private Task? _sourcesExit;
     private bool _disposed;
 
@@ -50,8 +51,8 @@ public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDi
             owners.Application, owners.Overlay, owners.Notifications, owners.Reminder);
         runtime.DeviceReview = new LocalDeviceSetupReviewRuntime(reader, new LocalDeviceReviewStore(root));
         runtime.FirstUseCompletion = new FirstUseCompletionRuntime(root, mode, runtime.DeviceReview);
-        runtime.FirstUseStatistics = new LocalGameplayTimeRuntime(identities, new LocalGameplayTimeStore(root),
-            owners.GameLog, () => mode.LocalMode());
+        runtime._createSources = () => LocalSources.Start(root, identities, mode);
+        runtime._sources = runtime._createSources();
         return runtime;
     }
 
@@ -61,7 +62,7 @@ public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDi
 
     internal FirstUseModeRuntime? FirstUseMode { get; private set; }
     internal FirstUseCompletionRuntime? FirstUseCompletion { get; private set; }
-    internal LocalGameplayTimeRuntime? FirstUseStatistics { get; private set; }
+    internal LocalGameplayTimeRuntime? FirstUseStatistics => _sources?.Statistics;
     internal LocalDeviceSetupReviewRuntime? DeviceReview { get; private set; }
 
     /// <summary>
@@ -186,31 +187,34 @@ public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDi
     // ---- first-use local sources (the game log and statistics readers of local mode) ----
 
     /// <summary>
-    /// Local sources are current while they have not been retired and the mode is local at
-    /// <paramref name="epoch"/>.
+    /// Local sources are current while they run and the mode is local at <paramref name="epoch"/>.
     /// </summary>
     internal bool HasCurrentFirstUseLocalSources(long epoch)
     {
-        lock (_gate) if (_disposed || _sourcesRetired) return false;
+        lock (_gate) if (_disposed || _sources is null) return false;
         return FirstUseMode?.LocalMode() is (true, var current) && current == epoch;
     }
 
+    /// <summary>
+    /// Stops the local sources; the returned exit completes once they have stopped.
+    /// </summary>
     internal Task RetireFirstUseLocalSourcesAsync()
     {
         lock (_gate)
         {
-            _sourcesRetired = true;
-            return _sourcesExit = Task.CompletedTask;
+            var sources = _sources;
+            _sources = null;
+            return _sourcesExit = sources?.RetireAsync() ?? Task.CompletedTask;
         }
     }
 
     internal bool OwnsSuccessfulFirstUseSourcesExit(Task exit)
     {
-        lock (_gate) return !_disposed && _sourcesRetired && ReferenceEquals(exit, _sourcesExit) && exit.IsCompletedSuccessfully;
+        lock (_gate) return !_disposed && _sources is null && ReferenceEquals(exit, _sourcesExit) && exit.IsCompletedSuccessfully;
     }
 
     /// <summary>
-    /// Restores local sources only after the exact retirement <paramref name="sources"/> has
+    /// Starts local sources again, only after the exact retirement <paramref name="sources"/> has
     /// completed and while the mode is local at <paramref name="epoch"/>.
     /// </summary>
     internal async Task<bool> RestoreFirstUseLocalSourcesAsync(Task sources, long epoch)
@@ -218,17 +222,66 @@ public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDi
         await sources.ConfigureAwait(false);
         lock (_gate)
         {
-            if (_disposed || !ReferenceEquals(sources, _sourcesExit)) return false;
+            if (_disposed || _createSources is null || _sources is not null || !ReferenceEquals(sources, _sourcesExit)) return false;
             if (FirstUseMode?.LocalMode() is not (true, var current) || current != epoch) return false;
-            _sourcesRetired = false;
+            _sources = _createSources();
             return true;
+        }
+    }
+
+    /// <summary>
+    /// The game log reader of local mode and its play-time statistics, sampled every two seconds
+    /// until retired.
+    /// </summary>
+    private sealed class LocalSources
+    {
+        private static readonly TimeSpan Interval = TimeSpan.FromSeconds(2);
+        private readonly CancellationTokenSource _stop = new();
+        private readonly LocalGameLogRuntime _game;
+        private Task _sampling = Task.CompletedTask;
+
+        private LocalSources(LocalGameLogRuntime game, LocalGameplayTimeRuntime statistics)
+        {
+            _game = game;
+            Statistics = statistics;
+        }
+
+        internal LocalGameplayTimeRuntime Statistics { get; }
+
+        internal static LocalSources Start(string root, LocalFirstUseStore identities, FirstUseModeRuntime mode)
+        {
+            var game = new LocalGameLogRuntime(identities, () => mode.LocalMode());
+            var statistics = new LocalGameplayTimeRuntime(identities, new LocalGameplayTimeStore(root), game, () => mode.LocalMode());
+            game.AttachStatistics(statistics);
+            var sources = new LocalSources(game, statistics);
+            sources._sampling = sources.SampleAsync();
+            return sources;
+        }
+
+        private async Task SampleAsync()
+        {
+            using var timer = new PeriodicTimer(Interval);
+            try
+            {
+                while (await timer.WaitForNextTickAsync(_stop.Token).ConfigureAwait(false)) _game.Sample();
+            }
+            catch (OperationCanceledException) { }
+        }
+
+        internal async Task RetireAsync()
+        {
+            await _stop.CancelAsync().ConfigureAwait(false);
+            await _sampling.ConfigureAwait(false);
+            await _game.RetireAsync().ConfigureAwait(false);
+            await Statistics.RetireAsync().ConfigureAwait(false);
+            _stop.Dispose();
         }
     }
 
     internal Task RetireFirstUseControlsAsync()
     {
         FirstUseMode?.Close();
-        return Task.CompletedTask;
+        return Task.WhenAll(FirstUseCompletion?.RetireAsync() ?? Task.CompletedTask, DeviceReview?.RetireAsync() ?? Task.CompletedTask);
     }
 
     public void Dispose()
@@ -239,16 +292,15 @@ public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDi
             _disposed = true;
         }
         FirstUseMode?.Close();
+        _ = RetireFirstUseLocalSourcesAsync();
     }
 }
 
 /// <summary>
-/// The device settings owners that the first-use device review reads, and the game log runtime of
-/// local statistics.
+/// The device settings owners that the first-use device review reads.
 /// </summary>
 internal sealed record FirstUseOwners(
     Settings.ApplicationPreferencesBridgeDispatcher Application,
     Overlay.OverlayBridgeDispatcher Overlay,
     Notifications.NotificationSettingsBridgeDispatcher Notifications,
-    Reminders.ContinuousPlayReminderRuntime Reminder,
-    LocalGameLogRuntime GameLog);
+    Reminders.ContinuousPlayReminderRuntime Reminder);

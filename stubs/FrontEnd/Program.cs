@@ -16,7 +16,8 @@ var requests = new List<(string Name, JsonNode Payload)>();
 for (var i = 0; i < args.Length; i++)
 {
     var name = args[i];
-    var payload = i + 1 < args.Length && args[i + 1].TrimStart().StartsWith('{') ? JsonNode.Parse(args[++i])! : new JsonObject();
+    // A payload given is sent as it is; without one the request carries only its schema version.
+    var payload = i + 1 < args.Length && args[i + 1].TrimStart().StartsWith('{') ? JsonNode.Parse(args[++i])! : new JsonObject { ["schemaVersion"] = 1 };
     requests.Add((name, payload));
 }
 if (requests.Count == 0)
@@ -39,8 +40,6 @@ var failed = false;
 foreach (var (name, payload) in requests)
 {
     var correlation = Guid.NewGuid().ToString("N");
-    // bridge.cancel takes exactly one field; every other payload carries its schema version.
-    if (name != "bridge.cancel" && payload is JsonObject body && !body.ContainsKey("schemaVersion")) body["schemaVersion"] = 1;
     var request = new JsonObject
     {
         ["version"] = 1,

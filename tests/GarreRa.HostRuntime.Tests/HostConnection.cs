@@ -28,6 +28,9 @@ internal sealed class HostConnection : IAsyncDisposable
     internal long Generation => Hello["sessionGeneration"]!.GetValue<long>();
     internal List<JsonNode> Events { get; } = [];
 
+    /// <summary>Sent as the payload of a request that carries none.</summary>
+    internal static readonly object NoPayload = new();
+
     internal static string NewDataRoot() => Directory.CreateTempSubdirectory("garrera-test-").FullName;
 
     internal static async Task<HostConnection> StartAsync(string? dataRoot = null)
@@ -63,8 +66,8 @@ internal sealed class HostConnection : IAsyncDisposable
             ["name"] = name,
             ["correlationId"] = correlation,
             ["sessionGeneration"] = generation ?? Generation,
-            ["payload"] = JsonSerializer.SerializeToNode(payload ?? new { schemaVersion = 1 }),
         };
+        if (!ReferenceEquals(payload, NoPayload)) request["payload"] = JsonSerializer.SerializeToNode(payload ?? new { schemaVersion = 1 });
         await _pipe.WriteAsync(Encoding.UTF8.GetBytes(request.ToJsonString() + "\n"), _stop.Token);
         await _pipe.FlushAsync(_stop.Token);
         while (true)

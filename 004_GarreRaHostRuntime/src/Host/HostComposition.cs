@@ -1,4 +1,9 @@
+using System.Globalization;
+using GarreRa.HostRuntime.Notifications;
 using GarreRa.HostRuntime.Onboarding;
+using GarreRa.HostRuntime.Overlay;
+using GarreRa.HostRuntime.Reminders;
+using GarreRa.HostRuntime.Settings;
 
 namespace GarreRa.HostRuntime.Host;
 
@@ -17,21 +22,72 @@ internal sealed class HostComposition : IAsyncDisposable
     private readonly List<object> _owned = [];
 
     internal IReadOnlyList<HostRoute> Routes => _routes;
-    internal Func<long> Generation { get; private set; } = static () => 0;
+    internal Func<long> Generation { get; private set; } = static () => -1;
     internal IReadOnlyList<string> Capabilities => [.. _routes.SelectMany(static route => route.Capabilities)];
 
     internal static HostComposition Create(HostSettings settings)
     {
         var composition = new HostComposition();
-        composition.Route(new NativeOverlayObservationBridgeDispatcher(new UnavailableNativeOverlayReader(), () => composition.Generation()),
+        var root = Path.GetFullPath(settings.DataRoot);
+        NativeAccountRuntimeBinding? native = null;
+        long Generation() => native?.Generation ?? -1;
+
+        var application = composition.Own(new ApplicationPreferencesBridgeDispatcher(root, Generation));
+        var notifications = composition.Own(new NotificationSettingsBridgeDispatcher(root, Generation));
+        var overlay = composition.Own(new OverlayBridgeDispatcher(root, Generation));
+        var reminder = composition.Own(new ContinuousPlayReminderRuntime(root, Generation, Presence.SharedGameProcesses.Startup));
+        composition.Own(new ContinuousPlayReminderDriver(reminder));
+        var account = composition.Own(AccountBridgeRuntime.CreateRoot(root,
+            new FirstUseOwners(application, overlay, notifications, reminder)));
+        native = composition.Own(new NativeAccountRuntimeBinding(account));
+        var mode = account.FirstUseMode!;
+        composition.Generation = Generation;
+
+        // The front end's executable is not known to this host, so no installer source is read.
+        var startup = new FirstUseStartupReader(root, static () => null);
+        // An installed business owner gets the services of this host; there are none to add yet.
+        var business = new AccountBridgeRuntime.NativeBusinessComposition(static _ => { });
+        composition.Route(new FirstUseStartupBridgeDispatcher(startup, Generation),
+            static name => name == FirstUseStartupBridgeDispatcher.ReadRequest, FirstUseStartupBridgeDispatcher.Capability);
+        composition.Route(new FirstUseBridgeDispatcher(root, account, native, startup, new NoDialogLogPicker(), business.Configure,
+            static () => CultureInfo.CurrentUICulture.Name), FirstUseBridgeDispatcher.Handles, FirstUseBridgeDispatcher.Capability);
+        composition.Route(native.CreateModeDispatcher()!, FirstUseModeBridgeDispatcher.Handles,
+            FirstUseModeBridgeDispatcher.Capability, FirstUseModeBridgeDispatcher.OrganizationsCapability);
+        composition.Route(native.CreateOnlineInstallationDispatcher(business)!, FirstUseOnlineInstallationBridgeDispatcher.Handles,
+            FirstUseOnlineInstallationBridgeDispatcher.Capability);
+        composition.Route(new LocalDeviceReviewBridgeDispatcher(account.DeviceReview!, Generation),
+            static name => name is LocalDeviceReviewBridgeDispatcher.ReadRequest or LocalDeviceReviewBridgeDispatcher.ConfirmRequest,
+            LocalDeviceReviewBridgeDispatcher.Capability);
+        composition.Route(new LocalStatisticsChoiceBridgeDispatcher(() => account.FirstUseStatistics, Generation,
+                new InstalledSetupStatisticsChoice(root, mode)), LocalStatisticsChoiceBridgeDispatcher.Handles,
+            LocalStatisticsChoiceBridgeDispatcher.Capability, LocalStatisticsChoiceBridgeDispatcher.HistoryCapability,
+            LocalStatisticsChoiceBridgeDispatcher.ResetCapability, LocalStatisticsChoiceBridgeDispatcher.RecognitionCapability);
+        composition.Route(new GuideStateBridgeDispatcher(root, () => mode.CaptureGuideScope(), Generation),
+            GuideStateBridgeDispatcher.Handles, GuideStateBridgeDispatcher.Capability);
+        composition.Route(new NativeOverlayObservationBridgeDispatcher(new UnavailableNativeOverlayReader(), Generation),
             static name => name == NativeOverlayObservationBridgeDispatcher.ReadRequest, NativeOverlayObservationBridgeDispatcher.Capability);
+        composition.Route(application, ApplicationPreferencesBridgeDispatcher.Handles, ApplicationPreferencesBridgeDispatcher.Capability);
+        composition.Route(notifications, NotificationSettingsBridgeDispatcher.Handles, NotificationSettingsBridgeDispatcher.Capability);
+        composition.Route(native.CreateNotificationPolicyDispatcher(notifications), NotificationPolicyBridgeDispatcher.Handles,
+            NotificationPolicyBridgeDispatcher.Capability);
+        composition.Route(overlay, OverlayBridgeDispatcher.Handles, OverlayBridgeDispatcher.Capability);
+        composition.Route(reminder, ContinuousPlayReminderRuntime.Handles, ContinuousPlayReminderRuntime.Capability);
+        // The account itself: without an account host it answers only whether anyone is signed in.
+        composition.Route(native, static name => name == "account.getCurrent");
         return composition;
     }
 
     private T Own<T>(T value) where T : class { _owned.Add(value); return value; }
 
-    private void Route(IBridgeRequestDispatcher dispatcher, Func<string, bool> handles, params string[] capabilities) =>
-        _routes.Add(new(Own(dispatcher), handles, capabilities));
+    /// <summary>
+    /// Routes <paramref name="handles"/> to <paramref name="dispatcher"/>; a dispatcher this
+    /// composition already owns is not owned twice.
+    /// </summary>
+    private void Route(IBridgeRequestDispatcher dispatcher, Func<string, bool> handles, params string[] capabilities)
+    {
+        if (!_owned.Contains(dispatcher)) Own(dispatcher);
+        _routes.Add(new(dispatcher, handles, capabilities));
+    }
 
     public async ValueTask DisposeAsync()
     {

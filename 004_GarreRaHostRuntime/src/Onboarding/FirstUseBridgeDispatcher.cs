@@ -114,11 +114,11 @@ public sealed class FirstUseBridgeDispatcher : IBridgeRequestDispatcher, IDispos
                 // expectedStateKey.
                 return new BridgeDispatchBatch(BridgeEnvelope.Response(
                     request with { AccountContext = null },
-                    new object?[] { view.Fingerprint, 1, ProgressWire(view.Local.ResumeProgress, view), view.Facts }), Array.Empty<BridgeEnvelope>());
+                    new object?[] { view.Fingerprint, 1, ProgressWire(view.Local.Progress, view), view.Facts }), Array.Empty<BridgeEnvelope>());
             }
             finally { _gate.Release(); }
         }
-        catch (LocalFirstUseException failure) { return Error(request, failure.ErrorCode); }
+        catch (LocalFirstUseException failure) { return Error(request, failure.Code); }
         catch (InvalidOperationException) { return Error(request, "onboarding.mode_receipt_required"); }
         catch (Exception failure) when (failure is IOException or UnauthorizedAccessException)
         { return Error(request, "onboarding.unavailable"); }
@@ -527,12 +527,11 @@ public sealed class FirstUseBridgeDispatcher : IBridgeRequestDispatcher, IDispos
         var completion = await _completion.ReadAsync(token).ConfigureAwait(false);
         var mode = _mode.Current;
         FirstUseCompletion? completed = _completed.Read();
-        // If a completion was in progress or recorded in history but no completion record exists,
-        // the record is rebuilt here. The rebuilt record uses the selected source and its
-        // confirmed profile, or the first profile. The pending marker is then cleared. An
-        // InvalidOperationException during this leaves the receipt absent.
-        if (completed is null &&
-            local.Activity is FirstUseCompletionActivity.Completing or FirstUseCompletionActivity.History)
+        // If the completion runtime reports setup completed but no completion record exists, the
+        // record is rebuilt here. The rebuilt record uses the selected source and its confirmed
+        // profile, or the first profile. An InvalidOperationException during this leaves the
+        // receipt absent.
+        if (completed is null && completion.State == "completed")
         {
             var local2 = _local.Read();
             var sourceKey = local2.SelectedSourceKey;
@@ -543,13 +542,8 @@ public sealed class FirstUseBridgeDispatcher : IBridgeRequestDispatcher, IDispos
             {
                 try
                 {
-                    _completed.Write(new FirstUseCompletion(
-                        mode.State == "online" ? "online" : "local", profile.Id,
-                        Path.GetFileName(sourceKey), StableKey(source ??
-                        new LocalFirstUseSource(sourceKey, "epic", null, null))));
-                    _ = _local.ClearPendingCompletion(
-                        local2.Revision, ((int)(local2.Activity + 1), local2.Epoch), () => !_closed,
-                        requireHistoryRetirement: true);
+                    _completed.Save(null, Op(), mode.State == "online" ? "online" : "local", profile.Id,
+                        sourceKey, () => !_closed);
                     completed = _completed.Read();
                 }
                 catch (InvalidOperationException) { }
@@ -566,26 +560,27 @@ public sealed class FirstUseBridgeDispatcher : IBridgeRequestDispatcher, IDispos
             {
                 ["id"] = $"source-{sources.Count + 1}",
                 ["sourceKey"] = item.SourceKey,
-                ["channel"] = item.Channel,
+                ["channel"] = item.Version,
                 ["logPath"] = LocalFirstUseRelease.DisplayPath(item.LogPath),
                 ["profileId"] = item.ConfirmedProfileId,
                 ["evidenceKey"] = exposeEvidence ? evidence.EvidenceKey : null,
                 ["identityConfirmed"] = exposeEvidence && evidence.IdentityConfirmed && !item.NeedsFreshGameEvidence,
-                ["confirmedGameId"] = exposeEvidence ? evidence.GameId : item.ConfirmedGameId,
-                ["confirmedHandle"] = exposeEvidence ? evidence.Handle : item.ConfirmedHandle,
-                ["evidenceSummary"] = exposeEvidence ? evidence.DiagnosticSummary : null,
-                ["currentSession"] = exposeEvidence && evidence.CurrentSession,
-                ["currentSignal"] = exposeEvidence && evidence.CurrentSignal,
-                ["history"] = item.MergedHistory
+                ["confirmedHandle"] = exposeEvidence ? evidence.Handle
+                    : local.Profiles.FirstOrDefault(p => p.Id == item.ConfirmedProfileId)?.Handle,
+                ["evidenceSummary"] = exposeEvidence ? evidence.State : null,
+                ["currentSession"] = exposeEvidence && evidence.Origin is "current" or "freshSession",
+                ["currentSignal"] = exposeEvidence && evidence.Origin == "current",
+                ["history"] = item.ConfirmedOrigin == "history"
             });
         }
         var receipt = completed is { } done
             ? new Dictionary<string, object?>()
             {
-                ["state"] = done.State,
-                ["identity"] = done.Identity,
+                ["state"] = done.Mode,
+                ["identity"] = local.Sources.FirstOrDefault(s => s.SourceKey == done.SourceKey) is { } confirmed
+                    ? StableKey(confirmed) : null,
                 ["profileId"] = done.ProfileId,
-                ["logFile"] = done.LogFile,
+                ["logFile"] = Path.GetFileName(done.SourceKey),
                 ["sourceKey"] = done.SourceKey
             } : null;
         var saved = new Dictionary<string, object?>
@@ -596,7 +591,7 @@ public sealed class FirstUseBridgeDispatcher : IBridgeRequestDispatcher, IDispos
                 : mode.State is "signInRequired" or "online" or "offline" ? "online"
                 : mode.State == "recoveryRequired" ? "recovery" : null,
             ["onlineSetupPending"] = mode.State == "signInRequired",
-            ["recoveryRequired"] = mode.Reason == "storeUnknown",
+            ["recoveryRequired"] = mode.State == "unavailable",
             ["onlineInstalled"] = _mode.HasInstalledOnlineAccount,
             ["eligibility"] = startup.Eligibility,
             ["profileCount"] = local.Profiles.Count,
@@ -605,10 +600,10 @@ public sealed class FirstUseBridgeDispatcher : IBridgeRequestDispatcher, IDispos
             ["sources"] = sources,
             ["sourceKey"] = local.SelectedSourceKey,
             ["evidenceKey"] = _evidence.Current.EvidenceKey,
-            ["evidenceFresh"] = _evidence.Current.FreshObservation,
-            ["evidenceSummary"] = _evidence.Current.DiagnosticSummary,
-            ["currentSession"] = _evidence.Current.CurrentSession,
-            ["currentSignal"] = _evidence.Current.CurrentSignal,
+            ["evidenceFresh"] = _evidence.Current.Origin == "freshSession",
+            ["evidenceSummary"] = _evidence.Current.State,
+            ["currentSession"] = _evidence.Current.Origin is "current" or "freshSession",
+            ["currentSignal"] = _evidence.Current.Origin == "current",
             ["activeProfileId"] = local.ActiveProfileId,
             ["localIdentityConfirmed"] = local.Sources.Any(s => s.SourceKey == local.SelectedSourceKey &&
                 s.ConfirmedProfileId == local.ActiveProfileId && !s.NeedsFreshGameEvidence &&

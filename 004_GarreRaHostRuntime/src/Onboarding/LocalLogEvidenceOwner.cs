@@ -40,6 +40,13 @@ internal sealed class LocalLogEvidenceOwner
     /// the same record instance, and the check is at most 10 seconds old. Otherwise it reports
     /// "checking", or "unselected" when there is no source.
     /// </summary>
+    /// <summary>
+    /// The log step needs the player's attention while setup is pending or the selected source
+    /// waits for fresh game evidence.
+    /// </summary>
+    internal static bool AttentionRequired(LocalFirstUseSnapshot local) =>
+        local.LogSetupPending || local.Sources.Any(s => s.SourceKey == local.SelectedSourceKey && s.NeedsFreshGameEvidence);
+
     internal LocalLogEvidenceObservation Current
     {
         get
