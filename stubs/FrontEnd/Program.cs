@@ -2,8 +2,9 @@
 // takes the generation from the hello event, sends each request given on the command line and
 // prints every envelope the host sends back, one JSON line each.
 //
-//   dotnet run --project stubs/FrontEnd -- <name> [payload-json] [<name> [payload-json] ...]
+//   dotnet run --project stubs/FrontEnd -- <name> [payload-json | -] [<name> [payload-json | -] ...]
 //
+// Without a payload a request carries {"schemaVersion":1}; "-" sends it with no payload at all.
 // GARRERA_PIPE_NAME names the pipe (default GarreRa.Bridge); GARRERA_ACCOUNT_CONTEXT, as
 // "environment,authority,subject", adds an account context to each request.
 using System.IO.Pipes;
@@ -12,12 +13,14 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 
 var pipeName = Environment.GetEnvironmentVariable("GARRERA_PIPE_NAME") is { Length: > 0 } named ? named : "GarreRa.Bridge";
-var requests = new List<(string Name, JsonNode Payload)>();
+var requests = new List<(string Name, JsonNode? Payload)>();
 for (var i = 0; i < args.Length; i++)
 {
     var name = args[i];
     // A payload given is sent as it is; without one the request carries only its schema version.
-    var payload = i + 1 < args.Length && args[i + 1].TrimStart().StartsWith('{') ? JsonNode.Parse(args[++i])! : new JsonObject { ["schemaVersion"] = 1 };
+    JsonNode? payload = i + 1 < args.Length && args[i + 1] == "-" ? null
+        : i + 1 < args.Length && args[i + 1].TrimStart().StartsWith('{') ? JsonNode.Parse(args[++i])! : new JsonObject { ["schemaVersion"] = 1 };
+    if (payload is null) i++;
     requests.Add((name, payload));
 }
 if (requests.Count == 0)
@@ -48,8 +51,8 @@ foreach (var (name, payload) in requests)
         ["correlationId"] = correlation,
         ["sessionGeneration"] = generation,
         ["accountContext"] = account?.DeepClone(),
-        ["payload"] = payload,
     };
+    if (payload is not null) request["payload"] = payload;
     var line = Encoding.UTF8.GetBytes(request.ToJsonString() + "\n");
     await pipe.WriteAsync(line);
     await pipe.FlushAsync();

@@ -94,28 +94,30 @@ public sealed class OnboardingTests
         var read = await host.RequestAsync("onboarding.localStatistics.read");
 
         Assert.Equal("ok", read["status"]!.GetValue<string>());
-        Assert.NotNull(read["payload"]!["state"]);
+        Assert.Equal("inactive", read["payload"]!["state"]!.GetValue<string>());
     }
 
     [Fact]
-    public async Task DeviceReviewReadsTheSavedChoices()
+    public async Task DeviceReviewWaitsForALocalIdentity()
     {
         await using var host = await HostConnection.StartAsync();
 
         var review = await host.RequestAsync("onboarding.deviceReview.read", HostConnection.NoPayload);
 
         Assert.Equal("ok", review["status"]!.GetValue<string>());
-        Assert.NotNull(review["payload"]!["state"]);
+        Assert.Equal("needsIdentity", review["payload"]!["state"]!.GetValue<string>());
     }
 
     [Fact]
-    public async Task OnlineLoginAnswersThatNoAccountCanSignIn()
+    public async Task OnlineSetupNeedsEvidenceOnAFreshDevice()
     {
         await using var host = await HostConnection.StartAsync();
 
+        var online = await ExecuteAsync(host, "applyMode", "mode", "online");
         var login = await ExecuteAsync(host, "login", "mode", "online");
 
-        Assert.Equal("error", login["status"]!.GetValue<string>());
+        Assert.Equal("firstUse.evidence_required", Code(online));
+        Assert.Equal("firstUse.context_changed", Code(login));
     }
 
     [Fact]
