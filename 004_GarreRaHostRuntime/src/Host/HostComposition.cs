@@ -4,6 +4,7 @@ using GarreRa.HostRuntime.Onboarding;
 using GarreRa.HostRuntime.Overlay;
 using GarreRa.HostRuntime.Reminders;
 using GarreRa.HostRuntime.Settings;
+using GarreRa.HostRuntime.Tools;
 
 namespace GarreRa.HostRuntime.Host;
 
@@ -72,9 +73,28 @@ internal sealed class HostComposition : IAsyncDisposable
             NotificationPolicyBridgeDispatcher.Capability);
         composition.Route(overlay, OverlayBridgeDispatcher.Handles, OverlayBridgeDispatcher.Capability);
         composition.Route(reminder, ContinuousPlayReminderRuntime.Handles, ContinuousPlayReminderRuntime.Capability);
+        // Tools that read the game on this device: the key bindings beside the selected game log.
+        composition.Route(new KeyBindingsBridgeDispatcher(root, () => SelectedGameLog(root), Generation),
+            static name => KeyBindingsBridgeDispatcher.Capabilities.Contains(name), [.. KeyBindingsBridgeDispatcher.Capabilities]);
         // The account itself: without an account host it answers only whether anyone is signed in.
         composition.Route(native, static name => name == "account.getCurrent");
         return composition;
+    }
+
+    /// <summary>
+    /// The game log selected in first use, or null when none is selected or the store cannot be read.
+    /// </summary>
+    private static string? SelectedGameLog(string root)
+    {
+        try
+        {
+            var snapshot = new LocalFirstUseStore(root).Read();
+            return snapshot.Sources.SingleOrDefault(source => source.SourceKey == snapshot.SelectedSourceKey)?.LogPath;
+        }
+        catch (LocalFirstUseException)
+        {
+            return null;
+        }
     }
 
     private T Own<T>(T value) where T : class { _owned.Add(value); return value; }

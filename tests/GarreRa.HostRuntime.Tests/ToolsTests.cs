@@ -1,0 +1,122 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using GarreRa.HostRuntime.Tools;
+using GarreRa.NativeBridge;
+
+namespace GarreRa.HostRuntime.Tests;
+
+/// <summary>
+/// The tools that read the game on this device: key bindings, the executive hangar schedule,
+/// mission records and the game log events they rest on.
+/// </summary>
+public sealed class ToolsTests : IDisposable
+{
+    private readonly string _game = Directory.CreateTempSubdirectory("garrera-game-").FullName;
+
+    public void Dispose() => Directory.Delete(_game, true);
+
+    private static string Status(JsonNode reply) => reply["status"]!.GetValue<string>();
+
+    private static BridgeEnvelope Request(string name, object payload, long generation = 1) =>
+        BridgeEnvelope.Request(name, Guid.NewGuid().ToString("N"), generation, payload);
+
+    private string Write(string relative, string text)
+    {
+        var path = Path.Combine(_game, relative);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, text);
+        return path;
+    }
+
+    // ---- key bindings ----
+
+    [Fact]
+    public async Task KeyBindingsWithoutASelectedLogAnswerUnselectedAndTheViewIsKept()
+    {
+        await using var host = await HostConnection.StartAsync();
+
+        var read = await host.RequestAsync("keyBindings.read", new { schemaVersion = 1, channel = "LIVE", language = "zh-CN" });
+        var saved = await host.RequestAsync("keyBindings.saveView", new { schemaVersion = 1, mouse = "many", keyboard = "tkl", listHeight = 300 });
+        var again = await host.RequestAsync("keyBindings.read", new { schemaVersion = 1, channel = "LIVE", language = "zh-CN" });
+
+        Assert.Equal("unselected", read["payload"]!["state"]!.GetValue<string>());
+        Assert.Null(read["payload"]!["view"]);
+        Assert.True(saved["payload"]!["saved"]!.GetValue<bool>());
+        Assert.Equal("many", again["payload"]!["view"]!["mouse"]!.GetValue<string>());
+        Assert.Equal(300, again["payload"]!["view"]!["listHeight"]!.GetValue<int>());
+    }
+
+    /// <summary>
+    /// The program's dispatcher reads beside the first-use selected log, which cannot be selected
+    /// off Windows, so this one is made as the program makes it with a selected log: a reader over
+    /// a game folder made here.
+    /// </summary>
+    [Fact]
+    public async Task KeyBindingsLieThePlayersRebindsOverTheGameDefaults()
+    {
+        var log = Write(Path.Combine("LIVE", "Game.log"), "");
+        Write(Path.Combine("LIVE", "Data", "Libs", "Config", "defaultProfile.xml"), """
+            <profile version="7">
+              <actionmap name="spaceship_general" UILabel="@ui_CGSpaceFlight">
+                <action name="v_eject" UILabel="@ui_CIEject" activationMode="delayed_press" keyboard="ralt+y" />
+                <action name="v_exit" UILabel="@ui_CIExit" keyboard="y" gamepad="shoulderl+a" />
+              </actionmap>
+              <actionmap name="player" UILabel="@ui_CGPlayer">
+                <action name="jump" UILabel="@ui_CIJump" keyboard="space"><keyboard input="space" multiTap="2" /></action>
+              </actionmap>
+            </profile>
+            """);
+        Write(Path.Combine("LIVE", "user", "client", "0", "Profiles", "default", "actionmaps.xml"), """
+            <ActionMaps>
+              <ActionProfiles profileName="default">
+                <actionmap name="spaceship_general">
+                  <action name="v_eject"><rebind input="kb1_lalt+u" multiTap="2" /></action>
+                  <action name="v_exit"><rebind input="gp1_ " /></action>
+                  <action name="v_not_an_action"><rebind input="kb1_p" /></action>
+                </actionmap>
+              </ActionProfiles>
+            </ActionMaps>
+            """);
+        Write(Path.Combine("LIVE", "data", "Localization", "chinese_(simplified)", "global.ini"),
+            "\uFEFFui_CGSpaceFlight=飞行\nui_CIEject,P=弹射\nui_CIJump=跳跃\n");
+        using var dispatcher = new KeyBindingsBridgeDispatcher(new KeyBindingsReader(() => log, realGameDefaults: true), () => 1);
+
+        var reply = await dispatcher.DispatchAsync(Request("keyBindings.read", new { schemaVersion = 1, channel = "LIVE", language = "zh-CN" }));
+
+        var payload = JsonSerializer.SerializeToNode(reply.Response.Payload)!;
+        Assert.Equal("ready", payload["state"]!.GetValue<string>());
+        Assert.Equal("7", payload["defaultsVersion"]!.GetValue<string>());
+        Assert.Equal("chinese_(simplified)", payload["localization"]!.GetValue<string>());
+        Assert.Equal("ready", payload["namesState"]!.GetValue<string>());
+        var general = payload["maps"]![0]!;
+        Assert.Equal("飞行", general["localizedName"]!.GetValue<string>());
+        // The unknown action is left out; the eject rebind replaces its keyboard default.
+        Assert.Equal(["v_eject", "v_exit"], general["actions"]!.AsArray().Select(a => a!["name"]!.GetValue<string>()));
+        var eject = general["actions"]![0]!;
+        Assert.Equal("弹射", eject["localizedName"]!.GetValue<string>());
+        var binding = Assert.Single(eject["bindings"]!.AsArray())!;
+        Assert.Equal(("keyboard", "lalt+u", true, 2), (binding["device"]!.GetValue<string>(), binding["input"]!.GetValue<string>(),
+            binding["customized"]!.GetValue<bool>(), binding["multiTap"]!.GetValue<int>()));
+        // The cleared gamepad input removes the gamepad default and keeps the keyboard one.
+        var exit = general["actions"]![1]!["bindings"]!.AsArray();
+        Assert.Equal("keyboard", Assert.Single(exit)!["device"]!.GetValue<string>());
+        Assert.Equal(2, payload["maps"]![1]!["actions"]![0]!["bindings"]!.AsArray().Count);
+    }
+
+    [Fact]
+    public async Task AMalformedBindingsFileReadsAsFormatAndAnUnknownLocalizationFallsBack()
+    {
+        var log = Write(Path.Combine("PTU", "Game.log"), "");
+        Write(Path.Combine("PTU", "user", "client", "0", "Profiles", "default", "actionmaps.xml"), "<ActionMaps><actionmap name=");
+        Write(Path.Combine("PTU", "data", "Localization", "english", "global.ini"), "ui_CIEject=Eject\n");
+        using var dispatcher = new KeyBindingsBridgeDispatcher(new KeyBindingsReader(() => log, realGameDefaults: false), () => 1);
+
+        var reply = await dispatcher.DispatchAsync(Request("keyBindings.read",
+            new { schemaVersion = 1, channel = "PTU", language = "en", localization = "german_(germany)" }));
+
+        var payload = JsonSerializer.SerializeToNode(reply.Response.Payload)!;
+        Assert.Equal("format", payload["state"]!.GetValue<string>());
+        Assert.Equal("english", payload["localization"]!.GetValue<string>());
+        Assert.True(payload["localizationFallback"]!.GetValue<bool>());
+    }
+}
