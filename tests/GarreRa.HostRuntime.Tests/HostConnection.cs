@@ -33,11 +33,11 @@ internal sealed class HostConnection : IAsyncDisposable
 
     internal static string NewDataRoot() => Directory.CreateTempSubdirectory("garrera-test-").FullName;
 
-    internal static async Task<HostConnection> StartAsync(string? dataRoot = null)
+    internal static async Task<HostConnection> StartAsync(string? dataRoot = null, Uri? apiBase = null)
     {
         dataRoot ??= NewDataRoot();
         var pipeName = "garrera-test-" + Guid.NewGuid().ToString("N");
-        var settings = new HostSettings(dataRoot, new Uri("http://127.0.0.1:9/"), new Uri("http://127.0.0.1:9/"), pipeName);
+        var settings = new HostSettings(dataRoot, apiBase ?? new Uri("http://127.0.0.1:9/"), new Uri("http://127.0.0.1:9/"), pipeName);
         var stop = new CancellationTokenSource(TimeSpan.FromMinutes(2));
         var host = Task.Run(() => Program.RunAsync(settings, stop.Token));
         var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);

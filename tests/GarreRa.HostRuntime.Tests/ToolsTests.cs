@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using GarreRa.HostRuntime.Tools;
@@ -118,5 +120,120 @@ public sealed class ToolsTests : IDisposable
         Assert.Equal("format", payload["state"]!.GetValue<string>());
         Assert.Equal("english", payload["localization"]!.GetValue<string>());
         Assert.True(payload["localizationFallback"]!.GetValue<bool>());
+    }
+
+    // ---- executive hangar schedule ----
+
+    /// <summary>
+    /// Serves app-api/system/exec-hangar/config on loopback with the given answer and counts the
+    /// requests.
+    /// </summary>
+    private sealed class ConfigServer : IDisposable
+    {
+        private readonly HttpListener _listener = new();
+        private readonly Func<object> _answer;
+        internal int Requests;
+
+        internal ConfigServer(Func<object> answer)
+        {
+            _answer = answer;
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Base = new Uri($"http://127.0.0.1:{port}/");
+            _listener.Prefixes.Add(Base.ToString());
+            _listener.Start();
+            _ = ServeAsync();
+        }
+
+        internal Uri Base { get; }
+
+        private async Task ServeAsync()
+        {
+            while (_listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = await _listener.GetContextAsync(); }
+                catch (Exception error) when (error is HttpListenerException or ObjectDisposedException) { return; }
+                Interlocked.Increment(ref Requests);
+                var found = context.Request.Url!.AbsolutePath == "/app-api/system/exec-hangar/config";
+                context.Response.StatusCode = found ? 200 : 404;
+                if (found) await context.Response.OutputStream.WriteAsync(JsonSerializer.SerializeToUtf8Bytes(_answer()));
+                context.Response.Close();
+            }
+        }
+
+        public void Dispose() => _listener.Close();
+    }
+
+    private static object Config(DateTimeOffset initialOpen, bool stale = false) => new
+    {
+        code = 0,
+        data = new
+        {
+            version = "2025.1",
+            lastModified = "2025-01-02T00:00:00Z",
+            sourceUrl = "https://schedule.example/hangar",
+            initialOpenTime = initialOpen,
+            cycleDriftMs = 0,
+            designOnlineMin = 65,
+            designOfflineMin = 80,
+            cycleNumberOffset = 100,
+            stale,
+        },
+    };
+
+    private static string Code(JsonNode reply) => reply["error"]!["code"]!.GetValue<string>();
+
+    [Fact]
+    public async Task TheHangarScheduleIsFetchedSavedAndWatched()
+    {
+        // The hangar opened 20 minutes ago, so it is open for 45 more minutes.
+        var opened = DateTimeOffset.UtcNow.AddMinutes(-20);
+        using var server = new ConfigServer(() => Config(opened));
+        await using var host = await HostConnection.StartAsync(apiBase: server.Base);
+        var reminders = new { enabled = true, onOpen = true, beforeOpen = true, beforeOpenMinutes = 10, beforeChange = true,
+            beforeChangeMinutes = 5, onClose = true, leaveWarning = false, autoDuringGame = false };
+
+        var read = await host.RequestAsync("execHangar.read");
+        var saved = await host.RequestAsync("execHangar.save", new { schemaVersion = 1, expectedRevision = 0, reminders });
+        var stale = await host.RequestAsync("execHangar.save", new { schemaVersion = 1, expectedRevision = 0, reminders });
+        var started = await host.RequestAsync("execHangar.start",
+            new { schemaVersion = 1, expectedRevision = 1, durationMinutes = 120, onlyNext = false });
+        var tested = await host.RequestAsync("execHangar.test");
+        var overlay = await host.RequestAsync("execHangar.gameOverlay.pin", new { schemaVersion = 1, position = "topRight" });
+
+        var schedule = read["payload"]!;
+        Assert.True(schedule["reliable"]!.GetValue<bool>());
+        Assert.Equal("2025.1", schedule["config"]!["version"]!.GetValue<string>());
+        var window = schedule["windows"]![0]!;
+        Assert.Equal(opened.ToUnixTimeMilliseconds(), window["open"]!.GetValue<DateTimeOffset>().ToUnixTimeMilliseconds());
+        Assert.Equal(100, window["cycle"]!.GetValue<long>());
+        Assert.Equal(1, saved["payload"]!["revision"]!.GetValue<int>());
+        Assert.Equal(10, saved["payload"]!["reminders"]!["beforeOpenMinutes"]!.GetValue<int>());
+        Assert.Equal("execHangar.conflict", Code(stale));
+        Assert.Equal("manual", started["payload"]!["monitoringSource"]!.GetValue<string>());
+        Assert.Equal(2, started["payload"]!["revision"]!.GetValue<int>());
+        // Off Windows there is no desktop to show the test card, nor an in-game overlay.
+        Assert.Equal("unavailable", tested["payload"]!["deliveryState"]!.GetValue<string>());
+        Assert.Equal("execHangar.overlay_unavailable", Code(overlay));
+        Assert.Equal(1, server.Requests);
+    }
+
+    [Fact]
+    public async Task AStaleScheduleIsKeptButNothingIsWatchedOnIt()
+    {
+        using var server = new ConfigServer(() => Config(DateTimeOffset.UtcNow.AddMinutes(-20), stale: true));
+        await using var host = await HostConnection.StartAsync(apiBase: server.Base);
+
+        var read = await host.RequestAsync("execHangar.refresh");
+        var started = await host.RequestAsync("execHangar.continuous", new { schemaVersion = 1, expectedRevision = 0 });
+        var unknown = await host.RequestAsync("execHangar.read", new { schemaVersion = 1, extra = true });
+
+        Assert.False(read["payload"]!["reliable"]!.GetValue<bool>());
+        Assert.True(read["payload"]!["config"]!["stale"]!.GetValue<bool>());
+        Assert.Equal("execHangar.not_ready", Code(started));
+        Assert.Equal("execHangar.invalid_request", Code(unknown));
     }
 }

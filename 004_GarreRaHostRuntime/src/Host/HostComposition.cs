@@ -76,6 +76,14 @@ internal sealed class HostComposition : IAsyncDisposable
         // Tools that read the game on this device: the key bindings beside the selected game log.
         composition.Route(new KeyBindingsBridgeDispatcher(root, () => SelectedGameLog(root), Generation),
             static name => KeyBindingsBridgeDispatcher.Capabilities.Contains(name), [.. KeyBindingsBridgeDispatcher.Capabilities]);
+        // The executive hangar schedule from the game web API; this start has no desktop card sink
+        // and no in-game overlay sink (those come with the Windows desktop), so its notices have
+        // nowhere to show and the overlay requests answer unavailable.
+        var execHangar = composition.Own(new ExecHangarRuntime(root, composition.Own(new ExecHangarConfigClient(settings.ApiBase)),
+            new ExecHangarNoticeSender(null).DeliverAsync, game: Presence.SharedGameProcesses.Session, network: account.DeviceNetwork));
+        composition.Own(new ExecHangarDriver(execHangar));
+        composition.Route(new ExecHangarBridgeDispatcher(execHangar, Generation),
+            static name => ExecHangarBridgeDispatcher.Capabilities.Contains(name), [.. ExecHangarBridgeDispatcher.Capabilities]);
         // The account itself: without an account host it answers only whether anyone is signed in.
         composition.Route(native, static name => name == "account.getCurrent");
         return composition;
