@@ -236,4 +236,106 @@ public sealed class ToolsTests : IDisposable
         Assert.Equal("execHangar.not_ready", Code(started));
         Assert.Equal("execHangar.invalid_request", Code(unknown));
     }
+
+    // ---- mission records from the game's logs ----
+
+    private static string Line(DateTimeOffset at, string text) => $"<{at:yyyy-MM-ddTHH:mm:ss.fff}Z> [Notice] {text}";
+
+    private static string SignIn(DateTimeOffset at, string handle) =>
+        Line(at, $"<Legacy login response> User Login Success - nickname=\"{handle}\" playerGEID=1234567 [Team_GameServices][Login]");
+
+    private static string Marker(DateTimeOffset at, Guid mission, string definition) => Line(at,
+        $"<CLocalMissionPhaseMarker::CreateMarker> Creating objective marker: missionId [{mission}], generator [Hauling], contract [Hauling_Stanton], contractDefinitionId [{definition}] [Team_MissionFeatures][Missions]");
+
+    private static string End(DateTimeOffset at, string mission, string completion) => Line(at,
+        $"<EndMission> Ending mission for player. MissionId[{mission}] Player[Pilot_One] PlayerId[1234567] CompletionType[{completion}] Reason[Done] [Team_MissionFeatures][Missions]");
+
+    private static async Task<JsonNode> DispatchAsync(IBridgeRequestDispatcher dispatcher, string name, object payload)
+    {
+        var reply = await dispatcher.DispatchAsync(Request(name, payload));
+        return JsonSerializer.SerializeToNode(reply.Response, BridgeProtocol.JsonOptions)!;
+    }
+
+    [Fact]
+    public async Task MissionRecordsNeedASignedInAccount()
+    {
+        await using var host = await HostConnection.StartAsync();
+
+        var summary = await host.RequestAsync("missionRecords.summary");
+        var import = await host.RequestAsync("missionRecords.importStart");
+
+        Assert.Equal("missionRecords.unavailable", Code(summary));
+        Assert.Equal("signedOut", summary["payload"]!["reason"]!.GetValue<string>());
+        Assert.Equal("missionRecords.unavailable", Code(import));
+    }
+
+    /// <summary>
+    /// The start has no signed-in account here, so the runtime is made as the program makes it
+    /// for one: its account, its verified handle and a bound game log in a folder made here.
+    /// </summary>
+    [Fact]
+    public async Task AnImportFindsTheHandlesFinishedMissionsInTheLogAndItsBackups()
+    {
+        var day = new DateTimeOffset(2024, 1, 10, 12, 0, 0, TimeSpan.Zero);
+        var definition = Guid.NewGuid().ToString();
+        Guid first = Guid.NewGuid(), failed = Guid.NewGuid(), second = Guid.NewGuid(), other = Guid.NewGuid();
+        Write(Path.Combine("LIVE", "logbackups", "a.log"), string.Join("\n", SignIn(day, "Pilot_One"),
+            Marker(day.AddMinutes(1), first, definition), End(day.AddMinutes(6).AddSeconds(30), first.ToString(), "Complete"),
+            Marker(day.AddMinutes(10), failed, definition), End(day.AddMinutes(20), failed.ToString(), "Fail")));
+        Write(Path.Combine("LIVE", "logbackups", "b.log"), string.Join("\n", SignIn(day, "Someone_Else"),
+            Marker(day.AddMinutes(1), other, definition), End(day.AddMinutes(2), other.ToString(), "Complete")));
+        // The malformed line names no mission the code accepts and adds nothing.
+        var log = Write(Path.Combine("LIVE", "Game.log"), string.Join("\n", SignIn(day.AddDays(1), "pilot_one"),
+            Marker(day.AddDays(1).AddMinutes(1), second, definition), End(day.AddDays(1).AddMinutes(4), "not-a-mission", "Complete"),
+            End(day.AddDays(1).AddMinutes(4), second.ToString(), "Complete")));
+        var owner = new BridgeAccountContext("local", "https://accounts.example", "subject-1");
+        await using var runtime = new Support.MissionRecordsRuntime(new Support.LocalMissionRecords(Path.Combine(_game, "data")),
+            () => (owner, 1), static () => null, static () => "Pilot_One", () => log);
+
+        var scan = await ImportAsync(runtime);
+        var again = await ImportAsync(runtime);
+        var summary = await DispatchAsync(runtime, "missionRecords.summary", new { schemaVersion = 1 });
+
+        Assert.Equal("done", scan["phase"]!.GetValue<string>());
+        Assert.Equal((3, 0, 2, 2, 0), Result(scan["result"]!));
+        Assert.Equal((3, 0, 2, 0, 2), Result(again["result"]!));
+        var group = Assert.Single(summary["payload"]!["groups"]!.AsArray())!;
+        Assert.Equal(definition, group["definitionId"]!.GetValue<string>());
+        Assert.Equal(2, group["count"]!.GetValue<int>());
+        Assert.Equal(180, group["soloFastestSeconds"]!.GetValue<double>());
+    }
+
+    private static (int, int, int, int, int) Result(JsonNode result) => (result["filesScanned"]!.GetValue<int>(),
+        result["filesSkipped"]!.GetValue<int>(), result["completedFound"]!.GetValue<int>(), result["added"]!.GetValue<int>(),
+        result["alreadyKnown"]!.GetValue<int>());
+
+    private static async Task<JsonNode> ImportAsync(IBridgeRequestDispatcher runtime)
+    {
+        var started = await DispatchAsync(runtime, "missionRecords.importStart", new { schemaVersion = 1 });
+        var id = started["payload"]!["scanId"]!.GetValue<string>();
+        for (var i = 0; i < 200; i++)
+        {
+            var read = (await DispatchAsync(runtime, "missionRecords.importRead", new { schemaVersion = 1, scanId = id }))["payload"]!;
+            if (read["phase"]!.GetValue<string>() is not ("discovering" or "reading")) return read;
+            await Task.Delay(25);
+        }
+        throw new TimeoutException();
+    }
+
+    [Fact]
+    public async Task AnotherScanIdIsNotFoundAndExtraFieldsAreRefused()
+    {
+        var owner = new BridgeAccountContext("local", "https://accounts.example", "subject-1");
+        await using var runtime = new Support.MissionRecordsRuntime(new Support.LocalMissionRecords(Path.Combine(_game, "data")),
+            () => (owner, 1), static () => null, static () => "Pilot_One", static () => null);
+
+        var unknown = await DispatchAsync(runtime, "missionRecords.importRead", new { schemaVersion = 1, scanId = Guid.NewGuid().ToString("N") });
+        var extra = await DispatchAsync(runtime, "missionRecords.summary", new { schemaVersion = 1, scanId = Guid.NewGuid().ToString("N") });
+        var failed = await ImportAsync(runtime);
+
+        Assert.Equal("missionRecords.not_found", Code(unknown));
+        Assert.Equal("missionRecords.invalid_request", Code(extra));
+        // Without a bound game log the scan fails.
+        Assert.Equal("failed", failed["phase"]!.GetValue<string>());
+    }
 }

@@ -4,6 +4,7 @@ using GarreRa.HostRuntime.Onboarding;
 using GarreRa.HostRuntime.Overlay;
 using GarreRa.HostRuntime.Reminders;
 using GarreRa.HostRuntime.Settings;
+using GarreRa.HostRuntime.Support;
 using GarreRa.HostRuntime.Tools;
 
 namespace GarreRa.HostRuntime.Host;
@@ -84,6 +85,13 @@ internal sealed class HostComposition : IAsyncDisposable
         composition.Own(new ExecHangarDriver(execHangar));
         composition.Route(new ExecHangarBridgeDispatcher(execHangar, Generation),
             static name => ExecHangarBridgeDispatcher.Capabilities.Contains(name), [.. ExecHangarBridgeDispatcher.Capabilities]);
+        // Mission records of the signed-in account, imported from the selected game log and its
+        // backups for the account's verified game handle; the root account has neither.
+        composition.Route(new MissionRecordsRuntime(new LocalMissionRecords(root),
+                () => (account.CurrentOverlaySourceScope.Context!, Generation()),
+                () => account.CurrentOverlaySourceScope.Context is null ? "signedOut" : null,
+                static () => null, () => SelectedGameLog(root)),
+            MissionRecordsRuntime.Handles);
         // The account itself: without an account host it answers only whether anyone is signed in.
         composition.Route(native, static name => name == "account.getCurrent");
         return composition;

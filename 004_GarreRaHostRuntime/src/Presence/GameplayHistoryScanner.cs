@@ -92,6 +92,88 @@ internal static class GameplayHistoryScanner
         return new(Seconds(sessions), sessions.Count, incomplete, skipped);
     }
 
+    /// <summary>
+    /// The finished missions in the logs in which the handle signed in, found through the game-log
+    /// parser's contract events; a mission seen in several logs is one record. The log path, the
+    /// archive limit, the skipped files and the reports are those of <see cref="Scan"/>; finding no
+    /// mission is an empty result.
+    /// </summary>
+    internal static MissionArchiveResult ScanMissions(
+        string logPath,
+        string handle,
+        CancellationToken token,
+        Action<GameplayHistoryProgress> report)
+    {
+        token.ThrowIfCancellationRequested();
+        report(new("discovering", 0, 0, 0, 0));
+        var files = List(logPath, token);
+        var totalBytes = files.Sum(static file => file.Length);
+        var now = DateTimeOffset.UtcNow;
+        var parser = new GameLogEventParser();
+        var missions = new Dictionary<string, Support.MissionEvidence>(StringComparer.Ordinal);
+        int skipped = 0, processed = 0;
+        long read = 0;
+        report(new("reading", 0, files.Count, 0, totalBytes));
+        foreach (var file in files)
+        {
+            token.ThrowIfCancellationRequested();
+            try
+            {
+                if (file.Length > MaximumFileBytes)
+                    skipped++;
+                else
+                    foreach (var (mission, evidence) in ReadMissions(file.FullName, handle, parser, now, token))
+                    {
+                        if (missions.TryGetValue(mission, out var known)) known.Merge(evidence);
+                        else missions[mission] = evidence;
+                    }
+            }
+            catch (Exception error)
+                when (error is IOException or UnauthorizedAccessException or DecoderFallbackException)
+            {
+                skipped++;
+            }
+            processed++;
+            read += file.Length;
+            report(new("reading", processed, files.Count, read, totalBytes));
+        }
+        var records = missions.Values.Select(static evidence => evidence.Record("import"))
+            .OfType<Support.LocalMissionRecord>().ToArray();
+        return new(records, files.Count - skipped, skipped);
+    }
+
+    /// <summary>
+    /// The contract evidence of one log, by mission, when the handle signed in there; the player id
+    /// it signed in with marks the local player among a mission's participants.
+    /// </summary>
+    private static Dictionary<string, Support.MissionEvidence> ReadMissions(
+        string path, string handle, GameLogEventParser parser, DateTimeOffset now, CancellationToken token)
+    {
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read,
+            FileShare.ReadWrite | FileShare.Delete);
+        using var reader = new StreamReader(stream, Utf8, detectEncodingFromByteOrderMarks: false);
+        var missions = new Dictionary<string, Support.MissionEvidence>(StringComparer.Ordinal);
+        string? self = null;
+        var lines = 0L;
+        while (reader.ReadLine() is { } line)
+        {
+            if (++lines % 4096 == 0) token.ThrowIfCancellationRequested();
+            if (self is null && line.Contains("playerGEID", StringComparison.OrdinalIgnoreCase)
+                && LocalGameIdentityLine.Parse(line, now, out var record) == LocalGameIdentityLineState.Valid
+                && record!.Handle.Equals(handle, StringComparison.OrdinalIgnoreCase))
+                self = record.PlayerGeid;
+            if (parser.TryParse(line) is not { Contract.MissionId: var id } fleetEvent
+                || !Guid.TryParse(id, out var mission) || mission == Guid.Empty)
+                continue;
+            var key = mission.ToString("D");
+            if (!missions.TryGetValue(key, out var evidence)) missions[key] = evidence = new();
+            evidence.Observe(fleetEvent);
+        }
+        if (self is null) return [];
+        foreach (var evidence in missions.Values) evidence.Identify(self);
+        return missions;
+    }
+
     private static List<FileInfo> List(string logPath, CancellationToken token)
     {
         if (string.IsNullOrEmpty(logPath) || !Path.IsPathFullyQualified(logPath)

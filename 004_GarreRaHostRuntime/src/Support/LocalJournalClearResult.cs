@@ -7,5 +7,7 @@ public enum LocalJournalClearResult
 {
     Cleared,
     Cancelled,
-    Failed
+    Failed,
+    /// <summary>The request's account context went stale before anything was cleared.</summary>
+    Faulted
 }

@@ -5,7 +5,7 @@ using GarreRa.HostRuntime.Profiles;
 using GarreRa.NativeBridge;
 using System.Text.Json;
 
-internal sealed class MissionRecordsRuntime : IAsyncDisposable
+internal sealed class MissionRecordsRuntime : IBridgeRequestDispatcher, IAsyncDisposable
 {
     /// <summary>
     /// State for one import. Fields that change after the start are only touched under _sync.
@@ -45,6 +45,79 @@ internal sealed class MissionRecordsRuntime : IAsyncDisposable
         var scan = needsId ? p.GetProperty("scanId").GetString() : null;
         if (needsId && !Guid.TryParseExact(scan, "N", out _)) throw new ArgumentException("Invalid scan id.");
         return scan;
+    }
+
+    /// <summary>This dispatcher answers requests only; subscriptions are ignored.</summary>
+    public event Action<BridgeEnvelope>? EventReady { add { } remove { } }
+
+    /// <summary>
+    /// summary answers the stored records of the current account grouped by mission; importStart
+    /// starts one scan of the bound game log and its backups for the verified handle (one at a
+    /// time, "busy" otherwise) and answers it; importRead and importCancel answer and cancel the
+    /// scan named by scanId ("not_found" for another). Without a usable account or handle the
+    /// answer is "unavailable" with the reason.
+    /// </summary>
+    public async ValueTask<BridgeDispatchBatch> DispatchAsync(BridgeEnvelope request, CancellationToken cancellationToken = default)
+    {
+        string? scanId;
+        try { scanId = ValidateRequest(request); }
+        catch (Exception error) when (error is ArgumentException or BridgeProtocolException or JsonException
+            or KeyNotFoundException or InvalidOperationException or FormatException)
+        {
+            return Error(request, "invalid_request");
+        }
+        try
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            if (_disposed) return Error(request, "unavailable");
+            if (_unavailableReason.Invoke() is { } reason) return Error(request, "unavailable", reason);
+            var (owner, generation) = _current.Invoke();
+            if (request.SessionGeneration != generation) return Error(request, "context_changed");
+            switch (request.Name)
+            {
+                case "missionRecords.summary":
+                    var stored = await _store.ReadAsync(owner, cancellationToken).ConfigureAwait(false);
+                    if (_current.Invoke() != (owner, generation)) return Error(request, "context_changed");
+                    return Reply(request, new
+                    {
+                        schemaVersion = 1,
+                        total = stored.Records.Length,
+                        dropped = stored.Dropped,
+                        groups = LocalMissionRecords.Summarize(stored.Records),
+                    });
+                case "missionRecords.importStart":
+                    if (_verifiedHandle.Invoke() is not { Length: > 0 } handle) return Error(request, "unavailable", "handle");
+                    Scan started;
+                    lock (_sync)
+                    {
+                        if (_disposed) return Error(request, "unavailable");
+                        if (_scan is { Finished: false }) return Error(request, "busy");
+                        _scan?.Cancellation.Dispose();
+                        _scan = started = new Scan(owner, generation, handle);
+                        started.Worker = Task.Run(() => RunAsync(started));
+                    }
+                    return Reply(request, View(started));
+                default:
+                    Scan? scan;
+                    lock (_sync) scan = _scan;
+                    if (scan is null || scan.Id != scanId || scan.Owner != owner || scan.Generation != generation)
+                        return Error(request, "not_found");
+                    if (request.Name == "missionRecords.importCancel")
+                        lock (_sync) if (!scan.Finished) scan.Cancellation.Cancel();
+                    return Reply(request, View(scan));
+            }
+        }
+        catch (OperationCanceledException) { return new(BridgeEnvelope.CancelledResponse(request), []); }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or InvalidDataException)
+        {
+            return Error(request, "storage_failed");
+        }
+    }
+
+    /// <summary>A scan as the front end reads it: its phase, progress and, once done, its result.</summary>
+    private object View(Scan scan)
+    {
+        lock (_sync) return new { schemaVersion = 1, scanId = scan.Id, phase = scan.Phase, progress = scan.Progress, result = scan.Result };
     }
 
     private async Task RunAsync(Scan scan)
@@ -114,6 +187,9 @@ internal sealed class MissionRecordsRuntime : IAsyncDisposable
         };
         return new(response, []);
     }
+
+    /// <summary>The start disposes asynchronously; this runs the same shutdown.</summary>
+    public void Dispose() => DisposeAsync().AsTask().GetAwaiter().GetResult();
 
     public async ValueTask DisposeAsync()
     {
