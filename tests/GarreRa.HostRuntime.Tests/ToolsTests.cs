@@ -338,4 +338,33 @@ public sealed class ToolsTests : IDisposable
         // Without a bound game log the scan fails.
         Assert.Equal("failed", failed["phase"]!.GetValue<string>());
     }
+
+    // ---- the journal of the running game ----
+
+    /// <summary>
+    /// Off Windows no game process runs, so the feed is given a probe that reports the game
+    /// running on a log made here, as the process source would on Windows.
+    /// </summary>
+    [Fact]
+    public async Task TheJournalFollowsTheRunningGamesSelectedLog()
+    {
+        var now = DateTimeOffset.UtcNow.AddMinutes(-5);
+        var log = Write(Path.Combine("LIVE", "Game.log"), Line(now, "<RequestLocationInventory> Player[Pilot_One] Location[Stanton1_Lorville_Hospital]") + "\n");
+        File.AppendAllText(log, "<broken \u00ff line\n", System.Text.Encoding.Latin1);
+        var session = new Presence.GameProcessSession("running", log, now, "41:1");
+        var entries = new List<Support.LocalEventEntry>();
+        using var journal = new Support.LocalGameEventJournal(new GarreRa.Core.Parsing.GameLogEventParser());
+        using var subscription = journal.SubscribeNewEntries(entries.Add);
+        await using var feed = new Support.LocalGameEventFeed(journal, () => session, () => log);
+
+        feed.Sample();
+        File.AppendAllText(log, Line(now.AddMinutes(1), "<RequestLocationInventory> Player[Pilot_One] Location[Stanton2_Orison_Shop]") + "\n");
+        feed.Sample();
+        feed.Sample();
+        session = new("notRunning", null, null, null);
+        feed.Sample();
+
+        Assert.Equal(["GameStarted", "PlayerLocationChanged", "PlayerLocationChanged", "GameStopped"], entries.Select(e => e.EventType));
+        Assert.Equal(["位置：罗威尔", "位置：奥里森"], entries.Where(e => e.Category == "location").Select(e => e.Title));
+    }
 }

@@ -92,20 +92,26 @@ internal sealed class HostComposition : IAsyncDisposable
                 () => account.CurrentOverlaySourceScope.Context is null ? "signedOut" : null,
                 static () => null, () => SelectedGameLog(root)),
             MissionRecordsRuntime.Handles);
+        // Game log events: the journal of the running game, fed every two seconds from the selected
+        // game log while listening to it was not stopped.
+        var journal = composition.Own(new LocalGameEventJournal(new GarreRa.Core.Parsing.GameLogEventParser()));
+        composition.Own(new LocalGameEventFeed(journal, Presence.SharedGameProcesses.Session, () => SelectedGameLog(root, listening: true)));
         // The account itself: without an account host it answers only whether anyone is signed in.
         composition.Route(native, static name => name == "account.getCurrent");
         return composition;
     }
 
     /// <summary>
-    /// The game log selected in first use, or null when none is selected or the store cannot be read.
+    /// The game log selected in first use, or null when none is selected or the store cannot be read;
+    /// with <paramref name="listening"/>, also null when listening to it was stopped.
     /// </summary>
-    private static string? SelectedGameLog(string root)
+    private static string? SelectedGameLog(string root, bool listening = false)
     {
         try
         {
             var snapshot = new LocalFirstUseStore(root).Read();
-            return snapshot.Sources.SingleOrDefault(source => source.SourceKey == snapshot.SelectedSourceKey)?.LogPath;
+            return snapshot.Sources.SingleOrDefault(source => source.SourceKey == snapshot.SelectedSourceKey
+                && !(listening && source.ListeningEnabled == false))?.LogPath;
         }
         catch (LocalFirstUseException)
         {
