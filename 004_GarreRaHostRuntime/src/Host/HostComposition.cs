@@ -4,6 +4,8 @@ using GarreRa.HostRuntime.Onboarding;
 using GarreRa.HostRuntime.Overlay;
 using GarreRa.HostRuntime.Reminders;
 using GarreRa.HostRuntime.Settings;
+using GarreRa.HostRuntime.Support;
+using GarreRa.HostRuntime.Tools;
 
 namespace GarreRa.HostRuntime.Host;
 
@@ -72,9 +74,49 @@ internal sealed class HostComposition : IAsyncDisposable
             NotificationPolicyBridgeDispatcher.Capability);
         composition.Route(overlay, OverlayBridgeDispatcher.Handles, OverlayBridgeDispatcher.Capability);
         composition.Route(reminder, ContinuousPlayReminderRuntime.Handles, ContinuousPlayReminderRuntime.Capability);
+        // Tools that read the game on this device: the key bindings beside the selected game log.
+        composition.Route(new KeyBindingsBridgeDispatcher(root, () => SelectedGameLog(root), Generation),
+            static name => KeyBindingsBridgeDispatcher.Capabilities.Contains(name), [.. KeyBindingsBridgeDispatcher.Capabilities]);
+        // The executive hangar schedule from the game web API; this start has no desktop card sink
+        // and no in-game overlay sink (those come with the Windows desktop), so its notices have
+        // nowhere to show and the overlay requests answer unavailable.
+        var execHangar = composition.Own(new ExecHangarRuntime(root, composition.Own(new ExecHangarConfigClient(settings.ApiBase)),
+            new ExecHangarNoticeSender(null).DeliverAsync, game: Presence.SharedGameProcesses.Session, network: account.DeviceNetwork));
+        composition.Own(new ExecHangarDriver(execHangar));
+        composition.Route(new ExecHangarBridgeDispatcher(execHangar, Generation),
+            static name => ExecHangarBridgeDispatcher.Capabilities.Contains(name), [.. ExecHangarBridgeDispatcher.Capabilities]);
+        // Mission records of the signed-in account, imported from the selected game log and its
+        // backups for the account's verified game handle; the root account has neither.
+        composition.Route(new MissionRecordsRuntime(new LocalMissionRecords(root),
+                () => (account.CurrentOverlaySourceScope.Context!, Generation()),
+                () => account.CurrentOverlaySourceScope.Context is null ? "signedOut" : null,
+                static () => null, () => SelectedGameLog(root)),
+            MissionRecordsRuntime.Handles);
+        // Game log events: the journal of the running game, fed every two seconds from the selected
+        // game log while listening to it was not stopped.
+        var journal = composition.Own(new LocalGameEventJournal(new GarreRa.Core.Parsing.GameLogEventParser()));
+        composition.Own(new LocalGameEventFeed(journal, Presence.SharedGameProcesses.Session, () => SelectedGameLog(root, listening: true)));
         // The account itself: without an account host it answers only whether anyone is signed in.
         composition.Route(native, static name => name == "account.getCurrent");
         return composition;
+    }
+
+    /// <summary>
+    /// The game log selected in first use, or null when none is selected or the store cannot be read;
+    /// with <paramref name="listening"/>, also null when listening to it was stopped.
+    /// </summary>
+    private static string? SelectedGameLog(string root, bool listening = false)
+    {
+        try
+        {
+            var snapshot = new LocalFirstUseStore(root).Read();
+            return snapshot.Sources.SingleOrDefault(source => source.SourceKey == snapshot.SelectedSourceKey
+                && !(listening && source.ListeningEnabled == false))?.LogPath;
+        }
+        catch (LocalFirstUseException)
+        {
+            return null;
+        }
     }
 
     private T Own<T>(T value) where T : class { _owned.Add(value); return value; }
