@@ -41,4 +41,36 @@ public sealed class SettingsTests
         Assert.False(Payload(read)["launchAtStartupSupported"]!.GetValue<bool>());
         Assert.False(Payload(read)["preferences"]!["launchAtStartup"]!.GetValue<bool>());
     }
+
+    [Fact]
+    public async Task TheMenuHotkeyIsSavedButNotRegisteredWithoutADesktop()
+    {
+        var root = HostConnection.NewDataRoot();
+        await using (var host = await HostConnection.StartAsync(root))
+        {
+            var updated = await host.RequestAsync("menuHotkey.update",
+                new { schemaVersion = 1, revision = 0, binding = "Ctrl+Shift+M", enabled = true });
+            Assert.Equal(1, Payload(updated)["revision"]!.GetValue<long>());
+            Assert.Equal("unavailable", Payload(updated)["state"]!.GetValue<string>());
+        }
+        await using (var restarted = await HostConnection.StartAsync(root))
+        {
+            var read = await restarted.RequestAsync("menuHotkey.get");
+            Assert.Equal("Ctrl+Shift+M", Payload(read)["binding"]!.GetValue<string>());
+            Assert.True(Payload(read)["enabled"]!.GetValue<bool>());
+            Assert.Equal("unavailable", Payload(read)["state"]!.GetValue<string>());
+            Assert.Contains("menuHotkey.v1", restarted.Hello["payload"]!["capabilities"]!.AsArray().Select(c => c!.GetValue<string>()));
+        }
+    }
+
+    [Fact]
+    public async Task AMenuHotkeySaveFromAnOldRevisionIsRefused()
+    {
+        await using var host = await HostConnection.StartAsync();
+        await host.RequestAsync("menuHotkey.update", new { schemaVersion = 1, revision = 0, binding = "Ctrl+Shift+M", enabled = true });
+
+        var stale = await host.RequestAsync("menuHotkey.update", new { schemaVersion = 1, revision = 0, binding = "Ctrl+Shift+K", enabled = true });
+
+        Assert.Equal("menuHotkey.revision_conflict", Code(stale));
+    }
 }

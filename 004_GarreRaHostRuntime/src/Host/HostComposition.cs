@@ -72,6 +72,8 @@ internal sealed class HostComposition : IAsyncDisposable
             NotificationPolicyBridgeDispatcher.Capability);
         composition.Route(overlay, OverlayBridgeDispatcher.Handles, OverlayBridgeDispatcher.Capability);
         composition.Route(reminder, ContinuousPlayReminderRuntime.Handles, ContinuousPlayReminderRuntime.Capability);
+        // No global hotkey runtime on this host: the desktop part brings one on Windows.
+        composition.Route(new MenuHotkeyBridgeDispatcher(root, native), MenuHotkeyBridgeDispatcher.Handles, MenuHotkeyBridgeDispatcher.Capability);
         // The account itself: without an account host it answers only whether anyone is signed in.
         composition.Route(native, static name => name == "account.getCurrent");
         return composition;
