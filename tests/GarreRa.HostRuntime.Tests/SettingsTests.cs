@@ -1,4 +1,7 @@
 using System.Text.Json.Nodes;
+using GarreRa.HostRuntime.Host;
+using GarreRa.HostRuntime.Notifications;
+using GarreRa.NativeBridge;
 
 namespace GarreRa.HostRuntime.Tests;
 
@@ -72,5 +75,82 @@ public sealed class SettingsTests
         var stale = await host.RequestAsync("menuHotkey.update", new { schemaVersion = 1, revision = 0, binding = "Ctrl+Shift+K", enabled = true });
 
         Assert.Equal("menuHotkey.revision_conflict", Code(stale));
+    }
+
+    [Fact]
+    public async Task NotificationSettingsSurviveARestart()
+    {
+        var root = HostConnection.NewDataRoot();
+        await using (var host = await HostConnection.StartAsync(root))
+        {
+            var updated = await host.RequestAsync("notificationSettings.update",
+                new { schemaVersion = 1, revision = 0, position = "topLeft", preview = "hiddenDetails", rallyAlerts = false });
+            Assert.Equal(1, Payload(updated)["revision"]!.GetValue<long>());
+        }
+        await using (var restarted = await HostConnection.StartAsync(root))
+        {
+            var read = Payload(await restarted.RequestAsync("notificationSettings.get"));
+            Assert.Equal("topLeft", read["position"]!.GetValue<string>());
+            Assert.Equal("hiddenDetails", read["preview"]!.GetValue<string>());
+            Assert.False(read["rallyAlerts"]!.GetValue<bool>());
+            Assert.True(read["inAppEnabled"]!.GetValue<bool>());
+        }
+    }
+
+    [Fact]
+    public async Task ANotificationPositionOutsideTheCornersIsRefused()
+    {
+        await using var host = await HostConnection.StartAsync();
+
+        var reply = await host.RequestAsync("notificationSettings.update", new { schemaVersion = 1, revision = 0, position = "middle" });
+
+        Assert.Equal("notificationSettings.invalid_request", Code(reply));
+    }
+
+    /// <summary>
+    /// The policy belongs to a signed-in account, which this host has none of, so the dispatcher
+    /// is built as the binding builds it, with an owner that holds one account.
+    /// </summary>
+    private static async Task<BridgeEnvelope> PolicyAsync(object row)
+    {
+        var root = HostConnection.NewDataRoot();
+        await using var composition = HostComposition.Create(new HostSettings(root, new Uri("http://127.0.0.1:9/"), new Uri("http://127.0.0.1:9/"), "unused"));
+        var dispatchers = composition.Routes.Select(route => route.Dispatcher).ToArray();
+        var native = dispatchers.OfType<NativeAccountRuntimeBinding>().Single();
+        var account = new BridgeAccountContext("test", "fenlaria", "player-1");
+        using var policy = new NotificationPolicyBridgeDispatcher(dispatchers.OfType<NotificationSettingsBridgeDispatcher>().Single(),
+            native, () => (account, native.Generation));
+        var request = BridgeEnvelope.Request(NotificationPolicyBridgeDispatcher.UpdateRequest, "c1", native.Generation,
+            new { schemaVersion = 1, revision = 0, operationId = "op-1", rows = new[] { row } }) with { AccountContext = account };
+        return (await policy.DispatchAsync(request)).Response;
+    }
+
+    [Fact]
+    public async Task APolicyRowIsSavedWithItsQuietHours()
+    {
+        var reply = await PolicyAsync(new { sourceRef = "community:7", mode = "importantOnly",
+            quietHours = new { enabled = true, startMinute = 1320, endMinute = 480, clock = "local" } });
+
+        Assert.Equal("ok", reply.Status);
+        var row = reply.Payload.GetProperty("rows")[0];
+        Assert.Equal("importantOnly", row.GetProperty("mode").GetString());
+        Assert.True(row.GetProperty("quietHours").GetProperty("enabled").GetBoolean());
+    }
+
+    [Fact]
+    public async Task APolicyRowWithAnUnknownModeIsRefused()
+    {
+        var reply = await PolicyAsync(new { sourceRef = "community:7", mode = "silent" });
+
+        Assert.Equal("notificationPolicy.invalid_request", reply.Error!.Code);
+    }
+
+    [Fact]
+    public async Task QuietHoursWithoutLengthAreRefused()
+    {
+        var reply = await PolicyAsync(new { sourceRef = "community:7", mode = "normal",
+            quietHours = new { enabled = true, startMinute = 600, endMinute = 600, clock = "local" } });
+
+        Assert.Equal("notificationPolicy.invalid_request", reply.Error!.Code);
     }
 }
