@@ -1,6 +1,8 @@
 using System.Text.Json.Nodes;
 using GarreRa.HostRuntime.Host;
 using GarreRa.HostRuntime.Notifications;
+using GarreRa.HostRuntime.Overlay;
+using GarreRa.HostRuntime.Reminders;
 using GarreRa.NativeBridge;
 
 namespace GarreRa.HostRuntime.Tests;
@@ -152,5 +154,62 @@ public sealed class SettingsTests
             quietHours = new { enabled = true, startMinute = 600, endMinute = 600, clock = "local" } });
 
         Assert.Equal("notificationPolicy.invalid_request", reply.Error!.Code);
+    }
+
+    [Fact]
+    public async Task PlayReminderSettingsSurviveARestart()
+    {
+        var root = HostConnection.NewDataRoot();
+        await using (var host = await HostConnection.StartAsync(root))
+        {
+            var updated = await host.RequestAsync("continuousPlayReminder.update",
+                new { schemaVersion = 1, enabled = true, firstReminderMinutes = 30, repeatReminderMinutes = 15 });
+            Assert.Equal("ok", updated["status"]!.GetValue<string>());
+        }
+        await using (var restarted = await HostConnection.StartAsync(root))
+        {
+            var read = Payload(await restarted.RequestAsync("continuousPlayReminder.get"));
+            Assert.Equal(30, read["firstReminderMinutes"]!.GetValue<int>());
+            Assert.Equal(15, read["repeatReminderMinutes"]!.GetValue<int>());
+        }
+    }
+
+    private sealed class ManualTime(DateTimeOffset now) : TimeProvider
+    {
+        internal DateTimeOffset Now { get; set; } = now;
+        public override DateTimeOffset GetUtcNow() => Now;
+    }
+
+    private sealed class Reminders : IContinuousPlayReminderSink
+    {
+        internal List<ContinuousPlayNotice> Queued { get; } = [];
+        public ValueTask<bool> TryQueueAsync(ContinuousPlayNotice notice, CancellationToken cancellation)
+        {
+            Queued.Add(notice);
+            return ValueTask.FromResult(true);
+        }
+    }
+
+    [Fact]
+    public async Task TheFirstReminderComesAfterTheFirstIntervalThenEveryRepeat()
+    {
+        var root = HostConnection.NewDataRoot();
+        new ContinuousPlayStore(root).SaveSettings(new(true, 30, 15));
+        var started = new DateTimeOffset(2026, 8, 1, 20, 0, 0, TimeSpan.Zero);
+        var time = new ManualTime(started);
+        var sink = new Reminders();
+        using var runtime = new ContinuousPlayReminderRuntime(root, () => 0, () => new GameStartupSession("running", 4242, started), sink, time);
+
+        var counts = new List<int>();
+        foreach (var minutes in new[] { 29, 30, 44, 45, 46 })
+        {
+            time.Now = started.AddMinutes(minutes);
+            await runtime.TickAsync();
+            counts.Add(sink.Queued.Count);
+        }
+
+        Assert.Equal([0, 1, 1, 2, 2], counts);
+        Assert.Equal(TimeSpan.FromMinutes(45), sink.Queued[1].Duration);
+        Assert.True(sink.Queued[1].IsCurrent());
     }
 }
