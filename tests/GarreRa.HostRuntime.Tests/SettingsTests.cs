@@ -212,4 +212,74 @@ public sealed class SettingsTests
         Assert.Equal(TimeSpan.FromMinutes(45), sink.Queued[1].Duration);
         Assert.True(sink.Queued[1].IsCurrent());
     }
+
+    [Fact]
+    public async Task AnActivatedOverlayPresetSurvivesARestart()
+    {
+        var root = HostConnection.NewDataRoot();
+        string id;
+        await using (var host = await HostConnection.StartAsync(root))
+        {
+            var created = Payload(await host.RequestAsync("overlay.workspace.mutate", new
+            {
+                schemaVersion = 1, revision = 0, kind = "createPreset", name = "Fleet night",
+                layout = new[] { new { key = "Members", x = 0.7, y = 0.1, width = 0.25, height = 0.4, horizontalAnchor = "right",
+                    verticalAnchor = "top", isLocked = false, textOpacity = 1.0, backgroundOpacity = 0.5, decorationOpacity = 0.8 } },
+                sources = new { binding = new { mode = "local" }, modules = new { }, chatSources = Array.Empty<object>() },
+            }));
+            id = created["presets"]![1]!["id"]!.GetValue<string>();
+            var activated = await host.RequestAsync("overlay.workspace.mutate",
+                new { schemaVersion = 1, revision = 1, kind = "activatePreset", presetId = id });
+            Assert.Equal("ok", activated["status"]!.GetValue<string>());
+        }
+        await using (var restarted = await HostConnection.StartAsync(root))
+        {
+            var read = Payload(await restarted.RequestAsync("overlay.workspace.read"));
+            Assert.Equal(2, read["revision"]!.GetValue<long>());
+            Assert.Equal(id, read["activePresetId"]!.GetValue<string>());
+            var preset = read["presets"]![1]!;
+            Assert.Equal("Fleet night", preset["name"]!.GetValue<string>());
+            Assert.Equal("local", preset["sources"]!["binding"]!["mode"]!.GetValue<string>());
+            Assert.Equal("Members", preset["layout"]![0]!["key"]!.GetValue<string>());
+        }
+    }
+
+    [Fact]
+    public async Task ActivatingAPresetThatIsNotThereIsRefused()
+    {
+        await using var host = await HostConnection.StartAsync();
+
+        var reply = await host.RequestAsync("overlay.workspace.mutate",
+            new { schemaVersion = 1, revision = 0, kind = "activatePreset", presetId = "missing" });
+        var read = Payload(await host.RequestAsync("overlay.workspace.read"));
+
+        Assert.Equal("overlay.workspace_invalid_preset", Code(reply));
+        Assert.Equal("defaulted", read["state"]!.GetValue<string>());
+    }
+
+    [Fact]
+    public async Task AnOverlayLayoutOutsideTheSurfaceIsRefused()
+    {
+        await using var host = await HostConnection.StartAsync();
+
+        var reply = await host.RequestAsync("overlay.workspace.mutate", new
+        {
+            schemaVersion = 1, revision = 0, kind = "saveActive",
+            layout = new[] { new { key = "Chat", x = 0.99, y = 0.1, width = 0.25, height = 0.4, horizontalAnchor = "left",
+                verticalAnchor = "top", isLocked = false, textOpacity = 1.0, backgroundOpacity = 0.5, decorationOpacity = 0.8 } },
+        });
+
+        Assert.Equal("overlay.invalid_request", Code(reply));
+    }
+
+    [Fact]
+    public async Task TheLastOverlayPresetIsNotDeleted()
+    {
+        await using var host = await HostConnection.StartAsync();
+
+        var reply = await host.RequestAsync("overlay.workspace.mutate",
+            new { schemaVersion = 1, revision = 0, kind = "deletePreset", presetId = "default" });
+
+        Assert.Equal("overlay.workspace_invalid_preset", Code(reply));
+    }
 }

@@ -74,6 +74,9 @@ internal sealed class HostComposition : IAsyncDisposable
         composition.Route(reminder, ContinuousPlayReminderRuntime.Handles, ContinuousPlayReminderRuntime.Capability);
         // No global hotkey runtime on this host: the desktop part brings one on Windows.
         composition.Route(new MenuHotkeyBridgeDispatcher(root, native), MenuHotkeyBridgeDispatcher.Handles, MenuHotkeyBridgeDispatcher.Capability);
+        // The overlay workspace's own requests, advertised under their own capability.
+        composition.Route(overlay, static name => name is OverlayBridgeDispatcher.WorkspaceReadRequest or OverlayBridgeDispatcher.WorkspaceMutateRequest,
+            OverlayBridgeDispatcher.WorkspaceCapability);
         // The account itself: without an account host it answers only whether anyone is signed in.
         composition.Route(native, static name => name == "account.getCurrent");
         return composition;

@@ -1,21 +1,27 @@
 using System.Text.Json;
-using GarreRa.Core.Overlay;
 using GarreRa.HostRuntime.Settings;
 using GarreRa.NativeBridge;
 
 namespace GarreRa.HostRuntime.Overlay;
 
 /// <summary>
-/// Reads and saves the active overlay workspace's device settings (<c>overlay.settings.get</c>
-/// and <c>overlay.settings.update</c>): render mode, toggle hotkey and display settings. An
-/// update names the revision it read; a workspace that is corrupt or still waits for migration
-/// is not overwritten.
+/// Reads and saves the overlay workspace. <c>overlay.settings.get</c> and
+/// <c>overlay.settings.update</c> cover the active preset's device settings: render mode, toggle
+/// hotkey and display settings. <c>overlay.workspace.read</c> and <c>overlay.workspace.mutate</c>
+/// cover the whole workspace: its presets, their layouts, sources and appearance options, and which
+/// preset is active. A change names the revision it read; a workspace that is corrupt or still
+/// waits for migration is not overwritten.
 /// </summary>
 public sealed class OverlayBridgeDispatcher : IBridgeRequestDispatcher
 {
     public const string Capability = "overlay.settings.v1";
+    public const string WorkspaceCapability = "overlay.workspace.v1";
     public const string GetRequest = "overlay.settings.get";
     public const string UpdateRequest = "overlay.settings.update";
+    public const string WorkspaceReadRequest = "overlay.workspace.read";
+    public const string WorkspaceMutateRequest = "overlay.workspace.mutate";
+    private static readonly string[] MutationFields =
+        ["presetId", "name", "settings", "layout", "renderMode", "hotkey", "sources", "replaceAutoSwitchPresetId", "appearanceOptions"];
     private readonly OverlayWorkspaceStore _store;
     private readonly Func<long> _generation;
     private readonly object _gate = new();
@@ -27,7 +33,7 @@ public sealed class OverlayBridgeDispatcher : IBridgeRequestDispatcher
         _generation = generation;
     }
 
-    public static bool Handles(string name) => name is GetRequest or UpdateRequest;
+    public static bool Handles(string name) => name is GetRequest or UpdateRequest or WorkspaceReadRequest or WorkspaceMutateRequest;
 
     /// <summary>
     /// This dispatcher answers requests only and never raises events, so subscriptions are ignored.
@@ -52,54 +58,51 @@ public sealed class OverlayBridgeDispatcher : IBridgeRequestDispatcher
                 token.ThrowIfCancellationRequested();
                 LocalSettingsRequest.Validate(request);
                 if (!Handles(request.Name)) return Error(request, "overlay.invalid_request");
-                bool Current() => !_disposed && request.SessionGeneration >= 0 && request.SessionGeneration == _generation();
+                bool Current() => !_disposed && !token.IsCancellationRequested &&
+                    request.SessionGeneration >= 0 && request.SessionGeneration == _generation();
                 if (!Current()) return Error(request, "overlay.context_changed");
-                OverlayWorkspaceReadResult? result;
-                if (request.Name == GetRequest)
+                var payload = request.Payload;
+                OverlayWorkspaceReadResult result;
+                if (request.Name is GetRequest or WorkspaceReadRequest)
                 {
-                    LocalSettingsRequest.Fields(request.Payload, [], []);
+                    LocalSettingsRequest.Fields(payload, [], []);
                     result = _store.Load();
+                }
+                else if (request.Name == UpdateRequest)
+                {
+                    LocalSettingsRequest.Fields(payload, ["revision"], ["renderMode", "hotkey", "settings"], 1);
+                    result = _store.Apply(new(LocalSettingsRequest.Integer(payload, "revision"), OverlayWorkspaceMutationKind.SaveActive,
+                        Settings: Optional(payload, "settings", OverlayWorkspaceWireProjection.ParseSettings),
+                        RenderMode: Optional(payload, "renderMode", Text),
+                        Hotkey: Optional(payload, "hotkey", OverlayWorkspaceWireProjection.ParseHotkey)), Current);
                 }
                 else
                 {
-                    var payload = request.Payload;
-                    LocalSettingsRequest.Fields(payload, ["revision"], ["renderMode", "hotkey", "settings"], 1);
-                    var hotkey = payload.TryGetProperty("hotkey", out var hotkeyValue) ? Hotkey(hotkeyValue) : null;
-                    var settings = payload.TryGetProperty("settings", out var settingsValue)
-                        ? settingsValue.ValueKind == JsonValueKind.Object
-                            ? settingsValue.Deserialize<OverlayDisplaySettings>(OverlayWorkspaceStore.Json) ?? throw LocalSettingsRequest.Invalid()
-                            : throw LocalSettingsRequest.Invalid()
-                        : null;
-                    token.ThrowIfCancellationRequested();
-                    if (!Current()) return Error(request, "overlay.context_changed");
-                    result = _store.SaveActive(LocalSettingsRequest.Integer(payload, "revision"), current => current with
-                    {
-                        RenderMode = LocalSettingsRequest.Text(payload, "renderMode", current.RenderMode),
-                        Hotkey = hotkey ?? current.Hotkey,
-                        Settings = settings ?? current.Settings,
-                    });
-                    if (result is null)
-                        return Error(request, _store.Load().StorageState is "ready" or "defaulted"
-                            ? "overlay.revision_conflict" : "overlay.workspace_needs_repair");
+                    LocalSettingsRequest.Fields(payload, ["revision", "kind"], MutationFields);
+                    result = _store.Apply(new(LocalSettingsRequest.Integer(payload, "revision"),
+                        OverlayWorkspaceWireProjection.ParseKind(Text(payload.GetProperty("kind"))),
+                        Optional(payload, "presetId", Text),
+                        Optional(payload, "name", Text),
+                        Optional(payload, "settings", OverlayWorkspaceWireProjection.ParseSettings),
+                        Optional(payload, "layout", OverlayWorkspaceWireProjection.ParseLayout),
+                        Optional(payload, "renderMode", Text),
+                        Optional(payload, "hotkey", OverlayWorkspaceWireProjection.ParseHotkey),
+                        Optional(payload, "sources", OverlayWorkspaceWireProjection.ParseSources),
+                        Optional(payload, "replaceAutoSwitchPresetId", Text),
+                        Optional(payload, "appearanceOptions", OverlayWorkspaceWireProjection.ParseAppearanceOptions)), Current);
                 }
                 if (!Current()) return Error(request, "overlay.context_changed");
-                return ValueTask.FromResult(new BridgeDispatchBatch(BridgeEnvelope.Response(request, new
-                {
-                    schemaVersion = 1,
-                    state = result.StorageState,
-                    revision = result.Revision,
-                    renderMode = result.RenderMode,
-                    hotkey = new { binding = result.Hotkey.Binding, enabled = result.Hotkey.Enabled },
-                    // Serialized with the store's options, so enums travel as the same names an
-                    // update sends back.
-                    settings = JsonSerializer.SerializeToElement(result.Settings, OverlayWorkspaceStore.Json),
-                }), []));
+                return ValueTask.FromResult(new BridgeDispatchBatch(BridgeEnvelope.Response(request,
+                    request.Name is GetRequest or UpdateRequest ? Project(result) : OverlayWorkspaceWireProjection.Project(result)), []));
             }
             catch (OperationCanceledException)
             {
                 return ValueTask.FromResult(new BridgeDispatchBatch(BridgeEnvelope.CancelledResponse(request), []));
             }
             catch (BridgeProtocolException error) { return Error(request, error.Code); }
+            catch (OverlayWorkspaceConflictException) { return Error(request, "overlay.revision_conflict"); }
+            catch (OverlayWorkspaceRepairException) { return Error(request, "overlay.workspace_needs_repair"); }
+            catch (OverlayWorkspacePresetException) { return Error(request, "overlay.workspace_invalid_preset"); }
             catch (Exception error) when (error is FormatException or JsonException or InvalidOperationException or KeyNotFoundException)
             {
                 return Error(request, "overlay.invalid_request");
@@ -108,14 +111,23 @@ public sealed class OverlayBridgeDispatcher : IBridgeRequestDispatcher
         }
     }
 
-    private static OverlayWorkspaceHotkeySnapshot Hotkey(JsonElement value)
+    private static T? Optional<T>(JsonElement payload, string name, Func<JsonElement, T> parse) where T : class =>
+        payload.TryGetProperty(name, out var value) ? parse(value) : null;
+
+    private static string Text(JsonElement value) =>
+        value.ValueKind == JsonValueKind.String ? value.GetString()! : throw LocalSettingsRequest.Invalid();
+
+    private static object Project(OverlayWorkspaceReadResult result) => new
     {
-        if (value.ValueKind != JsonValueKind.Object || value.EnumerateObject().Count() != 2 ||
-            value.GetProperty("binding").ValueKind != JsonValueKind.String ||
-            value.GetProperty("enabled").ValueKind is not (JsonValueKind.True or JsonValueKind.False))
-            throw LocalSettingsRequest.Invalid();
-        return new(value.GetProperty("binding").GetString()!, value.GetProperty("enabled").GetBoolean());
-    }
+        schemaVersion = 1,
+        state = result.StorageState,
+        revision = result.Revision,
+        renderMode = result.RenderMode,
+        hotkey = new { binding = result.Hotkey.Binding, enabled = result.Hotkey.Enabled },
+        // Serialized with the store's options, so enums travel as the same names an update sends
+        // back.
+        settings = JsonSerializer.SerializeToElement(result.Settings, OverlayWorkspaceStore.Json),
+    };
 
     private static ValueTask<BridgeDispatchBatch> Error(BridgeEnvelope request, string code) =>
         ValueTask.FromResult(new BridgeDispatchBatch(
