@@ -125,6 +125,8 @@ internal sealed class OverlayModuleSourceRequests
         }
         return new(modules, preset.ChatSources, own, communityName, signedOut, roomAbsent);
     }
+    /// <summary>The binding <paramref name="module"/> reads from after the preset's choices.</summary>
+    internal OverlaySourceBinding Binding(OverlaySourceModule module) => _modules[module];
     internal InformationOverlayModuleContent Describe(
         OverlaySourceModule module,
         InformationOverlayModuleContent content,
