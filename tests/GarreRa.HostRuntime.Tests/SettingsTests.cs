@@ -282,4 +282,42 @@ public sealed class SettingsTests
 
         Assert.Equal("overlay.workspace_invalid_preset", Code(reply));
     }
+
+    /// <summary>
+    /// Runs onboarding.execute with the fingerprint of the last read, as the front end does.
+    /// </summary>
+    private static async Task<JsonNode> OnboardingAsync(HostConnection host, string action, string step)
+    {
+        var read = await host.RequestAsync("onboarding.read");
+        var facts = read["payload"]![3]!;
+        return await host.RequestAsync("onboarding.execute", new
+        {
+            schemaVersion = 1,
+            expectedStateKey = read["payload"]![0]!.GetValue<string>(),
+            checkpoint = new { step, mode = "local", sourceKey = facts["sourceKey"]?.GetValue<string>(), evidenceKey = facts["evidenceKey"]?.GetValue<string>() },
+            action,
+        });
+    }
+
+    [Fact]
+    public async Task TheDeviceReviewReportsTheSavedChoices()
+    {
+        await using var host = await HostConnection.StartAsync();
+        Assert.Equal("ok", (await OnboardingAsync(host, "applyMode", "mode"))["status"]!.GetValue<string>());
+        var skipped = await OnboardingAsync(host, "skipLog", "log");
+        Assert.Equal("ok", skipped["status"]!.GetValue<string>());
+        await host.RequestAsync("applicationPreferences.update",
+            new { schemaVersion = 1, startMinimized = true, startupChoiceMade = true, closeBehaviorChoiceMade = true });
+        await host.RequestAsync("continuousPlayReminder.update", new { schemaVersion = 1, enabled = false, firstReminderMinutes = 90, repeatReminderMinutes = 30 });
+        await host.RequestAsync("overlay.settings.update", new { schemaVersion = 1, revision = 0, renderMode = "compat" });
+
+        var review = Payload(await host.RequestAsync("onboarding.deviceReview.read", HostConnection.NoPayload));
+
+        Assert.Equal("reviewRequired", review["state"]!.GetValue<string>());
+        Assert.NotNull(review["reviewKey"]);
+        Assert.True(review["preferences"]!["startMinimized"]!.GetValue<bool>());
+        Assert.Equal("compat", review["overlay"]!["renderMode"]!.GetValue<string>());
+        Assert.Equal(90, review["playReminder"]!["firstReminderMinutes"]!.GetValue<int>());
+        Assert.False(review["playReminder"]!["enabled"]!.GetValue<bool>());
+    }
 }

@@ -10,12 +10,12 @@ namespace GarreRa.HostRuntime.Overlay;
 internal sealed record OverlayWorkspaceMutation(
     long ExpectedRevision,
     OverlayWorkspaceMutationKind Kind,
-    string PresetId = null,
-    string Name = null,
-    OverlayDisplaySettings Settings = null,
-    IReadOnlyList<InformationOverlayLayoutItem> Layout = null,
-    string RenderMode = null,
-    OverlayWorkspaceHotkeySnapshot Hotkey = null,
-    OverlayPresetSources Sources = null,
-    string ReplaceAutoSwitchPresetId = null,
-    OverlayAppearanceOptions AppearanceOptions = null);
+    string? PresetId = null,
+    string? Name = null,
+    OverlayDisplaySettings? Settings = null,
+    IReadOnlyList<InformationOverlayLayoutItem>? Layout = null,
+    string? RenderMode = null,
+    OverlayWorkspaceHotkeySnapshot? Hotkey = null,
+    OverlayPresetSources? Sources = null,
+    string? ReplaceAutoSwitchPresetId = null,
+    OverlayAppearanceOptions? AppearanceOptions = null);
