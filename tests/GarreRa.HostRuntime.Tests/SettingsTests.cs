@@ -3,6 +3,7 @@ using GarreRa.HostRuntime.Host;
 using GarreRa.HostRuntime.Notifications;
 using GarreRa.HostRuntime.Overlay;
 using GarreRa.HostRuntime.Reminders;
+using GarreRa.HostRuntime.Settings;
 using GarreRa.NativeBridge;
 
 namespace GarreRa.HostRuntime.Tests;
@@ -319,5 +320,92 @@ public sealed class SettingsTests
         Assert.Equal("compat", review["overlay"]!["renderMode"]!.GetValue<string>());
         Assert.Equal(90, review["playReminder"]!["firstReminderMinutes"]!.GetValue<int>());
         Assert.False(review["playReminder"]!["enabled"]!.GetValue<bool>());
+    }
+
+    private static HostComposition Compose(string root) =>
+        HostComposition.Create(new HostSettings(root, new Uri("http://127.0.0.1:9/"), new Uri("http://127.0.0.1:9/"), "unused"));
+
+    private sealed class Desktop : IDesktopNotificationSink
+    {
+        internal List<DesktopNotification> Shown { get; } = [];
+        public ValueTask<bool> TryPresentAsync(DesktopNotification notification, CancellationToken cancellationToken = default)
+        {
+            Shown.Add(notification);
+            return ValueTask.FromResult(true);
+        }
+    }
+
+    [Fact]
+    public async Task OpeningAPlayReminderCardRaisesNotificationSettingsActivated()
+    {
+        var root = HostConnection.NewDataRoot();
+        await using var composition = Compose(root);
+        var dispatchers = composition.Routes.Select(route => route.Dispatcher).ToArray();
+        var native = dispatchers.OfType<NativeAccountRuntimeBinding>().Single();
+        var notifications = dispatchers.OfType<NotificationSettingsBridgeDispatcher>().Single();
+        var events = new List<BridgeEnvelope>();
+        notifications.EventReady += events.Add;
+        var desktop = new Desktop();
+        var sink = new ContinuousPlayDesktopSink(notifications, desktop, () => native);
+
+        var queued = await sink.TryQueueAsync(new ContinuousPlayNotice(Guid.NewGuid(), TimeSpan.FromMinutes(150), () => true), default);
+        desktop.Shown.Single().Activated!();
+
+        Assert.True(queued);
+        Assert.Equal("2.5", desktop.Shown.Single().ContinuousPlay!.Number);
+        Assert.Equal("bottomRight", desktop.Shown.Single().Position);
+        Assert.Equal("notificationSettings.activated", events.Single().Name);
+        Assert.Equal(native.Generation, events.Single().SessionGeneration);
+    }
+
+    private sealed class Hotkeys : IMenuHotkeyRuntime
+    {
+        internal MenuHotkeyRegistration? Registered { get; private set; }
+        public ValueTask<string> ConfigureMenuHotkeyAsync(MenuHotkeyRegistration registration, CancellationToken cancellationToken = default)
+        {
+            Registered = registration;
+            return ValueTask.FromResult(registration.Enabled ? "registered" : "disabled");
+        }
+        public ValueTask UpdateMenuWindowAsync(MenuHotkeyRegistration registration, long request, string phase, long window,
+            CancellationToken cancellationToken = default) => ValueTask.CompletedTask;
+    }
+
+    [Fact]
+    public async Task APressOfTheRegisteredMenuHotkeyRaisesAnIntent()
+    {
+        var root = HostConnection.NewDataRoot();
+        await using var composition = Compose(root);
+        var native = composition.Routes.Select(route => route.Dispatcher).OfType<NativeAccountRuntimeBinding>().Single();
+        var runtime = new Hotkeys();
+        using var menu = new MenuHotkeyBridgeDispatcher(root, native, runtime);
+        var events = new List<BridgeEnvelope>();
+        menu.EventReady += events.Add;
+
+        var saved = await menu.DispatchAsync(BridgeEnvelope.Request(MenuHotkeyBridgeDispatcher.UpdateRequest, "c1", native.Generation,
+            new { schemaVersion = 1, revision = 0, binding = "Ctrl+Shift+M", enabled = true }));
+        var stale = menu.Pressed(runtime.Registered! with { Binding = "Ctrl+Shift+K" });
+        var pressed = menu.Pressed(runtime.Registered!);
+
+        Assert.Equal("registered", saved.Response.Payload.GetProperty("state").GetString());
+        Assert.False(stale);
+        Assert.True(pressed);
+        Assert.Equal("menuHotkey.intent", events.Single().Name);
+        Assert.Equal(1, events.Single().Payload.GetProperty("request").GetInt64());
+    }
+
+    [Fact]
+    public async Task AMenuHotkeyOnATemporaryHotkeyIsAConflict()
+    {
+        var root = HostConnection.NewDataRoot();
+        await using var composition = Compose(root);
+        var native = composition.Routes.Select(route => route.Dispatcher).OfType<NativeAccountRuntimeBinding>().Single();
+        var runtime = new Hotkeys();
+        using var menu = new MenuHotkeyBridgeDispatcher(root, native, runtime);
+
+        var saved = await menu.DispatchAsync(BridgeEnvelope.Request(MenuHotkeyBridgeDispatcher.UpdateRequest, "c1", native.Generation,
+            new { schemaVersion = 1, revision = 0, binding = TemporaryHotkeyDefaults.Accept, enabled = true }));
+
+        Assert.Equal("conflict", saved.Response.Payload.GetProperty("state").GetString());
+        Assert.False(runtime.Registered!.Enabled);
     }
 }

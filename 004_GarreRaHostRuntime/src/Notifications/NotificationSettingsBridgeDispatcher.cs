@@ -37,9 +37,20 @@ public sealed class NotificationSettingsBridgeDispatcher : IBridgeRequestDispatc
     public static bool Handles(string name) => name is GetRequest or UpdateRequest;
 
     /// <summary>
-    /// This dispatcher answers requests only and never raises events, so subscriptions are ignored.
+    /// Raises <c>notificationSettings.activated</c> when a device notification card is opened.
     /// </summary>
-    public event Action<BridgeEnvelope>? EventReady { add { } remove { } }
+    public event Action<BridgeEnvelope>? EventReady;
+
+    /// <summary>
+    /// Reports that the player opened a device notification card shown under
+    /// <paramref name="generation"/>; a card of a generation that has moved on is dropped.
+    /// </summary>
+    internal void Activated(NativeAccountRuntimeBinding binding, long generation, object payload)
+    {
+        if (_disposed) return;
+        try { EventReady?.Invoke(binding.DeviceNotificationActivation(generation, payload)); }
+        catch (OperationCanceledException) { }
+    }
 
     /// <summary>
     /// The settings as the first-use device review sees them; a file system failure throws.
