@@ -1,8 +1,4 @@
 using System.Text.Json;
-using GarreRa.Core.Models.Inbox;
-using GarreRa.Core.Models.Inbox.Entities;
-using GarreRa.Core.Text.Containers;
-using GarreRa.Core.Text.Space.Inbox;
 using GarreRa.HostRuntime.Communities;
 using GarreRa.NativeBridge;
 

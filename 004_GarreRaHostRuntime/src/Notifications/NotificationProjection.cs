@@ -2,7 +2,6 @@ using GarreRa.HostRuntime.Account;
 using GarreRa.HostRuntime.Achievements;
 using GarreRa.HostRuntime.Communities;
 using GarreRa.HostRuntime.Friends;
-using GarreRa.HostRuntime.Messages;
 using GarreRa.NativeBridge;
 
 namespace GarreRa.HostRuntime.Notifications;

@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace GarreRa.Core.Overlay;
 
 /// <summary>
@@ -20,6 +22,7 @@ public sealed record OverlaySourceBinding(OverlaySourceMode Mode, string? Commun
     /// A defined mode; an account binding names its community and account, any other binding
     /// names no account; codes and keys are 1 to 128 visible ASCII characters.
     /// </summary>
+    [JsonIgnore]
     public bool IsValid => Enum.IsDefined(Mode) &&
         (CommunityCode is null || Text(CommunityCode)) && (OwnerKey is null || Text(OwnerKey)) &&
         (Mode == OverlaySourceMode.Account ? CommunityCode is not null && OwnerKey is not null : OwnerKey is null);
@@ -42,6 +45,7 @@ public sealed record OverlayPresetSources(
     public static OverlayPresetSources Default { get; } =
         new(OverlaySourceBinding.Automatic, new Dictionary<OverlaySourceModule, OverlaySourceBinding>(), []);
 
+    [JsonIgnore]
     public bool IsValid => Binding is { IsValid: true } && Modules is not null && ChatSources is not null &&
         Modules.All(static pair => Enum.IsDefined(pair.Key) && pair.Value is { IsValid: true }) &&
         ChatSources.Count <= MaximumChatSources && ChatSources.All(static source => source is { IsValid: true });
