@@ -74,6 +74,11 @@ internal sealed class HostComposition : IAsyncDisposable
             NotificationPolicyBridgeDispatcher.Capability);
         composition.Route(overlay, OverlayBridgeDispatcher.Handles, OverlayBridgeDispatcher.Capability);
         composition.Route(reminder, ContinuousPlayReminderRuntime.Handles, ContinuousPlayReminderRuntime.Capability);
+        // No global hotkey runtime on this host: the desktop part brings one on Windows.
+        composition.Route(new MenuHotkeyBridgeDispatcher(root, native), MenuHotkeyBridgeDispatcher.Handles, MenuHotkeyBridgeDispatcher.Capability);
+        // The overlay workspace's own requests, advertised under their own capability.
+        composition.Route(overlay, static name => name is OverlayBridgeDispatcher.WorkspaceReadRequest or OverlayBridgeDispatcher.WorkspaceMutateRequest,
+            OverlayBridgeDispatcher.WorkspaceCapability);
         // Tools that read the game on this device: the key bindings beside the selected game log.
         composition.Route(new KeyBindingsBridgeDispatcher(root, () => SelectedGameLog(root), Generation),
             static name => KeyBindingsBridgeDispatcher.Capabilities.Contains(name), [.. KeyBindingsBridgeDispatcher.Capabilities]);
