@@ -26,22 +26,36 @@ public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDi
     private LocalSources? _sources;
     private Task? _sourcesExit;
     private bool _disposed;
+    private readonly FenlariaAccountBridgeHost? _host;
+    private readonly AccountBridgeDispatcher? _dispatcher;
+    private readonly Func<FenlariaAccountBridgeHost>? _createHost;
 
-    private AccountBridgeRuntime(bool deviceOnly)
+    private AccountBridgeRuntime(bool deviceOnly, Func<FenlariaAccountBridgeHost>? createHost)
     {
         IsDeviceOnlyFirstUseStopped = deviceOnly;
+        _createHost = createHost;
+        // A device-only root never starts its account owner.
+        if (deviceOnly || createHost is null) return;
+        var host = createHost();
+        var dispatcher = new AccountBridgeDispatcher(host, FenlariaAccountBridgeHost.EnabledRequests);
+        dispatcher.EventReady += Publish;
+        host.SessionReplaced += generation => dispatcher.PublishDomainEvent("session.replaced", generation, new { schemaVersion = 1 });
+        _host = host;
+        _dispatcher = dispatcher;
     }
 
     /// <summary>
     /// Builds the root runtime of this device under <paramref name="root"/>. A device whose stored
     /// first-use mode already left the online account behind starts device-only: its account owner
-    /// is never started.
+    /// is never started. <paramref name="createHost"/> builds an account host; without one no
+    /// account can sign in.
     /// </summary>
-    internal static AccountBridgeRuntime CreateRoot(string root, FirstUseOwners owners)
+    internal static AccountBridgeRuntime CreateRoot(string root, FirstUseOwners owners,
+        Func<FenlariaAccountBridgeHost>? createHost = null)
     {
         var modeStore = new FirstUseModeStore(root);
         var deviceOnly = modeStore.Read().Phase is not ("unchosen" or "online");
-        var runtime = new AccountBridgeRuntime(deviceOnly);
+        var runtime = new AccountBridgeRuntime(deviceOnly, createHost);
         var identities = new LocalFirstUseStore(root);
         var mode = new FirstUseModeRuntime(modeStore, identities, runtime, deviceOnly);
         mode.Initialize();
@@ -56,7 +70,7 @@ public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDi
         return runtime;
     }
 
-    public long Generation => Interlocked.Read(ref _generation);
+    public long Generation => _host?.Generation ?? Interlocked.Read(ref _generation);
 
     public event Action<BridgeEnvelope>? EventReady;
 
@@ -74,8 +88,22 @@ public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDi
     /// The account and generation that overlay sources and native notifications belong to. With no
     /// signed-in account there is no context.
     /// </summary>
-    internal (BridgeAccountContext? Context, long Generation) CurrentOverlaySourceScope => (null, Generation);
-    internal (BridgeAccountContext? Context, long Generation) NativeNotificationOwner => (null, Generation);
+    internal (BridgeAccountContext? Context, long Generation) CurrentOverlaySourceScope => Scope();
+    internal (BridgeAccountContext? Context, long Generation) NativeNotificationOwner => Scope();
+
+    /// <summary>
+    /// The context and the generation it belongs to, read so that a sign-in between the two reads
+    /// cannot pair one account with another's generation.
+    /// </summary>
+    private (BridgeAccountContext? Context, long Generation) Scope()
+    {
+        while (true)
+        {
+            var generation = Generation;
+            var context = _host?.CurrentContext;
+            if (generation == Generation) return (context, generation);
+        }
+    }
 
     public ValueTask<BridgeDispatchBatch> DispatchAsync(BridgeEnvelope request, CancellationToken cancellationToken = default)
     {
@@ -83,6 +111,11 @@ public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDi
         cancellationToken.ThrowIfCancellationRequested();
         bool blocked;
         lock (_gate) blocked = _disposed || _accountBlocked;
+        if (_dispatcher is not null)
+            return !blocked && FenlariaAccountBridgeHost.EnabledRequests.Contains(request.Name)
+                ? DispatchAccountAsync(_dispatcher, _host!, request, cancellationToken)
+                : ValueTask.FromResult(new BridgeDispatchBatch(BridgeEnvelope.ErrorResponse(request,
+                    new BridgeError("bridge.capability_unavailable", $"No account capability handles {request.Name}.")), []));
         // Without an account host the account is signed out: getCurrent says so, and every other
         // account request has no capability behind it.
         if (!blocked && request.Name == "account.getCurrent")
@@ -96,6 +129,32 @@ public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDi
         }
         return ValueTask.FromResult(new BridgeDispatchBatch(BridgeEnvelope.ErrorResponse(request,
             new BridgeError("bridge.capability_unavailable", $"No account capability handles {request.Name}.")), []));
+    }
+
+    /// <summary>
+    /// Runs one request through the account dispatcher. A full read that asks to see the restore
+    /// (restoreDisplayProgress) gets account.restoreDisplay while a stored session is restored.
+    /// </summary>
+    private static async ValueTask<BridgeDispatchBatch> DispatchAccountAsync(AccountBridgeDispatcher dispatcher,
+        FenlariaAccountBridgeHost host, BridgeEnvelope request, CancellationToken cancellationToken)
+    {
+        Action<long, object>? display = null;
+        if (request.Name == "account.getCurrent" && request.Payload.ValueKind == System.Text.Json.JsonValueKind.Object
+            && request.Payload.TryGetProperty("restoreDisplayProgress", out var progress) && progress.ValueKind == System.Text.Json.JsonValueKind.True)
+        {
+            display = (generation, payload) => dispatcher.PublishRestoreDisplayProgress(generation, payload,
+                () => !cancellationToken.IsCancellationRequested && generation == host.Generation);
+            host.RestoreDisplay += display;
+        }
+        try
+        {
+            var result = await dispatcher.DispatchAsync(request, cancellationToken).ConfigureAwait(false);
+            return new BridgeDispatchBatch(result.Response, result.Events);
+        }
+        finally
+        {
+            if (display is not null) host.RestoreDisplay -= display;
+        }
     }
 
     internal BridgeEnvelope NotificationActivation(long generation, object payload) => BridgeEnvelope.Event("notificationSettings.activated", generation, 0, payload);
@@ -293,6 +352,8 @@ public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDi
         }
         FirstUseMode?.Close();
         _ = RetireFirstUseLocalSourcesAsync();
+        _dispatcher?.Dispose();
+        _host?.Dispose();
     }
 }
 

@@ -423,7 +423,7 @@ internal sealed partial class AccountBridgeDispatcher : IDisposable
                 ? fenlaria.TryProjectCurrent(out reason) : host.TryProjectCurrent();
             // Only the FENLARIA host reports a reason. For other hosts a miss is recorded as
             // unsupported.
-            diagnostic.Reason = host is FenlariaAccountBridgeHost ? reason : CurrentProjectionReason.unsupported;
+            diagnostic.Reason = host is FenlariaAccountBridgeHost ? reason : CurrentProjectionReason.projectionUnsupported;
             if (projection is null) return null;
             diagnostic.Projected = true;
             diagnostic.Reason = CurrentProjectionReason.none;

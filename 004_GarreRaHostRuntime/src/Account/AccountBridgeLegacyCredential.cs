@@ -1,7 +1,3 @@
-using GarreRa.Core.Serialization;
-using GarreRa.Core.Services.Login;
-using GarreRa.Core.Utility;
-using GarreRa.HostRuntime.State;
 
 namespace GarreRa.HostRuntime.Account;
 

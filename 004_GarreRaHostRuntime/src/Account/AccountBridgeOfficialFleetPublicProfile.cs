@@ -1,6 +1,4 @@
-using GarreRa.Core.Services.Login;
 using GarreRa.HostRuntime.OfficialFleet;
-using GarreRa.HostRuntime.State;
 
 namespace GarreRa.HostRuntime.Account;
 

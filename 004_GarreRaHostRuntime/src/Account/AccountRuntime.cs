@@ -4,8 +4,6 @@ using ElteroClientDomain = GarreRa.PrivateAppearances.GaldaLia.Client;
 
 namespace GarreRa.HostRuntime.Account;
 
-internal sealed record VisitorPersonalProfileResult(PersonalProfileDocumentContract Profile, PersonalProfilePublicFacts? AccountFacts = null, PersonalProfileTradeWindow? TradeWindow = null);
-
 internal sealed partial class ElteroInstalledAppearanceProgress : IInstalledAppearanceProgress
 {
     private readonly ElteroClientDomain.ElteroAccountProgress _client;

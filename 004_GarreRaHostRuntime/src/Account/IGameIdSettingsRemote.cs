@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using GarreRa.HostRuntime.Browser;
-using GarreRa.HostRuntime.Platform;
 using GarreRa.NativeBridge;
 
 namespace GarreRa.HostRuntime.Account;

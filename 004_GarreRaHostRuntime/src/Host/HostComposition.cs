@@ -1,4 +1,7 @@
 using System.Globalization;
+using GarreRa.HostRuntime.Account;
+using GarreRa.HostRuntime.Auth;
+using GarreRa.HostRuntime.Browser;
 using GarreRa.HostRuntime.Notifications;
 using GarreRa.HostRuntime.Onboarding;
 using GarreRa.HostRuntime.Overlay;
@@ -37,8 +40,13 @@ internal sealed class HostComposition : IAsyncDisposable
         var overlay = composition.Own(new OverlayBridgeDispatcher(root, Generation));
         var reminder = composition.Own(new ContinuousPlayReminderRuntime(root, Generation, Presence.SharedGameProcesses.Startup));
         composition.Own(new ContinuousPlayReminderDriver(reminder));
+        // The account host signs in to the platform at the settings' API base and claims the relay
+        // session at its origin; sign-in pages open in the browser the settings name.
+        var environment = FenlariaEnvironmentSettings.For(settings.ApiBase, settings.RelayOrigin);
+        var openUrl = settings.OpenUrl ?? ExternalBrowser.Opener(settings.BrowserCommand);
         var account = composition.Own(AccountBridgeRuntime.CreateRoot(root,
-            new FirstUseOwners(application, overlay, notifications, reminder)));
+            new FirstUseOwners(application, overlay, notifications, reminder),
+            () => new FenlariaAccountBridgeHost(root, environment, openUrl)));
         native = composition.Own(new NativeAccountRuntimeBinding(account));
         var mode = account.FirstUseMode!;
         composition.Generation = Generation;
@@ -72,8 +80,9 @@ internal sealed class HostComposition : IAsyncDisposable
             NotificationPolicyBridgeDispatcher.Capability);
         composition.Route(overlay, OverlayBridgeDispatcher.Handles, OverlayBridgeDispatcher.Capability);
         composition.Route(reminder, ContinuousPlayReminderRuntime.Handles, ContinuousPlayReminderRuntime.Capability);
-        // The account itself: without an account host it answers only whether anyone is signed in.
-        composition.Route(native, static name => name == "account.getCurrent");
+        // The account itself: the requests of the account areas that work.
+        composition.Route(native, static name => FenlariaAccountBridgeHost.EnabledRequests.Contains(name),
+            FenlariaAccountBridgeHost.Capabilities);
         return composition;
     }
 

@@ -2,17 +2,25 @@ namespace GarreRa.HostRuntime.Host;
 
 /// <summary>
 /// What the start reads from <c>GARRERA_</c> environment variables: the data root, the game web
-/// API base, the relay origin and the bridge pipe name.
+/// API base, the relay origin, the bridge pipe name and the program that opens web pages
+/// (GARRERA_BROWSER; the system's default when unset). A caller that embeds the host may instead
+/// give <see cref="OpenUrl"/>, which then opens every page.
 /// </summary>
 public sealed record HostSettings(string DataRoot, Uri ApiBase, Uri RelayOrigin, string PipeName)
 {
     public const string DefaultPipeName = "GarreRa.Bridge";
 
+    public string? BrowserCommand { get; init; }
+    public Action<Uri>? OpenUrl { get; init; }
+
     public static HostSettings FromEnvironment() => new(
         Read("GARRERA_DATA_ROOT") ?? HostDataRoot.DefaultRoot,
         new Uri(Read("GARRERA_API_BASE") ?? "https://domestic-api.example/"),
         new Uri(Read("GARRERA_RELAY_ORIGIN") ?? "https://relay.service.example/"),
-        Read("GARRERA_PIPE_NAME") ?? DefaultPipeName);
+        Read("GARRERA_PIPE_NAME") ?? DefaultPipeName)
+    {
+        BrowserCommand = Read("GARRERA_BROWSER"),
+    };
 
     private static string? Read(string name) =>
         Environment.GetEnvironmentVariable(name) is { Length: > 0 } value ? value : null;

@@ -1,0 +1,300 @@
+using GarreRa.HostRuntime.Auth;
+using GarreRa.HostRuntime.Lifecycle;
+using GarreRa.HostRuntime.Sessions;
+using GarreRa.NativeBridge;
+
+namespace GarreRa.HostRuntime.Account;
+
+/// <summary>
+/// The account host of one platform environment. It signs in through <see cref="OAuthPkceClient"/>
+/// (the browser, the loopback redirect and the token exchange), keeps the refresh token in the
+/// environment's <see cref="WindowsTokenVault"/>, restores that session after a restart on the
+/// first account read, and claims the relay's one-active-device session for the signed-in account.
+/// Every sign-in, restore and sign-out advances the generation and raises
+/// <see cref="AccountChanged"/>. Areas this host does not serve yet answer
+/// bridge.capability_unavailable.
+/// </summary>
+internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IAccountBridgeCurrentProjection, IDisposable
+{
+    private readonly object _gate = new();
+    private readonly AccountGenerationSequence _generations = new();
+    private readonly OAuthPkceClient _client;
+    private readonly RelayDeviceSession _device;
+    private readonly SemaphoreSlim _restoreGate = new(1, 1);
+    private long _generation;
+    private FenlariaSignedInAccount? _account;
+    private BridgeAccountContext? _context;
+    private bool _restoreSettled;
+    private CancellationTokenSource? _login;
+    private bool _disposed;
+
+    internal FenlariaAccountBridgeHost(string root, FenlariaEnvironmentSettings settings, Action<Uri> openBrowser,
+        HttpMessageHandler? handler = null)
+    {
+        Settings = settings;
+        _client = new(settings, new WindowsTokenVault(Path.Combine(root, settings.TokenVaultFileName)), openBrowser, handler);
+        // The device identifier belongs to this process only: another run is another device.
+        _device = new(settings.RelayOrigin, Guid.NewGuid().ToString("N"));
+        _generation = 1;
+        _generations.Observe(_generation);
+    }
+
+    internal FenlariaEnvironmentSettings Settings { get; }
+    internal OAuthPkceClient Client => _client;
+
+    public long Generation => Interlocked.Read(ref _generation);
+
+    public BridgeAccountContext? CurrentContext
+    {
+        get { lock (_gate) return _context; }
+    }
+
+    /// <summary>
+    /// The signed-in session, or null.
+    /// </summary>
+    internal FenlariaOAuthSession? CurrentSession
+    {
+        get { lock (_gate) return _account?.Session; }
+    }
+
+    public event Action<long>? AccountChanged;
+
+    /// <summary>
+    /// Raised with the generation that is ending when another device claimed this account's relay
+    /// session; this device is signed out right after.
+    /// </summary>
+    internal event Action<long>? SessionReplaced;
+
+    /// <summary>
+    /// Raised when a read that asked to see the restore waits for a stored session to be restored.
+    /// </summary>
+    internal event Action<long, object>? RestoreDisplay;
+
+    public bool SupportsConcurrentReads => false;
+
+    internal const string SessionCapability = "account.session.v1";
+
+    /// <summary>
+    /// The requests of the areas this host serves; the start routes these names to the account and
+    /// no other name reaches the dispatcher.
+    /// </summary>
+    internal static readonly IReadOnlySet<string> EnabledRequests = new HashSet<string>(StringComparer.Ordinal)
+    {
+        "account.getCurrent", "account.login", "account.cancelLogin", "account.logout",
+    };
+
+    /// <summary>
+    /// The capabilities of those areas, in the order the start advertises them.
+    /// </summary>
+    internal static readonly string[] Capabilities = [SessionCapability];
+
+    // ---- current ----
+
+    /// <summary>
+    /// Answers from memory once the stored session has been dealt with; before that the full
+    /// read restores it.
+    /// </summary>
+    internal AccountBridgeSessionProjection? TryProjectCurrent(out CurrentProjectionReason reason)
+    {
+        lock (_gate)
+        {
+            reason = _disposed ? CurrentProjectionReason.hostDisposed
+                : !_restoreSettled ? CurrentProjectionReason.restoreNotAttempted
+                : CurrentProjectionReason.none;
+            return reason == CurrentProjectionReason.none ? ProjectLocked() : null;
+        }
+    }
+
+    AccountBridgeSessionProjection IAccountBridgeCurrentProjection.TryProjectCurrent() => TryProjectCurrent(out _)!;
+
+    public async Task<AccountBridgeSessionProjection> GetCurrentAsync(CancellationToken token)
+    {
+        await RestoreAsync(token).ConfigureAwait(false);
+        lock (_gate) return ProjectLocked();
+    }
+
+    private AccountBridgeSessionProjection ProjectLocked() => _account is { } account && _context is { } context
+        ? new("signedIn", account.Session.DisplayName, account.AvatarUrl, null, account.MaskedAccount, context)
+        : AccountBridgeSessionProjection.SignedOut;
+
+    /// <summary>
+    /// Restores the vault's active session once. A credential the platform refuses is gone, and
+    /// this read reports account.reauthorization_required; an unreachable platform reports
+    /// account.credential_temporarily_unavailable and the next read tries again.
+    /// </summary>
+    private async Task RestoreAsync(CancellationToken token)
+    {
+        lock (_gate) if (_restoreSettled || _disposed) return;
+        await _restoreGate.WaitAsync(token).ConfigureAwait(false);
+        try
+        {
+            lock (_gate) if (_restoreSettled || _disposed) return;
+            RestoreDisplay?.Invoke(Generation, new { schemaVersion = 1, state = "restoring", environment = Settings.Environment });
+            var (outcome, account) = await _client.RestoreAsync(token).ConfigureAwait(false);
+            FenlariaAuthDiagnostics.Write("oauth", "restore", outcome.ToString(), "environment=" + Settings.Environment);
+            switch (outcome)
+            {
+                case FenlariaSessionRestoreOutcome.Restored:
+                    SignIn(account!);
+                    return;
+                case FenlariaSessionRestoreOutcome.CredentialTemporarilyUnavailable:
+                    throw new FenlariaRefreshTemporarilyUnavailableException("The stored session could not be restored yet.");
+                case FenlariaSessionRestoreOutcome.ReauthorizationRequired:
+                    lock (_gate) _restoreSettled = true;
+                    throw new AccountBridgeHostException("account.reauthorization_required");
+                default:
+                    lock (_gate) _restoreSettled = true;
+                    return;
+            }
+        }
+        finally { _restoreGate.Release(); }
+    }
+
+    // ---- sign-in and sign-out ----
+
+    /// <summary>
+    /// Signs in through the browser. account.cancelLogin, a declined authorization and the
+    /// request's own cancellation all end it as a cancelled sign-in.
+    /// </summary>
+    public async Task<AccountBridgeSessionProjection> LoginAsync(CancellationToken token)
+    {
+        using var login = CancellationTokenSource.CreateLinkedTokenSource(token);
+        lock (_gate)
+        {
+            ObjectDisposedException.ThrowIf(_disposed, this);
+            _login = login;
+        }
+        FenlariaSignedInAccount account;
+        try
+        {
+            account = await _client.AuthorizeAsync(login.Token).ConfigureAwait(false);
+        }
+        catch (OAuthAuthorizationDeniedException)
+        {
+            throw new OperationCanceledException("The authorization was declined.");
+        }
+        finally
+        {
+            lock (_gate) if (ReferenceEquals(_login, login)) _login = null;
+        }
+        SignIn(account);
+        lock (_gate) return ProjectLocked();
+    }
+
+    public Task CancelLoginAsync()
+    {
+        CancellationTokenSource? login;
+        lock (_gate) login = _login;
+        try { login?.Cancel(); }
+        catch (ObjectDisposedException) { }
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Ends the session of <paramref name="context"/>: the relay session is released, the local
+    /// credential retired and the remote one revoked. The device is signed out even when the
+    /// platform could not be told; only a local credential that could not be retired fails the
+    /// request.
+    /// </summary>
+    public async Task LogoutAsync(BridgeAccountContext context, CancellationToken token)
+    {
+        FenlariaSignedInAccount account;
+        lock (_gate)
+        {
+            if (_account is null || _context != context) throw new AccountBridgeHostException("account.context_changed");
+            account = _account;
+        }
+        await _device.ReleaseAsync(token).ConfigureAwait(false);
+        try
+        {
+            await _client.LogoutAsync(account.Session, token).ConfigureAwait(false);
+        }
+        catch (FenlariaRemoteRevocationException error)
+        {
+            FenlariaAuthDiagnostics.Write("oauth", "logout", "remote-revocation-failed", "status=" + (int?)(error.InnerException as HttpRequestException)?.StatusCode);
+        }
+        finally
+        {
+            SignOut(account);
+        }
+    }
+
+    private void SignIn(FenlariaSignedInAccount account)
+    {
+        var session = account.Session;
+        var context = new BridgeAccountContext(Settings.Environment, session.AuthorityId, session.Subject);
+        long generation;
+        lock (_gate)
+        {
+            ObjectDisposedException.ThrowIf(_disposed, this);
+            _account = account;
+            _context = context;
+            _restoreSettled = true;
+            generation = _generations.Next(_generation);
+            Interlocked.Exchange(ref _generation, generation);
+        }
+        _device.Start("account", () => CurrentSession?.AccessToken ?? "", () => OnReplaced(account));
+        AccountChanged?.Invoke(generation);
+    }
+
+    private void SignOut(FenlariaSignedInAccount account)
+    {
+        long generation;
+        lock (_gate)
+        {
+            if (!ReferenceEquals(_account, account)) return;
+            _account = null;
+            _context = null;
+            generation = _generations.Next(_generation);
+            Interlocked.Exchange(ref _generation, generation);
+        }
+        _device.Stop();
+        AccountChanged?.Invoke(generation);
+    }
+
+    /// <summary>
+    /// Another device claimed this account's relay session: session.replaced is raised at the
+    /// generation that ends, then this device signs out. The stored credential stays, so a later
+    /// sign-in on this device claims the session back.
+    /// </summary>
+    private void OnReplaced(FenlariaSignedInAccount account) => _ = Task.Run(() =>
+    {
+        if (!IsCurrent(account)) return;
+        FenlariaAuthDiagnostics.Write("relay", "device-session", "replaced", "");
+        SessionReplaced?.Invoke(Generation);
+        _client.Forget(account.Session);
+        SignOut(account);
+    });
+
+    private bool IsCurrent(FenlariaSignedInAccount account)
+    {
+        lock (_gate) return !_disposed && ReferenceEquals(_account, account);
+    }
+
+    /// <summary>
+    /// The session of <paramref name="context"/>, or account.context_changed when another (or no)
+    /// account is signed in.
+    /// </summary>
+    private FenlariaOAuthSession RequireSession(BridgeAccountContext context)
+    {
+        lock (_gate)
+            return _account is { } account && _context == context
+                ? account.Session
+                : throw new AccountBridgeHostException("account.context_changed");
+    }
+
+    private static Task<T> Unavailable<T>() =>
+        Task.FromException<T>(new AccountBridgeHostException("bridge.capability_unavailable"));
+
+    public void Dispose()
+    {
+        lock (_gate)
+        {
+            if (_disposed) return;
+            _disposed = true;
+            _login?.Cancel();
+        }
+        _device.Dispose();
+        _client.Dispose();
+    }
+}
