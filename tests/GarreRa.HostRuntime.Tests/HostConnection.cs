@@ -33,11 +33,16 @@ internal sealed class HostConnection : IAsyncDisposable
 
     internal static string NewDataRoot() => Directory.CreateTempSubdirectory("garrera-test-").FullName;
 
-    internal static async Task<HostConnection> StartAsync(string? dataRoot = null)
+    /// <summary>
+    /// <paramref name="configure"/> may change the settings, for example to point the host at a
+    /// stand-in server.
+    /// </summary>
+    internal static async Task<HostConnection> StartAsync(string? dataRoot = null, Func<HostSettings, HostSettings>? configure = null)
     {
         dataRoot ??= NewDataRoot();
         var pipeName = "garrera-test-" + Guid.NewGuid().ToString("N");
         var settings = new HostSettings(dataRoot, new Uri("http://127.0.0.1:9/"), new Uri("http://127.0.0.1:9/"), pipeName);
+        if (configure is not null) settings = configure(settings);
         var stop = new CancellationTokenSource(TimeSpan.FromMinutes(2));
         var host = Task.Run(() => Program.RunAsync(settings, stop.Token));
         var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
@@ -56,7 +61,21 @@ internal sealed class HostConnection : IAsyncDisposable
     /// <summary>
     /// Sends a request and returns its response; events read on the way are kept in Events.
     /// </summary>
-    internal async Task<JsonNode> RequestAsync(string name, object? payload = null, long? generation = null)
+    internal async Task<JsonNode> RequestAsync(string name, object? payload = null, long? generation = null, JsonNode? accountContext = null)
+    {
+        var correlation = await SendAsync(name, payload, generation, accountContext);
+        while (true)
+        {
+            var reply = await ReadAsync();
+            if (reply["messageType"]!.GetValue<string>() == "event") { Events.Add(reply); continue; }
+            if (reply["correlationId"]?.GetValue<string>() == correlation) return reply;
+        }
+    }
+
+    /// <summary>
+    /// Sends a request without waiting for its response; returns its correlation id.
+    /// </summary>
+    internal async Task<string> SendAsync(string name, object? payload = null, long? generation = null, JsonNode? accountContext = null)
     {
         var correlation = Guid.NewGuid().ToString("N");
         var request = new JsonObject
@@ -67,15 +86,11 @@ internal sealed class HostConnection : IAsyncDisposable
             ["correlationId"] = correlation,
             ["sessionGeneration"] = generation ?? Generation,
         };
+        if (accountContext is not null) request["accountContext"] = accountContext.DeepClone();
         if (!ReferenceEquals(payload, NoPayload)) request["payload"] = JsonSerializer.SerializeToNode(payload ?? new { schemaVersion = 1 });
         await _pipe.WriteAsync(Encoding.UTF8.GetBytes(request.ToJsonString() + "\n"), _stop.Token);
         await _pipe.FlushAsync(_stop.Token);
-        while (true)
-        {
-            var reply = await ReadAsync();
-            if (reply["messageType"]!.GetValue<string>() == "event") { Events.Add(reply); continue; }
-            if (reply["correlationId"]?.GetValue<string>() == correlation) return reply;
-        }
+        return correlation;
     }
 
     public async ValueTask DisposeAsync()
