@@ -74,6 +74,35 @@ public sealed class AccountTests
     }
 
     [Fact]
+    public async Task TheGameHandleIsVerifiedByTheCodeInItsProfile()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        using var browser = stub.Browser();
+        await using var host = await HostConnection.StartAsync(null, stub.Settings(browser));
+        var login = await host.RequestAsync("account.login");
+        var context = login["accountContext"]!;
+        var generation = await EventAsync(host, "account.changed");
+        var before = await host.RequestAsync("gameIdentity.getPolicy", generation: generation, accountContext: context);
+        Assert.Equal("notChecked", Text(before["payload"]!["state"]));
+
+        var issued = await host.RequestAsync("account.gameIdentity.requestCode", new { schemaVersion = 1, handle = "Nova_Pilot" },
+            generation, context);
+        var code = Text(issued["payload"]!["code"])!;
+        await stub.SaveRsiBioAsync(browser, "Nova_Pilot", "Flying since 2950. FEN-00000000");
+        var wrong = await host.RequestAsync("account.gameIdentity.verify", new { schemaVersion = 1, handle = "Nova_Pilot" }, generation, context);
+        await stub.SaveRsiBioAsync(browser, "Nova_Pilot", "Flying since 2950. " + code);
+        var verified = await host.RequestAsync("account.gameIdentity.verify", new { schemaVersion = 1, handle = "Nova_Pilot" }, generation, context);
+
+        Assert.Equal("gameIdentity.code_not_found", Code(wrong));
+        Assert.Equal("verified", Text(verified["payload"]!["state"]));
+        Assert.Equal(generation, await EventAsync(host, "gameIdentity.changed"));
+        var after = await host.RequestAsync("gameIdentity.getPolicy", generation: generation, accountContext: context);
+        Assert.Equal("verified", Text(after["payload"]!["state"]));
+        Assert.Equal("nova_pilot", Text(after["payload"]!["authoritativeHandle"]));
+        Assert.True(after["payload"]!["sensitiveWritesAllowed"]!.GetValue<bool>());
+    }
+
+    [Fact]
     public async Task ACancelledSignInEndsAsCancelled()
     {
         await using var stub = await WebApiStub.StartAsync();
@@ -167,7 +196,22 @@ internal sealed class WebApiStub : IAsyncDisposable
     /// </summary>
     internal HttpClient Browser() => new(new HttpClientHandler { CookieContainer = new CookieContainer() });
 
-    internal HostSettings Settings(HostSettings settings) => settings with { ApiBase = Address, RelayOrigin = Address };
+    internal HostSettings Settings(HostSettings settings) => settings with
+    {
+        ApiBase = Address,
+        RelayOrigin = Address,
+        RsiProfileUrl = new Uri(Address, "rsi/account/settings/profile"),
+    };
+
+    /// <summary>
+    /// Saves <paramref name="bio"/> as the RSI profile text of <paramref name="handle"/>, as the
+    /// player does on the profile settings page.
+    /// </summary>
+    internal async Task SaveRsiBioAsync(HttpClient browser, string handle, string bio)
+    {
+        using var form = new FormUrlEncodedContent([new("handle", handle), new("bio", bio)]);
+        (await browser.PostAsync(new Uri(Address, "rsi/account/settings/profile"), form)).EnsureSuccessStatusCode();
+    }
 
     /// <summary>
     /// Settings whose sign-in pages <paramref name="browser"/> opens.

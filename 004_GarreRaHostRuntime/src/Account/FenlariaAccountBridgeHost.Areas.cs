@@ -28,7 +28,6 @@ internal sealed partial class FenlariaAccountBridgeHost
 
     // ---- the in-game identity ----
 
-    public Task<AccountBridgeIdentityProjection> GetGameIdentityPolicyAsync(BridgeAccountContext context, CancellationToken token) => Unavailable<AccountBridgeIdentityProjection>();
     public Task<object> PrepareHandleChangeAsync(BridgeAccountContext context, CancellationToken token) => Unavailable<object>();
     public Task<object> ConfirmHandleChangeAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
     public Task<object> CancelHandleChangeAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();

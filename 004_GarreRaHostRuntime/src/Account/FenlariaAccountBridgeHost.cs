@@ -19,6 +19,8 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
     private readonly object _gate = new();
     private readonly AccountGenerationSequence _generations = new();
     private readonly OAuthPkceClient _client;
+    private readonly Action<Uri> _openBrowser;
+    private readonly Uri _rsiProfile;
     private readonly RelayDeviceSession _device;
     private readonly SemaphoreSlim _restoreGate = new(1, 1);
     private long _generation;
@@ -28,10 +30,16 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
     private CancellationTokenSource? _login;
     private bool _disposed;
 
-    internal FenlariaAccountBridgeHost(string root, FenlariaEnvironmentSettings settings, Action<Uri> openBrowser,
+    /// <summary>
+    /// <paramref name="openBrowser"/> opens the sign-in pages and <paramref name="rsiProfile"/>,
+    /// the RSI profile settings page where the player puts an identity code.
+    /// </summary>
+    internal FenlariaAccountBridgeHost(string root, FenlariaEnvironmentSettings settings, Action<Uri> openBrowser, Uri rsiProfile,
         HttpMessageHandler? handler = null)
     {
         Settings = settings;
+        _openBrowser = openBrowser;
+        _rsiProfile = rsiProfile;
         _client = new(settings, new WindowsTokenVault(Path.Combine(root, settings.TokenVaultFileName)), openBrowser, handler);
         // The device identifier belongs to this process only: another run is another device.
         _device = new(settings.RelayOrigin, Guid.NewGuid().ToString("N"));
@@ -81,12 +89,13 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
     internal static readonly IReadOnlySet<string> EnabledRequests = new HashSet<string>(StringComparer.Ordinal)
     {
         "account.getCurrent", "account.login", "account.cancelLogin", "account.logout",
+        GameIdentityBridge.RequestCode, GameIdentityBridge.Verify, GameIdentityBridge.OpenProfile, "gameIdentity.getPolicy",
     };
 
     /// <summary>
     /// The capabilities of those areas, in the order the start advertises them.
     /// </summary>
-    internal static readonly string[] Capabilities = [SessionCapability];
+    internal static readonly string[] Capabilities = [SessionCapability, GameIdentityBridge.Capability];
 
     // ---- current ----
 
@@ -233,7 +242,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
             generation = _generations.Next(_generation);
             Interlocked.Exchange(ref _generation, generation);
         }
-        _device.Start("account", () => CurrentSession?.AccessToken ?? "", () => OnReplaced(account));
+        _device.Start("account", () => _client.Current?.Session.AccessToken ?? "", () => OnReplaced(account));
         AccountChanged?.Invoke(generation);
     }
 

@@ -174,6 +174,31 @@ internal sealed class OAuthPkceClient : IDisposable
     }
 
     /// <summary>
+    /// Reads the signed-in account again with its current credential, for example after its game
+    /// identity changed, and keeps it as the current account.
+    /// </summary>
+    internal async Task<FenlariaSignedInAccount> ReloadAsync(FenlariaOAuthSession session, CancellationToken token)
+    {
+        var ((data, tokens), _) = await SendResourceRequestAsync(session, async (active, ct) =>
+        {
+            Credential current;
+            lock (_gate) current = _current is { } value && value.Account.Session.CredentialVersion == active.CredentialVersion
+                ? value : throw new FenlariaApiAuthenticationException("The credential was replaced.");
+            var read = await SendAsync(active, HttpMethod.Get, AccountRoute, null, ct).ConfigureAwait(false);
+            return (read, current);
+        }, token, null).ConfigureAwait(false);
+        var account = ReadAccount(data, new(tokens.Account.Session.AccessToken, tokens.RefreshToken, tokens.Account.Session.ExpiresAt),
+            tokens.Account.Session.CredentialVersion);
+        lock (_gate)
+        {
+            if (_current?.Account.Session.CredentialVersion != account.Session.CredentialVersion)
+                throw new FenlariaApiAuthenticationException("The credential was replaced.");
+            _current = _current with { Account = account };
+        }
+        return account;
+    }
+
+    /// <summary>
     /// Runs one resource request with the session's bearer; an expired bearer is refreshed first
     /// and a refused one refreshed once and the request repeated. Returns the value and the
     /// session in force after the call.

@@ -46,7 +46,7 @@ internal sealed class HostComposition : IAsyncDisposable
         var openUrl = settings.OpenUrl ?? ExternalBrowser.Opener(settings.BrowserCommand);
         var account = composition.Own(AccountBridgeRuntime.CreateRoot(root,
             new FirstUseOwners(application, overlay, notifications, reminder),
-            () => new FenlariaAccountBridgeHost(root, environment, openUrl)));
+            () => new FenlariaAccountBridgeHost(root, environment, openUrl, settings.RsiProfileUrl)));
         native = composition.Own(new NativeAccountRuntimeBinding(account));
         var mode = account.FirstUseMode!;
         composition.Generation = Generation;

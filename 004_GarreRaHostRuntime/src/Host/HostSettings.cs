@@ -2,9 +2,10 @@ namespace GarreRa.HostRuntime.Host;
 
 /// <summary>
 /// What the start reads from <c>GARRERA_</c> environment variables: the data root, the game web
-/// API base, the relay origin, the bridge pipe name and the program that opens web pages
-/// (GARRERA_BROWSER; the system's default when unset). A caller that embeds the host may instead
-/// give <see cref="OpenUrl"/>, which then opens every page.
+/// API base, the relay origin, the bridge pipe name, the program that opens web pages
+/// (GARRERA_BROWSER; the system's default when unset) and the RSI profile settings page that the
+/// game identity check sends the player to (GARRERA_RSI_PROFILE_URL). A caller that embeds the host
+/// may instead give <see cref="OpenUrl"/>, which then opens every page.
 /// </summary>
 public sealed record HostSettings(string DataRoot, Uri ApiBase, Uri RelayOrigin, string PipeName)
 {
@@ -12,6 +13,7 @@ public sealed record HostSettings(string DataRoot, Uri ApiBase, Uri RelayOrigin,
 
     public string? BrowserCommand { get; init; }
     public Action<Uri>? OpenUrl { get; init; }
+    public Uri RsiProfileUrl { get; init; } = new(Account.RsiAvatarImage.ProfileSettingsUrl);
 
     public static HostSettings FromEnvironment() => new(
         Read("GARRERA_DATA_ROOT") ?? HostDataRoot.DefaultRoot,
@@ -20,6 +22,7 @@ public sealed record HostSettings(string DataRoot, Uri ApiBase, Uri RelayOrigin,
         Read("GARRERA_PIPE_NAME") ?? DefaultPipeName)
     {
         BrowserCommand = Read("GARRERA_BROWSER"),
+        RsiProfileUrl = new Uri(Read("GARRERA_RSI_PROFILE_URL") ?? Account.RsiAvatarImage.ProfileSettingsUrl),
     };
 
     private static string? Read(string name) =>
