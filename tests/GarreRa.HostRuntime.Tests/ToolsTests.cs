@@ -192,7 +192,7 @@ public sealed class ToolsTests : IDisposable
         // The hangar opened 20 minutes ago, so it is open for 45 more minutes.
         var opened = DateTimeOffset.UtcNow.AddMinutes(-20);
         using var server = new ConfigServer(() => Config(opened));
-        await using var host = await HostConnection.StartAsync(apiBase: server.Base);
+        await using var host = await HostConnection.StartAsync(configure: settings => settings with { ApiBase = server.Base });
         var reminders = new { enabled = true, onOpen = true, beforeOpen = true, beforeOpenMinutes = 10, beforeChange = true,
             beforeChangeMinutes = 5, onClose = true, leaveWarning = false, autoDuringGame = false };
 
@@ -225,7 +225,7 @@ public sealed class ToolsTests : IDisposable
     public async Task AStaleScheduleIsKeptButNothingIsWatchedOnIt()
     {
         using var server = new ConfigServer(() => Config(DateTimeOffset.UtcNow.AddMinutes(-20), stale: true));
-        await using var host = await HostConnection.StartAsync(apiBase: server.Base);
+        await using var host = await HostConnection.StartAsync(configure: settings => settings with { ApiBase = server.Base });
 
         var read = await host.RequestAsync("execHangar.refresh");
         var started = await host.RequestAsync("execHangar.continuous", new { schemaVersion = 1, expectedRevision = 0 });

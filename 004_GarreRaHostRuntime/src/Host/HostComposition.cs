@@ -1,4 +1,7 @@
 using System.Globalization;
+using GarreRa.HostRuntime.Account;
+using GarreRa.HostRuntime.Auth;
+using GarreRa.HostRuntime.Browser;
 using GarreRa.HostRuntime.Notifications;
 using GarreRa.HostRuntime.Onboarding;
 using GarreRa.HostRuntime.Overlay;
@@ -39,8 +42,13 @@ internal sealed class HostComposition : IAsyncDisposable
         var overlay = composition.Own(new OverlayBridgeDispatcher(root, Generation));
         var reminder = composition.Own(new ContinuousPlayReminderRuntime(root, Generation, Presence.SharedGameProcesses.Startup));
         composition.Own(new ContinuousPlayReminderDriver(reminder));
+        // The account host signs in to the platform at the settings' API base and claims the relay
+        // session at its origin; sign-in pages open in the browser the settings name.
+        var environment = FenlariaEnvironmentSettings.For(settings.ApiBase, settings.RelayOrigin);
+        var openUrl = settings.OpenUrl ?? ExternalBrowser.Opener(settings.BrowserCommand);
         var account = composition.Own(AccountBridgeRuntime.CreateRoot(root,
-            new FirstUseOwners(application, overlay, notifications, reminder)));
+            new FirstUseOwners(application, overlay, notifications, reminder),
+            () => new FenlariaAccountBridgeHost(root, environment, openUrl, settings.RsiProfileUrl)));
         native = composition.Own(new NativeAccountRuntimeBinding(account));
         var mode = account.FirstUseMode!;
         composition.Generation = Generation;
@@ -101,8 +109,9 @@ internal sealed class HostComposition : IAsyncDisposable
         // game log while listening to it was not stopped.
         var journal = composition.Own(new LocalGameEventJournal(new GarreRa.Core.Parsing.GameLogEventParser()));
         composition.Own(new LocalGameEventFeed(journal, Presence.SharedGameProcesses.Session, () => SelectedGameLog(root, listening: true)));
-        // The account itself: without an account host it answers only whether anyone is signed in.
-        composition.Route(native, static name => name == "account.getCurrent");
+        // The account itself: the requests of the account areas that work.
+        composition.Route(native, static name => FenlariaAccountBridgeHost.EnabledRequests.Contains(name),
+            FenlariaAccountBridgeHost.Capabilities);
         return composition;
     }
 
