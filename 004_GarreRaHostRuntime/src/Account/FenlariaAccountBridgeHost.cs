@@ -144,7 +144,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
             switch (outcome)
             {
                 case FenlariaSessionRestoreOutcome.Restored:
-                    SignIn(account!);
+                    await SignInAsync(account!).ConfigureAwait(false);
                     return;
                 case FenlariaSessionRestoreOutcome.CredentialTemporarilyUnavailable:
                     throw new FenlariaRefreshTemporarilyUnavailableException("The stored session could not be restored yet.");
@@ -186,7 +186,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         {
             lock (_gate) if (ReferenceEquals(_login, login)) _login = null;
         }
-        SignIn(account);
+        await SignInAsync(account).ConfigureAwait(false);
         lock (_gate) return ProjectLocked();
     }
 
@@ -228,7 +228,13 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         }
     }
 
-    private void SignIn(FenlariaSignedInAccount account)
+    /// <summary>
+    /// Adopts <paramref name="account"/> as the signed-in account and claims the relay session for
+    /// it before the sign-in is reported, so this device owns the session from then on. A relay
+    /// that cannot be reached does not keep the account from signing in; the session monitor
+    /// claims it later.
+    /// </summary>
+    private async Task SignInAsync(FenlariaSignedInAccount account)
     {
         var session = account.Session;
         var context = new BridgeAccountContext(Settings.Environment, session.AuthorityId, session.Subject);
@@ -243,6 +249,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
             Interlocked.Exchange(ref _generation, generation);
         }
         _device.Start("account", () => _client.Current?.Session.AccessToken ?? "", () => OnReplaced(account));
+        await _device.CheckAsync().ConfigureAwait(false);
         AccountChanged?.Invoke(generation);
     }
 
