@@ -193,9 +193,16 @@ public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDi
     /// <summary>
     /// A restored signed-in account from an earlier run; without an account host there is none.
     /// </summary>
-    internal bool HasColdFirstUseAccount => false;
-    internal FirstUseFenlariaIdentityFacts? CurrentColdFirstUseFacts() => null;
-    internal bool IsRestoredColdFirstUseSession(FirstUseFenlariaIdentityFacts? facts) => false;
+    internal bool HasColdFirstUseAccount => CurrentColdFirstUseFacts() is not null;
+    internal FirstUseFenlariaIdentityFacts? CurrentColdFirstUseFacts() => _host?.RestoredFacts();
+
+    /// <summary>
+    /// True while <paramref name="facts"/> are those of the restored session that is still signed in
+    /// at the same generation with the same credential.
+    /// </summary>
+    internal bool IsRestoredColdFirstUseSession(FirstUseFenlariaIdentityFacts? facts) =>
+        facts is not null && CurrentColdFirstUseFacts() is { } current && current.Context == facts.Context
+        && current.Generation == facts.Generation && current.Session.CredentialVersion == facts.Session.CredentialVersion;
 
     /// <summary>
     /// From now on account requests are refused; local mode is being entered.
@@ -213,23 +220,33 @@ public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDi
     /// <summary>
     /// Stops the account of <paramref name="generation"/> so local mode can start. With no signed-in
     /// session there is no credential to clear, no publication and no session loop: stopping only
-    /// drains requests, which are already blocked.
+    /// drains requests, which are already blocked. A signed-in session releases its relay session
+    /// and retires its credential; the checkpoint records that retirement before the stop counts.
     /// </summary>
-    internal Task<LocalAccountStopObservation> StopAccountForLocalModeAsync(long generation, CancellationToken token,
+    internal async Task<LocalAccountStopObservation> StopAccountForLocalModeAsync(long generation, CancellationToken token,
         Action<LocalAccountStopObservation, FenlariaCredentialRetirementStamp, Func<bool>> checkpoint)
     {
         token.ThrowIfCancellationRequested();
+        var changed = new LocalAccountStopObservation("contextChanged", generation, false, false, false, false);
+        var stopped = new LocalAccountStopObservation("sessionStopped", generation, true, true, true, true);
+        lock (_gate)
+            if (_disposed || generation != Generation || !_accountBlocked) return changed;
+        if (_host?.CurrentSession is not null)
+        {
+            if (await _host.StopForLocalModeAsync(generation).ConfigureAwait(false) is not { } stamp) return changed;
+            checkpoint(stopped, stamp, () => { lock (_gate) return !_disposed && generation == Generation && _accountBlocked; });
+        }
         lock (_gate)
         {
-            if (_disposed || generation != Generation || !_accountBlocked)
-                return Task.FromResult(new LocalAccountStopObservation("contextChanged", generation, false, false, false, false));
+            if (_disposed || generation != Generation || !_accountBlocked) return changed;
             _accountStopped = true;
             _stoppedGeneration = generation;
         }
-        return Task.FromResult(new LocalAccountStopObservation("sessionStopped", generation, true, true, true, true));
+        return stopped;
     }
 
-    internal FenlariaCredentialRetirementStamp? ReadRetainedCredentialVersion(BridgeAccountContext context, long generation) => null;
+    internal FenlariaCredentialRetirementStamp? ReadRetainedCredentialVersion(BridgeAccountContext context, long generation) =>
+        _host?.RetiredCredential(context, generation);
 
     // ---- the offline account (a signed-in account kept for offline use) ----
 

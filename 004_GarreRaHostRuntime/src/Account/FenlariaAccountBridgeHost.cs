@@ -19,6 +19,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
     private readonly object _gate = new();
     private readonly AccountGenerationSequence _generations = new();
     private readonly OAuthPkceClient _client;
+    private readonly WindowsTokenVault _vault;
     private readonly Action<Uri> _openBrowser;
     private readonly Uri _rsiProfile;
     private readonly RelayDeviceSession _device;
@@ -27,6 +28,8 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
     private FenlariaSignedInAccount? _account;
     private BridgeAccountContext? _context;
     private bool _restoreSettled;
+    private bool _restored;
+    private FenlariaCredentialRetirementStamp? _retired;
     private CancellationTokenSource? _login;
     private bool _disposed;
 
@@ -40,7 +43,8 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         Settings = settings;
         _openBrowser = openBrowser;
         _rsiProfile = rsiProfile;
-        _client = new(settings, new WindowsTokenVault(Path.Combine(root, settings.TokenVaultFileName)), openBrowser, handler);
+        _vault = new WindowsTokenVault(Path.Combine(root, settings.TokenVaultFileName));
+        _client = new(settings, _vault, openBrowser, handler);
         // The device identifier belongs to this process only: another run is another device.
         _device = new(settings.RelayOrigin, Guid.NewGuid().ToString("N"));
         _generation = 1;
@@ -144,7 +148,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
             switch (outcome)
             {
                 case FenlariaSessionRestoreOutcome.Restored:
-                    await SignInAsync(account!).ConfigureAwait(false);
+                    await SignInAsync(account!, restored: true).ConfigureAwait(false);
                     return;
                 case FenlariaSessionRestoreOutcome.CredentialTemporarilyUnavailable:
                     throw new FenlariaRefreshTemporarilyUnavailableException("The stored session could not be restored yet.");
@@ -186,7 +190,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         {
             lock (_gate) if (ReferenceEquals(_login, login)) _login = null;
         }
-        await SignInAsync(account).ConfigureAwait(false);
+        await SignInAsync(account, restored: false).ConfigureAwait(false);
         lock (_gate) return ProjectLocked();
     }
 
@@ -234,7 +238,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
     /// that cannot be reached does not keep the account from signing in; the session monitor
     /// claims it later.
     /// </summary>
-    private async Task SignInAsync(FenlariaSignedInAccount account)
+    private async Task SignInAsync(FenlariaSignedInAccount account, bool restored)
     {
         var session = account.Session;
         var context = new BridgeAccountContext(Settings.Environment, session.AuthorityId, session.Subject);
@@ -245,6 +249,8 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
             _account = account;
             _context = context;
             _restoreSettled = true;
+            _restored = restored;
+            _retired = null;
             generation = _generations.Next(_generation);
             Interlocked.Exchange(ref _generation, generation);
         }
@@ -261,6 +267,8 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
             if (!ReferenceEquals(_account, account)) return;
             _account = null;
             _context = null;
+            _restored = false;
+            _retired = null;
             generation = _generations.Next(_generation);
             Interlocked.Exchange(ref _generation, generation);
         }
@@ -281,6 +289,49 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         _client.Forget(account.Session);
         SignOut(account);
     });
+
+    /// <summary>
+    /// The identity facts of a session restored from an earlier run, at the current generation;
+    /// null when no account is signed in or it was signed in during this run.
+    /// </summary>
+    internal FirstUseFenlariaIdentityFacts? RestoredFacts()
+    {
+        lock (_gate) return _restored && _account is { } account && _context is { } context
+            ? new(context, Generation, account.Session) : null;
+    }
+
+    /// <summary>
+    /// Stops the signed-in session of <paramref name="generation"/> for local mode: the relay session
+    /// is released and the credential is retired in the vault, where it stays for the offline
+    /// account; the session is not revoked. Returns the retirement stamp, or null when that session
+    /// is no longer current.
+    /// </summary>
+    internal async Task<FenlariaCredentialRetirementStamp?> StopForLocalModeAsync(long generation)
+    {
+        FenlariaSignedInAccount account;
+        lock (_gate)
+        {
+            if (_account is null || generation != Generation) return null;
+            account = _account;
+        }
+        await _device.ReleaseAsync().ConfigureAwait(false);
+        var stamp = _vault.Retire(OAuthPkceClient.AccountKey(account.Session.AuthorityId, account.Session.Subject),
+            () => IsCurrent(account) && generation == Generation);
+        lock (_gate)
+        {
+            if (!ReferenceEquals(_account, account) || generation != Generation) return null;
+            return _retired = stamp;
+        }
+    }
+
+    /// <summary>
+    /// The retirement stamp of the credential that local mode retired for <paramref name="context"/>
+    /// at <paramref name="generation"/>.
+    /// </summary>
+    internal FenlariaCredentialRetirementStamp? RetiredCredential(BridgeAccountContext context, long generation)
+    {
+        lock (_gate) return _context == context && generation == Generation ? _retired : null;
+    }
 
     private bool IsCurrent(FenlariaSignedInAccount account)
     {
