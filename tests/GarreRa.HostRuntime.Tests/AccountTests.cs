@@ -103,6 +103,44 @@ public sealed class AccountTests
     }
 
     [Fact]
+    public async Task TheOlderAccountSignsInAfterAResetAndLinksToTheSignedInAccount()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        using var browser = stub.Browser();
+        await stub.PostAsync(browser, "legacy/register", new { accountName = "old-pilot", password = "first-secret" });
+        await using var host = await HostConnection.StartAsync(null, stub.Settings(browser));
+
+        var refused = await host.RequestAsync("account.loginLegacy", new { schemaVersion = 1, accountName = "old-pilot", password = "forgotten" });
+        await host.RequestAsync("account.sendPasswordResetCode", new { schemaVersion = 1, accountName = "old-pilot" });
+        var mailed = Text(JsonNode.Parse(await browser.GetStringAsync(new Uri(stub.Address, "mail/old-pilot")))!["code"])!;
+        var wrongCode = await host.RequestAsync("account.confirmPasswordReset",
+            new { schemaVersion = 1, accountName = "old-pilot", code = "not-" + mailed, newPassword = "second-secret" });
+        var reset = await host.RequestAsync("account.confirmPasswordReset",
+            new { schemaVersion = 1, accountName = "old-pilot", code = mailed, newPassword = "second-secret" });
+        var legacy = await host.RequestAsync("account.loginLegacy", new { schemaVersion = 1, accountName = "old-pilot", password = "second-secret" });
+
+        Assert.Equal("invalidCredentials", Text(refused["payload"]!["outcome"]));
+        Assert.Equal("account.password_reset_code_invalid", Code(wrongCode));
+        Assert.Equal("passwordChanged", Text(reset["payload"]!["state"]));
+        Assert.Equal("signedIn", Text(legacy["payload"]!["outcome"]));
+
+        var login = await host.RequestAsync("account.login");
+        var context = login["accountContext"]!;
+        var generation = await EventAsync(host, "account.changed");
+        var before = await host.RequestAsync("account.getCompatibilityState", generation: generation, accountContext: context);
+        Assert.Equal("unlinked", Text(before["payload"]!["identityState"]));
+        Assert.True(before["payload"]!["storedLegacyCredentialAvailable"]!.GetValue<bool>());
+
+        var linked = await host.RequestAsync("account.linkLegacyAccount", new { schemaVersion = 1, credential = (object?)null }, generation, context);
+        Assert.Equal("linked", Text(linked["payload"]!["identityState"]));
+        Assert.True(linked["payload"]!["legacyFeaturesAvailable"]!.GetValue<bool>());
+        // Nothing grants the older account an entitlement, so none is redeemed.
+        var redeemed = await host.RequestAsync("account.redeemLegacyEntitlements", generation: generation, accountContext: context);
+        Assert.Equal("none", Text(redeemed["payload"]!["outcome"]));
+        Assert.Empty(redeemed["payload"]!["entitlements"]!.AsArray());
+    }
+
+    [Fact]
     public async Task ACancelledSignInEndsAsCancelled()
     {
         await using var stub = await WebApiStub.StartAsync();
@@ -202,6 +240,9 @@ internal sealed class WebApiStub : IAsyncDisposable
         RelayOrigin = Address,
         RsiProfileUrl = new Uri(Address, "rsi/account/settings/profile"),
     };
+
+    internal async Task PostAsync(HttpClient browser, string path, object body) =>
+        (await browser.PostAsync(new Uri(Address, path), System.Net.Http.Json.JsonContent.Create(body))).EnsureSuccessStatusCode();
 
     /// <summary>
     /// Saves <paramref name="bio"/> as the RSI profile text of <paramref name="handle"/>, as the

@@ -13,12 +13,6 @@ internal sealed partial class FenlariaAccountBridgeHost
 {
     // ---- the older account kind ----
 
-    public Task<object> LoginLegacyAsync(JsonElement payload, long generation, CancellationToken token) => Unavailable<object>();
-    public Task<object> RecoverPasswordAsync(string name, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> RedeemLegacyEntitlementsAsync(BridgeAccountContext? context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<AccountBridgeCompatibilityProjection> GetCompatibilityStateAsync(BridgeAccountContext context, CancellationToken token) => Unavailable<AccountBridgeCompatibilityProjection>();
-    public Task<AccountBridgeCompatibilityProjection> LinkLegacyAccountAsync(BridgeAccountContext context, AccountBridgeLegacyCredential? credential, CancellationToken token) => Unavailable<AccountBridgeCompatibilityProjection>();
-    public Task<AccountBridgeCompatibilityProjection> CreateCompatibilityIdentityAsync(BridgeAccountContext context, CancellationToken token) => Unavailable<AccountBridgeCompatibilityProjection>();
     public Task<object> ReadLegacyMigrationAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
     public Task<object> RetryLegacyMigrationAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
     public Task<object> AcknowledgeLegacyMigrationAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();

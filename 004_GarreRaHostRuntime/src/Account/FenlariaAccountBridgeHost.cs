@@ -20,6 +20,9 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
     private readonly AccountGenerationSequence _generations = new();
     private readonly OAuthPkceClient _client;
     private readonly WindowsTokenVault _vault;
+    private readonly LegacyRelay.LegacyRelayClient _legacy;
+    private readonly LegacyPasswordRecoveryClient _recovery;
+    private readonly LegacyMigrationCredentialStore _legacyCredentials;
     private readonly Action<Uri> _openBrowser;
     private readonly Uri _rsiProfile;
     private readonly RelayDeviceSession _device;
@@ -47,6 +50,9 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         _client = new(settings, _vault, openBrowser, handler);
         // The device identifier belongs to this process only: another run is another device.
         _device = new(settings.RelayOrigin, Guid.NewGuid().ToString("N"));
+        _legacy = new(settings.RelayOrigin, _device.CreateHandler());
+        _recovery = new(_legacy.Http);
+        _legacyCredentials = new(root);
         _generation = 1;
         _generations.Observe(_generation);
     }
@@ -94,12 +100,16 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
     {
         "account.getCurrent", "account.login", "account.cancelLogin", "account.logout",
         GameIdentityBridge.RequestCode, GameIdentityBridge.Verify, GameIdentityBridge.OpenProfile, "gameIdentity.getPolicy",
+        "account.loginLegacy", "account.sendPasswordResetCode", "account.confirmPasswordReset", "account.getCompatibilityState",
+        "account.linkLegacyAccount", "account.createCompatibilityIdentity", "account.redeemLegacyEntitlements",
     };
 
     /// <summary>
     /// The capabilities of those areas, in the order the start advertises them.
     /// </summary>
-    internal static readonly string[] Capabilities = [SessionCapability, GameIdentityBridge.Capability];
+    internal const string LegacyCapability = "account.legacy.v1";
+
+    internal static readonly string[] Capabilities = [SessionCapability, GameIdentityBridge.Capability, LegacyCapability];
 
     // ---- current ----
 
@@ -361,6 +371,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
             _disposed = true;
             _login?.Cancel();
         }
+        _legacy.Dispose();
         _device.Dispose();
         _client.Dispose();
     }
