@@ -85,6 +85,8 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
 
     /// <summary>
     /// Raised when a read that asked to see the restore waits for a stored session to be restored.
+    /// The account this device last showed is not part of it: the offline account store that keeps
+    /// it is not in the build yet.
     /// </summary>
     internal event Action<long, object>? RestoreDisplay;
 
@@ -104,11 +106,11 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         "account.linkLegacyAccount", "account.createCompatibilityIdentity", "account.redeemLegacyEntitlements",
     };
 
+    internal const string LegacyCapability = "account.legacy.v1";
+
     /// <summary>
     /// The capabilities of those areas, in the order the start advertises them.
     /// </summary>
-    internal const string LegacyCapability = "account.legacy.v1";
-
     internal static readonly string[] Capabilities = [SessionCapability, GameIdentityBridge.Capability, LegacyCapability];
 
     // ---- current ----
@@ -152,7 +154,8 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         try
         {
             lock (_gate) if (_restoreSettled || _disposed) return;
-            RestoreDisplay?.Invoke(Generation, new { schemaVersion = 1, state = "restoring", environment = Settings.Environment });
+            if (_vault.LoadActiveAccountKey() is not null)
+                RestoreDisplay?.Invoke(Generation, new { schemaVersion = 1, state = "restoring", environment = Settings.Environment });
             var (outcome, account) = await _client.RestoreAsync(token).ConfigureAwait(false);
             FenlariaAuthDiagnostics.Write("oauth", "restore", outcome.ToString(), "environment=" + Settings.Environment);
             switch (outcome)
