@@ -19,6 +19,10 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
     private readonly object _gate = new();
     private readonly AccountGenerationSequence _generations = new();
     private readonly OAuthPkceClient _client;
+    private readonly WindowsTokenVault _vault;
+    private readonly LegacyRelay.LegacyRelayClient _legacy;
+    private readonly LegacyPasswordRecoveryClient _recovery;
+    private readonly LegacyMigrationCredentialStore _legacyCredentials;
     private readonly Action<Uri> _openBrowser;
     private readonly Uri _rsiProfile;
     private readonly RelayDeviceSession _device;
@@ -27,6 +31,8 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
     private FenlariaSignedInAccount? _account;
     private BridgeAccountContext? _context;
     private bool _restoreSettled;
+    private bool _restored;
+    private FenlariaCredentialRetirementStamp? _retired;
     private CancellationTokenSource? _login;
     private bool _disposed;
 
@@ -40,9 +46,13 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         Settings = settings;
         _openBrowser = openBrowser;
         _rsiProfile = rsiProfile;
-        _client = new(settings, new WindowsTokenVault(Path.Combine(root, settings.TokenVaultFileName)), openBrowser, handler);
+        _vault = new WindowsTokenVault(Path.Combine(root, settings.TokenVaultFileName));
+        _client = new(settings, _vault, openBrowser, handler);
         // The device identifier belongs to this process only: another run is another device.
         _device = new(settings.RelayOrigin, Guid.NewGuid().ToString("N"));
+        _legacy = new(settings.RelayOrigin, _device.CreateHandler());
+        _recovery = new(_legacy.Http);
+        _legacyCredentials = new(root);
         _generation = 1;
         _generations.Observe(_generation);
     }
@@ -75,6 +85,8 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
 
     /// <summary>
     /// Raised when a read that asked to see the restore waits for a stored session to be restored.
+    /// The account this device last showed is not part of it: the offline account store that keeps
+    /// it is not in the build yet.
     /// </summary>
     internal event Action<long, object>? RestoreDisplay;
 
@@ -90,12 +102,16 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
     {
         "account.getCurrent", "account.login", "account.cancelLogin", "account.logout",
         GameIdentityBridge.RequestCode, GameIdentityBridge.Verify, GameIdentityBridge.OpenProfile, "gameIdentity.getPolicy",
+        "account.loginLegacy", "account.sendPasswordResetCode", "account.confirmPasswordReset", "account.getCompatibilityState",
+        "account.linkLegacyAccount", "account.createCompatibilityIdentity", "account.redeemLegacyEntitlements",
     };
+
+    internal const string LegacyCapability = "account.legacy.v1";
 
     /// <summary>
     /// The capabilities of those areas, in the order the start advertises them.
     /// </summary>
-    internal static readonly string[] Capabilities = [SessionCapability, GameIdentityBridge.Capability];
+    internal static readonly string[] Capabilities = [SessionCapability, GameIdentityBridge.Capability, LegacyCapability];
 
     // ---- current ----
 
@@ -138,13 +154,14 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         try
         {
             lock (_gate) if (_restoreSettled || _disposed) return;
-            RestoreDisplay?.Invoke(Generation, new { schemaVersion = 1, state = "restoring", environment = Settings.Environment });
+            if (_vault.LoadActiveAccountKey() is not null)
+                RestoreDisplay?.Invoke(Generation, new { schemaVersion = 1, state = "restoring", environment = Settings.Environment });
             var (outcome, account) = await _client.RestoreAsync(token).ConfigureAwait(false);
             FenlariaAuthDiagnostics.Write("oauth", "restore", outcome.ToString(), "environment=" + Settings.Environment);
             switch (outcome)
             {
                 case FenlariaSessionRestoreOutcome.Restored:
-                    SignIn(account!);
+                    await SignInAsync(account!, restored: true).ConfigureAwait(false);
                     return;
                 case FenlariaSessionRestoreOutcome.CredentialTemporarilyUnavailable:
                     throw new FenlariaRefreshTemporarilyUnavailableException("The stored session could not be restored yet.");
@@ -186,7 +203,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         {
             lock (_gate) if (ReferenceEquals(_login, login)) _login = null;
         }
-        SignIn(account);
+        await SignInAsync(account, restored: false).ConfigureAwait(false);
         lock (_gate) return ProjectLocked();
     }
 
@@ -228,7 +245,13 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         }
     }
 
-    private void SignIn(FenlariaSignedInAccount account)
+    /// <summary>
+    /// Adopts <paramref name="account"/> as the signed-in account and claims the relay session for
+    /// it before the sign-in is reported, so this device owns the session from then on. A relay
+    /// that cannot be reached does not keep the account from signing in; the session monitor
+    /// claims it later.
+    /// </summary>
+    private async Task SignInAsync(FenlariaSignedInAccount account, bool restored)
     {
         var session = account.Session;
         var context = new BridgeAccountContext(Settings.Environment, session.AuthorityId, session.Subject);
@@ -239,10 +262,13 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
             _account = account;
             _context = context;
             _restoreSettled = true;
+            _restored = restored;
+            _retired = null;
             generation = _generations.Next(_generation);
             Interlocked.Exchange(ref _generation, generation);
         }
         _device.Start("account", () => _client.Current?.Session.AccessToken ?? "", () => OnReplaced(account));
+        await _device.CheckAsync().ConfigureAwait(false);
         AccountChanged?.Invoke(generation);
     }
 
@@ -254,6 +280,8 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
             if (!ReferenceEquals(_account, account)) return;
             _account = null;
             _context = null;
+            _restored = false;
+            _retired = null;
             generation = _generations.Next(_generation);
             Interlocked.Exchange(ref _generation, generation);
         }
@@ -274,6 +302,49 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         _client.Forget(account.Session);
         SignOut(account);
     });
+
+    /// <summary>
+    /// The identity facts of a session restored from an earlier run, at the current generation;
+    /// null when no account is signed in or it was signed in during this run.
+    /// </summary>
+    internal FirstUseFenlariaIdentityFacts? RestoredFacts()
+    {
+        lock (_gate) return _restored && _account is { } account && _context is { } context
+            ? new(context, Generation, account.Session) : null;
+    }
+
+    /// <summary>
+    /// Stops the signed-in session of <paramref name="generation"/> for local mode: the relay session
+    /// is released and the credential is retired in the vault, where it stays for the offline
+    /// account; the session is not revoked. Returns the retirement stamp, or null when that session
+    /// is no longer current.
+    /// </summary>
+    internal async Task<FenlariaCredentialRetirementStamp?> StopForLocalModeAsync(long generation)
+    {
+        FenlariaSignedInAccount account;
+        lock (_gate)
+        {
+            if (_account is null || generation != Generation) return null;
+            account = _account;
+        }
+        await _device.ReleaseAsync().ConfigureAwait(false);
+        var stamp = _vault.Retire(OAuthPkceClient.AccountKey(account.Session.AuthorityId, account.Session.Subject),
+            () => IsCurrent(account) && generation == Generation);
+        lock (_gate)
+        {
+            if (!ReferenceEquals(_account, account) || generation != Generation) return null;
+            return _retired = stamp;
+        }
+    }
+
+    /// <summary>
+    /// The retirement stamp of the credential that local mode retired for <paramref name="context"/>
+    /// at <paramref name="generation"/>.
+    /// </summary>
+    internal FenlariaCredentialRetirementStamp? RetiredCredential(BridgeAccountContext context, long generation)
+    {
+        lock (_gate) return _context == context && generation == Generation ? _retired : null;
+    }
 
     private bool IsCurrent(FenlariaSignedInAccount account)
     {
@@ -303,6 +374,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
             _disposed = true;
             _login?.Cancel();
         }
+        _legacy.Dispose();
         _device.Dispose();
         _client.Dispose();
     }
