@@ -109,6 +109,10 @@ internal sealed class HostComposition : IAsyncDisposable
         // game log while listening to it was not stopped.
         var journal = composition.Own(new LocalGameEventJournal(new GarreRa.Core.Parsing.GameLogEventParser()));
         composition.Own(new LocalGameEventFeed(journal, Presence.SharedGameProcesses.Session, () => SelectedGameLog(root, listening: true)));
+        // The online review of first use: the online candidate's sign-in, identity review and game
+        // identity steps, v1 and v2.
+        composition.Route(new FirstUseOnlineReviewBridgeDispatcher(mode, Generation), FirstUseOnlineReviewBridgeDispatcher.Handles,
+            [.. FirstUseOnlineReviewBridgeDispatcher.AdvertisedCapabilities]);
         // The account itself: the requests of the account areas that work.
         composition.Route(native, static name => FenlariaAccountBridgeHost.EnabledRequests.Contains(name),
             FenlariaAccountBridgeHost.Capabilities);

@@ -918,7 +918,7 @@ internal sealed partial class FirstUseModeRuntime
 				|| !candidate.IsFirstUseOnlineCandidateFor(OnlineIntent(pending)))
 				throw new LocalFirstUseException("firstUse.context_changed");
 			var envelope = BridgeEnvelope.Request("account.login", Guid.NewGuid().ToString("N"),
-				candidate.Generation, new { version = 1 });
+				candidate.Generation, new { schemaVersion = 1 });
 			var batch = await candidate.DispatchAsync(envelope, token).ConfigureAwait(false);
 			// Success also requires that nothing changed while the dispatch was awaited.
 			return batch.Response.Status == "ok" && batch.Response.Error is null
