@@ -526,6 +526,8 @@ public sealed class FirstUseBridgeDispatcher : IBridgeRequestDispatcher, IDispos
         var startup = _startup.Read();
         var completion = await _completion.ReadAsync(token).ConfigureAwait(false);
         var mode = _mode.Current;
+        // The control generation, which follows an installed online owner once there is one.
+        var generation = _mode.ControlGeneration;
         FirstUseCompletion? completed = _completed.Read();
         // If the completion runtime reports setup completed but no completion record exists, the
         // record is rebuilt here. The rebuilt record uses the selected source and its confirmed
@@ -608,14 +610,14 @@ public sealed class FirstUseBridgeDispatcher : IBridgeRequestDispatcher, IDispos
             ["localIdentityConfirmed"] = local.Sources.Any(s => s.SourceKey == local.SelectedSourceKey &&
                 s.ConfirmedProfileId == local.ActiveProfileId && !s.NeedsFreshGameEvidence &&
                 _evidence.Current is { IdentityConfirmed: true, RequiresFreshEvidence: false }),
-            ["localDaysAvailable"] = _logCandidateGeneration == _root.Generation && _logCandidates is { } found
+            ["localDaysAvailable"] = _logCandidateGeneration == generation && _logCandidates is { } found
                 ? found.Select(c => new { c.Path, c.Version }).ToArray()
                 : Array.Empty<object>(),
             ["logAttentionRequired"] = LocalLogEvidenceOwner.AttentionRequired(local) ||
-                (_logSearchBlocked == _root.Generation && _logCandidates is { Count: 0 }),
+                (_logSearchBlocked == generation && _logCandidates is { Count: 0 }),
             ["readyAccounts"] = completion.State == "ready" ? 1 : 0
         };
-        return new View(saved, local, completion, receipt, _root.Generation, mode);
+        return new View(saved, local, completion, receipt, generation, mode);
     }
 
     private static string StableKey(LocalFirstUseSource source) =>
