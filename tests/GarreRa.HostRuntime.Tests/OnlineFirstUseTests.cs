@@ -93,7 +93,12 @@ public sealed class OnlineFirstUseTests
         var installation = await host.RequestAsync("onboarding.onlineInstallation.read", new { schemaVersion = 1, revision });
         Assert.Equal("idle", Text(installation["payload"]!["phase"]));
 
+        // Cancelling the online setup retires the candidate: its account signs out and leaves no
+        // credential on this device.
+        var vault = new Auth.WindowsTokenVault(Directory.GetFiles(host.DataRoot, "fenlaria-token-vault*.json").Single());
+        Assert.NotNull(vault.LoadActiveAccountKey());
         var cancelled = await ExecuteAsync(host, "cancelLogin", "mode", "online");
+        Assert.Null(vault.LoadActiveAccountKey());
         Assert.Equal("local", Text(cancelled["payload"]![3]!["activeMode"]));
         var after = await host.RequestAsync("onboarding.onlineReview.read");
         Assert.Equal("local", Text(after["payload"]!["state"]));
