@@ -105,6 +105,19 @@ public sealed class OnlineFirstUseTests
     }
 
     [Fact]
+    public async Task TheReviewBeginsNoOnlineSetupWithoutEvidence()
+    {
+        await using var host = await HostConnection.StartAsync();
+        await ExecuteAsync(host, "applyMode", "mode", "local");
+
+        var begin = await host.RequestAsync("onboarding.onlineReview.begin");
+
+        Assert.Equal("firstUse.context_changed", Code(begin));
+        var mode = await host.RequestAsync("onboarding.onlineReview.read");
+        Assert.Equal("local", Text(mode["payload"]!["state"]));
+    }
+
+    [Fact]
     public async Task CancellingTheReviewEndsASignInInProgress()
     {
         await using var stub = await WebApiStub.StartAsync();

@@ -66,10 +66,15 @@ internal sealed partial class FirstUseModeRuntime
 	internal Task<FirstUseModeObservation?> OnlineReadAsync(Func<bool> current, CancellationToken token) =>
 		OnlineStep(current, token, _ => Task.CompletedTask);
 
+	/// <summary>
+	/// Offline resumes its account; any other mode begins online setup, which first use allows only
+	/// with evidence (a completed setup, startup-proven returning data or a local identity).
+	/// </summary>
 	internal Task<FirstUseModeObservation?> OnlineBeginAsync(Func<bool> current, CancellationToken token) =>
 		OnlineStep(current, token, revision =>
 		{
 			if (Current.State == "offline") RequestResume(revision, Guid.NewGuid().ToString("N"));
+			else if (!AllowsOnlineSelection) throw new LocalFirstUseException("firstUse.evidence_required");
 			else RequestOnline(revision, Guid.NewGuid().ToString("N"));
 			return Task.CompletedTask;
 		});
