@@ -2546,9 +2546,8 @@ internal sealed partial class FirstUseModeRuntime
 			if (!HasInstalledOnlineAccount || _accepted != installedMode
 				|| !ReferenceEquals(_onlineCommit, commit) || CaptureLocalIdentity() != local)
 				return new("contextChanged");
-			// read may be null here, and the fallback then dereferences it.
 			if (read is null || read.State != "observed" || read.Facts is null)
-				return new(read.State);
+				return new(read?.State ?? "unavailable");
 			var assessment = Assess(read.Facts, local.Profile.Handle);
 			var candidate = new InstalledReview(Guid.NewGuid().ToString("N"), commit, owner,
 				installedMode, local, read.Facts,
