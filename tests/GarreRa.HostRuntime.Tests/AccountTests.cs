@@ -7,21 +7,21 @@ namespace GarreRa.HostRuntime.Tests;
 
 public sealed class AccountTests
 {
-    private static string Status(JsonNode reply) => reply["status"]!.GetValue<string>();
-    private static string Code(JsonNode reply) => reply["error"]!["code"]!.GetValue<string>();
-    private static string? Text(JsonNode? node) => node?.GetValue<string>();
+    internal static string Status(JsonNode reply) => reply["status"]!.GetValue<string>();
+    internal static string Code(JsonNode reply) => reply["error"]!["code"]!.GetValue<string>();
+    internal static string? Text(JsonNode? node) => node?.GetValue<string>();
 
     /// <summary>
     /// The generation of the last account.changed event seen so far.
     /// </summary>
-    private static long LastChanged(HostConnection host) =>
+    internal static long LastChanged(HostConnection host) =>
         host.Events.Last(e => Text(e["name"]) == "account.changed")["sessionGeneration"]!.GetValue<long>();
 
     /// <summary>
     /// Reads on until the host sends the event <paramref name="name"/> (events follow their
     /// response) and returns its generation.
     /// </summary>
-    private static async Task<long> EventAsync(HostConnection host, string name)
+    internal static async Task<long> EventAsync(HostConnection host, string name)
     {
         while (true)
         {

@@ -20,13 +20,6 @@ internal sealed partial class FenlariaAccountBridgeHost
     public Task<LegacyProfileMigrationView> ConfirmProfileMigrationAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<LegacyProfileMigrationView>();
     public Task<LegacyProfileMigrationView> ReadProfileMigrationAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<LegacyProfileMigrationView>();
 
-    // ---- the in-game identity ----
-
-    public Task<object> PrepareHandleChangeAsync(BridgeAccountContext context, CancellationToken token) => Unavailable<object>();
-    public Task<object> ConfirmHandleChangeAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> CancelHandleChangeAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> RefreshRsiDataAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-
     // ---- own account presentation and profile ----
 
     public Task<object> ReadAvatarAsync(BridgeAccountContext context, CancellationToken token) => Unavailable<object>();

@@ -25,6 +25,7 @@ internal sealed partial class FenlariaAccountBridgeHost
     {
         "gameIdentity.handle_invalid", "gameIdentity.handle_taken", "gameIdentity.no_pending_code",
         "gameIdentity.handle_mismatch", "gameIdentity.code_expired", "gameIdentity.code_not_found",
+        "gameIdentity.not_verified", "gameIdentity.no_pending_change",
     };
 
     /// <summary>
@@ -83,7 +84,7 @@ internal sealed partial class FenlariaAccountBridgeHost
         }
         var handle = payload.GetProperty("handle").GetString()!;
         var data = await IdentityCallAsync(session, name == GameIdentityBridge.RequestCode ? RequestCodeRoute : VerifyRoute,
-            handle, token).ConfigureAwait(false);
+            new { handle }, token).ConfigureAwait(false);
         var account = await ReloadAsync(session, generation, token).ConfigureAwait(false);
         var identity = account.Session.AuthoritativeGameIdentity;
         return name == GameIdentityBridge.RequestCode
@@ -110,12 +111,12 @@ internal sealed partial class FenlariaAccountBridgeHost
             identity.CanonicalHandle ?? "", decision.State == IdentityVerificationState.Verified, null, StatusName(identity.Status)));
     }
 
-    private async Task<JsonElement> IdentityCallAsync(FenlariaOAuthSession session, string route, string handle, CancellationToken token)
+    private async Task<JsonElement> IdentityCallAsync(FenlariaOAuthSession session, string route, object body, CancellationToken token)
     {
         try
         {
             var (data, _) = await _client.SendResourceRequestAsync(session,
-                (active, ct) => _client.SendAsync(active, HttpMethod.Post, route, new { handle }, ct), token, null).ConfigureAwait(false);
+                (active, ct) => _client.SendAsync(active, HttpMethod.Post, route, body, ct), token, null).ConfigureAwait(false);
             return data;
         }
         catch (FenlariaApiResultException refused)

@@ -102,6 +102,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
     {
         "account.getCurrent", "account.login", "account.cancelLogin", "account.logout",
         GameIdentityBridge.RequestCode, GameIdentityBridge.Verify, GameIdentityBridge.OpenProfile, "gameIdentity.getPolicy",
+        "gameIdentity.prepareHandleChange", "gameIdentity.confirmHandleChange", "gameIdentity.cancelHandleChange", "account.refreshRsiData",
         "account.loginLegacy", "account.sendPasswordResetCode", "account.confirmPasswordReset", "account.getCompatibilityState",
         "account.linkLegacyAccount", "account.createCompatibilityIdentity", "account.redeemLegacyEntitlements",
     };

@@ -20,26 +20,35 @@ internal static class RsiAvatarImage
         Timeout = TimeSpan.FromSeconds(15)
     };
 
-    internal static Uri? Validate(string? value)
+    /// <summary>
+    /// <paramref name="site"/> is any page of the RSI site, as the RSI profile setting names it;
+    /// without one it is the real site.
+    /// </summary>
+    internal static Uri? Validate(string? value, Uri? site = null)
     {
-        // Only https on the default port and without user info. The host must be the site itself
-        // or one of its subdomains.
+        site ??= new Uri(ProfileSettingsUrl);
+        // Only https on the default port and without user info, or plain http on the loopback
+        // address and port of a site that the setting points there. The host must be the site
+        // itself or one of its subdomains.
         if (string.IsNullOrWhiteSpace(value) || value.Length > 2048 ||
             !Uri.TryCreate(value.Trim(), UriKind.Absolute, out var uri) ||
-            uri.Scheme != Uri.UriSchemeHttps || !uri.IsDefaultPort ||
+            !(uri.Scheme == Uri.UriSchemeHttps && uri.IsDefaultPort ||
+              uri.Scheme == Uri.UriSchemeHttp && uri.IsLoopback && site.Scheme == Uri.UriSchemeHttp && site.IsLoopback && uri.Port == site.Port) ||
             uri.UserInfo.Length != 0)
             return null;
         // Compares the ASCII (punycode) form, so Unicode look-alike hosts do not match.
         var host = uri.IdnHost.ToLowerInvariant();
-        return host == "robertsspaceindustries.com" ||
-               host.EndsWith(".robertsspaceindustries.com", StringComparison.Ordinal)
+        var root = site.IdnHost.ToLowerInvariant();
+        return host == root ||
+               host.EndsWith("." + root, StringComparison.Ordinal)
             ? uri
             : null;
     }
 
     internal static async Task<byte[]?> DownloadAsync(
         Uri uri,
-        CancellationToken token)
+        CancellationToken token,
+        Uri? site = null)
     {
         var current = uri;
         // The first request plus up to three redirects. A fourth redirect ends the loop and
@@ -59,7 +68,7 @@ internal static class RsiAvatarImage
             {
                 var redirect = response.Headers.Location;
                 if (redirect is null ||
-                    Validate(new Uri(current, redirect).AbsoluteUri) is not { } next)
+                    Validate(new Uri(current, redirect).AbsoluteUri, site) is not { } next)
                     return null;
                 current = next;
                 continue;
