@@ -81,4 +81,90 @@ public sealed class AccountMoreTests
         var policy = await host.RequestAsync("gameIdentity.getPolicy", generation: generation, accountContext: context);
         Assert.Equal("nova_pilot", Text(policy["payload"]!["authoritativeHandle"]));
     }
+
+    /// <summary>
+    /// Signs in the older account "old-pilot" (with its friends, communities and profile as the
+    /// older app kept them) and then the platform account, and links the two.
+    /// </summary>
+    private static async Task<(JsonNode Context, long Generation)> SignInLinkedAsync(WebApiStub stub, HttpClient browser, HostConnection host)
+    {
+        await stub.PostAsync(browser, "legacy/register", new { accountName = "old-pilot", password = "secret" });
+        await stub.PostAsync(browser, "legacy/data", new
+        {
+            accountName = "old-pilot", password = "secret", friends = new[] { "Wingman", "Scout" }, communities = new[] { "Night Haulers" },
+            profile = new
+            {
+                callSign = "OldHand", introduction = "Hauling since the old days.",
+                modules = new object[] { new { id = "skilled-roles", span = 2 }, new { id = "favorite-ships", span = 1 } },
+                skilledRoles = new[] { "pilot" }, supportCapabilities = Array.Empty<string>(), participationInterests = new[] { "racing" },
+            },
+        });
+        var legacy = await host.RequestAsync("account.loginLegacy", new { schemaVersion = 1, accountName = "old-pilot", password = "secret" });
+        Assert.Equal("signedIn", Text(legacy["payload"]!["outcome"]));
+        var login = await host.RequestAsync("account.login");
+        var context = login["accountContext"]!;
+        var generation = await EventAsync(host, "account.changed");
+        var linked = await host.RequestAsync("account.linkLegacyAccount", new { schemaVersion = 1, credential = (object?)null }, generation, context);
+        Assert.Equal("linked", Text(linked["payload"]!["identityState"]));
+        return (context, generation);
+    }
+
+    [Fact]
+    public async Task TheOlderAccountsFriendsCommunitiesAndProfileMoveToTheLinkedAccount()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        using var browser = stub.Browser();
+        await using var host = await HostConnection.StartAsync(null, stub.Settings(browser));
+        var (context, generation) = await SignInLinkedAsync(stub, browser, host);
+
+        var moved = (await host.RequestAsync("account.migration.status", generation: generation, accountContext: context))["payload"]!;
+        Assert.True(moved["available"]!.GetValue<bool>());
+        Assert.Equal("completed", Text(moved["state"]));
+        Assert.Equal(2, moved["friends"]!.GetValue<int>());
+        Assert.Equal(1, moved["communities"]!.GetValue<int>());
+        Assert.True(moved["resultPending"]!.GetValue<bool>());
+        Assert.Equal("pending", Text(moved["localData"]));
+
+        await stub.PostAsync(browser, "legacy/data", new
+        {
+            accountName = "old-pilot", password = "secret", friends = new[] { "Wingman", "Scout", "Medic" }, communities = new[] { "Night Haulers" },
+        });
+        var again = (await host.RequestAsync("account.migration.retry", generation: generation, accountContext: context))["payload"]!;
+        Assert.Equal(1, again["friends"]!.GetValue<int>());
+        Assert.Equal(3, again["merged"]!.GetValue<int>());
+        var seen = (await host.RequestAsync("account.migration.acknowledge", generation: generation, accountContext: context))["payload"]!;
+        Assert.False(seen["resultPending"]!.GetValue<bool>());
+        Assert.Equal("cleared", Text(seen["localData"]));
+
+        var preview = (await host.RequestAsync("personalProfile.migrationPreview",
+            new { schemaVersion = 1, modules = new[] { "skilled-roles" }, replaceModules = Array.Empty<string>(), useLegacyCallSign = true },
+            generation, context))["payload"]!;
+        Assert.Equal("previewed", Text(preview["state"]));
+        Assert.Equal("OldHand", Text(preview["selectedContent"]!["callSign"]));
+        Assert.Equal(2, preview["selectedContent"]!["modules"]![0]!["span"]!.GetValue<int>());
+        var confirmed = (await host.RequestAsync("personalProfile.migrationConfirm",
+            new { schemaVersion = 1, previewId = Text(preview["previewId"]) }, generation, context))["payload"]!;
+        Assert.Equal("completed", Text(confirmed["state"]));
+        var status = (await host.RequestAsync("personalProfile.migrationStatus", generation: generation, accountContext: context))["payload"]!;
+        Assert.Equal("completed", Text(status["state"]));
+        Assert.Equal(Text(preview["previewId"]), Text(status["previewId"]));
+    }
+
+    [Fact]
+    public async Task AProfileImportIsConfirmedOnlyAfterItsPreview()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        using var browser = stub.Browser();
+        await using var host = await HostConnection.StartAsync(null, stub.Settings(browser));
+        var (context, generation) = await SignInLinkedAsync(stub, browser, host);
+
+        var unseen = await host.RequestAsync("personalProfile.migrationConfirm", new { schemaVersion = 1, previewId = "0123456789ABCDEF" },
+            generation, context);
+        var unknownModule = await host.RequestAsync("personalProfile.migrationPreview",
+            new { schemaVersion = 1, modules = new[] { "guestbook" }, replaceModules = Array.Empty<string>(), useLegacyCallSign = false },
+            generation, context);
+
+        Assert.Equal("profile_local.import_preview_required", Code(unseen));
+        Assert.Equal("profile_local.invalid_request", Code(unknownModule));
+    }
 }

@@ -11,15 +11,6 @@ namespace GarreRa.HostRuntime.Account;
 /// </summary>
 internal sealed partial class FenlariaAccountBridgeHost
 {
-    // ---- the older account kind ----
-
-    public Task<object> ReadLegacyMigrationAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> RetryLegacyMigrationAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> AcknowledgeLegacyMigrationAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<LegacyProfileMigrationView> PreviewProfileMigrationAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<LegacyProfileMigrationView>();
-    public Task<LegacyProfileMigrationView> ConfirmProfileMigrationAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<LegacyProfileMigrationView>();
-    public Task<LegacyProfileMigrationView> ReadProfileMigrationAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<LegacyProfileMigrationView>();
-
     // ---- own account presentation and profile ----
 
     public Task<object> ReadAvatarAsync(BridgeAccountContext context, CancellationToken token) => Unavailable<object>();

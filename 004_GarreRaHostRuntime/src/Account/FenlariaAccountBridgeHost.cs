@@ -53,6 +53,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         _legacy = new(settings.RelayOrigin, _device.CreateHandler());
         _recovery = new(_legacy.Http);
         _legacyCredentials = new(root);
+        _imports = new(new Profiles.LocalPersonalProfileStore(root), new Hangar.LocalHangarStore(root));
         _generation = 1;
         _generations.Observe(_generation);
     }
@@ -105,6 +106,8 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         "gameIdentity.prepareHandleChange", "gameIdentity.confirmHandleChange", "gameIdentity.cancelHandleChange", "account.refreshRsiData",
         "account.loginLegacy", "account.sendPasswordResetCode", "account.confirmPasswordReset", "account.getCompatibilityState",
         "account.linkLegacyAccount", "account.createCompatibilityIdentity", "account.redeemLegacyEntitlements",
+        "account.migration.status", "account.migration.retry", "account.migration.acknowledge",
+        "personalProfile.migrationPreview", "personalProfile.migrationConfirm", "personalProfile.migrationStatus",
     };
 
     internal const string LegacyCapability = "account.legacy.v1";

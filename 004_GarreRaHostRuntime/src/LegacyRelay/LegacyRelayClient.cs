@@ -14,7 +14,7 @@ namespace GarreRa.HostRuntime.LegacyRelay;
 /// Calls for the platform account go with its bearer through the relay device session, so they
 /// are written only while this device owns the session.
 /// </summary>
-internal sealed class LegacyRelayClient : IDisposable
+internal sealed partial class LegacyRelayClient : IDisposable
 {
     private const int MaximumBytes = 64 * 1024;
     private readonly HttpClient _http;
