@@ -167,4 +167,28 @@ public sealed class AccountMoreTests
         Assert.Equal("profile_local.import_preview_required", Code(unseen));
         Assert.Equal("profile_local.invalid_request", Code(unknownModule));
     }
+
+    [Fact]
+    public async Task ARestartShowsTheNameTheOfflineStoreKeptWhileTheSessionIsRestored()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        using var browser = stub.Browser();
+        var root = HostConnection.NewDataRoot();
+        string name;
+        await using (var host = await HostConnection.StartAsync(root, stub.Settings(browser)))
+        {
+            var login = await host.RequestAsync("account.login");
+            name = Text(login["payload"]!["displayName"])!;
+            await EventAsync(host, "account.changed");
+        }
+        Assert.True(File.Exists(Path.Combine(root, "offline-account-v1", "snapshot.bin")));
+        await using var restarted = await HostConnection.StartAsync(root, stub.Settings(browser));
+
+        var current = await restarted.RequestAsync("account.getCurrent", new { schemaVersion = 1, restoreDisplayProgress = true });
+
+        Assert.Equal("signedIn", Text(current["payload"]!["state"]));
+        var display = restarted.Events.Single(e => Text(e["name"]) == "account.restoreDisplay")["payload"]!;
+        Assert.Equal("restoring", Text(display["state"]));
+        Assert.Equal(name, Text(display["displayName"]));
+    }
 }

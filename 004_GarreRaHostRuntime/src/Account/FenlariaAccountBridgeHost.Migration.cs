@@ -10,7 +10,8 @@ namespace GarreRa.HostRuntime.Account;
 /// The move of the linked older account to the signed-in platform account: its friends and
 /// communities, which the relay moves when the accounts are linked and again on retry, and its
 /// profile, which the player previews by a selection and confirms; the relay completes that import
-/// and this device applies it to the local personal profile through its import journal.
+/// and this device applies it to the local personal profile of the account's storage owner through
+/// its import journal.
 /// </summary>
 internal sealed partial class FenlariaAccountBridgeHost
 {
@@ -96,7 +97,7 @@ internal sealed partial class FenlariaAccountBridgeHost
         var session = RequireSession(context);
         try
         {
-            return await _imports.RunAsync(context, () => generation == Generation && CurrentContext == context,
+            return await _imports.RunAsync(StorageOwner(context), () => generation == Generation && CurrentContext == context,
                 import => action(session, import)).ConfigureAwait(false);
         }
         catch (LocalProfileException refused)

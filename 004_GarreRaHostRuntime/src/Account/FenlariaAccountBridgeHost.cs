@@ -54,6 +54,8 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         _recovery = new(_legacy.Http);
         _legacyCredentials = new(root);
         _imports = new(new Profiles.LocalPersonalProfileStore(root), new Hangar.LocalHangarStore(root));
+        _offline = new(root);
+        _aliases = new(root);
         _generation = 1;
         _generations.Observe(_generation);
     }
@@ -85,9 +87,8 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
     internal event Action<long>? SessionReplaced;
 
     /// <summary>
-    /// Raised when a read that asked to see the restore waits for a stored session to be restored.
-    /// The account this device last showed is not part of it: the offline account store that keeps
-    /// it is not in the build yet.
+    /// Raised when a read that asked to see the restore waits for a stored session to be restored,
+    /// with the account this device last showed as the offline account store kept it.
     /// </summary>
     internal event Action<long, object>? RestoreDisplay;
 
@@ -158,8 +159,8 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         try
         {
             lock (_gate) if (_restoreSettled || _disposed) return;
-            if (_vault.LoadActiveAccountKey() is not null)
-                RestoreDisplay?.Invoke(Generation, new { schemaVersion = 1, state = "restoring", environment = Settings.Environment });
+            if (_vault.LoadActiveAccountKey() is { } key)
+                RestoreDisplay?.Invoke(Generation, RestoreDisplayPayload(key));
             var (outcome, account) = await _client.RestoreAsync(token).ConfigureAwait(false);
             FenlariaAuthDiagnostics.Write("oauth", "restore", outcome.ToString(), "environment=" + Settings.Environment);
             switch (outcome)
@@ -271,6 +272,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
             generation = _generations.Next(_generation);
             Interlocked.Exchange(ref _generation, generation);
         }
+        RememberDisplay(account, context);
         _device.Start("account", () => _client.Current?.Session.AccessToken ?? "", () => OnReplaced(account));
         await _device.CheckAsync().ConfigureAwait(false);
         AccountChanged?.Invoke(generation);

@@ -15,7 +15,8 @@ internal enum OfflineFriendsReadOutcome
     Transient,
     Rejected,
     ConfirmedWrite,
-    Unchanged
+    Unchanged,
+    Abort
 }
 
 internal enum MemberReadCheckpoint

@@ -10,7 +10,7 @@ namespace GarreRa.HostRuntime.Presence;
 /// known root names the place. The server and the ship stay "unknown": no line read here names
 /// them. The caller serializes the calls.
 /// </summary>
-internal sealed class GameLogSessionTracker
+internal sealed partial class GameLogSessionTracker
 {
     private static readonly string[] LocationEvidence = ["RequestLocationInventory", "PLAYER_LOCATION"];
 
