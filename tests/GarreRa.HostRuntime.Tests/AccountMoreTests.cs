@@ -191,4 +191,75 @@ public sealed class AccountMoreTests
         Assert.Equal("restoring", Text(display["state"]));
         Assert.Equal(name, Text(display["displayName"]));
     }
+
+    private static readonly string ImageKey =
+        Convert.ToHexString(System.Security.Cryptography.SHA256.HashData("https://example.invalid/avatar.png"u8)).ToLowerInvariant();
+
+    /// <summary>
+    /// Opens the avatar <see cref="ImageKey"/> in the image cache and writes the PNG into it, as the
+    /// front end does after fetching it; returns the open's and the commit's payloads.
+    /// </summary>
+    private static async Task<(JsonNode Open, JsonNode Commit)> CacheImageAsync(HostConnection host, long generation)
+    {
+        var image = Convert.FromBase64String(Png);
+        var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        var open = (await host.RequestAsync("imageCache.open", new { schemaVersion = 1, key = ImageKey, kind = "avatar" }, generation))["payload"]!;
+        var token = Text(open["cacheToken"]);
+        await host.RequestAsync("imageCache.beginWrite", new
+        {
+            schemaVersion = 1, cacheToken = token, length = image.Length,
+            sha256 = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(image)).ToLowerInvariant(),
+            storedAtMs = now, freshUntilMs = now + 60_000, maxAgeSeconds = 3600, noCache = false, mustRevalidate = false,
+            etag = "\"v1\"", validatorTarget = (string?)null,
+        }, generation);
+        await host.RequestAsync("imageCache.append", new { schemaVersion = 1, cacheToken = token, offset = 0, chunk = Png }, generation);
+        return (open, (await host.RequestAsync("imageCache.commit", new { schemaVersion = 1, cacheToken = token }, generation))["payload"]!);
+    }
+
+    [Fact]
+    public async Task TheSignedInAccountsImageCacheStoresAnImageAndServesItBack()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        using var browser = stub.Browser();
+        await using var host = await HostConnection.StartAsync(null, stub.Settings(browser));
+        var signedOut = await host.RequestAsync("imageCache.open", new { schemaVersion = 1, key = ImageKey, kind = "avatar" });
+        await host.RequestAsync("account.login");
+        var generation = await EventAsync(host, "account.changed");
+
+        var (miss, committed) = await CacheImageAsync(host, generation);
+        var ready = (await host.RequestAsync("imageCache.open", new { schemaVersion = 1, key = ImageKey, kind = "avatar" }, generation))["payload"]!;
+        var read = (await host.RequestAsync("imageCache.read", new { schemaVersion = 1, cacheToken = Text(ready["cacheToken"]), offset = 0 },
+            generation))["payload"]!;
+
+        Assert.Equal("imageCache.unavailable", Code(signedOut));
+        Assert.Equal("miss", Text(miss["state"]));
+        Assert.Equal("stored", Text(committed["state"]));
+        Assert.Equal("ready", Text(ready["state"]));
+        Assert.Equal("\"v1\"", Text(ready["etag"]));
+        Assert.Equal(Png, Text(read["chunk"]));
+        Assert.True(read["done"]!.GetValue<bool>());
+    }
+
+    [Fact]
+    public async Task AnotherAccountDoesNotSeeTheImagesOfTheFirst()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        using var first = stub.Browser();
+        using var second = stub.Browser();
+        var opener = first;
+        await using var host = await HostConnection.StartAsync(null, settings => stub.Settings(settings) with { OpenUrl = uri => _ = opener.GetAsync(uri) });
+        var login = await host.RequestAsync("account.login");
+        var generation = await EventAsync(host, "account.changed");
+        await CacheImageAsync(host, generation);
+        await host.RequestAsync("account.logout", generation: generation, accountContext: login["accountContext"]);
+        await EventAsync(host, "account.changed");
+        opener = second;
+        var other = await host.RequestAsync("account.login", generation: LastChanged(host));
+        generation = await EventAsync(host, "account.changed");
+
+        var open = (await host.RequestAsync("imageCache.open", new { schemaVersion = 1, key = ImageKey, kind = "avatar" }, generation))["payload"]!;
+
+        Assert.False(JsonNode.DeepEquals(login["accountContext"], other["accountContext"]));
+        Assert.Equal("miss", Text(open["state"]));
+    }
 }

@@ -109,6 +109,13 @@ internal sealed class HostComposition : IAsyncDisposable
         // game log while listening to it was not stopped.
         var journal = composition.Own(new LocalGameEventJournal(new GarreRa.Core.Parsing.GameLogEventParser()));
         composition.Own(new LocalGameEventFeed(journal, Presence.SharedGameProcesses.Session, () => SelectedGameLog(root, listening: true)));
+        // The remote image cache of the signed-in account, kept in its offline account store; no
+        // account signed in, no cache.
+        composition.Route(new Images.RemoteImageCacheBridge(new OfflineAccountStore(root), () =>
+                account.CurrentOverlaySourceScope is ({ } owner, var generation)
+                    ? new Images.RemoteImageCacheOwner(owner, null, generation, () => account.CurrentOverlaySourceScope == (owner, generation))
+                    : null),
+            static name => Images.RemoteImageCacheBridge.Requests.Contains(name));
         // The account itself: the requests of the account areas that work.
         composition.Route(native, static name => FenlariaAccountBridgeHost.EnabledRequests.Contains(name),
             FenlariaAccountBridgeHost.Capabilities);
