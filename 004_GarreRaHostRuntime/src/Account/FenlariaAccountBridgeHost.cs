@@ -53,6 +53,9 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         _legacy = new(settings.RelayOrigin, _device.CreateHandler());
         _recovery = new(_legacy.Http);
         _legacyCredentials = new(root);
+        _imports = new(new Profiles.LocalPersonalProfileStore(root), new Hangar.LocalHangarStore(root));
+        _offline = new(root);
+        _aliases = new(root);
         _generation = 1;
         _generations.Observe(_generation);
     }
@@ -84,9 +87,8 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
     internal event Action<long>? SessionReplaced;
 
     /// <summary>
-    /// Raised when a read that asked to see the restore waits for a stored session to be restored.
-    /// The account this device last showed is not part of it: the offline account store that keeps
-    /// it is not in the build yet.
+    /// Raised when a read that asked to see the restore waits for a stored session to be restored,
+    /// with the account this device last showed as the offline account store kept it.
     /// </summary>
     internal event Action<long, object>? RestoreDisplay;
 
@@ -102,8 +104,11 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
     {
         "account.getCurrent", "account.login", "account.cancelLogin", "account.logout",
         GameIdentityBridge.RequestCode, GameIdentityBridge.Verify, GameIdentityBridge.OpenProfile, "gameIdentity.getPolicy",
+        "gameIdentity.prepareHandleChange", "gameIdentity.confirmHandleChange", "gameIdentity.cancelHandleChange", "account.refreshRsiData",
         "account.loginLegacy", "account.sendPasswordResetCode", "account.confirmPasswordReset", "account.getCompatibilityState",
         "account.linkLegacyAccount", "account.createCompatibilityIdentity", "account.redeemLegacyEntitlements",
+        "account.migration.status", "account.migration.retry", "account.migration.acknowledge",
+        "personalProfile.migrationPreview", "personalProfile.migrationConfirm", "personalProfile.migrationStatus",
     };
 
     internal const string LegacyCapability = "account.legacy.v1";
@@ -154,8 +159,8 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         try
         {
             lock (_gate) if (_restoreSettled || _disposed) return;
-            if (_vault.LoadActiveAccountKey() is not null)
-                RestoreDisplay?.Invoke(Generation, new { schemaVersion = 1, state = "restoring", environment = Settings.Environment });
+            if (_vault.LoadActiveAccountKey() is { } key)
+                RestoreDisplay?.Invoke(Generation, RestoreDisplayPayload(key));
             var (outcome, account) = await _client.RestoreAsync(token).ConfigureAwait(false);
             FenlariaAuthDiagnostics.Write("oauth", "restore", outcome.ToString(), "environment=" + Settings.Environment);
             switch (outcome)
@@ -267,6 +272,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
             generation = _generations.Next(_generation);
             Interlocked.Exchange(ref _generation, generation);
         }
+        RememberDisplay(account, context);
         _device.Start("account", () => _client.Current?.Session.AccessToken ?? "", () => OnReplaced(account));
         await _device.CheckAsync().ConfigureAwait(false);
         AccountChanged?.Invoke(generation);

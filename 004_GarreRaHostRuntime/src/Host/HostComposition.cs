@@ -113,6 +113,13 @@ internal sealed class HostComposition : IAsyncDisposable
         // identity steps, v1 and v2.
         composition.Route(new FirstUseOnlineReviewBridgeDispatcher(mode, Generation), FirstUseOnlineReviewBridgeDispatcher.Handles,
             [.. FirstUseOnlineReviewBridgeDispatcher.AdvertisedCapabilities]);
+        // The remote image cache of the signed-in account, kept in its offline account store; no
+        // account signed in, no cache.
+        composition.Route(new Images.RemoteImageCacheBridge(new OfflineAccountStore(root), () =>
+                account.CurrentOverlaySourceScope is ({ } owner, var generation)
+                    ? new Images.RemoteImageCacheOwner(owner, null, generation, () => account.CurrentOverlaySourceScope == (owner, generation))
+                    : null),
+            static name => Images.RemoteImageCacheBridge.Requests.Contains(name));
         // The account itself: the requests of the account areas that work.
         composition.Route(native, static name => FenlariaAccountBridgeHost.EnabledRequests.Contains(name),
             FenlariaAccountBridgeHost.Capabilities);
