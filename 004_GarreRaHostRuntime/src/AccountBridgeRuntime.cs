@@ -29,6 +29,8 @@ public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDi
     private readonly FenlariaAccountBridgeHost? _host;
     private readonly AccountBridgeDispatcher? _dispatcher;
     private readonly Func<FenlariaAccountBridgeHost>? _createHost;
+    private OfflineAccountStore? _offline;
+    private (long Generation, BridgeAccountContext Context, Task<bool> Exit)? _rootExit;
 
     private AccountBridgeRuntime(bool deviceOnly, Func<FenlariaAccountBridgeHost>? createHost)
     {
@@ -55,7 +57,7 @@ public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDi
     {
         var modeStore = new FirstUseModeStore(root);
         var deviceOnly = modeStore.Read().Phase is not ("unchosen" or "online");
-        var runtime = new AccountBridgeRuntime(deviceOnly, createHost);
+        var runtime = new AccountBridgeRuntime(deviceOnly, createHost) { _offline = new OfflineAccountStore(root) };
         var identities = new LocalFirstUseStore(root);
         var mode = new FirstUseModeRuntime(modeStore, identities, runtime, deviceOnly);
         mode.Initialize();
@@ -109,9 +111,18 @@ public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDi
     {
         ArgumentNullException.ThrowIfNull(request);
         cancellationToken.ThrowIfCancellationRequested();
-        bool blocked;
-        lock (_gate) blocked = _disposed || _accountBlocked;
-        if (_dispatcher is not null)
+        bool blocked, exited;
+        lock (_gate)
+        {
+            blocked = _disposed || _accountBlocked;
+            exited = _rootExit is not null;
+        }
+        if (!blocked && request.Name is FirstUseModeBridgeDispatcher.OfflineRequest or FirstUseModeBridgeDispatcher.ProfileRequest
+            or FirstUseModeBridgeDispatcher.AchievementsRequest or FirstUseModeBridgeDispatcher.FenlariaAchievementsRequest)
+            return ValueTask.FromResult(DispatchOfflineRead(request));
+        // A root that went offline keeping its account no longer serves it: like a root started
+        // offline, it has no account capability.
+        if (_dispatcher is not null && !exited)
             return !blocked && FenlariaAccountBridgeHost.EnabledRequests.Contains(request.Name)
                 ? DispatchAccountAsync(_dispatcher, _host!, request, cancellationToken)
                 : ValueTask.FromResult(new BridgeDispatchBatch(BridgeEnvelope.ErrorResponse(request,
@@ -177,11 +188,44 @@ public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDi
 
     /// <summary>
     /// A root session can be preserved across offline only for the signed-in account of this
-    /// generation.
+    /// generation, and only once: after its stop has begun it is no longer online.
     /// </summary>
-    internal bool CanPreserveRootSession(long generation, BridgeAccountContext context) => false;
-    internal bool HasPreservedRootSessionExit(long generation, BridgeAccountContext context) => false;
-    internal Task<bool> StopRootOnlinePreservingSessionAsync(NativeAccountRuntimeBinding.RootOfflineCallbacks callbacks) => Task.FromResult(false);
+    internal bool CanPreserveRootSession(long generation, BridgeAccountContext context)
+    {
+        lock (_gate) if (_disposed || _accountBlocked || _rootExit is not null) return false;
+        return _host?.IsSignedIn(context, generation) == true;
+    }
+
+    /// <summary>
+    /// True once the preserving stop of <paramref name="context"/> at <paramref name="generation"/>
+    /// has completed with its session stopped online and kept.
+    /// </summary>
+    internal bool HasPreservedRootSessionExit(long generation, BridgeAccountContext context)
+    {
+        lock (_gate)
+            return _rootExit is { } exit && exit.Generation == generation && exit.Context == context
+                && exit.Exit.IsCompletedSuccessfully && exit.Exit.Result;
+    }
+
+    /// <summary>
+    /// Stops the root's signed-in account online for offline use, keeping its session (the
+    /// credential stays in the vault). A repeat for the same session shares the first stop; any
+    /// other session, or one no longer signed in, is not stopped and gives false.
+    /// </summary>
+    internal Task<bool> StopRootOnlinePreservingSessionAsync(NativeAccountRuntimeBinding.RootOfflineCallbacks callbacks)
+    {
+        lock (_gate)
+        {
+            if (_rootExit is { } started)
+                return started.Generation == callbacks.Generation && started.Context == callbacks.Context
+                    ? started.Exit : Task.FromResult(false);
+            if (_disposed || _accountBlocked || _host is not { } host || !host.IsSignedIn(callbacks.Context, callbacks.Generation))
+                return Task.FromResult(false);
+            var exit = Task.Run(() => host.StopOnlinePreservingSessionAsync(callbacks.Context, callbacks.Generation));
+            _rootExit = (callbacks.Generation, callbacks.Context, exit);
+            return exit;
+        }
+    }
 
     // ---- the account as first use sees it ----
 
@@ -250,15 +294,78 @@ public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDi
 
     // ---- the offline account (a signed-in account kept for offline use) ----
 
-    internal void PinOfflineAccount(BridgeAccountContext context, long revision, Func<bool> current, FenlariaCredentialRetirementStamp? stamp) { }
-    internal void ReturnOfflineAccount(long fromRevision, long toRevision, Func<bool> current) { }
-    internal OfflineAccountDisplay? ReadOfflineAccount(long revision) => null;
-    internal LocalHangarSnapshot? ReadOfflineHangar(long revision) => null;
-    internal LocalProfileSnapshot? ReadOfflineProfile(long revision) => null;
-    internal OfflineAchievementDisplay? ReadOfflineAchievements(long revision) => null;
-    internal FenlariaAchievementCatalog? ReadOfflineFenlariaAchievements(long revision) => null;
-    internal OfflinePersonalProfileDisplay? ReadOfflineRemoteProfile(long revision) => null;
-    internal OfflineOrganizationDirectory? ReadOfflineOrganizations(long revision, Func<bool> current) => null;
+    // The offline account store keeps one owner record: what this device stored of the signed-in
+    // account. Pinned to an offline revision it no longer takes online updates and serves the
+    // reads of that revision, also after a restart, when no account host runs.
+
+    /// <summary>
+    /// Pins the record of <paramref name="context"/> to the offline <paramref name="revision"/>,
+    /// with the credential version it was retained under, while <paramref name="current"/> holds.
+    /// </summary>
+    internal void PinOfflineAccount(BridgeAccountContext context, long revision, Func<bool> current, FenlariaCredentialRetirementStamp? stamp) =>
+        _offline?.Pin(context, revision, current, stamp);
+
+    /// <summary>
+    /// Moves the pin from <paramref name="fromRevision"/> to <paramref name="toRevision"/>, only if
+    /// the record is still pinned at the former.
+    /// </summary>
+    internal void ReturnOfflineAccount(long fromRevision, long toRevision, Func<bool> current) =>
+        _offline?.ReturnToOffline(fromRevision, toRevision, current);
+
+    internal OfflineAccountDisplay? ReadOfflineAccount(long revision) => _offline?.ReadDisplay(revision);
+    internal LocalHangarSnapshot? ReadOfflineHangar(long revision) => _offline?.ReadHangar(revision);
+    internal LocalProfileSnapshot? ReadOfflineProfile(long revision) => _offline?.ReadProfile(revision);
+    internal OfflineAchievementDisplay? ReadOfflineAchievements(long revision) => _offline?.ReadAchievements(revision);
+    internal FenlariaAchievementCatalog? ReadOfflineFenlariaAchievements(long revision) => _offline?.ReadFenlariaAchievements(revision);
+    internal OfflinePersonalProfileDisplay? ReadOfflineRemoteProfile(long revision) => _offline?.ReadRemoteProfile(revision);
+    internal OfflineOrganizationDirectory? ReadOfflineOrganizations(long revision, Func<bool> current) =>
+        _offline?.ReadOfflineOrganizations(revision, current);
+
+    /// <summary>
+    /// Answers the offline account reads of first use from what this device stored for the
+    /// offline account of the current offline revision; a read of what was never stored answers
+    /// empty. The mode dispatcher has checked the state and revision; a change since answers
+    /// firstUse.context_changed.
+    /// </summary>
+    private BridgeDispatchBatch DispatchOfflineRead(BridgeEnvelope request)
+    {
+        var mode = FirstUseMode;
+        var observed = mode?.Current;
+        var revision = request.Name == FirstUseModeBridgeDispatcher.OfflineRequest ? observed?.Revision
+            : request.Payload.GetProperty("revision").GetInt64();
+        if (mode is null || observed is not { State: "offline" } || observed.Revision != revision)
+            return new(BridgeEnvelope.ErrorResponse(request, new BridgeError("firstUse.context_changed", "The offline account is not current.", true)), []);
+        var at = observed.Revision;
+        object? payload = request.Name switch
+        {
+            FirstUseModeBridgeDispatcher.OfflineRequest => mode.OfflineAccount is { } account
+                ? new { schemaVersion = 1, revision = at, account.DisplayName, cachedAt = account.CachedAtUtc, account.AvatarImageData, avatarCachedAt = account.AvatarCachedAtUtc }
+                : null,
+            FirstUseModeBridgeDispatcher.ProfileRequest => new
+            {
+                schemaVersion = 1, revision = at, editable = false,
+                local = mode.OfflineProfile(at) is { } local ? new { local.Revision, local.SavedAt, local.Content } : null,
+                remote = mode.OfflineRemoteProfile(at) is { } remote ? new { profile = remote.Payload, cachedAt = remote.CachedAtUtc } : null,
+            },
+            FirstUseModeBridgeDispatcher.AchievementsRequest => mode.OfflineAchievements(at) is var achievements
+                ? new
+                {
+                    schemaVersion = 1, revision = at,
+                    earnedAt = achievements?.Collection.EarnedAt ?? [],
+                    progress = achievements?.Collection.Progress,
+                    cachedAt = achievements?.CachedAtUtc,
+                } : null,
+            _ => mode.OfflineFenlariaAchievements(at) is var catalog
+                ? new { schemaVersion = 1, revision = at, readAt = catalog?.ReadAtUtc, items = catalog?.Items ?? [] }
+                : null,
+        };
+        // The read is served only while the same offline revision is still current.
+        if (mode.Current != observed)
+            return new(BridgeEnvelope.ErrorResponse(request, new BridgeError("firstUse.context_changed", "The offline account is not current.", true)), []);
+        return payload is null
+            ? new(BridgeEnvelope.ErrorResponse(request, new BridgeError("offlineAccount.unavailable", "No offline account is kept.", true)), [])
+            : new(BridgeEnvelope.Response(request, payload), []);
+    }
 
     // ---- first-use local sources (the game log and statistics readers of local mode) ----
 
