@@ -370,12 +370,14 @@ public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDi
     // ---- first-use local sources (the game log and statistics readers of local mode) ----
 
     /// <summary>
-    /// Local sources are current while they run and the mode is local at <paramref name="epoch"/>.
+    /// Local sources are current while they run and the mode lets local sources be owned at
+    /// <paramref name="epoch"/>: local mode at that epoch, or a change to local or offline at that
+    /// epoch that proved its exit.
     /// </summary>
     internal bool HasCurrentFirstUseLocalSources(long epoch)
     {
         lock (_gate) if (_disposed || _sources is null) return false;
-        return FirstUseMode?.LocalMode() is (true, var current) && current == epoch;
+        return FirstUseMode?.AllowsLocalSourceReconstruction(epoch) == true;
     }
 
     /// <summary>
@@ -398,7 +400,7 @@ public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDi
 
     /// <summary>
     /// Starts local sources again, only after the exact retirement <paramref name="sources"/> has
-    /// completed and while the mode is local at <paramref name="epoch"/>.
+    /// completed and while the mode lets local sources be owned at <paramref name="epoch"/>.
     /// </summary>
     internal async Task<bool> RestoreFirstUseLocalSourcesAsync(Task sources, long epoch)
     {
@@ -406,7 +408,7 @@ public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDi
         lock (_gate)
         {
             if (_disposed || _createSources is null || _sources is not null || !ReferenceEquals(sources, _sourcesExit)) return false;
-            if (FirstUseMode?.LocalMode() is not (true, var current) || current != epoch) return false;
+            if (FirstUseMode?.AllowsLocalSourceReconstruction(epoch) != true) return false;
             _sources = _createSources();
             return true;
         }
