@@ -20,7 +20,6 @@ using Vortice.DirectComposition;
 using Vortice.DXGI;
 using Vortice.Mathematics;
 using GarreRa.OverlayRuntime.Windows;
-using GarreRa.WindowsPlatform;
 using PresentationBrush = global::System.Windows.Media.Brush;
 using PresentationBrushes = global::System.Windows.Media.Brushes;
 using PresentationColor = global::System.Windows.Media.Color;
