@@ -1,4 +1,3 @@
-using GarreRa.Core.Contracts;
 using GarreRa.Core.Presence;
 
 namespace GarreRa.Desktop;

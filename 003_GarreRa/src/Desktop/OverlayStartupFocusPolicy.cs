@@ -1,5 +1,4 @@
 using GarreRa.Core.Overlay;
-using GarreRa.Core.RealTime;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Automation;

@@ -1,4 +1,3 @@
-using static GarreRa.Desktop.BridgeObservations;
 
 namespace GarreRa.Desktop;
 

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Windows;
 using System.Windows.Media;
-using GarreRa.Windows.HostRuntime;
 
 namespace GarreRa.DesignPreviews.VerdictNext;
 
