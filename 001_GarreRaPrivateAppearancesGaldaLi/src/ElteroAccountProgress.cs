@@ -157,7 +157,8 @@ internal sealed class ElteroAccountProgress : IDisposable
                     _confirmed?.Revision ?? 0,
                     _confirmed?.TotalMs ?? 0,
                     _confirmed?.Owned ?? ["yarn"],
-                    _confirmed?.VerifiedAt);
+                    _confirmed?.LeaseId,
+                    _confirmed?.NextSequence ?? 0);
                 // Captured before the request so a retry resends exactly what the earlier report
                 // sent.
                 completed = _pending;
@@ -170,14 +171,15 @@ internal sealed class ElteroAccountProgress : IDisposable
                 {
                     // Not cancellable by the caller, so a lease the server grants is still
                     // recorded.
-                    var begun = await _client.BeginAsync(scope, token: CancellationToken.None);
+                    last = await _client.BeginAsync(
+                        scope, new(Guid.NewGuid(), _device), CancellationToken.None);
                     lock (_lock)
                     {
                         // A result that arrives after a sign-out or account switch is dropped so
                         // it never lands in the new owner's state.
                         if (_scope != scope || _disposed)
                             return;
-                        _lease = begun;
+                        _lease = last.LeaseId;
                         lease = _lease ?? Guid.Empty;
                     }
                 }
@@ -185,37 +187,13 @@ internal sealed class ElteroAccountProgress : IDisposable
                 {
                     if (action == "retry")
                         if (completed is not null)
-                            last = await _client.SendAsync(
+                            last = await _client.ReportAsync(
                                 scope,
-                                lease,
-                                completed.Begin,
-                                completed.Report);
+                                completed.Report,
+                                owner);
                     var observed = action == "read" ? 0 : observedMs;
-                    // A zero observed duration (always zero for read) marks the report as not
-                    // comparable.
-                    var comparable = observed != 0;
-                    var begin = new BeginProgress(
-                        scope.AccountIdHash,
-                        _device,
-                        last.Revision,
-                        last.TotalMs,
-                        last.Owned,
-                        Array.Empty<string>(),
-                        attempt,
-                        comparable,
-                        last.VerifiedAt);
-                    var report = new SendProgress(
-                        scope.AccountIdHash,
-                        _device,
-                        attempt,
-                        last.Revision,
-                        last.TotalMs,
-                        last.Owned,
-                        last.Owned,
-                        observed,
-                        close,
-                        comparable,
-                        last.VerifiedAt);
+                    var begin = new BeginProgress(Guid.NewGuid(), _device);
+                    var report = new SendProgress(Guid.NewGuid(), _device, lease, attempt, observed, close);
                     // A retry leaves the stored pending pair in place, so it is still there to
                     // resend if this attempt fails too.
                     if (action != "retry")
@@ -223,7 +201,7 @@ internal sealed class ElteroAccountProgress : IDisposable
                         lock (_lock)
                             _pending = new(begin, report);
                     }
-                    last = await _client.SendAsync(scope, lease, begin, report);
+                    last = await _client.ReportAsync(scope, report, owner);
                 }
             }
             catch (ProgressConflictException)
@@ -237,7 +215,7 @@ internal sealed class ElteroAccountProgress : IDisposable
                         return;
                     // Falls back to the last confirmed receipt, or an empty one holding only
                     // "yarn", when the server read below fails.
-                    verified = _confirmed ?? new(0, 0, ["yarn"], null);
+                    verified = _confirmed ?? new(0, 0, ["yarn"], null, 0);
                 }
 
                 try
@@ -258,10 +236,7 @@ internal sealed class ElteroAccountProgress : IDisposable
                     // outcome is dropped.
                     if (lease != _lease)
                         return;
-                    _confirmed = verified with
-                    {
-                        VerifiedAt = DateTimeOffset.UtcNow
-                    };
+                    _confirmed = verified;
                     // After a conflict the lease and pending report are dropped. Reporting then
                     // stays disabled until a new begin succeeds.
                     _lease = null;
@@ -311,8 +286,7 @@ internal sealed class ElteroAccountProgress : IDisposable
                     return;
                 if (lease != _lease)
                     return;
-                // VerifiedAt uses local time here, while the conflict path uses UTC.
-                _confirmed = last with { VerifiedAt = DateTimeOffset.Now };
+                _confirmed = last;
                 _state = "ready";
                 if (action == "report" || action == "retry")
                     _pending = null;

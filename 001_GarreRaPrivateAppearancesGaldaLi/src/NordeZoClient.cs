@@ -125,7 +125,7 @@ internal sealed partial class NordeZoClient
                 document.RootElement.GetProperty("version").GetInt32() != 1 ||
                 document.RootElement.GetProperty("error").ValueKind != JsonValueKind.String)
                 throw Invalid();
-            throw new ProgressClientFailure(document.RootElement.GetProperty("error").GetString()!);
+            throw Failure(document.RootElement.GetProperty("error").GetString()!);
         }
         // A parsed receipt is accepted only with a success status; 201 already falls inside that
         // range.
