@@ -31,7 +31,7 @@ internal static class PetBoxIdleSprites
     private static Dictionary<(int X, int Y), uint> Head()
     {
         var cells = new Dictionary<(int X, int Y), uint>();
-        foreach (var patch in PetIdleSprites.Local(PetIdleLife.Mood.Alert, blink: true))
+        foreach (var patch in PetIdleSprites.Local(PetIdleLife.Mood.Alert, 0, 1))
         {
             // Patch coordinates are halved into a 2-unit cell grid; a patch at X 10 with width 4
             // fills cells 5 and 6.

@@ -583,19 +583,19 @@ internal static class PetCompanionBinding
                 _ => Action.Look
             };
         var upper = action != Action.Lower;
-        var floor = PetShellGeometry.StandingFloor(module, modules, upper);
+        var standingFloor = PetShellGeometry.StandingFloor(module, modules, upper);
         var seams = PetShellGeometry.Seams(modules);
         var touching = seams.FirstOrDefault(s => upper ? s.Lower.Key == key : s.Upper.Key == key);
         var seam = touching.Upper.Key is not null;
         var plan = new Plan(action, action == Action.Look ? "距离超出当前动作范围，仅观察"
             : (seam ? "中沿落脚" : "外沿落脚") + " · " +
             (action == Action.Bell ? "侧耳轻碰铃铛"
-                : upper ? "趴伏向下拨弄" : "站立向外拨弄"), module, target, floor, seam);
+                : upper ? "趴伏向下拨弄" : "站立向外拨弄"), module, target, standingFloor, seam);
         // The decoration must sit exactly where the standing floor implies, 2 below the floor for
         // upper mounts and 64 above it for lower ones, within 0.01; any drift means the layout is
         // stale and the cat is hidden rather than drawn misaligned.
         if (action != Action.Look &&
-            MathF.Abs(target.Bounds.Y - (floor + (upper ? 2 : -64))) > 0.01f)
+            MathF.Abs(target.Bounds.Y - (standingFloor + (upper ? 2 : -64))) > 0.01f)
             return Suppress("装饰位置已变化，需要重新判断");
         // The cheap envelope proof runs first; only when it fails are all frames walked patch by
         // patch, so a pass here skips the per-frame loop entirely.
@@ -638,7 +638,7 @@ internal static class PetCompanionBinding
                         // hides the cat.
                         if (box.Intersects(new PetDecorationLayout.Box(other.X, other.Y,
                             other.Width, other.Height)) &&
-                            !(seam && other.Key == edge.Key && upper && box.Y >= floor - 64 &&
+                            !(seam && other.Key == edge.Key && upper && box.Y >= standingFloor - 64 &&
                                 box.Y + box.H <= other.Y + other.Height + 2))
                             return Suppress("动作空间不足：相邻模块");
                     }

@@ -176,7 +176,7 @@ internal sealed class PetContinuousLife
         foreach(var pose in poses)foreach(bool mirrored in new[]{false,true})
             foreach(var p in pose)for(float y=p.Y;y<p.Y+p.Height;y+=2)for(float x=p.X;x<p.X+p.Width;x+=2)
                 envelope.Add((mirrored?94-x:x,y));
-        return envelope.Select(p=>new GarreRa.Desktop.PetShellGeometry.Patch(p.X,p.Y,2,2)).ToArray();
+        return envelope.Select(p=>new GarreRa.Desktop.PetShellGeometry.Patch(p.X,p.Y,2,2,0)).ToArray();
     }
     internal bool ObserveActionReview(long id,long occurredAt,long now,bool history=false)
     {
@@ -446,12 +446,12 @@ internal sealed class PetContinuousLife
     }
     internal IReadOnlyList<GarreRa.Desktop.PetShellGeometry.Patch> Foreground()=>_plan is{Action:GarreRa.Desktop.PetCompanionBinding.Action.Box,Visible:true}?GarreRa.Desktop.PetCompanionBinding.Foreground(_plan,ActiveBoxFrame??0):_plan is{Action:GarreRa.Desktop.PetCompanionBinding.Action.Hammock,Visible:true}?GarreRa.Desktop.PetCompanionBinding.Foreground(_plan,ActiveHammockFrame??0):[];
     private static bool UsesUpperBeam(string module,GarreRa.Desktop.PetDecorationLayout.Slot slot,IReadOnlyList<GarreRa.Desktop.PetDecorationLayout.Resolved> decorations)
-        =>slot==GarreRa.Desktop.PetDecorationLayout.Slot.Top||slot is GarreRa.Desktop.PetDecorationLayout.Slot.HangLeft or GarreRa.Desktop.PetDecorationLayout.Slot.HangRight
+        =>slot==GarreRa.Desktop.PetDecorationLayout.Slot.Top||slot is GarreRa.Desktop.PetDecorationLayout.Slot.Left or GarreRa.Desktop.PetDecorationLayout.Slot.Right
         &&decorations.Any(d=>d.Choice.Module==module&&d.Choice.Slot==slot&&d.Choice.Mount==GarreRa.Desktop.PetDecorationLayout.Mount.Upper);
     private bool UpperBeam => _supportLease?.Upper ?? UsesUpperBeam(_module,_slot,_decorations);
     private string SupportModule => _supportLease?.Module ?? _module;
     private static bool MountedAction(GarreRa.Desktop.PetCompanionBinding.Plan plan)=>plan.Action is>= GarreRa.Desktop.PetCompanionBinding.Action.Upper and<=GarreRa.Desktop.PetCompanionBinding.Action.Bell;
-    private static bool CandidateOnBeam(GarreRa.Desktop.PetDecorationLayout.Resolved decoration,bool upper)=>decoration.Choice.Kind is GarreRa.Desktop.PetDecorationLayout.Kind.Upper or GarreRa.Desktop.PetDecorationLayout.Kind.Lower
+    private static bool CandidateOnBeam(GarreRa.Desktop.PetDecorationLayout.Resolved decoration,bool upper)=>decoration.Choice.Mount is GarreRa.Desktop.PetDecorationLayout.Mount.Upper or GarreRa.Desktop.PetDecorationLayout.Mount.Lower
         ?decoration.Choice.Mount==(upper?GarreRa.Desktop.PetDecorationLayout.Mount.Upper:GarreRa.Desktop.PetDecorationLayout.Mount.Lower):decoration.Choice.Slot==GarreRa.Desktop.PetDecorationLayout.Slot.Top==upper;
     private static float MountedDock(GarreRa.Desktop.PetCompanionBinding.Plan plan)=>plan.Right?plan.Module.X+plan.Module.Width+(plan.Upper?36:28)-96:plan.Module.X-(plan.Upper?36:28);
     private static IReadOnlyList<(int Frame,int Duration)> MountedSequence(bool feather)
@@ -627,7 +627,7 @@ internal sealed class PetContinuousLife
         if(preparation.Proof is not null)
         {
             var state=preparation.Proof.Advance(2);
-            if(state==GarreRa.Desktop.PetSupportTransfer.ProofState.Running)return true;
+            if(state==GarreRa.Desktop.PetSupportTransfer.ProofState.Pending)return true;
             if(state==GarreRa.Desktop.PetSupportTransfer.ProofState.Cancelled){CancelPlanePreparation();return false;}
             if(state==GarreRa.Desktop.PetSupportTransfer.ProofState.Accepted)preparation.Choices.Add(preparation.Candidate!);
             preparation.Proof=null;preparation.Candidate=null;return true;

@@ -5,7 +5,7 @@ namespace GarreRa.Desktop;
 
 internal static class PetDecorationLayout {
     internal enum Slot { Top, Left, Right, WrapLeft, WrapRight, Bottom }
-    internal enum Kind { None, Mouse, Yarn, Box, Feather, Bell, Sisal, Hammock }
+    internal enum Kind { None, Mouse, Yarn, Box, Feather, Bell, Sisal, Hammock, Off }
     internal enum Mount { Distributed, Upper, Lower }
     internal record Choice(string Module, Slot Slot, Kind Kind, int Position = 1, int Color = 0, Mount Mount = Mount.Distributed);
     internal record Resolved(Choice Choice, Box Bounds, string Status, IReadOnlyList<PetShellGeometry.Patch> Pixels);

@@ -153,7 +153,7 @@ internal sealed class PetIdleLife
             && occurredAt <= now && occurredAt >= now - 5000;
         // The gate observes every new id, even ineligible ones, so its cooldown state follows all
         // traffic.
-        var allowed = _gate.Observe(new Outcome<long>(id), eligible, now);
+        var allowed = _gate.Observe([id], eligible, now);
         if (!eligible) { LastEvent = "过期、暂停或不可见：不补播"; return false; }
         if (State == Mood.Asleep)
         {

@@ -13,7 +13,7 @@ internal static class PetSupportTransfer
     /// cel's X and floor, otherwise it stays airborne with no landing.
     /// </summary>
     internal static Plan FromLeap(PetPlaneTransfer.Plan leap) =>
-        new(leap.From, leap.To, leap.Epoch, leap.Cels.Select(c => new PetRailTransfer.Step(c, c.Support.Length != 0 ? PetRailTransfer.Contact.Supported : PetRailTransfer.Contact.Airborne, c.Support.Length == 0 ? null : new PetPlaneTransfer.Landing(c.Support, true, c.X, c.Floor))).ToArray(), false, false, false);
+        new(leap.From, leap.To, leap.Epoch, leap.Cels.Select(c => new PetRailTransfer.Step(c, c.Support.Length != 0 ? PetRailTransfer.Contact.Ground : PetRailTransfer.Contact.Air, c.Support.Length == 0 ? null : new PetPlaneTransfer.Landing(c.Support, true, c.X, c.Floor))).ToArray(), false, false, false);
     internal static Plan FromRail(PetRailTransfer.Plan rail) => new(rail.From, rail.To, rail.Epoch, rail.Steps, true, rail.Left, false);
     internal static Plan FromScreenEdge(PetScreenEdgeTransfer.Plan edge) => new(edge.From, edge.To, edge.Epoch, edge.Steps, false, edge.Left, true);
     /// <summary>

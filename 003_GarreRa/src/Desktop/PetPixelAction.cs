@@ -8,6 +8,8 @@ using System.Text.Json;
 internal static class PetPixelAction
 {
     internal record Cel(string Name, int Duration, int Pose, int FeatherX, int FeatherRise);
+    /// <summary>The calico sprite's grid: 48 columns by 36 rows.</summary>
+    internal const int Columns = 48, Rows = 36;
 
     internal static readonly Cel[] Cels =
     [

@@ -113,10 +113,10 @@ internal static class PetPlaneTransfer
             var x = from.X;
             var floor = from.Floor;
             var support = from.Module;
-            if (pose is PetPlaneTransferSprites.Pose.Climb00 or PetPlaneTransferSprites.Pose.Climb01)
+            if (pose is PetPlaneTransferSprites.Pose.Tuck or PetPlaneTransferSprites.Pose.Reach)
             {
                 // The four intermediate cels sit at 20%, 40%, 65% and 85% of the hop, so the frame
-                // table must hold exactly four Climb00/Climb01 poses; a fifth would index past the
+                // table must hold exactly four Tuck/Reach poses; a fifth would index past the
                 // array and throw.
                 var t = new[] { .2f, .4f, .65f, .85f }[intermediate++];
                 x = Snap(from.X + (to.X - from.X) * t);
@@ -127,8 +127,8 @@ internal static class PetPlaneTransfer
                     4 * t * (1 - t) * (ascent ? 100 : 64));
                 support = "";
             }
-            else if (pose is PetPlaneTransferSprites.Pose.Catch00 or PetPlaneTransferSprites.Pose.Landing00
-                or PetPlaneTransferSprites.Pose.Walk00 or PetPlaneTransferSprites.Pose.Walk01)
+            else if (pose is PetPlaneTransferSprites.Pose.ForeContact or PetPlaneTransferSprites.Pose.Cushion
+                or PetPlaneTransferSprites.Pose.FourPaws or PetPlaneTransferSprites.Pose.Recover)
             {
                 x = to.X;
                 floor = to.Floor;

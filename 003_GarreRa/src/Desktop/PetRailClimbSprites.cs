@@ -7,7 +7,7 @@ namespace GarreRa.Desktop;
 /// <summary>Fixed-grid climbing poses built on a pixel cat body.</summary>
 internal static class PetRailClimbSprites
 {
-    internal enum Pose { Grip, ForeSearch, ForeSet, WeightDown, HindSet, LookDown, ForeUp, WeightUp }
+    internal enum Pose { Grip, ForeSearch, ForeSet, WeightDown, HindSet, LookDown, ForeUp, WeightUp, Look }
     private static readonly Lazy<IReadOnlyList<PetShellGeometry.Patch>[]> Frames = new(() =>
         Enum.GetValues<Pose>().Select(pose => Build(pose)).ToArray());
     internal static IReadOnlyList<PetShellGeometry.Patch> Local(Pose pose) => Frames.Value[(int)pose];

@@ -115,7 +115,7 @@ internal static class PetRailTransfer
                 .Select(p => p with { X = 96 - p.X - p.Width })
                 .ToArray();
             steps.Add(new Step(
-                new PetPlaneTransfer.Cel(outside, floor, left, PetPlaneTransferSprites.Pose.Stand, hold, Drawing: local, Phase: phase),
+                new PetPlaneTransfer.Cel(outside, floor, left, PetPlaneTransferSprites.Pose.Stand, hold, "", Drawing: local, Phase: phase),
                 Contact.Rail));
         }
         // 先抬头看清目标框，再沿边收身；四爪贴平后才离开侧框。
@@ -232,7 +232,7 @@ internal static class PetRailTransfer
         // offset.
         void Air(PetPlaneTransferSprites.Pose pose, float fraction, float floor, int hold, string phase)
             => detour.Add(new Step(new PetPlaneTransfer.Cel(Round(departureCel.X + sign * offset * fraction), Round(floor),
-                departureCel.Right, pose, hold, Phase: phase), Contact.Air));
+                departureCel.Right, pose, hold, "", Phase: phase), Contact.Air));
         Air(PetPlaneTransferSprites.Pose.Tuck, .5f, departureCel.Floor - 12, 100, "收身避开挂件");
         Air(PetPlaneTransferSprites.Pose.Tuck, 1, departureCel.Floor + arc * .35f, 120, "向外绕过挂件");
         Air(PetPlaneTransferSprites.Pose.Reach, 1, departureCel.Floor + arc * .75f, 120, "看向下一处抓点");

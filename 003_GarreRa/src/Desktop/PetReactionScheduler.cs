@@ -75,7 +75,7 @@ internal sealed class PetReactionScheduler
         // reaction rather than adapting it.
         if (_binding != binding) Cancel();
         _binding = binding;
-        Playback.ConfigureFeatherFollowup(plan?.Action is PetCompanionBinding.Action.Painting or PetCompanionBinding.Action.Lamp);
+        Playback.ConfigureFeatherFollowup(plan?.Action is PetCompanionBinding.Action.Upper or PetCompanionBinding.Action.Lower);
         Playback.ConfigureYarn(plan?.Action == PetCompanionBinding.Action.Yarn);
         Playback.ConfigureBox(plan?.Action == PetCompanionBinding.Action.Box);
         Playback.ConfigureSisal(plan?.Action == PetCompanionBinding.Action.Sisal);

@@ -9,12 +9,12 @@ internal sealed class PetRuntimeSession {
     internal int Epoch { get; private set; }
     internal int Consumed { get; private set; }
     internal int BaselineRows { get; private set; }
-    internal PetContinuousLife Life { get; private set; } = new(successEligible:true,419);
+    internal PetContinuousLife Life { get; private set; } = new(autonomous:true,419);
     internal void Start(long now) {
         // _clock never moves backwards, so an earlier now is ignored.
         _clock = Math.Max(_clock, now);
         if(Active) return;
-        Life = new(successEligible:true,419);
+        Life = new(autonomous:true,419);
         Active = true;Epoch++;
         _baseline = true;
     }

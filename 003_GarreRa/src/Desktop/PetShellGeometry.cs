@@ -39,7 +39,7 @@ internal static class PetShellGeometry
         Right = 1 << 3
     }
 
-    internal readonly record struct Patch(
+    internal record struct Patch(
         float X,
         float Y,
         float Width,

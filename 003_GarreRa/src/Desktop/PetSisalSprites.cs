@@ -34,7 +34,7 @@ internal static class PetSisalSprites
             // processing.
             return PetIdleSprites.Local(PetIdleLife.Mood.Awake).Select(p => p with { X = p.X + 8, Y = p.Y - 64 }).ToArray();
         }
-        var filmHead = PetIdleSprites.Local(PetIdleLife.Mood.Alert, blink: true);
+        var filmHead = PetIdleSprites.Local(PetIdleLife.Mood.Alert, 0, 1);
         if (phase == 1) return filmHead.Select(p => p with { X = p.X + 8, Y = p.Y - 64 }).ToArray();
         // Cells are read from the blinking alert head, so every later frame starts from its
         // pixels.
