@@ -54,39 +54,18 @@ internal static class GameplayHistoryScanner
         CancellationToken token,
         Action<GameplayHistoryProgress> report)
     {
-        token.ThrowIfCancellationRequested();
-        report(new("discovering", 0, 0, 0, 0));
-        var files = List(logPath, token);
-        var totalBytes = files.Sum(static file => file.Length);
         var now = DateTimeOffset.UtcNow;
         var sessions = new List<(DateTimeOffset Start, DateTimeOffset End)>();
-        int incomplete = 0, skipped = 0, processed = 0;
-        long read = 0;
-        report(new("reading", 0, files.Count, 0, totalBytes));
-        foreach (var file in files)
+        var incomplete = 0;
+        var (_, skipped) = Walk(logPath, token, report, file =>
         {
-            token.ThrowIfCancellationRequested();
-            try
+            if (ReadSession(file.FullName, handle, now, token) is { } session && session.Start < cutoff)
             {
-                if (file.Length > MaximumFileBytes)
-                    skipped++;
-                else if (ReadSession(file.FullName, handle, now, token) is { } session
-                    && session.Start < cutoff)
-                {
-                    // Time at or after the cutoff was recorded live and is not counted again.
-                    if (session.End > cutoff) incomplete++;
-                    sessions.Add((session.Start, session.End < cutoff ? session.End : cutoff));
-                }
+                // Time at or after the cutoff was recorded live and is not counted again.
+                if (session.End > cutoff) incomplete++;
+                sessions.Add((session.Start, session.End < cutoff ? session.End : cutoff));
             }
-            catch (Exception error)
-                when (error is IOException or UnauthorizedAccessException or DecoderFallbackException)
-            {
-                skipped++;
-            }
-            processed++;
-            read += file.Length;
-            report(new("reading", processed, files.Count, read, totalBytes));
-        }
+        });
         if (sessions.Count == 0)
             throw new GameplayTimeException("gameplay.history_empty");
         return new(Seconds(sessions), sessions.Count, incomplete, skipped);
@@ -104,29 +83,44 @@ internal static class GameplayHistoryScanner
         CancellationToken token,
         Action<GameplayHistoryProgress> report)
     {
+        var now = DateTimeOffset.UtcNow;
+        var parser = new GameLogEventParser();
+        var missions = new Dictionary<string, Support.MissionEvidence>(StringComparer.Ordinal);
+        var (count, skipped) = Walk(logPath, token, report, file =>
+        {
+            foreach (var (mission, evidence) in ReadMissions(file.FullName, handle, parser, now, token))
+            {
+                if (missions.TryGetValue(mission, out var known)) known.Merge(evidence);
+                else missions[mission] = evidence;
+            }
+        });
+        var records = missions.Values.Select(static evidence => evidence.Record("import"))
+            .OfType<Support.LocalMissionRecord>().ToArray();
+        return new(records, count - skipped, skipped);
+    }
+
+    /// <summary>
+    /// Reads each log of <paramref name="logPath"/> with <paramref name="read"/>, reporting after
+    /// each file; a log over the size cap, unreadable or not UTF-8 is skipped. Returns the number of
+    /// logs and of skipped ones.
+    /// </summary>
+    private static (int Count, int Skipped) Walk(string logPath, CancellationToken token,
+        Action<GameplayHistoryProgress> report, Action<FileInfo> read)
+    {
         token.ThrowIfCancellationRequested();
         report(new("discovering", 0, 0, 0, 0));
         var files = List(logPath, token);
         var totalBytes = files.Sum(static file => file.Length);
-        var now = DateTimeOffset.UtcNow;
-        var parser = new GameLogEventParser();
-        var missions = new Dictionary<string, Support.MissionEvidence>(StringComparer.Ordinal);
         int skipped = 0, processed = 0;
-        long read = 0;
+        long bytes = 0;
         report(new("reading", 0, files.Count, 0, totalBytes));
         foreach (var file in files)
         {
             token.ThrowIfCancellationRequested();
             try
             {
-                if (file.Length > MaximumFileBytes)
-                    skipped++;
-                else
-                    foreach (var (mission, evidence) in ReadMissions(file.FullName, handle, parser, now, token))
-                    {
-                        if (missions.TryGetValue(mission, out var known)) known.Merge(evidence);
-                        else missions[mission] = evidence;
-                    }
+                if (file.Length > MaximumFileBytes) skipped++;
+                else read(file);
             }
             catch (Exception error)
                 when (error is IOException or UnauthorizedAccessException or DecoderFallbackException)
@@ -134,12 +128,10 @@ internal static class GameplayHistoryScanner
                 skipped++;
             }
             processed++;
-            read += file.Length;
-            report(new("reading", processed, files.Count, read, totalBytes));
+            bytes += file.Length;
+            report(new("reading", processed, files.Count, bytes, totalBytes));
         }
-        var records = missions.Values.Select(static evidence => evidence.Record("import"))
-            .OfType<Support.LocalMissionRecord>().ToArray();
-        return new(records, files.Count - skipped, skipped);
+        return (files.Count, skipped);
     }
 
     /// <summary>
