@@ -141,19 +141,11 @@ internal static class GameplayHistoryScanner
     private static Dictionary<string, Support.MissionEvidence> ReadMissions(
         string path, string handle, GameLogEventParser parser, DateTimeOffset now, CancellationToken token)
     {
-        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read,
-            FileShare.ReadWrite | FileShare.Delete);
-        using var reader = new StreamReader(stream, Utf8, detectEncodingFromByteOrderMarks: false);
         var missions = new Dictionary<string, Support.MissionEvidence>(StringComparer.Ordinal);
         string? self = null;
-        var lines = 0L;
-        while (reader.ReadLine() is { } line)
+        foreach (var line in Lines(path, token))
         {
-            if (++lines % 4096 == 0) token.ThrowIfCancellationRequested();
-            if (self is null && line.Contains("playerGEID", StringComparison.OrdinalIgnoreCase)
-                && LocalGameIdentityLine.Parse(line, now, out var record) == LocalGameIdentityLineState.Valid
-                && record!.Handle.Equals(handle, StringComparison.OrdinalIgnoreCase))
-                self = record.PlayerGeid;
+            self ??= SignedIn(line, handle, now);
             if (parser.TryParse(line) is not { Contract.MissionId: var id } fleetEvent
                 || !Guid.TryParse(id, out var mission) || mission == Guid.Empty)
                 continue;
@@ -208,26 +200,42 @@ internal static class GameplayHistoryScanner
     private static (DateTimeOffset Start, DateTimeOffset End)? ReadSession(
         string path, string handle, DateTimeOffset now, CancellationToken token)
     {
+        DateTimeOffset? first = null, last = null;
+        var signedIn = false;
+        foreach (var line in Lines(path, token))
+        {
+            if (!LocalGameIdentityLine.TryTimestamp(line, now, out var at, out _)) continue;
+            if (first is null || at < first) first = at;
+            if (last is null || at > last) last = at;
+            signedIn = signedIn || SignedIn(line, handle, now) is not null;
+        }
+        return signedIn && first is { } start && last is { } end ? (start, end) : null;
+    }
+
+    /// <summary>
+    /// The lines of a log, checking for cancellation every 4096 lines.
+    /// </summary>
+    private static IEnumerable<string> Lines(string path, CancellationToken token)
+    {
         // The running game keeps writing Game.log, so writers are allowed.
         using var stream = new FileStream(path, FileMode.Open, FileAccess.Read,
             FileShare.ReadWrite | FileShare.Delete);
         using var reader = new StreamReader(stream, Utf8, detectEncodingFromByteOrderMarks: false);
-        DateTimeOffset? first = null, last = null;
-        var signedIn = false;
         var lines = 0L;
         while (reader.ReadLine() is { } line)
         {
             if (++lines % 4096 == 0) token.ThrowIfCancellationRequested();
-            if (!LocalGameIdentityLine.TryTimestamp(line, now, out var at, out _)) continue;
-            if (first is null || at < first) first = at;
-            if (last is null || at > last) last = at;
-            if (!signedIn && line.Contains("playerGEID", StringComparison.OrdinalIgnoreCase)
-                && LocalGameIdentityLine.Parse(line, now, out var record) == LocalGameIdentityLineState.Valid
-                && record!.Handle.Equals(handle, StringComparison.OrdinalIgnoreCase))
-                signedIn = true;
+            yield return line;
         }
-        return signedIn && first is { } start && last is { } end ? (start, end) : null;
     }
+
+    /// <summary>
+    /// The player id of the line's identity when it signs in <paramref name="handle"/>, else null.
+    /// </summary>
+    private static string? SignedIn(string line, string handle, DateTimeOffset now) =>
+        line.Contains("playerGEID", StringComparison.OrdinalIgnoreCase)
+        && LocalGameIdentityLine.Parse(line, now, out var record) == LocalGameIdentityLineState.Valid
+        && record!.Handle.Equals(handle, StringComparison.OrdinalIgnoreCase) ? record.PlayerGeid : null;
 
     /// <summary>
     /// Adds up the sessions' time, counting overlapping time (the same launch kept twice) once,
