@@ -46,6 +46,39 @@ public sealed class OnboardingTests
     }
 
     [Fact]
+    public async Task FinishingLocalSetupAfterSkippingTheLogKeepsTheStoreReadable()
+    {
+        var root = HostConnection.NewDataRoot();
+        await using (var host = await HostConnection.StartAsync(root))
+        {
+            await ExecuteAsync(host, "applyMode", "mode", "local");
+            await ExecuteAsync(host, "skipLog", "log", "local");
+            async Task<JsonNode> SaveAsync(string name, string step)
+            {
+                var read = await host.RequestAsync("onboarding.read");
+                return await host.RequestAsync(name, new
+                {
+                    schemaVersion = 1,
+                    expectedStateKey = read["payload"]![0]!.GetValue<string>(),
+                    checkpoint = new { step, mode = "local", sourceKey = (string?)null, evidenceKey = (string?)null },
+                });
+            }
+            Assert.Equal("ok", (await SaveAsync("onboarding.saveProgress", "local"))["status"]!.GetValue<string>());
+
+            var finished = await SaveAsync("onboarding.finish", "summary");
+
+            Assert.Equal("ok", finished["status"]!.GetValue<string>());
+            Assert.Equal("summary", finished["payload"]![2]!["step"]!.GetValue<string>());
+        }
+        await using (var restarted = await HostConnection.StartAsync(root))
+        {
+            Assert.Equal("ok", (await restarted.RequestAsync("onboarding.read"))["status"]!.GetValue<string>());
+            var startup = await restarted.RequestAsync("onboarding.startup.read");
+            Assert.DoesNotContain("unreadableProgress", startup["payload"]!.ToJsonString());
+        }
+    }
+
+    [Fact]
     public async Task AStaleStateKeyIsRefused()
     {
         await using var host = await HostConnection.StartAsync();

@@ -484,7 +484,7 @@ internal sealed class LocalFirstUseStore
 
         internal static LegacySnapshot From(LocalFirstUseSnapshot value) => new(
             value.Revision, value.OperationId, value.SavedAt, value.Profiles, value.ActiveProfileId,
-            value.LogDeferred && value.Progress is { Step: "local", ProfileId: null }
+            value.LogDeferred && value.Progress is { Step: "local" or "summary", ProfileId: null }
                 ? new LocalFirstUseProgress("log", "local", null, null, null)
                 : value.Progress)
         {
