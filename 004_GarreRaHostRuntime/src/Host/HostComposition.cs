@@ -84,6 +84,9 @@ internal sealed class HostComposition : IAsyncDisposable
         composition.Route(reminder, ContinuousPlayReminderRuntime.Handles, ContinuousPlayReminderRuntime.Capability);
         // No global hotkey runtime on this host: the desktop part brings one on Windows.
         composition.Route(new MenuHotkeyBridgeDispatcher(root, native), MenuHotkeyBridgeDispatcher.Handles, MenuHotkeyBridgeDispatcher.Capability);
+        // The application update check against the manifest the settings name.
+        composition.Route(new Updates.ApplicationUpdatesBridgeDispatcher(settings.UpdateManifest, root, native, Generation),
+            Updates.ApplicationUpdatesBridgeDispatcher.Handles, Updates.ApplicationUpdatesBridgeDispatcher.Capability);
         // The overlay workspace's own requests, advertised under their own capability.
         composition.Route(overlay, static name => name is OverlayBridgeDispatcher.WorkspaceReadRequest or OverlayBridgeDispatcher.WorkspaceMutateRequest,
             OverlayBridgeDispatcher.WorkspaceCapability);

@@ -1,4 +1,3 @@
-using GarreRa.Core.Support;
 namespace GarreRa.HostRuntime.Support;
 /// <summary>
 /// Licence text paired with its state string.

@@ -8,6 +8,26 @@ using System.Text.Json;
 
 namespace GarreRa.HostRuntime.Updates;
 
+/// <summary>
+/// The keys and address rules that an installer manifest is verified against.
+/// </summary>
+internal static class FlutterUpdateManifestVerifier
+{
+    /// <summary>
+    /// The publisher's RSA public keys (XML) by <c>signatureKeyId</c>. None is in this tree, so every
+    /// manifest is refused as signed by an unknown key.
+    /// </summary>
+    internal static readonly IReadOnlyDictionary<string, string> TrustedKeys = new Dictionary<string, string>(StringComparer.Ordinal);
+
+    /// <summary>
+    /// An absolute HTTPS address without user info; anything else is refused.
+    /// </summary>
+    internal static Uri RequireHttps(string url)
+        => Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.Scheme == Uri.UriSchemeHttps && uri.UserInfo.Length == 0
+            ? uri
+            : throw new InvalidDataException("mirror-list-invalid");
+}
+
 internal sealed record FlutterInstallerManifestV2
 {
     internal static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
