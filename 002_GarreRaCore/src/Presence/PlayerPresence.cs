@@ -57,3 +57,19 @@ public enum PlayerSharedStateFields
     /// </summary>
     All = Presence | Ship | Location | Server | SharedEvents | PersonalHangar,
 }
+
+/// <summary>
+/// What a presence may share under the player's visibility choice.
+/// </summary>
+public readonly record struct PlayerPresenceSharingDecision(bool CanPublishRealtime);
+
+public static class PlayerPresence
+{
+    /// <summary>
+    /// A presence is published in real time unless the player is offline or chose to appear
+    /// offline (hidden, invisible: shown offline, nothing live is uploaded).
+    /// </summary>
+    public static PlayerPresenceSharingDecision DecideSharing(PlayerPresenceKind kind, PlayerPresenceVisibilityMode visibility)
+        => new(kind != PlayerPresenceKind.Offline && visibility is not (PlayerPresenceVisibilityMode.Offline
+            or PlayerPresenceVisibilityMode.Invisible or PlayerPresenceVisibilityMode.Hidden));
+}

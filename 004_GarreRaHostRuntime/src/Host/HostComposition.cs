@@ -84,6 +84,10 @@ internal sealed class HostComposition : IAsyncDisposable
         composition.Route(reminder, ContinuousPlayReminderRuntime.Handles, ContinuousPlayReminderRuntime.Capability);
         // No global hotkey runtime on this host: the desktop part brings one on Windows.
         composition.Route(new MenuHotkeyBridgeDispatcher(root, native), MenuHotkeyBridgeDispatcher.Handles, MenuHotkeyBridgeDispatcher.Capability);
+        // The usage heartbeat to the relay every 30 seconds while the device may use the network;
+        // this host draws no overlay, so it reports the overlay closed.
+        composition.Own(new AppStatsHeartbeatRuntime(settings.RelayOrigin, new ClosedOverlayUsageMeter(), account.DeviceNetwork,
+            typeof(HostComposition).Assembly.GetName().Version!.ToString(3), TimeProvider.System, root));
         // The application update check against the manifest the settings name.
         composition.Route(new Updates.ApplicationUpdatesBridgeDispatcher(settings.UpdateManifest, root, native, Generation),
             Updates.ApplicationUpdatesBridgeDispatcher.Handles, Updates.ApplicationUpdatesBridgeDispatcher.Capability);
