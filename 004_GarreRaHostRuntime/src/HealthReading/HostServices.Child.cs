@@ -1,27 +1,17 @@
 using GarreRa.HostRuntime.Communities;
 using GarreRa.HostRuntime.Friends;
-using GarreRa.HostRuntime.Messages;
-using GarreRa.HostRuntime.Voice;
 using GarreRa.NativeBridge;
 
 namespace GarreRa.HostRuntime.HealthReading;
-
-/// <summary>
-/// Unknown is 0, which is also the default.
-/// </summary>
-internal enum SelfHealthPresence
-{
-    Unknown,
-    Away,
-    InUniverse
-}
 
 internal enum SelfHealthState
 {
     Unknown,
     Normal,
     Downed,
-    Dead
+    Dead,
+    Away,
+    Live
 }
 
 /// <summary>
@@ -37,7 +27,9 @@ internal enum SelfHealthHoldOutcome
     TileUnread,
     Carried,
     Black,
-    Away
+    Away,
+    AlreadyFull,
+    Raised
 }
 
 /// <summary>
@@ -48,7 +40,8 @@ internal enum SelfHealthVisorKind
     Unknown,
     Alive,
     Downed,
-    Dead
+    Dead,
+    Hidden
 }
 
 internal interface IHudFrameSourceFactory

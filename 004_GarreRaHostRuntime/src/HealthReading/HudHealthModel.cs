@@ -1,5 +1,4 @@
 using System.Text;
-using GarreRa.HostRuntime.Capture;
 
 namespace GarreRa.HostRuntime.HealthReading;
 

@@ -1,5 +1,3 @@
-using GarreRa.HostRuntime.Capture;
-
 namespace GarreRa.HostRuntime.HealthReading;
 
 /// <summary>Find the health icon, full search then tracking.</summary>
