@@ -11,29 +11,6 @@ namespace GarreRa.HostRuntime.Account;
 /// </summary>
 internal sealed partial class FenlariaAccountBridgeHost
 {
-    // ---- own account presentation and profile ----
-
-    public Task<object> ReadAvatarAsync(BridgeAccountContext context, CancellationToken token) => Unavailable<object>();
-    public Task<object> UpdateAvatarAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> UpdateCallSignAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> SubmitAchievementIdeaAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> DailySupportAsync(BridgeAccountContext context, JsonElement payload, bool claim, CancellationToken token) => Unavailable<object>();
-    public Task<AccountBridgeProfileProjection> GetProfileAsync(BridgeAccountContext context, CancellationToken token) => Unavailable<AccountBridgeProfileProjection>();
-    public Task<AccountBridgeProfileProjection> PatchPreferencesAsync(BridgeAccountContext context, AccountBridgePreferencePatch patch, CancellationToken token) => Unavailable<AccountBridgeProfileProjection>();
-    public Task<bool> ClearProfileCacheAsync(BridgeAccountContext context, CancellationToken token) => Unavailable<bool>();
-    public Task<PersonalProfileDocumentContract> GetPersonalProfileAsync(BridgeAccountContext context, CancellationToken token) => Unavailable<PersonalProfileDocumentContract>();
-    public Task<PersonalProfileDocumentContract> UpdatePersonalProfileAsync(BridgeAccountContext context, PersonalProfilePresentationUpdateContract update, CancellationToken token) => Unavailable<PersonalProfileDocumentContract>();
-    public Task<PersonalProfileDocumentContract> UpdatePagePresentationAsync(BridgeAccountContext context, PersonalProfilePageEditContract edit, CancellationToken token) => Unavailable<PersonalProfileDocumentContract>();
-    public Task<object> ReadAccountFactsAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> ProfileVisibilityAsync(BridgeAccountContext context, JsonElement payload, bool save, CancellationToken token) => Unavailable<object>();
-    public Task<object> ProfileBackgroundAsync(BridgeAccountContext context, JsonElement payload, bool save, CancellationToken token) => Unavailable<object>();
-
-    // ---- other players ----
-
-    public Task<VisitorPersonalProfileResult> ReadMemberPersonalProfileAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<VisitorPersonalProfileResult>();
-    public Task<VisitorPersonalProfileResult> ReadUserProfileAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<VisitorPersonalProfileResult>();
-    public Task<object> ReadUserSocialAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-
     // ---- friends, direct messages and social privacy ----
 
     public Task<object> ReadFriendsAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
@@ -48,13 +25,6 @@ internal sealed partial class FenlariaAccountBridgeHost
     public Task<object> SaveFriendRequestPrivacyAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
     public Task<object> ReadRecentlyPlayedPrivacyAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
     public Task<object> SaveRecentlyPlayedPrivacyAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-
-    // ---- inbox and account safety ----
-
-    public Task<object> ReadNotificationInboxAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> MarkNotificationInboxReadAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> ReadAccountSafetyAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> SubmitAccountAppealAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
 
     // ---- communities ----
 

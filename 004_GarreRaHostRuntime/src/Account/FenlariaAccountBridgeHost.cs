@@ -109,6 +109,11 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         "account.linkLegacyAccount", "account.createCompatibilityIdentity", "account.redeemLegacyEntitlements",
         "account.migration.status", "account.migration.retry", "account.migration.acknowledge",
         "personalProfile.migrationPreview", "personalProfile.migrationConfirm", "personalProfile.migrationStatus",
+        "profile.getSelf", "profile.getDisplayData", "profile.readDisplayCache", "profile.getTimeZoneDirectory",
+        "profile.patchPreferences", "profile.clearLocalCache", "personalProfile.getSelf", "personalProfile.updateSelf",
+        "personalProfile.updatePresentation", "personalProfile.readAccountFacts", "personalProfile.readVisibility",
+        "personalProfile.saveVisibility", "personalProfile.readBackground", "personalProfile.saveBackground",
+        "account.readAvatar", "account.updateAvatar", "account.updateCallSign",
     };
 
     internal const string LegacyCapability = "account.legacy.v1";
@@ -116,7 +121,9 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
     /// <summary>
     /// The capabilities of those areas, in the order the start advertises them.
     /// </summary>
-    internal static readonly string[] Capabilities = [SessionCapability, GameIdentityBridge.Capability, LegacyCapability];
+    internal static readonly string[] Capabilities = [SessionCapability, GameIdentityBridge.Capability, LegacyCapability,
+        ProfileCapability,
+    ];
 
     // ---- current ----
 

@@ -223,13 +223,15 @@ internal sealed class OAuthPkceClient : IDisposable
     /// One app API call with the session's bearer. Returns the envelope's data; a refused bearer
     /// throws <see cref="FenlariaApiAuthenticationException"/>, a refused request
     /// <see cref="FenlariaApiResultException"/> with the platform's code and reason.
+    /// <paramref name="prepare"/> may add headers the call asks for.
     /// </summary>
     internal async Task<JsonElement> SendAsync(FenlariaOAuthSession session, HttpMethod method, string route, object? body,
-        CancellationToken token)
+        CancellationToken token, Action<HttpRequestMessage>? prepare = null)
     {
         using var request = new HttpRequestMessage(method, new Uri(_settings.ApiBase, route));
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", session.AccessToken);
         if (body is not null) request.Content = JsonContent.Create(body);
+        prepare?.Invoke(request);
         using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token).ConfigureAwait(false);
         if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
             throw new FenlariaApiAuthenticationException("The platform refused the bearer.");

@@ -1,0 +1,325 @@
+using System.Text.Json;
+using GarreRa.Core.Profiles;
+using GarreRa.HostRuntime.Auth;
+using GarreRa.HostRuntime.PartyRooms;
+using GarreRa.HostRuntime.Profiles;
+using GarreRa.NativeBridge;
+
+namespace GarreRa.HostRuntime.Account;
+
+/// <summary>
+/// The own account presentation and personal profile, other players' profiles, the notification
+/// inbox and account safety, the daily support grant and achievement ideas. The platform app API
+/// serves each request at one path: app-api/ and the request name with its dot as a slash. A
+/// layout, a call sign or an avatar that the profile policies refuse is answered
+/// personalProfile.write_invalid before anything is sent. The last own profile read is kept in
+/// memory as the display cache until profile.clearLocalCache or the end of the run.
+/// </summary>
+internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeStagedProfileReader
+{
+    internal const string ProfileCapability = "account.profile.v1";
+    private const string WriteInvalid = "personalProfile.write_invalid";
+    private static readonly JsonSerializerOptions ProfileJson = new(JsonSerializerDefaults.Web);
+
+    /// <summary>
+    /// The platform's reasons for refusing a request of these areas that the front end is told as
+    /// they are.
+    /// </summary>
+    private static readonly HashSet<string> AreaRefusals = new(StringComparer.Ordinal)
+    {
+        WriteInvalid, "personalProfile.revision_conflict", "profile.preference_invalid",
+    };
+
+    private readonly Dictionary<BridgeAccountContext, AccountBridgeProfileProjection> _profileCache = [];
+
+    // ---- own account presentation and profile ----
+
+    public async Task<object> ReadAvatarAsync(BridgeAccountContext context, CancellationToken token) =>
+        await CallAsync(context, HttpMethod.Get, "account.readAvatar", null, static (data, _) => AvatarPayload(data),
+            AccountProfileReadFailures.Classify, token).ConfigureAwait(false);
+
+    /// <summary>
+    /// The avatar is given as avatarImageData: base64 of a PNG or JPEG within the size of an RSI
+    /// avatar, bare or as a data URL; the platform keeps it as a data URL.
+    /// </summary>
+    public async Task<object> UpdateAvatarAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token)
+    {
+        var value = AreaFields(payload, WriteInvalid, "avatarImageData")["avatarImageData"];
+        var image = value.ValueKind == JsonValueKind.String
+            ? RoomAvatarProjection.Normalize(value.GetString(), RsiAvatarImage.MaximumBytes)
+            : null;
+        if (image is null) throw new AccountBridgeHostException(WriteInvalid);
+        if (!image.StartsWith("data:", StringComparison.Ordinal))
+            image = (image.StartsWith("iVBOR", StringComparison.Ordinal) ? "data:image/png;base64," : "data:image/jpeg;base64,") + image;
+        return await CallAsync(context, HttpMethod.Post, "account.updateAvatar", new { avatar = image },
+            static (data, _) => AvatarPayload(data), WriteFailure, token).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// The call sign follows the rule of the local profile: 1 to 32 characters without control
+    /// characters.
+    /// </summary>
+    public async Task<object> UpdateCallSignAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token)
+    {
+        var value = AreaFields(payload, WriteInvalid, "callSign")["callSign"];
+        var callSign = value.ValueKind == JsonValueKind.String ? value.GetString()!.Trim() : "";
+        if (callSign.Length == 0) throw new AccountBridgeHostException(WriteInvalid);
+        ValidateLayout(new(callSign, null, 0, null, [], []));
+        return await CallAsync(context, HttpMethod.Post, "account.updateCallSign", new { callSign },
+            static (data, _) => new { schemaVersion = 1, callSign = data.GetProperty("callSign").GetString() },
+            WriteFailure, token).ConfigureAwait(false);
+    }
+
+    public Task<object> SubmitAchievementIdeaAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
+    public Task<object> DailySupportAsync(BridgeAccountContext context, JsonElement payload, bool claim, CancellationToken token) => Unavailable<object>();
+
+    /// <summary>
+    /// The account profile with the platform's time zone directory.
+    /// </summary>
+    public async Task<AccountBridgeProfileProjection> GetProfileAsync(BridgeAccountContext context, CancellationToken token) =>
+        (await GetProfileDisplayDataAsync(context, token).ConfigureAwait(false)) with
+        {
+            TimeZones = await GetProfileTimeZoneDirectoryAsync(context, token).ConfigureAwait(false),
+        };
+
+    /// <summary>
+    /// A null field of the patch clears that preference; the platform refuses a locale or a time
+    /// zone it does not offer with profile.preference_invalid.
+    /// </summary>
+    public async Task<AccountBridgeProfileProjection> PatchPreferencesAsync(BridgeAccountContext context,
+        AccountBridgePreferencePatch patch, CancellationToken token)
+    {
+        var body = new Dictionary<string, string?>(StringComparer.Ordinal);
+        if (patch.Locale.IsSpecified) body["locale"] = patch.Locale.Value;
+        if (patch.TimeZone.IsSpecified) body["timeZone"] = patch.TimeZone.Value;
+        return await CallAsync(context, HttpMethod.Post, "profile.patchPreferences", body,
+            (data, session) => CacheProfile(context, data, session), WriteFailure, token).ConfigureAwait(false);
+    }
+
+    public Task<bool> ClearProfileCacheAsync(BridgeAccountContext context, CancellationToken token)
+    {
+        RequireSession(context);
+        lock (_gate) return Task.FromResult(_profileCache.Remove(context));
+    }
+
+    public AccountBridgeProfileProjection ReadProfileDisplayCache(BridgeAccountContext context, CancellationToken token)
+    {
+        RequireSession(context);
+        lock (_gate)
+            return _profileCache.GetValueOrDefault(context) is { } cached
+                ? cached with { Source = "cache", CachedAtUtc = cached.ObservedAtUtc }
+                : null!;
+    }
+
+    /// <summary>
+    /// The account profile without the time zone directory; it becomes the display cache.
+    /// </summary>
+    public Task<AccountBridgeProfileProjection> GetProfileDisplayDataAsync(BridgeAccountContext context, CancellationToken token) =>
+        CallAsync(context, HttpMethod.Get, "profile.getSelf", null, (data, session) => CacheProfile(context, data, session),
+            AccountProfileReadFailures.Classify, token);
+
+    public Task<IReadOnlyList<AccountBridgeTimeZone>> GetProfileTimeZoneDirectoryAsync(BridgeAccountContext context, CancellationToken token) =>
+        CallAsync<IReadOnlyList<AccountBridgeTimeZone>>(context, HttpMethod.Get, "profile.getTimeZoneDirectory", null,
+            static (data, _) => [.. (data.Deserialize<FenlariaTimeZoneDirectoryEntry[]>(ProfileJson) ?? throw new JsonException())
+                .Select(static entry => new AccountBridgeTimeZone(entry.Value, entry.Label, entry.Offset, entry.OffsetMinutes))],
+            AccountProfileReadFailures.Directory, token);
+
+    public Task<PersonalProfileDocumentContract> GetPersonalProfileAsync(BridgeAccountContext context, CancellationToken token) =>
+        CallAsync(context, HttpMethod.Get, "personalProfile.getSelf", null, Document,
+            error => PersonalProfileReadFailures.FromException(error, token), token);
+
+    /// <summary>
+    /// The modules must be known showcase modules, each once, with a span of 1 to 3.
+    /// </summary>
+    public Task<PersonalProfileDocumentContract> UpdatePersonalProfileAsync(BridgeAccountContext context,
+        PersonalProfilePresentationUpdateContract update, CancellationToken token)
+    {
+        ValidateLayout(new(update.CallSign, update.Introduction, update.AvatarStyle, update.WallpaperId, Layout(update.Modules), []));
+        return CallAsync(context, HttpMethod.Post, "personalProfile.updateSelf", update, Document, WriteFailure, token);
+    }
+
+    /// <summary>
+    /// Besides the module layout, the showcases, the achievement showcase and the favorite ship
+    /// extras must keep to <see cref="PersonalProfileShowcasePolicy"/>.
+    /// </summary>
+    public Task<PersonalProfileDocumentContract> UpdatePagePresentationAsync(BridgeAccountContext context,
+        PersonalProfilePageEditContract edit, CancellationToken token)
+    {
+        var content = edit.Content;
+        ValidateLayout(new(null, content.Introduction, edit.AvatarStyle, edit.WallpaperId, Layout(content.Modules), [],
+            Showcases: content.Showcases, AchievementShowcase: content.AchievementShowcase));
+        if (!PersonalProfileShowcasePolicy.ValidFavoriteExtra(content.FavoriteShowcaseExtra, content.Modules)
+            || !PersonalProfileShowcasePolicy.ValidFavoriteExtras(content.FavoriteShowcaseExtras!, content.Modules, content.Showcases))
+            throw new AccountBridgeHostException(WriteInvalid);
+        var body = JsonSerializer.Deserialize<JsonElement>(OAuthPkceClient.EncodePageEdit(edit));
+        return CallAsync(context, HttpMethod.Post, "personalProfile.updatePresentation", body, Document, WriteFailure, token);
+    }
+
+    /// <summary>
+    /// The facts the platform shows visitors of this account; the last online day only when the
+    /// account lets it be seen.
+    /// </summary>
+    public async Task<object> ReadAccountFactsAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token)
+    {
+        AreaFields(payload, "personalProfile.invalid_request");
+        return await CallAsync(context, HttpMethod.Get, "personalProfile.readAccountFacts", null,
+            static (data, _) => new { schemaVersion = 1, facts = PersonalProfileAccountFacts.Parse(data)?.ToPayload() },
+            error => PersonalProfileReadFailures.FromException(error, token), token).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Who may see the personal profile: public, friendsOnly, friendsAndMainFleet or private.
+    /// </summary>
+    public async Task<object> ProfileVisibilityAsync(BridgeAccountContext context, JsonElement payload, bool save, CancellationToken token)
+    {
+        object? body = null;
+        if (save)
+        {
+            var value = AreaFields(payload, WriteInvalid, "visibility")["visibility"];
+            if (value.ValueKind != JsonValueKind.String
+                || value.GetString() is not ("public" or "friendsOnly" or "friendsAndMainFleet" or "private"))
+                throw new AccountBridgeHostException(WriteInvalid);
+            body = new { visibility = value.GetString() };
+        }
+        else AreaFields(payload, "personalProfile.invalid_request");
+        return await CallAsync(context, save ? HttpMethod.Post : HttpMethod.Get,
+            save ? "personalProfile.saveVisibility" : "personalProfile.readVisibility", body,
+            static (data, _) => new { schemaVersion = 1, visibility = data.GetProperty("visibility").GetString(),
+                revision = data.GetProperty("revision").GetInt64() },
+            save ? WriteFailure : error => PersonalProfileReadFailures.FromException(error, token), token).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// The profile page's wallpaper: an id of 1 to 80 characters without control characters, or
+    /// null for none.
+    /// </summary>
+    public async Task<object> ProfileBackgroundAsync(BridgeAccountContext context, JsonElement payload, bool save, CancellationToken token)
+    {
+        object? body = null;
+        if (save)
+        {
+            var value = AreaFields(payload, WriteInvalid, "wallpaperId")["wallpaperId"];
+            var wallpaperId = value.ValueKind == JsonValueKind.Null ? null
+                : value.ValueKind == JsonValueKind.String && value.GetString() is { Length: > 0 and <= 80 } text && !text.Any(char.IsControl)
+                    ? text : throw new AccountBridgeHostException(WriteInvalid);
+            body = new { wallpaperId };
+        }
+        else AreaFields(payload, "personalProfile.invalid_request");
+        return await CallAsync(context, save ? HttpMethod.Post : HttpMethod.Get,
+            save ? "personalProfile.saveBackground" : "personalProfile.readBackground", body,
+            static (data, _) => new { schemaVersion = 1, wallpaperId = data.GetProperty("wallpaperId").GetString(),
+                revision = data.GetProperty("revision").GetInt64() },
+            save ? WriteFailure : error => PersonalProfileReadFailures.FromException(error, token), token).ConfigureAwait(false);
+    }
+
+    // ---- other players ----
+
+    public Task<VisitorPersonalProfileResult> ReadMemberPersonalProfileAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<VisitorPersonalProfileResult>();
+    public Task<VisitorPersonalProfileResult> ReadUserProfileAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<VisitorPersonalProfileResult>();
+    public Task<object> ReadUserSocialAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
+
+    // ---- inbox and account safety ----
+
+    public Task<object> ReadNotificationInboxAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
+    public Task<object> MarkNotificationInboxReadAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
+    public Task<object> ReadAccountSafetyAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
+    public Task<object> SubmitAccountAppealAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
+
+    // ---- the calls ----
+
+    /// <summary>
+    /// One app API call of these areas for the account of <paramref name="context"/>, read by
+    /// <paramref name="read"/> with the session in force after it. A refusal the front end is told
+    /// keeps its reason; a refused bearer asks for authorization again; any other failure is what
+    /// <paramref name="failure"/> makes of it.
+    /// </summary>
+    private async Task<T> CallAsync<T>(BridgeAccountContext context, HttpMethod method, string request, object? body,
+        Func<JsonElement, FenlariaOAuthSession, T> read, Func<Exception, AccountBridgeHostException?> failure, CancellationToken token,
+        string query = "", Action<HttpRequestMessage>? prepare = null)
+    {
+        var session = RequireSession(context);
+        var route = "app-api/" + request.Replace('.', '/') + query;
+        try
+        {
+            var (data, active) = await _client.SendResourceRequestAsync(session,
+                (current, ct) => _client.SendAsync(current, method, route, body, ct, prepare), token, null).ConfigureAwait(false);
+            return read(data, active);
+        }
+        catch (FenlariaApiResultException refused) when (AreaRefusals.Contains(refused.Reason))
+        {
+            throw new AccountBridgeHostException(refused.Reason);
+        }
+        catch (FenlariaApiAuthenticationException) when (!token.IsCancellationRequested)
+        {
+            throw new AccountBridgeHostException("account.reauthorization_required");
+        }
+        catch (Exception error) when (error is not AccountBridgeHostException && failure(error) is { } classified)
+        {
+            throw classified;
+        }
+    }
+
+    /// <summary>
+    /// A write that did not reach the platform may be tried again; an answer it cannot read is
+    /// invalid data.
+    /// </summary>
+    private static AccountBridgeHostException? WriteFailure(Exception error) => error switch
+    {
+        HttpRequestException or IOException or TimeoutException or FenlariaRefreshTemporarilyUnavailableException
+            or OperationCanceledException => new("profile.write_unavailable", true),
+        JsonException or InvalidOperationException or KeyNotFoundException or FenlariaApiProtocolException => new("profile.data_invalid"),
+        _ => null,
+    };
+
+    private AccountBridgeProfileProjection CacheProfile(BridgeAccountContext context, JsonElement data, FenlariaOAuthSession session)
+    {
+        var result = new FenlariaProfileResult(
+            data.GetProperty("profile").Deserialize<FenlariaSelfProfileContract>(ProfileJson) ?? throw new JsonException(), session);
+        var projection = new AccountBridgeProfileProjection(result.Profile, "remote", null, DateTimeOffset.UtcNow,
+            data.GetProperty("locales").Deserialize<string[]>(ProfileJson) ?? throw new JsonException(), []);
+        lock (_gate) if (_context == context) _profileCache[context] = projection;
+        return projection;
+    }
+
+    private static PersonalProfileDocumentContract Document(JsonElement data, FenlariaOAuthSession session) =>
+        new FenlariaPersonalProfileResult(
+            data.Deserialize<PersonalProfileDocumentContract>(ProfileJson) ?? throw new JsonException(), session).Profile;
+
+    /// <summary>
+    /// The avatar as avatarImageData carries it: bare base64.
+    /// </summary>
+    private static object AvatarPayload(JsonElement data) => new
+    {
+        schemaVersion = 1,
+        avatarImageData = data.GetProperty("avatar").GetString() is { } avatar ? avatar[(avatar.IndexOf(',') + 1)..] : null,
+    };
+
+    private static LocalProfileLayout[] Layout(IEnumerable<PersonalProfileModuleContract> modules) =>
+        [.. modules.Select(static module => new LocalProfileLayout(module.Id, module.Span, module.IsVisible, module.Position,
+            module.FavoriteShipIds))];
+
+    /// <summary>
+    /// Judges a presentation by the rules of the local profile (call sign, module ids and spans,
+    /// showcases).
+    /// </summary>
+    private static void ValidateLayout(LocalProfileContent content)
+    {
+        try { LocalPersonalProfileStore.Validate(content); }
+        catch (LocalProfileException) { throw new AccountBridgeHostException(WriteInvalid); }
+    }
+
+    /// <summary>
+    /// The fields <paramref name="names"/> of a payload besides schemaVersion, each once; a
+    /// missing, repeated or other field is refused with <paramref name="code"/>.
+    /// </summary>
+    private static Dictionary<string, JsonElement> AreaFields(JsonElement payload, string code, params string[] names)
+    {
+        if (payload.ValueKind != JsonValueKind.Object) throw new AccountBridgeHostException(code);
+        var fields = new Dictionary<string, JsonElement>(StringComparer.Ordinal);
+        foreach (var property in payload.EnumerateObject())
+            if (property.Name != "schemaVersion"
+                && (!names.Contains(property.Name, StringComparer.Ordinal) || !fields.TryAdd(property.Name, property.Value)))
+                throw new AccountBridgeHostException(code);
+        return fields.Count == names.Length ? fields : throw new AccountBridgeHostException(code);
+    }
+}

@@ -1,0 +1,92 @@
+using System.Text.Json.Nodes;
+using static GarreRa.HostRuntime.Tests.AccountTests;
+
+namespace GarreRa.HostRuntime.Tests;
+
+public sealed class ProfileTests
+{
+    /// <summary>A 1×1 PNG.</summary>
+    private const string Png = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==";
+
+    private static async Task<(JsonNode Context, long Generation)> SignInAsync(HostConnection host)
+    {
+        var login = await host.RequestAsync("account.login");
+        return (login["accountContext"]!, await EventAsync(host, "account.changed"));
+    }
+
+    private static object Module(string id, int span, int position) => new { id, span, isVisible = true, position };
+
+    [Fact]
+    public async Task OwnProfileChangesAreKeptByThePlatformAcrossARestart()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        using var browser = stub.Browser();
+        var root = HostConnection.NewDataRoot();
+        await using (var host = await HostConnection.StartAsync(root, stub.Settings(browser)))
+        {
+            var (context, generation) = await SignInAsync(host);
+            Task<JsonNode> Request(string name, object? payload = null) => host.RequestAsync(name, payload, generation, context);
+
+            var self = await Request("profile.getSelf");
+            var zone = Text(self["payload"]!["directory"]!["timeZones"]!.AsArray().Last()!["id"])!;
+            Assert.Contains("profile.patchPreferences", self["payload"]!["directory"]!["actions"]!.AsArray().Select(Text));
+            var patched = await Request("profile.patchPreferences", new { schemaVersion = 1, patch = new { locale = "en", timeZone = zone } });
+            Assert.Equal("en", Text(patched["payload"]!["profile"]!["locale"]));
+            var unknownLocale = await Request("profile.patchPreferences", new { schemaVersion = 1, patch = new { locale = "xx" } });
+            Assert.Equal("profile.preference_invalid", Code(unknownLocale));
+
+            var page = await Request("personalProfile.getSelf");
+            var revision = page["payload"]!["profile"]!["revision"]!.GetValue<long>();
+            object Update(params object[] modules) => new
+            {
+                schemaVersion = 1,
+                patch = new { expectedRevision = revision, visibility = "friendsOnly", callSign = "Nova", avatarStyle = 1,
+                    wallpaperId = "nebula", introduction = "Hauling between Area18 and Orison.", modules },
+            };
+            var unknownModule = await Request("personalProfile.updateSelf", Update(Module("skilled-roles", 2, 0), Module("weather", 1, 1)));
+            Assert.Equal("personalProfile.write_invalid", Code(unknownModule));
+            var updated = await Request("personalProfile.updateSelf", Update(Module("skilled-roles", 2, 0), Module("hangar-summary", 1, 1)));
+            Assert.Equal(revision + 1, updated["payload"]!["profile"]!["revision"]!.GetValue<long>());
+            var stale = await Request("personalProfile.updateSelf", Update(Module("skilled-roles", 2, 0)));
+            Assert.Equal("personalProfile.revision_conflict", Code(stale));
+
+            var tooLong = await Request("account.updateCallSign", new { schemaVersion = 1, callSign = new string('N', 33) });
+            Assert.Equal("personalProfile.write_invalid", Code(tooLong));
+            await Request("account.updateCallSign", new { schemaVersion = 1, callSign = "Nova Wing" });
+            await EventAsync(host, "account.presentationChanged");
+            await Request("account.updateAvatar", new { schemaVersion = 1, avatarImageData = Png });
+            await EventAsync(host, "account.avatarChanged");
+            var background = await Request("personalProfile.saveBackground", new { schemaVersion = 1, wallpaperId = "hangar-dusk" });
+            Assert.Equal("hangar-dusk", Text(background["payload"]!["wallpaperId"]));
+
+            var cached = await Request("profile.readDisplayCache");
+            Assert.Equal("cache", Text(cached["payload"]!["source"]));
+            var cleared = await Request("profile.clearLocalCache");
+            Assert.True(cleared["payload"]!["changed"]!.GetValue<bool>());
+        }
+        await using (var restarted = await HostConnection.StartAsync(root, stub.Settings(browser)))
+        {
+            var current = await restarted.RequestAsync("account.getCurrent");
+            var context = current["accountContext"]!;
+            var generation = await EventAsync(restarted, "account.changed");
+            Task<JsonNode> Request(string name, object? payload = null) => restarted.RequestAsync(name, payload, generation, context);
+
+            var cache = await Request("profile.readDisplayCache");
+            Assert.Equal("unavailable", Text(cache["payload"]!["source"]));
+            var self = await Request("profile.getDisplayData");
+            Assert.Equal("en", Text(self["payload"]!["profile"]!["locale"]));
+            Assert.Equal("Nova Wing", Text(self["payload"]!["profile"]!["callSign"]));
+            var page = (await Request("personalProfile.getSelf"))["payload"]!["profile"]!;
+            Assert.Equal("friendsOnly", Text(page["visibility"]));
+            Assert.Equal("hangar-dusk", Text(page["wallpaperId"]));
+            Assert.Equal(["skilled-roles", "hangar-summary"], page["content"]!["modules"]!.AsArray().Select(m => Text(m!["id"])));
+            var visibility = await Request("personalProfile.readVisibility");
+            Assert.Equal("friendsOnly", Text(visibility["payload"]!["visibility"]));
+            var avatar = await Request("account.readAvatar");
+            Assert.Equal(Png, Text(avatar["payload"]!["avatarImageData"]));
+            var facts = await Request("personalProfile.readAccountFacts");
+            Assert.Equal("en", Text(facts["payload"]!["facts"]!["language"]));
+            Assert.Null(facts["payload"]!["facts"]!["lastOnlineDay"]);
+        }
+    }
+}
