@@ -1,6 +1,7 @@
 // Stand-in for the platform's profile API: each member's account profile (call sign, avatar,
 // locale and time zone preferences), its personal profile page (visibility, wallpaper, layout,
-// content) with a revision that every change advances, and the facts it shows. It keeps what the
+// content) with a revision that every change advances, and the facts it shows, to the member and to
+// other members as the page's visibility allows. It keeps what the
 // members send in memory; the time zone directory is this machine's list of time zones. Each
 // request has one path: /app-api/ and the request name with its dot as a slash.
 using System.Text.Json;
@@ -30,6 +31,10 @@ internal sealed class Profiles(Platform platform)
                 return profiles.With(http, held => answer(held, body));
             });
 
+        app.MapGet("/app-api/users/profile", (HttpContext http) => profiles.Visit(http, false));
+        app.MapGet("/app-api/users/social", (HttpContext http) => profiles.Visit(http, true));
+        // A community member's page is seen as any member's; the community itself is not looked at here.
+        app.MapGet("/app-api/communities/memberPersonalProfile", (HttpContext http) => profiles.Visit(http, false));
         Get("profile/getSelf", profiles.Self);
         Get("profile/getTimeZoneDirectory", _ => Platform.Ok(Zones.Select((zone, index) => new
         {
@@ -61,6 +66,37 @@ internal sealed class Profiles(Platform platform)
             ? profiles.Change(held, document => document["identity"]!["callsign"] = callSign,
                 document => new { callSign = document["identity"]!["callsign"] })
             : Refused("personalProfile.write_invalid"));
+    }
+
+    /// <summary>
+    /// Another member's page (or, for social, how the visitor stands to it) as the visitor of the
+    /// request's bearer may see it: the whole page when it is the visitor's own or public, else only
+    /// its public header, and that only to a visitor that accepts one. This stand-in knows no
+    /// friends or fleets, so a page that is not public shows every other visitor its header.
+    /// </summary>
+    private IResult Visit(HttpContext http, bool social)
+    {
+        if (platform.Bearer(http) is not { } family) return Results.Unauthorized();
+        if (!long.TryParse(http.Request.Query["userId"], out var id)) return Refused("users.invalid_request");
+        if (platform.Member(id) is not { } member) return Refused("profile.visitor_unavailable");
+        lock (_gate)
+        {
+            var held = Of(member);
+            var document = held.Document;
+            document["identity"]!["gameId"] = member.Handle ?? "";
+            var callsign = document["identity"]!["callsign"]!.GetValue<string>();
+            if (social) return Platform.Ok(new { userId = id.ToString(), callsign, relation = member == family.Member ? "self" : "none" });
+            var visibility = document["visibility"]!.GetValue<string>();
+            if (member == family.Member || visibility == "public")
+                return Platform.Ok(new { profile = document.DeepClone(), accountFacts = new { schemaVersion = 1, facts = Facts(held) } });
+            if (!http.Request.Headers["X-GarreRa-Profile-Accept"].ToString().Contains("public-header-v1", StringComparison.Ordinal))
+                return Refused("profile.visitor_not_visible");
+            return Platform.Ok(new
+            {
+                schemaVersion = 1, restricted = true, visibility,
+                publicHeader = new { callsign, avatarAssetId = document["identity"]!["avatarAssetId"]?.DeepClone() },
+            });
+        }
     }
 
     /// <summary>

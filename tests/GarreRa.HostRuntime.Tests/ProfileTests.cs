@@ -89,4 +89,39 @@ public sealed class ProfileTests
             Assert.Null(facts["payload"]!["facts"]!["lastOnlineDay"]);
         }
     }
+
+    [Fact]
+    public async Task AnotherPlayerSeesTheProfileAsItsVisibilityAllows()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        using var ownerBrowser = stub.Browser();
+        using var visitorBrowser = stub.Browser();
+        await using var owner = await HostConnection.StartAsync(null, stub.Settings(ownerBrowser));
+        await using var visitor = await HostConnection.StartAsync(null, stub.Settings(visitorBrowser));
+        var (ownerContext, ownerGeneration) = await SignInAsync(owner);
+        var (context, generation) = await SignInAsync(visitor);
+        var userId = Text(ownerContext["subject"])!;
+        Task<JsonNode> Visit(string name, object payload) => visitor.RequestAsync(name, payload, generation, context);
+
+        await owner.RequestAsync("personalProfile.saveVisibility", new { schemaVersion = 1, visibility = "private" }, ownerGeneration, ownerContext);
+        var restricted = await Visit("users.profile", new { schemaVersion = 1, userId });
+        Assert.True(restricted["payload"]!["visitorRestricted"]!.GetValue<bool>());
+        Assert.Equal("private", Text(restricted["payload"]!["visibility"]));
+        Assert.StartsWith("Pilot ", Text(restricted["payload"]!["publicHeader"]!["callsign"]));
+        Assert.Null(restricted["payload"]!["profile"]);
+
+        await owner.RequestAsync("personalProfile.saveVisibility", new { schemaVersion = 1, visibility = "public" }, ownerGeneration, ownerContext);
+        await owner.RequestAsync("account.updateCallSign", new { schemaVersion = 1, callSign = "Nova" }, ownerGeneration, ownerContext);
+        var seen = await Visit("communities.memberPersonalProfile", new { schemaVersion = 1, communityId = "c-1", userId });
+        Assert.False(seen["payload"]!["editable"]!.GetValue<bool>());
+        Assert.Equal("Nova", Text(seen["payload"]!["profile"]!["identity"]!["callsign"]));
+        Assert.NotNull(seen["payload"]!["accountFacts"]!["lastOnlineDay"]);
+        var social = await Visit("users.social", new { schemaVersion = 1, userId });
+        Assert.Equal("none", Text(social["payload"]!["relation"]));
+
+        var unknown = await Visit("users.profile", new { schemaVersion = 1, userId = "999999" });
+        Assert.Equal("profile.visitor_unavailable", Code(unknown));
+        var invalid = await Visit("users.profile", new { schemaVersion = 1, userId = "" });
+        Assert.Equal("users.invalid_request", Code(invalid));
+    }
 }

@@ -3,6 +3,7 @@ using GarreRa.Core.Profiles;
 using GarreRa.HostRuntime.Auth;
 using GarreRa.HostRuntime.PartyRooms;
 using GarreRa.HostRuntime.Profiles;
+using GarreRa.HostRuntime.Services;
 using GarreRa.NativeBridge;
 
 namespace GarreRa.HostRuntime.Account;
@@ -18,6 +19,7 @@ namespace GarreRa.HostRuntime.Account;
 internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeStagedProfileReader
 {
     internal const string ProfileCapability = "account.profile.v1";
+    internal const string VisitorCapability = "account.visitorProfile.v1";
     private const string WriteInvalid = "personalProfile.write_invalid";
     private static readonly JsonSerializerOptions ProfileJson = new(JsonSerializerDefaults.Web);
 
@@ -27,7 +29,8 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeStagedPr
     /// </summary>
     private static readonly HashSet<string> AreaRefusals = new(StringComparer.Ordinal)
     {
-        WriteInvalid, "personalProfile.revision_conflict", "profile.preference_invalid",
+        WriteInvalid, "personalProfile.revision_conflict", "profile.preference_invalid", "users.invalid_request",
+        "profile.visitor_not_visible", "profile.visitor_unavailable", "profile.visitor_identity_unavailable",
     };
 
     private readonly Dictionary<BridgeAccountContext, AccountBridgeProfileProjection> _profileCache = [];
@@ -214,9 +217,88 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeStagedPr
 
     // ---- other players ----
 
-    public Task<VisitorPersonalProfileResult> ReadMemberPersonalProfileAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<VisitorPersonalProfileResult>();
-    public Task<VisitorPersonalProfileResult> ReadUserProfileAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<VisitorPersonalProfileResult>();
-    public Task<object> ReadUserSocialAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
+    /// <summary>
+    /// The personal profile of a member of a community, as its visibility lets this account see
+    /// it.
+    /// </summary>
+    public Task<VisitorPersonalProfileResult> ReadMemberPersonalProfileAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token)
+    {
+        var fields = AreaFields(payload, "users.invalid_request", "communityId", "userId");
+        return VisitAsync(context, "communities.memberPersonalProfile",
+            $"?communityId={Uri.EscapeDataString(UserId(fields["communityId"]))}&userId={Uri.EscapeDataString(UserId(fields["userId"]))}", token);
+    }
+
+    /// <summary>
+    /// Another player's personal profile as its visibility lets this account see it; a profile it
+    /// may not see answers its public header (<see cref="PersonalProfileRestrictedException"/>).
+    /// </summary>
+    public Task<VisitorPersonalProfileResult> ReadUserProfileAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) =>
+        VisitAsync(context, "users.profile",
+            "?userId=" + Uri.EscapeDataString(UserId(AreaFields(payload, "users.invalid_request", "userId")["userId"])), token);
+
+    /// <summary>
+    /// How this account stands to another player: its call sign and their relation (self or none).
+    /// </summary>
+    public async Task<object> ReadUserSocialAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token)
+    {
+        var userId = UserId(AreaFields(payload, "users.invalid_request", "userId")["userId"]);
+        return await CallAsync(context, HttpMethod.Get, "users.social", null,
+            static (data, _) => new { schemaVersion = 1, userId = data.GetProperty("userId").GetString(),
+                callsign = data.GetProperty("callsign").GetString(), relation = data.GetProperty("relation").GetString() },
+            VisitorFailure, token, "?userId=" + Uri.EscapeDataString(userId)).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// One visitor read, marked in the visitor read diagnostics when they are enabled.
+    /// </summary>
+    private async Task<VisitorPersonalProfileResult> VisitAsync(BridgeAccountContext context, string request, string query, CancellationToken token)
+    {
+        using var diagnostics = VisitorReadDiagnostics.Begin();
+        VisitorReadDiagnostics.Select(VisitorReadDiagnostics.Route.FenlariaMember);
+        VisitorReadDiagnostics.Write(VisitorReadDiagnostics.Phase.Sending);
+        try
+        {
+            var result = await CallAsync(context, HttpMethod.Get, request, null, static (data, _) => Visitor(data), VisitorFailure, token, query,
+                static message =>
+                {
+                    message.Headers.Add(PersonalProfilePublicHeader.AcceptHeader, PersonalProfilePublicHeader.AcceptValues);
+                    message.Options.Set(VisitorReadDiagnostics.VisitorRequest, true);
+                }).ConfigureAwait(false);
+            VisitorReadDiagnostics.Write(VisitorReadDiagnostics.Phase.Completed);
+            return result;
+        }
+        catch (AccountBridgeHostException error)
+        {
+            VisitorReadDiagnostics.Write(VisitorReadDiagnostics.Phase.Failed, 0, error.Code);
+            throw;
+        }
+    }
+
+    private static VisitorPersonalProfileResult Visitor(JsonElement data) => PersonalProfilePublicHeader.IsRestricted(data)
+        ? throw new PersonalProfileRestrictedException(PersonalProfilePublicHeader.Parse(data, null))
+        : new(data.GetProperty("profile").Deserialize<PersonalProfileDocumentContract>(ProfileJson) ?? throw new JsonException(),
+            PersonalProfileAccountFacts.Parse(data.GetProperty("accountFacts")));
+
+    /// <summary>
+    /// A platform that is busy asks to wait; one that cannot be reached, or answers what cannot be
+    /// read, leaves the profile unavailable.
+    /// </summary>
+    private static AccountBridgeHostException? VisitorFailure(Exception error) => error switch
+    {
+        PersonalProfileRestrictedException => null,
+        HttpRequestException { StatusCode: System.Net.HttpStatusCode.TooManyRequests } => new("profile.visitor_rate_limited", true),
+        HttpRequestException or IOException or TimeoutException or FenlariaRefreshTemporarilyUnavailableException
+            or OperationCanceledException => new("profile.visitor_unavailable", true),
+        JsonException or InvalidOperationException or KeyNotFoundException or FenlariaApiProtocolException => new("profile.data_invalid"),
+        _ => null,
+    };
+
+    /// <summary>
+    /// A player or community id: 1 to 128 characters without control characters.
+    /// </summary>
+    private static string UserId(JsonElement value) =>
+        value.ValueKind == JsonValueKind.String && value.GetString() is { Length: > 0 and <= 128 } id && !id.Any(char.IsControl)
+            ? id : throw new AccountBridgeHostException("users.invalid_request");
 
     // ---- inbox and account safety ----
 

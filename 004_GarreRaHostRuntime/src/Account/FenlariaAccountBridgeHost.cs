@@ -114,6 +114,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         "personalProfile.updatePresentation", "personalProfile.readAccountFacts", "personalProfile.readVisibility",
         "personalProfile.saveVisibility", "personalProfile.readBackground", "personalProfile.saveBackground",
         "account.readAvatar", "account.updateAvatar", "account.updateCallSign",
+        "users.profile", "users.social", "communities.memberPersonalProfile",
     };
 
     internal const string LegacyCapability = "account.legacy.v1";
@@ -122,7 +123,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
     /// The capabilities of those areas, in the order the start advertises them.
     /// </summary>
     internal static readonly string[] Capabilities = [SessionCapability, GameIdentityBridge.Capability, LegacyCapability,
-        ProfileCapability,
+        ProfileCapability, VisitorCapability,
     ];
 
     // ---- current ----
