@@ -124,4 +124,39 @@ public sealed class ProfileTests
         var invalid = await Visit("users.profile", new { schemaVersion = 1, userId = "" });
         Assert.Equal("users.invalid_request", Code(invalid));
     }
+
+    [Fact]
+    public async Task SanctionsReachTheInboxAndOneAppealIsTakenPerSanction()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        using var browser = stub.Browser();
+        await using var host = await HostConnection.StartAsync(null, stub.Settings(browser));
+        var (context, generation) = await SignInAsync(host);
+        Task<JsonNode> Request(string name, object? payload = null) => host.RequestAsync(name, payload, generation, context);
+        var memberId = long.Parse(Text(context["subject"])!);
+        await stub.PostAsync(browser, "staff/sanctions", new { memberId, type = "chatMute", summary = "Spam in fleet chat.", days = 3 });
+        await stub.PostAsync(browser, "staff/sanctions", new { memberId, type = "tradeSuspension", summary = "Unpaid contract.", days = 7 });
+
+        var inbox = await Request("notificationInbox.read");
+        Assert.Equal(2, inbox["payload"]!["unreadCount"]!.GetValue<int>());
+        var safety = await Request("accountSafety.read");
+        var sanctions = safety["payload"]!["sanctions"]!.AsArray();
+        Assert.Equal(2, sanctions.Count);
+        Assert.Equal(["chatMute", "tradeSuspension"], safety["payload"]!["restrictions"]!.AsArray().Select(Text));
+        var sanctionId = Text(sanctions[0]!["sanctionId"])!;
+
+        var appealed = await Request("accountSafety.appeal", new { schemaVersion = 1, sanctionId, statement = "It was a shared link." });
+        Assert.Equal("pending", Text(appealed["payload"]!["appeals"]![0]!["status"]));
+        var again = await Request("accountSafety.appeal", new { schemaVersion = 1, sanctionId, statement = "Please look again." });
+        Assert.Equal("accountSafety.appeal_exists", Code(again));
+        var unknown = await Request("accountSafety.appeal", new { schemaVersion = 1, sanctionId = "s-404", statement = "Not mine." });
+        Assert.Equal("accountSafety.sanction_unknown", Code(unknown));
+        var empty = await Request("accountSafety.appeal", new { schemaVersion = 1, sanctionId, statement = "  " });
+        Assert.Equal("accountSafety.invalid_request", Code(empty));
+
+        var items = (await Request("notificationInbox.read"))["payload"]!["items"]!.AsArray();
+        Assert.Equal(["appealReceived", "sanction", "sanction"], items.Select(item => Text(item!["kind"])));
+        var marked = await Request("notificationInbox.markRead", new { schemaVersion = 1, ids = items.Skip(1).Select(item => Text(item!["id"])) });
+        Assert.Equal(1, marked["payload"]!["unreadCount"]!.GetValue<int>());
+    }
 }

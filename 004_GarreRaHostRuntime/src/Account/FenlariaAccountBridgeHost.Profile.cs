@@ -20,6 +20,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeStagedPr
 {
     internal const string ProfileCapability = "account.profile.v1";
     internal const string VisitorCapability = "account.visitorProfile.v1";
+    internal const string SafetyCapability = "account.safety.v1";
     private const string WriteInvalid = "personalProfile.write_invalid";
     private static readonly JsonSerializerOptions ProfileJson = new(JsonSerializerDefaults.Web);
 
@@ -31,6 +32,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeStagedPr
     {
         WriteInvalid, "personalProfile.revision_conflict", "profile.preference_invalid", "users.invalid_request",
         "profile.visitor_not_visible", "profile.visitor_unavailable", "profile.visitor_identity_unavailable",
+        "accountSafety.sanction_unknown", "accountSafety.appeal_exists",
     };
 
     private readonly Dictionary<BridgeAccountContext, AccountBridgeProfileProjection> _profileCache = [];
@@ -302,10 +304,75 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeStagedPr
 
     // ---- inbox and account safety ----
 
-    public Task<object> ReadNotificationInboxAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> MarkNotificationInboxReadAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> ReadAccountSafetyAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> SubmitAccountAppealAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
+    /// <summary>
+    /// The account's notifications, newest first, with how many are unread.
+    /// </summary>
+    public async Task<object> ReadNotificationInboxAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token)
+    {
+        AreaFields(payload, "notificationInbox.invalid_request");
+        return await CallAsync(context, HttpMethod.Get, "notificationInbox.read", null, static (data, _) => Inbox(data),
+            error => Unreachable(error, "notificationInbox.unavailable"), token).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Marks the notifications ids (1 to 100 of them) read and answers the inbox.
+    /// </summary>
+    public async Task<object> MarkNotificationInboxReadAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token)
+    {
+        var ids = AreaFields(payload, "notificationInbox.invalid_request", "ids")["ids"];
+        if (ids.ValueKind != JsonValueKind.Array || ids.GetArrayLength() is < 1 or > 100
+            || ids.EnumerateArray().Any(static id => id.ValueKind != JsonValueKind.String || id.GetString() is not { Length: > 0 and <= 64 }))
+            throw new AccountBridgeHostException("notificationInbox.invalid_request");
+        return await CallAsync(context, HttpMethod.Post, "notificationInbox.markRead", new { ids }, static (data, _) => Inbox(data),
+            error => Unreachable(error, "notificationInbox.unavailable"), token).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// The sanctions on the account, its appeals and the restrictions in force.
+    /// </summary>
+    public async Task<object> ReadAccountSafetyAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token)
+    {
+        AreaFields(payload, "accountSafety.invalid_request");
+        return await CallAsync(context, HttpMethod.Get, "accountSafety.read", null, static (data, _) => Safety(data),
+            error => Unreachable(error, "accountSafety.unavailable"), token).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Appeals one sanction with a statement of 1 to 2000 characters; the platform takes one open
+    /// appeal per sanction. Answers the account's safety view.
+    /// </summary>
+    public async Task<object> SubmitAccountAppealAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token)
+    {
+        var fields = AreaFields(payload, "accountSafety.invalid_request", "sanctionId", "statement");
+        var statement = fields["statement"].ValueKind == JsonValueKind.String ? fields["statement"].GetString()!.Trim() : "";
+        if (fields["sanctionId"].ValueKind != JsonValueKind.String || fields["sanctionId"].GetString() is not { Length: > 0 and <= 64 } sanctionId
+            || statement.Length is < 1 or > 2000)
+            throw new AccountBridgeHostException("accountSafety.invalid_request");
+        return await CallAsync(context, HttpMethod.Post, "accountSafety.appeal", new { sanctionId, statement }, static (data, _) => Safety(data),
+            error => Unreachable(error, "accountSafety.unavailable"), token).ConfigureAwait(false);
+    }
+
+    private static object Inbox(JsonElement data) => new
+    {
+        schemaVersion = 1,
+        items = data.GetProperty("items").ValueKind == JsonValueKind.Array ? data.GetProperty("items").Clone() : throw new JsonException(),
+        unreadCount = data.GetProperty("unreadCount").GetInt32(),
+    };
+
+    private static AccountSafetyView Safety(JsonElement data) =>
+        data.Deserialize<AccountSafetyView>(ProfileJson) ?? throw new JsonException();
+
+    /// <summary>
+    /// A platform that cannot be reached leaves the area unavailable for now; an answer that
+    /// cannot be read is invalid data.
+    /// </summary>
+    private static AccountBridgeHostException? Unreachable(Exception error, string code) => error switch
+    {
+        HttpRequestException or IOException or TimeoutException or FenlariaRefreshTemporarilyUnavailableException
+            or OperationCanceledException => new(code, true),
+        JsonException or InvalidOperationException or KeyNotFoundException or FenlariaApiProtocolException => new(code.Split('.')[0] + ".data_invalid"),
+        _ => null,
+    };
 
     // ---- the calls ----
 

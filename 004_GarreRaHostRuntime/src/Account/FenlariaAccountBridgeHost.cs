@@ -115,6 +115,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         "personalProfile.saveVisibility", "personalProfile.readBackground", "personalProfile.saveBackground",
         "account.readAvatar", "account.updateAvatar", "account.updateCallSign",
         "users.profile", "users.social", "communities.memberPersonalProfile",
+        "notificationInbox.read", "notificationInbox.markRead", "accountSafety.read", "accountSafety.appeal",
     };
 
     internal const string LegacyCapability = "account.legacy.v1";
@@ -123,7 +124,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
     /// The capabilities of those areas, in the order the start advertises them.
     /// </summary>
     internal static readonly string[] Capabilities = [SessionCapability, GameIdentityBridge.Capability, LegacyCapability,
-        ProfileCapability, VisitorCapability,
+        ProfileCapability, VisitorCapability, SafetyCapability,
     ];
 
     // ---- current ----
