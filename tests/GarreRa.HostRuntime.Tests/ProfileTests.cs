@@ -159,4 +159,26 @@ public sealed class ProfileTests
         var marked = await Request("notificationInbox.markRead", new { schemaVersion = 1, ids = items.Skip(1).Select(item => Text(item!["id"])) });
         Assert.Equal(1, marked["payload"]!["unreadCount"]!.GetValue<int>());
     }
+
+    [Fact]
+    public async Task DailySupportIsGrantedOnceADay()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        using var browser = stub.Browser();
+        await using var host = await HostConnection.StartAsync(null, stub.Settings(browser));
+        var (context, generation) = await SignInAsync(host);
+        Task<JsonNode> Request(string name) => host.RequestAsync(name, null, generation, context);
+
+        var before = await Request("account.supportRead");
+        var claimed = await Request("account.supportClaim");
+        var second = await Request("account.supportClaim");
+        var after = await Request("account.supportRead");
+
+        Assert.Equal("available", Text(before["payload"]!["state"]));
+        Assert.Null(before["payload"]!["grant"]);
+        Assert.Equal("claimed", Text(claimed["payload"]!["state"]));
+        Assert.Equal("support.daily", Text(claimed["payload"]!["grant"]!["entitlement"]));
+        Assert.Equal("support.already_claimed", Code(second));
+        Assert.Equal("claimed", Text(after["payload"]!["state"]));
+    }
 }

@@ -21,6 +21,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeStagedPr
     internal const string ProfileCapability = "account.profile.v1";
     internal const string VisitorCapability = "account.visitorProfile.v1";
     internal const string SafetyCapability = "account.safety.v1";
+    internal const string SupportCapability = "account.dailySupport.v1";
     private const string WriteInvalid = "personalProfile.write_invalid";
     private static readonly JsonSerializerOptions ProfileJson = new(JsonSerializerDefaults.Web);
 
@@ -32,7 +33,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeStagedPr
     {
         WriteInvalid, "personalProfile.revision_conflict", "profile.preference_invalid", "users.invalid_request",
         "profile.visitor_not_visible", "profile.visitor_unavailable", "profile.visitor_identity_unavailable",
-        "accountSafety.sanction_unknown", "accountSafety.appeal_exists",
+        "accountSafety.sanction_unknown", "accountSafety.appeal_exists", "support.already_claimed",
     };
 
     private readonly Dictionary<BridgeAccountContext, AccountBridgeProfileProjection> _profileCache = [];
@@ -76,7 +77,22 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeStagedPr
     }
 
     public Task<object> SubmitAchievementIdeaAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> DailySupportAsync(BridgeAccountContext context, JsonElement payload, bool claim, CancellationToken token) => Unavailable<object>();
+
+    /// <summary>
+    /// The daily support grant: reading tells whether today's grant is held, claiming takes it. The
+    /// platform grants it once a day and refuses a second claim with support.already_claimed. It
+    /// is no purchase and unlocks nothing paid.
+    /// </summary>
+    public async Task<object> DailySupportAsync(BridgeAccountContext context, JsonElement payload, bool claim, CancellationToken token)
+    {
+        AreaFields(payload, "support.invalid_request");
+        return await CallAsync(context, claim ? HttpMethod.Post : HttpMethod.Get, claim ? "account.supportClaim" : "account.supportRead",
+            claim ? new { } : null, static (data, _) =>
+            {
+                var grant = data.GetProperty("grant").Deserialize<DailySupportGrant>(ProfileJson);
+                return new { schemaVersion = 1, state = grant?.ExpiresAt > DateTimeOffset.UtcNow ? "claimed" : "available", grant };
+            }, error => Unreachable(error, "support.unavailable"), token).ConfigureAwait(false);
+    }
 
     /// <summary>
     /// The account profile with the platform's time zone directory.

@@ -116,6 +116,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         "account.readAvatar", "account.updateAvatar", "account.updateCallSign",
         "users.profile", "users.social", "communities.memberPersonalProfile",
         "notificationInbox.read", "notificationInbox.markRead", "accountSafety.read", "accountSafety.appeal",
+        "account.supportRead", "account.supportClaim",
     };
 
     internal const string LegacyCapability = "account.legacy.v1";
@@ -124,7 +125,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
     /// The capabilities of those areas, in the order the start advertises them.
     /// </summary>
     internal static readonly string[] Capabilities = [SessionCapability, GameIdentityBridge.Capability, LegacyCapability,
-        ProfileCapability, VisitorCapability, SafetyCapability,
+        ProfileCapability, VisitorCapability, SafetyCapability, SupportCapability,
     ];
 
     // ---- current ----
