@@ -181,4 +181,28 @@ public sealed class ProfileTests
         Assert.Equal("support.already_claimed", Code(second));
         Assert.Equal("claimed", Text(after["payload"]!["state"]));
     }
+
+    [Fact]
+    public async Task AchievementIdeasReachTheRelayOncePerSubmission()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        using var browser = stub.Browser();
+        await using var host = await HostConnection.StartAsync(null, stub.Settings(browser));
+        var (context, generation) = await SignInAsync(host);
+        Task<JsonNode> Submit(string submissionId, string name, string? imageData = null) => host.RequestAsync("account.achievementIdeaSubmit",
+            new { schemaVersion = 1, submissionId, name, condition = "Land at every Stanton city in one session.", imageData }, generation, context);
+        var first = Guid.NewGuid().ToString("N");
+
+        var sent = await Submit(first, "City Hopper", "data:image/png;base64," + Png);
+        var again = await Submit(first, "City Hopper", "data:image/png;base64," + Png);
+        var changed = await Submit(first, "Town Hopper");
+        var other = await Submit(Guid.NewGuid().ToString("N"), "Night Owl");
+        var tooLong = await Submit(Guid.NewGuid().ToString("N"), new string('a', 121));
+
+        Assert.True(sent["payload"]!["sent"]!.GetValue<bool>());
+        Assert.True(again["payload"]!["sent"]!.GetValue<bool>());
+        Assert.Equal("ideas.invalid_request", Code(changed));
+        Assert.True(other["payload"]!["sent"]!.GetValue<bool>());
+        Assert.Equal("ideas.invalid_request", Code(tooLong));
+    }
 }

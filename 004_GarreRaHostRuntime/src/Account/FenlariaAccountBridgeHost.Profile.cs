@@ -22,6 +22,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeStagedPr
     internal const string VisitorCapability = "account.visitorProfile.v1";
     internal const string SafetyCapability = "account.safety.v1";
     internal const string SupportCapability = "account.dailySupport.v1";
+    internal const string IdeasCapability = "account.achievementIdeas.v1";
     private const string WriteInvalid = "personalProfile.write_invalid";
     private static readonly JsonSerializerOptions ProfileJson = new(JsonSerializerDefaults.Web);
 
@@ -76,7 +77,13 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeStagedPr
             WriteFailure, token).ConfigureAwait(false);
     }
 
-    public Task<object> SubmitAchievementIdeaAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
+    /// <summary>
+    /// Sends an achievement idea to the relay through <see cref="AchievementIdeaClient"/>, with
+    /// the account's bearer, refreshed first when it expired.
+    /// </summary>
+    public async Task<object> SubmitAchievementIdeaAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) =>
+        (await _client.SendResourceRequestAsync(RequireSession(context),
+            (session, ct) => _ideas.Send(session.AccessToken, payload, ct), token, null).ConfigureAwait(false)).Value;
 
     /// <summary>
     /// The daily support grant: reading tells whether today's grant is held, claiming takes it. The

@@ -26,6 +26,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
     private readonly Action<Uri> _openBrowser;
     private readonly Uri _rsiProfile;
     private readonly RelayDeviceSession _device;
+    private readonly AchievementIdeaClient _ideas;
     private readonly SemaphoreSlim _restoreGate = new(1, 1);
     private long _generation;
     private FenlariaSignedInAccount? _account;
@@ -52,6 +53,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         _device = new(settings.RelayOrigin, Guid.NewGuid().ToString("N"));
         _legacy = new(settings.RelayOrigin, _device.CreateHandler());
         _recovery = new(_legacy.Http);
+        _ideas = new(settings.RelayOrigin, _device.CreateHandler());
         _legacyCredentials = new(root);
         _imports = new(new Profiles.LocalPersonalProfileStore(root), new Hangar.LocalHangarStore(root));
         _offline = new(root);
@@ -116,7 +118,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         "account.readAvatar", "account.updateAvatar", "account.updateCallSign",
         "users.profile", "users.social", "communities.memberPersonalProfile",
         "notificationInbox.read", "notificationInbox.markRead", "accountSafety.read", "accountSafety.appeal",
-        "account.supportRead", "account.supportClaim",
+        "account.supportRead", "account.supportClaim", "account.achievementIdeaSubmit",
     };
 
     internal const string LegacyCapability = "account.legacy.v1";
@@ -125,7 +127,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
     /// The capabilities of those areas, in the order the start advertises them.
     /// </summary>
     internal static readonly string[] Capabilities = [SessionCapability, GameIdentityBridge.Capability, LegacyCapability,
-        ProfileCapability, VisitorCapability, SafetyCapability, SupportCapability,
+        ProfileCapability, VisitorCapability, SafetyCapability, SupportCapability, IdeasCapability,
     ];
 
     // ---- current ----
@@ -391,6 +393,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
             _login?.Cancel();
         }
         _legacy.Dispose();
+        _ideas.Dispose();
         _device.Dispose();
         _client.Dispose();
     }
