@@ -24,6 +24,7 @@ public sealed class ProfileTests
         var root = HostConnection.NewDataRoot();
         await using (var host = await HostConnection.StartAsync(root, stub.Settings(browser)))
         {
+            Assert.Contains("account.profile.v1", host.Hello["payload"]!["capabilities"]!.AsArray().Select(Text));
             var (context, generation) = await SignInAsync(host);
             Task<JsonNode> Request(string name, object? payload = null) => host.RequestAsync(name, payload, generation, context);
 
@@ -204,5 +205,37 @@ public sealed class ProfileTests
         Assert.Equal("ideas.invalid_request", Code(changed));
         Assert.True(other["payload"]!["sent"]!.GetValue<bool>());
         Assert.Equal("ideas.invalid_request", Code(tooLong));
+    }
+
+    [Fact]
+    public async Task APageEditKeepsToTheShowcasePolicy()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        using var browser = stub.Browser();
+        await using var host = await HostConnection.StartAsync(null, stub.Settings(browser));
+        var (context, generation) = await SignInAsync(host);
+        Task<JsonNode> Request(string name, object? payload = null) => host.RequestAsync(name, payload, generation, context);
+        object Edit(params string[] achievementShowcase) => new
+        {
+            schemaVersion = 1, expectedRevision = 0, sourceVersion = "editor-3", editedGroups = new[] { "layout", "showcase" },
+            avatarStyle = 2, wallpaperId = "nebula",
+            content = new
+            {
+                showOnlineTime = true, onlineTimeStart = "19:00", onlineTimeEnd = "23:00", activityRhythm = "evenings",
+                introduction = "Explorer.", skilledRoles = new[] { "pilot" }, supportCapabilities = Array.Empty<string>(),
+                participationInterests = Array.Empty<string>(), shipWishlist = Array.Empty<string>(), favoriteShipCodes = Array.Empty<string>(),
+                modules = new[] { new { id = "achievements", span = 3, isVisible = true, order = 0, position = 0 } },
+                availabilityTimeZoneId = (string?)null, availabilityWindows = (object?)null, achievementShowcase,
+            },
+        };
+
+        var tooMany = await Request("personalProfile.updatePresentation", Edit([.. Enumerable.Range(1, 10).Select(i => "first-entry-" + i)]));
+        var edited = await Request("personalProfile.updatePresentation", Edit("first-entry", "city-hopper"));
+
+        Assert.Equal("personalProfile.write_invalid", Code(tooMany));
+        var profile = edited["payload"]!["profile"]!;
+        Assert.Equal(1, profile["revision"]!.GetValue<long>());
+        Assert.Equal("editor-3", Text(profile["presentation"]!["origins"]!["showcase"]));
+        Assert.Equal(["first-entry", "city-hopper"], profile["content"]!["achievementShowcase"]!.AsArray().Select(Text));
     }
 }

@@ -11,7 +11,8 @@ namespace GarreRa.HostRuntime.Account;
 /// <summary>
 /// The own account presentation and personal profile, other players' profiles, the notification
 /// inbox and account safety, the daily support grant and achievement ideas. The platform app API
-/// serves each request at one path: app-api/ and the request name with its dot as a slash. A
+/// serves each request at one path: app-api/ and the request name with its dot as a slash; an
+/// achievement idea goes to the relay through <see cref="AchievementIdeaClient"/>. A
 /// layout, a call sign or an avatar that the profile policies refuse is answered
 /// personalProfile.write_invalid before anything is sent. The last own profile read is kept in
 /// memory as the display cache until profile.clearLocalCache or the end of the run.
