@@ -313,10 +313,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeStagedPr
     {
         PersonalProfileRestrictedException => null,
         HttpRequestException { StatusCode: System.Net.HttpStatusCode.TooManyRequests } => new("profile.visitor_rate_limited", true),
-        HttpRequestException or IOException or TimeoutException or FenlariaRefreshTemporarilyUnavailableException
-            or OperationCanceledException => new("profile.visitor_unavailable", true),
-        JsonException or InvalidOperationException or KeyNotFoundException or FenlariaApiProtocolException => new("profile.data_invalid"),
-        _ => null,
+        _ => Unreachable(error, "profile.visitor_unavailable"),
     };
 
     /// <summary>
@@ -386,25 +383,14 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeStagedPr
     private static AccountSafetyView Safety(JsonElement data) =>
         data.Deserialize<AccountSafetyView>(ProfileJson) ?? throw new JsonException();
 
-    /// <summary>
-    /// A platform that cannot be reached leaves the area unavailable for now; an answer that
-    /// cannot be read is invalid data.
-    /// </summary>
-    private static AccountBridgeHostException? Unreachable(Exception error, string code) => error switch
-    {
-        HttpRequestException or IOException or TimeoutException or FenlariaRefreshTemporarilyUnavailableException
-            or OperationCanceledException => new(code, true),
-        JsonException or InvalidOperationException or KeyNotFoundException or FenlariaApiProtocolException => new(code.Split('.')[0] + ".data_invalid"),
-        _ => null,
-    };
-
     // ---- the calls ----
 
     /// <summary>
     /// One app API call of these areas for the account of <paramref name="context"/>, read by
     /// <paramref name="read"/> with the session in force after it. A refusal the front end is told
-    /// keeps its reason; a refused bearer asks for authorization again; any other failure is what
-    /// <paramref name="failure"/> makes of it.
+    /// keeps its reason; a refused bearer asks for authorization again; the request's own
+    /// cancellation stays a cancellation; any other failure is what <paramref name="failure"/>
+    /// makes of it.
     /// </summary>
     private async Task<T> CallAsync<T>(BridgeAccountContext context, HttpMethod method, string request, object? body,
         Func<JsonElement, FenlariaOAuthSession, T> read, Func<Exception, AccountBridgeHostException?> failure, CancellationToken token,
@@ -426,23 +412,29 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeStagedPr
         {
             throw new AccountBridgeHostException("account.reauthorization_required");
         }
-        catch (Exception error) when (error is not AccountBridgeHostException && failure(error) is { } classified)
+        catch (Exception error) when (error is not AccountBridgeHostException && !token.IsCancellationRequested
+            && failure(error) is { } classified)
         {
             throw classified;
         }
     }
 
     /// <summary>
-    /// A write that did not reach the platform may be tried again; an answer it cannot read is
-    /// invalid data.
+    /// A platform that cannot be reached leaves the area unavailable for now; an answer that
+    /// cannot be read is invalid data.
     /// </summary>
-    private static AccountBridgeHostException? WriteFailure(Exception error) => error switch
+    private static AccountBridgeHostException? Unreachable(Exception error, string code) => error switch
     {
         HttpRequestException or IOException or TimeoutException or FenlariaRefreshTemporarilyUnavailableException
-            or OperationCanceledException => new("profile.write_unavailable", true),
-        JsonException or InvalidOperationException or KeyNotFoundException or FenlariaApiProtocolException => new("profile.data_invalid"),
+            or OperationCanceledException => new(code, true),
+        JsonException or InvalidOperationException or KeyNotFoundException or FenlariaApiProtocolException => new(code.Split('.')[0] + ".data_invalid"),
         _ => null,
     };
+
+    /// <summary>
+    /// A write that did not reach the platform may be tried again.
+    /// </summary>
+    private static AccountBridgeHostException? WriteFailure(Exception error) => Unreachable(error, "profile.write_unavailable");
 
     private AccountBridgeProfileProjection CacheProfile(BridgeAccountContext context, JsonElement data, FenlariaOAuthSession session)
     {
