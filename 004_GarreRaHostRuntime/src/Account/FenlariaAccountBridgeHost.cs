@@ -26,6 +26,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
     private readonly Action<Uri> _openBrowser;
     private readonly Uri _rsiProfile;
     private readonly RelayDeviceSession _device;
+    private readonly AchievementIdeaClient _ideas;
     private readonly SemaphoreSlim _restoreGate = new(1, 1);
     private long _generation;
     private FenlariaSignedInAccount? _account;
@@ -52,6 +53,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         _device = new(settings.RelayOrigin, Guid.NewGuid().ToString("N"));
         _legacy = new(settings.RelayOrigin, _device.CreateHandler());
         _recovery = new(_legacy.Http);
+        _ideas = new(settings.RelayOrigin, _device.CreateHandler());
         _legacyCredentials = new(root);
         _imports = new(new Profiles.LocalPersonalProfileStore(root), new Hangar.LocalHangarStore(root));
         _offline = new(root);
@@ -109,6 +111,14 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         "account.linkLegacyAccount", "account.createCompatibilityIdentity", "account.redeemLegacyEntitlements",
         "account.migration.status", "account.migration.retry", "account.migration.acknowledge",
         "personalProfile.migrationPreview", "personalProfile.migrationConfirm", "personalProfile.migrationStatus",
+        "profile.getSelf", "profile.getDisplayData", "profile.readDisplayCache", "profile.getTimeZoneDirectory",
+        "profile.patchPreferences", "profile.clearLocalCache", "personalProfile.getSelf", "personalProfile.updateSelf",
+        "personalProfile.updatePresentation", "personalProfile.readAccountFacts", "personalProfile.readVisibility",
+        "personalProfile.saveVisibility", "personalProfile.readBackground", "personalProfile.saveBackground",
+        "account.readAvatar", "account.updateAvatar", "account.updateCallSign",
+        "users.profile", "users.social", "communities.memberPersonalProfile",
+        "notificationInbox.read", "notificationInbox.markRead", "accountSafety.read", "accountSafety.appeal",
+        "account.supportRead", "account.supportClaim", "account.achievementIdeaSubmit",
     };
 
     internal const string LegacyCapability = "account.legacy.v1";
@@ -116,7 +126,9 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
     /// <summary>
     /// The capabilities of those areas, in the order the start advertises them.
     /// </summary>
-    internal static readonly string[] Capabilities = [SessionCapability, GameIdentityBridge.Capability, LegacyCapability];
+    internal static readonly string[] Capabilities = [SessionCapability, GameIdentityBridge.Capability, LegacyCapability,
+        ProfileCapability, VisitorCapability, SafetyCapability, SupportCapability, IdeasCapability,
+    ];
 
     // ---- current ----
 
@@ -381,6 +393,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
             _login?.Cancel();
         }
         _legacy.Dispose();
+        _ideas.Dispose();
         _device.Dispose();
         _client.Dispose();
     }
