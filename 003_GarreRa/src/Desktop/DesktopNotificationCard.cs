@@ -49,6 +49,7 @@ internal static class DesktopNotificationCard
     internal static FrameworkElement Create(DesktopNotification notice, Action open, Action dismiss)
     {
         if (notice.ContinuousPlay is not null) return new ContinuousPlayNotificationCard(notice);
+        if (notice.ExecHangar is { Compact: true }) return new CompactExecHangarNotificationCard(notice);
         return Plain(notice, dismiss);
     }
 
@@ -85,7 +86,10 @@ internal static class DesktopNotificationCard
         else
         {
             stack.Children.Add(Text(notice.Title, 14, primary, true));
-            if (notice.Preview != "sourceOnly" && notice.Body.Length > 0)
+            if (notice.ExecHangar is { } hangar)
+                stack.Children.Add(new ExecHangarNotificationPanel(hangar, notice.Locale, light, primary, secondary,
+                    primary, notice.IsCurrent, dismiss));
+            else if (notice.Preview != "sourceOnly" && notice.Body.Length > 0)
                 stack.Children.Add(Text(notice.Body, 12, secondary, false));
         }
         root.Children.Add(stack);
