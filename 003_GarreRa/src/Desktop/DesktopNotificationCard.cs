@@ -9,7 +9,8 @@ namespace GarreRa.Desktop;
 
 /// <summary>
 /// Builds the card a notice is shown in: its own card where the notice carries one (continuous
-/// play), otherwise the plain card with the title and body the preview setting allows.
+/// play, trade, the compact hangar card), otherwise the plain card with the title and body the
+/// preview setting allows.
 /// </summary>
 internal static class DesktopNotificationCard
 {
@@ -49,6 +50,7 @@ internal static class DesktopNotificationCard
     internal static FrameworkElement Create(DesktopNotification notice, Action open, Action dismiss)
     {
         if (notice.ContinuousPlay is not null) return new ContinuousPlayNotificationCard(notice);
+        if (notice.Trade is not null) return new TradeNotificationCard(notice, open, dismiss);
         if (notice.ExecHangar is { Compact: true }) return new CompactExecHangarNotificationCard(notice);
         return Plain(notice, dismiss);
     }
