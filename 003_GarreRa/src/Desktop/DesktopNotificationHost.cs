@@ -89,9 +89,20 @@ public sealed class DesktopNotificationHost : IDesktopNotificationSink, IDisposa
         }
         try
         {
-            toast = new DesktopToastWindow(notice, DesktopNotificationCard.Create(notice, Open, Dismiss), clickThrough: false);
-            toast.MouseLeftButtonUp += (_, e) => { if (!e.Handled) { e.Handled = true; Open(); } };
-            toast.Show();
+            if (notice.GameStartupHint is not null)
+            {
+                var hint = new GameStartupHintCard(notice);
+                toast = new DesktopToastWindow(notice, hint, clickThrough: true);
+                toast.Show();
+                if (!toast.PlaceOverGame(hint.VisibleWidth)) { toast.Close(); notice.ReportDiagnostic("failed"); return; }
+                hint.BeginPresentation(DesktopNotificationMotion.Enabled(notice.ReduceMotion), Dismiss);
+            }
+            else
+            {
+                toast = new DesktopToastWindow(notice, DesktopNotificationCard.Create(notice, Open, Dismiss), clickThrough: false);
+                toast.MouseLeftButtonUp += (_, e) => { if (!e.Handled) { e.Handled = true; Open(); } };
+                toast.Show();
+            }
         }
         catch (Exception error) when (error is ArgumentException or InvalidOperationException or ExternalException)
         {
@@ -215,4 +226,22 @@ internal sealed class DesktopToastWindow : Window
     internal DesktopNotification Notice { get; }
     internal DesktopNotificationPosition Corner { get; }
     internal bool OverGame { get; private set; }
+
+    /// <summary>
+    /// Places the startup hint over the foreground game window's client area, in its pixels;
+    /// false when the game is not in front.
+    /// </summary>
+    internal bool PlaceOverGame(double visibleWidth)
+    {
+        var game = OverlayRuntime.Windows.HealthReading.HudGameWindow.ForegroundGameWindow();
+        var origin = new PointI();
+        if (game == 0 || !GetClientRect(game, out var rect) || !ClientToScreen(game, ref origin)) return false;
+        var client = new System.Drawing.Rectangle(origin.X, origin.Y, rect.Right - rect.Left, rect.Bottom - rect.Top);
+        if (client.Width <= 0 || client.Height <= 0) return false;
+        var target = GameStartupHintCard.Placement(client, GetDpiForWindow(game), visibleWidth);
+        SizeToContent = SizeToContent.Manual;
+        OverGame = true;
+        // After -1 (topmost), flag 0x0010 moves and sizes the window without activating it.
+        return SetWindowPos(new WindowInteropHelper(this).Handle, -1, target.X, target.Y, target.Width, target.Height, 0x0010);
+    }
 }
