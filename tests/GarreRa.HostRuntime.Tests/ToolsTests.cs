@@ -128,7 +128,7 @@ public sealed class ToolsTests : IDisposable
     /// Serves app-api/system/exec-hangar/config on loopback with the given answer and counts the
     /// requests.
     /// </summary>
-    private sealed class ConfigServer : IDisposable
+    internal sealed class ConfigServer : IDisposable
     {
         private readonly HttpListener _listener = new();
         private readonly Func<object> _answer;
@@ -167,7 +167,7 @@ public sealed class ToolsTests : IDisposable
         public void Dispose() => _listener.Close();
     }
 
-    private static object Config(DateTimeOffset initialOpen, bool stale = false) => new
+    internal static object Config(DateTimeOffset initialOpen, bool stale = false) => new
     {
         code = 0,
         data = new

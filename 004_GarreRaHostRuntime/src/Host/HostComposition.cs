@@ -30,8 +30,13 @@ internal sealed class HostComposition : IAsyncDisposable
     internal Func<long> Generation { get; private set; } = static () => -1;
     internal IReadOnlyList<string> Capabilities => [.. _routes.SelectMany(static route => route.Capabilities)];
 
-    internal static HostComposition Create(HostSettings settings)
+    /// <summary>
+    /// <paramref name="desktop"/> holds what the Windows desktop part brings (its cards, hotkey and
+    /// dialogs); without it the owners report those unavailable.
+    /// </summary>
+    internal static HostComposition Create(HostSettings settings, DesktopParts? desktop = null)
     {
+        desktop ??= DesktopParts.None;
         var composition = new HostComposition();
         var root = Path.GetFullPath(settings.DataRoot);
         NativeAccountRuntimeBinding? native = null;
@@ -40,7 +45,8 @@ internal sealed class HostComposition : IAsyncDisposable
         var application = composition.Own(new ApplicationPreferencesBridgeDispatcher(root, Generation));
         var notifications = composition.Own(new NotificationSettingsBridgeDispatcher(root, Generation));
         var overlay = composition.Own(new OverlayBridgeDispatcher(root, Generation));
-        var reminder = composition.Own(new ContinuousPlayReminderRuntime(root, Generation, Presence.SharedGameProcesses.Startup));
+        var reminder = composition.Own(new ContinuousPlayReminderRuntime(root, Generation, Presence.SharedGameProcesses.Startup,
+            desktop.Notifications is { } cards ? new ContinuousPlayDesktopSink(notifications, cards, () => native) : null));
         composition.Own(new ContinuousPlayReminderDriver(reminder));
         // The account host signs in to the platform at the settings' API base and claims the relay
         // session at its origin; sign-in pages open in the browser the settings name.
@@ -59,7 +65,7 @@ internal sealed class HostComposition : IAsyncDisposable
         var business = new AccountBridgeRuntime.NativeBusinessComposition(static _ => { });
         composition.Route(new FirstUseStartupBridgeDispatcher(startup, Generation),
             static name => name == FirstUseStartupBridgeDispatcher.ReadRequest, FirstUseStartupBridgeDispatcher.Capability);
-        composition.Route(new FirstUseBridgeDispatcher(root, account, native, startup, new NoDialogLogPicker(), business.Configure,
+        composition.Route(new FirstUseBridgeDispatcher(root, account, native, startup, desktop.LogPicker ?? new NoDialogLogPicker(), business.Configure,
             static () => CultureInfo.CurrentUICulture.Name), FirstUseBridgeDispatcher.Handles, FirstUseBridgeDispatcher.Capability);
         composition.Route(native.CreateModeDispatcher()!, FirstUseModeBridgeDispatcher.Handles,
             FirstUseModeBridgeDispatcher.Capability, FirstUseModeBridgeDispatcher.OrganizationsCapability);
@@ -74,7 +80,7 @@ internal sealed class HostComposition : IAsyncDisposable
             LocalStatisticsChoiceBridgeDispatcher.ResetCapability, LocalStatisticsChoiceBridgeDispatcher.RecognitionCapability);
         composition.Route(new GuideStateBridgeDispatcher(root, () => mode.CaptureGuideScope(), Generation),
             GuideStateBridgeDispatcher.Handles, GuideStateBridgeDispatcher.Capability);
-        composition.Route(new NativeOverlayObservationBridgeDispatcher(new UnavailableNativeOverlayReader(), Generation),
+        composition.Route(new NativeOverlayObservationBridgeDispatcher(desktop.OverlayObservation ?? new UnavailableNativeOverlayReader(), Generation),
             static name => name == NativeOverlayObservationBridgeDispatcher.ReadRequest, NativeOverlayObservationBridgeDispatcher.Capability);
         composition.Route(application, ApplicationPreferencesBridgeDispatcher.Handles, ApplicationPreferencesBridgeDispatcher.Capability);
         composition.Route(notifications, NotificationSettingsBridgeDispatcher.Handles, NotificationSettingsBridgeDispatcher.Capability);
@@ -82,21 +88,26 @@ internal sealed class HostComposition : IAsyncDisposable
             NotificationPolicyBridgeDispatcher.Capability);
         composition.Route(overlay, OverlayBridgeDispatcher.Handles, OverlayBridgeDispatcher.Capability);
         composition.Route(reminder, ContinuousPlayReminderRuntime.Handles, ContinuousPlayReminderRuntime.Capability);
-        // No global hotkey runtime on this host: the desktop part brings one on Windows.
-        composition.Route(new MenuHotkeyBridgeDispatcher(root, native), MenuHotkeyBridgeDispatcher.Handles, MenuHotkeyBridgeDispatcher.Capability);
+        // The global hotkey runtime comes with the desktop part on Windows; a press raises the intent.
+        MenuHotkeyBridgeDispatcher? menu = null;
+        menu = new MenuHotkeyBridgeDispatcher(root, native, desktop.MenuHotkey is { } hotkey ? composition.Own(hotkey(r => menu!.Pressed(r))) : null);
+        composition.Route(menu, MenuHotkeyBridgeDispatcher.Handles, MenuHotkeyBridgeDispatcher.Capability);
         // The overlay workspace's own requests, advertised under their own capability.
         composition.Route(overlay, static name => name is OverlayBridgeDispatcher.WorkspaceReadRequest or OverlayBridgeDispatcher.WorkspaceMutateRequest,
             OverlayBridgeDispatcher.WorkspaceCapability);
         // Tools that read the game on this device: the key bindings beside the selected game log.
         composition.Route(new KeyBindingsBridgeDispatcher(root, () => SelectedGameLog(root), Generation),
             static name => KeyBindingsBridgeDispatcher.Capabilities.Contains(name), [.. KeyBindingsBridgeDispatcher.Capabilities]);
-        // The executive hangar schedule from the game web API; this start has no desktop card sink
-        // and no in-game overlay sink (those come with the Windows desktop), so its notices have
-        // nowhere to show and the overlay requests answer unavailable.
+        // The executive hangar schedule from the game web API; its notices show as desktop cards and
+        // its pinned in-game card over the game, both from the Windows desktop: without them the
+        // notices have nowhere to show and the overlay requests answer unavailable.
         var execHangar = composition.Own(new ExecHangarRuntime(root, composition.Own(new ExecHangarConfigClient(settings.ApiBase)),
-            new ExecHangarNoticeSender(null).DeliverAsync, game: Presence.SharedGameProcesses.Session, network: account.DeviceNetwork));
+            new ExecHangarNoticeSender(desktop.Notifications).DeliverAsync, game: Presence.SharedGameProcesses.Session, network: account.DeviceNetwork));
         composition.Own(new ExecHangarDriver(execHangar));
-        composition.Route(new ExecHangarBridgeDispatcher(execHangar, Generation),
+        var gameOverlay = desktop.ExecHangarOverlay is { } inGame
+            ? composition.Own(new ExecHangarGameOverlay(token => execHangar.ReadAsync(false, token), inGame, Generation)) : null;
+        if (gameOverlay is not null) composition.Own(new ExecHangarGameOverlayDriver(gameOverlay));
+        composition.Route(new ExecHangarBridgeDispatcher(execHangar, Generation, gameOverlay),
             static name => ExecHangarBridgeDispatcher.Capabilities.Contains(name), [.. ExecHangarBridgeDispatcher.Capabilities]);
         // Mission records of the signed-in account, imported from the selected game log and its
         // backups for the account's verified game handle; the root account has neither.

@@ -19,11 +19,15 @@ public static class Program
         return 0;
     }
 
-    public static async Task RunAsync(HostSettings settings, CancellationToken cancellationToken)
+    /// <summary>
+    /// Serves one connection; the Windows desktop start passes its <paramref name="desktop"/> parts,
+    /// this start none.
+    /// </summary>
+    public static async Task RunAsync(HostSettings settings, CancellationToken cancellationToken, DesktopParts? desktop = null)
     {
         Directory.CreateDirectory(settings.DataRoot);
         HostDataRoot.CurrentRoot = Path.GetFullPath(settings.DataRoot);
-        await using var composition = HostComposition.Create(settings);
+        await using var composition = HostComposition.Create(settings, desktop);
         await using var pipe = new NamedPipeServerStream(settings.PipeName, PipeDirection.InOut, 1,
             PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         await pipe.WaitForConnectionAsync(cancellationToken).ConfigureAwait(false);

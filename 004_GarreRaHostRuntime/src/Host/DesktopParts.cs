@@ -1,0 +1,38 @@
+using GarreRa.HostRuntime.Achievements;
+using GarreRa.HostRuntime.Communities;
+using GarreRa.HostRuntime.Hangar;
+using GarreRa.HostRuntime.Notifications;
+using GarreRa.HostRuntime.Onboarding;
+using GarreRa.HostRuntime.Overlay;
+using GarreRa.HostRuntime.Tools;
+
+namespace GarreRa.HostRuntime.Host;
+
+/// <summary>
+/// What the Windows desktop part (003) hands to the start: its notification cards, celebration
+/// cards, in-game hangar card, global menu hotkey, native overlay observation and file dialogs.
+/// Each is optional; the Linux start passes <see cref="None"/>, and the owners then report the
+/// part unavailable or use their own fallback (no dialog, no native overlay).
+/// </summary>
+public sealed record DesktopParts
+{
+    public static DesktopParts None { get; } = new();
+
+    public IDesktopNotificationSink? Notifications { get; init; }
+
+    /// <summary>Celebration cards, for the achievement runtime's celebration delivery.</summary>
+    public IAchievementCelebrationSink? Celebrations { get; init; }
+
+    public IExecHangarGameOverlaySink? ExecHangarOverlay { get; init; }
+
+    /// <summary>Creates the global menu hotkey runtime, given what a press of a registration calls.</summary>
+    public Func<Func<MenuHotkeyRegistration, bool>, IMenuHotkeyRuntime>? MenuHotkey { get; init; }
+
+    public INativeOverlayObservationReader? OverlayObservation { get; init; }
+
+    public IFirstUseLogPicker? LogPicker { get; init; }
+
+    public ILegacyHangarFilePicker? LegacyHangarPicker { get; init; }
+
+    public ICommunityLogoPicker? LogoPicker { get; init; }
+}
