@@ -1,6 +1,8 @@
 using System.Net;
+using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json.Nodes;
+using GarreRa.HostRuntime.Host;
 using GarreRa.NativeBridge;
 using GarreRa.PrivateAppearances.GaldaLia.Client;
 
@@ -97,5 +99,31 @@ public sealed class AppearanceProgressTests
         await progress.RetryAsync();
         Assert.Equal(relay.Seen[1].Body!["requestId"]!.ToJsonString(), relay.Seen[2].Body!["requestId"]!.ToJsonString());
         Assert.Equal(("ready", false), (progress.Snapshot.State, progress.Snapshot.HasPendingReport));
+    }
+
+    [Fact]
+    public async Task OverlayUseFromTheStartIsReportedAsPetTimeAndAStaleLeaseIsRefused()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        using var browser = stub.Browser();
+        await using var host = await HostConnection.StartAsync(null, stub.Settings(browser), new DesktopParts { AppearanceUse = () => true });
+        var member = (await host.RequestAsync("account.login"))["accountContext"]!["subject"]!.GetValue<string>();
+        using var http = new HttpClient();
+        var shown = new Uri(stub.Address, $"appearance-progress/{member}");
+        async Task<JsonObject> HeldAsync(Func<JsonObject, bool> until)
+        {
+            for (var deadline = DateTime.UtcNow.AddSeconds(45); DateTime.UtcNow < deadline; await Task.Delay(500))
+                if (await http.GetAsync(shown) is { IsSuccessStatusCode: true } reply
+                    && (await reply.Content.ReadFromJsonAsync<JsonObject>())! is var held && until(held)) return held;
+            throw new TimeoutException();
+        }
+
+        // The lease is checked with an empty report, then the next report carries the use since.
+        var reported = await HeldAsync(held => held["reports"]!.GetValue<long>() >= 2);
+        (await http.PostAsync(new Uri(stub.Address, $"appearance-progress/{member}/start"), null)).EnsureSuccessStatusCode();
+        var refused = await HeldAsync(held => held["conflicts"]!.GetValue<long>() >= 1);
+
+        Assert.InRange(reported["totalMs"]!.GetValue<long>(), 15_000, 30_000);
+        Assert.Equal(reported["totalMs"]!.GetValue<long>(), refused["totalMs"]!.GetValue<long>());
     }
 }

@@ -394,6 +394,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         }
         _legacy.Dispose();
         _ideas.Dispose();
+        _appearanceProgress?.Dispose();
         _device.Dispose();
         _client.Dispose();
     }

@@ -35,4 +35,10 @@ public sealed record DesktopParts
     public ILegacyHangarFilePicker? LegacyHangarPicker { get; init; }
 
     public ICommunityLogoPicker? LogoPicker { get; init; }
+
+    /// <summary>
+    /// Whether the overlay is in eligible normal use of the pet appearance, as the overlay runtime
+    /// reports it; it feeds the pet decoration progress.
+    /// </summary>
+    public Func<bool>? AppearanceUse { get; init; }
 }

@@ -9,6 +9,7 @@ using GarreRa.HostRuntime.Reminders;
 using GarreRa.HostRuntime.Settings;
 using GarreRa.HostRuntime.Support;
 using GarreRa.HostRuntime.Tools;
+using GarreRa.PrivateAppearances.GaldaLia.Client;
 
 namespace GarreRa.HostRuntime.Host;
 
@@ -96,6 +97,12 @@ internal sealed class HostComposition : IAsyncDisposable
         // this host draws no overlay, so it reports the overlay closed.
         composition.Own(new AppStatsHeartbeatRuntime(settings.RelayOrigin, new ClosedOverlayUsageMeter(), account.DeviceNetwork,
             typeof(HostComposition).Assembly.GetName().Version!.ToString(3), TimeProvider.System, root));
+        // The pet decoration progress of the signed-in account on the relay, fed by the overlay's
+        // eligible use as the desktop part reports it (none on a host without the overlay).
+        var appearance = composition.Own(new ElteroInstalledAppearanceProgress(composition.Own(new ElteroAccountProgress(
+            new NordeZoClient(settings.RelayOrigin, (scope, request, token) => account.SendAppearanceProgressAsync(scope.Account, request, token)),
+            () => account.CurrentOverlaySourceScope is ({ } owner, var scope) ? new ProgressScope(owner, scope) : null, Guid.NewGuid()))));
+        composition.Own(new AppearanceProgressDriver(appearance, desktop.AppearanceUse));
         // The application update check against the manifest the settings name.
         composition.Route(new Updates.ApplicationUpdatesBridgeDispatcher(settings.UpdateManifest, root, native, Generation),
             Updates.ApplicationUpdatesBridgeDispatcher.Handles, Updates.ApplicationUpdatesBridgeDispatcher.Capability);
