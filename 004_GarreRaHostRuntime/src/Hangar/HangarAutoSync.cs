@@ -4,7 +4,7 @@ using GarreRa.NativeBridge;
 namespace GarreRa.HostRuntime.Hangar;
 
 internal sealed class HangarAutoSync:IDisposable{
- private readonly Func<BridgeAccountContext,long,long,CancellationToken,Task<HangarPublicationOutcome>> _publish;
+ private readonly Func<BridgeAccountContext,long,long,CancellationToken,Task<(HangarPublicationOutcome Outcome,long CloudRevision)>> _publish;
  private readonly Action<long> _changed;
  private readonly Func<TimeSpan,CancellationToken,Task> _delay;
  private readonly object _gate=new();
@@ -13,7 +13,7 @@ internal sealed class HangarAutoSync:IDisposable{
  private AsyncWorkRetirement.Lease? _pending;
  private Work? _last;
  private bool _disposed;
- internal HangarAutoSync(Func<BridgeAccountContext,long,long,CancellationToken,Task<HangarPublicationOutcome>> publish,Action<long> changed,Func<TimeSpan,CancellationToken,Task>? delay=null){_publish=publish;_changed=changed;_delay=delay??Task.Delay;}
+ internal HangarAutoSync(Func<BridgeAccountContext,long,long,CancellationToken,Task<(HangarPublicationOutcome Outcome,long CloudRevision)>> publish,Action<long> changed,Func<TimeSpan,CancellationToken,Task>? delay=null){_publish=publish;_changed=changed;_delay=delay??Task.Delay;}
  /// <summary>
  /// A request equal to the last queued one returns the running task instead of restarting the
  /// delay. Any older pending lease is cancelled before the new one is entered, so only the latest
