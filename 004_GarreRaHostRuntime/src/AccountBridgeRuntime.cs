@@ -81,6 +81,9 @@ public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDi
     internal LocalGameplayTimeRuntime? FirstUseStatistics => _sources?.Statistics;
     internal LocalDeviceSetupReviewRuntime? DeviceReview { get; private set; }
 
+    /// <summary>The account host of this runtime; a device-only root has none.</summary>
+    internal FenlariaAccountBridgeHost? Host => _host;
+
     /// <summary>
     /// Host peer-network work follows the first-use mode; a runtime without one admits none.
     /// </summary>

@@ -64,6 +64,46 @@ public sealed class LocalHangarStore
         return new(saved.Revision, saved.SavedAt, saved.Partial, saved.Ships, saved.FormerShips, saved.InventorySavedAt);
     }
 
+    /// <summary>
+    /// Saves <paramref name="ships"/> and <paramref name="formerShips"/> as the next revision of
+    /// owner's hangar while its saved revision is still <paramref name="expectedRevision"/> (else
+    /// hangar.revision_conflict) and current() holds (else hangar.account_changed); repeated ship
+    /// ids throw hangar.local_invalid, a failed write hangar.local_write_failed.
+    /// </summary>
+    public LocalHangarSnapshot Save(BridgeAccountContext owner, long expectedRevision, bool partial,
+        IReadOnlyList<LocalHangarShip> ships, IReadOnlyList<LocalHangarShip>? formerShips, Func<bool> current)
+    {
+        var hash = OwnerHash(owner);
+        lock (Gate)
+        {
+            if (Read(owner).Revision != expectedRevision)
+                throw new LocalHangarStoreException("hangar.revision_conflict", "Inventory changed.");
+            if (ships.Select(s => s.Id).Distinct(StringComparer.Ordinal).Count() != ships.Count) throw Invalid(null);
+            var now = DateTimeOffset.UtcNow;
+            var saved = new Saved(1, hash, expectedRevision + 1, now, partial, ships, formerShips, now, "");
+            saved = saved with { Integrity = Integrity(saved) };
+            var path = Path.Combine(_directory, hash + ".json");
+            var temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+            try
+            {
+                Exists(_directory, true);
+                Directory.CreateDirectory(_directory);
+                File.WriteAllBytes(temporary, JsonSerializer.SerializeToUtf8Bytes(saved, Json));
+                if (!StoreFileCommit.Replace(temporary, path, current, "The local hangar could not be saved."))
+                    throw new LocalHangarStoreException("hangar.account_changed", "Account changed.");
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+            {
+                throw new LocalHangarStoreException("hangar.local_write_failed", "The local hangar could not be saved.", exception);
+            }
+            finally { try { File.Delete(temporary); } catch (IOException) { } }
+            return new(saved.Revision, saved.SavedAt, partial, ships, formerShips, saved.InventorySavedAt);
+        }
+    }
+
+    /// <summary>One save at a time in this process, so two saves cannot both pass the revision check.</summary>
+    private static readonly object Gate = new();
+
     private static LocalHangarStoreException Invalid(Exception? inner) =>
         new("hangar.local_invalid", "The local hangar is not usable.", inner);
 
