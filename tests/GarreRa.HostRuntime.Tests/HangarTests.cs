@@ -97,4 +97,33 @@ public sealed class HangarTests
         var read = await host.RequestAsync("hangar.read", generation: generation);
         Assert.Equal(0, read["payload"]!["inventoryRevision"]!.GetValue<long>());
     }
+
+    [Fact]
+    public async Task TheOlderAppsHangarFileAddsItsReadableShips()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        using var browser = stub.Browser();
+        await using var host = await HostConnection.StartAsync(null, stub.Settings(browser));
+        var generation = await SignInAsync(host);
+        var file = Path.Combine(host.DataRoot, "legacy-hangar.jsonl");
+        static string Ship(string id, string code, string name) => System.Text.Json.JsonSerializer.Serialize(new
+        {
+            instanceId = id, code, displayName = name, source = "rsi", importedAt = "2024-03-01T00:00:00Z", syncedAt = "2024-03-02T00:00:00Z",
+            imageMediaId = "", cropFocusX = 0.5, cropFocusY = 0.5, cropZoom = 1.0,
+        });
+        await File.WriteAllLinesAsync(file, [Ship("a1", "Gladius", "Blue Leader"), "not a ship", Ship("a2", "Cutlass Black", "Cutlass Black")]);
+
+        var read = await host.RequestAsync("hangar.legacy.read", new { schemaVersion = 1, path = file }, generation);
+        Assert.Equal("read", Text(read["payload"]!["state"]));
+        Assert.Equal([null, "invalidRow", null], read["payload"]!["rows"]!.AsArray().Select(row => Text(row!["issue"])));
+        var sha256 = Text(read["payload"]!["sha256"]);
+        var wrong = await host.RequestAsync("hangar.legacy.import", new { schemaVersion = 1, expectedRevision = 0, sha256 = "0" + sha256 }, generation);
+        Assert.Equal("hangar.legacy_expired", Code(wrong));
+        var imported = await host.RequestAsync("hangar.legacy.import", new { schemaVersion = 1, expectedRevision = 0, sha256 }, generation);
+        Assert.Equal(2, imported["payload"]!["added"]!.GetValue<int>());
+
+        var hangar = await host.RequestAsync("hangar.read", generation: generation);
+        Assert.Equal(["Gladius", "Cutlass Black"], hangar["payload"]!["ships"]!.AsArray().Select(ship => Text(ship!["title"])));
+        Assert.Equal("Blue Leader", Text(hangar["payload"]!["ships"]![0]!["nickname"]));
+    }
 }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using GarreRa.Core.Hangar;
 using GarreRa.HostRuntime.Account;
@@ -11,7 +12,8 @@ namespace GarreRa.HostRuntime.Hangar;
 /// of the RSI hangar pages the front end observes (each page in turn, then the first page again to
 /// confirm nothing moved), the account copy setting, and the account copy itself, which
 /// <see cref="HangarAutoSync"/> publishes after each change while the setting is on and which a
-/// device restores from. Requests carry schemaVersion 1, the current generation and no account
+/// device restores from, and the hangar file the older app saved, read and then added to the local
+/// hangar. Requests carry schemaVersion 1, the current generation and no account
 /// context; a local write carries the expectedRevision it was based on (else
 /// hangar.revision_conflict).
 /// </summary>
@@ -23,19 +25,30 @@ internal sealed class HangarReaderDispatcher : IBridgeRequestDispatcher
     internal const string Capability = "hangar.v1";
 
     internal static readonly string[] Requests =
-        ["hangar.read", "hangar.scan", "hangar.cloud.read", "hangar.cloud.update", "hangar.cloud.restore", "hangar.cloud.delete"];
+        [
+            "hangar.read", "hangar.scan", "hangar.cloud.read", "hangar.cloud.update", "hangar.cloud.restore", "hangar.cloud.delete",
+            "hangar.legacy.read", "hangar.legacy.import",
+        ];
 
     private readonly LocalHangarStore _store;
     private readonly HangarCloudSettingsStore _cloud;
     private readonly Func<(BridgeAccountContext? Context, long Generation)> _owner;
     private readonly Func<IHangarArchiveRemote?> _remote;
     private readonly HangarAutoSync _sync;
+    private readonly Func<string?, ILegacyHangarFilePicker> _picker;
     private readonly object _gate = new();
     private Scan? _scan;
     private (BridgeAccountContext Owner, long Revision)? _cloudRevision;
+    private (BridgeAccountContext Owner, long Generation, LegacyHangarRead File)? _legacy;
 
-    internal HangarReaderDispatcher(string root, Func<(BridgeAccountContext? Context, long Generation)> owner, Func<IHangarArchiveRemote?> remote)
+    /// <summary>
+    /// <paramref name="picker"/> gives the legacy hangar file picker for the path a request names
+    /// (a host with a desktop file dialog ignores it).
+    /// </summary>
+    internal HangarReaderDispatcher(string root, Func<(BridgeAccountContext? Context, long Generation)> owner, Func<IHangarArchiveRemote?> remote,
+        Func<string?, ILegacyHangarFilePicker> picker)
     {
+        _picker = picker;
         _store = new LocalHangarStore(root);
         _cloud = new HangarCloudSettingsStore(root);
         _owner = owner;
@@ -101,6 +114,26 @@ internal sealed class HangarReaderDispatcher : IBridgeRequestDispatcher
                     var saved = _cloud.Read(owner);
                     if (saved.Enabled && _store.Read(owner).Revision is > 0 and var revision) _ = _sync.Queue(owner, generation, revision);
                     result = new { schemaVersion = 1, saved.Enabled, saved.NoticeShown };
+                    break;
+                case "hangar.legacy.read":
+                    var path = payload.TryGetProperty("path", out var pathValue) ? pathValue.GetString() : null;
+                    var picked = await _picker(path).PickAsync(CultureInfo.CurrentUICulture.Name, cancellationToken).ConfigureAwait(false);
+                    var file = LegacyHangarFile.Read(picked, owner);
+                    lock (_gate) _legacy = file.Snapshot is { } read ? (owner, generation, read) : null;
+                    result = new
+                    {
+                        schemaVersion = 1,
+                        file.State,
+                        file.Snapshot?.Sha256,
+                        rows = file.Snapshot?.Rows.Select(static row => new
+                        {
+                            row.Line, row.Ship?.InstanceId, row.Ship?.Fields.Code, row.Ship?.Fields.DisplayName, row.Issue,
+                        }),
+                    };
+                    break;
+                case "hangar.legacy.import":
+                    result = ImportLegacy(owner, generation, payload.GetProperty("expectedRevision").GetInt64(),
+                        payload.GetProperty("sha256").GetString(), Current);
                     break;
                 default:
                     result = await CloudAsync(request.Name, owner, generation, payload, Current, cancellationToken).ConfigureAwait(false);
@@ -202,6 +235,33 @@ internal sealed class HangarReaderDispatcher : IBridgeRequestDispatcher
                 ? Step(HangarScanState.Collecting, HangarScanIssue.None, HangarNavigationAction.NextPage)
                 : Step(HangarScanState.VerifyingFirstPage, HangarScanIssue.None, HangarNavigationAction.RecheckFirstPage);
         }
+    }
+
+    /// <summary>
+    /// Adds the ships of the legacy hangar file read last (by its sha256, else
+    /// hangar.legacy_expired) that the local hangar does not hold yet, each as id
+    /// legacy/&lt;instance id&gt; with its code as title and its display name as the player's name.
+    /// </summary>
+    private object ImportLegacy(BridgeAccountContext owner, long generation, long expected, string? sha256, Func<bool> current)
+    {
+        LegacyHangarRead file;
+        lock (_gate)
+        {
+            if (_legacy is not { } legacy || legacy.Owner != owner || legacy.Generation != generation || legacy.File.Sha256 != sha256)
+                throw new LocalHangarStoreException("hangar.legacy_expired", "Legacy hangar file expired.");
+            file = legacy.File;
+        }
+        var old = _store.Read(owner);
+        var known = old.Ships.Select(static ship => ship.Id).ToHashSet(StringComparer.Ordinal);
+        LocalHangarShip[] added =
+        [
+            .. file.Source.Ships.Where(ship => !known.Contains("legacy/" + ship.InstanceId)).Select(static ship => new LocalHangarShip(
+                "legacy/" + ship.InstanceId, "legacy", ship.Fields.Code, "", "", ship.Fields.ImportedAt.ToUniversalTime(), null, null, null, false,
+                ship.Fields.DisplayName.Length == 0 || ship.Fields.DisplayName == ship.Fields.Code ? null : ship.Fields.DisplayName, null)),
+        ];
+        var saved = _store.Save(owner, expected, old.Partial, [.. old.Ships, .. added], old.FormerShips, current);
+        if (_cloud.Read(owner).Enabled) _ = _sync.Queue(owner, generation, saved.Revision);
+        return new { schemaVersion = 1, inventoryRevision = saved.Revision, added = added.Length };
     }
 
     private static object Step(HangarScanState state, HangarScanIssue issue, HangarNavigationAction next) => new

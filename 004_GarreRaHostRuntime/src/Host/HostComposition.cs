@@ -120,8 +120,10 @@ internal sealed class HostComposition : IAsyncDisposable
                     ? new Images.RemoteImageCacheOwner(owner, null, generation, () => account.CurrentOverlaySourceScope == (owner, generation))
                     : null),
             static name => Images.RemoteImageCacheBridge.Requests.Contains(name));
-        // The signed-in account's hangar: its local inventory, the RSI hangar scan and the account copy.
-        composition.Route(new Hangar.HangarReaderDispatcher(root, () => account.CurrentOverlaySourceScope, () => account.Host),
+        // The signed-in account's hangar: its local inventory, the RSI hangar scan, the account copy and
+        // the legacy hangar file, which without a desktop file dialog is the one the request names.
+        composition.Route(new Hangar.HangarReaderDispatcher(root, () => account.CurrentOverlaySourceScope, () => account.Host,
+                static path => new Hangar.RequestedLegacyHangarFile(path)),
             static name => Hangar.HangarReaderDispatcher.Requests.Contains(name), Hangar.HangarReaderDispatcher.Capability);
         // The account itself: the requests of the account areas that work.
         composition.Route(native, static name => FenlariaAccountBridgeHost.EnabledRequests.Contains(name),
