@@ -126,4 +126,74 @@ public sealed class HangarTests
         Assert.Equal(["Gladius", "Cutlass Black"], hangar["payload"]!["ships"]!.AsArray().Select(ship => Text(ship!["title"])));
         Assert.Equal("Blue Leader", Text(hangar["payload"]!["ships"]![0]!["nickname"]));
     }
+
+    /// <summary>
+    /// A grey PNG of <paramref name="size"/> by <paramref name="size"/> pixels.
+    /// </summary>
+    private static byte[] Png(int size)
+    {
+        static byte[] Chunk(string type, byte[] data)
+        {
+            var body = System.Text.Encoding.ASCII.GetBytes(type).Concat(data).ToArray();
+            var crc = 0xffffffffu;
+            foreach (var value in body)
+            {
+                crc ^= value;
+                for (var bit = 0; bit < 8; bit++) crc = (crc >> 1) ^ ((crc & 1) == 0 ? 0 : 0xedb88320u);
+            }
+            var chunk = new byte[body.Length + 8];
+            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(chunk, data.Length);
+            body.CopyTo(chunk, 4);
+            System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(chunk.AsSpan(body.Length + 4), ~crc);
+            return chunk;
+        }
+        var header = new byte[13];
+        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header, size);
+        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), size);
+        header[8] = 8;
+        using var pixels = new MemoryStream();
+        using (var zlib = new System.IO.Compression.ZLibStream(pixels, System.IO.Compression.CompressionLevel.Fastest))
+            zlib.Write(new byte[(size + 1) * size]);
+        return [137, 80, 78, 71, 13, 10, 26, 10, .. Chunk("IHDR", header), .. Chunk("IDAT", pixels.ToArray()), .. Chunk("IEND", [])];
+    }
+
+    [Fact]
+    public async Task AShipImageIsPublishedAtTheRelayAndClearedAndOneOverTheLimitsIsRefused()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        using var browser = stub.Browser();
+        await using var host = await HostConnection.StartAsync(null, stub.Settings(browser));
+        var generation = await SignInAsync(host);
+        object[] pledges = [.. FirstPage, .. SecondPage];
+        await ScanAsync(host, generation, 0, 1, pledges, pageCount: 1);
+        await ScanAsync(host, generation, 0, 1, pledges, pageCount: 1);
+        var small = Path.Combine(host.DataRoot, "ship.png");
+        var large = Path.Combine(host.DataRoot, "large.png");
+        await File.WriteAllBytesAsync(small, Png(64));
+        await File.WriteAllBytesAsync(large, Png(4096));
+
+        var picked = await host.RequestAsync("hangarImage.pick", new { schemaVersion = 1, inventoryRevision = 1, shipId = "P-1/1", path = small }, generation);
+        var reference = Text(picked["payload"]!["reference"]);
+        var cropped = await host.RequestAsync("hangarImage.crop", new { schemaVersion = 1, reference, x = 0, y = 0, size = 64 }, generation);
+        var image = Text(cropped["payload"]!["imageData"]);
+        var saved = await host.RequestAsync("hangarImage.save", new { schemaVersion = 1, reference }, generation);
+        Assert.Equal(2, saved["payload"]!["inventoryRevision"]!.GetValue<long>());
+        var mediaId = Text(saved["payload"]!["ships"]![0]!["imageMediaId"]);
+        Assert.Matches("^[0-9a-f]{32}$", mediaId);
+
+        var read = await host.RequestAsync("hangarImage.read", new { schemaVersion = 1, shipId = "P-1/1" }, generation);
+        Assert.Equal(image, Text(read["payload"]!["imageData"]));
+        Assert.Equal(mediaId, Text(read["payload"]!["media"]![0]!["mediaId"]));
+
+        var over = await host.RequestAsync("hangarImage.pick", new { schemaVersion = 1, inventoryRevision = 2, shipId = "P-2/1", path = large }, generation);
+        var refused = await host.RequestAsync("hangarImage.crop",
+            new { schemaVersion = 1, reference = Text(over["payload"]!["reference"]), x = 0, y = 0, size = 4096 }, generation);
+        Assert.Equal("hangar.image_invalid", Code(refused));
+
+        var cleared = await host.RequestAsync("hangarImage.clear", new { schemaVersion = 1, inventoryRevision = 2, shipId = "P-1/1" }, generation);
+        Assert.Equal(1, cleared["payload"]!["deleted"]!.GetValue<int>());
+        var after = await host.RequestAsync("hangarImage.read", new { schemaVersion = 1, shipId = "P-1/1" }, generation);
+        Assert.Null(after["payload"]!["imageData"]);
+        Assert.Empty(after["payload"]!["media"]!.AsArray());
+    }
 }

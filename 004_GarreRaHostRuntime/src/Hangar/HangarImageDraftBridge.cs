@@ -7,7 +7,7 @@ namespace GarreRa.HostRuntime.Hangar;
 /// Holds at most one image draft, which is checked against the current account, generation and
 /// inventory revision before it is handed over.
 /// </summary>
-internal sealed class HangarImageDraftBridge : IDisposable
+internal sealed partial class HangarImageDraftBridge : IDisposable
 {
     private ICommunityLogoPicker picker;
     private Func<(BridgeAccountContext Account, long Generation)> owner;

@@ -125,6 +125,17 @@ internal sealed class HostComposition : IAsyncDisposable
         composition.Route(new Hangar.HangarReaderDispatcher(root, () => account.CurrentOverlaySourceScope, () => account.Host,
                 static path => new Hangar.RequestedLegacyHangarFile(path)),
             static name => Hangar.HangarReaderDispatcher.Requests.Contains(name), Hangar.HangarReaderDispatcher.Capability);
+        // Its ship images, published at the relay; without a desktop file dialog the image is the file
+        // a pick request names.
+        composition.Route(new Hangar.HangarImageDraftBridge(new Communities.RequestPathLogoPicker(""),
+                () => account.CurrentOverlaySourceScope is var (owner, generation) ? (owner!, generation) : default,
+                owner => new Hangar.LocalHangarStore(root).Read(owner), new Hangar.LocalHangarStore(root))
+            {
+                PickerFor = static path => new Communities.RequestPathLogoPicker(path),
+                Media = composition.Own(new Hangar.HangarMediaClient(settings.RelayOrigin)),
+                Bearer = () => account.Host?.CurrentSession?.AccessToken,
+            },
+            static name => Hangar.HangarImageDraftBridge.Requests.Contains(name), Hangar.HangarImageDraftBridge.Capability);
         // The account itself: the requests of the account areas that work.
         composition.Route(native, static name => FenlariaAccountBridgeHost.EnabledRequests.Contains(name),
             FenlariaAccountBridgeHost.Capabilities);
