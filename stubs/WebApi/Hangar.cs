@@ -1,7 +1,7 @@
 // Stand-in for the hangar endpoints of the game platform's web API (the account's hangar copy,
-// kept over an optimistic revision) and of the app's relay (the account's ship images, one a ship,
-// within the ship media limits). Part of
-// the stubs/WebApi program: what it is sent is kept in memory per member.
+// kept over an optimistic revision, and its item catalogue, which /product/items fills as its
+// editors would) and of the app's relay (the account's ship images, one a ship, within the ship
+// media limits). Part of the stubs/WebApi program: what it is sent is kept in memory.
 using System.Collections.Concurrent;
 using System.Text.Json;
 
@@ -22,6 +22,7 @@ internal static class HangarStub
         };
     }
 
+    private static readonly List<JsonElement> Items = [];
     private static readonly List<Media> Images = [];
     private static readonly List<(long Member, DateTimeOffset At)> Uploads = [];
 
@@ -113,6 +114,53 @@ internal static class HangarStub
             if (platform.Bearer(http) is not { } family) return Results.Unauthorized();
             lock (Images)
                 return Images.RemoveAll(image => image.Member == family.Member.Id && image.MediaId == id) > 0 ? Results.NoContent() : Results.NotFound();
+        });
+
+        // ---- the platform's item catalogue ----
+
+        // Its editors add an item as the catalogue shows it ({itemNameEn, keyWord, itemType,
+        // dataVersion, extendedAttrs}); it is given the next id.
+        app.MapPost("/product/items", async (HttpContext http) =>
+        {
+            var item = System.Text.Json.Nodes.JsonNode.Parse(await new StreamReader(http.Request.Body).ReadToEndAsync())!.AsObject();
+            lock (Items)
+            {
+                item["id"] = Items.Count + 1;
+                Items.Add(JsonSerializer.SerializeToElement(item));
+                return Results.Json(new { id = Items.Count });
+            }
+        });
+
+        app.MapGet("/app-api/product/items/search-list", (int pageNo, int pageSize, int itemType) =>
+        {
+            lock (Items)
+            {
+                var found = Items.Where(item => item.GetProperty("itemType").GetInt32() == itemType).ToArray();
+                return Platform.Ok(new
+                {
+                    list = found.Skip((pageNo - 1) * pageSize).Take(pageSize)
+                        .Select(item => new { id = item.GetProperty("id").GetInt64(), itemNameEn = Platform.Text(item, "itemNameEn"), itemType }),
+                    total = found.Length,
+                });
+            }
+        });
+
+        app.MapGet("/app-api/product/items/warehouse-profiles", (string ids) =>
+        {
+            var wanted = ids.Split(',').Select(long.Parse).ToHashSet();
+            lock (Items)
+                return Platform.Ok(Items.Where(item => wanted.Contains(item.GetProperty("id").GetInt64())).Select(item => new
+                {
+                    id = item.GetProperty("id").GetInt64(), itemNameEn = Platform.Text(item, "itemNameEn"), keyWord = Platform.Text(item, "keyWord"),
+                }).ToArray());
+        });
+
+        app.MapGet("/app-api/product/items/get", (long id) =>
+        {
+            lock (Items)
+                return Items.FirstOrDefault(item => item.GetProperty("id").GetInt64() == id) is { ValueKind: JsonValueKind.Object } item
+                    ? Platform.Ok(item)
+                    : Refused(404, "product.item_not_found");
         });
     }
 }

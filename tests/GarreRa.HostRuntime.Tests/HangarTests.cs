@@ -196,4 +196,38 @@ public sealed class HangarTests
         Assert.Null(after["payload"]!["imageData"]);
         Assert.Empty(after["payload"]!["media"]!.AsArray());
     }
+
+    [Fact]
+    public async Task AShipIsShownWithItsNamesAndItsSpecificationsFromTheCatalogue()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        using var browser = stub.Browser();
+        await stub.PostAsync(browser, "product/items", new
+        {
+            itemNameEn = "Gladius", keyWord = "AEGS_Gladius", itemType = 1, dataVersion = "4.1",
+            extendedAttrs = new
+            {
+                crew = 1, mass = 47000, flight = new { speed = new { max = 1235.5 } },
+                hardpoints = new { weapons = new[] { new { equipped = "CF-337 Panther", equipped_cn = "黑豹", size = 3, grade = "A", type = "WeaponGun.Gun", editable = true } } },
+            },
+        });
+        await stub.PostAsync(browser, "product/items", new { itemNameEn = "Cutlass Black", keyWord = "DRAK_Cutlass_Black", itemType = 1, extendedAttrs = new { crew = 2 } });
+        await using var host = await HostConnection.StartAsync(null, stub.Settings(browser));
+        var generation = await SignInAsync(host);
+
+        var gladius = (await host.RequestAsync("hangar.ship.read", new { schemaVersion = 1, model = "Gladius" }, generation))["payload"]!;
+        Assert.Equal("AEGS_Gladius", Text(gladius["runtimeId"]));
+        Assert.Equal("短剑", Text(gladius["chineseName"]));
+        var specifications = gladius["specifications"]!;
+        Assert.Equal("ready", Text(specifications["state"]));
+        Assert.Equal("4.1", Text(specifications["dataVersion"]));
+        Assert.Contains(specifications["groups"]!.AsArray(), group => Text(group!["key"]) == "flight"
+            && Text(group["fields"]![0]!["value"]) == "1235.5" && Text(group["fields"]![0]!["unit"]) == "m/s");
+        Assert.Equal("CF-337 Panther", Text(specifications["components"]![0]!["name"]));
+
+        // A ship the client knows by name that the catalogue does not hold.
+        var aurora = (await host.RequestAsync("hangar.ship.read", new { schemaVersion = 1, model = "Aurora MR" }, generation))["payload"]!;
+        Assert.Equal("极光 MR", Text(aurora["chineseName"]));
+        Assert.Equal("notFound", Text(aurora["specifications"]!["state"]));
+    }
 }

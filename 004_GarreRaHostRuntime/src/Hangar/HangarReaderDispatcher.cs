@@ -3,6 +3,7 @@ using System.Text.Json;
 using GarreRa.Core.Hangar;
 using GarreRa.HostRuntime.Account;
 using GarreRa.HostRuntime.Auth;
+using GarreRa.HostRuntime.Ships;
 using GarreRa.NativeBridge;
 
 namespace GarreRa.HostRuntime.Hangar;
@@ -12,8 +13,8 @@ namespace GarreRa.HostRuntime.Hangar;
 /// of the RSI hangar pages the front end observes (each page in turn, then the first page again to
 /// confirm nothing moved), the account copy setting, and the account copy itself, which
 /// <see cref="HangarAutoSync"/> publishes after each change while the setting is on and which a
-/// device restores from, and the hangar file the older app saved, read and then added to the local
-/// hangar. Requests carry schemaVersion 1, the current generation and no account
+/// device restores from, the hangar file the older app saved, read and then added to the local
+/// hangar, and a ship's names and specifications. Requests carry schemaVersion 1, the current generation and no account
 /// context; a local write carries the expectedRevision it was based on (else
 /// hangar.revision_conflict).
 /// </summary>
@@ -27,7 +28,7 @@ internal sealed class HangarReaderDispatcher : IBridgeRequestDispatcher
     internal static readonly string[] Requests =
         [
             "hangar.read", "hangar.scan", "hangar.cloud.read", "hangar.cloud.update", "hangar.cloud.restore", "hangar.cloud.delete",
-            "hangar.legacy.read", "hangar.legacy.import",
+            "hangar.legacy.read", "hangar.legacy.import", "hangar.ship.read",
         ];
 
     private readonly LocalHangarStore _store;
@@ -55,6 +56,10 @@ internal sealed class HangarReaderDispatcher : IBridgeRequestDispatcher
         _remote = remote;
         _sync = new HangarAutoSync(PublishAsync, revision => { if (_owner().Context is { } current) Remember(current, revision); });
     }
+
+    /// <summary>The ships the client knows by name, and their specifications at the platform.</summary>
+    internal ShipNameIndex Names { get; init; } = ShipNameIndex.Parse(null, null);
+    internal FenlariaShipSpecificationReader? Ships { get; init; }
 
     public event Action<BridgeEnvelope>? EventReady
     {
@@ -134,6 +139,10 @@ internal sealed class HangarReaderDispatcher : IBridgeRequestDispatcher
                 case "hangar.legacy.import":
                     result = ImportLegacy(owner, generation, payload.GetProperty("expectedRevision").GetInt64(),
                         payload.GetProperty("sha256").GetString(), Current);
+                    break;
+                case "hangar.ship.read":
+                    result = await ShipAsync(payload.GetProperty("model").GetString(),
+                        payload.TryGetProperty("refresh", out var refresh) && refresh.GetBoolean(), cancellationToken).ConfigureAwait(false);
                     break;
                 default:
                     result = await CloudAsync(request.Name, owner, generation, payload, Current, cancellationToken).ConfigureAwait(false);
@@ -262,6 +271,34 @@ internal sealed class HangarReaderDispatcher : IBridgeRequestDispatcher
         var saved = _store.Save(owner, expected, old.Partial, [.. old.Ships, .. added], old.FormerShips, current);
         if (_cloud.Read(owner).Enabled) _ = _sync.Queue(owner, generation, saved.Revision);
         return new { schemaVersion = 1, inventoryRevision = saved.Revision, added = added.Length };
+    }
+
+    /// <summary>
+    /// A ship by its model (a hangar title, an English name or a runtime id): its names as the
+    /// client shows them and its specifications at the platform (refreshed when asked).
+    /// Specifications the platform cannot give answer hangar.specifications_unavailable.
+    /// </summary>
+    private async Task<object> ShipAsync(string? model, bool refresh, CancellationToken token)
+    {
+        if (model?.Trim() is not { Length: > 0 and <= 240 } name || Ships is null) throw new InvalidOperationException();
+        var known = Names.Find(name);
+        var names = HangarShipNames.Lookup(known?.RuntimeId ?? name);
+        ShipSpecifications specifications;
+        try { specifications = await Ships.ReadAsync(name, refresh, token).ConfigureAwait(false); }
+        catch (HttpRequestException exception)
+        {
+            throw new LocalHangarStoreException("hangar.specifications_unavailable", "Ship specifications are unavailable.", exception);
+        }
+        return new
+        {
+            schemaVersion = 1,
+            model = name,
+            runtimeId = known?.RuntimeId,
+            englishName = names.EnglishName ?? known?.EnglishName,
+            chineseName = names.ChineseName,
+            traditionalChineseName = names.TraditionalChineseName,
+            specifications,
+        };
     }
 
     private static object Step(HangarScanState state, HangarScanIssue issue, HangarNavigationAction next) => new

@@ -121,9 +121,16 @@ internal sealed class HostComposition : IAsyncDisposable
                     : null),
             static name => Images.RemoteImageCacheBridge.Requests.Contains(name));
         // The signed-in account's hangar: its local inventory, the RSI hangar scan, the account copy and
-        // the legacy hangar file, which without a desktop file dialog is the one the request names.
+        // the legacy hangar file, which without a desktop file dialog is the one the request names,
+        // and ship names and specifications.
+        var shipNames = Ships.ShipNameIndex.Parse(Hangar.HangarShipNames.Resource("GarreRa.ShipNamePack.json"),
+            Hangar.HangarShipNames.Resource("GarreRa.ShipDisplayCatalog.tsv"));
         composition.Route(new Hangar.HangarReaderDispatcher(root, () => account.CurrentOverlaySourceScope, () => account.Host,
-                static path => new Hangar.RequestedLegacyHangarFile(path)),
+                static path => new Hangar.RequestedLegacyHangarFile(path))
+            {
+                Names = shipNames,
+                Ships = composition.Own(new Ships.FenlariaShipSpecificationReader(settings.ApiBase, names: shipNames)),
+            },
             static name => Hangar.HangarReaderDispatcher.Requests.Contains(name), Hangar.HangarReaderDispatcher.Capability);
         // Its ship images, published at the relay; without a desktop file dialog the image is the file
         // a pick request names.
