@@ -145,6 +145,29 @@ internal sealed class HostComposition : IAsyncDisposable
                     ? new Images.RemoteImageCacheOwner(owner, null, generation, () => account.CurrentOverlaySourceScope == (owner, generation))
                     : null),
             static name => Images.RemoteImageCacheBridge.Requests.Contains(name));
+        // The signed-in account's hangar: its local inventory, the RSI hangar scan, the account copy and
+        // the legacy hangar file, from the desktop file dialog or, without one, the one the request names,
+        // and ship names and specifications.
+        var shipNames = Ships.ShipNameIndex.Parse(Hangar.HangarShipNames.Resource("GarreRa.ShipNamePack.json"),
+            Hangar.HangarShipNames.Resource("GarreRa.ShipDisplayCatalog.tsv"));
+        composition.Route(new Hangar.HangarReaderDispatcher(root, () => account.CurrentOverlaySourceScope, () => account.Host,
+                path => desktop.LegacyHangarPicker ?? new Hangar.RequestedLegacyHangarFile(path))
+            {
+                Names = shipNames,
+                Ships = composition.Own(new Ships.FenlariaShipSpecificationReader(settings.ApiBase, names: shipNames)),
+            },
+            static name => Hangar.HangarReaderDispatcher.Requests.Contains(name), Hangar.HangarReaderDispatcher.Capability);
+        // Its ship images, published at the relay; the image comes from the desktop file dialog or,
+        // without one, is the file a pick request names.
+        composition.Route(new Hangar.HangarImageDraftBridge(desktop.LogoPicker ?? new Communities.RequestPathLogoPicker(""),
+                () => account.CurrentOverlaySourceScope is var (owner, generation) ? (owner!, generation) : default,
+                owner => new Hangar.LocalHangarStore(root).Read(owner), new Hangar.LocalHangarStore(root))
+            {
+                PickerFor = desktop.LogoPicker is null ? static path => new Communities.RequestPathLogoPicker(path) : null,
+                Media = composition.Own(new Hangar.HangarMediaClient(settings.RelayOrigin)),
+                Bearer = () => account.Host?.CurrentSession?.AccessToken,
+            },
+            static name => Hangar.HangarImageDraftBridge.Requests.Contains(name), Hangar.HangarImageDraftBridge.Capability);
         // The account itself: the requests of the account areas that work.
         composition.Route(native, static name => FenlariaAccountBridgeHost.EnabledRequests.Contains(name),
             FenlariaAccountBridgeHost.Capabilities);
