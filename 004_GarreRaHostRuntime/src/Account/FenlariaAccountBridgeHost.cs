@@ -109,6 +109,8 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         "account.linkLegacyAccount", "account.createCompatibilityIdentity", "account.redeemLegacyEntitlements",
         "account.migration.status", "account.migration.retry", "account.migration.acknowledge",
         "personalProfile.migrationPreview", "personalProfile.migrationConfirm", "personalProfile.migrationStatus",
+        "officialFleet.getCurrent", "officialFleet.getIdentity", "officialFleet.getPublicProfile", "officialFleet.getMembers",
+        "officialFleet.getRuntimeMembers",
     };
 
     internal const string LegacyCapability = "account.legacy.v1";
@@ -116,7 +118,8 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
     /// <summary>
     /// The capabilities of those areas, in the order the start advertises them.
     /// </summary>
-    internal static readonly string[] Capabilities = [SessionCapability, GameIdentityBridge.Capability, LegacyCapability];
+    internal static readonly string[] Capabilities = [SessionCapability, GameIdentityBridge.Capability, LegacyCapability,
+        OfficialFleetCapability];
 
     // ---- current ----
 

@@ -22,6 +22,7 @@ internal sealed class OAuthPkceClient : IDisposable
     internal const string ClientId = "garrera-desktop";
     internal const string Scope = "account game_identity";
     internal const string AccountRoute = "app-api/member/user/get";
+    internal const string PublicOrganizationRoute = "app-api/official-fleet/public/";
     private static readonly TimeSpan AuthorizationTimeout = TimeSpan.FromMinutes(10);
     private const int MaximumResponseBytes = 1024 * 1024;
     private const int MaximumCallbackBytes = 16 * 1024;
@@ -243,6 +244,25 @@ internal sealed class OAuthPkceClient : IDisposable
             throw new FenlariaApiResultException(value,
                 root.TryGetProperty("msg", out var message) && message.ValueKind == JsonValueKind.String ? message.GetString()! : "");
         return root.TryGetProperty("data", out var data) ? data.Clone() : default;
+    }
+
+    /// <summary>
+    /// One public read of the platform's organization pages, without a bearer. Returns the
+    /// envelope's data as a document of its own.
+    /// </summary>
+    internal async Task<JsonDocument> ReadPublicOrganizationAsync(string route, CancellationToken token)
+    {
+        using var response = await _http.GetAsync(new Uri(_settings.ApiBase, PublicOrganizationRoute + route), HttpCompletionOption.ResponseHeadersRead,
+            token).ConfigureAwait(false);
+        if (!response.IsSuccessStatusCode) throw new HttpRequestException("The organization read failed.", null, response.StatusCode);
+        using var document = await ReadJsonAsync(response, token).ConfigureAwait(false);
+        var root = document.RootElement;
+        if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("code", out var code) || !code.TryGetInt32(out var value))
+            throw new FenlariaApiProtocolException("The platform answer has no result code.");
+        if (value != 0)
+            throw new FenlariaApiResultException(value,
+                root.TryGetProperty("msg", out var message) && message.ValueKind == JsonValueKind.String ? message.GetString()! : "");
+        return JsonDocument.Parse(root.GetProperty("data").GetRawText());
     }
 
     // ---- sign-out ----

@@ -44,10 +44,10 @@ internal sealed record OfficialFleetMemberIdentity(
             }
             else
             {
-                // The subject is "fenlaria-v1:" plus 64 lowercase hex characters, 7 + 64 = 71.
-                bool validSubject = subject is { Length: 71 }
+                // The subject is "fenlaria-v1:" plus 64 lowercase hex characters, 12 + 64 = 76.
+                bool validSubject = subject is { Length: 76 }
                     && subject.StartsWith("fenlaria-v1:", StringComparison.Ordinal)
-                    && subject.AsSpan(7).IndexOfAnyExcept("0123456789abcdef") < 0;
+                    && subject.AsSpan(12).IndexOfAnyExcept("0123456789abcdef") < 0;
                 bool validCallsign = callsign is { Length: > 0 and <= 128 }
                     && callsign == callsign.Trim() && !callsign.Any(char.IsControl);
                 if (!validSubject || !validCallsign) throw Invalid();

@@ -1,0 +1,87 @@
+using System.Text.Json.Nodes;
+using static GarreRa.HostRuntime.Tests.AccountTests;
+
+namespace GarreRa.HostRuntime.Tests;
+
+public sealed class OfficialFleetTests
+{
+    /// <summary>
+    /// A member signed in on its own host (and browser) whose game handle is verified.
+    /// </summary>
+    private sealed record Pilot(HostConnection Host, HttpClient Browser, JsonNode Context, long Generation) : IAsyncDisposable
+    {
+        internal Task<JsonNode> RequestAsync(string name, object? payload = null) => Host.RequestAsync(name, payload, Generation, Context);
+
+        public async ValueTask DisposeAsync()
+        {
+            await Host.DisposeAsync();
+            Browser.Dispose();
+        }
+    }
+
+    private static async Task<Pilot> PilotAsync(WebApiStub stub, string handle)
+    {
+        var browser = stub.Browser();
+        var host = await HostConnection.StartAsync(null, stub.Settings(browser));
+        var login = await host.RequestAsync("account.login");
+        var context = login["accountContext"]!;
+        var generation = await EventAsync(host, "account.changed");
+        var issued = await host.RequestAsync("account.gameIdentity.requestCode", new { schemaVersion = 1, handle }, generation, context);
+        await stub.SaveRsiBioAsync(browser, handle, Text(issued["payload"]!["code"])!);
+        await host.RequestAsync("account.gameIdentity.verify", new { schemaVersion = 1, handle }, generation, context);
+        return new(host, browser, context, generation);
+    }
+
+    /// <summary>
+    /// The organization GRA as the RSI site lists it: Nova_Lead at the top rank, Vega_Editor at
+    /// rank 4 and Orion_Quiet, who does not use the app, at rank 5.
+    /// </summary>
+    private static async Task RegisterFleetAsync(WebApiStub stub)
+    {
+        using var site = stub.Browser();
+        await stub.PostAsync(site, "rsi/orgs", new
+        {
+            sid = "GRA", name = "Garrison Rangers", description = "<p>Escorts &amp; rescue</p>",
+            members = new object[]
+            {
+                new { handle = "Nova_Lead", rankValue = 1, rankName = "Admiral" },
+                new { handle = "Vega_Editor", rankValue = 4, rankName = "Officer" },
+                new { handle = "Orion_Quiet", rankValue = 5, rankName = "Recruit" },
+            },
+        });
+    }
+
+    [Fact]
+    public async Task MembersSeeTheirFleetItsRosterAndWhoIsOnline()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        await RegisterFleetAsync(stub);
+        await using var lead = await PilotAsync(stub, "Nova_Lead");
+        await using var editor = await PilotAsync(stub, "Vega_Editor");
+
+        var current = (await lead.RequestAsync("officialFleet.getCurrent"))["payload"]!;
+        Assert.Equal("member", Text(current["state"]));
+        Assert.Equal("GRA", Text(current["fleet"]!["sid"]));
+        Assert.Equal(1, current["fleet"]!["officialRankValue"]!.GetValue<int>());
+        var sourceRef = Text(current["fleet"]!["sourceRef"])!;
+        var identity = (await editor.RequestAsync("officialFleet.getIdentity"))["payload"]!;
+        Assert.Equal("Officer", Text(identity["fleet"]!["officialRankName"]));
+        Assert.Equal(3, identity["fleet"]!["profile"]!["memberCount"]!.GetValue<int>());
+        Assert.Equal("Escorts & rescue", Text(identity["fleet"]!["profile"]!["rsiDescription"]));
+
+        var members = (await editor.RequestAsync("officialFleet.getMembers",
+            new { schemaVersion = 1, sourceRef, search = "", page = 1, pageSize = 25 }))["payload"]!;
+        Assert.Equal(["Nova_Lead", "Vega_Editor"], members["members"]!.AsArray().Select(m => Text(m!["handle"])));
+        Assert.True(members["members"]![1]!["isSelf"]!.GetValue<bool>());
+        var roster = (await lead.RequestAsync("officialFleet.getMembers",
+            new { schemaVersion = 1, sourceRef, search = "", page = 1, pageSize = 25, memberSource = "publicRsiRoster" }))["payload"]!;
+        Assert.Equal(3, roster["total"]!.GetValue<int>());
+        Assert.Equal("Recruit", Text(roster["members"]![2]!["rank"]));
+        var online = (await lead.RequestAsync("officialFleet.getRuntimeMembers", new { schemaVersion = 2, sourceRef }))["payload"]!;
+        Assert.All(online["members"]!.AsArray(), m => Assert.Equal("appOnline", Text(m!["presence"])));
+
+        var otherFleet = await lead.RequestAsync("officialFleet.getMembers",
+            new { schemaVersion = 1, sourceRef = "officialFleet:1", search = "", page = 1, pageSize = 25 });
+        Assert.Equal("official_fleet.context_changed", Code(otherFleet));
+    }
+}
