@@ -27,7 +27,7 @@ internal static class OfficialFleetEndpoints
             platform.Bearer(http) is not { } family ? Results.Unauthorized() : Platform.Ok(fleets.Current(family.Member)!));
 
         // The calls about one organization are answered for its members only.
-        IResult ForMember(HttpContext http, string sid, Func<Org, object> answer) =>
+        IResult ForMember(HttpContext http, string sid, Func<FleetOrg, object> answer) =>
             platform.Bearer(http) is not { } family ? Results.Unauthorized()
                 : fleets.OrgOf(family.Member) is { } org && org.Sid == sid ? Platform.Ok(answer(org))
                 : Results.Json(new { code = 1409, data = (object?)null, msg = "official_fleet.context_changed" });
@@ -49,6 +49,28 @@ internal static class OfficialFleetEndpoints
 
         app.MapGet("/app-api/official-fleet/runtime-members", (HttpContext http, string sid) =>
             ForMember(http, sid, org => org.Runtime()));
+
+        // Governance: the organization's authorization state and the evidence of its known members.
+        // A write names the policy revision it was made against; any other revision is refused.
+        app.MapGet("/app-api/official-fleet/governance", (HttpContext http, string sid) =>
+            ForMember(http, sid, org => org.Governance(platform.Bearer(http)!.Member)));
+
+        app.MapGet("/app-api/official-fleet/governance/audit", (HttpContext http, string sid) =>
+            ForMember(http, sid, org => org.AuditLog()));
+
+        app.MapGet("/app-api/official-fleet/governance/outcome", (HttpContext http, string sid, string requestId) =>
+            ForMember(http, sid, org => org.Outcome(requestId)));
+
+        app.MapPost("/app-api/official-fleet/governance/{action}", async (HttpContext http, string action) =>
+        {
+            var body = await http.Request.ReadFromJsonAsync<JsonElement>();
+            var member = platform.Bearer(http)?.Member;
+            return member is null ? Results.Unauthorized()
+                : fleets.OrgOf(member) is not { } org || org.Sid != Platform.Text(body, "sid")
+                    ? Results.Json(new { code = 1409, data = (object?)null, msg = "official_fleet.context_changed" })
+                : org.Govern(member, action, body) is { } done ? Platform.Ok(done)
+                : Results.Json(new { code = 1412, data = (object?)null, msg = "official_fleet.policy_changed" });
+        });
     }
 }
 
@@ -58,7 +80,7 @@ internal static class OfficialFleetEndpoints
 internal sealed class Fleets
 {
     private readonly object _gate = new();
-    private readonly Dictionary<long, Org> _orgs = [];
+    private readonly Dictionary<long, FleetOrg> _orgs = [];
     private readonly Dictionary<string, Member> _members = new(StringComparer.OrdinalIgnoreCase);
     private long _next = 7000;
 
@@ -70,15 +92,15 @@ internal sealed class Fleets
         lock (_gate)
         {
             if (_orgs.Values.Any(org => org.Sid == sid)) return null;
-            var org = new Org(this, ++_next, sid, name, Platform.Text(body, "description"), Platform.Text(body, "image"),
-                [.. list.EnumerateArray().Select(row => new Rank(Platform.Text(row, "handle")!, row.GetProperty("rankValue").GetInt32(),
+            var org = new FleetOrg(this, ++_next, sid, name, Platform.Text(body, "description"), Platform.Text(body, "image"),
+                [.. list.EnumerateArray().Select(row => new FleetRank(Platform.Text(row, "handle")!, row.GetProperty("rankValue").GetInt32(),
                     Platform.Text(row, "rankName") ?? "Rank " + row.GetProperty("rankValue").GetInt32()))]);
             _orgs.Add(org.Id, org);
             return org.Id;
         }
     }
 
-    internal Org? Find(string sid)
+    internal FleetOrg? Find(string sid)
     {
         lock (_gate) return _orgs.Values.FirstOrDefault(org => string.Equals(org.Sid, sid, StringComparison.OrdinalIgnoreCase));
     }
@@ -87,7 +109,7 @@ internal sealed class Fleets
     /// The member's organization: the one listing its verified handle. The member becomes known to
     /// the service by it.
     /// </summary>
-    internal Org? OrgOf(Member member)
+    internal FleetOrg? OrgOf(Member member)
     {
         if (member.IdentityStatus != "verified" || member.Handle is null) return null;
         lock (_gate)
@@ -111,7 +133,7 @@ internal sealed class Fleets
     /// <summary>
     /// Known members of the organization, in the roster's order.
     /// </summary>
-    internal List<(Member Member, Rank Rank)> Known(Org org)
+    internal List<(Member Member, FleetRank Rank)> Known(FleetOrg org)
     {
         lock (_gate)
             return [.. org.Roster.Select(rank => (Member: _members.GetValueOrDefault(rank.Handle), Rank: rank))
@@ -140,22 +162,22 @@ internal sealed class Fleets
         "fenlaria-v1:" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("member:" + member.Id))).ToLowerInvariant();
 }
 
-internal sealed record Rank(string Handle, int Value, string Name);
+internal sealed record FleetRank(string Handle, int Value, string Name);
 
 /// <summary>
 /// One organization: its RSI page and roster, and what its members keep at the fleet service.
 /// </summary>
-internal sealed class Org(Fleets fleets, long id, string sid, string name, string? description, string? image, List<Rank> roster)
+internal sealed class FleetOrg(Fleets fleets, long id, string sid, string name, string? description, string? image, List<FleetRank> roster)
 {
     internal long Id { get; } = id;
     internal string Sid { get; } = sid;
     internal string Name { get; } = name;
-    internal List<Rank> Roster { get; } = roster;
+    internal List<FleetRank> Roster { get; } = roster;
     internal long Version { get; set; } = 1;
     private long _runtimeRevision;
     private string _runtimeState = "";
 
-    internal Rank? RankOf(string handle) => Roster.FirstOrDefault(rank => string.Equals(rank.Handle, handle, StringComparison.OrdinalIgnoreCase));
+    internal FleetRank? RankOf(string handle) => Roster.FirstOrDefault(rank => string.Equals(rank.Handle, handle, StringComparison.OrdinalIgnoreCase));
 
     internal object PublicPage() => new { id = Id, sid = Sid, name = Name, image, membersCount = Roster.Count, description };
 
@@ -217,6 +239,132 @@ internal sealed class Org(Fleets fleets, long id, string sid, string name, strin
         };
     }
 
+    private const string Namespace = "fenlaria";
+    private long _revision;
+    private readonly List<FleetActivation> _activations = [];
+    private readonly List<FleetRole> _roles = [];
+    private readonly List<FleetGrant> _grants = [];
+    private JsonElement? _rankPermissions;
+    private readonly List<object> _audit = [];
+    private readonly Dictionary<string, long> _outcomes = [];
+
+    private object Scope => new { authorityNamespace = Namespace, organizationId = Id, sid = Sid };
+
+    /// <summary>
+    /// The membership row of a listed handle, numbered by its place in the roster.
+    /// </summary>
+    private string Epoch(string handle) => "fenlaria-observed-membership-row-v1:" + (Roster.FindIndex(rank =>
+        string.Equals(rank.Handle, handle, StringComparison.OrdinalIgnoreCase)) + 1);
+
+    /// <summary>
+    /// What the service observed of a member just now: its current membership and the rank proof
+    /// (rank 1 the chair, ranks 2 to 6 the council), each valid for five minutes.
+    /// </summary>
+    private (object Membership, object Root) Evidence(Member member, FleetRank rank)
+    {
+        var now = DateTimeOffset.UtcNow;
+        var subject = Fleets.Subject(member);
+        return (new { state = "Active", subject, scope = Scope, membershipEpoch = Epoch(rank.Handle), sourceDefinition = "fenlariaRsiRoster",
+                observedAt = now.AddSeconds(-1), validUntil = now.AddMinutes(5) },
+            new { state = rank.Value == 1 ? "ValidatedChair" : rank.Value <= 6 ? "ValidatedCouncil" : "Ineligible", basis = "fenlariaRankValue",
+                subject, scope = Scope, membershipEpoch = Epoch(rank.Handle), proofDefinition = "FENLARIA_RSI_RANK_V2",
+                observedAt = now.AddSeconds(-1), validUntil = now.AddMinutes(5), rankValue = rank.Value });
+    }
+
+    internal object Governance(Member actor)
+    {
+        var members = fleets.Known(this);
+        lock (this)
+        {
+            var own = Evidence(actor, RankOf(actor.Handle!)!);
+            return new
+            {
+                actor = own.Membership,
+                root = own.Root,
+                policy = new
+                {
+                    readState = "Available", revision = _revision, scope = Scope, activations = _activations,
+                    roles = _roles.Select(role => new { role.Key, scope = Scope, role.PermissionVersion, role.MetadataRevision, role.Enabled,
+                        role.Permissions }),
+                    grants = _grants.Select(grant => new { grant.Id, grant.Version, scope = Scope, grant.Subject, grant.MembershipEpoch,
+                        grant.RoleKey, grant.RolePermissionVersion, grant.Ceiling, grant.RootActivationId, grant.RootActivationVersion,
+                        grant.Revoked }),
+                    rankPermissions = _rankPermissions,
+                },
+                roleMetadata = _roles.ToDictionary(role => role.Key, role => role.Metadata),
+                members = members.Select(row =>
+                {
+                    var evidence = Evidence(row.Member, row.Rank);
+                    return new { memberId = row.Member.Id, callsign = row.Member.Handle, rankValue = row.Rank.Value,
+                        membership = evidence.Membership, root = evidence.Root };
+                }),
+            };
+        }
+    }
+
+    /// <summary>
+    /// Applies one policy write made against the current revision and returns the new revision;
+    /// null when the policy moved on since (or the write names nothing it can apply).
+    /// </summary>
+    internal object? Govern(Member actor, string action, JsonElement body)
+    {
+        lock (this)
+        {
+            var requestId = Platform.Text(body, "requestId");
+            if (requestId is not null && _outcomes.TryGetValue(requestId, out var done)) return new { revision = done, auditSequence = done };
+            if (!body.TryGetProperty("expectedRevision", out var expected) || expected.GetInt64() != _revision) return null;
+            var subject = Fleets.Subject(actor);
+            var epoch = Epoch(actor.Handle!);
+            static T Read<T>(JsonElement body, string name) => body.GetProperty(name).Deserialize<T>(JsonSerializerOptions.Web)!;
+            switch (action)
+            {
+                case "activate":
+                    _activations.Add(new(Guid.NewGuid().ToString("N"), 1, subject, epoch, "fenlariaRankValue", "FENLARIA_RSI_RANK_V2", false));
+                    break;
+                case "revokeActivation":
+                    var live = _activations.FindIndex(a => a.Subject == subject && !a.Revoked);
+                    if (live < 0) return null;
+                    _activations[live] = _activations[live] with { Version = _activations[live].Version + 1, Revoked = true };
+                    break;
+                case "rankPolicy":
+                    _rankPermissions = body.GetProperty("rankPermissions").Clone();
+                    break;
+                case "role":
+                    var role = Read<FleetRole>(body, "role");
+                    _roles.RemoveAll(r => r.Key == role.Key);
+                    _roles.Add(role);
+                    break;
+                case "grant":
+                    var grant = Read<FleetGrant>(body, "grant");
+                    if (_grants.Any(g => g.Id == grant.Id)) return null;
+                    _grants.Add(grant);
+                    break;
+                case "revokeGrants":
+                    var ids = Read<string[]>(body, "grantIds");
+                    for (var i = 0; i < _grants.Count; i++)
+                        if (ids.Contains(_grants[i].Id)) _grants[i] = _grants[i] with { Version = _grants[i].Version + 1, Revoked = true };
+                    break;
+                default:
+                    return null;
+            }
+            _revision++;
+            _audit.Add(new { sequence = _revision, action, actor = actor.Handle, at = DateTimeOffset.UtcNow });
+            if (requestId is not null) _outcomes[requestId] = _revision;
+            return new { revision = _revision, auditSequence = _revision };
+        }
+    }
+
+    internal object AuditLog()
+    {
+        lock (this) return new { entries = _audit.ToArray() };
+    }
+
+    internal object Outcome(string requestId)
+    {
+        lock (this) return _outcomes.TryGetValue(requestId, out var revision)
+            ? new { state = "accepted", revision = (long?)revision } : new { state = "unknown", revision = (long?)null };
+    }
+
     /// <summary>
     /// The known members with whether they are signed in on a device now. The revision moves
     /// whenever that changes.
@@ -238,3 +386,10 @@ internal sealed class Org(Fleets fleets, long id, string sid, string name, strin
         }
     }
 }
+
+internal sealed record FleetPermission(string Capability, bool CanUse, bool CanDelegate);
+internal sealed record FleetRoleMetadata(string DisplayName, string Description, string Color, int SortOrder);
+internal sealed record FleetRole(string Key, int PermissionVersion, long MetadataRevision, bool Enabled, FleetPermission[] Permissions, FleetRoleMetadata? Metadata);
+internal sealed record FleetActivation(string Id, long Version, string Subject, string MembershipEpoch, string Basis, string ProofDefinition, bool Revoked);
+internal sealed record FleetGrant(string Id, long Version, string Subject, string MembershipEpoch, string RoleKey, int RolePermissionVersion,
+    FleetPermission[] Ceiling, string? RootActivationId, long? RootActivationVersion, bool Revoked);

@@ -84,4 +84,60 @@ public sealed class OfficialFleetTests
             new { schemaVersion = 1, sourceRef = "officialFleet:1", search = "", page = 1, pageSize = 25 });
         Assert.Equal("official_fleet.context_changed", Code(otherFleet));
     }
+
+    private static async Task<string> SourceRefAsync(Pilot pilot) =>
+        Text((await pilot.RequestAsync("officialFleet.getCurrent"))["payload"]!["fleet"]!["sourceRef"])!;
+
+    [Fact]
+    public async Task TheLeaderActivatesAndDelegatesAnnouncementsWhileAnEditorIsRefusedLeadersActions()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        await RegisterFleetAsync(stub);
+        await using var lead = await PilotAsync(stub, "Nova_Lead");
+        await using var editor = await PilotAsync(stub, "Vega_Editor");
+        var sourceRef = await SourceRefAsync(lead);
+        await SourceRefAsync(editor);
+
+        var before = (await lead.RequestAsync("officialFleet.readGovernanceContext", new { schemaVersion = 1, sourceRef }))["payload"]!;
+        Assert.Equal("leader", Text(before["role"]));
+        Assert.Equal("denied", Text(before["management"]!["outcome"]));
+        var usurp = await editor.RequestAsync("officialFleet.governance.activate", new { schemaVersion = 1, sourceRef, expectedRevision = 0 });
+        Assert.Equal("official_fleet.not_allowed", Code(usurp));
+        var activated = (await lead.RequestAsync("officialFleet.governance.activate", new { schemaVersion = 1, sourceRef, expectedRevision = 0 }))["payload"]!;
+        Assert.True(activated["activated"]!.GetValue<bool>());
+        Assert.Equal("allowed", Text(activated["management"]!["outcome"]));
+
+        var requestId = Guid.NewGuid().ToString("N");
+        var template = new
+        {
+            schemaVersion = 1, sourceRef, requestId, action = "create", roleKey = "announcer", policyRevision = 1,
+            metadata = new { displayName = "Announcer", description = "Posts fleet news", color = "#3366ff", sortOrder = 1 },
+            permissions = new[] { new { capability = "announcements.manage", canUse = true, canDelegate = false } },
+        };
+        var created = (await lead.RequestAsync("officialFleet.manageRoleTemplates", template))["payload"]!;
+        Assert.Equal("accepted", Text(created["phase"]));
+        Assert.Equal(2, created["receipt"]!["policyRevision"]!.GetValue<long>());
+        var repeated = (await lead.RequestAsync("officialFleet.manageRoleTemplates", template))["payload"]!;
+        Assert.True(JsonNode.DeepEquals(created, repeated));
+        var outcome = (await lead.RequestAsync("officialFleet.readRoleTemplateOutcome", new { schemaVersion = 1, sourceRef, requestId }))["payload"]!;
+        Assert.Equal("accepted", Text(outcome["phase"]));
+
+        var roles = (await lead.RequestAsync("officialFleet.readMemberRoles", new { schemaVersion = 1, sourceRef }))["payload"]!;
+        var editorRef = Text(roles["members"]!.AsArray().Single(m => Text(m!["handle"]) == "Vega_Editor")!["memberRef"])!;
+        await lead.RequestAsync("officialFleet.assignRole", new { schemaVersion = 1, sourceRef, expectedRevision = 2, memberRef = editorRef, roleKey = "announcer" });
+        var granted = (await editor.RequestAsync("officialFleet.readGovernanceContext", new { schemaVersion = 1, sourceRef }))["payload"]!;
+        Assert.Equal("editor", Text(granted["role"]));
+        var announcements = granted["capabilities"]!.AsArray().Single(c => Text(c!["capability"]) == "announcements.manage")!["decision"]!;
+        Assert.Equal("allowed", Text(announcements["outcome"]));
+        Assert.Equal("effectiveGrant", Text(announcements["reason"]));
+
+        var rankPolicy = await editor.RequestAsync("officialFleet.writeRankPolicy", new
+        {
+            schemaVersion = 1, sourceRef, expectedRevision = 3,
+            rankPermissions = new[] { 2, 3, 4, 5 }.Select(rank => new { rankValue = rank, announcements = true, rally = true, audit = true }),
+        });
+        Assert.Equal("official_fleet.not_allowed", Code(rankPolicy));
+        var audit = (await lead.RequestAsync("officialFleet.readGovernanceAudit", new { schemaVersion = 1, sourceRef }))["payload"]!;
+        Assert.Equal(["activate", "role", "grant"], audit["entries"]!.AsArray().Select(e => Text(e!["action"])));
+    }
 }

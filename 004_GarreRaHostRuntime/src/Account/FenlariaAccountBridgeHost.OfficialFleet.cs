@@ -267,11 +267,4 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeOfficial
     public Task<object> ReadOfficialFleetAnnouncementEditorAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
     public Task<object> ManageOfficialFleetAnnouncementsAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
     public Task<object> ReadOfficialFleetAnnouncementOutcomeAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> ReadOfficialFleetRoleTemplatesAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> ManageOfficialFleetRoleTemplatesAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> ReadOfficialFleetRoleTemplateOutcomeAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> ReadOfficialFleetGovernanceContextAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> ActivateOfficialFleetGovernanceAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> RevokeOfficialFleetGovernanceActivationAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> OfficialFleetGovernanceManagementAsync(BridgeAccountContext context, JsonElement payload, string action, CancellationToken token) => Unavailable<object>();
 }

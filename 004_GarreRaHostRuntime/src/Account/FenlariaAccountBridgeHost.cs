@@ -110,7 +110,11 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         "account.migration.status", "account.migration.retry", "account.migration.acknowledge",
         "personalProfile.migrationPreview", "personalProfile.migrationConfirm", "personalProfile.migrationStatus",
         "officialFleet.getCurrent", "officialFleet.getIdentity", "officialFleet.getPublicProfile", "officialFleet.getMembers",
-        "officialFleet.getRuntimeMembers",
+        "officialFleet.getRuntimeMembers", "officialFleet.readGovernanceContext", "officialFleet.governance.activate",
+        "officialFleet.governance.revokeActivation", "officialFleet.updateRolePermissions", "officialFleet.readGovernanceOutcome",
+        "officialFleet.writeRankPolicy", "officialFleet.readMemberRoles", "officialFleet.readRankPolicy", "officialFleet.assignRole",
+        "officialFleet.revokeRole", "officialFleet.readGovernanceAudit", "officialFleet.readRoleTemplates", "officialFleet.manageRoleTemplates",
+        "officialFleet.readRoleTemplateOutcome",
     };
 
     internal const string LegacyCapability = "account.legacy.v1";

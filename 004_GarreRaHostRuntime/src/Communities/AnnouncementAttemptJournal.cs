@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using GarreRa.Core.Identity;
 using GarreRa.Core.Organizations;
-using GarreRa.HostRuntime.PlayerSocial;
 
 namespace GarreRa.HostRuntime.Communities;
 
