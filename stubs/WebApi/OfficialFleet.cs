@@ -50,6 +50,49 @@ internal static class OfficialFleetEndpoints
         app.MapGet("/app-api/official-fleet/runtime-members", (HttpContext http, string sid) =>
             ForMember(http, sid, org => org.Runtime()));
 
+        // Announcements and rally broadcasts. A change is applied once per clientRequestId, made
+        // under the current policy revision; an edit or withdrawal names the item revision it saw.
+        app.MapGet("/app-api/official-fleet/announcements", (HttpContext http, string sid) =>
+            ForMember(http, sid, org => org.Timeline()));
+
+        app.MapPost("/app-api/official-fleet/announcements/{action}", async (HttpContext http, string action, long policyRevision) =>
+        {
+            var body = await http.Request.ReadFromJsonAsync<JsonElement>();
+            var member = platform.Bearer(http)?.Member;
+            if (member is null) return Results.Unauthorized();
+            if (fleets.OrgOf(member) is not { } org || org.Sid != Platform.Text(body, "fleetCode"))
+                return Results.Json(new { code = 1409, data = (object?)null, msg = "official_fleet.context_changed" });
+            var (done, refusal) = org.Announce(member, action, policyRevision, body);
+            return done is not null ? Platform.Ok(done) : Results.Json(new { code = 1412, data = (object?)null, msg = refusal });
+        });
+
+        app.MapGet("/app-api/official-fleet/communication", (HttpContext http, string sid) =>
+            ForMember(http, sid, org => org.Communication()));
+
+        app.MapPost("/app-api/official-fleet/broadcasts", async (HttpContext http) =>
+        {
+            var body = await http.Request.ReadFromJsonAsync<JsonElement>();
+            var member = platform.Bearer(http)?.Member;
+            return member is null ? Results.Unauthorized()
+                : fleets.OrgOf(member) is not { } org || org.Sid != Platform.Text(body, "fleetCode")
+                    ? Results.Json(new { code = 1409, data = (object?)null, msg = "official_fleet.context_changed" })
+                    : Platform.Ok(org.Broadcast(member, body));
+        });
+
+        // Waits (up to 15 seconds) until the organization's activity, or who of it is signed in,
+        // moved past the sequence the caller saw.
+        app.MapGet("/app-api/official-fleet/activity", async (HttpContext http, string sid, string kind, long after) =>
+        {
+            if (platform.Bearer(http) is not { } family) return Results.Unauthorized();
+            if (fleets.OrgOf(family.Member) is not { } org || org.Sid != sid)
+                return Results.Json(new { code = 1409, data = (object?)null, msg = "official_fleet.context_changed" });
+            var until = DateTime.UtcNow.AddSeconds(15);
+            long Sequence() => kind == "runtime" ? org.RuntimeRevision() : org.Activity;
+            while (Sequence() <= after && DateTime.UtcNow < until && !http.RequestAborted.IsCancellationRequested)
+                await Task.Delay(100, http.RequestAborted).ContinueWith(_ => { });
+            return Platform.Ok(new { sequence = Sequence() });
+        });
+
         // Governance: the organization's authorization state and the evidence of its known members.
         // A write names the policy revision it was made against; any other revision is refused.
         app.MapGet("/app-api/official-fleet/governance", (HttpContext http, string sid) =>
@@ -348,9 +391,104 @@ internal sealed class FleetOrg(Fleets fleets, long id, string sid, string name, 
                     return null;
             }
             _revision++;
+            _activity++;
             _audit.Add(new { sequence = _revision, action, actor = actor.Handle, at = DateTimeOffset.UtcNow });
             if (requestId is not null) _outcomes[requestId] = _revision;
             return new { revision = _revision, auditSequence = _revision };
+        }
+    }
+
+    private long _timelineRevision;
+    private long _activity;
+    private readonly List<FleetAnnouncement> _announcements = [];
+    private readonly Dictionary<string, object> _announced = [];
+    private readonly List<object> _broadcasts = [];
+
+    internal long Activity { get { lock (this) return _activity; } }
+
+    internal object Timeline()
+    {
+        lock (this) return new { revision = _timelineRevision, announcements = _announcements.ToArray() };
+    }
+
+    /// <summary>
+    /// Publishes, edits or withdraws an announcement; returns the mutation answer, or the reason it
+    /// was refused.
+    /// </summary>
+    internal (object? Done, string Refusal) Announce(Member author, string action, long policyRevision, JsonElement body)
+    {
+        lock (this)
+        {
+            var request = Platform.Text(body, "clientRequestId") ?? "";
+            if (_announced.TryGetValue(request, out var done)) return (done, "");
+            if (policyRevision != _revision) return (null, "official_fleet.policy_changed");
+            var id = Platform.Text(body, "announcementId");
+            var index = _announcements.FindIndex(a => a.Id == id);
+            if (action != "publish" && (index < 0 || !body.TryGetProperty("expectedRevision", out var expected) || expected.GetInt32() != _announcements[index].Revision))
+                return (null, "official_fleet.announcements_changed");
+            var now = DateTimeOffset.UtcNow;
+            switch (action)
+            {
+                case "publish":
+                    _announcements.Insert(0, new(Guid.NewGuid().ToString("N"), 1, Platform.Text(body, "title")!, Platform.Text(body, "content")!,
+                        author.Handle!, now, null));
+                    break;
+                case "edit":
+                    _announcements[index] = _announcements[index] with { Revision = _announcements[index].Revision + 1,
+                        Title = Platform.Text(body, "title")!, Content = Platform.Text(body, "content")!, EditedAt = now };
+                    break;
+                case "withdraw":
+                    _announcements.RemoveAt(index);
+                    break;
+                default:
+                    return (null, "official_fleet.invalid_request");
+            }
+            _timelineRevision++;
+            _activity++;
+            done = new { timeline = new { fleetCode = Sid, revision = _timelineRevision, policyRevision = _revision, auditSequence = _timelineRevision },
+                status = "accepted" };
+            _announced[request] = done;
+            return (done, "");
+        }
+    }
+
+    internal object Communication()
+    {
+        lock (this)
+        {
+            var now = DateTimeOffset.UtcNow;
+            return new
+            {
+                timelineRevision = _timelineRevision,
+                announcements = _announcements.ToArray(),
+                broadcasts = new { fleetCode = Sid, broadcasts = _broadcasts.ToArray(), canPublish = false, serverTime = now },
+            };
+        }
+    }
+
+    /// <summary>
+    /// Sends a rally broadcast to the organization for ten minutes, once per clientRequestId.
+    /// </summary>
+    internal object Broadcast(Member author, JsonElement body)
+    {
+        var rank = RankOf(author.Handle!)!;
+        lock (this)
+        {
+            var now = DateTimeOffset.UtcNow;
+            var broadcast = new
+            {
+                id = Platform.Text(body, "clientRequestId") ?? Guid.NewGuid().ToString("N"),
+                fleetCode = Sid,
+                message = Platform.Text(body, "message"),
+                author = new { accountId = author.Id.ToString(), callsign = author.Handle, gameName = author.Handle, roleTitle = rank.Name },
+                appearance = body.GetProperty("appearance").Clone(),
+                sentAt = now,
+                expiresAt = now.AddMinutes(10),
+            };
+            _broadcasts.RemoveAll(b => JsonSerializer.SerializeToElement(b).GetProperty("id").GetString() == broadcast.id);
+            _broadcasts.Insert(0, broadcast);
+            _activity++;
+            return broadcast;
         }
     }
 
@@ -369,6 +507,12 @@ internal sealed class FleetOrg(Fleets fleets, long id, string sid, string name, 
     /// The known members with whether they are signed in on a device now. The revision moves
     /// whenever that changes.
     /// </summary>
+    internal long RuntimeRevision()
+    {
+        Runtime();
+        lock (this) return _runtimeRevision;
+    }
+
     internal object Runtime()
     {
         var members = fleets.Known(this).Select(row => new
@@ -393,3 +537,5 @@ internal sealed record FleetRole(string Key, int PermissionVersion, long Metadat
 internal sealed record FleetActivation(string Id, long Version, string Subject, string MembershipEpoch, string Basis, string ProofDefinition, bool Revoked);
 internal sealed record FleetGrant(string Id, long Version, string Subject, string MembershipEpoch, string RoleKey, int RolePermissionVersion,
     FleetPermission[] Ceiling, string? RootActivationId, long? RootActivationVersion, bool Revoked);
+internal sealed record FleetAnnouncement(string Id, int Revision, string Title, string Content, string Author, DateTimeOffset PublishedAt,
+    DateTimeOffset? EditedAt);

@@ -140,4 +140,61 @@ public sealed class OfficialFleetTests
         var audit = (await lead.RequestAsync("officialFleet.readGovernanceAudit", new { schemaVersion = 1, sourceRef }))["payload"]!;
         Assert.Equal(["activate", "role", "grant"], audit["entries"]!.AsArray().Select(e => Text(e!["action"])));
     }
+
+    [Fact]
+    public async Task AnAnnouncementTheLeaderPublishesReachesAWaitingMemberWhoMayNotPublishOne()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        await RegisterFleetAsync(stub);
+        await using var lead = await PilotAsync(stub, "Nova_Lead");
+        await using var editor = await PilotAsync(stub, "Vega_Editor");
+        var sourceRef = await SourceRefAsync(lead);
+        await SourceRefAsync(editor);
+        await lead.RequestAsync("officialFleet.governance.activate", new { schemaVersion = 1, sourceRef, expectedRevision = 0 });
+
+        var refused = (await editor.RequestAsync("officialFleet.manageAnnouncements", new
+        {
+            schemaVersion = 1, sourceRef, requestId = Guid.NewGuid().ToString("N"), action = "publish", policyRevision = 1, timelineRevision = 0,
+            title = "Not mine", content = "Editors do not publish without a grant.",
+        }))["payload"]!;
+        Assert.Equal("rejected", Text(refused["phase"]));
+        Assert.Equal("notAllowed", Text(refused["error"]));
+        var seen = (await editor.RequestAsync("officialFleet.wait", new { schemaVersion = 1, sourceRef, after = 0 }))["payload"]!["sequence"]!.GetValue<long>();
+        var waiting = await editor.Host.SendAsync("officialFleet.wait", new { schemaVersion = 1, sourceRef, after = seen }, editor.Generation, editor.Context);
+
+        var editorView = (await lead.RequestAsync("officialFleet.readAnnouncementEditor", new { schemaVersion = 1, sourceRef }))["payload"]!;
+        Assert.True(editorView["canManage"]!.GetValue<bool>());
+        var tooLong = await lead.RequestAsync("officialFleet.manageAnnouncements", new
+        {
+            schemaVersion = 1, sourceRef, requestId = Guid.NewGuid().ToString("N"), action = "publish", policyRevision = 1, timelineRevision = 0,
+            title = "Briefing", content = new string('x', editorView["limits"]!["content"]!.GetValue<int>() + 1),
+        });
+        Assert.Equal("official_fleet.invalid_request", Code(tooLong));
+        var requestId = Guid.NewGuid().ToString("N");
+        var published = (await lead.RequestAsync("officialFleet.manageAnnouncements", new
+        {
+            schemaVersion = 1, sourceRef, requestId, action = "publish", policyRevision = 1, timelineRevision = 0,
+            title = "Briefing", content = "Muster at Port Olisar, 20:00 UTC.",
+        }))["payload"]!;
+        Assert.Equal("accepted", Text(published["phase"]));
+        var outcome = (await lead.RequestAsync("officialFleet.readAnnouncementOutcome", new { schemaVersion = 1, sourceRef, requestId }))["payload"]!;
+        Assert.Equal(1, outcome["receipt"]!["timelineRevision"]!.GetValue<long>());
+
+        JsonNode woken;
+        while ((woken = await editor.Host.ReadAsync())["correlationId"]?.GetValue<string>() != waiting) { }
+        Assert.True(woken["payload"]!["changed"]!.GetValue<bool>());
+        var read = (await editor.RequestAsync("officialFleet.communication", new { schemaVersion = 1, sourceRef }))["payload"]!;
+        Assert.Equal("Muster at Port Olisar, 20:00 UTC.", Text(read["announcements"]![0]!["content"]));
+        Assert.False(read["broadcasts"]!["canPublish"]!.GetValue<bool>());
+
+        var appearance = new { accentColor = "#ff8800", backgroundColor = "#000000", textColor = "#ffffff", durationSeconds = 8.0, repeatCount = 2, fontScale = 1.0 };
+        var rally = await editor.RequestAsync("officialFleet.rally",
+            new { schemaVersion = 1, sourceRef, message = "Form up", appearance, clientRequestId = Guid.NewGuid().ToString("N") });
+        Assert.Equal("official_fleet.not_allowed", Code(rally));
+        await lead.RequestAsync("officialFleet.rally", new { schemaVersion = 1, sourceRef, message = "Form up", appearance, clientRequestId = Guid.NewGuid().ToString("N") });
+        var rallied = (await editor.RequestAsync("officialFleet.communication", new { schemaVersion = 1, sourceRef }))["payload"]!;
+        Assert.Equal("Nova_Lead", Text(rallied["broadcasts"]!["broadcasts"]![0]!["author"]!["callsign"]));
+        var runtime = (await editor.RequestAsync("officialFleet.waitRuntimeActivity", new { schemaVersion = 2, sourceRef, after = 0 }))["payload"]!;
+        Assert.True(runtime["changed"]!.GetValue<bool>());
+    }
 }

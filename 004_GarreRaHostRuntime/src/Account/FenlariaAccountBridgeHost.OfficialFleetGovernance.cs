@@ -349,7 +349,9 @@ internal sealed partial class FenlariaAccountBridgeHost
         if (!AnnouncementAttemptJournal.Hex(FleetText(payload, "requestId"), 32)) throw new AccountBridgeHostException("official_fleet.invalid_request");
         try
         {
-            return await new AnnouncementAttemptJournal().RunAsync(JournalAccount(context), Settings.ApiBase, action, () => RequireSession(context), token)
+            // The journal folder sits under this host's data root (where its owner aliases are).
+            var root = Path.Combine(Path.GetDirectoryName(_aliases.FilePath)!, "official-fleet-announcement-operations");
+            return await new AnnouncementAttemptJournal(root).RunAsync(JournalAccount(context), Settings.ApiBase, action, () => RequireSession(context), token)
                 .ConfigureAwait(false);
         }
         catch (InvalidDataException)

@@ -114,7 +114,9 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         "officialFleet.governance.revokeActivation", "officialFleet.updateRolePermissions", "officialFleet.readGovernanceOutcome",
         "officialFleet.writeRankPolicy", "officialFleet.readMemberRoles", "officialFleet.readRankPolicy", "officialFleet.assignRole",
         "officialFleet.revokeRole", "officialFleet.readGovernanceAudit", "officialFleet.readRoleTemplates", "officialFleet.manageRoleTemplates",
-        "officialFleet.readRoleTemplateOutcome",
+        "officialFleet.readRoleTemplateOutcome", "officialFleet.readAnnouncementEditor", "officialFleet.manageAnnouncements",
+        "officialFleet.readAnnouncementOutcome", "officialFleet.communication", "officialFleet.rally", "officialFleet.wait",
+        "officialFleet.waitRuntimeActivity",
     };
 
     internal const string LegacyCapability = "account.legacy.v1";

@@ -31,10 +31,10 @@ internal sealed partial class AnnouncementAttemptJournal
             throw new InvalidDataException("Invalid recovery intent.");
         if (row.Phase == "accepted")
         {
-            // An accepted change moves the timeline on by exactly one and is audited at that
-            // revision, against the policy revision it was made under.
-            if (row.Error is not null || row.Receipt is null || intent.TimelineRevision == long.MaxValue
-                || row.Receipt.TimelineRevision != intent.TimelineRevision + 1 || row.Receipt.PolicyRevision != intent.PolicyRevision
+            // An accepted change moves the timeline on past the revision it was made against and is
+            // audited at its new revision, under the policy revision it was made under.
+            if (row.Error is not null || row.Receipt is null
+                || row.Receipt.TimelineRevision <= intent.TimelineRevision || row.Receipt.PolicyRevision != intent.PolicyRevision
                 || row.Receipt.AuditSequence != row.Receipt.TimelineRevision)
                 throw new InvalidDataException("Invalid recovery receipt.");
         }
