@@ -93,6 +93,35 @@ internal static class OfficialFleetEndpoints
             return Platform.Ok(new { sequence = Sequence() });
         });
 
+        // Shared hangars: each member's choice to show its ships (with their images) to the
+        // organization, and reports of a shared image.
+        app.MapGet("/app-api/official-fleet/hangar-sharing", (HttpContext http, string sid) =>
+            ForMember(http, sid, org => org.Sharing(platform.Bearer(http)!.Member)));
+
+        app.MapPost("/app-api/official-fleet/hangar-sharing", async (HttpContext http) =>
+        {
+            var body = await http.Request.ReadFromJsonAsync<JsonElement>();
+            return ForMember(http, Platform.Text(body, "sid") ?? "", org => org.Share(platform.Bearer(http)!.Member, body));
+        });
+
+        app.MapGet("/app-api/official-fleet/hangar-sharing/page", (HttpContext http, string sid, int page, int pageSize) =>
+            ForMember(http, sid, org => org.Sharers(page, pageSize)));
+
+        app.MapGet("/app-api/official-fleet/ships", (HttpContext http, string sid, long? memberId) =>
+            ForMember(http, sid, org => org.Ships(memberId)));
+
+        app.MapGet("/app-api/official-fleet/ship-image", (HttpContext http, string sid, string mediaId) =>
+            ForMember(http, sid, org => org.Image(mediaId)!));
+
+        app.MapPost("/app-api/official-fleet/ship-image/report", async (HttpContext http) =>
+        {
+            var body = await http.Request.ReadFromJsonAsync<JsonElement>();
+            return ForMember(http, Platform.Text(body, "sid") ?? "", org => org.Report(platform.Bearer(http)!.Member, body)!);
+        });
+
+        app.MapGet("/app-api/official-fleet/ship-image/report", (HttpContext http, string sid, string reportId) =>
+            ForMember(http, sid, org => org.ReportStatus(platform.Bearer(http)!.Member, reportId)!));
+
         // Governance: the organization's authorization state and the evidence of its known members.
         // A write names the policy revision it was made against; any other revision is refused.
         app.MapGet("/app-api/official-fleet/governance", (HttpContext http, string sid) =>
@@ -490,6 +519,96 @@ internal sealed class FleetOrg(Fleets fleets, long id, string sid, string name, 
             _activity++;
             return broadcast;
         }
+    }
+
+    private readonly Dictionary<long, (bool Enabled, long Revision, JsonElement[] Ships)> _sharing = [];
+    private readonly Dictionary<string, string> _images = [];
+    private readonly Dictionary<string, (long Reporter, string MediaId, string Reason)> _reports = [];
+
+    internal object Sharing(Member member)
+    {
+        lock (this)
+            return _sharing.TryGetValue(member.Id, out var sharing)
+                ? new { enabled = sharing.Enabled, revision = sharing.Revision, ships = sharing.Ships }
+                : new { enabled = false, revision = 0L, ships = Array.Empty<JsonElement>() };
+    }
+
+    /// <summary>
+    /// Keeps the member's shared ships as sent; an image sent with a ship is kept under a media id
+    /// of its content, which the ship then carries instead of the image.
+    /// </summary>
+    internal object Share(Member member, JsonElement body)
+    {
+        lock (this)
+        {
+            var ships = body.GetProperty("ships").EnumerateArray().Select(ship =>
+            {
+                var fields = ship.EnumerateObject().Where(p => p.Name != "imageData").ToDictionary(p => p.Name, p => p.Value.Clone());
+                if (Platform.Text(ship, "imageData") is { } image)
+                {
+                    var mediaId = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(image)))[..32].ToLowerInvariant();
+                    _images[mediaId] = image;
+                    fields["imageMediaId"] = JsonSerializer.SerializeToElement(mediaId);
+                }
+                return JsonSerializer.SerializeToElement(fields);
+            }).ToArray();
+            var revision = (_sharing.TryGetValue(member.Id, out var before) ? before.Revision : 0) + 1;
+            _sharing[member.Id] = (body.GetProperty("enabled").GetBoolean(), revision, ships);
+            _activity++;
+            return new { revision };
+        }
+    }
+
+    private List<(Member Member, JsonElement[] Ships)> Sharers()
+    {
+        var known = fleets.Known(this);
+        lock (this)
+            return [.. known.Where(row => _sharing.TryGetValue(row.Member.Id, out var sharing) && sharing.Enabled)
+                .Select(row => (row.Member, _sharing[row.Member.Id].Ships))];
+    }
+
+    internal object Sharers(int page, int pageSize)
+    {
+        var sharers = Sharers();
+        return new
+        {
+            total = sharers.Count,
+            members = sharers.Skip((page - 1) * pageSize).Take(pageSize)
+                .Select(row => new { memberId = row.Member.Id, callsign = row.Member.Handle, shipCount = row.Ships.Length }).ToArray(),
+        };
+    }
+
+    internal object Ships(long? memberId) => new
+    {
+        ships = Sharers().Where(row => memberId is null || row.Member.Id == memberId)
+            .SelectMany(row => row.Ships.Select(ship => new { memberId = row.Member.Id, callsign = row.Member.Handle, ship })).ToArray(),
+    };
+
+    internal object? Image(string mediaId)
+    {
+        lock (this) return _images.TryGetValue(mediaId, out var image) ? new { mediaId, imageData = image } : null;
+    }
+
+    /// <summary>
+    /// A report of a shared image waits for review; a member reports another member's image once.
+    /// </summary>
+    internal object? Report(Member reporter, JsonElement body)
+    {
+        lock (this)
+        {
+            if (Platform.Text(body, "mediaId") is not { } mediaId || !_images.ContainsKey(mediaId)) return null;
+            var existing = _reports.FirstOrDefault(r => r.Value.Reporter == reporter.Id && r.Value.MediaId == mediaId).Key;
+            var reportId = existing ?? Guid.NewGuid().ToString("N");
+            _reports[reportId] = (reporter.Id, mediaId, Platform.Text(body, "reason") ?? "");
+            return new { reportId, state = "pendingReview" };
+        }
+    }
+
+    internal object? ReportStatus(Member reporter, string reportId)
+    {
+        lock (this)
+            return _reports.TryGetValue(reportId, out var report) && report.Reporter == reporter.Id
+                ? new { reportId, mediaId = report.MediaId, state = "pendingReview" } : null;
     }
 
     internal object AuditLog()

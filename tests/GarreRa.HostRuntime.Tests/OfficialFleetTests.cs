@@ -197,4 +197,51 @@ public sealed class OfficialFleetTests
         var runtime = (await editor.RequestAsync("officialFleet.waitRuntimeActivity", new { schemaVersion = 2, sourceRef, after = 0 }))["payload"]!;
         Assert.True(runtime["changed"]!.GetValue<bool>());
     }
+
+    [Fact]
+    public async Task ALeadersSharedShipsAndTheirImagesAreSeenAndReportedByAnotherMember()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        await RegisterFleetAsync(stub);
+        await using var lead = await PilotAsync(stub, "Nova_Lead");
+        await using var editor = await PilotAsync(stub, "Vega_Editor");
+        var sourceRef = await SourceRefAsync(lead);
+        await SourceRefAsync(editor);
+        var image = "data:image/png;base64," + Convert.ToBase64String([0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2, 3]);
+
+        var saved = await lead.RequestAsync("officialFleet.saveHangarSharing", new
+        {
+            schemaVersion = 1, sourceRef, enabled = true,
+            ships = new object[]
+            {
+                new { id = "ship-1", code = "AEGS_Gladius", displayName = "Blade Runner", addedAt = DateTimeOffset.UtcNow, imageData = image },
+                new { id = "ship-2", code = "RSI_Aurora_MR", displayName = "Aurora MR", addedAt = DateTimeOffset.UtcNow },
+            },
+        });
+        Assert.Equal("ok", Status(saved));
+        var tooMany = await editor.RequestAsync("officialFleet.saveHangarSharing", new
+        {
+            schemaVersion = 1, sourceRef, enabled = true,
+            ships = Enumerable.Range(1, 21).Select(i => new { id = "ship-" + i, code = "ANVL_Arrow", displayName = "Arrow " + i, addedAt = DateTimeOffset.UtcNow, imageData = image }),
+        });
+        Assert.Equal("official_fleet.invalid_request", Code(tooMany));
+
+        var sharers = (await editor.RequestAsync("officialFleet.hangarSharingPage", new { schemaVersion = 1, sourceRef, page = 1, pageSize = 25 }))["payload"]!;
+        var sharer = Assert.Single(sharers["members"]!.AsArray())!;
+        Assert.Equal("Nova_Lead", Text(sharer["handle"]));
+        var ships = (await editor.RequestAsync("officialFleet.ships", new { schemaVersion = 1, sourceRef, memberRef = Text(sharer["memberRef"]) }))["payload"]!;
+        Assert.Equal(["Blade Runner", "Aurora MR"], ships["ships"]!.AsArray().Select(s => Text(s!["ship"]!["displayName"])));
+        var mediaId = Text(ships["ships"]![0]!["ship"]!["imageMediaId"])!;
+        var shown = (await editor.RequestAsync("officialFleet.shipImage", new { schemaVersion = 1, sourceRef, imageMediaId = mediaId }))["payload"]!;
+        Assert.Equal(image, Text(shown["imageData"]));
+
+        var report = (await editor.RequestAsync("officialFleet.reportShipImage",
+            new { schemaVersion = 1, sourceRef, imageMediaId = mediaId, reason = "Not a ship" }))["payload"]!;
+        var status = (await editor.RequestAsync("officialFleet.shipImageReportStatus",
+            new { schemaVersion = 1, sourceRef, reportId = Text(report["reportId"]) }))["payload"]!;
+        Assert.Equal("pendingReview", Text(status["state"]));
+        var own = (await lead.RequestAsync("officialFleet.hangarSharing", new { schemaVersion = 1, sourceRef }))["payload"]!;
+        Assert.True(own["enabled"]!.GetValue<bool>());
+        Assert.Equal(2, own["ships"]!.AsArray().Count);
+    }
 }

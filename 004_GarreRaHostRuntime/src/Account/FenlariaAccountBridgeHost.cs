@@ -116,7 +116,8 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         "officialFleet.revokeRole", "officialFleet.readGovernanceAudit", "officialFleet.readRoleTemplates", "officialFleet.manageRoleTemplates",
         "officialFleet.readRoleTemplateOutcome", "officialFleet.readAnnouncementEditor", "officialFleet.manageAnnouncements",
         "officialFleet.readAnnouncementOutcome", "officialFleet.communication", "officialFleet.rally", "officialFleet.wait",
-        "officialFleet.waitRuntimeActivity",
+        "officialFleet.waitRuntimeActivity", "officialFleet.ships", "officialFleet.shipImage", "officialFleet.reportShipImage",
+        "officialFleet.shipImageReportStatus", "officialFleet.hangarSharing", "officialFleet.hangarSharingPage", "officialFleet.saveHangarSharing",
     };
 
     internal const string LegacyCapability = "account.legacy.v1";
