@@ -623,8 +623,8 @@ internal sealed class FleetOrg(Fleets fleets, long id, string sid, string name, 
     }
 
     /// <summary>
-    /// The known members with whether they are signed in on a device now. The revision moves
-    /// whenever that changes.
+    /// The known members with whether they are signed in on a device now, each identity observed
+    /// just now and vouched for five seconds. The revision moves whenever who is signed in changes.
     /// </summary>
     internal long RuntimeRevision()
     {
@@ -634,10 +634,14 @@ internal sealed class FleetOrg(Fleets fleets, long id, string sid, string name, 
 
     internal object Runtime()
     {
+        var now = DateTimeOffset.UtcNow;
         var members = fleets.Known(this).Select(row => new
         {
             memberId = row.Member.Id,
+            businessSubjectId = Fleets.Subject(row.Member),
             callsign = row.Member.Handle,
+            identityObservedAtUtc = now,
+            identityValidUntilUtc = now.AddSeconds(5),
             online = row.Member.ActiveFamily is { Replaced: false },
             liveStatus = "appOnline",
         }).ToArray();

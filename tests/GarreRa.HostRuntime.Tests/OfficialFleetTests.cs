@@ -68,6 +68,8 @@ public sealed class OfficialFleetTests
         Assert.Equal("Officer", Text(identity["fleet"]!["officialRankName"]));
         Assert.Equal(3, identity["fleet"]!["profile"]!["memberCount"]!.GetValue<int>());
         Assert.Equal("Escorts & rescue", Text(identity["fleet"]!["profile"]!["rsiDescription"]));
+        var profile = (await lead.RequestAsync("officialFleet.getPublicProfile", new { schemaVersion = 1, sourceRef, sid = "GRA" }))["payload"]!;
+        Assert.Equal("available", Text(profile["profileRead"]!["state"]));
 
         var members = (await editor.RequestAsync("officialFleet.getMembers",
             new { schemaVersion = 1, sourceRef, search = "", page = 1, pageSize = 25 }))["payload"]!;

@@ -21,6 +21,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeOfficial
     internal const string OfficialFleetCapability = "officialFleet.v1";
     private static readonly OfficialFleetProfile EmptyFleetProfile = new(null, null, null, null, null, null, [], null, null, null, null, []);
     private PublicOrganizationLogoReader? _logos;
+    private readonly OfficialFleetServerClock _fleetClock = new(TimeProvider.System);
 
     /// <summary>
     /// The account's organization as the fleet service last observed it; MemberId is the account's
@@ -143,25 +144,33 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeOfficial
 
     /// <summary>
     /// The members who use the app now, with their presence as the organization's members see it.
+    /// Each member's identity is vouched for only a few seconds: an observation outside that
+    /// window by this device's clock fails the read with official_fleet.identity_clock_skew.
     /// </summary>
     public Task<object> GetOfficialFleetRuntimeMembersAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) =>
         FleetReadAsync(context, payload, async (session, fleet, _) =>
         {
             var data = await FleetCallAsync(session, HttpMethod.Get, "runtime-members?sid=" + Uri.EscapeDataString(fleet.Sid), null, token)
                 .ConfigureAwait(false);
+            var rows = data.GetProperty("members").EnumerateArray().Select(row => (Row: row, Observation: new OfficialFleetMemberIdentityObservation(
+                new(OfficialFleetPublicId.Read(row.GetProperty("memberId")), "visible", row.GetProperty("businessSubjectId").GetString(),
+                    row.GetProperty("callsign").GetString()),
+                OfficialFleetMemberIdentityObservation.Utc(row.GetProperty("identityObservedAtUtc")),
+                OfficialFleetMemberIdentityObservation.Utc(row.GetProperty("identityValidUntilUtc"))))).ToArray();
+            OfficialFleetMemberIdentityObservation.EnsureCurrent(rows.Select(row => row.Observation), _fleetClock);
             return new
             {
                 schemaVersion = 2,
                 sourceRef = fleet.SourceRef,
                 revision = data.GetProperty("revision").GetInt64(),
-                members = data.GetProperty("members").EnumerateArray().Select(row =>
+                members = rows.Select(entry =>
                 {
-                    var live = row.TryGetProperty("liveStatus", out var status) && status.ValueKind == JsonValueKind.String ? status.GetString() : null;
-                    var online = row.GetProperty("online").GetBoolean();
+                    var live = entry.Row.TryGetProperty("liveStatus", out var status) && status.ValueKind == JsonValueKind.String ? status.GetString() : null;
+                    var online = entry.Row.GetProperty("online").GetBoolean();
                     return new
                     {
-                        memberRef = MemberRef(fleet, OfficialFleetPublicId.Read(row.GetProperty("memberId"))),
-                        handle = row.GetProperty("callsign").GetString(),
+                        memberRef = MemberRef(fleet, entry.Observation.Identity.MemberId),
+                        handle = entry.Observation.Identity.Callsign,
                         presence = JsonNamingPolicy.CamelCase.ConvertName(OrganizationMemberPresence.Resolve(live, online).ToString()),
                     };
                 }).OrderBy(row => row.presence == "inGame" ? 0 : row.presence is "appOnline" or "away" ? 1 : 2).ToArray(),
