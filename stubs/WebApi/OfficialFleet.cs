@@ -13,6 +13,8 @@ internal static class OfficialFleetEndpoints
     internal static void Map(WebApplication app, Platform platform)
     {
         var fleets = new Fleets();
+        // A refusal in the platform's envelope, with the reason the host is told.
+        static IResult Refused(string reason) => Results.Json(new { code = 1400, data = (object?)null, msg = reason });
 
         app.MapPost("/rsi/orgs", async (HttpContext http) =>
         {
@@ -21,7 +23,7 @@ internal static class OfficialFleetEndpoints
         });
 
         app.MapGet("/app-api/official-fleet/public/get", (string sid) =>
-            fleets.Find(sid) is { } org ? Platform.Ok(org.PublicPage()) : Results.Json(new { code = 1404, data = (object?)null, msg = "official_fleet.not_found" }));
+            fleets.Find(sid) is { } org ? Platform.Ok(org.PublicPage()) : Refused("official_fleet.not_found"));
 
         app.MapGet("/app-api/official-fleet/current", (HttpContext http) =>
             platform.Bearer(http) is not { } family ? Results.Unauthorized() : Platform.Ok(fleets.Current(family.Member)!));
@@ -30,7 +32,7 @@ internal static class OfficialFleetEndpoints
         IResult ForMember(HttpContext http, string sid, Func<FleetOrg, object> answer) =>
             platform.Bearer(http) is not { } family ? Results.Unauthorized()
                 : fleets.OrgOf(family.Member) is { } org && org.Sid == sid ? Platform.Ok(answer(org))
-                : Results.Json(new { code = 1409, data = (object?)null, msg = "official_fleet.context_changed" });
+                : Refused("official_fleet.context_changed");
 
         app.MapGet("/app-api/official-fleet/members", (HttpContext http, string sid, int page, int pageSize, string? search) =>
             ForMember(http, sid, org => org.Registered(page, pageSize, search ?? "")));
@@ -61,9 +63,9 @@ internal static class OfficialFleetEndpoints
             var member = platform.Bearer(http)?.Member;
             if (member is null) return Results.Unauthorized();
             if (fleets.OrgOf(member) is not { } org || org.Sid != Platform.Text(body, "fleetCode"))
-                return Results.Json(new { code = 1409, data = (object?)null, msg = "official_fleet.context_changed" });
+                return Refused("official_fleet.context_changed");
             var (done, refusal) = org.Announce(member, action, policyRevision, body);
-            return done is not null ? Platform.Ok(done) : Results.Json(new { code = 1412, data = (object?)null, msg = refusal });
+            return done is not null ? Platform.Ok(done) : Refused(refusal);
         });
 
         app.MapGet("/app-api/official-fleet/communication", (HttpContext http, string sid) =>
@@ -75,7 +77,7 @@ internal static class OfficialFleetEndpoints
             var member = platform.Bearer(http)?.Member;
             return member is null ? Results.Unauthorized()
                 : fleets.OrgOf(member) is not { } org || org.Sid != Platform.Text(body, "fleetCode")
-                    ? Results.Json(new { code = 1409, data = (object?)null, msg = "official_fleet.context_changed" })
+                    ? Refused("official_fleet.context_changed")
                     : Platform.Ok(org.Broadcast(member, body));
         });
 
@@ -85,7 +87,7 @@ internal static class OfficialFleetEndpoints
         {
             if (platform.Bearer(http) is not { } family) return Results.Unauthorized();
             if (fleets.OrgOf(family.Member) is not { } org || org.Sid != sid)
-                return Results.Json(new { code = 1409, data = (object?)null, msg = "official_fleet.context_changed" });
+                return Refused("official_fleet.context_changed");
             var until = DateTime.UtcNow.AddSeconds(15);
             long Sequence() => kind == "runtime" ? org.RuntimeRevision() : org.Activity;
             while (Sequence() <= after && DateTime.UtcNow < until && !http.RequestAborted.IsCancellationRequested)
@@ -139,9 +141,9 @@ internal static class OfficialFleetEndpoints
             var member = platform.Bearer(http)?.Member;
             return member is null ? Results.Unauthorized()
                 : fleets.OrgOf(member) is not { } org || org.Sid != Platform.Text(body, "sid")
-                    ? Results.Json(new { code = 1409, data = (object?)null, msg = "official_fleet.context_changed" })
+                    ? Refused("official_fleet.context_changed")
                 : org.Govern(member, action, body) is { } done ? Platform.Ok(done)
-                : Results.Json(new { code = 1412, data = (object?)null, msg = "official_fleet.policy_changed" });
+                : Refused("official_fleet.policy_changed");
         });
     }
 }
@@ -245,7 +247,7 @@ internal sealed class FleetOrg(Fleets fleets, long id, string sid, string name, 
     internal string Sid { get; } = sid;
     internal string Name { get; } = name;
     internal List<FleetRank> Roster { get; } = roster;
-    internal long Version { get; set; } = 1;
+    internal long Version { get; } = 1;
     private long _runtimeRevision;
     private string _runtimeState = "";
 
