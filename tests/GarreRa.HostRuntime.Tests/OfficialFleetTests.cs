@@ -246,4 +246,48 @@ public sealed class OfficialFleetTests
         Assert.True(own["enabled"]!.GetValue<bool>());
         Assert.Equal(2, own["ships"]!.AsArray().Count);
     }
+
+    [Fact]
+    public async Task ADelegatedGrantEndsWithItsRoleAndTheLeaderManagesNoMoreOnceItRevokesItsActivation()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        await RegisterFleetAsync(stub);
+        await using var lead = await PilotAsync(stub, "Nova_Lead");
+        await using var editor = await PilotAsync(stub, "Vega_Editor");
+        var sourceRef = await SourceRefAsync(lead);
+        await SourceRefAsync(editor);
+        var activation = Guid.NewGuid().ToString("N");
+        await lead.RequestAsync("officialFleet.governance.activate", new { schemaVersion = 1, sourceRef, expectedRevision = 0, requestId = activation });
+        var permissions = new[] { new { capability = "announcements.manage", canUse = true, canDelegate = false } };
+        await lead.RequestAsync("officialFleet.manageRoleTemplates", new
+        {
+            schemaVersion = 1, sourceRef, requestId = Guid.NewGuid().ToString("N"), action = "create", roleKey = "announcer", policyRevision = 1,
+            metadata = new { displayName = "Announcer", description = "", color = "#3366ff", sortOrder = 1 }, permissions,
+        });
+        var roles = (await lead.RequestAsync("officialFleet.readMemberRoles", new { schemaVersion = 1, sourceRef }))["payload"]!;
+        var editorRef = Text(roles["members"]!.AsArray().Single(m => Text(m!["handle"]) == "Vega_Editor")!["memberRef"]);
+        await lead.RequestAsync("officialFleet.assignRole", new { schemaVersion = 1, sourceRef, expectedRevision = 2, memberRef = editorRef, roleKey = "announcer" });
+        var outcome = (await lead.RequestAsync("officialFleet.readGovernanceOutcome", new { schemaVersion = 1, sourceRef, requestId = activation }))["payload"]!;
+        Assert.Equal(1, outcome["revision"]!.GetValue<long>());
+
+        var assigned = (await editor.RequestAsync("officialFleet.readGovernanceContext", new { schemaVersion = 1, sourceRef }))["payload"]!;
+        Assert.Equal("allowed", Text(assigned["capabilities"]![0]!["decision"]!["outcome"]));
+        await lead.RequestAsync("officialFleet.updateRolePermissions",
+            new { schemaVersion = 1, sourceRef, expectedRevision = 3, roleKey = "announcer", enabled = false, permissions });
+        var disabled = (await editor.RequestAsync("officialFleet.readGovernanceContext", new { schemaVersion = 1, sourceRef }))["payload"]!;
+        var decision = disabled["capabilities"]!.AsArray().Single(c => Text(c!["capability"]) == "announcements.manage")!["decision"]!;
+        Assert.Equal("denied", Text(decision["outcome"]));
+        roles = (await lead.RequestAsync("officialFleet.readMemberRoles", new { schemaVersion = 1, sourceRef }))["payload"]!;
+        var grant = Text(roles["members"]!.AsArray().Single(m => Text(m!["memberRef"]) == editorRef)!["roles"]![0]!["grantId"]);
+        await lead.RequestAsync("officialFleet.revokeRole", new { schemaVersion = 1, sourceRef, expectedRevision = 4, grantId = grant });
+        roles = (await lead.RequestAsync("officialFleet.readMemberRoles", new { schemaVersion = 1, sourceRef }))["payload"]!;
+        Assert.Empty(roles["members"]!.AsArray().Single(m => Text(m!["memberRef"]) == editorRef)!["roles"]!.AsArray());
+
+        var revoked = (await lead.RequestAsync("officialFleet.governance.revokeActivation", new { schemaVersion = 1, sourceRef, expectedRevision = 5 }))["payload"]!;
+        Assert.False(revoked["activated"]!.GetValue<bool>());
+        var policy = (await lead.RequestAsync("officialFleet.readRankPolicy", new { schemaVersion = 1, sourceRef }))["payload"]!;
+        var rankPolicy = await lead.RequestAsync("officialFleet.writeRankPolicy",
+            new { schemaVersion = 1, sourceRef, expectedRevision = 6, rankPermissions = policy["rankPermissions"] });
+        Assert.Equal("official_fleet.not_allowed", Code(rankPolicy));
+    }
 }
