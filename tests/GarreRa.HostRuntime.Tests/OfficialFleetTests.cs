@@ -51,13 +51,36 @@ public sealed class OfficialFleetTests
         });
     }
 
+    /// <summary>
+    /// GRA on a started stand-in with its leader and its editor signed in, both known to the fleet
+    /// service once each read its fleet.
+    /// </summary>
+    private sealed record Fleet(WebApiStub Stub, Pilot Lead, Pilot Editor, string SourceRef) : IAsyncDisposable
+    {
+        public async ValueTask DisposeAsync()
+        {
+            await Editor.DisposeAsync();
+            await Lead.DisposeAsync();
+            await Stub.DisposeAsync();
+        }
+    }
+
+    private static async Task<Fleet> FleetAsync()
+    {
+        var stub = await WebApiStub.StartAsync();
+        await RegisterFleetAsync(stub);
+        var lead = await PilotAsync(stub, "Nova_Lead");
+        var editor = await PilotAsync(stub, "Vega_Editor");
+        var sourceRef = Text((await lead.RequestAsync("officialFleet.getCurrent"))["payload"]!["fleet"]!["sourceRef"])!;
+        await editor.RequestAsync("officialFleet.getCurrent");
+        return new(stub, lead, editor, sourceRef);
+    }
+
     [Fact]
     public async Task MembersSeeTheirFleetItsRosterAndWhoIsOnline()
     {
-        await using var stub = await WebApiStub.StartAsync();
-        await RegisterFleetAsync(stub);
-        await using var lead = await PilotAsync(stub, "Nova_Lead");
-        await using var editor = await PilotAsync(stub, "Vega_Editor");
+        await using var fleet = await FleetAsync();
+        var (lead, editor) = (fleet.Lead, fleet.Editor);
 
         var current = (await lead.RequestAsync("officialFleet.getCurrent"))["payload"]!;
         Assert.Equal("member", Text(current["state"]));
@@ -87,18 +110,12 @@ public sealed class OfficialFleetTests
         Assert.Equal("official_fleet.context_changed", Code(otherFleet));
     }
 
-    private static async Task<string> SourceRefAsync(Pilot pilot) =>
-        Text((await pilot.RequestAsync("officialFleet.getCurrent"))["payload"]!["fleet"]!["sourceRef"])!;
 
     [Fact]
     public async Task TheLeaderActivatesAndDelegatesAnnouncementsWhileAnEditorIsRefusedLeadersActions()
     {
-        await using var stub = await WebApiStub.StartAsync();
-        await RegisterFleetAsync(stub);
-        await using var lead = await PilotAsync(stub, "Nova_Lead");
-        await using var editor = await PilotAsync(stub, "Vega_Editor");
-        var sourceRef = await SourceRefAsync(lead);
-        await SourceRefAsync(editor);
+        await using var fleet = await FleetAsync();
+        var (lead, editor, sourceRef) = (fleet.Lead, fleet.Editor, fleet.SourceRef);
 
         var before = (await lead.RequestAsync("officialFleet.readGovernanceContext", new { schemaVersion = 1, sourceRef }))["payload"]!;
         Assert.Equal("leader", Text(before["role"]));
@@ -146,12 +163,8 @@ public sealed class OfficialFleetTests
     [Fact]
     public async Task AnAnnouncementTheLeaderPublishesReachesAWaitingMemberWhoMayNotPublishOne()
     {
-        await using var stub = await WebApiStub.StartAsync();
-        await RegisterFleetAsync(stub);
-        await using var lead = await PilotAsync(stub, "Nova_Lead");
-        await using var editor = await PilotAsync(stub, "Vega_Editor");
-        var sourceRef = await SourceRefAsync(lead);
-        await SourceRefAsync(editor);
+        await using var fleet = await FleetAsync();
+        var (lead, editor, sourceRef) = (fleet.Lead, fleet.Editor, fleet.SourceRef);
         await lead.RequestAsync("officialFleet.governance.activate", new { schemaVersion = 1, sourceRef, expectedRevision = 0 });
 
         var refused = (await editor.RequestAsync("officialFleet.manageAnnouncements", new
@@ -203,12 +216,8 @@ public sealed class OfficialFleetTests
     [Fact]
     public async Task ALeadersSharedShipsAndTheirImagesAreSeenAndReportedByAnotherMember()
     {
-        await using var stub = await WebApiStub.StartAsync();
-        await RegisterFleetAsync(stub);
-        await using var lead = await PilotAsync(stub, "Nova_Lead");
-        await using var editor = await PilotAsync(stub, "Vega_Editor");
-        var sourceRef = await SourceRefAsync(lead);
-        await SourceRefAsync(editor);
+        await using var fleet = await FleetAsync();
+        var (lead, editor, sourceRef) = (fleet.Lead, fleet.Editor, fleet.SourceRef);
         var image = "data:image/png;base64," + Convert.ToBase64String([0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1, 2, 3]);
 
         var saved = await lead.RequestAsync("officialFleet.saveHangarSharing", new
@@ -250,12 +259,8 @@ public sealed class OfficialFleetTests
     [Fact]
     public async Task ADelegatedGrantEndsWithItsRoleAndTheLeaderManagesNoMoreOnceItRevokesItsActivation()
     {
-        await using var stub = await WebApiStub.StartAsync();
-        await RegisterFleetAsync(stub);
-        await using var lead = await PilotAsync(stub, "Nova_Lead");
-        await using var editor = await PilotAsync(stub, "Vega_Editor");
-        var sourceRef = await SourceRefAsync(lead);
-        await SourceRefAsync(editor);
+        await using var fleet = await FleetAsync();
+        var (lead, editor, sourceRef) = (fleet.Lead, fleet.Editor, fleet.SourceRef);
         var activation = Guid.NewGuid().ToString("N");
         await lead.RequestAsync("officialFleet.governance.activate", new { schemaVersion = 1, sourceRef, expectedRevision = 0, requestId = activation });
         var permissions = new[] { new { capability = "announcements.manage", canUse = true, canDelegate = false } };

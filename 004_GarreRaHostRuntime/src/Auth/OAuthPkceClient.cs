@@ -237,6 +237,15 @@ internal sealed class OAuthPkceClient : IDisposable
         if (!response.IsSuccessStatusCode)
             throw new HttpRequestException("The platform request failed.", null, response.StatusCode);
         using var document = await ReadJsonAsync(response, token).ConfigureAwait(false);
+        return Data(document);
+    }
+
+    /// <summary>
+    /// The data of an app API envelope; a refusal throws <see cref="FenlariaApiResultException"/>
+    /// with the platform's code and reason.
+    /// </summary>
+    private static JsonElement Data(JsonDocument document)
+    {
         var root = document.RootElement;
         if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("code", out var code) || !code.TryGetInt32(out var value))
             throw new FenlariaApiProtocolException("The platform answer has no result code.");
@@ -256,13 +265,7 @@ internal sealed class OAuthPkceClient : IDisposable
             token).ConfigureAwait(false);
         if (!response.IsSuccessStatusCode) throw new HttpRequestException("The organization read failed.", null, response.StatusCode);
         using var document = await ReadJsonAsync(response, token).ConfigureAwait(false);
-        var root = document.RootElement;
-        if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("code", out var code) || !code.TryGetInt32(out var value))
-            throw new FenlariaApiProtocolException("The platform answer has no result code.");
-        if (value != 0)
-            throw new FenlariaApiResultException(value,
-                root.TryGetProperty("msg", out var message) && message.ValueKind == JsonValueKind.String ? message.GetString()! : "");
-        return JsonDocument.Parse(root.GetProperty("data").GetRawText());
+        return JsonDocument.Parse(Data(document).GetRawText());
     }
 
     // ---- sign-out ----
