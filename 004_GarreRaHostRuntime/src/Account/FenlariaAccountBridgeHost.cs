@@ -119,6 +119,15 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         "users.profile", "users.social", "communities.memberPersonalProfile",
         "notificationInbox.read", "notificationInbox.markRead", "accountSafety.read", "accountSafety.appeal",
         "account.supportRead", "account.supportClaim", "account.achievementIdeaSubmit",
+        "officialFleet.getCurrent", "officialFleet.getIdentity", "officialFleet.getPublicProfile", "officialFleet.getMembers",
+        "officialFleet.getRuntimeMembers", "officialFleet.readGovernanceContext", "officialFleet.governance.activate",
+        "officialFleet.governance.revokeActivation", "officialFleet.updateRolePermissions", "officialFleet.readGovernanceOutcome",
+        "officialFleet.writeRankPolicy", "officialFleet.readMemberRoles", "officialFleet.readRankPolicy", "officialFleet.assignRole",
+        "officialFleet.revokeRole", "officialFleet.readGovernanceAudit", "officialFleet.readRoleTemplates", "officialFleet.manageRoleTemplates",
+        "officialFleet.readRoleTemplateOutcome", "officialFleet.readAnnouncementEditor", "officialFleet.manageAnnouncements",
+        "officialFleet.readAnnouncementOutcome", "officialFleet.communication", "officialFleet.rally", "officialFleet.wait",
+        "officialFleet.waitRuntimeActivity", "officialFleet.ships", "officialFleet.shipImage", "officialFleet.reportShipImage",
+        "officialFleet.shipImageReportStatus", "officialFleet.hangarSharing", "officialFleet.hangarSharingPage", "officialFleet.saveHangarSharing",
     };
 
     internal const string LegacyCapability = "account.legacy.v1";
@@ -128,6 +137,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
     /// </summary>
     internal static readonly string[] Capabilities = [SessionCapability, GameIdentityBridge.Capability, LegacyCapability,
         ProfileCapability, VisitorCapability, SafetyCapability, SupportCapability, IdeasCapability,
+        OfficialFleetCapability,
     ];
 
     // ---- current ----
