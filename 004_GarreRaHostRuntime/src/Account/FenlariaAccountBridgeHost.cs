@@ -109,6 +109,16 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         "account.linkLegacyAccount", "account.createCompatibilityIdentity", "account.redeemLegacyEntitlements",
         "account.migration.status", "account.migration.retry", "account.migration.acknowledge",
         "personalProfile.migrationPreview", "personalProfile.migrationConfirm", "personalProfile.migrationStatus",
+        "communities.read", "communities.execute", "communities.creationOptions", "communities.create", "communities.workspace",
+        "communities.logs", "communities.deleteLog", "communities.disbandPreview", "communities.disband", "communities.chat",
+        "communities.chatDetail", "communities.sendChat", "communities.markChatRead", "communities.announcements",
+        "communities.announcementDetail", "communities.manageAnnouncements", "communities.ships", "communities.hangarSharing",
+        "communities.saveHangarSharing", "communities.shipImage", "communities.reportShipImage", "communities.media",
+        "communities.profile", "communities.saveProfile", "communities.admissions", "communities.manageAdmissions",
+        "communities.roles", "communities.saveRoles", "communities.memberRole", "communities.saveMemberRole",
+        "communities.memberRemoval", "communities.removeMember", "communities.ownershipTransfer", "communities.transferOwnership",
+        "communities.ownershipExit", "communities.leaveWithSuccessor", "communities.previewInvite", "communities.acceptInvite",
+        "communities.sendInvite", "communities.resumeInvite", "communities.invitationOutbox", "communities.wait",
     };
 
     internal const string LegacyCapability = "account.legacy.v1";
@@ -116,7 +126,10 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
     /// <summary>
     /// The capabilities of those areas, in the order the start advertises them.
     /// </summary>
-    internal static readonly string[] Capabilities = [SessionCapability, GameIdentityBridge.Capability, LegacyCapability];
+    internal const string CommunitiesCapability = "communities.v1";
+
+    internal static readonly string[] Capabilities = [SessionCapability, GameIdentityBridge.Capability, LegacyCapability,
+        CommunitiesCapability];
 
     // ---- current ----
 
@@ -381,6 +394,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
             _login?.Cancel();
         }
         _legacy.Dispose();
+        _communities?.Dispose();
         _device.Dispose();
         _client.Dispose();
     }

@@ -1,0 +1,215 @@
+using System.Buffers.Binary;
+using System.IO.Compression;
+using System.Text.Json.Nodes;
+using static GarreRa.HostRuntime.Tests.AccountTests;
+
+namespace GarreRa.HostRuntime.Tests;
+
+/// <summary>
+/// Communities between players signed in on the stand-in, each with a host of their own.
+/// </summary>
+public sealed class CommunitiesTests
+{
+    /// <summary>
+    /// One player: a browser (so a member of its own on the stand-in) and a started, signed-in host.
+    /// </summary>
+    private sealed class Player(HttpClient browser, HostConnection host, JsonNode context, long generation) : IAsyncDisposable
+    {
+        internal HostConnection Host { get; } = host;
+        internal JsonNode Context { get; } = context;
+        internal long Generation { get; } = generation;
+
+        internal Task<JsonNode> SendAsync(string name, object? payload = null) =>
+            Host.RequestAsync(name, payload ?? new { schemaVersion = 1 }, Generation, Context);
+
+        internal async Task<JsonNode> OkAsync(string name, object? payload = null)
+        {
+            var reply = await SendAsync(name, payload);
+            Assert.True(Status(reply) == "ok", name + ": " + reply.ToJsonString());
+            return reply["payload"]!;
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            await Host.DisposeAsync();
+            browser.Dispose();
+        }
+    }
+
+    private static async Task<Player> SignInAsync(WebApiStub stub, string? root = null)
+    {
+        var browser = stub.Browser();
+        var host = await HostConnection.StartAsync(root, stub.Settings(browser));
+        var login = await host.RequestAsync("account.login");
+        return new Player(browser, host, login["accountContext"]!, await EventAsync(host, "account.changed"));
+    }
+
+    /// <summary>
+    /// A PNG of <paramref name="width"/> by <paramref name="height"/> transparent pixels written to a
+    /// new file; only its header when <paramref name="headerOnly"/>.
+    /// </summary>
+    private static string PngFile(int width, int height, bool headerOnly = false)
+    {
+        using var png = new MemoryStream();
+        png.Write([137, 80, 78, 71, 13, 10, 26, 10]);
+        var header = new byte[13];
+        BinaryPrimitives.WriteInt32BigEndian(header, width);
+        BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), height);
+        header[8] = 8;
+        header[9] = 6;
+        Chunk(png, "IHDR", header);
+        if (!headerOnly)
+        {
+            using var pixels = new MemoryStream();
+            using (var zlib = new ZLibStream(pixels, CompressionLevel.Optimal, true))
+                zlib.Write(new byte[(width * 4 + 1) * height]);
+            Chunk(png, "IDAT", pixels.ToArray());
+            Chunk(png, "IEND", []);
+        }
+        var path = Path.Combine(Directory.CreateTempSubdirectory("garrera-logo-").FullName, "logo.png");
+        File.WriteAllBytes(path, png.ToArray());
+        return path;
+
+        static void Chunk(Stream to, string type, byte[] data)
+        {
+            var bytes = new byte[12 + data.Length];
+            BinaryPrimitives.WriteInt32BigEndian(bytes, data.Length);
+            System.Text.Encoding.ASCII.GetBytes(type).CopyTo(bytes, 4);
+            data.CopyTo(bytes, 8);
+            uint crc = 0xffffffff;
+            foreach (var value in bytes.AsSpan(4, 4 + data.Length))
+            {
+                crc ^= value;
+                for (var bit = 0; bit < 8; bit++) crc = (crc >> 1) ^ ((crc & 1) == 0 ? 0 : 0xedb88320);
+            }
+            BinaryPrimitives.WriteUInt32BigEndian(bytes.AsSpan(8 + data.Length), ~crc);
+            to.Write(bytes);
+        }
+    }
+
+    [Fact]
+    public async Task AnOwnerCreatesCommunitiesAnotherPlayerJoinsAndTheDirectoryStaysOfflineAcrossARestart()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        var root = HostConnection.NewDataRoot();
+        long revision;
+        await using (var owner = await SignInAsync(stub, root))
+        await using (var pilot = await SignInAsync(stub))
+        {
+            var options = await owner.OkAsync("communities.creationOptions");
+            Assert.Equal(0, options["owned"]!.GetValue<int>());
+            var oversized = await owner.SendAsync("communities.create", new { schemaVersion = 1, name = "Nova Wing",
+                logo = new { path = PngFile(5000, 5000, headerOnly: true), x = 0, y = 0, size = 5000 } });
+            Assert.Equal("communities.logoInvalid", Code(oversized));
+
+            var nova = await owner.OkAsync("communities.create", new { schemaVersion = 1, name = "Nova Wing", description = "Explorers",
+                logo = new { path = PngFile(64, 64), x = 0, y = 0, size = 64 } });
+            var owls = await owner.OkAsync("communities.create", new { schemaVersion = 1, name = "Night Owls", admission = "approval" });
+            Assert.Equal("owner", Text(nova["role"]));
+            var code = Text(nova["code"])!;
+
+            var directory = await pilot.OkAsync("communities.read");
+            Assert.Empty(directory["communities"]!.AsArray());
+            Assert.Equal(["Night Owls", "Nova Wing"], directory["directory"]!.AsArray().Select(row => Text(row!["name"])));
+            Assert.Equal("joined", Text((await pilot.OkAsync("communities.execute", new { schemaVersion = 1, code, action = "join" }))["state"]));
+            Assert.Equal("applied", Text((await pilot.OkAsync("communities.execute",
+                new { schemaVersion = 1, code = Text(owls["code"]), action = "join" }))["state"]));
+            var joined = (await pilot.OkAsync("communities.read"))["communities"]!.AsArray().Single()!;
+            Assert.True(joined["hasLogo"]!.GetValue<bool>());
+            Assert.StartsWith("data:image/png;base64,", Text((await pilot.OkAsync("communities.media", new { schemaVersion = 1, code }))["logoImageData"]));
+            Assert.Equal("communities.notAllowed", Code(await pilot.SendAsync("communities.saveProfile", new { schemaVersion = 1, code, description = "Mine" })));
+
+            var workspace = await owner.OkAsync("communities.workspace", new { schemaVersion = 1, code });
+            Assert.Equal(2, workspace["members"]!.AsArray().Count);
+            var saved = await owner.OkAsync("communities.saveProfile", new { schemaVersion = 1, code, description = "Explorers of Pyro" });
+            Assert.Equal("Explorers of Pyro", Text((await pilot.OkAsync("communities.profile", new { schemaVersion = 1, code }))["description"]));
+            Assert.True(saved["editable"]!.GetValue<bool>());
+
+            var logs = (await owner.OkAsync("communities.logs", new { schemaVersion = 1, code }))["entries"]!.AsArray();
+            Assert.Equal(["profileChanged", "joined", "created"], logs.Select(entry => Text(entry!["action"])));
+            await owner.OkAsync("communities.deleteLog", new { schemaVersion = 1, code, logId = Text(logs[0]!["id"]) });
+            Assert.Equal(2, (await owner.OkAsync("communities.logs", new { schemaVersion = 1, code }))["entries"]!.AsArray().Count);
+
+            var owlsCode = Text(owls["code"]);
+            Assert.Equal(0, (await owner.OkAsync("communities.disbandPreview", new { schemaVersion = 1, code = owlsCode }))["messageCount"]!.GetValue<int>());
+            Assert.Equal("communities.confirmationMismatch",
+                Code(await owner.SendAsync("communities.disband", new { schemaVersion = 1, code = owlsCode, confirmName = "Night" })));
+            await owner.OkAsync("communities.disband", new { schemaVersion = 1, code = owlsCode, confirmName = "Night Owls" });
+            Assert.Equal(["Nova Wing"], (await owner.OkAsync("communities.read"))["communities"]!.AsArray().Select(row => Text(row!["name"])));
+
+            var read = await owner.Host.RequestAsync("onboarding.read", generation: owner.Generation);
+            var facts = read["payload"]![3]!;
+            await owner.Host.RequestAsync("onboarding.execute", new
+            {
+                schemaVersion = 1,
+                expectedStateKey = read["payload"]![0]!.GetValue<string>(),
+                checkpoint = new { step = "mode", mode = "local", sourceKey = Text(facts["sourceKey"]), evidenceKey = Text(facts["evidenceKey"]) },
+                action = "applyMode",
+            }, owner.Generation);
+            revision = (await owner.Host.RequestAsync("onboarding.mode.read", generation: owner.Generation))["payload"]!["revision"]!.GetValue<long>();
+        }
+        await using var restarted = await HostConnection.StartAsync(root, stub.Settings(stub.Browser()));
+        var offline = await restarted.RequestAsync("onboarding.mode.communities", new { schemaVersion = 1, revision });
+        var guild = offline["payload"]!["guilds"]!.AsArray().Single()!;
+        Assert.Equal("Nova Wing", Text(guild["name"]));
+        Assert.True(guild["hasLogo"]!.GetValue<bool>());
+        var media = await restarted.RequestAsync("onboarding.mode.communityMedia", new { schemaVersion = 1, revision, id = Text(guild["id"]) });
+        Assert.Equal("image/png", Text(media["payload"]!["mimeType"]));
+    }
+
+    [Fact]
+    public async Task MembersAreAdmittedInvitedGivenRolesRemovedAndOwnershipPassesOn()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        await using var owner = await SignInAsync(stub);
+        await using var pilot = await SignInAsync(stub);
+        await using var guest = await SignInAsync(stub);
+        var code = Text((await owner.OkAsync("communities.create", new { schemaVersion = 1, name = "Nova Wing", admission = "approval" }))["code"]);
+        string Id(Player player) => Text(player.Context["subject"])!;
+
+        await pilot.OkAsync("communities.execute", new { schemaVersion = 1, code, action = "join" });
+        var applicant = (await owner.OkAsync("communities.admissions", new { schemaVersion = 1, code }))["applicants"]!.AsArray().Single()!;
+        Assert.Equal(Id(pilot), Text(applicant["memberId"]));
+        await owner.OkAsync("communities.manageAdmissions", new { schemaVersion = 1, code, memberId = Id(pilot), decision = "approve" });
+        Assert.Equal("member", Text((await pilot.OkAsync("communities.workspace", new { schemaVersion = 1, code }))["role"]));
+
+        // A member without the role may not invite, and a role may carry only rights the catalog knows.
+        Assert.Equal("communities.notAllowed", Code(await pilot.SendAsync("communities.sendInvite", new { schemaVersion = 1, code, memberId = Id(guest) })));
+        var roles = await owner.OkAsync("communities.roles", new { schemaVersion = 1, code });
+        var revision = roles["revision"]!.GetValue<long>();
+        Assert.Equal("communities.roleInvalid", Code(await owner.SendAsync("communities.saveRoles", new { schemaVersion = 1, code, revision,
+            roles = new[] { new { key = "member", name = "Member", permissions = new[] { "fleet.launch" } } } })));
+        await owner.OkAsync("communities.saveRoles", new { schemaVersion = 1, code, revision, roles = new[]
+        {
+            new { key = "officer", name = "Officer", permissions = new[] { "organization.roles.manage" } },
+            new { key = "member", name = "Member", permissions = Array.Empty<string>() },
+        } });
+        Assert.Equal("communities.refreshRequired", Code(await owner.SendAsync("communities.saveRoles", new { schemaVersion = 1, code, revision,
+            roles = new[] { new { key = "member", name = "Member", permissions = Array.Empty<string>() } } })));
+        Assert.Contains("officer", (await owner.OkAsync("communities.memberRole", new { schemaVersion = 1, code, memberId = Id(pilot) }))["assignable"]!
+            .AsArray().Select(Text));
+        await owner.OkAsync("communities.saveMemberRole", new { schemaVersion = 1, code, memberId = Id(pilot), roleKey = "officer" });
+
+        // An invitation that has expired is refused until its sender renews it.
+        var invite = Text((await pilot.OkAsync("communities.sendInvite", new { schemaVersion = 1, code, memberId = Id(guest), expiresInHours = 0 }))["inviteCode"]);
+        Assert.Equal("expired", Text((await guest.OkAsync("communities.previewInvite", new { schemaVersion = 1, inviteCode = invite }))["state"]));
+        Assert.Equal("communities.inviteExpired", Code(await guest.SendAsync("communities.acceptInvite", new { schemaVersion = 1, inviteCode = invite })));
+        Assert.Equal("pending", Text((await pilot.OkAsync("communities.resumeInvite", new { schemaVersion = 1, inviteCode = invite }))["state"]));
+        await guest.OkAsync("communities.acceptInvite", new { schemaVersion = 1, inviteCode = invite });
+        Assert.Equal("accepted", Text((await pilot.OkAsync("communities.invitationOutbox", new { schemaVersion = 1, code }))["invitations"]![0]!["state"]));
+
+        Assert.False((await pilot.OkAsync("communities.memberRemoval", new { schemaVersion = 1, code, memberId = Id(owner) }))["removable"]!.GetValue<bool>());
+        await pilot.OkAsync("communities.removeMember", new { schemaVersion = 1, code, memberId = Id(guest) });
+        Assert.Equal("communities.notMember", Code(await guest.SendAsync("communities.workspace", new { schemaVersion = 1, code })));
+
+        Assert.Equal("communities.ownerMustTransfer", Code(await owner.SendAsync("communities.execute", new { schemaVersion = 1, code, action = "leave" })));
+        Assert.Equal(Id(pilot), Text((await owner.OkAsync("communities.ownershipTransfer", new { schemaVersion = 1, code }))["candidates"]![0]!["memberId"]));
+        await owner.OkAsync("communities.transferOwnership", new { schemaVersion = 1, code, memberId = Id(pilot) });
+        Assert.Equal("owner", Text((await pilot.OkAsync("communities.workspace", new { schemaVersion = 1, code }))["role"]));
+        Assert.Equal(Id(owner), Text((await pilot.OkAsync("communities.ownershipExit", new { schemaVersion = 1, code }))["candidates"]![0]!["memberId"]));
+        await pilot.OkAsync("communities.leaveWithSuccessor", new { schemaVersion = 1, code, memberId = Id(owner) });
+        var left = await owner.OkAsync("communities.workspace", new { schemaVersion = 1, code });
+        Assert.Equal("owner", Text(left["role"]));
+        Assert.Single(left["members"]!.AsArray());
+    }
+}
