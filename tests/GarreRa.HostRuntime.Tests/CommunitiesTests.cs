@@ -212,4 +212,83 @@ public sealed class CommunitiesTests
         Assert.Equal("owner", Text(left["role"]));
         Assert.Single(left["members"]!.AsArray());
     }
+
+    private static async Task<(Player Owner, Player Pilot, string Code)> CommunityAsync(WebApiStub stub)
+    {
+        var owner = await SignInAsync(stub);
+        var pilot = await SignInAsync(stub);
+        var code = Text((await owner.OkAsync("communities.create", new { schemaVersion = 1, name = "Nova Wing" }))["code"])!;
+        await pilot.OkAsync("communities.execute", new { schemaVersion = 1, code, action = "join" });
+        return (owner, pilot, code);
+    }
+
+    [Fact]
+    public async Task MembersChatReadAnnouncementsAndTheActivityWaitEndsOnAChange()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        var (owner, pilot, code) = await CommunityAsync(stub);
+        await using var _ = owner;
+        await using var __ = pilot;
+
+        var cursor = (await pilot.OkAsync("communities.wait", new { schemaVersion = 1, cursor = 0, timeoutSeconds = 1 }))["cursor"]!.GetValue<long>();
+        var wait = pilot.SendAsync("communities.wait", new { schemaVersion = 1, cursor, timeoutSeconds = 20 });
+        await Task.Delay(300);
+        foreach (var text in new[] { "o7", "Jump at 20:00", "Bring fuel" })
+            await owner.OkAsync("communities.sendChat", new { schemaVersion = 1, code, text });
+        var woke = (await wait.WaitAsync(TimeSpan.FromSeconds(15)))["payload"]!;
+        Assert.True(woke["changed"]!.GetValue<bool>());
+        Assert.True(woke["cursor"]!.GetValue<long>() > cursor);
+        Assert.Equal("communities.messageInvalid", Code(await owner.SendAsync("communities.sendChat", new { schemaVersion = 1, code, text = " " })));
+
+        Assert.Equal(3, (await pilot.OkAsync("communities.chat"))["conversations"]![0]!["unread"]!.GetValue<int>());
+        var newest = await pilot.OkAsync("communities.chatDetail", new { schemaVersion = 1, code, limit = 2 });
+        Assert.Equal(["Jump at 20:00", "Bring fuel"], newest["messages"]!.AsArray().Select(m => Text(m!["text"])));
+        Assert.True(newest["hasOlder"]!.GetValue<bool>());
+        var older = await pilot.OkAsync("communities.chatDetail", new { schemaVersion = 1, code, beforeSequence = newest["oldestSequence"]!.GetValue<long>() });
+        Assert.Equal(["o7"], older["messages"]!.AsArray().Select(m => Text(m!["text"])));
+        await pilot.OkAsync("communities.markChatRead", new { schemaVersion = 1, code, sequence = newest["latestSequence"]!.GetValue<long>() });
+        Assert.Equal(0, (await pilot.OkAsync("communities.chat"))["conversations"]![0]!["unread"]!.GetValue<int>());
+
+        Assert.Equal("communities.notAllowed", Code(await pilot.SendAsync("communities.manageAnnouncements",
+            new { schemaVersion = 1, code, action = "create", title = "Mine", content = "" })));
+        var draft = (await owner.OkAsync("communities.manageAnnouncements",
+            new { schemaVersion = 1, code, action = "create", title = "Fleet week", content = "Muster at Lorville" }))["announcement"]!;
+        Assert.Empty((await pilot.OkAsync("communities.announcements", new { schemaVersion = 1, code }))["announcements"]!.AsArray());
+        var id = Text(draft["id"]);
+        await owner.OkAsync("communities.manageAnnouncements", new { schemaVersion = 1, code, action = "publish", id, revision = draft["revision"]!.GetValue<int>() });
+        Assert.Equal("communities.announcementsChanged", Code(await owner.SendAsync("communities.manageAnnouncements",
+            new { schemaVersion = 1, code, action = "update", id, revision = draft["revision"]!.GetValue<int>(), title = "Fleet month" })));
+        Assert.Equal("Fleet week", Text((await pilot.OkAsync("communities.announcements", new { schemaVersion = 1, code }))["announcements"]![0]!["title"]));
+        Assert.Equal("Muster at Lorville",
+            Text((await pilot.OkAsync("communities.announcementDetail", new { schemaVersion = 1, code, id }))["announcement"]!["content"]));
+    }
+
+    [Fact]
+    public async Task AMemberSharesShipsWhoseImagesOthersSeeAndReportOnce()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        var (owner, pilot, code) = await CommunityAsync(stub);
+        await using var _ = owner;
+        await using var __ = pilot;
+        var image = "data:image/png;base64," + Convert.ToBase64String(File.ReadAllBytes(PngFile(8, 8)));
+
+        Assert.False((await pilot.OkAsync("communities.hangarSharing"))["communities"]![0]!["shared"]!.GetValue<bool>());
+        Assert.Empty((await owner.OkAsync("communities.ships", new { schemaVersion = 1, code }))["ships"]!.AsArray());
+        await pilot.OkAsync("communities.saveHangarSharing", new { schemaVersion = 1, code, shared = true, ships = new object[]
+        {
+            new { id = "ship-1", name = "Wanderer", model = "Cutlass Black", imageData = image },
+            new { id = "ship-2", name = "Spark", model = "Aurora MR" },
+        } });
+
+        var ships = (await owner.OkAsync("communities.ships", new { schemaVersion = 1, code }))["ships"]!.AsArray();
+        Assert.Equal(["Wanderer", "Spark"], ships.Select(ship => Text(ship!["name"])));
+        var memberId = Text(ships[0]!["memberId"]);
+        Assert.Equal(image, Text((await owner.OkAsync("communities.shipImage", new { schemaVersion = 1, code, memberId, shipId = "ship-1" }))["imageData"]));
+        Assert.Equal("communities.notFound", Code(await owner.SendAsync("communities.shipImage", new { schemaVersion = 1, code, memberId, shipId = "ship-2" })));
+        await owner.OkAsync("communities.reportShipImage", new { schemaVersion = 1, code, memberId, shipId = "ship-1", reason = "offensive" });
+        Assert.Equal("communities.alreadyReported", Code(await owner.SendAsync("communities.reportShipImage",
+            new { schemaVersion = 1, code, memberId, shipId = "ship-1", reason = "offensive" })));
+        Assert.Equal("communities.notAllowed", Code(await pilot.SendAsync("communities.reportShipImage",
+            new { schemaVersion = 1, code, memberId, shipId = "ship-1", reason = "mine" })));
+    }
 }
