@@ -94,6 +94,11 @@ public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDi
     internal (BridgeAccountContext? Context, long Generation) NativeNotificationOwner => Scope();
 
     /// <summary>
+    /// The notification feed of the account owner's communities; a device-only root has none.
+    /// </summary>
+    internal Notifications.ICommunityNotificationReader? CommunityNotifications => _host;
+
+    /// <summary>
     /// The context and the generation it belongs to, read so that a sign-in between the two reads
     /// cannot pair one account with another's generation.
     /// </summary>

@@ -1,6 +1,8 @@
 using System.Buffers.Binary;
 using System.IO.Compression;
 using System.Text.Json.Nodes;
+using System.Threading.Channels;
+using GarreRa.HostRuntime.Notifications;
 using static GarreRa.HostRuntime.Tests.AccountTests;
 
 namespace GarreRa.HostRuntime.Tests;
@@ -36,10 +38,10 @@ public sealed class CommunitiesTests
         }
     }
 
-    private static async Task<Player> SignInAsync(WebApiStub stub, string? root = null)
+    private static async Task<Player> SignInAsync(WebApiStub stub, string? root = null, IDesktopNotificationSink? desktop = null)
     {
         var browser = stub.Browser();
-        var host = await HostConnection.StartAsync(root, stub.Settings(browser));
+        var host = await HostConnection.StartAsync(root, settings => stub.Settings(browser)(settings) with { DesktopNotifications = desktop });
         var login = await host.RequestAsync("account.login");
         return new Player(browser, host, login["accountContext"]!, await EventAsync(host, "account.changed"));
     }
@@ -290,5 +292,62 @@ public sealed class CommunitiesTests
             new { schemaVersion = 1, code, memberId, shipId = "ship-1", reason = "offensive" })));
         Assert.Equal("communities.notAllowed", Code(await pilot.SendAsync("communities.reportShipImage",
             new { schemaVersion = 1, code, memberId, shipId = "ship-1", reason = "mine" })));
+    }
+
+    /// <summary>
+    /// The desktop: it keeps every card it is given.
+    /// </summary>
+    private sealed class CardSink : IDesktopNotificationSink
+    {
+        internal Channel<DesktopNotification> Cards { get; } = Channel.CreateUnbounded<DesktopNotification>();
+
+        public ValueTask<bool> TryPresentAsync(DesktopNotification notification, CancellationToken cancellationToken = default) =>
+            ValueTask.FromResult(Cards.Writer.TryWrite(notification));
+    }
+
+    [Fact]
+    public async Task ANewAnnouncementBecomesADesktopCardExceptDuringQuietHoursOrDoNotDisturb()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        await using var owner = await SignInAsync(stub);
+        var desktop = new CardSink();
+        var started = DateTime.UtcNow;
+        await using var pilot = await SignInAsync(stub, desktop: desktop);
+        var codes = new List<string>();
+        foreach (var name in new[] { "Nova Wing", "Quiet Hall", "Silent Deck" })
+        {
+            codes.Add(Text((await owner.OkAsync("communities.create", new { schemaVersion = 1, name }))["code"])!);
+            await pilot.OkAsync("communities.execute", new { schemaVersion = 1, code = codes[^1], action = "join" });
+        }
+        var minute = (int)DateTimeOffset.Now.TimeOfDay.TotalMinutes;
+        var policy = await pilot.OkAsync("notificationPolicy.get");
+        await pilot.OkAsync("notificationPolicy.update", new
+        {
+            schemaVersion = 1,
+            revision = policy["revision"]!.GetValue<long>(),
+            operationId = "quiet-1",
+            rows = new object[]
+            {
+                new { sourceRef = "community:" + codes[1], mode = "normal",
+                    quietHours = new { enabled = true, startMinute = (minute + 1380) % 1440, endMinute = (minute + 60) % 1440, clock = "local" } },
+                new { sourceRef = "community:" + codes[2], mode = "doNotDisturb" },
+            },
+        });
+
+        // The first read of the feed, five seconds after the start, only sets what was seen.
+        await Task.Delay(started + TimeSpan.FromSeconds(8) - DateTime.UtcNow);
+        foreach (var code in codes)
+        {
+            var draft = (await owner.OkAsync("communities.manageAnnouncements",
+                new { schemaVersion = 1, code, action = "create", title = "Fleet week", content = "Muster at Lorville" }))["announcement"]!;
+            await owner.OkAsync("communities.manageAnnouncements", new { schemaVersion = 1, code, action = "publish", id = Text(draft["id"]) });
+        }
+
+        var card = await desktop.Cards.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(40));
+        Assert.Equal("Nova Wing", card.Title);
+        Assert.True(card.Community!.Announcement);
+        Assert.Equal(pilot.Generation, card.Generation);
+        await Task.Delay(3000);
+        Assert.False(desktop.Cards.Reader.TryRead(out _));
     }
 }

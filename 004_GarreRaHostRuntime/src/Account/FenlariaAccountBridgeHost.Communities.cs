@@ -5,6 +5,7 @@ using GarreRa.Core.Chat;
 using GarreRa.Core.Organizations;
 using GarreRa.HostRuntime.Auth;
 using GarreRa.HostRuntime.Communities;
+using GarreRa.HostRuntime.Notifications;
 using GarreRa.NativeBridge;
 
 namespace GarreRa.HostRuntime.Account;
@@ -14,9 +15,10 @@ namespace GarreRa.HostRuntime.Account;
 /// profile and logo, membership, roles, admissions and invitations, chat, announcements, the audit
 /// log and hangar sharing. Each request is the relay operation of the same name with the request's
 /// payload; the host picks and checks logos, keeps the directory for offline use, pages the chat
-/// history and checks role rights against the capability catalog.
+/// history and checks role rights against the capability catalog. It also reads the notification
+/// feed of the signed-in account's communities.
 /// </summary>
-internal sealed partial class FenlariaAccountBridgeHost
+internal sealed partial class FenlariaAccountBridgeHost : ICommunityNotificationReader
 {
     private static readonly TimeSpan CommunityCallTime = TimeSpan.FromSeconds(15);
     private CommunityRelayClient? _communities;
@@ -198,6 +200,29 @@ internal sealed partial class FenlariaAccountBridgeHost
         var session = RequireSession(context);
         return await CommunityCallAsync(() => _client.SendResourceRequestAsync(session,
             (active, ct) => CommunityRelay.SendAsync(active, "wait", payload, TimeSpan.FromSeconds(40), ct), token, null), token).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// The notification feed of the communities <paramref name="owner"/> belongs to: each one's
+    /// policy and announcement identity (community: and its code), its published announcements,
+    /// its pending admissions when the account may decide them, and its latest chat message.
+    /// </summary>
+    public async Task<CommunityNotificationFeed> ReadNotificationsAsync(BridgeAccountContext owner, long generation, CancellationToken token)
+    {
+        if (generation != Generation) throw new AccountBridgeHostException("account.context_changed");
+        var data = await CommunityAsync(owner, "notifications", new { schemaVersion = 1 }, token).ConfigureAwait(false);
+        var serverTime = data.GetProperty("serverTime").GetDateTimeOffset();
+        return new(DateTimeOffset.UtcNow, data.GetProperty("sources").EnumerateArray().Select(row =>
+        {
+            var key = "community:" + row.GetProperty("code").GetString()!.ToUpperInvariant();
+            return new CommunityNotificationSource(key, OrganizationNotificationSourceKind.Community, row.GetProperty("name").GetString()!, key, key,
+                row.GetProperty("joinedAt").GetDateTimeOffset(), row.GetProperty("managementAvailable").GetBoolean(), true,
+                row.GetProperty("tasks").EnumerateArray().Select(task => new CommunityNotificationTask(task.GetString()!)).ToArray(),
+                new CommunityNotificationAnnouncements(serverTime, row.GetProperty("announcements").EnumerateArray().Select(item =>
+                    new CommunityNotificationAnnouncement(item.GetProperty("id").GetString()!, item.GetProperty("published").GetBoolean(),
+                        item.GetProperty("publishedAt").GetDateTimeOffset())).ToArray()),
+                "community", row.GetProperty("latestChat").ValueKind == JsonValueKind.Null ? null : row.GetProperty("latestChat").GetDateTimeOffset());
+        }).ToArray());
     }
 
     private async Task<object> RelayCommunityAsync(BridgeAccountContext context, string operation, JsonElement payload, CancellationToken token) =>

@@ -120,6 +120,14 @@ internal sealed class HostComposition : IAsyncDisposable
                     ? new Images.RemoteImageCacheOwner(owner, null, generation, () => account.CurrentOverlaySourceScope == (owner, generation))
                     : null),
             static name => Images.RemoteImageCacheBridge.Requests.Contains(name));
+        // Community notifications: with a desktop to show them on, the signed-in account's community
+        // feed is read every 15 seconds and a new announcement, chat message or admission request
+        // becomes a card under the notification settings and each community's policy.
+        if (settings.DesktopNotifications is { } desktop && account.CommunityNotifications is { } communityFeed)
+            composition.Own(new CommunityNotificationRuntime(communityFeed, () => account.NativeNotificationOwner!,
+                new CommunityDesktopSink(notifications, new NotificationCardPreferencesStore(root), desktop, Generation).PresentAsync,
+                announcements: new AnnouncementNotificationObserver(new AnnouncementObservationStore(root),
+                    policies: notifications.Policies.Read))).Start();
         // The account itself: the requests of the account areas that work.
         composition.Route(native, static name => FenlariaAccountBridgeHost.EnabledRequests.Contains(name),
             FenlariaAccountBridgeHost.Capabilities);

@@ -15,6 +15,12 @@ public sealed record HostSettings(string DataRoot, Uri ApiBase, Uri RelayOrigin,
     public Action<Uri>? OpenUrl { get; init; }
     public Uri RsiProfileUrl { get; init; } = new(Account.RsiAvatarImage.ProfileSettingsUrl);
 
+    /// <summary>
+    /// Where desktop notification cards show; the Windows desktop part brings it, and without it
+    /// no community notification is read.
+    /// </summary>
+    public Notifications.IDesktopNotificationSink? DesktopNotifications { get; init; }
+
     public static HostSettings FromEnvironment() => new(
         Read("GARRERA_DATA_ROOT") ?? HostDataRoot.DefaultRoot,
         new Uri(Read("GARRERA_API_BASE") ?? "https://domestic-api.example/"),

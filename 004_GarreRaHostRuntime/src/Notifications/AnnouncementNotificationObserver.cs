@@ -34,11 +34,11 @@ void Mutate(string owner,Action<AnnouncementObservationStore.Snapshot> change,Fu
 }
 internal void ObserveOfficialMembership(BridgeAccountContext context,string? source,Func<bool> current){lock(_gate){BindOwner(context);Mutate(AnnouncementObservationStore.Owner(context),data=>data.Observe(AnnouncementObservationStore.Slot("",true),
 source is null?null:AnnouncementObservationStore.Binding(source,NotificationPolicyStore.OfficialFleet(source)),true),current);}}
-internal void ConfirmCommunities(BridgeAccountContext context,IEnumerable<string> codes,Func<bool> current,bool revoke=false){
+internal void ConfirmCommunities(BridgeAccountContext context,IEnumerable<string> codes,Func<bool> current,bool removed=false){
  lock(_gate){var slots=codes.Select(code=>AnnouncementObservationStore.Slot("community:"+code.ToUpperInvariant(),false)).ToHashSet();
- // With revoke, the listed community slots are cleared; otherwise every community slot not listed
+ // With removed, the listed community slots are cleared; otherwise every community slot not listed
  // is cleared. Official slots are never touched.
- Mutate(AnnouncementObservationStore.Owner(context),data=>{foreach(var slot in data.Slots.Values.Where(s=>!s.Official&&(revoke?slots.Contains(s.Slot):!slots.Contains(s.Slot))).ToArray())data.Observe(slot.Slot,null,false);},current);}
+ Mutate(AnnouncementObservationStore.Owner(context),data=>{foreach(var slot in data.Slots.Values.Where(s=>!s.Official&&(removed?slots.Contains(s.Slot):!slots.Contains(s.Slot))).ToArray())data.Observe(slot.Slot,null,false);},current);}
 }
 internal IReadOnlyList<CommunityNotificationCandidate> Observe(BridgeAccountContext context,long generation,CommunityNotificationFeed feed,
 Func<bool> current){lock(_gate)return ObserveCore(context,generation,feed,current);}

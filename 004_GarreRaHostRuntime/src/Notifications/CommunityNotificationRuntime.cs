@@ -338,10 +338,10 @@ internal sealed class CommunityNotificationRuntime : IDisposable
                             !SourceMatches(feed with { Sources = _confirmedSources }))
                             return false;
                         return candidate.Kind != NotificationEventKind.OrganizationAnnouncement ||
-                            _announcements?.Allows(
+                            (_announcements?.Allows(
                                 context.Context,
                                 feed.Sources.Single(IsSource),
-                                candidate.OccurredAt) ?? true;
+                                candidate.OccurredAt) ?? true);
                     }
                 }
                 // Unlike Confirm, this reads the feed again, so the answer reflects the server
