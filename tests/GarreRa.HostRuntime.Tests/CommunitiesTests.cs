@@ -105,7 +105,7 @@ public sealed class CommunitiesTests
             Assert.Equal("communities.logoInvalid", Code(oversized));
 
             var nova = await owner.OkAsync("communities.create", new { schemaVersion = 1, name = "Nova Wing", description = "Explorers",
-                logo = new { path = PngFile(64, 64), x = 0, y = 0, size = 64 } });
+                logo = new { path = PngFile(64, 48), x = 16, y = 8, size = 32 } });
             var owls = await owner.OkAsync("communities.create", new { schemaVersion = 1, name = "Night Owls", admission = "approval" });
             Assert.Equal("owner", Text(nova["role"]));
             var code = Text(nova["code"])!;
@@ -118,7 +118,9 @@ public sealed class CommunitiesTests
                 new { schemaVersion = 1, code = Text(owls["code"]), action = "join" }))["state"]));
             var joined = (await pilot.OkAsync("communities.read"))["communities"]!.AsArray().Single()!;
             Assert.True(joined["hasLogo"]!.GetValue<bool>());
-            Assert.StartsWith("data:image/png;base64,", Text((await pilot.OkAsync("communities.media", new { schemaVersion = 1, code }))["logoImageData"]));
+            var logo = Convert.FromBase64String(Text((await pilot.OkAsync("communities.media", new { schemaVersion = 1, code }))["logoImageData"])!
+                ["data:image/png;base64,".Length..]);
+            Assert.Equal((32, 32), (BinaryPrimitives.ReadInt32BigEndian(logo.AsSpan(16)), BinaryPrimitives.ReadInt32BigEndian(logo.AsSpan(20))));
             Assert.Equal("communities.notAllowed", Code(await pilot.SendAsync("communities.saveProfile", new { schemaVersion = 1, code, description = "Mine" })));
 
             var workspace = await owner.OkAsync("communities.workspace", new { schemaVersion = 1, code });
