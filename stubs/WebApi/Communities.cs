@@ -455,7 +455,9 @@ internal sealed class Communities(Platform platform)
                     return Results.Json(new { schemaVersion = 1, cursor = current, changed = current > after });
                 changed = _changed.Task;
             }
-            try { await changed.WaitAsync(deadline - DateTime.UtcNow, token); }
+            var left = deadline - DateTime.UtcNow;
+            if (left <= TimeSpan.Zero) continue;
+            try { await changed.WaitAsync(left, token); }
             catch (TimeoutException) { }
         }
     }
