@@ -308,7 +308,7 @@ public sealed class CommunitiesTests
     }
 
     [Fact]
-    public async Task ANewAnnouncementBecomesADesktopCardExceptDuringQuietHoursOrDoNotDisturb()
+    public async Task NewAnnouncementsAndMessagesBecomeDesktopCardsExceptDuringQuietHoursOrDoNotDisturb()
     {
         await using var stub = await WebApiStub.StartAsync();
         await using var owner = await SignInAsync(stub);
@@ -349,6 +349,15 @@ public sealed class CommunitiesTests
         Assert.Equal("Nova Wing", card.Title);
         Assert.True(card.Community!.Announcement);
         Assert.Equal(pilot.Generation, card.Generation);
+        await Task.Delay(3000);
+        Assert.False(desktop.Cards.Reader.TryRead(out _));
+
+        // A chat message is a card too, under the same policy.
+        await owner.OkAsync("communities.sendChat", new { schemaVersion = 1, code = codes[2], text = "Anyone awake?" });
+        await owner.OkAsync("communities.sendChat", new { schemaVersion = 1, code = codes[0], text = "Jump at 20:00" });
+        var chat = await desktop.Cards.Reader.ReadAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(40));
+        Assert.Equal("Nova Wing", chat.Title);
+        Assert.False(chat.Community!.Announcement);
         await Task.Delay(3000);
         Assert.False(desktop.Cards.Reader.TryRead(out _));
     }
