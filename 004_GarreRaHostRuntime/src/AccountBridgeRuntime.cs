@@ -94,9 +94,10 @@ public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDi
     internal (BridgeAccountContext? Context, long Generation) NativeNotificationOwner => Scope();
 
     /// <summary>
-    /// The notification feed of the account owner's communities; a device-only root has none.
+    /// The account owner, whose communities the community notifications follow; a device-only root
+    /// has none.
     /// </summary>
-    internal Notifications.ICommunityNotificationReader? CommunityNotifications => _host;
+    internal FenlariaAccountBridgeHost? CommunityHost => _host;
 
     /// <summary>
     /// The context and the generation it belongs to, read so that a sign-in between the two reads

@@ -23,6 +23,17 @@ internal sealed partial class FenlariaAccountBridgeHost : ICommunityNotification
     private static readonly TimeSpan CommunityCallTime = TimeSpan.FromSeconds(15);
     private CommunityRelayClient? _communities;
 
+    /// <summary>
+    /// Raised after a directory read with the account, its generation and the codes of the
+    /// communities it belongs to.
+    /// </summary>
+    internal event Action<BridgeAccountContext, long, IEnumerable<string>>? CommunityDirectoryRead;
+
+    /// <summary>
+    /// Raised when the account left or disbanded the community of the given code.
+    /// </summary>
+    internal event Action<BridgeAccountContext, long, string>? CommunityLeft;
+
     private CommunityRelayClient CommunityRelay
     {
         get
@@ -43,6 +54,7 @@ internal sealed partial class FenlariaAccountBridgeHost : ICommunityNotification
         var joined = data["communities"]!.AsArray();
         KeepOrganizations(context, generation, joined.Select(row => new OfflineOrganizationObservation(
             row!["code"]!.GetValue<string>(), row["name"]!.GetValue<string>(), row["logoImageData"]?.GetValue<string>(), false)).ToArray());
+        CommunityDirectoryRead?.Invoke(context, generation, joined.Select(row => row!["code"]!.GetValue<string>()).ToArray());
         foreach (var row in joined)
         {
             row!["hasLogo"] = row["logoImageData"] is not null;
@@ -52,7 +64,7 @@ internal sealed partial class FenlariaAccountBridgeHost : ICommunityNotification
     }
 
     public Task<object> ExecuteCommunityAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) =>
-        RelayCommunityAsync(context, "execute", payload, token);
+        LeavingAsync(context, "execute", payload, token);
     public Task<object> GetCommunityCreationOptionsAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) =>
         RelayCommunityAsync(context, "creationOptions", payload, token);
 
@@ -72,7 +84,7 @@ internal sealed partial class FenlariaAccountBridgeHost : ICommunityNotification
     public Task<object> ReadCommunityDisbandAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) =>
         RelayCommunityAsync(context, "disbandPreview", payload, token);
     public Task<object> DisbandCommunityAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) =>
-        RelayCommunityAsync(context, "disband", payload, token);
+        LeavingAsync(context, "disband", payload, token);
     public Task<object> ReadCommunityChatAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) =>
         RelayCommunityAsync(context, "chat", payload, token);
 
@@ -179,7 +191,7 @@ internal sealed partial class FenlariaAccountBridgeHost : ICommunityNotification
     public Task<object> ReadCommunityOwnershipExitAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) =>
         RelayCommunityAsync(context, "ownershipExit", payload, token);
     public Task<object> LeaveCommunityWithSuccessorAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) =>
-        RelayCommunityAsync(context, "leaveWithSuccessor", payload, token);
+        LeavingAsync(context, "leaveWithSuccessor", payload, token);
     public Task<object> PreviewCommunityInviteAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) =>
         RelayCommunityAsync(context, "previewInvite", payload, token);
     public Task<object> AcceptCommunityInviteAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) =>
@@ -223,6 +235,21 @@ internal sealed partial class FenlariaAccountBridgeHost : ICommunityNotification
                         item.GetProperty("publishedAt").GetDateTimeOffset())).ToArray()),
                 "community", row.GetProperty("latestChat").ValueKind == JsonValueKind.Null ? null : row.GetProperty("latestChat").GetDateTimeOffset());
         }).ToArray());
+    }
+
+    /// <summary>
+    /// An operation that may end the account's membership: when the answer says it left (or
+    /// disbanded), <see cref="CommunityLeft"/> is raised for the community.
+    /// </summary>
+    private async Task<object> LeavingAsync(BridgeAccountContext context, string operation, JsonElement payload, CancellationToken token)
+    {
+        var generation = Generation;
+        var data = await CommunityAsync(context, operation, payload, token).ConfigureAwait(false);
+        if (data.TryGetProperty("state", out var state) && state.GetString() == "left"
+            || data.TryGetProperty("left", out var left) && left.GetBoolean()
+            || data.TryGetProperty("disbanded", out var disbanded) && disbanded.GetBoolean())
+            CommunityLeft?.Invoke(context, generation, data.GetProperty("code").GetString()!);
+        return data;
     }
 
     private async Task<object> RelayCommunityAsync(BridgeAccountContext context, string operation, JsonElement payload, CancellationToken token) =>

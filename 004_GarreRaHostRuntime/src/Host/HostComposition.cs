@@ -123,11 +123,17 @@ internal sealed class HostComposition : IAsyncDisposable
         // Community notifications: with a desktop to show them on, the signed-in account's community
         // feed is read every 15 seconds and a new announcement, chat message or admission request
         // becomes a card under the notification settings and each community's policy.
-        if (settings.DesktopNotifications is { } desktop && account.CommunityNotifications is { } communityFeed)
-            composition.Own(new CommunityNotificationRuntime(communityFeed, () => account.NativeNotificationOwner!,
+        // A directory read confirms the communities it follows and leaving one revokes it.
+        if (settings.DesktopNotifications is { } desktop && account.CommunityHost is { } communities)
+        {
+            var communityNotifications = composition.Own(new CommunityNotificationRuntime(communities, () => account.NativeNotificationOwner!,
                 new CommunityDesktopSink(notifications, new NotificationCardPreferencesStore(root), desktop, Generation).PresentAsync,
                 announcements: new AnnouncementNotificationObserver(new AnnouncementObservationStore(root),
-                    policies: notifications.Policies.Read))).Start();
+                    policies: notifications.Policies.Read)));
+            communities.CommunityDirectoryRead += communityNotifications.ConfirmCommunityDirectory;
+            communities.CommunityLeft += communityNotifications.RevokeCommunity;
+            communityNotifications.Start();
+        }
         // The account itself: the requests of the account areas that work.
         composition.Route(native, static name => FenlariaAccountBridgeHost.EnabledRequests.Contains(name),
             FenlariaAccountBridgeHost.Capabilities);
