@@ -13,6 +13,9 @@ internal sealed class Communities(Platform platform)
     private const string ViewAudit = "audit.view";
     private const string ManageRoles = "organization.roles.manage";
     private static readonly TimeSpan DefaultInviteLifetime = TimeSpan.FromHours(72);
+    private static readonly HashSet<string> Writes = ["create", "saveProfile", "disband", "deleteLog", "execute", "manageAdmissions",
+        "sendInvite", "acceptInvite", "resumeInvite", "saveRoles", "saveMemberRole", "removeMember", "transferOwnership",
+        "leaveWithSuccessor", "sendChat", "markChatRead", "manageAnnouncements", "saveHangarSharing", "reportShipImage"];
     private readonly object _gate = new();
     private readonly Dictionary<string, Community> _communities = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, Invite> _invites = new(StringComparer.Ordinal);
@@ -30,7 +33,8 @@ internal sealed class Communities(Platform platform)
         {
             try
             {
-                return Results.Json(Handle(operation, family.Member, body, platform.OwnsSession(family, http)));
+                var answer = Handle(operation, family.Member, body, platform.OwnsSession(family, http));
+                return answer as IResult ?? Results.Json(answer);
             }
             catch (Refusal refusal)
             {
@@ -41,11 +45,8 @@ internal sealed class Communities(Platform platform)
 
     private object Handle(string operation, Member me, JsonElement body, bool ownsSession)
     {
-        if (!ownsSession && !operation.StartsWith("read", StringComparison.Ordinal) && operation is not ("notifications" or "chat"
-            or "chatDetail" or "workspace" or "profile" or "media" or "logs" or "announcements" or "announcementDetail" or "roles"
-            or "memberRole" or "admissions" or "invitationOutbox" or "previewInvite" or "ships" or "hangarSharing" or "shipImage"
-            or "creationOptions" or "disbandPreview" or "memberRemoval" or "ownershipTransfer" or "ownershipExit"))
-            throw new Refusal(409, "sessionReplaced");
+        // Changes are written only for the device that holds the account's session.
+        if (!ownsSession && Writes.Contains(operation)) return Platform.Refused(409, "session.replaced");
         var now = DateTimeOffset.UtcNow;
         switch (operation)
         {
