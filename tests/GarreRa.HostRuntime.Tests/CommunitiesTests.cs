@@ -1,7 +1,10 @@
 using System.Buffers.Binary;
 using System.IO.Compression;
+using System.Security.Cryptography;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Channels;
+using GarreRa.HostRuntime.Hangar;
 using GarreRa.HostRuntime.Notifications;
 using static GarreRa.HostRuntime.Tests.AccountTests;
 
@@ -267,25 +270,43 @@ public sealed class CommunitiesTests
             Text((await pilot.OkAsync("communities.announcementDetail", new { schemaVersion = 1, code, id }))["announcement"]!["content"]));
     }
 
+    /// <summary>
+    /// Keeps <paramref name="ships"/> as the hangar the player's device holds for the account, as
+    /// its local hangar store writes it.
+    /// </summary>
+    private static void KeepHangar(Player player, params LocalHangarShip[] ships)
+    {
+        var json = new JsonSerializerOptions(JsonSerializerDefaults.Web);
+        var owner = Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(new[] { LocalHangarStore.DirectoryName,
+            Text(player.Context["environment"]), Text(player.Context["authority"]), Text(player.Context["subject"]) })));
+        var saved = new { SchemaVersion = 1, OwnerHash = owner, Revision = 1L, SavedAt = (DateTimeOffset?)ships[0].AddedAt, Partial = false,
+            Ships = ships, FormerShips = (LocalHangarShip[]?)null, InventorySavedAt = (DateTimeOffset?)null };
+        var file = JsonSerializer.SerializeToNode(saved, json)!;
+        file["integrity"] = Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(saved, json)));
+        var folder = Directory.CreateDirectory(Path.Combine(player.Host.DataRoot, LocalHangarStore.DirectoryName));
+        File.WriteAllText(Path.Combine(folder.FullName, owner + ".json"), file.ToJsonString());
+    }
+
     [Fact]
-    public async Task AMemberSharesShipsWhoseImagesOthersSeeAndReportOnce()
+    public async Task AMemberSharesTheKeptHangarWhoseImagesOthersSeeAndReportOnce()
     {
         await using var stub = await WebApiStub.StartAsync();
         var (owner, pilot, code) = await CommunityAsync(stub);
         await using var _ = owner;
         await using var __ = pilot;
         var image = "data:image/png;base64," + Convert.ToBase64String(File.ReadAllBytes(PngFile(8, 8)));
+        var added = new DateTimeOffset(2026, 12, 1, 0, 0, 0, TimeSpan.Zero);
+        KeepHangar(pilot,
+            new LocalHangarShip("ship-1", "pledge-1", "Cutlass Black", "Drake", "", added, image, null, null, false, "Wanderer", null),
+            new LocalHangarShip("ship-2", "pledge-2", "Aurora MR", "RSI", "", added, null, null, null, false, null, null),
+            new LocalHangarShip("ship-3", "pledge-3", "Mustang Alpha", "CNOU", "", added, null, null, added.AddDays(1), false, null, null));
 
         Assert.False((await pilot.OkAsync("communities.hangarSharing"))["communities"]![0]!["shared"]!.GetValue<bool>());
         Assert.Empty((await owner.OkAsync("communities.ships", new { schemaVersion = 1, code }))["ships"]!.AsArray());
-        await pilot.OkAsync("communities.saveHangarSharing", new { schemaVersion = 1, code, shared = true, ships = new object[]
-        {
-            new { id = "ship-1", name = "Wanderer", model = "Cutlass Black", imageData = image },
-            new { id = "ship-2", name = "Spark", model = "Aurora MR" },
-        } });
+        await pilot.OkAsync("communities.saveHangarSharing", new { schemaVersion = 1, code, shared = true });
 
         var ships = (await owner.OkAsync("communities.ships", new { schemaVersion = 1, code }))["ships"]!.AsArray();
-        Assert.Equal(["Wanderer", "Spark"], ships.Select(ship => Text(ship!["name"])));
+        Assert.Equal(["Wanderer", "Aurora MR"], ships.Select(ship => Text(ship!["name"])));
         var memberId = Text(ships[0]!["memberId"]);
         Assert.Equal(image, Text((await owner.OkAsync("communities.shipImage", new { schemaVersion = 1, code, memberId, shipId = "ship-1" }))["imageData"]));
         Assert.Equal("communities.notFound", Code(await owner.SendAsync("communities.shipImage", new { schemaVersion = 1, code, memberId, shipId = "ship-2" })));

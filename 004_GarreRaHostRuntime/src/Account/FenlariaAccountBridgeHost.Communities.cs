@@ -13,15 +13,17 @@ namespace GarreRa.HostRuntime.Account;
 /// <summary>
 /// Communities, the player-created groups, as the relay keeps them: the directory and creation,
 /// profile and logo, membership, roles, admissions and invitations, chat, announcements, the audit
-/// log and hangar sharing. Each request is the relay operation of the same name with the request's
-/// payload; the host picks and checks logos, keeps the directory for offline use, pages the chat
-/// history and checks role rights against the capability catalog. It also reads the notification
-/// feed of the signed-in account's communities.
+/// log and sharing the hangar this device keeps. Each request is the relay operation of the same
+/// name with the request's payload; the host picks and checks logos, keeps the directory for
+/// offline use, pages the chat history, checks role rights against the capability catalog and
+/// sends the kept hangar's ships. It also reads the notification feed of the signed-in account's
+/// communities.
 /// </summary>
 internal sealed partial class FenlariaAccountBridgeHost : ICommunityNotificationReader
 {
     private static readonly TimeSpan CommunityCallTime = TimeSpan.FromSeconds(15);
     private CommunityRelayClient? _communities;
+    private readonly Hangar.LocalHangarStore _hangar;
 
     /// <summary>
     /// Raised after a directory read with the account, its generation and the codes of the
@@ -124,8 +126,27 @@ internal sealed partial class FenlariaAccountBridgeHost : ICommunityNotification
         RelayCommunityAsync(context, "ships", payload, token);
     public Task<object> ReadCommunityHangarSharingAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) =>
         RelayCommunityAsync(context, "hangarSharing", payload, token);
-    public Task<object> SaveCommunityHangarSharingAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) =>
-        RelayCommunityAsync(context, "saveHangarSharing", payload, token);
+
+    /// <summary>
+    /// Shares the hangar this device keeps for the account with a community, or stops sharing it:
+    /// the ships it holds now (not the removed ones), each with its image when the image is one a
+    /// community accepts.
+    /// </summary>
+    public async Task<object> SaveCommunityHangarSharingAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token)
+    {
+        var body = payload.ValueKind == JsonValueKind.Object ? JsonObject.Create(payload)! : throw new AccountBridgeHostException("communities.invalidRequest");
+        Hangar.LocalHangarSnapshot hangar;
+        try { hangar = _hangar.Read(StorageOwner(context)); }
+        catch (Hangar.LocalHangarStoreException error) { throw new AccountBridgeHostException(error.Code); }
+        body["ships"] = new JsonArray(hangar.Ships.Where(ship => ship.RemovedAt is null).Select(ship => (JsonNode)new JsonObject
+        {
+            ["id"] = ship.Id,
+            ["name"] = ship.Nickname ?? ship.Title,
+            ["model"] = ship.Title,
+            ["imageData"] = ship.Image is null ? null : CommunityImageUpload.Normalize(ship.Image),
+        }).ToArray());
+        return await CommunityAsync(context, "saveHangarSharing", body, token).ConfigureAwait(false);
+    }
     public Task<object> ReadCommunityShipImageAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) =>
         RelayCommunityAsync(context, "shipImage", payload, token);
     public Task<object> ReportCommunityShipImageAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) =>

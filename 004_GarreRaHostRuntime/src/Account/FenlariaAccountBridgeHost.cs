@@ -55,6 +55,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         _legacyCredentials = new(root);
         _imports = new(new Profiles.LocalPersonalProfileStore(root), new Hangar.LocalHangarStore(root));
         _offline = new(root);
+        _hangar = new(root);
         _aliases = new(root);
         _generation = 1;
         _generations.Observe(_generation);
