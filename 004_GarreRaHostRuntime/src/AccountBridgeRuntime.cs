@@ -97,6 +97,12 @@ public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDi
     internal (BridgeAccountContext? Context, long Generation) NativeNotificationOwner => Scope();
 
     /// <summary>
+    /// The account owner, whose communities the community notifications follow; a device-only root
+    /// has none.
+    /// </summary>
+    internal FenlariaAccountBridgeHost? CommunityHost => _host;
+
+    /// <summary>
     /// The context and the generation it belongs to, read so that a sign-in between the two reads
     /// cannot pair one account with another's generation.
     /// </summary>

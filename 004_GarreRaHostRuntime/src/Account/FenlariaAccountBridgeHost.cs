@@ -57,6 +57,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         _legacyCredentials = new(root);
         _imports = new(new Profiles.LocalPersonalProfileStore(root), new Hangar.LocalHangarStore(root));
         _offline = new(root);
+        _hangar = new(root);
         _aliases = new(root);
         _generation = 1;
         _generations.Observe(_generation);
@@ -128,6 +129,16 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         "officialFleet.readAnnouncementOutcome", "officialFleet.communication", "officialFleet.rally", "officialFleet.wait",
         "officialFleet.waitRuntimeActivity", "officialFleet.ships", "officialFleet.shipImage", "officialFleet.reportShipImage",
         "officialFleet.shipImageReportStatus", "officialFleet.hangarSharing", "officialFleet.hangarSharingPage", "officialFleet.saveHangarSharing",
+        "communities.read", "communities.execute", "communities.creationOptions", "communities.create", "communities.workspace",
+        "communities.logs", "communities.deleteLog", "communities.disbandPreview", "communities.disband", "communities.chat",
+        "communities.chatDetail", "communities.sendChat", "communities.markChatRead", "communities.announcements",
+        "communities.announcementDetail", "communities.manageAnnouncements", "communities.ships", "communities.hangarSharing",
+        "communities.saveHangarSharing", "communities.shipImage", "communities.reportShipImage", "communities.media",
+        "communities.profile", "communities.saveProfile", "communities.admissions", "communities.manageAdmissions",
+        "communities.roles", "communities.saveRoles", "communities.memberRole", "communities.saveMemberRole",
+        "communities.memberRemoval", "communities.removeMember", "communities.ownershipTransfer", "communities.transferOwnership",
+        "communities.ownershipExit", "communities.leaveWithSuccessor", "communities.previewInvite", "communities.acceptInvite",
+        "communities.sendInvite", "communities.resumeInvite", "communities.invitationOutbox", "communities.wait",
     };
 
     internal const string LegacyCapability = "account.legacy.v1";
@@ -135,9 +146,11 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
     /// <summary>
     /// The capabilities of those areas, in the order the start advertises them.
     /// </summary>
+    internal const string CommunitiesCapability = "communities.v1";
+
     internal static readonly string[] Capabilities = [SessionCapability, GameIdentityBridge.Capability, LegacyCapability,
         ProfileCapability, VisitorCapability, SafetyCapability, SupportCapability, IdeasCapability,
-        OfficialFleetCapability,
+        OfficialFleetCapability, CommunitiesCapability,
     ];
 
     // ---- current ----
@@ -405,6 +418,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         _legacy.Dispose();
         _ideas.Dispose();
         _appearanceProgress?.Dispose();
+        _communities?.Dispose();
         _device.Dispose();
         _client.Dispose();
     }
