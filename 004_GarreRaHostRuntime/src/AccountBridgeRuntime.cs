@@ -157,6 +157,16 @@ public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDi
                 () => !cancellationToken.IsCancellationRequested && generation == host.Generation);
             host.RestoreDisplay += display;
         }
+        // A friends read that asks to see it (displayProgress) gets friends.readDisplay with the
+        // listing kept from before while the relay is read.
+        Action<long, object>? friends = null;
+        if (request.Name == "friends.read" && request.Payload.ValueKind == System.Text.Json.JsonValueKind.Object
+            && request.Payload.TryGetProperty("displayProgress", out var shown) && shown.ValueKind == System.Text.Json.JsonValueKind.True)
+        {
+            friends = (generation, payload) => dispatcher.PublishFriendsDisplayProgress(generation, payload,
+                () => !cancellationToken.IsCancellationRequested && generation == host.Generation);
+            host.FriendsDisplay += friends;
+        }
         try
         {
             var result = await dispatcher.DispatchAsync(request, cancellationToken).ConfigureAwait(false);
@@ -165,6 +175,7 @@ public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDi
         finally
         {
             if (display is not null) host.RestoreDisplay -= display;
+            if (friends is not null) host.FriendsDisplay -= friends;
         }
     }
 

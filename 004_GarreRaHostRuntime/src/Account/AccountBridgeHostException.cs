@@ -8,7 +8,7 @@ namespace GarreRa.HostRuntime.Account;
 internal sealed class AccountBridgeHostException(
     string code,
     bool retryable = false,
-    HttpStatusCode? httpStatus = null,
+    HttpStatusCode? status = null,
     string? membershipUpdatedAt = null) : Exception(code)
 {
     /// <summary>
@@ -18,7 +18,7 @@ internal sealed class AccountBridgeHostException(
 
     internal bool Retryable { get; } = retryable;
 
-    internal HttpStatusCode? HttpStatus { get; } = httpStatus;
+    internal HttpStatusCode? HttpStatus { get; } = status;
 
     internal string? MembershipUpdatedAt { get; } = membershipUpdatedAt;
 }

@@ -34,21 +34,6 @@ internal sealed partial class FenlariaAccountBridgeHost
     public Task<VisitorPersonalProfileResult> ReadUserProfileAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<VisitorPersonalProfileResult>();
     public Task<object> ReadUserSocialAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
 
-    // ---- friends, direct messages and social privacy ----
-
-    public Task<object> ReadFriendsAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> ExecuteFriendAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> WaitSocialActivityAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> ReadDirectMessagesAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> SendDirectMessageAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> MarkDirectMessagesReadAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> ReadDirectMessagePrivacyAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> SaveDirectMessagePrivacyAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> ReadFriendRequestPrivacyAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> SaveFriendRequestPrivacyAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> ReadRecentlyPlayedPrivacyAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> SaveRecentlyPlayedPrivacyAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-
     // ---- inbox and account safety ----
 
     public Task<object> ReadNotificationInboxAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
@@ -128,9 +113,4 @@ internal sealed partial class FenlariaAccountBridgeHost
     public Task<object> ActivateOfficialFleetGovernanceAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
     public Task<object> RevokeOfficialFleetGovernanceActivationAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
     public Task<object> OfficialFleetGovernanceManagementAsync(BridgeAccountContext context, JsonElement payload, string action, CancellationToken token) => Unavailable<object>();
-
-    // ---- party rooms ----
-
-    public Task<object> GetPartyRoomsAsync(BridgeAccountContext context, CancellationToken token) => Unavailable<object>();
-    public Task<object> ExecutePartyRoomAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
 }

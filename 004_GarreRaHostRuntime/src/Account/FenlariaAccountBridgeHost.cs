@@ -51,6 +51,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         // The device identifier belongs to this process only: another run is another device.
         _device = new(settings.RelayOrigin, Guid.NewGuid().ToString("N"));
         _legacy = new(settings.RelayOrigin, _device.CreateHandler());
+        _social = new(settings.RelayOrigin, _device.CreateHandler());
         _recovery = new(_legacy.Http);
         _legacyCredentials = new(root);
         _imports = new(new Profiles.LocalPersonalProfileStore(root), new Hangar.LocalHangarStore(root));
@@ -109,14 +110,17 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         "account.linkLegacyAccount", "account.createCompatibilityIdentity", "account.redeemLegacyEntitlements",
         "account.migration.status", "account.migration.retry", "account.migration.acknowledge",
         "personalProfile.migrationPreview", "personalProfile.migrationConfirm", "personalProfile.migrationStatus",
+        "friends.read", "friends.execute",
     };
 
     internal const string LegacyCapability = "account.legacy.v1";
+    internal const string SocialCapability = "account.social.v1";
 
     /// <summary>
     /// The capabilities of those areas, in the order the start advertises them.
     /// </summary>
-    internal static readonly string[] Capabilities = [SessionCapability, GameIdentityBridge.Capability, LegacyCapability];
+    internal static readonly string[] Capabilities = [SessionCapability, GameIdentityBridge.Capability, LegacyCapability,
+        SocialCapability];
 
     // ---- current ----
 
@@ -381,6 +385,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
             _login?.Cancel();
         }
         _legacy.Dispose();
+        _social.Dispose();
         _device.Dispose();
         _client.Dispose();
     }

@@ -1,0 +1,176 @@
+using System.Text.Json;
+using GarreRa.HostRuntime.Auth;
+using GarreRa.HostRuntime.Friends;
+using GarreRa.NativeBridge;
+
+namespace GarreRa.HostRuntime.Account;
+
+/// <summary>
+/// Friends, direct messages and social privacy of the signed-in account at the relay. The friends
+/// directory is handed out in pages from a snapshot; a plain listing is kept in the offline
+/// account store, which shows it (friends.readDisplay) while the next listing is read.
+/// </summary>
+internal sealed partial class FenlariaAccountBridgeHost
+{
+    private const string DirectoryPartition = "directory";
+    private const string DisplayPartition = "display";
+    private static readonly string[] FriendActions = ["add", "cancel", "accept", "decline", "remove", "block", "unblock"];
+    private readonly FriendsDirectoryPageStore _friendPages = new();
+    private readonly SocialRelayClient _social;
+
+    /// <summary>
+    /// Raised while a friends read that asked to see it waits for the relay, with the first page of
+    /// the listing the offline account store kept.
+    /// </summary>
+    internal event Action<long, object>? FriendsDisplay;
+
+    // ---- friends ----
+
+    /// <summary>
+    /// The first page of a new snapshot of the directory (the relay's listing, or its search for
+    /// query), or with snapshotId the page at offset of an open snapshot; cached names the kept
+    /// listing's snapshot that friends.readDisplay opened.
+    /// </summary>
+    public async Task<object> ReadFriendsAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token)
+    {
+        var session = RequireSession(context);
+        var generation = Generation;
+        bool Current() => IsSignedIn(context, generation);
+        var query = Optional(payload, "query", JsonValueKind.String)?.GetString()?.Trim();
+        if (Optional(payload, "snapshotId", JsonValueKind.String)?.GetString() is { } snapshot)
+        {
+            var offset = Optional(payload, "offset", JsonValueKind.Number)?.GetInt32() ?? 0;
+            if (Optional(payload, "cached", JsonValueKind.True) is null)
+                return _friendPages.Read(snapshot, offset, context, generation, DirectoryPartition);
+            var (page, cachedAt) = _friendPages.ReadCached(snapshot, offset, context, generation, DisplayPartition);
+            return new { schemaVersion = 1, cachedAt, directory = page };
+        }
+        var lease = string.IsNullOrEmpty(query) ? OfflineFriends(() => _offline.BeginFriendsRead(context, Current, FriendsDisplay is not null)) : null;
+        try
+        {
+            if (lease?.Display is { } display && OfflineFriends(() => _offline.IsFriendsDisplayCurrent(lease, Current)))
+            {
+                var page = _friendPages.Open(JsonSerializer.SerializeToElement(display.Directory, BridgeProtocol.JsonOptions), context,
+                    generation, DisplayPartition, Current, display.CachedAtUtc);
+                FriendsDisplay?.Invoke(generation, new { schemaVersion = 1, state = "cached", cachedAt = display.CachedAtUtc, directory = page });
+            }
+            var view = await FriendsCallAsync(session, (active, ct) => ReadDirectoryAsync(active, query, ct), token).ConfigureAwait(false);
+            CompleteFriends(lease, OfflineFriendsReadOutcome.Success, view, Current);
+            return _friendPages.Open(JsonSerializer.SerializeToElement(view, BridgeProtocol.JsonOptions), context, generation,
+                DirectoryPartition, Current);
+        }
+        catch (Exception error)
+        {
+            CompleteFriends(lease, error is AccountBridgeHostException { Code: "friends.forbidden" }
+                ? OfflineFriendsReadOutcome.Rejected : OfflineFriendsReadOutcome.Transient, null, Current);
+            throw;
+        }
+    }
+
+    /// <summary>
+    /// One friend command (add, cancel, accept, decline, remove, block, unblock) on targetRef. A
+    /// command the relay refuses (a request to oneself, to a player who takes none) is answered
+    /// rejected with the relay's reason; a done one with the directory as it now is.
+    /// </summary>
+    public async Task<object> ExecuteFriendAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token)
+    {
+        var fields = Fields(payload, "action", "targetRef");
+        if (!FriendActions.Contains(fields["action"], StringComparer.Ordinal))
+            throw new AccountBridgeHostException("friends.invalid_request");
+        var session = RequireSession(context);
+        var generation = Generation;
+        bool Current() => IsSignedIn(context, generation);
+        try
+        {
+            await FriendsCallAsync(session, (active, ct) => _social.SendAsync(active, HttpMethod.Post,
+                "api/social/v1/friends/" + fields["action"], new { targetRef = fields["targetRef"] }, ct), token).ConfigureAwait(false);
+        }
+        catch (SocialRelayRefusal refusal)
+        {
+            return new FriendCommandView("rejected", refusal.Reason);
+        }
+        var view = await FriendsCallAsync(session, (active, ct) => ReadDirectoryAsync(active, null, ct), token).ConfigureAwait(false);
+        var lease = OfflineFriends(() => _offline.BeginFriendsRead(context, Current));
+        CompleteFriends(lease, OfflineFriendsReadOutcome.ConfirmedWrite, view, Current);
+        return new FriendCommandView("done", null, view);
+    }
+
+    private async Task<FriendsView> ReadDirectoryAsync(FenlariaOAuthSession session, string? query, CancellationToken token)
+    {
+        var data = await _social.SendAsync(session, HttpMethod.Get,
+            "api/social/v1/friends" + (string.IsNullOrEmpty(query) ? "" : "?query=" + Uri.EscapeDataString(query)), null, token).ConfigureAwait(false);
+        var view = data.Deserialize<FriendsView>(BridgeProtocol.JsonOptions);
+        return view is { Friends: not null, Incoming: not null, Outgoing: not null, Blocked: not null, Results: not null }
+            && FriendsDirectoryPages.Groups.All(group => data.TryGetProperty(group, out _))
+            ? view : throw new AccountBridgeHostException("friends.data_invalid");
+    }
+
+    /// <summary>
+    /// A friends relay call with the session's bearer, refreshed once when refused; failures map
+    /// to the friends codes. A refusal with a reason is left to the caller.
+    /// </summary>
+    private async Task<T> FriendsCallAsync<T>(FenlariaOAuthSession session, Func<FenlariaOAuthSession, CancellationToken, Task<T>> call,
+        CancellationToken token)
+    {
+        try { return (await _client.SendResourceRequestAsync(session, call, token, null).ConfigureAwait(false)).Value; }
+        catch (FenlariaApiAuthenticationException) when (!token.IsCancellationRequested)
+        {
+            throw new AccountBridgeHostException("account.reauthorization_required");
+        }
+        catch (JsonException) when (!token.IsCancellationRequested)
+        {
+            throw new AccountBridgeHostException("friends.data_invalid");
+        }
+        catch (Exception error) when (error is HttpRequestException or TaskCanceledException or FenlariaRefreshTemporarilyUnavailableException)
+        {
+            throw FriendsReadFailures.FromTransport(error, token);
+        }
+    }
+
+    /// <summary>
+    /// Runs one offline friends store step; a store that cannot be used (unreadable, or without
+    /// the named read leases the store keeps, which only Windows has) shows no kept listing.
+    /// </summary>
+    private static T? OfflineFriends<T>(Func<T> step)
+    {
+        try { return step(); }
+        catch (Exception error) when (OfflineStoreError(error) || error is PlatformNotSupportedException)
+        {
+            FenlariaAuthDiagnostics.Write("offline-account", "friends", "unavailable", "exception=" + error.GetType().Name);
+            return default;
+        }
+    }
+
+    private void CompleteFriends(OfflineFriendsReadLease? lease, OfflineFriendsReadOutcome outcome, FriendsView? view, Func<bool> current)
+    {
+        if (lease is not null) OfflineFriends(() => { _offline.CompleteFriendsRead(lease, outcome, view!, current); return 0; });
+    }
+
+    /// <summary>
+    /// The payload's field <paramref name="name"/> when it is of <paramref name="kind"/>; null
+    /// when absent.
+    /// </summary>
+    private static JsonElement? Optional(JsonElement payload, string name, JsonValueKind kind) =>
+        payload.ValueKind == JsonValueKind.Object && payload.TryGetProperty(name, out var value) && value.ValueKind != JsonValueKind.Null
+            ? value.ValueKind == kind ? value : kind == JsonValueKind.True && value.ValueKind == JsonValueKind.False ? null
+                : throw new BridgeProtocolException("bridge.invalid_envelope", "Social payload field has another type.")
+            : null;
+
+    // ---- direct messages and social privacy ----
+
+    public Task<object> WaitSocialActivityAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
+    public Task<object> ReadDirectMessagesAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
+    public Task<object> SendDirectMessageAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
+    public Task<object> MarkDirectMessagesReadAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
+    public Task<object> ReadDirectMessagePrivacyAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
+    public Task<object> SaveDirectMessagePrivacyAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
+    public Task<object> ReadFriendRequestPrivacyAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
+    public Task<object> SaveFriendRequestPrivacyAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
+    public Task<object> ReadRecentlyPlayedPrivacyAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
+    public Task<object> SaveRecentlyPlayedPrivacyAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
+
+    // ---- party rooms ----
+
+    public Task<object> GetPartyRoomsAsync(BridgeAccountContext context, CancellationToken token) => Unavailable<object>();
+    public Task<object> ExecutePartyRoomAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
+}

@@ -1,0 +1,95 @@
+using System.Text.Json.Nodes;
+using static GarreRa.HostRuntime.Tests.AccountTests;
+
+namespace GarreRa.HostRuntime.Tests;
+
+public sealed class SocialTests
+{
+    /// <summary>
+    /// A player signed in on its own started host, with its own browser (so its own member).
+    /// </summary>
+    internal sealed class Player : IAsyncDisposable
+    {
+        private Player(HostConnection host, HttpClient browser, JsonNode context, long generation, string name)
+        {
+            Host = host; Browser = browser; Context = context; Generation = generation; Name = name;
+        }
+
+        internal HostConnection Host { get; }
+        internal HttpClient Browser { get; }
+        internal JsonNode Context { get; }
+        internal long Generation { get; }
+        internal string Name { get; }
+        internal string Ref => Text(Context["subject"])!;
+
+        internal static async Task<Player> SignInAsync(WebApiStub stub)
+        {
+            var browser = stub.Browser();
+            var host = await HostConnection.StartAsync(null, stub.Settings(browser));
+            var login = await host.RequestAsync("account.login");
+            var generation = await EventAsync(host, "account.changed");
+            return new(host, browser, login["accountContext"]!, generation, Text(login["payload"]!["displayName"])!);
+        }
+
+        internal Task<JsonNode> RequestAsync(string name, object? payload = null) => Host.RequestAsync(name, payload, Generation, Context);
+
+        internal async Task<JsonNode> PayloadAsync(string name, object? payload = null)
+        {
+            var reply = await RequestAsync(name, payload);
+            Assert.True(Status(reply) == "ok", reply.ToJsonString());
+            return reply["payload"]!;
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            await Host.DisposeAsync();
+            Browser.Dispose();
+        }
+    }
+
+    internal static string[] Refs(JsonNode directory, string group) =>
+        [.. directory[group]!.AsArray().Select(row => Text(row!["targetRef"])!)];
+
+    [Fact]
+    public async Task AFriendRequestIsFoundSentAndAcceptedBetweenTwoPlayers()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        await using var nova = await Player.SignInAsync(stub);
+        await using var vega = await Player.SignInAsync(stub);
+        await nova.PayloadAsync("friends.read");
+        Assert.Empty(Refs(await vega.PayloadAsync("friends.read"), "friends"));
+
+        var found = await nova.PayloadAsync("friends.read", new { schemaVersion = 1, query = vega.Name });
+        Assert.Equal([vega.Ref], Refs(found, "results"));
+        Assert.Contains("add", found["results"]![0]!["actions"]!.AsArray().Select(action => Text(action)));
+        Assert.Equal(1, found["page"]!["total"]!.GetValue<int>());
+
+        var self = await nova.PayloadAsync("friends.execute", new { schemaVersion = 1, action = "add", targetRef = nova.Ref });
+        Assert.Equal("rejected", Text(self["status"]));
+        Assert.Equal("friends.self_request", Text(self["error"]));
+
+        var sent = await nova.PayloadAsync("friends.execute", new { schemaVersion = 1, action = "add", targetRef = vega.Ref });
+        Assert.Equal("done", Text(sent["status"]));
+        Assert.Equal([vega.Ref], Refs(sent["directory"]!, "outgoing"));
+
+        var incoming = await vega.PayloadAsync("friends.read");
+        Assert.Equal([nova.Ref], Refs(incoming, "incoming"));
+        Assert.Equal(nova.Name, Text(incoming["incoming"]![0]!["callsign"]));
+        var accepted = await vega.PayloadAsync("friends.execute", new { schemaVersion = 1, action = "accept", targetRef = nova.Ref });
+        Assert.Equal([nova.Ref], Refs(accepted["directory"]!, "friends"));
+
+        var friends = await nova.PayloadAsync("friends.read");
+        Assert.Equal([vega.Ref], Refs(friends, "friends"));
+        Assert.Empty(Refs(friends, "outgoing"));
+        var again = await nova.PayloadAsync("friends.read", new
+        {
+            schemaVersion = 1, snapshotId = Text(friends["page"]!["snapshotId"]), offset = 1,
+        });
+        Assert.Empty(Refs(again, "friends"));
+        var beyond = await nova.RequestAsync("friends.read", new
+        {
+            schemaVersion = 1, snapshotId = Text(friends["page"]!["snapshotId"]), offset = 2,
+        });
+        Assert.Equal("friends.invalid_request", Code(beyond));
+    }
+}
