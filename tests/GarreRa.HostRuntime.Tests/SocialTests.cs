@@ -92,4 +92,52 @@ public sealed class SocialTests
         });
         Assert.Equal("friends.invalid_request", Code(beyond));
     }
+
+    [Fact]
+    public async Task AMessageSentByOnePlayerIsReadByTheOtherAsTheirPrivacyAllows()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        await using var nova = await Player.SignInAsync(stub);
+        await using var vega = await Player.SignInAsync(stub);
+        await nova.PayloadAsync("friends.read");
+        await vega.PayloadAsync("friends.read");
+
+        var closed = await vega.PayloadAsync("friendRequests.privacyWrite", new { schemaVersion = 1, allowFriendRequests = false });
+        Assert.False(closed["allowFriendRequests"]!.GetValue<bool>());
+        var refused = await nova.PayloadAsync("friends.execute", new { schemaVersion = 1, action = "add", targetRef = vega.Ref });
+        Assert.Equal("friends.requests_closed", Text(refused["error"]));
+        var stranger = await nova.PayloadAsync("directMessages.send", new { schemaVersion = 1, targetRef = vega.Ref, text = "o7" });
+        Assert.Equal("directMessages.not_allowed", Text(stranger["error"]));
+
+        await vega.PayloadAsync("directMessages.privacyWrite", new { schemaVersion = 1, allowNonFriends = true });
+        Assert.True((await vega.PayloadAsync("directMessages.privacyRead"))["allowNonFriends"]!.GetValue<bool>());
+        var sent = await nova.PayloadAsync("directMessages.send", new { schemaVersion = 1, targetRef = vega.Ref, text = "o7, fly with me?" });
+        Assert.Equal("sent", Text(sent["status"]));
+        var tooLong = await nova.PayloadAsync("directMessages.send", new { schemaVersion = 1, targetRef = vega.Ref, text = new string('a', 1001) });
+        Assert.Equal("directMessages.message_too_long", Text(tooLong["error"]));
+
+        var history = await vega.PayloadAsync("directMessages.read", new { schemaVersion = 1, targetRef = nova.Ref });
+        var message = Assert.Single(history["messages"]!.AsArray())!;
+        Assert.Equal("o7, fly with me?", Text(message["text"]));
+        Assert.Equal("incoming", Text(message["direction"]));
+        // Nova takes messages from friends only, so Vega cannot answer yet.
+        Assert.False(history["canSend"]!.GetValue<bool>());
+        var receipt = await vega.PayloadAsync("directMessages.markRead", new
+        {
+            schemaVersion = 1, targetRef = nova.Ref, throughSequence = message["sequence"]!.GetValue<long>(),
+        });
+        Assert.Equal(0, receipt["unreadCount"]!.GetValue<int>());
+
+        var played = await nova.PayloadAsync("recentlyPlayed.privacyRead");
+        var enabled = await nova.PayloadAsync("recentlyPlayed.privacyWrite", new
+        {
+            schemaVersion = 1, enabled = true, expectedRevision = played["revision"]!.GetValue<long>(),
+        });
+        Assert.True(enabled["enabled"]!.GetValue<bool>());
+        var stale = await nova.RequestAsync("recentlyPlayed.privacyWrite", new
+        {
+            schemaVersion = 1, enabled = false, expectedRevision = played["revision"]!.GetValue<long>(),
+        });
+        Assert.Equal("recentlyPlayed.revision_conflict", Code(stale));
+    }
 }

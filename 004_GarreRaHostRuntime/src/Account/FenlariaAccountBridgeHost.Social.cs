@@ -159,15 +159,120 @@ internal sealed partial class FenlariaAccountBridgeHost
     // ---- direct messages and social privacy ----
 
     public Task<object> WaitSocialActivityAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> ReadDirectMessagesAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> SendDirectMessageAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> MarkDirectMessagesReadAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> ReadDirectMessagePrivacyAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> SaveDirectMessagePrivacyAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> ReadFriendRequestPrivacyAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> SaveFriendRequestPrivacyAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> ReadRecentlyPlayedPrivacyAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
-    public Task<object> SaveRecentlyPlayedPrivacyAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
+    /// <summary>
+    /// The newest messages of the conversation with targetRef, or those before beforeSequence,
+    /// with whether this account may write to it.
+    /// </summary>
+    public async Task<object> ReadDirectMessagesAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token)
+    {
+        var target = Target(payload);
+        var before = Optional(payload, "beforeSequence", JsonValueKind.Number)?.GetInt64();
+        var data = await SocialAsync(context, HttpMethod.Get, "api/social/v1/messages/" + Uri.EscapeDataString(target)
+            + (before is null ? "" : "?before=" + before), null, token).ConfigureAwait(false);
+        return new DirectHistoryView(target, data.GetProperty("messages").Deserialize<DirectMessageView[]>(BridgeProtocol.JsonOptions)!,
+            data.GetProperty("latestSequence").GetInt64(), data.GetProperty("oldestSequence").GetInt64(),
+            data.GetProperty("hasOlder").GetBoolean(), data.GetProperty("state").GetString()!, data.GetProperty("canSend").GetBoolean());
+    }
+
+    /// <summary>
+    /// Sends text to targetRef. A message the relay refuses (empty, over its length limit, to a
+    /// player who takes none from this account) is answered rejected with the relay's reason.
+    /// </summary>
+    public async Task<object> SendDirectMessageAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token)
+    {
+        var fields = Fields(payload, "targetRef", "text");
+        try
+        {
+            var data = await SocialAsync(context, HttpMethod.Post, "api/social/v1/messages/" + Uri.EscapeDataString(fields["targetRef"]),
+                new { text = fields["text"] }, token, refusals: true).ConfigureAwait(false);
+            return new DirectSendView(fields["targetRef"], "sent", null,
+                data.GetProperty("message").Deserialize<DirectMessageView>(BridgeProtocol.JsonOptions));
+        }
+        catch (SocialRelayRefusal refusal)
+        {
+            return new DirectSendView(fields["targetRef"], "rejected", refusal.Reason);
+        }
+    }
+
+    public async Task<object> MarkDirectMessagesReadAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token)
+    {
+        var target = Target(payload);
+        var through = Optional(payload, "throughSequence", JsonValueKind.Number)?.GetInt64()
+            ?? throw new BridgeProtocolException("bridge.invalid_envelope", "Read receipt needs throughSequence.");
+        var data = await SocialAsync(context, HttpMethod.Post, "api/social/v1/messages/" + Uri.EscapeDataString(target) + "/read",
+            new { throughSequence = through }, token).ConfigureAwait(false);
+        return new DirectReadReceiptView(target, data.GetProperty("readThroughSequence").GetInt64(), data.GetProperty("unreadCount").GetInt32());
+    }
+
+    /// <summary>
+    /// Whether players who are not friends may write to this account.
+    /// </summary>
+    public async Task<object> ReadDirectMessagePrivacyAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) =>
+        DirectMessagePrivacy(await SocialAsync(context, HttpMethod.Get, "api/social/v1/privacy/direct-messages", null, token).ConfigureAwait(false));
+
+    public async Task<object> SaveDirectMessagePrivacyAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) =>
+        DirectMessagePrivacy(await SocialAsync(context, HttpMethod.Put, "api/social/v1/privacy/direct-messages",
+            new { allowNonFriends = Flag(payload, "allowNonFriends") }, token).ConfigureAwait(false));
+
+    private static object DirectMessagePrivacy(JsonElement data) => new
+    {
+        schemaVersion = 1,
+        allowNonFriends = data.GetProperty("allowNonFriends").GetBoolean(),
+        updatedAt = data.GetProperty("updatedAt").Deserialize<DateTimeOffset?>(),
+    };
+
+    public async Task<object> ReadFriendRequestPrivacyAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) =>
+        (await SocialAsync(context, HttpMethod.Get, "api/social/v1/privacy/friend-requests", null, token).ConfigureAwait(false))
+            .Deserialize<FriendRequestPrivacyView>(BridgeProtocol.JsonOptions)!;
+
+    public async Task<object> SaveFriendRequestPrivacyAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) =>
+        (await SocialAsync(context, HttpMethod.Put, "api/social/v1/privacy/friend-requests",
+            new { allowFriendRequests = Flag(payload, "allowFriendRequests") }, token).ConfigureAwait(false))
+            .Deserialize<FriendRequestPrivacyView>(BridgeProtocol.JsonOptions)!;
+
+    public async Task<object> ReadRecentlyPlayedPrivacyAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) =>
+        (await SocialAsync(context, HttpMethod.Get, "api/social/v1/privacy/recently-played", null, token).ConfigureAwait(false))
+            .Deserialize<RecentlyPlayedPrivacyView>(BridgeProtocol.JsonOptions)!;
+
+    /// <summary>
+    /// Saves recently played over the revision the player last read; a setting changed since is
+    /// refused as recentlyPlayed.revision_conflict.
+    /// </summary>
+    public async Task<object> SaveRecentlyPlayedPrivacyAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token)
+    {
+        var write = new RecentlyPlayedPrivacyWrite(Flag(payload, "enabled"),
+            Optional(payload, "expectedRevision", JsonValueKind.Number)?.GetInt64()
+                ?? throw new BridgeProtocolException("bridge.invalid_envelope", "Recently played needs expectedRevision."));
+        return (await SocialAsync(context, HttpMethod.Put, "api/social/v1/privacy/recently-played", write, token).ConfigureAwait(false))
+            .Deserialize<RecentlyPlayedPrivacyView>(BridgeProtocol.JsonOptions)!;
+    }
+
+    /// <summary>
+    /// One social relay call for <paramref name="context"/>. A refusal with a reason becomes that
+    /// reason's error, or is left to the caller with <paramref name="refusals"/>.
+    /// </summary>
+    private async Task<JsonElement> SocialAsync(BridgeAccountContext context, HttpMethod method, string route, object? body,
+        CancellationToken token, bool refusals = false)
+    {
+        var session = RequireSession(context);
+        try
+        {
+            return await FriendsCallAsync(session, (active, ct) => _social.SendAsync(active, method, route, body, ct), token).ConfigureAwait(false);
+        }
+        catch (SocialRelayRefusal refusal) when (!refusals)
+        {
+            throw new AccountBridgeHostException(refusal.Reason, status: refusal.Status);
+        }
+    }
+
+    private static string Target(JsonElement payload) =>
+        Optional(payload, "targetRef", JsonValueKind.String)?.GetString() is { Length: > 0 and <= 256 } target
+            ? target : throw new BridgeProtocolException("bridge.invalid_envelope", "The request needs a targetRef.");
+
+    private static bool Flag(JsonElement payload, string name) =>
+        payload.ValueKind == JsonValueKind.Object && payload.TryGetProperty(name, out var value)
+        && value.ValueKind is JsonValueKind.True or JsonValueKind.False
+            ? value.GetBoolean() : throw new BridgeProtocolException("bridge.invalid_envelope", $"The request needs {name}.");
 
     // ---- party rooms ----
 

@@ -111,6 +111,9 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         "account.migration.status", "account.migration.retry", "account.migration.acknowledge",
         "personalProfile.migrationPreview", "personalProfile.migrationConfirm", "personalProfile.migrationStatus",
         "friends.read", "friends.execute",
+        "directMessages.read", "directMessages.send", "directMessages.markRead", "directMessages.privacyRead",
+        "directMessages.privacyWrite", "friendRequests.privacyRead", "friendRequests.privacyWrite",
+        "recentlyPlayed.privacyRead", "recentlyPlayed.privacyWrite",
     };
 
     internal const string LegacyCapability = "account.legacy.v1";
