@@ -4,7 +4,7 @@
 // events that any area of this stand-in pushes to a member (Push). Each member's events are
 // numbered in one sequence; an event pushed while none of the member's sockets is open is not kept,
 // but GET /api/client/activity (the long poll) answers with the sequence once it passes the
-// caller's.
+// caller's, or after waitMs (at most 25 s).
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
@@ -36,7 +36,7 @@ internal sealed class RelayRealtime
             return Results.Json(new { ticket, token, gateway = Gateway });
         });
         app.Map(Gateway, realtime.AcceptAsync);
-        app.MapGet("/api/client/activity", async (HttpContext http, long? after) =>
+        app.MapGet("/api/client/activity", async (HttpContext http, long? after, int? waitMs) =>
         {
             if (platform.Bearer(http) is not { } family) return Results.Unauthorized();
             var connections = realtime._members.GetOrAdd(family.Member.Id, static _ => new());
@@ -46,7 +46,7 @@ internal sealed class RelayRealtime
                 if (connections.Sequence > (after ?? -1)) return Results.Json(new { version = connections.Sequence });
                 changed = connections.Changed.Task;
             }
-            try { await changed.WaitAsync(TimeSpan.FromSeconds(25), http.RequestAborted); }
+            try { await changed.WaitAsync(TimeSpan.FromMilliseconds(Math.Clamp(waitMs ?? 25000, 0, 25000)), http.RequestAborted); }
             catch (TimeoutException) { }
             lock (connections) return Results.Json(new { version = connections.Sequence });
         });

@@ -33,6 +33,18 @@ public sealed class SocialTests
 
         internal Task<JsonNode> RequestAsync(string name, object? payload = null) => Host.RequestAsync(name, payload, Generation, Context);
 
+        /// <summary>
+        /// Reads on until the response of <paramref name="correlation"/>.
+        /// </summary>
+        internal async Task<JsonNode> ResponseAsync(string correlation)
+        {
+            while (true)
+            {
+                var reply = await Host.ReadAsync();
+                if (Text(reply["correlationId"]) == correlation) return reply["payload"]!;
+            }
+        }
+
         internal async Task<JsonNode> PayloadAsync(string name, object? payload = null)
         {
             var reply = await RequestAsync(name, payload);
@@ -139,5 +151,37 @@ public sealed class SocialTests
             schemaVersion = 1, enabled = false, expectedRevision = played["revision"]!.GetValue<long>(),
         });
         Assert.Equal("recentlyPlayed.revision_conflict", Code(stale));
+    }
+
+    [Fact]
+    public async Task AFriendRequestAndAMessageFromTheOtherPlayerWakeTheRealtimeWait()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        await using var nova = await Player.SignInAsync(stub);
+        await using var vega = await Player.SignInAsync(stub);
+        await nova.PayloadAsync("friends.read");
+        await vega.PayloadAsync("friends.read");
+        var cursor = await vega.PayloadAsync("social.wait", new { schemaVersion = 1, waitMs = 0 });
+        for (var tries = 0; Text(cursor["mode"]) != "realtime" && tries < 50; tries++)
+            cursor = await vega.PayloadAsync("social.wait", new { schemaVersion = 1, instance = Text(cursor["instance"]),
+                version = cursor["version"]!.GetValue<long>(), waitMs = 100 });
+        Assert.Equal("realtime", Text(cursor["mode"]));
+
+        var waiting = await vega.Host.SendAsync("social.wait", new { schemaVersion = 1, instance = Text(cursor["instance"]),
+            version = cursor["version"]!.GetValue<long>() }, vega.Generation, vega.Context);
+        await nova.PayloadAsync("friends.execute", new { schemaVersion = 1, action = "add", targetRef = vega.Ref });
+        var woken = await vega.ResponseAsync(waiting);
+        Assert.True(woken["changed"]!.GetValue<bool>());
+        Assert.True(woken["version"]!.GetValue<long>() > cursor["version"]!.GetValue<long>());
+
+        await vega.PayloadAsync("friends.execute", new { schemaVersion = 1, action = "accept", targetRef = nova.Ref });
+        await vega.PayloadAsync("friends.read");
+        var before = await vega.PayloadAsync("social.wait", new { schemaVersion = 1, instance = Text(woken["instance"]),
+            version = woken["version"]!.GetValue<long>(), waitMs = 0 });
+        waiting = await vega.Host.SendAsync("social.wait", new { schemaVersion = 1, instance = Text(before["instance"]),
+            version = before["version"]!.GetValue<long>() }, vega.Generation, vega.Context);
+        await nova.PayloadAsync("directMessages.send", new { schemaVersion = 1, targetRef = vega.Ref, text = "o7" });
+        var message = await vega.ResponseAsync(waiting);
+        Assert.Equal([nova.Ref], message["directMessageTargets"]!.AsArray().Select(target => Text(target)!));
     }
 }

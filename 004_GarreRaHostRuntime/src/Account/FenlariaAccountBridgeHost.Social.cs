@@ -8,7 +8,9 @@ namespace GarreRa.HostRuntime.Account;
 /// <summary>
 /// Friends, direct messages and social privacy of the signed-in account at the relay. The friends
 /// directory is handed out in pages from a snapshot; a plain listing is kept in the offline
-/// account store, which shows it (friends.readDisplay) while the next listing is read.
+/// account store, which shows it (friends.readDisplay) while the next listing is read. Social
+/// activity is waited for through the relay's realtime connection, which the first wait of a
+/// signed-in account opens and its sign-out closes.
 /// </summary>
 internal sealed partial class FenlariaAccountBridgeHost
 {
@@ -17,6 +19,7 @@ internal sealed partial class FenlariaAccountBridgeHost
     private static readonly string[] FriendActions = ["add", "cancel", "accept", "decline", "remove", "block", "unblock"];
     private readonly FriendsDirectoryPageStore _friendPages = new();
     private readonly SocialRelayClient _social;
+    private readonly Realtime.RelayRealtimeClient _realtime;
 
     /// <summary>
     /// Raised while a friends read that asked to see it waits for the relay, with the first page of
@@ -56,6 +59,10 @@ internal sealed partial class FenlariaAccountBridgeHost
             }
             var view = await FriendsCallAsync(session, (active, ct) => ReadDirectoryAsync(active, query, ct), token).ConfigureAwait(false);
             CompleteFriends(lease, OfflineFriendsReadOutcome.Success, view, Current);
+            if (string.IsNullOrEmpty(query))
+                _realtime.SetDirectMessageTargets(session.AccessToken, view.Friends.Where(friend => friend is { ConversationKey: not null, TargetRef: not null })
+                    .GroupBy(friend => friend.ConversationKey!).ToDictionary(group => group.Key, group => group.Select(friend => friend.TargetRef!).ToArray()),
+                    token);
             return _friendPages.Open(JsonSerializer.SerializeToElement(view, BridgeProtocol.JsonOptions), context, generation,
                 DirectoryPartition, Current);
         }
@@ -158,7 +165,39 @@ internal sealed partial class FenlariaAccountBridgeHost
 
     // ---- direct messages and social privacy ----
 
-    public Task<object> WaitSocialActivityAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
+    /// <summary>
+    /// Waits up to waitMs (at most 25 s) for social activity after the cursor (instance, version)
+    /// of the last wait: through the relay's realtime connection once it is connected, else the
+    /// relay's long poll. The answer is the new cursor, whether it moved, and with the realtime
+    /// connection the friends whose conversations got messages since.
+    /// </summary>
+    public async Task<object> WaitSocialActivityAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token)
+    {
+        var bearer = RequireSession(context).AccessToken;
+        var instance = Optional(payload, "instance", JsonValueKind.String)?.GetString() ?? "";
+        var version = Optional(payload, "version", JsonValueKind.Number)?.GetInt64() ?? -1;
+        var wait = TimeSpan.FromMilliseconds(Math.Clamp(Optional(payload, "waitMs", JsonValueKind.Number)?.GetInt32() ?? 25000, 0, 25000));
+        if (await _realtime.TryWaitAsync(bearer, false, instance, version, wait, token).ConfigureAwait(false) is { } cursor)
+        {
+            var (canCompare, targets) = _realtime.DirectMessageChanges(bearer, instance, version);
+            return new
+            {
+                schemaVersion = 1, mode = "realtime", instance = cursor.Instance, version = cursor.Version,
+                changed = cursor.Instance != instance || cursor.Version != version, directMessageTargets = canCompare ? targets : null,
+            };
+        }
+        var data = await SocialAsync(context, HttpMethod.Get, "api/client/activity?after=" + (instance == PollInstance ? version : -1)
+            + "&waitMs=" + (long)wait.TotalMilliseconds,
+            null, token).ConfigureAwait(false);
+        var polled = data.GetProperty("version").GetInt64();
+        return new
+        {
+            schemaVersion = 1, mode = "poll", instance = PollInstance, version = polled,
+            changed = instance != PollInstance || polled != version, directMessageTargets = (string[]?)null,
+        };
+    }
+
+    private const string PollInstance = "poll";
     /// <summary>
     /// The newest messages of the conversation with targetRef, or those before beforeSequence,
     /// with whether this account may write to it.

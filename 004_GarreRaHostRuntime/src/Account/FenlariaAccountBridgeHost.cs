@@ -52,6 +52,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         _device = new(settings.RelayOrigin, Guid.NewGuid().ToString("N"));
         _legacy = new(settings.RelayOrigin, _device.CreateHandler());
         _social = new(settings.RelayOrigin, _device.CreateHandler());
+        _realtime = new(settings.RelayOrigin);
         _recovery = new(_legacy.Http);
         _legacyCredentials = new(root);
         _imports = new(new Profiles.LocalPersonalProfileStore(root), new Hangar.LocalHangarStore(root));
@@ -113,7 +114,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         "friends.read", "friends.execute",
         "directMessages.read", "directMessages.send", "directMessages.markRead", "directMessages.privacyRead",
         "directMessages.privacyWrite", "friendRequests.privacyRead", "friendRequests.privacyWrite",
-        "recentlyPlayed.privacyRead", "recentlyPlayed.privacyWrite",
+        "recentlyPlayed.privacyRead", "recentlyPlayed.privacyWrite", "social.wait",
     };
 
     internal const string LegacyCapability = "account.legacy.v1";
@@ -299,6 +300,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
             Interlocked.Exchange(ref _generation, generation);
         }
         _device.Stop();
+        _realtime.Stop();
         AccountChanged?.Invoke(generation);
     }
 
@@ -389,6 +391,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         }
         _legacy.Dispose();
         _social.Dispose();
+        _realtime.Dispose();
         _device.Dispose();
         _client.Dispose();
     }

@@ -56,7 +56,7 @@ internal sealed partial class RelayRealtimeClient : IDisposable
         _changed = NewSignal();
         _origin = origin;
         HttpMessageHandler owned = handler ?? new HttpClientHandler { AllowAutoRedirect = false };
-        _http = new HttpClient(owned, disposeHandler: handler == null) { Timeout = TimeSpan.FromSeconds(12) };
+        _http = new HttpClient(owned, disposeHandler: handler == null) { BaseAddress = origin, Timeout = TimeSpan.FromSeconds(12) };
         Support.RelayClientVersion.Apply(_http);
         _socketFactory = socketFactory ?? (() => new System.Net.WebSockets.ClientWebSocket());
         // Track only E2EE conversation metadata locally.
