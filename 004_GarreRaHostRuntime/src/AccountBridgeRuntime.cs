@@ -192,8 +192,10 @@ public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDi
 
     /// <summary>
     /// Privacy publication runs only for a signed-in account; with none there is nothing to stop.
+    /// Stopping it tells the relay the account went offline.
     /// </summary>
-    internal Task<bool> StopPrivacyPublicationAsync(CancellationToken token) => Task.FromResult(true);
+    internal Task<bool> StopPrivacyPublicationAsync(CancellationToken token) =>
+        _host?.StopSharingAsync(token, shutdown: true) ?? Task.FromResult(true);
 
     internal Task RetireNativeBusinessConsumersAsync() => Task.CompletedTask;
 

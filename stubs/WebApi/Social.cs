@@ -1,8 +1,10 @@
 // Stand-in for the relay's social paths: the members who used the app find one another by name,
 // send, accept, decline and cancel friend requests, remove and block, write each other direct
 // messages and mark them read, and keep their social privacy (friend requests, direct messages
-// from non-friends, recently played). What changes for another member is pushed to it through the
-// realtime stand-in.
+// from non-friends, recently played). A member chooses on the website (/account/friend-sharing,
+// by the member cookie) which fields of its live activity friends see; the app publishes that
+// activity live, and friends see it in their directory. What changes for another member is pushed
+// to it through the realtime stand-in.
 using System.Text.Json;
 
 /// <summary>
@@ -18,6 +20,7 @@ internal sealed class SocialRelay(Platform platform, RelayRealtime realtime)
     private readonly Dictionary<(long By, long Whom), DateTimeOffset> _blocks = [];
     private readonly Dictionary<long, Privacy> _privacy = [];
     private readonly Dictionary<(long, long), Conversation> _conversations = [];
+    private readonly Dictionary<long, Sharing> _sharing = [];
 
     internal static SocialRelay Map(WebApplication app, Platform platform, RelayRealtime realtime)
     {
@@ -49,6 +52,27 @@ internal sealed class SocialRelay(Platform platform, RelayRealtime realtime)
             if (social.Writer(http) is not { } member) return social.Refusal(http);
             var body = await http.Request.ReadFromJsonAsync<JsonElement>();
             return social.MarkRead(member, target, body.TryGetProperty("throughSequence", out var through) ? through.GetInt64() : 0);
+        });
+        app.MapPost("/account/friend-sharing", async (HttpContext http) =>
+        {
+            if (!http.Request.Cookies.TryGetValue(Platform.MemberCookie, out var cookie) || !long.TryParse(cookie, out var id)
+                || platform.Member(id) is not { } member) return Results.Unauthorized();
+            var body = await http.Request.ReadFromJsonAsync<JsonElement>();
+            return social.SaveSharing(member, null, null, body.GetProperty("fields").GetInt32());
+        }).DisableAntiforgery();
+        app.MapGet("/api/social/v1/sharing", (HttpContext http) =>
+            social.Member(http) is not { } member ? Results.Unauthorized() : social.ReadSharing(member));
+        app.MapPut("/api/social/v1/sharing", async (HttpContext http) =>
+        {
+            if (social.Writer(http) is not { } member) return social.Refusal(http);
+            var body = await http.Request.ReadFromJsonAsync<JsonElement>();
+            return social.SaveSharing(member, body.GetProperty("revision").GetInt64(), Platform.Text(body, "operationId"),
+                body.GetProperty("fields").GetInt32());
+        });
+        app.MapPost("/api/social/v1/live/{action}", async (HttpContext http, string action) =>
+        {
+            if (social.Writer(http) is not { } member) return social.Refusal(http);
+            return social.Live(member, action, await http.Request.ReadFromJsonAsync<JsonElement>());
         });
         return social;
     }
@@ -105,6 +129,7 @@ internal sealed class SocialRelay(Platform platform, RelayRealtime realtime)
                 conversationKey = relationship == "friend" ? ConversationKey(member.Id, other.Id) : null,
                 chatTargetRef = relationship == "friend" ? other.Id.ToString() : null,
                 actions,
+                shared = relationship == "friend" && _sharing.GetValueOrDefault(other.Id)?.Shared is { } shared ? shared : (JsonElement?)null,
             };
             var results = string.IsNullOrWhiteSpace(query) ? [] : _seen.Values
                 .Where(other => other.Id != member.Id && (other.Nickname.Contains(query.Trim(), StringComparison.OrdinalIgnoreCase)
@@ -317,6 +342,88 @@ internal sealed class SocialRelay(Platform platform, RelayRealtime realtime)
                 unreadCount = conversation.Messages.Count(message => message.From != member.Id && message.Sequence > read),
             });
         }
+    }
+
+    private IResult ReadSharing(Member member)
+    {
+        lock (_gate)
+        {
+            var sharing = SharingOf(member.Id);
+            return Results.Json(new { schemaVersion = 1, revision = sharing.Revision, operationId = sharing.OperationId,
+                appliedAt = sharing.AppliedAt, fields = sharing.Fields });
+        }
+    }
+
+    private Sharing SharingOf(long member) => _sharing.TryGetValue(member, out var sharing) ? sharing : _sharing[member] = new();
+
+    /// <summary>
+    /// Saves which fields friends see (from the website, or from the app over the revision it
+    /// read). The live activity published under the earlier settings is withdrawn.
+    /// </summary>
+    private IResult SaveSharing(Member member, long? revision, string? operation, int fields)
+    {
+        lock (_gate)
+        {
+            var sharing = SharingOf(member.Id);
+            if (revision is not null && revision != sharing.Revision) return Platform.Refused(409, "events.conflict");
+            (sharing.Fields, sharing.OperationId, sharing.AppliedAt, sharing.Session, sharing.Shared) =
+                (fields, operation, DateTimeOffset.UtcNow, null, null);
+            sharing.Revision++;
+        }
+        return ReadSharing(member);
+    }
+
+    /// <summary>
+    /// The live publication: start opens a session over the current settings revision, publish
+    /// replaces what friends see (only the fields the settings share) with a later sequence, stop
+    /// and offline withdraw it. Friends are told through the realtime push.
+    /// </summary>
+    private IResult Live(Member member, string action, JsonElement body)
+    {
+        var friends = Array.Empty<long>();
+        string? session;
+        long sequence;
+        lock (_gate)
+        {
+            var sharing = SharingOf(member.Id);
+            session = Platform.Text(body, "session");
+            sequence = body.GetProperty("sequence").GetInt64();
+            switch (action)
+            {
+                case "start":
+                    if (body.GetProperty("revision").GetInt64() != sharing.Revision) return Platform.Refused(409, "events.conflict");
+                    (sharing.Session, sharing.Sequence, sharing.Shared) = (Guid.NewGuid().ToString("N"), 0, null);
+                    return Results.Json(new { sessionId = sharing.Session, sequence = 0 });
+                case "publish":
+                    if (session is null || session != sharing.Session || sequence <= sharing.Sequence
+                        || body.GetProperty("revision").GetInt64() != sharing.Revision) return Platform.Refused(409, "events.conflict");
+                    var shared = new Dictionary<string, JsonElement>();
+                    foreach (var (field, bit) in new[] { ("presence", 1), ("ship", 2), ("location", 4), ("serverId", 8), ("serverRegion", 8), ("sameServer", 8) })
+                        if ((sharing.Fields & bit) != 0 && body.GetProperty("shared").TryGetProperty(field, out var value)) shared[field] = value.Clone();
+                    (sharing.Sequence, sharing.Shared) = (sequence, JsonSerializer.SerializeToElement(shared));
+                    break;
+                case "stop" or "offline":
+                    if (session is not null && session == sharing.Session) (sharing.Session, sharing.Shared) = (null, null);
+                    break;
+                default:
+                    return Results.NotFound();
+            }
+            friends = [.. _friends.Keys.Where(pair => pair.Item1 == member.Id || pair.Item2 == member.Id)
+                .Select(pair => pair.Item1 == member.Id ? pair.Item2 : pair.Item1)];
+        }
+        foreach (var friend in friends) realtime.Push(friend, "friends.presence", new { from = member.Id.ToString(), action });
+        return Results.Json(new { sessionId = session, sequence });
+    }
+
+    private sealed class Sharing
+    {
+        internal long Revision { get; set; } = 1;
+        internal string? OperationId { get; set; }
+        internal DateTimeOffset? AppliedAt { get; set; }
+        internal int Fields { get; set; }
+        internal string? Session { get; set; }
+        internal long Sequence { get; set; }
+        internal JsonElement? Shared { get; set; }
     }
 
     private sealed class Privacy

@@ -17,8 +17,8 @@ public sealed class SocialTests
 
         internal HostConnection Host { get; }
         internal HttpClient Browser { get; }
-        internal JsonNode Context { get; }
-        internal long Generation { get; }
+        internal JsonNode Context { get; private set; }
+        internal long Generation { get; private set; }
         internal string Name { get; }
         internal string Ref => Text(Context["subject"])!;
 
@@ -32,6 +32,18 @@ public sealed class SocialTests
         }
 
         internal Task<JsonNode> RequestAsync(string name, object? payload = null) => Host.RequestAsync(name, payload, Generation, Context);
+
+        /// <summary>
+        /// Signs out and in again as the same member.
+        /// </summary>
+        internal async Task SignInAgainAsync()
+        {
+            await PayloadAsync("account.logout");
+            await EventAsync(Host, "account.changed");
+            var login = await Host.RequestAsync("account.login", generation: LastChanged(Host));
+            Generation = await EventAsync(Host, "account.changed");
+            Context = login["accountContext"]!;
+        }
 
         /// <summary>
         /// Reads on until the response of <paramref name="correlation"/>.
@@ -183,5 +195,39 @@ public sealed class SocialTests
         await nova.PayloadAsync("directMessages.send", new { schemaVersion = 1, targetRef = vega.Ref, text = "o7" });
         var message = await vega.ResponseAsync(waiting);
         Assert.Equal([nova.Ref], message["directMessageTargets"]!.AsArray().Select(target => Text(target)!));
+    }
+
+    [Fact]
+    public async Task AFriendSeesTheLiveActivityOnlyWhileItIsShared()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        await using var nova = await Player.SignInAsync(stub);
+        await using var vega = await Player.SignInAsync(stub);
+        var code = await nova.PayloadAsync("account.gameIdentity.requestCode", new { schemaVersion = 1, handle = "Nova_Pilot" });
+        await stub.SaveRsiBioAsync(nova.Browser, "Nova_Pilot", "o7 " + Text(code["code"]));
+        await nova.PayloadAsync("account.gameIdentity.verify", new { schemaVersion = 1, handle = "Nova_Pilot" });
+        await nova.PayloadAsync("friends.read");
+        await vega.PayloadAsync("friends.read");
+        await nova.PayloadAsync("friends.execute", new { schemaVersion = 1, action = "add", targetRef = vega.Ref });
+        await vega.PayloadAsync("friends.execute", new { schemaVersion = 1, action = "accept", targetRef = nova.Ref });
+
+        async Task<JsonNode?> SharedAsync() => (await vega.PayloadAsync("friends.read"))["friends"]![0]!["shared"];
+        // Sharing is off until Nova chooses what friends see: a publication tick passes with nothing.
+        await Task.Delay(TimeSpan.FromSeconds(6));
+        Assert.Null(await SharedAsync());
+
+        await stub.PostAsync(nova.Browser, "account/friend-sharing", new { fields = 1 });
+        await nova.SignInAgainAsync();
+        var shared = await SharedAsync();
+        for (var tries = 0; shared is null && tries < 30; tries++)
+        {
+            await Task.Delay(500);
+            shared = await SharedAsync();
+        }
+        Assert.Equal("appOnline", Text(shared?["presence"]));
+        Assert.Null(shared!["ship"]);
+
+        await nova.PayloadAsync("account.logout");
+        Assert.Null(await SharedAsync());
     }
 }

@@ -1,7 +1,11 @@
 using System.Text.Json;
 using GarreRa.HostRuntime.Auth;
+using GarreRa.Core.Identity;
+using GarreRa.Core.Presence;
 using GarreRa.HostRuntime.Friends;
+using GarreRa.HostRuntime.Privacy;
 using GarreRa.NativeBridge;
+using FriendSharedFields = GarreRa.Core.Presence.PlayerSharedStateFields;
 
 namespace GarreRa.HostRuntime.Account;
 
@@ -10,9 +14,10 @@ namespace GarreRa.HostRuntime.Account;
 /// directory is handed out in pages from a snapshot; a plain listing is kept in the offline
 /// account store, which shows it (friends.readDisplay) while the next listing is read. Social
 /// activity is waited for through the relay's realtime connection, which the first wait of a
-/// signed-in account opens and its sign-out closes.
+/// signed-in account opens and its sign-out closes. What the account is doing is published live to
+/// its friends as the relay's friend sharing settings allow (<see cref="FriendSharingRuntime"/>).
 /// </summary>
-internal sealed partial class FenlariaAccountBridgeHost
+internal sealed partial class FenlariaAccountBridgeHost : IFriendSharingRemote
 {
     private const string DirectoryPartition = "directory";
     private const string DisplayPartition = "display";
@@ -20,6 +25,7 @@ internal sealed partial class FenlariaAccountBridgeHost
     private readonly FriendsDirectoryPageStore _friendPages = new();
     private readonly SocialRelayClient _social;
     private readonly Realtime.RelayRealtimeClient _realtime;
+    private readonly FriendSharingRuntime _sharing;
 
     /// <summary>
     /// Raised while a friends read that asked to see it waits for the relay, with the first page of
@@ -312,6 +318,62 @@ internal sealed partial class FenlariaAccountBridgeHost
         payload.ValueKind == JsonValueKind.Object && payload.TryGetProperty(name, out var value)
         && value.ValueKind is JsonValueKind.True or JsonValueKind.False
             ? value.GetBoolean() : throw new BridgeProtocolException("bridge.invalid_envelope", $"The request needs {name}.");
+
+    // ---- live sharing with friends ----
+
+    /// <summary>
+    /// The signed-in account's activity for the live publication: its game identity is confirmed
+    /// when verified, and it is in game while the game runs on this device.
+    /// </summary>
+    private PrivacyPublicationInput? PublicationInput()
+    {
+        lock (_gate)
+            return _account is { } account && _context is { } context && !_disposed
+                ? new(context, Generation, account.Session.AuthoritativeGameIdentity.Status == FenlariaGameIdentityStatus.Verified,
+                    Presence.SharedGameProcesses.IsRunning() ? PlayerPresenceKind.InGame : PlayerPresenceKind.AppOnline,
+                    Presence.GameLogSessionSnapshot.Empty)
+                : null;
+    }
+
+    /// <summary>
+    /// Ends the live publication; with <paramref name="shutdown"/> the relay is told the account
+    /// went offline. False when it could not be confirmed.
+    /// </summary>
+    internal Task<bool> StopSharingAsync(CancellationToken token, bool shutdown = false) => _sharing.StopAsync(token, shutdown);
+
+    public async Task<FriendSharingRemoteSnapshot> ReadFriendSharingAsync(BridgeAccountContext owner, long generation, CancellationToken token) =>
+        (await SharingAsync(owner, generation, HttpMethod.Get, "api/social/v1/sharing", null, token).ConfigureAwait(false))
+            .Deserialize<FriendSharingRemoteSnapshot>(BridgeProtocol.JsonOptions)!;
+
+    public async Task<FriendSharingRemoteSnapshot> SaveFriendSharingAsync(BridgeAccountContext owner, long generation, long revision,
+        string operation, FriendSharedFields fields, CancellationToken token) =>
+        (await SharingAsync(owner, generation, HttpMethod.Put, "api/social/v1/sharing", new { revision, operationId = operation, fields },
+            token).ConfigureAwait(false)).Deserialize<FriendSharingRemoteSnapshot>(BridgeProtocol.JsonOptions)!;
+
+    public async Task<EventFeedReceipt> WriteFriendLiveAsync(PrivacyPublicationInput input, string action, long revision, string? session,
+        long sequence, FriendSharedWire? source, CancellationToken token) =>
+        (await SharingAsync(input.Owner, input.Generation, HttpMethod.Post, "api/social/v1/live/" + action,
+            new { revision, session, sequence, shared = source }, token).ConfigureAwait(false))
+            .Deserialize<EventFeedReceipt>(BridgeProtocol.JsonOptions)!;
+
+    /// <summary>
+    /// A sharing call for <paramref name="owner"/> while it is signed in at
+    /// <paramref name="generation"/>; a refusal with a reason becomes that reason's error.
+    /// </summary>
+    private async Task<JsonElement> SharingAsync(BridgeAccountContext owner, long generation, HttpMethod method, string route, object? body,
+        CancellationToken token)
+    {
+        if (!IsSignedIn(owner, generation)) throw new AccountBridgeHostException("friendsSharing.account_changed");
+        try
+        {
+            return (await PrivacyPublicationAuthentication.SendAsync(_client, RequireSession(owner),
+                (active, ct) => _social.SendAsync(active, method, route, body, ct), token).ConfigureAwait(false)).Value;
+        }
+        catch (SocialRelayRefusal refusal)
+        {
+            throw new AccountBridgeHostException(refusal.Reason, status: refusal.Status);
+        }
+    }
 
     // ---- party rooms ----
 

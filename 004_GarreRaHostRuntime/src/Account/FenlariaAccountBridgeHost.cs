@@ -53,6 +53,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         _legacy = new(settings.RelayOrigin, _device.CreateHandler());
         _social = new(settings.RelayOrigin, _device.CreateHandler());
         _realtime = new(settings.RelayOrigin);
+        _sharing = new(this, PublicationInput, static () => true, static () => GarreRa.Core.Presence.PlayerPresenceVisibilityMode.FriendsOnly);
         _recovery = new(_legacy.Http);
         _legacyCredentials = new(root);
         _imports = new(new Profiles.LocalPersonalProfileStore(root), new Hangar.LocalHangarStore(root));
@@ -243,6 +244,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
             if (_account is null || _context != context) throw new AccountBridgeHostException("account.context_changed");
             account = _account;
         }
+        await _sharing.StopAsync(token).ConfigureAwait(false);
         await _device.ReleaseAsync(token).ConfigureAwait(false);
         try
         {
@@ -389,6 +391,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
             _disposed = true;
             _login?.Cancel();
         }
+        _sharing.Dispose();
         _legacy.Dispose();
         _social.Dispose();
         _realtime.Dispose();

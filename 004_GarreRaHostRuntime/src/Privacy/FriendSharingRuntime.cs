@@ -1,6 +1,6 @@
 using System.Net;
 using System.Net.Http;
-using GarreRa.Core.Friends;
+using FriendSharedFields = GarreRa.Core.Presence.PlayerSharedStateFields;
 using GarreRa.HostRuntime.Account;
 using GarreRa.HostRuntime.Lifecycle;
 using GarreRa.NativeBridge;

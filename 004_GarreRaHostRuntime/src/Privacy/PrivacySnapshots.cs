@@ -1,7 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using GarreRa.Core.Events;
-using GarreRa.Core.Friends;
+using FriendSharedFields = GarreRa.Core.Presence.PlayerSharedStateFields;
 
 namespace GarreRa.HostRuntime.Privacy;
 
