@@ -230,4 +230,30 @@ public sealed class SocialTests
         await nova.PayloadAsync("account.logout");
         Assert.Null(await SharedAsync());
     }
+
+    [Fact]
+    public async Task APlayerInvitedToARoomJoinsAndLeavesIt()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        await using var nova = await Player.SignInAsync(stub);
+        await using var vega = await Player.SignInAsync(stub);
+
+        var created = await nova.PayloadAsync("partyRooms.execute", new { schemaVersion = 1, action = "create", title = "Mining run", tags = new[] { "mining" } });
+        var room = Text(created["currentRoomId"])!;
+        await nova.PayloadAsync("partyRooms.execute", new { schemaVersion = 1, action = "invite", roomId = room, targetRef = vega.Ref });
+
+        var invited = await vega.PayloadAsync("partyRooms.getDirectory");
+        Assert.Equal(room, Text(invited["receivedInvitations"]![0]!["roomId"]));
+        Assert.Equal("Mining run", Text(invited["receivedInvitations"]![0]!["roomTitle"]));
+        var unknown = await vega.RequestAsync("partyRooms.execute", new { schemaVersion = 1, action = "join", roomId = "no-such-room" });
+        Assert.Equal("partyRooms.room_not_found", Code(unknown));
+        var joined = await vega.PayloadAsync("partyRooms.execute", new { schemaVersion = 1, action = "join", roomId = room });
+        Assert.Equal(room, Text(joined["currentRoomId"]));
+        Assert.Empty(joined["receivedInvitations"]!.AsArray());
+        Assert.Equal([nova.Ref, vega.Ref], joined["rooms"]![0]!["memberRefs"]!.AsArray().Select(member => Text(member)!));
+
+        await vega.PayloadAsync("partyRooms.execute", new { schemaVersion = 1, action = "leave", roomId = room });
+        var left = await nova.PayloadAsync("partyRooms.getDirectory");
+        Assert.Equal([nova.Ref], left["rooms"]![0]!["memberRefs"]!.AsArray().Select(member => Text(member)!));
+    }
 }

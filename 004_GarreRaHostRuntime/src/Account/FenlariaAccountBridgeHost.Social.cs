@@ -1,6 +1,7 @@
 using System.Text.Json;
 using GarreRa.HostRuntime.Auth;
 using GarreRa.Core.Identity;
+using GarreRa.Core.PartyRooms;
 using GarreRa.Core.Presence;
 using GarreRa.HostRuntime.Friends;
 using GarreRa.HostRuntime.Privacy;
@@ -16,6 +17,7 @@ namespace GarreRa.HostRuntime.Account;
 /// activity is waited for through the relay's realtime connection, which the first wait of a
 /// signed-in account opens and its sign-out closes. What the account is doing is published live to
 /// its friends as the relay's friend sharing settings allow (<see cref="FriendSharingRuntime"/>).
+/// Party rooms are opened, joined and left at the relay.
 /// </summary>
 internal sealed partial class FenlariaAccountBridgeHost : IFriendSharingRemote
 {
@@ -377,6 +379,31 @@ internal sealed partial class FenlariaAccountBridgeHost : IFriendSharingRemote
 
     // ---- party rooms ----
 
-    public Task<object> GetPartyRoomsAsync(BridgeAccountContext context, CancellationToken token) => Unavailable<object>();
-    public Task<object> ExecutePartyRoomAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token) => Unavailable<object>();
+    private static readonly string[] PartyRoomActions = ["create", "invite", "join", "decline", "leave"];
+
+    /// <summary>
+    /// The open rooms at the relay, the room this account is in and the invitations it received
+    /// and sent.
+    /// </summary>
+    public async Task<object> GetPartyRoomsAsync(BridgeAccountContext context, CancellationToken token) =>
+        PartyRooms(await SocialAsync(context, HttpMethod.Get, "api/party-rooms/v1", null, token).ConfigureAwait(false));
+
+    /// <summary>
+    /// One room command (create with title, capacity and tags; invite targetRef; join, leave a
+    /// roomId; decline an invitationId), answered with the directory as it now is. A command the
+    /// relay refuses (an unknown room, a full one) fails with the relay's reason.
+    /// </summary>
+    public async Task<object> ExecutePartyRoomAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token)
+    {
+        var action = Optional(payload, "action", JsonValueKind.String)?.GetString();
+        if (action is null || !PartyRoomActions.Contains(action, StringComparer.Ordinal))
+            throw new AccountBridgeHostException("partyRooms.invalid_request");
+        var body = payload.EnumerateObject().Where(field => field.Name is not ("schemaVersion" or "action"))
+            .ToDictionary(field => field.Name, field => field.Value);
+        return PartyRooms(await SocialAsync(context, HttpMethod.Post, "api/party-rooms/v1/" + action, body, token).ConfigureAwait(false));
+    }
+
+    private static PartyRoomDirectoryResponse PartyRooms(JsonElement data) =>
+        data.Deserialize<PartyRoomDirectoryResponse>(BridgeProtocol.JsonOptions) is { Rooms: not null } directory
+            ? directory : throw new AccountBridgeHostException("partyRooms.data_invalid");
 }

@@ -116,16 +116,18 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         "directMessages.read", "directMessages.send", "directMessages.markRead", "directMessages.privacyRead",
         "directMessages.privacyWrite", "friendRequests.privacyRead", "friendRequests.privacyWrite",
         "recentlyPlayed.privacyRead", "recentlyPlayed.privacyWrite", "social.wait",
+        "partyRooms.getDirectory", "partyRooms.execute",
     };
 
     internal const string LegacyCapability = "account.legacy.v1";
     internal const string SocialCapability = "account.social.v1";
+    internal const string PartyRoomsCapability = "account.partyRooms.v1";
 
     /// <summary>
     /// The capabilities of those areas, in the order the start advertises them.
     /// </summary>
     internal static readonly string[] Capabilities = [SessionCapability, GameIdentityBridge.Capability, LegacyCapability,
-        SocialCapability];
+        SocialCapability, PartyRoomsCapability];
 
     // ---- current ----
 
