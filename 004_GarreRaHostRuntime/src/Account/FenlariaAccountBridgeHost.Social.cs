@@ -1,8 +1,8 @@
 using System.Text.Json;
-using GarreRa.HostRuntime.Auth;
 using GarreRa.Core.Identity;
 using GarreRa.Core.PartyRooms;
 using GarreRa.Core.Presence;
+using GarreRa.HostRuntime.Auth;
 using GarreRa.HostRuntime.Friends;
 using GarreRa.HostRuntime.Privacy;
 using GarreRa.NativeBridge;
@@ -23,6 +23,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IFriendSharingRemote
 {
     private const string DirectoryPartition = "directory";
     private const string DisplayPartition = "display";
+    private const string PollInstance = "poll";
     private static readonly string[] FriendActions = ["add", "cancel", "accept", "decline", "remove", "block", "unblock"];
     private readonly FriendsDirectoryPageStore _friendPages = new();
     private readonly SocialRelayClient _social;
@@ -112,8 +113,16 @@ internal sealed partial class FenlariaAccountBridgeHost : IFriendSharingRemote
 
     private async Task<FriendsView> ReadDirectoryAsync(FenlariaOAuthSession session, string? query, CancellationToken token)
     {
-        var data = await _social.SendAsync(session, HttpMethod.Get,
-            "api/social/v1/friends" + (string.IsNullOrEmpty(query) ? "" : "?query=" + Uri.EscapeDataString(query)), null, token).ConfigureAwait(false);
+        JsonElement data;
+        try
+        {
+            data = await _social.SendAsync(session, HttpMethod.Get,
+                "api/social/v1/friends" + (string.IsNullOrEmpty(query) ? "" : "?query=" + Uri.EscapeDataString(query)), null, token).ConfigureAwait(false);
+        }
+        catch (SocialRelayRefusal refusal)
+        {
+            throw FriendsReadFailures.FromStatus(refusal.Status);
+        }
         var view = data.Deserialize<FriendsView>(BridgeProtocol.JsonOptions);
         return view is { Friends: not null, Incoming: not null, Outgoing: not null, Blocked: not null, Results: not null }
             && FriendsDirectoryPages.Groups.All(group => data.TryGetProperty(group, out _))
@@ -195,8 +204,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IFriendSharingRemote
             };
         }
         var data = await SocialAsync(context, HttpMethod.Get, "api/client/activity?after=" + (instance == PollInstance ? version : -1)
-            + "&waitMs=" + (long)wait.TotalMilliseconds,
-            null, token).ConfigureAwait(false);
+            + "&waitMs=" + (long)wait.TotalMilliseconds, null, token).ConfigureAwait(false);
         var polled = data.GetProperty("version").GetInt64();
         return new
         {
@@ -205,7 +213,6 @@ internal sealed partial class FenlariaAccountBridgeHost : IFriendSharingRemote
         };
     }
 
-    private const string PollInstance = "poll";
     /// <summary>
     /// The newest messages of the conversation with targetRef, or those before beforeSequence,
     /// with whether this account may write to it.
