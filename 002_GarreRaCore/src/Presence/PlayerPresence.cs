@@ -1,5 +1,26 @@
 namespace GarreRa.Core.Presence;
 
+/// <summary>
+/// Whether a player's presence may be shared live under the visibility the player chose.
+/// </summary>
+public static class PlayerPresence
+{
+    /// <summary>
+    /// A player who is invisible, hidden or offline shares nothing live and is shown offline;
+    /// otherwise any presence but offline is shared as it is.
+    /// </summary>
+    public static PlayerPresenceSharingDecision DecideSharing(PlayerPresenceKind kind, PlayerPresenceVisibilityMode visibility) =>
+        visibility is PlayerPresenceVisibilityMode.Invisible or PlayerPresenceVisibilityMode.Hidden or PlayerPresenceVisibilityMode.Offline
+            ? new(false, PlayerPresenceKind.Offline)
+            : new(kind != PlayerPresenceKind.Offline, kind);
+}
+
+/// <summary>
+/// The outcome of <see cref="PlayerPresence.DecideSharing"/>: whether the presence may be published
+/// live, and the presence others are shown.
+/// </summary>
+public readonly record struct PlayerPresenceSharingDecision(bool CanPublishRealtime, PlayerPresenceKind Shown);
+
 public enum PlayerPresenceVisibilityMode
 {
     Online,

@@ -101,9 +101,11 @@ internal sealed class FriendSharingPublication(
         if ((look.Fields & (FriendSharedFields.Presence | FriendSharedFields.Ship | FriendSharedFields.Location | FriendSharedFields.Server)) == 0)
             return null;
         var session = look.Input.Session;
+        var presence = PlayerPresence.DecideSharing(look.Input.Presence, look.Visibility);
         bool Shares(FriendSharedFields field) => look.Fields.HasFlag(field);
         return new FriendSharedWire(
-            Presence: Shares(FriendSharedFields.Presence) ? JsonNamingPolicy.CamelCase.ConvertName(look.Input.Presence.ToString()) : null,
+            Presence: Shares(FriendSharedFields.Presence) && presence.CanPublishRealtime
+                ? JsonNamingPolicy.CamelCase.ConvertName(presence.Shown.ToString()) : null,
             ServerRegion: Shares(FriendSharedFields.Server) ? session.Server.Region : null,
             Ship: Shares(FriendSharedFields.Ship) ? session.Ship.Key : null,
             Location: Shares(FriendSharedFields.Location) ? session.Location.EnglishName : null);
