@@ -53,6 +53,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         _legacy = new(settings.RelayOrigin, _device.CreateHandler());
         _social = new(settings.RelayOrigin, _device.CreateHandler());
         _realtime = new(settings.RelayOrigin);
+        // The live activity goes to friends only; the relay's friend sharing settings choose its fields.
         _sharing = new(this, PublicationInput, static () => true, static () => GarreRa.Core.Presence.PlayerPresenceVisibilityMode.FriendsOnly);
         _recovery = new(_legacy.Http);
         _legacyCredentials = new(root);
