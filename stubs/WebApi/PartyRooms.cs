@@ -1,6 +1,7 @@
-// Stand-in for the relay's party rooms: members who used the app open a room, invite other members,
-// join a room (one at a time, up to its capacity), decline an invitation and leave; a room whose
-// last member left is gone, and a host who leaves hands the room to the next member. Every member
+// Stand-in for the relay's party rooms: members who used the app open a room, invite other members
+// (the invitation also comes as a direct message from the inviter), join a room (one at a time, up
+// to its capacity), decline an invitation and leave; a room whose last member left is gone, and a
+// host who leaves hands the room to the next member. Every member
 // reads the directory of open rooms with the invitations it received and sent; what changes for a
 // member is pushed to it through the realtime stand-in.
 using System.Text.Json;
@@ -8,16 +9,16 @@ using System.Text.Json;
 /// <summary>
 /// The open rooms and the invitations to them, in memory.
 /// </summary>
-internal sealed class PartyRoomsRelay(Platform platform, RelayRealtime realtime)
+internal sealed class PartyRoomsRelay(Platform platform, RelayRealtime realtime, SocialRelay social)
 {
     private static readonly TimeSpan InvitationLifetime = TimeSpan.FromMinutes(30);
     private readonly object _gate = new();
     private readonly Dictionary<string, Room> _rooms = [];
     private readonly Dictionary<string, Invitation> _invitations = [];
 
-    internal static PartyRoomsRelay Map(WebApplication app, Platform platform, RelayRealtime realtime)
+    internal static PartyRoomsRelay Map(WebApplication app, Platform platform, RelayRealtime realtime, SocialRelay social)
     {
-        var rooms = new PartyRoomsRelay(platform, realtime);
+        var rooms = new PartyRoomsRelay(platform, realtime, social);
         app.MapGet("/api/party-rooms/v1", (HttpContext http) =>
             platform.Bearer(http) is not { } family ? Results.Unauthorized() : Results.Json(rooms.Directory(family.Member.Id)));
         app.MapPost("/api/party-rooms/v1/{action}", async (HttpContext http, string action) =>
@@ -90,6 +91,10 @@ internal sealed class PartyRoomsRelay(Platform platform, RelayRealtime realtime)
                     if (room.Members.Contains(target)) return Platform.Refused(409, "partyRooms.already_in_room");
                     var invitation = new Invitation(Guid.NewGuid().ToString("N"), room.Id, member.Id, target, DateTimeOffset.UtcNow + InvitationLifetime);
                     _invitations.Add(invitation.InvitationId, invitation);
+                    social.PostInvitation(member.Id, target, $"{member.Nickname} invites you to {room.Title}", new
+                    {
+                        title = room.Title, summary = $"{room.Members.Count}/{room.Capacity} aboard", invitation.InvitationId, invitation.ExpiresAt,
+                    });
                     told.Add(target);
                     break;
                 case "join":

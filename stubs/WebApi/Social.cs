@@ -303,7 +303,34 @@ internal sealed class SocialRelay(Platform platform, RelayRealtime realtime)
         direction = message.From == member.Id ? "outgoing" : "incoming",
         text = message.Text,
         sentAt = message.SentAt,
+        invitation = message.Invitation,
     };
+
+    /// <summary>
+    /// Posts a party room invitation into the conversation of the two members, as a message that
+    /// carries it.
+    /// </summary>
+    internal void PostInvitation(long from, long to, string text, object invitation)
+    {
+        Message message;
+        lock (_gate)
+        {
+            _seen.TryAdd(from, platform.Member(from)!);
+            _seen.TryAdd(to, platform.Member(to)!);
+            var conversation = _conversations.TryGetValue(Pair(from, to), out var kept) ? kept : _conversations[Pair(from, to)] = new();
+            message = new(Guid.NewGuid().ToString("N"), conversation.Messages.Count + 1, from, text, DateTimeOffset.UtcNow)
+            {
+                Invitation = JsonSerializer.SerializeToElement(invitation, JsonSerializerOptions.Web),
+            };
+            conversation.Messages.Add(message);
+            conversation.ReadThrough[from] = message.Sequence;
+        }
+        realtime.Push(to, "dm.message.created", new
+        {
+            conversation = ConversationKey(from, to),
+            message = new { id = message.Id, sequence = message.Sequence },
+        });
+    }
 
     private IResult Send(Member member, string target, string? text)
     {
@@ -444,5 +471,8 @@ internal sealed class SocialRelay(Platform platform, RelayRealtime realtime)
         internal Dictionary<long, long> ReadThrough { get; } = [];
     }
 
-    private sealed record Message(string Id, long Sequence, long From, string Text, DateTimeOffset SentAt);
+    private sealed record Message(string Id, long Sequence, long From, string Text, DateTimeOffset SentAt)
+    {
+        internal JsonElement? Invitation { get; init; }
+    }
 }

@@ -245,6 +245,10 @@ public sealed class SocialTests
         var invited = await vega.PayloadAsync("partyRooms.getDirectory");
         Assert.Equal(room, Text(invited["receivedInvitations"]![0]!["roomId"]));
         Assert.Equal("Mining run", Text(invited["receivedInvitations"]![0]!["roomTitle"]));
+        var message = await vega.PayloadAsync("directMessages.read", new { schemaVersion = 1, targetRef = nova.Ref });
+        var card = message["messages"]![0]!["invitation"]!;
+        Assert.Equal(Text(invited["receivedInvitations"]![0]!["invitationId"]), Text(card["invitationId"]));
+        Assert.Equal("Mining run", Text(card["title"]));
         var unknown = await vega.RequestAsync("partyRooms.execute", new { schemaVersion = 1, action = "join", roomId = "no-such-room" });
         Assert.Equal("partyRooms.room_not_found", Code(unknown));
         var joined = await vega.PayloadAsync("partyRooms.execute", new { schemaVersion = 1, action = "join", roomId = room });
