@@ -166,6 +166,16 @@ public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDi
                 () => !cancellationToken.IsCancellationRequested && generation == host.Generation);
             host.RestoreDisplay += display;
         }
+        // A friends read that asks to see it (displayProgress) gets friends.readDisplay with the
+        // listing kept from before while the relay is read.
+        Action<long, object>? friends = null;
+        if (request.Name == "friends.read" && request.Payload.ValueKind == System.Text.Json.JsonValueKind.Object
+            && request.Payload.TryGetProperty("displayProgress", out var shown) && shown.ValueKind == System.Text.Json.JsonValueKind.True)
+        {
+            friends = (generation, payload) => dispatcher.PublishFriendsDisplayProgress(generation, payload,
+                () => !cancellationToken.IsCancellationRequested && generation == host.Generation);
+            host.FriendsDisplay += friends;
+        }
         try
         {
             var result = await dispatcher.DispatchAsync(request, cancellationToken).ConfigureAwait(false);
@@ -174,6 +184,7 @@ public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDi
         finally
         {
             if (display is not null) host.RestoreDisplay -= display;
+            if (friends is not null) host.FriendsDisplay -= friends;
         }
     }
 
@@ -190,8 +201,10 @@ public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDi
 
     /// <summary>
     /// Privacy publication runs only for a signed-in account; with none there is nothing to stop.
+    /// Stopping it tells the relay the account went offline.
     /// </summary>
-    internal Task<bool> StopPrivacyPublicationAsync(CancellationToken token) => Task.FromResult(true);
+    internal Task<bool> StopPrivacyPublicationAsync(CancellationToken token) =>
+        _host?.StopSharingAsync(token, shutdown: true) ?? Task.FromResult(true);
 
     internal Task RetireNativeBusinessConsumersAsync() => Task.CompletedTask;
 

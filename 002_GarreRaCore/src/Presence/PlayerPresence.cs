@@ -1,5 +1,26 @@
 namespace GarreRa.Core.Presence;
 
+/// <summary>
+/// Whether a player's presence may be shared live under the visibility the player chose.
+/// </summary>
+public static class PlayerPresence
+{
+    /// <summary>
+    /// A player who is invisible, hidden or offline shares nothing live and is shown offline;
+    /// otherwise any presence but offline is shared as it is.
+    /// </summary>
+    public static PlayerPresenceSharingDecision DecideSharing(PlayerPresenceKind kind, PlayerPresenceVisibilityMode visibility) =>
+        visibility is PlayerPresenceVisibilityMode.Invisible or PlayerPresenceVisibilityMode.Hidden or PlayerPresenceVisibilityMode.Offline
+            ? new(false, PlayerPresenceKind.Offline)
+            : new(kind != PlayerPresenceKind.Offline, kind);
+}
+
+/// <summary>
+/// The outcome of <see cref="PlayerPresence.DecideSharing"/>: whether the presence may be published
+/// live, and the presence others are shown.
+/// </summary>
+public readonly record struct PlayerPresenceSharingDecision(bool CanPublishRealtime, PlayerPresenceKind Shown);
+
 public enum PlayerPresenceVisibilityMode
 {
     Online,
@@ -56,20 +77,4 @@ public enum PlayerSharedStateFields
     /// All is 63; a new shared field must also be added to All or it stays unshared by All.
     /// </summary>
     All = Presence | Ship | Location | Server | SharedEvents | PersonalHangar,
-}
-
-/// <summary>
-/// What a presence may share under the player's visibility choice.
-/// </summary>
-public readonly record struct PlayerPresenceSharingDecision(bool CanPublishRealtime);
-
-public static class PlayerPresence
-{
-    /// <summary>
-    /// A presence is published in real time unless the player is offline or chose to appear
-    /// offline (hidden, invisible: shown offline, nothing live is uploaded).
-    /// </summary>
-    public static PlayerPresenceSharingDecision DecideSharing(PlayerPresenceKind kind, PlayerPresenceVisibilityMode visibility)
-        => new(kind != PlayerPresenceKind.Offline && visibility is not (PlayerPresenceVisibilityMode.Offline
-            or PlayerPresenceVisibilityMode.Invisible or PlayerPresenceVisibilityMode.Hidden));
 }

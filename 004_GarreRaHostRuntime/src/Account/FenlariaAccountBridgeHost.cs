@@ -52,6 +52,10 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         // The device identifier belongs to this process only: another run is another device.
         _device = new(settings.RelayOrigin, Guid.NewGuid().ToString("N"));
         _legacy = new(settings.RelayOrigin, _device.CreateHandler());
+        _social = new(settings.RelayOrigin, _device.CreateHandler());
+        _realtime = new(settings.RelayOrigin);
+        // The live activity goes to friends only; the relay's friend sharing settings choose its fields.
+        _sharing = new(this, PublicationInput, static () => true, static () => GarreRa.Core.Presence.PlayerPresenceVisibilityMode.FriendsOnly);
         _recovery = new(_legacy.Http);
         _ideas = new(settings.RelayOrigin, _device.CreateHandler());
         _legacyCredentials = new(root);
@@ -139,9 +143,16 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         "communities.memberRemoval", "communities.removeMember", "communities.ownershipTransfer", "communities.transferOwnership",
         "communities.ownershipExit", "communities.leaveWithSuccessor", "communities.previewInvite", "communities.acceptInvite",
         "communities.sendInvite", "communities.resumeInvite", "communities.invitationOutbox", "communities.wait",
+        "friends.read", "friends.execute",
+        "directMessages.read", "directMessages.send", "directMessages.markRead", "directMessages.privacyRead",
+        "directMessages.privacyWrite", "friendRequests.privacyRead", "friendRequests.privacyWrite",
+        "recentlyPlayed.privacyRead", "recentlyPlayed.privacyWrite", "social.wait",
+        "partyRooms.getDirectory", "partyRooms.execute",
     };
 
     internal const string LegacyCapability = "account.legacy.v1";
+    internal const string SocialCapability = "account.social.v1";
+    internal const string PartyRoomsCapability = "account.partyRooms.v1";
 
     /// <summary>
     /// The capabilities of those areas, in the order the start advertises them.
@@ -150,7 +161,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
 
     internal static readonly string[] Capabilities = [SessionCapability, GameIdentityBridge.Capability, LegacyCapability,
         ProfileCapability, VisitorCapability, SafetyCapability, SupportCapability, IdeasCapability,
-        OfficialFleetCapability, CommunitiesCapability,
+        OfficialFleetCapability, CommunitiesCapability, SocialCapability, PartyRoomsCapability,
     ];
 
     // ---- current ----
@@ -270,6 +281,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
             if (_account is null || _context != context) throw new AccountBridgeHostException("account.context_changed");
             account = _account;
         }
+        await _sharing.StopAsync(token).ConfigureAwait(false);
         await _device.ReleaseAsync(token).ConfigureAwait(false);
         try
         {
@@ -327,6 +339,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
             Interlocked.Exchange(ref _generation, generation);
         }
         _device.Stop();
+        _realtime.Stop();
         AccountChanged?.Invoke(generation);
     }
 
@@ -415,10 +428,13 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
             _disposed = true;
             _login?.Cancel();
         }
+        _sharing.Dispose();
         _legacy.Dispose();
         _ideas.Dispose();
         _appearanceProgress?.Dispose();
         _communities?.Dispose();
+        _social.Dispose();
+        _realtime.Dispose();
         _device.Dispose();
         _client.Dispose();
     }
