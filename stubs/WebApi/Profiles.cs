@@ -1,7 +1,7 @@
 // Stand-in for the platform's profile API: each member's account profile (call sign, avatar,
 // locale and time zone preferences), its personal profile page (visibility, wallpaper, layout,
-// content) with a revision that every change advances, and the facts it shows, to the member and to
-// other members as the page's visibility allows. It keeps what the
+// content) with a revision that every change advances, the play time the member publishes, and the
+// facts it shows, to the member and to other members as the page's visibility allows. It keeps what the
 // members send in memory; the time zone directory is this machine's list of time zones. Each
 // request has one path: /app-api/ and the request name with its dot as a slash.
 using System.Text.Json;
@@ -56,6 +56,7 @@ internal sealed class Profiles(Platform platform)
         Post("personalProfile/saveBackground", (held, body) => profiles.Change(held,
             document => document["wallpaperId"] = Platform.Text(body, "wallpaperId"),
             document => new { wallpaperId = document["wallpaperId"], revision = document["revision"] }));
+        Post("personalProfile/gameplayTime", Profiles.GameplayTime);
         Get("account/readAvatar", held => Platform.Ok(new { avatar = held.Document["identity"]!["avatarAssetId"] }));
         Post("account/updateAvatar", (held, body) => Platform.Text(body, "avatar") is { } avatar
             && (avatar.StartsWith("data:image/png;base64,", StringComparison.Ordinal) || avatar.StartsWith("data:image/jpeg;base64,", StringComparison.Ordinal))
@@ -208,6 +209,30 @@ internal sealed class Profiles(Platform platform)
     }
 
     /// <summary>
+    /// The member's own play time, published to visitors: whole seconds and the revision of the
+    /// device's record it was read from. A negative value is refused, and so is a revision older
+    /// than the one held; the page shows the play time as public gameplay statistics without
+    /// advancing its revision.
+    /// </summary>
+    private static IResult GameplayTime(Held held, JsonElement body)
+    {
+        if (!body.TryGetProperty("schemaVersion", out var version) || version.ValueKind != JsonValueKind.Number || version.GetInt32() != 1
+            || !body.TryGetProperty("playTimeSeconds", out var seconds) || !seconds.TryGetInt64(out var playTime) || playTime < 0
+            || !body.TryGetProperty("sourceRevision", out var source)
+            || source.ValueKind != JsonValueKind.Null && (!source.TryGetInt64(out var value) || value < 0))
+            return Refused("gameplay_time.invalid");
+        long? revision = source.ValueKind == JsonValueKind.Null ? null : source.GetInt64();
+        if (revision < held.GameplayRevision) return Refused("gameplay_time.stale_revision");
+        held.GameplayRevision = revision ?? held.GameplayRevision;
+        held.Document["gameplayStatistics"] = new JsonObject
+        {
+            ["isPublic"] = true, ["playTimeSeconds"] = playTime, ["downedCount"] = 0, ["deathCount"] = 0,
+        };
+        held.Document["isGameplayStatisticsPublic"] = true;
+        return Platform.Ok(new { playTimeSeconds = playTime, sourceRevision = held.GameplayRevision });
+    }
+
+    /// <summary>
     /// Applies a change to the page, advances its revision and answers what the member sees.
     /// </summary>
     private IResult Change(Held held, Action<JsonObject> change, Func<JsonObject, object> answer)
@@ -240,5 +265,6 @@ internal sealed class Profiles(Platform platform)
         internal long Revision => Document["revision"]!.GetValue<long>();
         internal string? Locale { get; set; }
         internal string? TimeZone { get; set; }
+        internal long? GameplayRevision { get; set; }
     }
 }

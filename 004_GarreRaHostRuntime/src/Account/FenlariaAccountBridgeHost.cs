@@ -60,6 +60,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         _aliases = new(root);
         _generation = 1;
         _generations.Observe(_generation);
+        StartGameplayTimePublication(root);
     }
 
     internal FenlariaEnvironmentSettings Settings { get; }
@@ -392,6 +393,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
             _disposed = true;
             _login?.Cancel();
         }
+        _gameplayTime.Dispose();
         _legacy.Dispose();
         _ideas.Dispose();
         _device.Dispose();
