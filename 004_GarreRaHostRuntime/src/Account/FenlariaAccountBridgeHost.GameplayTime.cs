@@ -13,7 +13,8 @@ namespace GarreRa.HostRuntime.Account;
 /// the confirmed active profile whose handle is the account's verified game handle, while its
 /// recording is allowed. Each sign-in and each change of the game identity submits that total to
 /// the <see cref="VisitorGameplayTimePublisher"/>, which writes it to the platform at
-/// app-api/personalProfile/gameplayTime.
+/// app-api/personalProfile/gameplayTime. Stopping the session online, for offline or local mode,
+/// cancels what is pending.
 /// </summary>
 internal sealed partial class FenlariaAccountBridgeHost : IVisitorGameplayTimeRemote
 {

@@ -32,6 +32,7 @@ internal sealed partial class FenlariaAccountBridgeHost
             account = _account;
         }
         await CancelLoginAsync().ConfigureAwait(false);
+        _gameplayTime.Invalidate();
         await _device.ReleaseAsync().ConfigureAwait(false);
         return IsCurrent(account) && generation == Generation;
     }

@@ -346,6 +346,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
             if (_account is null || generation != Generation) return null;
             account = _account;
         }
+        _gameplayTime.Invalidate();
         await _device.ReleaseAsync().ConfigureAwait(false);
         var stamp = _vault.Retire(OAuthPkceClient.AccountKey(account.Session.AuthorityId, account.Session.Subject),
             () => IsCurrent(account) && generation == Generation);
