@@ -62,9 +62,13 @@ public sealed class VisitorGameplayTimeTests
         var time = new FakeTimeProvider();
         var remote = new ScriptedRemote();
         var receipts = new VisitorGameplayTimeReceiptStore(root);
-        async Task<List<VisitorGameplayTime>> AfterAsync(TimeSpan elapsed)
+        // Advances the clock, waits for the writes expected by then (and a moment for their
+        // results), and returns every write so far.
+        async Task<List<VisitorGameplayTime>> AfterAsync(TimeSpan elapsed, int expected)
         {
             time.Advance(elapsed);
+            for (var deadline = DateTime.UtcNow.AddSeconds(10); remote.Writes.Count < expected && DateTime.UtcNow < deadline;)
+                await Task.Delay(20);
             await Task.Delay(Settle);
             return [.. remote.Writes];
         }
@@ -72,22 +76,22 @@ public sealed class VisitorGameplayTimeTests
         {
             // The first value opens a 30 s window; a newer one replaces it without moving it.
             publisher.Submit(owner, 1, new(100, 1));
-            await AfterAsync(TimeSpan.FromSeconds(10));
+            await AfterAsync(TimeSpan.FromSeconds(10), 0);
             publisher.Submit(owner, 1, new(110, 2));
-            Assert.Empty(await AfterAsync(TimeSpan.FromSeconds(19)));
+            Assert.Empty(await AfterAsync(TimeSpan.FromSeconds(19), 0));
             remote.Answers.Enqueue(VisitorGameplayTimeOutcome.TemporaryFailure);
-            Assert.Equal([new(110, 2)], await AfterAsync(TimeSpan.FromSeconds(1)));
+            Assert.Equal([new(110, 2)], await AfterAsync(TimeSpan.FromSeconds(1), 1));
 
             // A temporary failure is retried after a minute.
             remote.Answers.Enqueue(VisitorGameplayTimeOutcome.StaleRevision);
-            Assert.Single(await AfterAsync(TimeSpan.FromSeconds(59)));
-            Assert.Equal(2, (await AfterAsync(TimeSpan.FromSeconds(1))).Count);
+            Assert.Single(await AfterAsync(TimeSpan.FromSeconds(59), 1));
+            Assert.Equal(2, (await AfterAsync(TimeSpan.FromSeconds(1), 2)).Count);
 
             // The revision called stale is not sent again; a newer one is.
             publisher.Submit(owner, 1, new(120, 2));
-            Assert.Equal(2, (await AfterAsync(TimeSpan.FromSeconds(30))).Count);
+            Assert.Equal(2, (await AfterAsync(TimeSpan.FromSeconds(30), 2)).Count);
             publisher.Submit(owner, 1, new(130, 3));
-            Assert.Equal(new VisitorGameplayTime(130, 3), (await AfterAsync(TimeSpan.FromSeconds(30))).Last());
+            Assert.Equal(new VisitorGameplayTime(130, 3), (await AfterAsync(TimeSpan.FromSeconds(30), 3)).Last());
         }
         Assert.Equal(new VisitorGameplayTime(130, 3), receipts.Read(owner));
 
@@ -95,7 +99,7 @@ public sealed class VisitorGameplayTimeTests
         using (var restarted = new VisitorGameplayTimePublisher(remote, receipts, () => (owner, 2), time))
         {
             restarted.Submit(owner, 2, new(130, 3));
-            Assert.Equal(3, (await AfterAsync(TimeSpan.FromSeconds(30))).Count);
+            Assert.Equal(3, (await AfterAsync(TimeSpan.FromSeconds(30), 3)).Count);
         }
     }
 
