@@ -16,10 +16,11 @@ internal sealed partial class FenlariaAccountBridgeHost : IHangarArchiveRemote
     private const string ArchiveWriteRoute = "app-api/member/hangar-archive/save";
     private const string ArchiveDeleteRoute = "app-api/member/hangar-archive/delete";
 
-    public bool Supports(BridgeAccountContext owner, long generation)
-    {
-        lock (_gate) return _account is not null && _context == owner && generation == Generation;
-    }
+    /// <summary>
+    /// Whether <paramref name="owner"/> is signed in at <paramref name="generation"/>; the hangar
+    /// copy and the visitor play time both ask it.
+    /// </summary>
+    public bool Supports(BridgeAccountContext owner, long generation) => IsSignedIn(owner, generation);
 
     public async Task<HangarArchiveReadResult> ReadArchiveAsync(BridgeAccountContext owner, long generation, CancellationToken token)
     {

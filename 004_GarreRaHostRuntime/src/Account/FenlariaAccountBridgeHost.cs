@@ -65,6 +65,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         _aliases = new(root);
         _generation = 1;
         _generations.Observe(_generation);
+        StartGameplayTimePublication(root);
     }
 
     internal FenlariaEnvironmentSettings Settings { get; }
@@ -381,6 +382,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
             if (_account is null || generation != Generation) return null;
             account = _account;
         }
+        _gameplayTime.Invalidate();
         await _device.ReleaseAsync().ConfigureAwait(false);
         var stamp = _vault.Retire(OAuthPkceClient.AccountKey(account.Session.AuthorityId, account.Session.Subject),
             () => IsCurrent(account) && generation == Generation);
@@ -429,6 +431,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
             _login?.Cancel();
         }
         _sharing.Dispose();
+        _gameplayTime.Dispose();
         _legacy.Dispose();
         _ideas.Dispose();
         _appearanceProgress?.Dispose();
