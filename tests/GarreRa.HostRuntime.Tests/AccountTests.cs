@@ -202,17 +202,29 @@ internal sealed class WebApiStub : IAsyncDisposable
 
     internal Uri Address { get; }
 
-    internal static async Task<WebApiStub> StartAsync()
+    /// <summary>
+    /// The HTTPS address of a stand-in started with <c>https</c>, served with the certificate of
+    /// <see cref="StandInCertificate"/>.
+    /// </summary>
+    internal Uri? SecureAddress { get; private init; }
+
+    internal static async Task<WebApiStub> StartAsync(bool https = false)
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
         start.ArgumentList.Add(Locate());
         start.ArgumentList.Add("--urls");
-        start.ArgumentList.Add("http://127.0.0.1:0");
+        start.ArgumentList.Add(https ? "http://127.0.0.1:0;https://127.0.0.1:0" : "http://127.0.0.1:0");
+        if (https) start.Environment["Kestrel__Certificates__Default__Path"] = StandInCertificate.Path;
         var process = Process.Start(start)!;
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        Uri? plain = null, secure = null;
         while (await process.StandardOutput.ReadLineAsync(timeout.Token) is { } line)
-            if (line.StartsWith("listening ", StringComparison.Ordinal))
-                return new WebApiStub(process, new Uri(line["listening ".Length..].TrimEnd('/') + "/"));
+        {
+            if (!line.StartsWith("listening ", StringComparison.Ordinal)) continue;
+            var address = new Uri(line["listening ".Length..].TrimEnd('/') + "/");
+            if (address.Scheme == Uri.UriSchemeHttps) secure = address; else plain = address;
+            if (plain is not null && (!https || secure is not null)) return new WebApiStub(process, plain) { SecureAddress = secure };
+        }
         throw new InvalidOperationException("The web API stand-in did not start.");
     }
 

@@ -120,6 +120,12 @@ internal sealed class HostComposition : IAsyncDisposable
                     ? new Images.RemoteImageCacheOwner(owner, null, generation, () => account.CurrentOverlaySourceScope == (owner, generation))
                     : null),
             static name => Images.RemoteImageCacheBridge.Requests.Contains(name));
+        // The missions and blueprints catalogue: public reads on the game web API while the device
+        // is online. Its reader takes an HTTPS origin only; under any other API base it has none.
+        var catalog = settings.ApiBase.Scheme == Uri.UriSchemeHttps
+            ? composition.Own(new Catalog.FenlariaCatalogReader(settings.ApiBase, network: () => account.DeviceNetwork)) : null;
+        composition.Route(new Catalog.CatalogBridgeDispatcher(catalog, Generation), Catalog.CatalogBridgeDispatcher.Handles,
+            Catalog.CatalogBridgeDispatcher.Capabilities);
         // The account itself: the requests of the account areas that work.
         composition.Route(native, static name => FenlariaAccountBridgeHost.EnabledRequests.Contains(name),
             FenlariaAccountBridgeHost.Capabilities);
