@@ -1,8 +1,9 @@
 // Stand-in for the game platform's missions and blueprints catalogue (app-api/product/blueprint/*).
 // It keeps in memory the missions and blueprints that the platform's editors post to /catalog/missions
 // and /catalog/blueprints (each a JSON object in the platform's own fields) and answers the catalogue
-// reads from them: pages with keyword and field filters, filter options, details, and the missions
-// that reward a blueprint.
+// reads from them: pages with keyword and field filters (and the blueprints that use a material,
+// by the material guids a blueprint lists), filter options, details, and the missions that reward a
+// blueprint.
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -47,7 +48,8 @@ internal sealed class CatalogStandIn
             var q = http.Request.Query;
             lock (_gate)
                 return Page(_blueprints.Where(b => Matches(b, "blueprintName", q["keyword"]) && Equal(b, "categoryName", q["categoryName"])
-                    && Equal(b, "grade", q["grade"]) && Equal(b, "manufacturer", q["manufacturer"])).ToList(), q);
+                    && Equal(b, "grade", q["grade"]) && Equal(b, "manufacturer", q["manufacturer"])
+                    && (string.IsNullOrEmpty(q["materialGuid"]) || Strings(b, "materialGuids").Contains(q["materialGuid"].ToString()))).ToList(), q);
         });
         app.MapGet("/app-api/product/blueprint/filter-options", (string? categoryName) =>
         {

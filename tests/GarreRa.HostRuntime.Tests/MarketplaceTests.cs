@@ -43,6 +43,41 @@ public sealed class MarketplaceTests
         Assert.Equal("Huntthem", Text(Payload(detail)["data"]!["description"]));
         Assert.Equal("Arclight", Text(Payload(detail)["data"]!["rewardBlueprints"]![0]!["name"]));
     }
+
+    [Fact]
+    public async Task TheMarketIsReadAnonymouslyAndItsOffersProjected()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        using var editor = stub.Browser();
+        await stub.PostAsync(editor, "market/categories", new { id = 3, parentId = 0, name = "矿物", nameEn = "Minerals" });
+        await stub.PostAsync(editor, "market/items", new { id = 11, categoryId = 3, uuid = Guid.NewGuid(), itemName = "石英", itemNameEn = "Quartz", thumbnailUrl = "https://img.example/q.png" });
+        await stub.PostAsync(editor, "market/items", new { id = 12, categoryId = 3, uuid = Guid.NewGuid(), itemName = "金", itemNameEn = "Gold", thumbnailUrl = "https://img.example/g.png" });
+        await stub.PostAsync(editor, "market/orders", new { creatorType = 1, unitPrice = 900, remainingQuantity = 5, nickname = "Nova", creatorStatus = 2,
+            itemDetails = new[] { new { itemId = 11, quantity = 5, unitPrice = 900 } } });
+        await stub.PostAsync(editor, "market/orders", new { creatorType = 1, unitPrice = 750, remainingQuantity = 2, nickname = "Orion",
+            itemDetails = new[] { new { itemId = 11, quantity = 2, unitPrice = 750 } } });
+        await stub.PostAsync(editor, "market/orders", new { creatorType = 0, unitPrice = 40, remainingQuantity = 9, nickname = "Vega",
+            itemDetails = new[] { new { itemId = 12, quantity = 9, unitPrice = 40 } } });
+        await using var host = await HostConnection.StartAsync(null, stub.Settings);
+
+        var items = await host.RequestAsync("marketplace.marketItems", new { schemaVersion = 1, options = new { minOrderCount = "1" } });
+        var offers = await host.RequestAsync("marketplace.offers", new { schemaVersion = 1, id = 11, side = 1 });
+        var barterOffers = await host.RequestAsync("marketplace.offers", new { schemaVersion = 1, id = 11, side = 1, options = new { displayType = "3" } });
+        var unknown = await host.RequestAsync("marketplace.item", new { schemaVersion = 1, id = 99 });
+
+        Assert.Equal("ok", Status(items));
+        var data = Payload(items)["data"]!;
+        Assert.Equal(2, data["total"]!.GetValue<long>());
+        Assert.Equal(2, data["allListingsTotal"]!.GetValue<long>());
+        Assert.Equal(["Quartz", "Gold"], data["items"]!.AsArray().Select(i => Text(i!["itemNameEn"])));
+        Assert.Equal("ok", Status(offers));
+        var quotes = Payload(offers)["data"]!["items"]!.AsArray();
+        Assert.Equal(["750", "900"], quotes.Select(q => Text(q!["unitPrice"])));
+        Assert.Equal(["O*****n", "N*****a"], quotes.Select(q => Text(q!["seller"])));
+        Assert.Equal(["unknown", "game"], quotes.Select(q => Text(q!["presence"])));
+        Assert.Equal("marketplace.invalid_request", Code(barterOffers));
+        Assert.Equal("marketplace.unavailable", Code(unknown));
+    }
 }
 
 /// <summary>

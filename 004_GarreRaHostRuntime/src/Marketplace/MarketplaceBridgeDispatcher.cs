@@ -1,0 +1,97 @@
+using System.Text.Json;
+using GarreRa.NativeBridge;
+
+namespace GarreRa.HostRuntime.Marketplace;
+
+/// <summary>
+/// Routes the marketplace: the public reads of <see cref="FenlariaMarketplaceReader"/> as
+/// <c>marketplace.&lt;operation&gt;</c>. A read takes schemaVersion 1 and, as its operation needs
+/// them, id, keyword, category, side (0 buy, 1 sell, 2 fleet, 3 all; default 1), page (default 1),
+/// language (CN or EN; default CN) and options (the browse and offer filters); it needs no account.
+/// Without a reader (the API base is neither HTTPS nor this machine) every read is unavailable.
+/// Error codes: marketplace.invalid_request, marketplace.context_changed and
+/// marketplace.unavailable (a read the platform refused or did not answer).
+/// </summary>
+internal sealed partial class MarketplaceBridgeDispatcher(FenlariaMarketplaceReader? reader, Func<long> generation) : IBridgeRequestDispatcher
+{
+    private const string Prefix = "marketplace.";
+    private static readonly string[] Reads = ["order", "marketItems", "marketOrders", "locations", "categories", "qualityTiers", "bestPrices",
+        "categoryListings", "trending", "latest", "timezones", "hotWords", "search", "item", "offers", "trend", "acquisition", "blueprints", "attachments"];
+    private static readonly string[] ReadFields = ["schemaVersion", "id", "keyword", "category", "side", "page", "language", "options"];
+
+    public event Action<BridgeEnvelope>? EventReady;
+
+    internal static IReadOnlyList<string> Capabilities { get; } = [.. Reads.Select(static read => Prefix + read)];
+
+    internal static bool Handles(string name) => Capabilities.Contains(name);
+
+    public async ValueTask<BridgeDispatchBatch> DispatchAsync(BridgeEnvelope request, CancellationToken cancellationToken = default)
+    {
+        try
+        {
+            BridgeEnvelopeValidator.ValidateWireShape(request);
+            BridgeEnvelopeValidator.RequireCurrentVersion(request);
+            if (request.MessageType != "request" || !Handles(request.Name)) return Error(request, "marketplace.invalid_request");
+            if (request.SessionGeneration < 0 || request.SessionGeneration != generation()) return Error(request, "marketplace.context_changed");
+            if (reader is null) return Error(request, "marketplace.unavailable");
+            var payload = request.Payload;
+            Fields(payload, ReadFields);
+            var result = await reader.ReadAsync(request.Name[Prefix.Length..], Integer(payload, "id", 0, long.MaxValue, 0),
+                Text(payload, "keyword", 200) ?? "", Integer(payload, "category", 0, long.MaxValue, 0), (int)Integer(payload, "side", 0, 3, 1),
+                (int)Integer(payload, "page", 1, 10_000, 1), cancellationToken, Text(payload, "language", 2) is { } language
+                    ? language is "CN" or "EN" ? language : throw new ArgumentException("Unknown language.") : "CN",
+                payload.TryGetProperty("options", out var options) ? options : default).ConfigureAwait(false);
+            return new(BridgeEnvelope.Response(request, result), Array.Empty<BridgeEnvelope>());
+        }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+        {
+            return new(BridgeEnvelope.CancelledResponse(request), Array.Empty<BridgeEnvelope>());
+        }
+        catch (Exception error) when (error is BridgeProtocolException or ArgumentException or InvalidOperationException or KeyNotFoundException)
+        {
+            return Error(request, "marketplace.invalid_request");
+        }
+        // The reader's own deadline, a refused or failed read and a malformed answer.
+        catch (Exception error) when (error is OperationCanceledException or HttpRequestException or JsonException or ObjectDisposedException)
+        {
+            return Error(request, "marketplace.unavailable");
+        }
+    }
+
+    /// <summary>
+    /// schemaVersion 1 and no field outside <paramref name="names"/>, each once.
+    /// </summary>
+    private static void Fields(JsonElement payload, IReadOnlyCollection<string> names)
+    {
+        var present = payload.EnumerateObject().Select(static field => field.Name).ToArray();
+        if (present.Distinct(StringComparer.Ordinal).Count() != present.Length || !present.All(names.Contains)
+            || Integer(payload, "schemaVersion", 1, 1, 0) != 1)
+            throw new ArgumentException("Invalid marketplace request.");
+    }
+
+    /// <summary>
+    /// The whole number <paramref name="name"/> from <paramref name="minimum"/> to
+    /// <paramref name="maximum"/>, or <paramref name="fallback"/> when absent.
+    /// </summary>
+    private static long Integer(JsonElement payload, string name, long minimum, long maximum, long fallback) =>
+        !payload.TryGetProperty(name, out var value) ? fallback
+        : value.ValueKind == JsonValueKind.Number && value.TryGetInt64(out var number) && number >= minimum && number <= maximum ? number
+        : throw new ArgumentException("Invalid marketplace request.");
+
+    private static string? Text(JsonElement payload, string name, int maximum) =>
+        !payload.TryGetProperty(name, out var value) ? null
+        : value.ValueKind == JsonValueKind.String && value.GetString()!.Length <= maximum ? value.GetString()
+        : throw new ArgumentException("Invalid marketplace request.");
+
+    /// <summary>
+    /// An unavailable marketplace may come back, so that one is retryable.
+    /// </summary>
+    private static BridgeDispatchBatch Error(BridgeEnvelope request, string code) =>
+        new(BridgeEnvelope.ErrorResponse(request, new BridgeError(code, "Marketplace request refused.", code == "marketplace.unavailable")),
+            Array.Empty<BridgeEnvelope>());
+
+    /// <summary>
+    /// The reader belongs to the start, which disposes it.
+    /// </summary>
+    public void Dispose() { }
+}
