@@ -3,7 +3,12 @@
 // categories, trade locations, timezones, acquisition notes: /market/{collection}, each a JSON object
 // in the platform's own fields) and the orders traders place (/market/orders as from the website)
 // and answers the public reads from them; order counts, best prices, trends and trending items are
-// worked out from the orders held.
+// worked out from the orders held. For a signed-in trader (its bearer) it keeps the trade profile,
+// the listings it places, hides and changes, its contracts, the trades it takes part in through
+// their stages (approve, ship, receive, review, cancel, report), reviews, reports, blocks and the
+// trade notices sent to it, and refuses as the platform does: a listing needs a trade time and a
+// contact in the trade profile, a trader cannot trade with its own listing, only the owner changes a
+// listing, and a trade moves only from the stage its role may move it from.
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -21,6 +26,7 @@ internal sealed class MarketplaceStandIn(Platform platform)
     internal void Map(WebApplication app)
     {
         _catalog.Map(app);
+        MapTrader(app);
         app.MapPost("/market/{collection}", async (string collection, HttpContext http) =>
         {
             var row = await http.Request.ReadFromJsonAsync<JsonObject>();
@@ -123,6 +129,243 @@ internal sealed class MarketplaceStandIn(Platform platform)
             }
         });
     }
+
+    private readonly Dictionary<long, JsonObject> _profiles = [];
+    private readonly List<JsonObject> _contracts = [];
+    private readonly List<JsonObject> _trades = [];
+    private readonly List<JsonObject> _reviews = [];
+    private readonly List<JsonObject> _reports = [];
+    private readonly List<JsonObject> _blocks = [];
+    private readonly List<JsonObject> _notices = [];
+    private long _next = 100;
+
+    private void MapTrader(WebApplication app)
+    {
+        // Every trader path: the member of the bearer, the body if any, under the lock.
+        void Trader(string method, string path, Func<Member, JsonObject, IQueryCollection, IResult> handle) =>
+            app.MapMethods("/app-api/" + path, [method], async (HttpContext http) =>
+            {
+                if (platform.Bearer(http) is not { } family) return Results.Unauthorized();
+                var body = method == "GET" ? new JsonObject() : await http.Request.ReadFromJsonAsync<JsonObject>() ?? new JsonObject();
+                lock (_gate) return handle(family.Member, body, http.Request.Query);
+            });
+        Trader("GET", "sc/trade-profile/get", (member, _, _) => Platform.Ok(Profile(member)));
+        Trader("PUT", "sc/trade-profile/update", (member, body, _) =>
+        {
+            foreach (var field in body) Profile(member)[field.Key] = field.Value?.DeepClone();
+            return Platform.Ok(Profile(member));
+        });
+        Trader("POST", "sc/orders/create", (member, body, _) =>
+        {
+            var profile = Profile(member);
+            if (profile["tradeTime"] is not JsonArray days || !days.Any(d => (int?)d == 1)) return Refused("marketplace.trade_time_required");
+            if (string.IsNullOrWhiteSpace((string?)profile["userMobile"])) return Refused("marketplace.contact_required");
+            var items = body["items"] as JsonArray ?? [];
+            if (items.Count == 0 || items.Any(i => Item((long?)i?["itemId"]) is null)) return Refused("marketplace.listing_item_invalid");
+            var location = _held["locations"].FirstOrDefault(l => l["id"]?.ToString() == body["location"]?.ToString());
+            return Platform.Ok(Place(new JsonObject
+            {
+                ["creatorType"] = (int?)body["direction"], ["displayType"] = body["wantedItems"] is JsonArray ? 3 : items.Count > 1 ? 2 : 1,
+                ["unitPrice"] = items[0]!["amount"]?.DeepClone(), ["remainingQuantity"] = (long?)body["reward"], ["locationId"] = body["location"]?.DeepClone(),
+                ["locationName"] = (string?)location?["name"], ["visibleToFleet"] = body["visibleToFleet"]?.DeepClone(), ["expiryDays"] = body["expiryDays"]?.DeepClone(),
+                ["timezoneId"] = profile["timezoneId"]?.DeepClone(), ["tradeTime"] = profile["tradeTime"]!.ToJsonString(),
+                ["tradeStartTime"] = (string?)profile["tradeStartTime"], ["tradeEndTime"] = (string?)profile["tradeEndTime"],
+                ["itemDetails"] = new JsonArray([.. items.Select(i => (JsonNode)new JsonObject
+                {
+                    ["itemId"] = (long?)i!["itemId"], ["itemName"] = (string?)Item((long?)i["itemId"])!["itemName"], ["quantity"] = i["quantity"]?.DeepClone(),
+                    ["unitPrice"] = i["amount"]?.DeepClone(), ["qualityData"] = i["quality"]?.DeepClone(),
+                })]),
+                ["wantedItems"] = body["wantedItems"]?.DeepClone(),
+            }, member));
+        });
+        Trader("PUT", "sc/orders/update", (member, body, _) =>
+        {
+            if (Own(member, (string?)body["id"]) is not { } order) return Refused("marketplace.not_owner");
+            order["unitPrice"] = body["amount"]?.DeepClone();
+            order["remainingQuantity"] = body["quantity"]?.DeepClone();
+            order["visibleToFleet"] = body["visibleToFleet"]?.DeepClone();
+            order["expiryDays"] = body["expiryDays"]?.DeepClone();
+            if (order["itemDetails"] is JsonArray and [JsonObject first, ..]) { first["unitPrice"] = body["amount"]?.DeepClone(); first["qualityData"] = body["quality"]?.DeepClone(); }
+            return Platform.Ok(order);
+        });
+        Trader("POST", "sc/orders/hide", (member, body, _) =>
+        {
+            if (Own(member, (string?)body["id"]) is not { } order) return Refused("marketplace.not_owner");
+            if (_trades.Any(t => (long?)t["orderId"] == (long?)order["id"] && (int?)t["transactionStatus"] == 1)) return Refused("marketplace.listing_has_ongoing");
+            order["status"] = 0;
+            return Platform.Ok(true);
+        });
+        Trader("GET", "sc/orders/my-page", (member, _, q) => Page(_orders.Where(o => (long?)o["creatorId"] == member.Id).ToList(), q));
+        Trader("POST", "sc/contracts/create", (member, body, _) =>
+        {
+            var id = ++_next;
+            body["id"] = id; body["contractNumber"] = "CT" + id; body["creatorId"] = member.Id; body["creatorNickname"] = member.Nickname;
+            body["currentParticipants"] = 0; body["status"] = 1; body["createTime"] = Now();
+            _contracts.Add(body);
+            return Platform.Ok(body);
+        });
+        Trader("PUT", "sc/contracts/update", (member, body, _) =>
+        {
+            if (_contracts.FirstOrDefault(c => (long?)c["id"] == (long?)body["id"] && (long?)c["creatorId"] == member.Id) is not { } contract) return Refused("marketplace.not_owner");
+            foreach (var field in body) contract[field.Key] = field.Value?.DeepClone();
+            return Platform.Ok(contract);
+        });
+        Trader("POST", "sc/contracts/hide", (member, body, _) =>
+        {
+            if (_contracts.FirstOrDefault(c => (long?)c["id"] == (long?)body["id"] && (long?)c["creatorId"] == member.Id) is not { } contract) return Refused("marketplace.not_owner");
+            contract["status"] = 0;
+            return Platform.Ok(true);
+        });
+        Trader("GET", "sc/contracts/my-page", (member, _, q) => Page(_contracts.Where(c => (long?)c["creatorId"] == member.Id).ToList(), q));
+        Trader("POST", "sc/transactions/create", (member, body, _) =>
+        {
+            var order = _orders.FirstOrDefault(o => (string?)o["orderNumber"] == (string?)body["orderNumber"] && (int?)o["status"] == 1);
+            if (order is null) return Refused("marketplace.listing_invalid");
+            if ((long?)order["creatorId"] == member.Id) return Refused("marketplace.own_listing");
+            var quantity = (long?)body["quantity"] ?? 0;
+            if (quantity < 1 || quantity > ((long?)order["remainingQuantity"] ?? 0)) return Refused("marketplace.trade_rejected");
+            order["remainingQuantity"] = (long)order["remainingQuantity"]! - quantity;
+            var id = ++_next;
+            var trade = new JsonObject
+            {
+                ["transactionNumber"] = "T" + id, ["orderId"] = (long?)order["id"], ["creatorType"] = (int?)order["creatorType"],
+                ["orderOwnerId"] = (long?)order["creatorId"], ["orderOwnerName"] = (string?)order["nickname"], ["tradingerId"] = member.Id, ["tradingerName"] = member.Nickname,
+                ["itemsId"] = ItemId(order), ["itemsName"] = (string?)order["itemName"], ["displayType"] = (int?)order["displayType"], ["number"] = quantity,
+                ["amount"] = ((decimal?)order["unitPrice"] ?? 0) * quantity, ["transactionStatus"] = 1, ["deliveryStatus"] = (int?)order["creatorType"] == 0 ? 0 : 1,
+                ["locationName"] = (string?)order["locationName"], ["createTime"] = Now(), ["receiptDeadline"] = DateTimeOffset.UtcNow.AddDays(3).ToString("O"),
+                ["itemDetails"] = order["itemDetails"]?.DeepClone(), ["reporters"] = new JsonArray(),
+            };
+            _trades.Add(trade);
+            Notify(trade, member.Id, "新的交易请求");
+            return Platform.Ok(Seen(trade, member));
+        });
+        Trader("GET", "sc/transactions/my-page", (member, _, q) => Page(_trades.Where(t => Role(t, member) is not null).Select(t => Seen(t, member)).ToList(), q));
+        Trader("GET", "sc/transactions/get", (member, _, q) =>
+            _trades.FirstOrDefault(t => (string?)t["transactionNumber"] == q["transactionNumber"] && Role(t, member) is not null) is { } trade
+                ? Platform.Ok(Seen(trade, member)) : Missing());
+        foreach (var action in new[] { "approve", "ship", "receive", "review", "cancel", "report" })
+            Trader("POST", "sc/transactions/" + action, (member, body, _) =>
+            {
+                var trade = _trades.FirstOrDefault(t => (string?)t["transactionNumber"] == (string?)body["transactionNumber"]);
+                var role = trade is null ? null : Role(trade, member);
+                if (trade is null || role is null) return Refused("marketplace.trade_rejected");
+                int status = (int)trade["transactionStatus"]!, delivery = (int)trade["deliveryStatus"]!;
+                var allowed = action switch
+                {
+                    "approve" => status == 1 && delivery == 0 && role == "buyer",
+                    "ship" => status == 1 && delivery == 1 && role == "seller",
+                    "receive" => status == 1 && delivery == 2 && role == "buyer",
+                    "review" => status == 2 && trade[role + "CommentId"] is null,
+                    "cancel" => status == 1 && delivery <= 1,
+                    _ => !((JsonArray)trade["reporters"]!).Any(r => (long?)r == member.Id),
+                };
+                if (!allowed) return Refused("marketplace.trade_rejected");
+                switch (action)
+                {
+                    case "approve": trade["deliveryStatus"] = 1; break;
+                    case "ship": trade["deliveryStatus"] = 2; break;
+                    case "receive": trade["deliveryStatus"] = 3; trade["transactionStatus"] = 2; trade["completionTime"] = Now(); break;
+                    case "cancel":
+                        trade["transactionStatus"] = 3; trade["cancellationTime"] = Now();
+                        if (_orders.FirstOrDefault(o => (long?)o["id"] == (long?)trade["orderId"]) is { } order)
+                            order["remainingQuantity"] = (long)order["remainingQuantity"]! + (long)trade["number"]!;
+                        break;
+                    case "review":
+                        var review = new JsonObject { ["id"] = ++_next, ["reviewerName"] = member.Nickname, ["rating"] = body["rating"]?.DeepClone(),
+                            ["content"] = (string?)body["content"], ["createTime"] = Now(), ["aboutId"] = Peer(trade, member) };
+                        _reviews.Add(review);
+                        trade[role + "CommentId"] = (long)review["id"]!; trade[role + "Rating"] = body["rating"]?.DeepClone(); trade[role + "Content"] = (string?)body["content"];
+                        break;
+                    case "report":
+                        ((JsonArray)trade["reporters"]!).Add(member.Id);
+                        _reports.Add(new JsonObject { ["id"] = ++_next, ["reporterId"] = member.Id, ["transactionNumber"] = (string?)trade["transactionNumber"],
+                            ["reportedUserNickname"] = Peer(trade, member) == (long?)trade["orderOwnerId"] ? (string?)trade["orderOwnerName"] : (string?)trade["tradingerName"],
+                            ["reportTypeName"] = "trade", ["reportContent"] = (string?)body["content"], ["handleStatusName"] = "pending", ["createTime"] = Now() });
+                        break;
+                }
+                if (action is not ("review" or "report")) Notify(trade, member.Id, action);
+                return Platform.Ok(Seen(trade, member));
+            });
+        Trader("GET", "sc/comments/page", (member, _, q) => Page(_reviews.Where(r => (long?)r["aboutId"] == member.Id).ToList(), q));
+        // No path here writes contract reviews, so none are held.
+        Trader("GET", "sc/contracts/comments/page", (_, _, q) => Page([], q));
+        Trader("GET", "sc/reports/my-page", (member, _, q) => Page(_reports.Where(r => (long?)r["reporterId"] == member.Id).ToList(), q));
+        Trader("GET", "sc/blocks/page", (member, _, q) => Page(_blocks.Where(b => (long?)b["blockerId"] == member.Id).ToList(), q));
+        Trader("POST", "sc/blocks/create", (member, body, _) =>
+        {
+            var user = (long?)body["userId"];
+            if (platform.Member(user ?? 0) is not { } blocked) return Refused("marketplace.invalid_request");
+            if (!_blocks.Any(b => (long?)b["blockerId"] == member.Id && (long?)b["blockedUserId"] == user))
+                _blocks.Add(new JsonObject { ["blockerId"] = member.Id, ["blockedUserId"] = user, ["blockedUserNickname"] = blocked.Nickname, ["status"] = 1, ["createTime"] = Now() });
+            return Platform.Ok(true);
+        });
+        Trader("POST", "sc/blocks/delete", (member, body, _) =>
+        {
+            _blocks.RemoveAll(b => (long?)b["blockerId"] == member.Id && (long?)b["blockedUserId"] == (long?)body["userId"]);
+            return Platform.Ok(true);
+        });
+        Trader("GET", "sc/notices/page", (member, _, q) => Page(_notices.Where(n => (long?)n["memberId"] == member.Id).Reverse().ToList(), q));
+    }
+
+    private JsonObject Profile(Member member)
+    {
+        if (!_profiles.TryGetValue(member.Id, out var profile)) _profiles[member.Id] = profile = new JsonObject();
+        profile["completedTransactionCount"] = _trades.Count(t => (int?)t["transactionStatus"] == 2 && Role(t, member) is not null);
+        return profile;
+    }
+
+    private JsonObject? Own(Member member, string? number) =>
+        _orders.FirstOrDefault(o => (string?)o["orderNumber"] == number && (long?)o["creatorId"] == member.Id);
+
+    /// <summary>
+    /// The member's side of a trade: the owner of a sell order and the taker of a buy order sell.
+    /// </summary>
+    private static string? Role(JsonObject trade, Member member)
+    {
+        var owner = (long?)trade["orderOwnerId"] == member.Id;
+        if (!owner && (long?)trade["tradingerId"] != member.Id) return null;
+        return owner == ((int?)trade["creatorType"] == 1) ? "seller" : "buyer";
+    }
+
+    private static long? Peer(JsonObject trade, Member member) =>
+        (long?)trade["orderOwnerId"] == member.Id ? (long?)trade["tradingerId"] : (long?)trade["orderOwnerId"];
+
+    /// <summary>
+    /// The trade as <paramref name="member"/> sees it: its role and whether it reported the trade.
+    /// </summary>
+    private static JsonObject Seen(JsonObject trade, Member member)
+    {
+        var copy = trade.DeepClone().AsObject();
+        copy["actorRole"] = Role(trade, member);
+        copy["hasReported"] = ((JsonArray)trade["reporters"]!).Any(r => (long?)r == member.Id);
+        copy.Remove("reporters");
+        return copy;
+    }
+
+    /// <summary>
+    /// Sends the other side of a trade the notice of what <paramref name="actor"/> did.
+    /// </summary>
+    private void Notify(JsonObject trade, long actor, string title)
+    {
+        var other = (long?)trade["orderOwnerId"] == actor ? (long?)trade["tradingerId"] : (long?)trade["orderOwnerId"];
+        _notices.Add(new JsonObject
+        {
+            ["id"] = ++_next, ["memberId"] = other, ["type"] = "trade", ["subType"] = title, ["title"] = title, ["isRead"] = 0, ["createTime"] = Now(),
+            ["orderInfo"] = new JsonObject
+            {
+                ["orderId"] = (long?)trade["orderId"], ["transactionId"] = (string?)trade["transactionNumber"], ["productName"] = (string?)trade["itemsName"],
+                ["quantity"] = (long?)trade["number"], ["amount"] = trade["amount"]?.DeepClone(), ["traderId"] = actor,
+                ["traderName"] = actor == (long?)trade["orderOwnerId"] ? (string?)trade["orderOwnerName"] : (string?)trade["tradingerName"],
+            },
+        });
+    }
+
+    /// <summary>
+    /// A refusal as the platform gives it: a result code and the marketplace code as its message.
+    /// </summary>
+    private static IResult Refused(string code) => Results.Json(new { code = 1400, data = (object?)null, msg = code });
+
+    private static string Now() => DateTimeOffset.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
 
     /// <summary>
     /// Holds an order: a number, active, its time, and its first item's name and image from the

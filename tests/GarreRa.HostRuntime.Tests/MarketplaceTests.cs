@@ -78,6 +78,115 @@ public sealed class MarketplaceTests
         Assert.Equal("marketplace.invalid_request", Code(barterOffers));
         Assert.Equal("marketplace.unavailable", Code(unknown));
     }
+
+    /// <summary>
+    /// A trader signed in on its own host (its own browser, so its own member): the host, its
+    /// account context and generation.
+    /// </summary>
+    private static async Task<(HostConnection Host, JsonNode Context, long Generation)> TraderAsync(WebApiStub stub, HttpClient browser, string? root = null)
+    {
+        var host = await HostConnection.StartAsync(root, stub.Settings(browser));
+        var login = await host.RequestAsync("account.login");
+        return (host, login["accountContext"]!, await EventAsync(host, "account.changed"));
+    }
+
+    [Fact]
+    public async Task TradersListTradeAndAreToldOfEachNewStage()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        using var editor = stub.Browser();
+        await stub.PostAsync(editor, "market/items", new { id = 11, categoryId = 3, itemName = "石英", itemNameEn = "Quartz" });
+        await stub.PostAsync(editor, "market/locations", new { id = 1, name = "Area18" });
+        using var sellerBrowser = stub.Browser();
+        using var buyerBrowser = stub.Browser();
+        var (seller, sellerContext, sellerGeneration) = await TraderAsync(stub, sellerBrowser);
+        await using var _ = seller;
+        var (buyer, buyerContext, buyerGeneration) = await TraderAsync(stub, buyerBrowser);
+        await using var __ = buyer;
+        Task<JsonNode> Seller(string name, object payload) => seller.RequestAsync(name, payload, sellerGeneration, sellerContext);
+        Task<JsonNode> Buyer(string name, object payload) => buyer.RequestAsync(name, payload, buyerGeneration, buyerContext);
+        var listing = new { schemaVersion = 1, side = "sell", itemId = 11, quantity = 3, price = 500, location = 1, visible = false, expiryDays = 7 };
+
+        var noTradeTime = await Seller("marketplace.listing.create", listing);
+        var shortWindow = await Seller("tradeProfile.update", new { schemaVersion = 1, changes = new { tradeTime = new[] { 1, 1, 1, 1, 1, 0, 0 },
+            tradeStartTime = "22:30", tradeEndTime = "23:00", timezoneId = 1, userMobile = "qq 123456" } });
+        var profile = await Seller("tradeProfile.update", new { schemaVersion = 1, changes = new { tradeTime = new[] { 1, 1, 1, 1, 1, 0, 0 },
+            tradeStartTime = "20:00", tradeEndTime = "23:00", timezoneId = 1, userMobile = "qq 123456" } });
+        var fiveDays = await Seller("marketplace.listing.create", listing with { expiryDays = 5 });
+        var created = await Seller("marketplace.listing.create", listing);
+        var number = Text(Payload(created)["data"]!["orderNumber"])!;
+        var ownTrade = await Seller("marketplace.trade.start", new { schemaVersion = 1, orderNumber = number, quantity = 1 });
+        var contract = await Seller("marketplace.contract.create", new { schemaVersion = 1, type = "BOUNTY", title = "Clear the belt", description = "<p>Two ships</p>",
+            rewardUec = 20000, slots = 2 });
+        await Seller("marketplace.trades", new { schemaVersion = 1 });
+
+        var started = await Buyer("marketplace.trade.start", new { schemaVersion = 1, orderNumber = number, quantity = 2 });
+        var trade = Text(Payload(started)["data"]!["transactionNumber"])!;
+        var sellerTrades = await Seller("marketplace.trades", new { schemaVersion = 1 });
+        await EventAsync(seller, "social.notification");
+        var buyerShips = await Buyer("marketplace.trade.ship", new { schemaVersion = 1, transactionNumber = trade });
+        var shipped = await Seller("marketplace.trade.ship", new { schemaVersion = 1, transactionNumber = trade });
+        await Buyer("marketplace.trades", new { schemaVersion = 1 });
+        await EventAsync(buyer, "social.notification");
+        var received = await Buyer("marketplace.trade.receive", new { schemaVersion = 1, transactionNumber = trade });
+        await Buyer("marketplace.trade.review", new { schemaVersion = 1, transactionNumber = trade, rating = 5, content = "Fast and fair" });
+        var reviews = await Seller("marketplace.reviews", new { schemaVersion = 1 });
+        var listings = await Seller("marketplace.listings", new { schemaVersion = 1 });
+
+        Assert.Equal("marketplace.trade_time_required", Code(noTradeTime));
+        Assert.Equal("trade_profile.time_range", Code(shortWindow));
+        Assert.Equal([1, 1, 1, 1, 1, 0, 0], Payload(profile)["data"]!["tradeTime"]!.AsArray().Select(d => d!.GetValue<int>()));
+        Assert.Equal("marketplace.listing_invalid", Code(fiveDays));
+        Assert.Equal("sell", Text(Payload(created)["data"]!["side"]));
+        Assert.Equal("marketplace.own_listing", Code(ownTrade));
+        Assert.Equal("Two ships", Text(Payload(contract)["data"]!["description"]));
+        Assert.True(Payload(contract)["data"]!["mine"]!.GetValue<bool>());
+        Assert.Equal("buyer", Text(Payload(started)["data"]!["actorRole"]));
+        Assert.Equal("ship", Text(Payload(sellerTrades)["data"]!["items"]![0]!["action"]));
+        var sellerNotice = seller.Events.Last(e => Text(e["name"]) == "social.notification")["payload"]!;
+        Assert.Equal("awaitingDelivery", Text(sellerNotice["stage"]));
+        Assert.Equal("石英", Text(sellerNotice["trade"]!["item"]));
+        Assert.Equal("marketplace.trade_rejected", Code(buyerShips));
+        Assert.Null(Text(Payload(shipped)["data"]!["action"]));
+        Assert.Equal("shipped", Text(buyer.Events.Last(e => Text(e["name"]) == "social.notification")["payload"]!["stage"]));
+        Assert.Equal("review", Text(Payload(received)["data"]!["action"]));
+        Assert.Equal(5, Payload(reviews)["data"]!["rows"]![0]!["rating"]!.GetValue<int>());
+        Assert.Equal(1, Payload(listings)["data"]!["items"]![0]!["remaining"]!.GetValue<int>());
+    }
+
+    [Fact]
+    public async Task ATradersLocalPreferencesSurviveARestartApartFromTheDevices()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        using var browser = stub.Browser();
+        var root = HostConnection.NewDataRoot();
+        var saved = new { revision = 0, favorites = new[] { 11L, 12L }, recentItems = new[] { 12L }, recentSearches = new[] { "quartz" }, priceFormat = "comma",
+            view = new { keyword = "quartz", layout = "rows", side = 0 } };
+        JsonNode context;
+        JsonNode first, stale, duplicate;
+        var (host, signedIn, generation) = await TraderAsync(stub, browser, root);
+        await using (host)
+        {
+            context = signedIn;
+            first = await host.RequestAsync("marketplace.preferences.save", new { schemaVersion = 1, preferences = saved }, generation, context);
+            stale = await host.RequestAsync("marketplace.preferences.save", new { schemaVersion = 1, preferences = saved }, generation, context);
+            duplicate = await host.RequestAsync("marketplace.preferences.save", new { schemaVersion = 1, preferences = saved with { revision = 1, favorites = new[] { 11L, 11L } } },
+                generation, context);
+        }
+        await using var restarted = await HostConnection.StartAsync(root, stub.Settings(browser));
+        await restarted.RequestAsync("account.getCurrent", new { schemaVersion = 1, restoreDisplayProgress = true });
+        var again = await EventAsync(restarted, "account.changed");
+        var read = await restarted.RequestAsync("marketplace.preferences.read", null, again, context);
+        var device = await restarted.RequestAsync("marketplace.preferences.read", null, again);
+
+        Assert.Equal(1, Payload(first)["data"]!["revision"]!.GetValue<long>());
+        Assert.Equal("marketplace.invalid_request", Code(stale));
+        Assert.Equal("marketplace.invalid_request", Code(duplicate));
+        Assert.Equal([11L, 12L], Payload(read)["data"]!["favorites"]!.AsArray().Select(f => f!.GetValue<long>()));
+        Assert.Equal("comma", Text(Payload(read)["data"]!["priceFormat"]));
+        Assert.Equal("rows", Text(Payload(read)["data"]!["view"]!["layout"]));
+        Assert.Equal(0, Payload(device)["data"]!["revision"]!.GetValue<long>());
+    }
 }
 
 /// <summary>

@@ -126,11 +126,15 @@ internal sealed class HostComposition : IAsyncDisposable
             ? composition.Own(new Catalog.FenlariaCatalogReader(settings.ApiBase, network: () => account.DeviceNetwork)) : null;
         composition.Route(new Catalog.CatalogBridgeDispatcher(catalog, Generation), Catalog.CatalogBridgeDispatcher.Handles,
             Catalog.CatalogBridgeDispatcher.Capabilities);
-        // The marketplace: its public reads on the game web API (HTTPS, or this machine).
+        // The marketplace: its public reads on the game web API (HTTPS, or this machine), and the
+        // signed-in trader's listings, contracts, trades and records through the account host, the
+        // local preferences and trade notices under the notification settings.
         var market = settings.ApiBase.Scheme == Uri.UriSchemeHttps || settings.ApiBase.IsLoopback
             ? composition.Own(new Marketplace.FenlariaMarketplaceReader(settings.ApiBase)) : null;
-        composition.Route(new Marketplace.MarketplaceBridgeDispatcher(market, Generation), Marketplace.MarketplaceBridgeDispatcher.Handles,
-            [.. Marketplace.MarketplaceBridgeDispatcher.Capabilities]);
+        composition.Route(new Marketplace.MarketplaceBridgeDispatcher(market, Generation, new(() => account.AccountHost,
+                new Marketplace.MarketplacePreferencesStore(root), () => notifications.InspectLocalSetup(), native.SocialNotification,
+                static () => CultureInfo.CurrentUICulture.Name)),
+            Marketplace.MarketplaceBridgeDispatcher.Handles, [.. Marketplace.MarketplaceBridgeDispatcher.Capabilities]);
         // The account itself: the requests of the account areas that work.
         composition.Route(native, static name => FenlariaAccountBridgeHost.EnabledRequests.Contains(name),
             FenlariaAccountBridgeHost.Capabilities);

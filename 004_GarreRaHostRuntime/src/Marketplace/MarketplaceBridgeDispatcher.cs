@@ -1,4 +1,5 @@
 using System.Text.Json;
+using GarreRa.HostRuntime.Account;
 using GarreRa.NativeBridge;
 
 namespace GarreRa.HostRuntime.Marketplace;
@@ -9,19 +10,32 @@ namespace GarreRa.HostRuntime.Marketplace;
 /// them, id, keyword, category, side (0 buy, 1 sell, 2 fleet, 3 all; default 1), page (default 1),
 /// language (CN or EN; default CN) and options (the browse and offer filters); it needs no account.
 /// Without a reader (the API base is neither HTTPS nor this machine) every read is unavailable.
-/// Error codes: marketplace.invalid_request, marketplace.context_changed and
-/// marketplace.unavailable (a read the platform refused or did not answer).
+/// Error codes: marketplace.invalid_request, marketplace.context_changed,
+/// marketplace.unavailable (a read the platform refused or did not answer),
+/// marketplace.storage_failed, and for the trader's requests the codes of the rules
+/// (marketplace.listing_invalid, trade_profile.*, …) and of the platform's refusals.
 /// </summary>
 internal sealed partial class MarketplaceBridgeDispatcher(FenlariaMarketplaceReader? reader, Func<long> generation) : IBridgeRequestDispatcher
 {
     private const string Prefix = "marketplace.";
     private static readonly string[] Reads = ["order", "marketItems", "marketOrders", "locations", "categories", "qualityTiers", "bestPrices",
         "categoryListings", "trending", "latest", "timezones", "hotWords", "search", "item", "offers", "trend", "acquisition", "blueprints", "attachments"];
+    private static readonly string[] TradeActions = ["approve", "ship", "receive", "review", "cancel", "report"];
+    // The trader's requests (MarketplaceBridgeDispatcher.Trader.cs); declared here, before the
+    // capabilities built from them.
+    private static readonly string[] TraderRequests = ["tradeProfile.read", "tradeProfile.update", "marketplace.listings", "marketplace.listing.create",
+        "marketplace.listing.update", "marketplace.listing.hide", "marketplace.contracts", "marketplace.contract.create", "marketplace.contract.update",
+        "marketplace.contract.hide", "marketplace.trades", "marketplace.trade.start", .. TradeActions.Select(static action => "marketplace.trade." + action),
+        "marketplace.reviews", "marketplace.reports", "marketplace.blocks", "marketplace.block", "marketplace.unblock", "marketplace.notices",
+        "marketplace.preferences.read", "marketplace.preferences.save"];
     private static readonly string[] ReadFields = ["schemaVersion", "id", "keyword", "category", "side", "page", "language", "options"];
 
-    public event Action<BridgeEnvelope>? EventReady;
+    /// <summary>
+    /// Trade notices go back in the batch of the read that found them, so no event is raised apart.
+    /// </summary>
+    public event Action<BridgeEnvelope>? EventReady { add { } remove { } }
 
-    internal static IReadOnlyList<string> Capabilities { get; } = [.. Reads.Select(static read => Prefix + read)];
+    internal static IReadOnlyList<string> Capabilities { get; } = [.. Reads.Select(static read => Prefix + read), .. TraderRequests];
 
     internal static bool Handles(string name) => Capabilities.Contains(name);
 
@@ -33,6 +47,7 @@ internal sealed partial class MarketplaceBridgeDispatcher(FenlariaMarketplaceRea
             BridgeEnvelopeValidator.RequireCurrentVersion(request);
             if (request.MessageType != "request" || !Handles(request.Name)) return Error(request, "marketplace.invalid_request");
             if (request.SessionGeneration < 0 || request.SessionGeneration != generation()) return Error(request, "marketplace.context_changed");
+            if (!Reads.Contains(request.Name[Prefix.Length..])) return await TraderAsync(request, cancellationToken).ConfigureAwait(false);
             if (reader is null) return Error(request, "marketplace.unavailable");
             var payload = request.Payload;
             Fields(payload, ReadFields);
@@ -47,7 +62,18 @@ internal sealed partial class MarketplaceBridgeDispatcher(FenlariaMarketplaceRea
         {
             return new(BridgeEnvelope.CancelledResponse(request), Array.Empty<BridgeEnvelope>());
         }
-        catch (Exception error) when (error is BridgeProtocolException or ArgumentException or InvalidOperationException or KeyNotFoundException)
+        catch (AccountBridgeHostException error)
+        {
+            return new(BridgeEnvelope.ErrorResponse(request, new BridgeError(error.Code, "Marketplace request refused.", error.Retryable)),
+                Array.Empty<BridgeEnvelope>());
+        }
+        // A save whose generation moved on before it committed.
+        catch (OperationCanceledException) when (request.SessionGeneration != generation())
+        {
+            return Error(request, "marketplace.context_changed");
+        }
+        catch (Exception error) when (error is BridgeProtocolException or ArgumentException or InvalidOperationException or KeyNotFoundException
+            or InvalidDataException or FormatException)
         {
             return Error(request, "marketplace.invalid_request");
         }
@@ -55,6 +81,10 @@ internal sealed partial class MarketplaceBridgeDispatcher(FenlariaMarketplaceRea
         catch (Exception error) when (error is OperationCanceledException or HttpRequestException or JsonException or ObjectDisposedException)
         {
             return Error(request, "marketplace.unavailable");
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException)
+        {
+            return Error(request, "marketplace.storage_failed");
         }
     }
 
