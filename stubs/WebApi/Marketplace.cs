@@ -8,7 +8,14 @@
 // their stages (approve, ship, receive, review, cancel, report), reviews, reports, blocks and the
 // trade notices sent to it, and refuses as the platform does: a listing needs a trade time and a
 // contact in the trade profile, a trader cannot trade with its own listing, only the owner changes a
-// listing, and a trade moves only from the stage its role may move it from.
+// listing, and a trade moves only from the stage its role may move it from. Trader chat: a ticket
+// (app-api/chat/ticket) opens the chat WebSocket (app-api/chat/ws?ticket=), whose frames
+// ({type, content: "<json>"}) carry chat-subscribe, chat-send and chat-heartbeat in and
+// chat-send-result, new-chat-message, chat-message-echo and chat-unread-count out; the messages are
+// kept and read back as conversations and message pages. A trader who blocked another gets no
+// messages from it.
+using System.Net.WebSockets;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -27,6 +34,7 @@ internal sealed class MarketplaceStandIn(Platform platform)
     {
         _catalog.Map(app);
         MapTrader(app);
+        MapChat(app);
         app.MapPost("/market/{collection}", async (string collection, HttpContext http) =>
         {
             var row = await http.Request.ReadFromJsonAsync<JsonObject>();
@@ -305,6 +313,130 @@ internal sealed class MarketplaceStandIn(Platform platform)
             return Platform.Ok(true);
         });
         Trader("GET", "sc/notices/page", (member, _, q) => Page(_notices.Where(n => (long?)n["memberId"] == member.Id).Reverse().ToList(), q));
+    }
+
+    private readonly List<JsonObject> _messages = [];
+    private readonly Dictionary<string, (Member Member, DateTimeOffset Expires)> _tickets = [];
+    private readonly List<(Member Member, WebSocket Socket, SemaphoreSlim Send)> _sockets = [];
+
+    private void MapChat(WebApplication app)
+    {
+        app.UseWebSockets();
+        app.MapPost("/app-api/chat/ticket", (HttpContext http) =>
+        {
+            if (platform.Bearer(http) is not { } family) return Results.Unauthorized();
+            var ticket = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
+            var expires = DateTimeOffset.UtcNow.AddMinutes(1);
+            lock (_gate) _tickets[ticket] = (family.Member, expires);
+            return Platform.Ok(new { ticket, expiresAt = expires });
+        });
+        app.Map("/app-api/chat/ws", async (HttpContext http) =>
+        {
+            Member? member = null;
+            lock (_gate)
+                if (_tickets.Remove(http.Request.Query["ticket"].ToString(), out var issued) && issued.Expires > DateTimeOffset.UtcNow) member = issued.Member;
+            if (member is null || !http.WebSockets.IsWebSocketRequest) { http.Response.StatusCode = 401; return; }
+            using var socket = await http.WebSockets.AcceptWebSocketAsync();
+            var entry = (member, (WebSocket)socket, new SemaphoreSlim(1));
+            lock (_gate) _sockets.Add(entry);
+            try
+            {
+                var buffer = new byte[65536];
+                while (true)
+                {
+                    var read = await socket.ReceiveAsync(buffer, http.RequestAborted);
+                    if (read.MessageType == WebSocketMessageType.Close) break;
+                    var frame = JsonNode.Parse(Encoding.UTF8.GetString(buffer, 0, read.Count));
+                    var content = JsonNode.Parse((string?)frame?["content"] ?? "{}");
+                    switch ((string?)frame?["type"])
+                    {
+                        case "chat-heartbeat": await Send(entry, "chat-heartbeat", content); break;
+                        case "chat-send": await Deliver(entry, content!.AsObject()); break;
+                    }
+                }
+            }
+            catch (Exception error) when (error is WebSocketException or OperationCanceledException) { }
+            finally { lock (_gate) _sockets.Remove(entry); }
+        });
+        app.MapGet("/app-api/sc/chat/conversations", (HttpContext http) =>
+        {
+            if (platform.Bearer(http) is not { } family) return Results.Unauthorized();
+            var member = family.Member;
+            lock (_gate)
+                return Page(_messages.Where(m => (long?)m["fromUserId"] == member.Id || (long?)m["toUserId"] == member.Id)
+                    .GroupBy(m => (long?)m["fromUserId"] == member.Id ? (long)m["toUserId"]! : (long)m["fromUserId"]!)
+                    .Select(talk => new JsonObject
+                    {
+                        ["otherUserId"] = talk.Key, ["otherUserNickname"] = platform.Member(talk.Key)?.Nickname,
+                        ["otherUserSignInStatus"] = _sockets.Any(s => s.Member.Id == talk.Key) ? 1 : 0,
+                        ["lastMessageContent"] = (string?)talk.Last()["content"], ["lastMessageTime"] = (string?)talk.Last()["createTime"],
+                        ["unreadCount"] = talk.Count(m => (long?)m["toUserId"] == member.Id && (bool?)m["isRead"] == false),
+                        ["isBlockedByOther"] = Blocked(talk.Key, member.Id), ["hasBlockedOther"] = Blocked(member.Id, talk.Key),
+                    }).ToList(), http.Request.Query);
+        });
+        app.MapGet("/app-api/sc/chat/messages", (HttpContext http, long opponentUserId) =>
+        {
+            if (platform.Bearer(http) is not { } family) return Results.Unauthorized();
+            var member = family.Member;
+            lock (_gate)
+            {
+                var talk = _messages.Where(m => (long?)m["fromUserId"] == member.Id && (long?)m["toUserId"] == opponentUserId
+                    || (long?)m["fromUserId"] == opponentUserId && (long?)m["toUserId"] == member.Id).ToList();
+                var page = Page(talk.Select(m => m.DeepClone().AsObject()).ToList(), http.Request.Query);
+                foreach (var message in talk.Where(m => (long?)m["toUserId"] == member.Id)) message["isRead"] = true;
+                return page;
+            }
+        });
+    }
+
+    private bool Blocked(long blocker, long blocked) =>
+        _blocks.Any(b => (long?)b["blockerId"] == blocker && (long?)b["blockedUserId"] == blocked);
+
+    /// <summary>
+    /// Keeps a sent message and answers its sender; the recipient's links get it, the sender's other
+    /// links its echo, and the recipient its unread count. A recipient who blocked the sender
+    /// refuses it.
+    /// </summary>
+    private async Task Deliver((Member Member, WebSocket Socket, SemaphoreSlim Send) from, JsonObject sent)
+    {
+        var to = (long?)sent["toUserId"] ?? 0;
+        var text = (string?)sent["messageContent"] ?? "";
+        JsonObject message;
+        List<(Member Member, WebSocket Socket, SemaphoreSlim Send)> recipients, echoes;
+        long unread;
+        lock (_gate)
+        {
+            if (platform.Member(to) is null || Blocked(to, from.Member.Id) || text.Length is 0 or > 150)
+            {
+                message = null!; recipients = echoes = []; unread = 0;
+            }
+            else
+            {
+                message = new JsonObject
+                {
+                    ["id"] = ++_next, ["fromUserId"] = from.Member.Id, ["toUserId"] = to, ["content"] = text, ["quoteType"] = (string?)sent["quoteType"],
+                    ["quoteId"] = (string?)sent["quoteId"], ["createTime"] = Now(), ["isRead"] = false,
+                };
+                _messages.Add(message);
+                recipients = [.. _sockets.Where(s => s.Member.Id == to)];
+                echoes = [.. _sockets.Where(s => s.Member.Id == from.Member.Id && s.Socket != from.Socket)];
+                unread = _messages.LongCount(m => (long?)m["toUserId"] == to && (bool?)m["isRead"] == false);
+            }
+        }
+        await Send(from, "chat-send-result", message is null
+            ? new JsonObject { ["clientMessageId"] = (string?)sent["clientMessageId"], ["success"] = false, ["error"] = "refused" }
+            : new JsonObject { ["clientMessageId"] = (string?)sent["clientMessageId"], ["success"] = true, ["message"] = message.DeepClone() });
+        foreach (var link in recipients) { await Send(link, "new-chat-message", message!.DeepClone()); await Send(link, "chat-unread-count", unread); }
+        foreach (var link in echoes) await Send(link, "chat-message-echo", message!.DeepClone());
+    }
+
+    private static async Task Send((Member Member, WebSocket Socket, SemaphoreSlim Send) link, string type, JsonNode? content)
+    {
+        var frame = Encoding.UTF8.GetBytes(new JsonObject { ["type"] = type, ["content"] = content?.ToJsonString() ?? "{}" }.ToJsonString());
+        await link.Send.WaitAsync();
+        try { await link.Socket.SendAsync(frame, WebSocketMessageType.Text, true, CancellationToken.None); }
+        catch (WebSocketException) { }
+        finally { link.Send.Release(); }
     }
 
     private JsonObject Profile(Member member)

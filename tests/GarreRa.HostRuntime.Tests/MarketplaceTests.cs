@@ -187,6 +187,50 @@ public sealed class MarketplaceTests
         Assert.Equal("rows", Text(Payload(read)["data"]!["view"]!["layout"]));
         Assert.Equal(0, Payload(device)["data"]!["revision"]!.GetValue<long>());
     }
+
+    [Fact]
+    public async Task AMessageBetweenTwoTradersArrivesOverTheChatLink()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        using var editor = stub.Browser();
+        await stub.PostAsync(editor, "market/items", new { id = 11, itemName = "石英", itemNameEn = "Quartz" });
+        using var sellerBrowser = stub.Browser();
+        using var buyerBrowser = stub.Browser();
+        var (seller, sellerContext, sellerGeneration) = await TraderAsync(stub, sellerBrowser);
+        await using var _ = seller;
+        var (buyer, buyerContext, buyerGeneration) = await TraderAsync(stub, buyerBrowser);
+        await using var __ = buyer;
+        Task<JsonNode> Seller(string name, object payload) => seller.RequestAsync(name, payload, sellerGeneration, sellerContext);
+        Task<JsonNode> Buyer(string name, object payload) => buyer.RequestAsync(name, payload, buyerGeneration, buyerContext);
+        await Seller("tradeProfile.update", new { schemaVersion = 1, changes = new { tradeTime = new[] { 1, 1, 1, 1, 1, 1, 1 },
+            tradeStartTime = "08:00", tradeEndTime = "23:00", timezoneId = 1, userMobile = "qq 123456" } });
+        var listing = await Seller("marketplace.listing.create", new { schemaVersion = 1, side = "sell", itemId = 11, quantity = 3, price = 500, location = 1,
+            visible = false, expiryDays = 7 });
+        var started = await Buyer("marketplace.trade.start", new { schemaVersion = 1, orderNumber = Text(Payload(listing)["data"]!["orderNumber"]), quantity = 1 });
+        var focused = await Buyer("marketplace.chat.focus", new { schemaVersion = 1, peer = Text(Payload(started)["data"]!["counterpartyChat"]) });
+        var trades = await Seller("marketplace.trades", new { schemaVersion = 1 });
+        var buyerRef = Text(Payload(trades)["data"]!["items"]![0]!["counterpartyChat"])!;
+
+        var tooLong = await Seller("marketplace.chat.send", new { schemaVersion = 1, peer = buyerRef, text = new string('x', 151) });
+        var unknownPeer = await Seller("marketplace.chat.send", new { schemaVersion = 1, peer = "0123456789abcdef0123456789abcdef", text = "Hello?" });
+        var sent = await Seller("marketplace.chat.send", new { schemaVersion = 1, peer = buyerRef, text = "Quartz is ready at Area18" });
+        await EventAsync(buyer, "marketplace.chat");
+        var conversations = await Buyer("marketplace.chat.conversations", new { schemaVersion = 1 });
+
+        Assert.Equal("ok", Status(focused));
+        Assert.Equal("marketplace.invalid_request", Code(tooLong));
+        Assert.Equal("marketplace.invalid_request", Code(unknownPeer));
+        Assert.Equal("sent", Text(Payload(sent)["data"]!["status"]));
+        Assert.False(Payload(sent)["data"]!["message"]!["incoming"]!.GetValue<bool>());
+        var pushed = buyer.Events.First(e => Text(e["name"]) == "marketplace.chat")["payload"]!;
+        Assert.Equal("message", Text(pushed["kind"]));
+        Assert.Equal("Quartz is ready at Area18", Text(pushed["message"]!["text"]));
+        Assert.True(pushed["message"]!["incoming"]!.GetValue<bool>());
+        var talk = Payload(conversations)["data"]!["items"]![0]!;
+        Assert.Equal("Quartz is ready at Area18", Text(talk["lastMessage"]));
+        Assert.Equal(1, talk["unread"]!.GetValue<int>());
+        Assert.Equal(Text(Payload(started)["data"]!["counterpartyChat"]), Text(talk["ref"]));
+    }
 }
 
 /// <summary>

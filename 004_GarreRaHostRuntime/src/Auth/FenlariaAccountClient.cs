@@ -94,4 +94,4 @@ internal sealed class ClientWebSocketChatTransport(bool realtime = false) : IFen
 
 internal sealed record FenlariaChatPush(string Kind, JsonElement Content);
 
-internal sealed record FenlariaChatSendResult(string Status, JsonElement Message, string? Reason);
+internal sealed record FenlariaChatSendResult(string Status, JsonElement Message, string? Reason = null);

@@ -131,7 +131,7 @@ internal sealed class HostComposition : IAsyncDisposable
         // local preferences and trade notices under the notification settings.
         var market = settings.ApiBase.Scheme == Uri.UriSchemeHttps || settings.ApiBase.IsLoopback
             ? composition.Own(new Marketplace.FenlariaMarketplaceReader(settings.ApiBase)) : null;
-        composition.Route(new Marketplace.MarketplaceBridgeDispatcher(market, Generation, new(() => account.AccountHost,
+        composition.Route(new Marketplace.MarketplaceBridgeDispatcher(market, Generation, new(settings.ApiBase, () => account.AccountHost,
                 new Marketplace.MarketplacePreferencesStore(root), () => notifications.InspectLocalSetup(), native.SocialNotification,
                 static () => CultureInfo.CurrentUICulture.Name)),
             Marketplace.MarketplaceBridgeDispatcher.Handles, [.. Marketplace.MarketplaceBridgeDispatcher.Capabilities]);

@@ -24,7 +24,7 @@ namespace GarreRa.HostRuntime.Marketplace;
 /// <item><c>marketplace.preferences.read</c>, <c>marketplace.preferences.save</c> (preferences): the
 /// local preferences of the signed-in account, or of this device without an account context.</item>
 /// </list>
-/// Lists take page. A trade read that finds a trade at a new stage sends <c>social.notification</c>
+/// Lists take page; trader chat is in MarketplaceBridgeDispatcher.Chat.cs. A trade read that finds a trade at a new stage sends <c>social.notification</c>
 /// with its <see cref="TradeNotificationContent"/> while in-app notifications are on.
 /// </summary>
 internal sealed partial class MarketplaceBridgeDispatcher
@@ -35,10 +35,11 @@ internal sealed partial class MarketplaceBridgeDispatcher
     private TraderServices? _trader;
 
     /// <summary>
-    /// What the trader's requests go through: the account host, the local preferences, the
-    /// notification settings, the in-app notice event of a generation and the notice language.
+    /// What the trader's requests go through: the game web API base (for the chat link), the
+    /// account host, the local preferences, the notification settings, the in-app notice event of a
+    /// generation and the notice language.
     /// </summary>
-    internal sealed record TraderServices(Func<FenlariaAccountBridgeHost?> Account, MarketplacePreferencesStore Preferences,
+    internal sealed record TraderServices(Uri Api, Func<FenlariaAccountBridgeHost?> Account, MarketplacePreferencesStore Preferences,
         Func<LocalNotificationSettings> Notifications, Func<long, object, BridgeEnvelope> Notice, Func<string> Language);
 
     internal MarketplaceBridgeDispatcher(FenlariaMarketplaceReader? reader, Func<long> generation, TraderServices trader) : this(reader, generation)
@@ -57,6 +58,7 @@ internal sealed partial class MarketplaceBridgeDispatcher
         string? Chat(long user) => user > 0 ? _references.Reference(owner, 0, user) : null;
         Task<JsonElement> Call(HttpMethod method, string route, object? body = null, Func<long, string?, string>? refusal = null) =>
             account.MarketplaceCallAsync(request.AccountContext, request.SessionGeneration, method, route, body, token, refusal);
+        if (name.StartsWith("marketplace.chat.", StringComparison.Ordinal)) return await ChatAsync(request, account, owner, self, Chat, token).ConfigureAwait(false);
         var page = (int)Integer(payload, "page", 1, 10_000, 1);
         switch (name)
         {

@@ -27,13 +27,15 @@ internal sealed partial class MarketplaceBridgeDispatcher(FenlariaMarketplaceRea
         "marketplace.listing.update", "marketplace.listing.hide", "marketplace.contracts", "marketplace.contract.create", "marketplace.contract.update",
         "marketplace.contract.hide", "marketplace.trades", "marketplace.trade.start", .. TradeActions.Select(static action => "marketplace.trade." + action),
         "marketplace.reviews", "marketplace.reports", "marketplace.blocks", "marketplace.block", "marketplace.unblock", "marketplace.notices",
-        "marketplace.preferences.read", "marketplace.preferences.save"];
+        "marketplace.preferences.read", "marketplace.preferences.save",
+        "marketplace.chat.conversations", "marketplace.chat.messages", "marketplace.chat.focus", "marketplace.chat.send"];
     private static readonly string[] ReadFields = ["schemaVersion", "id", "keyword", "category", "side", "page", "language", "options"];
 
     /// <summary>
-    /// Trade notices go back in the batch of the read that found them, so no event is raised apart.
+    /// Raises what the chat link pushes; trade notices go back in the batch of the read that found
+    /// them.
     /// </summary>
-    public event Action<BridgeEnvelope>? EventReady { add { } remove { } }
+    public event Action<BridgeEnvelope>? EventReady { add => _events += value; remove => _events -= value; }
 
     internal static IReadOnlyList<string> Capabilities { get; } = [.. Reads.Select(static read => Prefix + read), .. TraderRequests];
 
