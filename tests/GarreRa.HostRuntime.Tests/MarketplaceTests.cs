@@ -207,7 +207,8 @@ public sealed class MarketplaceTests
         var listing = await Seller("marketplace.listing.create", new { schemaVersion = 1, side = "sell", itemId = 11, quantity = 3, price = 500, location = 1,
             visible = false, expiryDays = 7 });
         var started = await Buyer("marketplace.trade.start", new { schemaVersion = 1, orderNumber = Text(Payload(listing)["data"]!["orderNumber"]), quantity = 1 });
-        var focused = await Buyer("marketplace.chat.focus", new { schemaVersion = 1, peer = Text(Payload(started)["data"]!["counterpartyChat"]) });
+        var offers = await Buyer("marketplace.offers", new { schemaVersion = 1, id = 11, side = 1 });
+        var focused = await Buyer("marketplace.chat.focus", new { schemaVersion = 1, peer = Text(Payload(offers)["data"]!["items"]![0]!["traderRef"]) });
         var trades = await Seller("marketplace.trades", new { schemaVersion = 1 });
         var buyerRef = Text(Payload(trades)["data"]!["items"]![0]!["counterpartyChat"])!;
 

@@ -27,7 +27,7 @@ namespace GarreRa.HostRuntime.Marketplace;
 /// Lists take page; trader chat is in MarketplaceBridgeDispatcher.Chat.cs. A trade read that finds a trade at a new stage sends <c>social.notification</c>
 /// with its <see cref="TradeNotificationContent"/> while in-app notifications are on.
 /// </summary>
-internal sealed partial class MarketplaceBridgeDispatcher
+internal sealed partial class MarketplaceBridgeDispatcher : IMarketplaceTraderProfileTargets
 {
     private readonly MarketplaceContractReferences _references = new();
     private readonly object _stagesGate = new();
@@ -130,6 +130,20 @@ internal sealed partial class MarketplaceBridgeDispatcher
             _ => new { transactionNumber = number },
         };
         return Done(request, Observed(owner, await Call(HttpMethod.Post, "sc/transactions/" + action, body), Chat, services));
+    }
+
+    /// <summary>
+    /// For the reads of a signed-in trader: maps an order row to the chat reference of the trader
+    /// who placed it (none for the trader's own orders or once the generation moved on).
+    /// </summary>
+    public Task<Func<JsonElement, string?>> PrepareMarketTraderReferencesAsync(BridgeAccountContext context, long at, CancellationToken token)
+    {
+        token.ThrowIfCancellationRequested();
+        var self = (_trader?.Account() ?? throw new AccountBridgeHostException("marketplace.sign_in_required")).MarketplaceTrader(context, at);
+        var owner = BridgeAccountContextCodec.Format(context);
+        _references.Touch(owner);
+        return Task.FromResult<Func<JsonElement, string?>>(row => MarketplaceChat.Id(row, "creatorId") is var trader && trader > 0 && trader != self
+            && at == generation() ? _references.Reference(owner, 0, trader) : null);
     }
 
     /// <summary>

@@ -8,7 +8,8 @@ namespace GarreRa.HostRuntime.Marketplace;
 /// Routes the marketplace: the public reads of <see cref="FenlariaMarketplaceReader"/> as
 /// <c>marketplace.&lt;operation&gt;</c>. A read takes schemaVersion 1 and, as its operation needs
 /// them, id, keyword, category, side (0 buy, 1 sell, 2 fleet, 3 all; default 1), page (default 1),
-/// language (CN or EN; default CN) and options (the browse and offer filters); it needs no account.
+/// language (CN or EN; default CN) and options (the browse and offer filters); it needs no account,
+/// and a signed-in trader's read gives each order the chat reference of the trader who placed it.
 /// Without a reader (the API base is neither HTTPS nor this machine) every read is unavailable.
 /// Error codes: marketplace.invalid_request, marketplace.context_changed,
 /// marketplace.unavailable (a read the platform refused or did not answer),
@@ -57,7 +58,8 @@ internal sealed partial class MarketplaceBridgeDispatcher(FenlariaMarketplaceRea
                 Text(payload, "keyword", 200) ?? "", Integer(payload, "category", 0, long.MaxValue, 0), (int)Integer(payload, "side", 0, 3, 1),
                 (int)Integer(payload, "page", 1, 10_000, 1), cancellationToken, Text(payload, "language", 2) is { } language
                     ? language is "CN" or "EN" ? language : throw new ArgumentException("Unknown language.") : "CN",
-                payload.TryGetProperty("options", out var options) ? options : default).ConfigureAwait(false);
+                payload.TryGetProperty("options", out var options) ? options : default, request.AccountContext is { } context
+                    ? await PrepareMarketTraderReferencesAsync(context, request.SessionGeneration, cancellationToken).ConfigureAwait(false) : null).ConfigureAwait(false);
             return new(BridgeEnvelope.Response(request, result), Array.Empty<BridgeEnvelope>());
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
