@@ -10,6 +10,20 @@ public sealed class MarketplaceTests
 {
     private static JsonNode Payload(JsonNode reply) => reply["payload"]!;
 
+    /// <summary>
+    /// The responses to the requests sent with <paramref name="correlations"/>, in any order.
+    /// </summary>
+    private static async Task<List<JsonNode>> RepliesAsync(HostConnection host, params string[] correlations)
+    {
+        List<JsonNode> replies = [];
+        while (replies.Count < correlations.Length)
+        {
+            var reply = await host.ReadAsync();
+            if (correlations.Contains(Text(reply["correlationId"]))) replies.Add(reply);
+        }
+        return replies;
+    }
+
     [Fact]
     public async Task TheCatalogueIsReadOverHttpsWithinItsCacheAndBudget()
     {
@@ -26,7 +40,9 @@ public sealed class MarketplaceTests
 
         var page = await host.RequestAsync("missions.page", new { schemaVersion = 1 });
         var unknownField = await host.RequestAsync("missions.detail", new { schemaVersion = 1, guid = rich, extra = 1 });
-        var tooSoon = await host.RequestAsync("blueprints.page", new { schemaVersion = 1 });
+        // Two reads at once: the budget admits at most one request a second.
+        var burst = await RepliesAsync(host, await host.SendAsync("blueprints.page", new { schemaVersion = 1 }),
+            await host.SendAsync("blueprints.filters", new { schemaVersion = 1 }));
         await stub.PostAsync(editor, "catalog/missions", new { missionGuid = Guid.NewGuid(), title = "Later", rewardUec = 1 });
         var cached = await host.RequestAsync("missions.page", new { schemaVersion = 1, pageNo = 1 });
         await Task.Delay(1100);
@@ -37,7 +53,7 @@ public sealed class MarketplaceTests
         Assert.Equal([rich.ToString(), cheap.ToString()], rows.Select(r => Text(r!["missionGuid"])));
         Assert.Equal("Bounty & escort", Text(rows[0]!["title"]));
         Assert.Equal("catalog.invalid_request", Code(unknownField));
-        Assert.Equal("catalog.rate_limited", Code(tooSoon));
+        Assert.Contains("catalog.rate_limited", burst.Where(r => Status(r) == "error").Select(Code));
         Assert.True(JsonNode.DeepEquals(Payload(page), Payload(cached)));
         Assert.Equal("ok", Status(detail));
         Assert.Equal("Huntthem", Text(Payload(detail)["data"]!["description"]));
