@@ -72,7 +72,7 @@ internal sealed partial class MarketplaceBridgeDispatcher : IAsyncDisposable
             var context = request.AccountContext;
             var generation = request.SessionGeneration;
             // The chat socket is served beside the app API, on ws or wss as the API base is http or https.
-            var endpoint = new UriBuilder(new Uri(_trader!.Api, "app-api/chat/ws")) { Scheme = _trader.Api.Scheme == Uri.UriSchemeHttps ? "wss" : "ws" }.Uri;
+            var endpoint = new UriBuilder(new Uri(trader.Api, "app-api/chat/ws")) { Scheme = trader.Api.Scheme == Uri.UriSchemeHttps ? "wss" : "ws" }.Uri;
             link = new FenlariaChatConnection(endpoint, async token => MarketplaceTradePolicy.Text(
                     await account.MarketplaceCallAsync(context, generation, HttpMethod.Post, "chat/ticket", null, token).ConfigureAwait(false), "ticket")
                     ?? throw new AccountBridgeHostException("marketplace.unavailable"),

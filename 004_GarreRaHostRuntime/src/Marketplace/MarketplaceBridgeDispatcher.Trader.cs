@@ -32,7 +32,6 @@ internal sealed partial class MarketplaceBridgeDispatcher : IMarketplaceTraderPr
     private readonly MarketplaceContractReferences _references = new();
     private readonly object _stagesGate = new();
     private readonly Dictionary<string, Dictionary<string, string>> _stages = new(StringComparer.Ordinal);
-    private TraderServices? _trader;
 
     /// <summary>
     /// What the trader's requests go through: the game web API base (for the chat link), the
@@ -42,16 +41,12 @@ internal sealed partial class MarketplaceBridgeDispatcher : IMarketplaceTraderPr
     internal sealed record TraderServices(Uri Api, Func<FenlariaAccountBridgeHost?> Account, MarketplacePreferencesStore Preferences,
         Func<LocalNotificationSettings> Notifications, Func<long, object, BridgeEnvelope> Notice, Func<string> Language);
 
-    internal MarketplaceBridgeDispatcher(FenlariaMarketplaceReader? reader, Func<long> generation, TraderServices trader) : this(reader, generation)
-        => _trader = trader;
-
     private async Task<BridgeDispatchBatch> TraderAsync(BridgeEnvelope request, CancellationToken token)
     {
         var payload = request.Payload;
         var name = request.Name;
-        var services = _trader ?? throw new AccountBridgeHostException("marketplace.unavailable");
-        if (name.StartsWith("marketplace.preferences.", StringComparison.Ordinal)) return Done(request, Preferences(request, services));
-        var account = services.Account() ?? throw new AccountBridgeHostException("marketplace.sign_in_required");
+        if (name.StartsWith("marketplace.preferences.", StringComparison.Ordinal)) return Done(request, Preferences(request));
+        var account = trader.Account() ?? throw new AccountBridgeHostException("marketplace.sign_in_required");
         var self = account.MarketplaceTrader(request.AccountContext, request.SessionGeneration);
         var owner = BridgeAccountContextCodec.Format(request.AccountContext!);
         _references.Touch(owner);
@@ -94,13 +89,13 @@ internal sealed partial class MarketplaceBridgeDispatcher : IMarketplaceTraderPr
             case "marketplace.trades":
                 var trades = await Call(HttpMethod.Get, "sc/transactions/my-page?pageNo=" + page);
                 var projected = RawRows(trades).Select(row => JsonSerializer.SerializeToElement(MarketplaceTradePolicy.Project(row, Chat))).ToArray();
-                var notices = Stages(owner, projected, notify: true, services)
-                    .Select(notice => services.Notice(request.SessionGeneration, new { schemaVersion = 1, kind = "trade", notice.TransactionNumber, notice.Stage, trade = notice.Content })).ToArray();
+                var notices = Stages(owner, projected, notify: true)
+                    .Select(notice => trader.Notice(request.SessionGeneration, new { schemaVersion = 1, kind = "trade", notice.TransactionNumber, notice.Stage, trade = notice.Content })).ToArray();
                 return new(BridgeEnvelope.Response(request, new { schemaVersion = 1, data = new { items = projected, total = Total(trades) } }), notices);
             case "marketplace.trade.start":
                 var started = await Call(HttpMethod.Post, "sc/transactions/create", new { orderNumber = MarketplaceListingRequest.Text(payload, "orderNumber", 64),
                     quantity = MarketplaceListingRequest.Integer(payload, "quantity") });
-                return Done(request, Observed(owner, started, Chat, services));
+                return Done(request, Observed(owner, started, Chat));
             case "marketplace.reviews":
                 return Done(request, MarketplaceRecords.ReviewPage(await Call(HttpMethod.Get, "sc/comments/page?pageNo=" + page),
                     await Call(HttpMethod.Get, "sc/contracts/comments/page?pageNo=" + page)));
@@ -129,7 +124,7 @@ internal sealed partial class MarketplaceBridgeDispatcher : IMarketplaceTraderPr
             "report" => new { transactionNumber = number, content = MarketplaceListingRequest.Text(payload, "content", 500) },
             _ => new { transactionNumber = number },
         };
-        return Done(request, Observed(owner, await Call(HttpMethod.Post, "sc/transactions/" + action, body), Chat, services));
+        return Done(request, Observed(owner, await Call(HttpMethod.Post, "sc/transactions/" + action, body), Chat));
     }
 
     /// <summary>
@@ -139,7 +134,7 @@ internal sealed partial class MarketplaceBridgeDispatcher : IMarketplaceTraderPr
     public Task<Func<JsonElement, string?>> PrepareMarketTraderReferencesAsync(BridgeAccountContext context, long at, CancellationToken token)
     {
         token.ThrowIfCancellationRequested();
-        var self = (_trader?.Account() ?? throw new AccountBridgeHostException("marketplace.sign_in_required")).MarketplaceTrader(context, at);
+        var self = (trader.Account() ?? throw new AccountBridgeHostException("marketplace.sign_in_required")).MarketplaceTrader(context, at);
         var owner = BridgeAccountContextCodec.Format(context);
         _references.Touch(owner);
         return Task.FromResult<Func<JsonElement, string?>>(row => MarketplaceChat.Id(row, "creatorId") is var trader && trader > 0 && trader != self
@@ -150,10 +145,10 @@ internal sealed partial class MarketplaceBridgeDispatcher : IMarketplaceTraderPr
     /// The trade the trader's own request changed, projected; its stage is noted without a notice,
     /// since the trader made it.
     /// </summary>
-    private object Observed(string owner, JsonElement row, Func<long, string?> chat, TraderServices services)
+    private object Observed(string owner, JsonElement row, Func<long, string?> chat)
     {
         var projected = JsonSerializer.SerializeToElement(MarketplaceTradePolicy.Project(row, chat));
-        _ = Stages(owner, [projected], notify: false, services);
+        _ = Stages(owner, [projected], notify: false);
         return projected;
     }
 
@@ -162,7 +157,7 @@ internal sealed partial class MarketplaceBridgeDispatcher : IMarketplaceTraderPr
     /// or new since an earlier read; the first read of an owner only notes. No notice while in-app
     /// notifications are off.
     /// </summary>
-    private TradeNotificationEvent[] Stages(string owner, JsonElement[] trades, bool notify, TraderServices services)
+    private TradeNotificationEvent[] Stages(string owner, JsonElement[] trades, bool notify)
     {
         List<TradeNotificationEvent> notices = [];
         lock (_stagesGate)
@@ -173,28 +168,28 @@ internal sealed partial class MarketplaceBridgeDispatcher : IMarketplaceTraderPr
             {
                 var number = TradeNotificationEvent.TextField(trade, "transactionNumber");
                 var stage = TradeNotificationEvent.StageOf(trade);
-                if (notify && !first && seen!.GetValueOrDefault(number) != stage) notices.Add(TradeNotificationEvent.From(trade, services.Language()));
+                if (notify && !first && seen!.GetValueOrDefault(number) != stage) notices.Add(TradeNotificationEvent.From(trade, trader.Language()));
                 seen![number] = stage;
             }
         }
-        return notices.Count > 0 && services.Notifications().InAppEnabled ? [.. notices] : [];
+        return notices.Count > 0 && trader.Notifications().InAppEnabled ? [.. notices] : [];
     }
 
     /// <summary>
     /// The local preferences of the request's signed-in account, or of this device when the request
     /// names no account; a save commits only while the generation is current.
     /// </summary>
-    private object Preferences(BridgeEnvelope request, TraderServices services)
+    private object Preferences(BridgeEnvelope request)
     {
         var owner = request.AccountContext;
-        if (owner is not null) (services.Account() ?? throw new AccountBridgeHostException("marketplace.sign_in_required")).MarketplaceTrader(owner, request.SessionGeneration);
+        if (owner is not null) (trader.Account() ?? throw new AccountBridgeHostException("marketplace.sign_in_required")).MarketplaceTrader(owner, request.SessionGeneration);
         if (request.Name == "marketplace.preferences.read")
         {
             Fields(request.Payload, ["schemaVersion"]);
-            return services.Preferences.Read(owner!);
+            return trader.Preferences.Read(owner!);
         }
         Fields(request.Payload, ["schemaVersion", "preferences"]);
-        return services.Preferences.Save(owner!, MarketplacePreferencesStore.Parse(request.Payload.GetProperty("preferences")),
+        return trader.Preferences.Save(owner!, MarketplacePreferencesStore.Parse(request.Payload.GetProperty("preferences")),
             () => request.SessionGeneration == generation());
     }
 

@@ -16,7 +16,8 @@ namespace GarreRa.HostRuntime.Marketplace;
 /// marketplace.storage_failed, and for the trader's requests the codes of the rules
 /// (marketplace.listing_invalid, trade_profile.*, …) and of the platform's refusals.
 /// </summary>
-internal sealed partial class MarketplaceBridgeDispatcher(FenlariaMarketplaceReader? reader, Func<long> generation) : IBridgeRequestDispatcher
+internal sealed partial class MarketplaceBridgeDispatcher(FenlariaMarketplaceReader? reader, Func<long> generation,
+    MarketplaceBridgeDispatcher.TraderServices trader) : IBridgeRequestDispatcher
 {
     private const string Prefix = "marketplace.";
     private static readonly string[] Reads = ["order", "marketItems", "marketOrders", "locations", "categories", "qualityTiers", "bestPrices",
