@@ -96,14 +96,24 @@ public sealed class MarketplaceTests
     }
 
     /// <summary>
-    /// A trader signed in on its own host (its own browser, so its own member): the host, its
-    /// account context and generation.
+    /// A trader signed in on its own host (its own browser, so its own member), whose requests
+    /// carry its account context and generation.
     /// </summary>
-    private static async Task<(HostConnection Host, JsonNode Context, long Generation)> TraderAsync(WebApiStub stub, HttpClient browser, string? root = null)
+    private sealed class Trader(HostConnection host, JsonNode context, long generation) : IAsyncDisposable
     {
-        var host = await HostConnection.StartAsync(root, stub.Settings(browser));
-        var login = await host.RequestAsync("account.login");
-        return (host, login["accountContext"]!, await EventAsync(host, "account.changed"));
+        internal HostConnection Host => host;
+        internal JsonNode Context => context;
+
+        internal static async Task<Trader> SignInAsync(WebApiStub stub, HttpClient browser, string? root = null)
+        {
+            var host = await HostConnection.StartAsync(root, stub.Settings(browser));
+            var login = await host.RequestAsync("account.login");
+            return new(host, login["accountContext"]!, await EventAsync(host, "account.changed"));
+        }
+
+        internal Task<JsonNode> Request(string name, object payload) => host.RequestAsync(name, payload, generation, context);
+
+        public ValueTask DisposeAsync() => host.DisposeAsync();
     }
 
     [Fact]
@@ -115,39 +125,35 @@ public sealed class MarketplaceTests
         await stub.PostAsync(editor, "market/locations", new { id = 1, name = "Area18" });
         using var sellerBrowser = stub.Browser();
         using var buyerBrowser = stub.Browser();
-        var (seller, sellerContext, sellerGeneration) = await TraderAsync(stub, sellerBrowser);
-        await using var _ = seller;
-        var (buyer, buyerContext, buyerGeneration) = await TraderAsync(stub, buyerBrowser);
-        await using var __ = buyer;
-        Task<JsonNode> Seller(string name, object payload) => seller.RequestAsync(name, payload, sellerGeneration, sellerContext);
-        Task<JsonNode> Buyer(string name, object payload) => buyer.RequestAsync(name, payload, buyerGeneration, buyerContext);
+        await using var seller = await Trader.SignInAsync(stub, sellerBrowser);
+        await using var buyer = await Trader.SignInAsync(stub, buyerBrowser);
         var listing = new { schemaVersion = 1, side = "sell", itemId = 11, quantity = 3, price = 500, location = 1, visible = false, expiryDays = 7 };
 
-        var noTradeTime = await Seller("marketplace.listing.create", listing);
-        var shortWindow = await Seller("tradeProfile.update", new { schemaVersion = 1, changes = new { tradeTime = new[] { 1, 1, 1, 1, 1, 0, 0 },
+        var noTradeTime = await seller.Request("marketplace.listing.create", listing);
+        var shortWindow = await seller.Request("tradeProfile.update", new { schemaVersion = 1, changes = new { tradeTime = new[] { 1, 1, 1, 1, 1, 0, 0 },
             tradeStartTime = "22:30", tradeEndTime = "23:00", timezoneId = 1, userMobile = "qq 123456" } });
-        var profile = await Seller("tradeProfile.update", new { schemaVersion = 1, changes = new { tradeTime = new[] { 1, 1, 1, 1, 1, 0, 0 },
+        var profile = await seller.Request("tradeProfile.update", new { schemaVersion = 1, changes = new { tradeTime = new[] { 1, 1, 1, 1, 1, 0, 0 },
             tradeStartTime = "20:00", tradeEndTime = "23:00", timezoneId = 1, userMobile = "qq 123456" } });
-        var fiveDays = await Seller("marketplace.listing.create", listing with { expiryDays = 5 });
-        var created = await Seller("marketplace.listing.create", listing);
+        var fiveDays = await seller.Request("marketplace.listing.create", listing with { expiryDays = 5 });
+        var created = await seller.Request("marketplace.listing.create", listing);
         var number = Text(Payload(created)["data"]!["orderNumber"])!;
-        var ownTrade = await Seller("marketplace.trade.start", new { schemaVersion = 1, orderNumber = number, quantity = 1 });
-        var contract = await Seller("marketplace.contract.create", new { schemaVersion = 1, type = "BOUNTY", title = "Clear the belt", description = "<p>Two ships</p>",
+        var ownTrade = await seller.Request("marketplace.trade.start", new { schemaVersion = 1, orderNumber = number, quantity = 1 });
+        var contract = await seller.Request("marketplace.contract.create", new { schemaVersion = 1, type = "BOUNTY", title = "Clear the belt", description = "<p>Two ships</p>",
             rewardUec = 20000, slots = 2 });
-        await Seller("marketplace.trades", new { schemaVersion = 1 });
+        await seller.Request("marketplace.trades", new { schemaVersion = 1 });
 
-        var started = await Buyer("marketplace.trade.start", new { schemaVersion = 1, orderNumber = number, quantity = 2 });
+        var started = await buyer.Request("marketplace.trade.start", new { schemaVersion = 1, orderNumber = number, quantity = 2 });
         var trade = Text(Payload(started)["data"]!["transactionNumber"])!;
-        var sellerTrades = await Seller("marketplace.trades", new { schemaVersion = 1 });
-        await EventAsync(seller, "social.notification");
-        var buyerShips = await Buyer("marketplace.trade.ship", new { schemaVersion = 1, transactionNumber = trade });
-        var shipped = await Seller("marketplace.trade.ship", new { schemaVersion = 1, transactionNumber = trade });
-        await Buyer("marketplace.trades", new { schemaVersion = 1 });
-        await EventAsync(buyer, "social.notification");
-        var received = await Buyer("marketplace.trade.receive", new { schemaVersion = 1, transactionNumber = trade });
-        await Buyer("marketplace.trade.review", new { schemaVersion = 1, transactionNumber = trade, rating = 5, content = "Fast and fair" });
-        var reviews = await Seller("marketplace.reviews", new { schemaVersion = 1 });
-        var listings = await Seller("marketplace.listings", new { schemaVersion = 1 });
+        var sellerTrades = await seller.Request("marketplace.trades", new { schemaVersion = 1 });
+        await EventAsync(seller.Host, "social.notification");
+        var buyerShips = await buyer.Request("marketplace.trade.ship", new { schemaVersion = 1, transactionNumber = trade });
+        var shipped = await seller.Request("marketplace.trade.ship", new { schemaVersion = 1, transactionNumber = trade });
+        await buyer.Request("marketplace.trades", new { schemaVersion = 1 });
+        await EventAsync(buyer.Host, "social.notification");
+        var received = await buyer.Request("marketplace.trade.receive", new { schemaVersion = 1, transactionNumber = trade });
+        await buyer.Request("marketplace.trade.review", new { schemaVersion = 1, transactionNumber = trade, rating = 5, content = "Fast and fair" });
+        var reviews = await seller.Request("marketplace.reviews", new { schemaVersion = 1 });
+        var listings = await seller.Request("marketplace.listings", new { schemaVersion = 1 });
 
         Assert.Equal("marketplace.trade_time_required", Code(noTradeTime));
         Assert.Equal("trade_profile.time_range", Code(shortWindow));
@@ -159,12 +165,12 @@ public sealed class MarketplaceTests
         Assert.True(Payload(contract)["data"]!["mine"]!.GetValue<bool>());
         Assert.Equal("buyer", Text(Payload(started)["data"]!["actorRole"]));
         Assert.Equal("ship", Text(Payload(sellerTrades)["data"]!["items"]![0]!["action"]));
-        var sellerNotice = seller.Events.Last(e => Text(e["name"]) == "social.notification")["payload"]!;
+        var sellerNotice = seller.Host.Events.Last(e => Text(e["name"]) == "social.notification")["payload"]!;
         Assert.Equal("awaitingDelivery", Text(sellerNotice["stage"]));
         Assert.Equal("石英", Text(sellerNotice["trade"]!["item"]));
         Assert.Equal("marketplace.trade_rejected", Code(buyerShips));
         Assert.Null(Text(Payload(shipped)["data"]!["action"]));
-        Assert.Equal("shipped", Text(buyer.Events.Last(e => Text(e["name"]) == "social.notification")["payload"]!["stage"]));
+        Assert.Equal("shipped", Text(buyer.Host.Events.Last(e => Text(e["name"]) == "social.notification")["payload"]!["stage"]));
         Assert.Equal("review", Text(Payload(received)["data"]!["action"]));
         Assert.Equal(5, Payload(reviews)["data"]!["rows"]![0]!["rating"]!.GetValue<int>());
         Assert.Equal(1, Payload(listings)["data"]!["items"]![0]!["remaining"]!.GetValue<int>());
@@ -178,16 +184,13 @@ public sealed class MarketplaceTests
         var root = HostConnection.NewDataRoot();
         var saved = new { revision = 0, favorites = new[] { 11L, 12L }, recentItems = new[] { 12L }, recentSearches = new[] { "quartz" }, priceFormat = "comma",
             view = new { keyword = "quartz", layout = "rows", side = 0 } };
-        JsonNode context;
-        JsonNode first, stale, duplicate;
-        var (host, signedIn, generation) = await TraderAsync(stub, browser, root);
-        await using (host)
+        JsonNode context, first, stale, duplicate;
+        await using (var trader = await Trader.SignInAsync(stub, browser, root))
         {
-            context = signedIn;
-            first = await host.RequestAsync("marketplace.preferences.save", new { schemaVersion = 1, preferences = saved }, generation, context);
-            stale = await host.RequestAsync("marketplace.preferences.save", new { schemaVersion = 1, preferences = saved }, generation, context);
-            duplicate = await host.RequestAsync("marketplace.preferences.save", new { schemaVersion = 1, preferences = saved with { revision = 1, favorites = new[] { 11L, 11L } } },
-                generation, context);
+            context = trader.Context;
+            first = await trader.Request("marketplace.preferences.save", new { schemaVersion = 1, preferences = saved });
+            stale = await trader.Request("marketplace.preferences.save", new { schemaVersion = 1, preferences = saved });
+            duplicate = await trader.Request("marketplace.preferences.save", new { schemaVersion = 1, preferences = saved with { revision = 1, favorites = new[] { 11L, 11L } } });
         }
         await using var restarted = await HostConnection.StartAsync(root, stub.Settings(browser));
         await restarted.RequestAsync("account.getCurrent", new { schemaVersion = 1, restoreDisplayProgress = true });
@@ -212,34 +215,30 @@ public sealed class MarketplaceTests
         await stub.PostAsync(editor, "market/items", new { id = 11, itemName = "石英", itemNameEn = "Quartz" });
         using var sellerBrowser = stub.Browser();
         using var buyerBrowser = stub.Browser();
-        var (seller, sellerContext, sellerGeneration) = await TraderAsync(stub, sellerBrowser);
-        await using var _ = seller;
-        var (buyer, buyerContext, buyerGeneration) = await TraderAsync(stub, buyerBrowser);
-        await using var __ = buyer;
-        Task<JsonNode> Seller(string name, object payload) => seller.RequestAsync(name, payload, sellerGeneration, sellerContext);
-        Task<JsonNode> Buyer(string name, object payload) => buyer.RequestAsync(name, payload, buyerGeneration, buyerContext);
-        await Seller("tradeProfile.update", new { schemaVersion = 1, changes = new { tradeTime = new[] { 1, 1, 1, 1, 1, 1, 1 },
+        await using var seller = await Trader.SignInAsync(stub, sellerBrowser);
+        await using var buyer = await Trader.SignInAsync(stub, buyerBrowser);
+        await seller.Request("tradeProfile.update", new { schemaVersion = 1, changes = new { tradeTime = new[] { 1, 1, 1, 1, 1, 1, 1 },
             tradeStartTime = "08:00", tradeEndTime = "23:00", timezoneId = 1, userMobile = "qq 123456" } });
-        var listing = await Seller("marketplace.listing.create", new { schemaVersion = 1, side = "sell", itemId = 11, quantity = 3, price = 500, location = 1,
+        var listing = await seller.Request("marketplace.listing.create", new { schemaVersion = 1, side = "sell", itemId = 11, quantity = 3, price = 500, location = 1,
             visible = false, expiryDays = 7 });
-        var started = await Buyer("marketplace.trade.start", new { schemaVersion = 1, orderNumber = Text(Payload(listing)["data"]!["orderNumber"]), quantity = 1 });
-        var offers = await Buyer("marketplace.offers", new { schemaVersion = 1, id = 11, side = 1 });
-        var focused = await Buyer("marketplace.chat.focus", new { schemaVersion = 1, peer = Text(Payload(offers)["data"]!["items"]![0]!["traderRef"]) });
-        var trades = await Seller("marketplace.trades", new { schemaVersion = 1 });
+        var started = await buyer.Request("marketplace.trade.start", new { schemaVersion = 1, orderNumber = Text(Payload(listing)["data"]!["orderNumber"]), quantity = 1 });
+        var offers = await buyer.Request("marketplace.offers", new { schemaVersion = 1, id = 11, side = 1 });
+        var focused = await buyer.Request("marketplace.chat.focus", new { schemaVersion = 1, peer = Text(Payload(offers)["data"]!["items"]![0]!["traderRef"]) });
+        var trades = await seller.Request("marketplace.trades", new { schemaVersion = 1 });
         var buyerRef = Text(Payload(trades)["data"]!["items"]![0]!["counterpartyChat"])!;
 
-        var tooLong = await Seller("marketplace.chat.send", new { schemaVersion = 1, peer = buyerRef, text = new string('x', 151) });
-        var unknownPeer = await Seller("marketplace.chat.send", new { schemaVersion = 1, peer = "0123456789abcdef0123456789abcdef", text = "Hello?" });
-        var sent = await Seller("marketplace.chat.send", new { schemaVersion = 1, peer = buyerRef, text = "Quartz is ready at Area18" });
-        await EventAsync(buyer, "marketplace.chat");
-        var conversations = await Buyer("marketplace.chat.conversations", new { schemaVersion = 1 });
+        var tooLong = await seller.Request("marketplace.chat.send", new { schemaVersion = 1, peer = buyerRef, text = new string('x', 151) });
+        var unknownPeer = await seller.Request("marketplace.chat.send", new { schemaVersion = 1, peer = "0123456789abcdef0123456789abcdef", text = "Hello?" });
+        var sent = await seller.Request("marketplace.chat.send", new { schemaVersion = 1, peer = buyerRef, text = "Quartz is ready at Area18" });
+        await EventAsync(buyer.Host, "marketplace.chat");
+        var conversations = await buyer.Request("marketplace.chat.conversations", new { schemaVersion = 1 });
 
         Assert.Equal("ok", Status(focused));
         Assert.Equal("marketplace.invalid_request", Code(tooLong));
         Assert.Equal("marketplace.invalid_request", Code(unknownPeer));
         Assert.Equal("sent", Text(Payload(sent)["data"]!["status"]));
         Assert.False(Payload(sent)["data"]!["message"]!["incoming"]!.GetValue<bool>());
-        var pushed = buyer.Events.First(e => Text(e["name"]) == "marketplace.chat")["payload"]!;
+        var pushed = buyer.Host.Events.First(e => Text(e["name"]) == "marketplace.chat")["payload"]!;
         Assert.Equal("message", Text(pushed["kind"]));
         Assert.Equal("Quartz is ready at Area18", Text(pushed["message"]!["text"]));
         Assert.True(pushed["message"]!["incoming"]!.GetValue<bool>());
