@@ -17,7 +17,7 @@ namespace GarreRa.HostRuntime.Marketplace;
 internal sealed partial class MarketplaceBridgeDispatcher : IAsyncDisposable
 {
     private readonly object _chatGate = new();
-    private (string Owner, long Self, FenlariaChatConnection Link)? _chat;
+    private (string Owner, long Generation, FenlariaChatConnection Link)? _chat;
     private Action<BridgeEnvelope>? _events;
 
     private async Task<BridgeDispatchBatch> ChatAsync(BridgeEnvelope request, FenlariaAccountBridgeHost account, string owner, long self,
@@ -58,29 +58,57 @@ internal sealed partial class MarketplaceBridgeDispatcher : IAsyncDisposable
     }
 
     /// <summary>
-    /// The chat link of <paramref name="owner"/>, opened on first use; another trader's link is
-    /// closed first. Its tickets are asked for with the request's account and generation.
+    /// The chat link of <paramref name="owner"/> at the request's generation, opened on first use;
+    /// another trader's or generation's link is closed first. Its tickets are asked for with the
+    /// request's account and generation, and a link whose account is no longer signed in there
+    /// closes itself.
     /// </summary>
     private FenlariaChatConnection Link(BridgeEnvelope request, FenlariaAccountBridgeHost account, string owner, long self)
     {
         FenlariaChatConnection? retired = null;
         FenlariaChatConnection link;
+        var context = request.AccountContext;
+        var at = request.SessionGeneration;
         lock (_chatGate)
         {
-            if (_chat is { } current && current.Owner == owner) return current.Link;
+            if (_chat is { } current && current.Owner == owner && current.Generation == at) return current.Link;
             retired = _chat?.Link;
-            var context = request.AccountContext;
-            var generation = request.SessionGeneration;
             // The chat socket is served beside the app API, on ws or wss as the API base is http or https.
             var endpoint = new UriBuilder(new Uri(trader.Api, "app-api/chat/ws")) { Scheme = trader.Api.Scheme == Uri.UriSchemeHttps ? "wss" : "ws" }.Uri;
-            link = new FenlariaChatConnection(endpoint, async token => MarketplaceTradePolicy.Text(
-                    await account.MarketplaceCallAsync(context, generation, HttpMethod.Post, "chat/ticket", null, token).ConfigureAwait(false), "ticket")
-                    ?? throw new AccountBridgeHostException("marketplace.unavailable"),
+            link = new FenlariaChatConnection(endpoint, async token =>
+                {
+                    try
+                    {
+                        return MarketplaceTradePolicy.Text(await account.MarketplaceCallAsync(context, at, HttpMethod.Post, "chat/ticket", null, token)
+                            .ConfigureAwait(false), "ticket") ?? throw new AccountBridgeHostException("marketplace.unavailable");
+                    }
+                    catch (AccountBridgeHostException ended) when (ended.Code is "marketplace.context_changed" or "marketplace.sign_in_required")
+                    {
+                        Retire(owner, at);
+                        throw;
+                    }
+                },
                 static () => new ClientWebSocketChatTransport(), push => Pushed(push, self));
-            _chat = (owner, self, link);
+            _chat = (owner, at, link);
         }
         if (retired is not null) _ = retired.DisposeAsync().AsTask();
         return link;
+    }
+
+    /// <summary>
+    /// Closes the link of <paramref name="owner"/> at <paramref name="at"/> while it is the current
+    /// one; its loop ends on its own.
+    /// </summary>
+    private void Retire(string owner, long at)
+    {
+        FenlariaChatConnection link;
+        lock (_chatGate)
+        {
+            if (_chat is not { } current || current.Owner != owner || current.Generation != at) return;
+            link = current.Link;
+            _chat = null;
+        }
+        _ = link.DisposeAsync().AsTask();
     }
 
     private void Pushed(FenlariaChatPush push, long self) =>
