@@ -202,16 +202,16 @@ public sealed class HangarTests
     {
         await using var stub = await WebApiStub.StartAsync();
         using var browser = stub.Browser();
-        await stub.PostAsync(browser, "product/items", new
+        await stub.PostAsync(browser, "market/items", new
         {
-            itemNameEn = "Gladius", keyWord = "AEGS_Gladius", itemType = 1, dataVersion = "4.1",
+            id = 1, itemNameEn = "Gladius", keyWord = "AEGS_Gladius", itemType = 1, dataVersion = "4.1",
             extendedAttrs = new
             {
                 crew = 1, mass = 47000, flight = new { speed = new { max = 1235.5 } },
                 hardpoints = new { weapons = new[] { new { equipped = "CF-337 Panther", equipped_cn = "黑豹", size = 3, grade = "A", type = "WeaponGun.Gun", editable = true } } },
             },
         });
-        await stub.PostAsync(browser, "product/items", new { itemNameEn = "Cutlass Black", keyWord = "DRAK_Cutlass_Black", itemType = 1, extendedAttrs = new { crew = 2 } });
+        await stub.PostAsync(browser, "market/items", new { id = 2, itemNameEn = "Cutlass Black", keyWord = "DRAK_Cutlass_Black", itemType = 1, extendedAttrs = new { crew = 2 } });
         await using var host = await HostConnection.StartAsync(null, stub.Settings(browser));
         var generation = await SignInAsync(host);
 

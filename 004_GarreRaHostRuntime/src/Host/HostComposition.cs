@@ -100,7 +100,8 @@ internal sealed class HostComposition : IAsyncDisposable
         // The pet decoration progress of the signed-in account on the relay, fed by the overlay's
         // eligible use as the desktop part reports it (none on a host without the overlay).
         var appearance = composition.Own(new ElteroInstalledAppearanceProgress(composition.Own(new ElteroAccountProgress(
-            new NordeZoClient(settings.RelayOrigin, (scope, request, token) => account.SendAppearanceProgressAsync(scope.Account, request, token)),
+            new NordeZoClient(settings.RelayOrigin, (scope, request, token) =>
+                account.Host?.SendAppearanceProgressAsync(scope.Account, request, token) ?? throw new InvalidOperationException("No account host.")),
             () => account.CurrentOverlaySourceScope is ({ } owner, var scope) ? new ProgressScope(owner, scope) : null, Guid.NewGuid()))));
         composition.Own(new AppearanceProgressDriver(appearance, desktop.AppearanceUse));
         // The application update check against the manifest the settings name.
@@ -172,7 +173,7 @@ internal sealed class HostComposition : IAsyncDisposable
         // feed is read every 15 seconds and a new announcement, chat message or admission request
         // becomes a card under the notification settings and each community's policy.
         // A directory read confirms the communities it follows and leaving one revokes it.
-        if (desktop.Notifications is { } desktopCards && account.CommunityHost is { } communities)
+        if (desktop.Notifications is { } desktopCards && account.Host is { } communities)
         {
             var communityNotifications = composition.Own(new CommunityNotificationRuntime(communities, () => account.NativeNotificationOwner!,
                 new CommunityDesktopSink(notifications, new NotificationCardPreferencesStore(root), desktopCards, Generation).PresentAsync,
@@ -182,6 +183,21 @@ internal sealed class HostComposition : IAsyncDisposable
             communities.CommunityLeft += communityNotifications.RevokeCommunity;
             communityNotifications.Start();
         }
+        // The missions and blueprints catalogue: public reads on the game web API while the device
+        // is online. Its reader takes an HTTPS origin only; under any other API base it has none.
+        var catalog = settings.ApiBase.Scheme == Uri.UriSchemeHttps
+            ? composition.Own(new Catalog.FenlariaCatalogReader(settings.ApiBase, network: () => account.DeviceNetwork)) : null;
+        composition.Route(new Catalog.CatalogBridgeDispatcher(catalog, Generation), Catalog.CatalogBridgeDispatcher.Handles,
+            Catalog.CatalogBridgeDispatcher.Capabilities);
+        // The marketplace: its public reads on the game web API (HTTPS, or this machine), and the
+        // signed-in trader's listings, contracts, trades and records through the account host, the
+        // local preferences and trade notices under the notification settings.
+        var market = settings.ApiBase.Scheme == Uri.UriSchemeHttps || settings.ApiBase.IsLoopback
+            ? composition.Own(new Marketplace.FenlariaMarketplaceReader(settings.ApiBase)) : null;
+        composition.Route(new Marketplace.MarketplaceBridgeDispatcher(market, Generation, new(settings.ApiBase, () => account.Host,
+                new Marketplace.MarketplacePreferencesStore(root), () => notifications.InspectLocalSetup(), native.SocialNotification,
+                static () => CultureInfo.CurrentUICulture.Name)),
+            Marketplace.MarketplaceBridgeDispatcher.Handles, [.. Marketplace.MarketplaceBridgeDispatcher.Capabilities]);
         // The account itself: the requests of the account areas that work.
         composition.Route(native, static name => FenlariaAccountBridgeHost.EnabledRequests.Contains(name),
             FenlariaAccountBridgeHost.Capabilities);
