@@ -1,18 +1,11 @@
 using System.Text.Json;
-using GarreRa.Core.Communities;
 using GarreRa.HostRuntime.Auth;
 using GarreRa.HostRuntime.Communities;
-using GarreRa.HostRuntime.Ipc;
 using System.Text.Json.Nodes;
 using GarreRa.NativeBridge;
 using System.IO;
 using System.IO.Pipes;
 using System.Net;
-using GarreRa.HostRuntime.Licensing;
-using GarreRa.Core.Entity;
-using GarreRa.HostRuntime.Skins;
-using GarreRa.Core.SkinPale;
-using GarreRa.HostRuntime.Social;
 using System.Text.Encodings.Web;
 
 namespace GarreRa.HostRuntime.Achievements;
@@ -105,7 +98,7 @@ sealed class AchievementIdeaImageBridge : IDisposable
             BridgeAccountContext selected=default;long selectedGeneration=0;
             using(var link=CancellationTokenSource.CreateLinkedTokenSource(token,scope.Token))
             {
-                var result=await _picker.ChooseLogoAsync(new("communityIdea"),link.Token).ConfigureAwait(false);
+                var result=await _picker.PickAsync(link.Token).ConfigureAwait(false);
                 (selected,selectedGeneration)=_owner();
                 // Account and generation are read before and after the picker; any change, or a
                 // cancel through either token, discards the picked image.
@@ -113,7 +106,6 @@ sealed class AchievementIdeaImageBridge : IDisposable
                     return Error(request,"identityChanged");
                 if(result is not CommunityLogoSource source)
                     return new(BridgeEnvelope.Response(request,new{selected=false}),[]);
-                using(source)
                 {
                     INodeFileAccess nodes=NodeFileAccess.Create();
                     var handle=nodes.StageOptionalRootBinary(Role.AchievementIdeaImage,[source.Png]);

@@ -543,7 +543,7 @@ internal sealed partial class AchievementRuntime : IDisposable
 
     static BridgeDispatchBatch Error(BridgeEnvelope request, string code) => new(
         BridgeEnvelope.ErrorResponse(request, new BridgeError(code,
-            "Achievement collection operation failed.", RecommendedAction: true)), []);
+            "Achievement collection operation failed.", Retryable: true)), []);
 
     internal Task RetireAsync() { Dispose(); return Task.WhenAll(
         _retirement.Close(), _timer.RetireAsync()); }

@@ -60,7 +60,10 @@ internal sealed class ContractAchievementStore
         catch (DirectoryNotFoundException) { }
     }
 
-    internal sealed record Objective(string Id, DateTimeOffset At, bool Created, bool Travel, DateTimeOffset? CompletedAt, string? Text = null);
+    internal sealed record Objective(string Id, DateTimeOffset At, bool Created, bool Travel, DateTimeOffset? CompletedAt, string? Text = null)
+    {
+        internal bool Completed => CompletedAt is not null;
+    }
     internal sealed record Run(
         string MissionId, string HandleHash, Guid ReadingPeriod, bool Shared = false, bool Historical = false,
         DateTimeOffset? AcceptedAt = null, bool Owner = false, bool Gap = false, string? Contract = null,

@@ -21,7 +21,7 @@ internal sealed record HostRoute(IBridgeRequestDispatcher Dispatcher, Func<strin
 /// <summary>
 /// Creates the real classes under the data root and owns them; disposal runs in reverse order.
 /// </summary>
-internal sealed class HostComposition : IAsyncDisposable
+internal sealed partial class HostComposition : IAsyncDisposable
 {
     private readonly List<HostRoute> _routes = [];
     private readonly List<object> _owned = [];
@@ -30,7 +30,11 @@ internal sealed class HostComposition : IAsyncDisposable
     internal Func<long> Generation { get; private set; } = static () => -1;
     internal IReadOnlyList<string> Capabilities => [.. _routes.SelectMany(static route => route.Capabilities)];
 
-    internal static HostComposition Create(HostSettings settings)
+    /// <summary>
+    /// <paramref name="celebrations"/> shows the achievement cards; the Windows desktop passes its
+    /// own, a host without it none.
+    /// </summary>
+    internal static HostComposition Create(HostSettings settings, Achievements.IAchievementCelebrationSink? celebrations = null)
     {
         var composition = new HostComposition();
         var root = Path.GetFullPath(settings.DataRoot);
@@ -46,9 +50,10 @@ internal sealed class HostComposition : IAsyncDisposable
         // session at its origin; sign-in pages open in the browser the settings name.
         var environment = FenlariaEnvironmentSettings.For(settings.ApiBase, settings.RelayOrigin);
         var openUrl = settings.OpenUrl ?? ExternalBrowser.Opener(settings.BrowserCommand);
+        FenlariaAccountBridgeHost? accountHost = null;
         var account = composition.Own(AccountBridgeRuntime.CreateRoot(root,
             new FirstUseOwners(application, overlay, notifications, reminder),
-            () => new FenlariaAccountBridgeHost(root, environment, openUrl, settings.RsiProfileUrl)));
+            () => accountHost = new FenlariaAccountBridgeHost(root, environment, openUrl, settings.RsiProfileUrl)));
         native = composition.Own(new NativeAccountRuntimeBinding(account));
         var mode = account.FirstUseMode!;
         composition.Generation = Generation;
@@ -109,6 +114,8 @@ internal sealed class HostComposition : IAsyncDisposable
         // game log while listening to it was not stopped.
         var journal = composition.Own(new LocalGameEventJournal(new GarreRa.Core.Parsing.GameLogEventParser()));
         composition.Own(new LocalGameEventFeed(journal, Presence.SharedGameProcesses.Session, () => SelectedGameLog(root, listening: true)));
+        // The signed-in account's achievements, awarded from the journal's rows.
+        composition.ComposeAchievements(root, settings, account, accountHost, journal, celebrations);
         // The online review of first use: the online candidate's sign-in, identity review and game
         // identity steps, v1 and v2.
         composition.Route(new FirstUseOnlineReviewBridgeDispatcher(mode, Generation), FirstUseOnlineReviewBridgeDispatcher.Handles,

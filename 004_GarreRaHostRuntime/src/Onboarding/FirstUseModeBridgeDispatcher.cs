@@ -74,8 +74,8 @@ public sealed class FirstUseModeBridgeDispatcher : IBridgeRequestDispatcher, IDi
                 // preparation is reported, not served.
                 if (!Current() || _mode.Current != observed
                     || _mode.OfflineModel()?.LocalProfile != original.LocalProfile
-                    || _mode.OfflineModel()?.Achievements != original.Achievements
-                    || _mode.OfflineModel()?.Fenlaria != original.Fenlaria)
+                    || _mode.OfflineModel()?.Achievements?.CachedAtUtc != original.Achievements?.CachedAtUtc
+                    || _mode.OfflineModel()?.Fenlaria?.ReadAtUtc != original.Fenlaria?.ReadAtUtc)
                 {
                     return Error(request, "firstUse.context_changed");
                 }

@@ -1,0 +1,63 @@
+using GarreRa.HostRuntime.Account;
+using GarreRa.HostRuntime.Achievements;
+using GarreRa.HostRuntime.Communities;
+using GarreRa.HostRuntime.Support;
+using GarreRa.NativeBridge;
+
+namespace GarreRa.HostRuntime.Host;
+
+internal sealed partial class HostComposition
+{
+    internal const string IdeaImageCapability = "ideaImage.v1";
+
+    /// <summary>
+    /// The achievements of the signed-in account: read from and reported to the relay's
+    /// achievement service, pending reports kept in the device's outboxes, the confirmed
+    /// collection kept in the offline account store (which serves it while offline), and
+    /// celebrations handed to <paramref name="celebrations"/> (held while there is none). A change
+    /// of the collection or its rarity is the event achievements.changed. The idea image is chosen
+    /// with this host's picker. A root that never starts an account host has no achievements.
+    /// </summary>
+    private void ComposeAchievements(string root, HostSettings settings, AccountBridgeRuntime account,
+        FenlariaAccountBridgeHost? host, LocalGameEventJournal journal, IAchievementCelebrationSink? celebrations)
+    {
+        if (host is null) return;
+        (BridgeAccountContext? Owner, long Generation) Current() => account.CurrentOverlaySourceScope;
+        var delivery = Own(new AchievementCelebrationDelivery(Current, root));
+        if (celebrations is not null) delivery.Configure(celebrations);
+        var offline = new OfflineAccountStore(root);
+        AchievementRuntime? runtime = null;
+        (string? Tier, int? Basis) Rarity(string id, int rank) =>
+            runtime?.ReadRarity(Current())?.ForCelebration(id, rank) ?? default;
+        runtime = new AchievementRuntime(new AchievementOutbox(root), Own(new RelayAchievementRemote(settings.RelayOrigin, host)),
+            Current, static () => null,
+            generation => account.Publish(account.HostEvent(generation, "achievements.changed", new { schemaVersion = 1 })),
+            earned: (generation, at) => delivery.FirstEntryEarned(generation, at, Rarity(GarreRa.Core.Achievements.FirstEntryAchievementPolicy.Id, 0)),
+            seriesEarned: (generation, id, rank, at) => delivery.SeriesEarned(generation, id, rank, at, rarity: Rarity(id, rank)),
+            confirmed: offline.ObserveAchievements, cached: offline.ReadSelectedAchievements,
+            cityStore: new CityAchievementOutbox(root), contractStore: new ContractAchievementStore(root),
+            contractRecords: new ContractRecordStore(root));
+        Route(runtime, AchievementRuntime.Requests.Contains, AchievementRuntime.Capability);
+        var ideaImage = new AchievementIdeaImageBridge(new NoDialogLogoPicker(), () => Current()!);
+        Route(new IdeaImageRoute(ideaImage), static name => name is "ideaImage.choose" or "ideaImage.clear", IdeaImageCapability);
+        host.AccountChanged += generation =>
+        {
+            runtime.Invalidate(generation);
+            ideaImage.Invalidate();
+            runtime.Wake();
+        };
+    }
+
+    /// <summary>
+    /// Routes the idea image requests to their bridge, which it owns.
+    /// </summary>
+    private sealed class IdeaImageRoute(AchievementIdeaImageBridge bridge) : IBridgeRequestDispatcher
+    {
+        public event Action<BridgeEnvelope>? EventReady { add { } remove { } }
+
+        public ValueTask<BridgeDispatchBatch> DispatchAsync(BridgeEnvelope request, CancellationToken cancellationToken = default) =>
+            bridge.DispatchAsync(request, cancellationToken);
+
+        public void Dispose() => bridge.Dispose();
+    }
+}
