@@ -1,4 +1,8 @@
 using System.Text.Json.Nodes;
+using GarreRa.Core.Achievements;
+using GarreRa.Core.Events;
+using GarreRa.HostRuntime.Achievements;
+using GarreRa.NativeBridge;
 using static GarreRa.HostRuntime.Tests.AccountTests;
 
 namespace GarreRa.HostRuntime.Tests;
@@ -57,5 +61,86 @@ public sealed class AchievementsTests
             Assert.Empty(kept["payload"]!["earnedAt"]!.AsObject());
             Assert.NotNull(kept["payload"]!["cachedAt"]);
         }
+    }
+
+    /// <summary>
+    /// Signs in and verifies the game handle <paramref name="handle"/>; returns the account context
+    /// and its generation.
+    /// </summary>
+    internal static async Task<(JsonNode Context, long Generation)> SignInVerifiedAsync(HostConnection host, WebApiStub stub,
+        HttpClient browser, string handle)
+    {
+        var context = (await host.RequestAsync("account.login"))["accountContext"]!;
+        var generation = await EventAsync(host, "account.changed");
+        var issued = await host.RequestAsync("account.gameIdentity.requestCode", new { schemaVersion = 1, handle }, generation, context);
+        await stub.SaveRsiBioAsync(browser, handle, Text(issued["payload"]!["code"])!);
+        await host.RequestAsync("account.gameIdentity.verify", new { schemaVersion = 1, handle }, generation, context);
+        return (context, generation);
+    }
+
+    /// <summary>
+    /// Reads the collection until it holds <paramref name="id"/>; a read answers from what was
+    /// published and refreshes in the background.
+    /// </summary>
+    internal static async Task<JsonNode> ReadUntilAsync(HostConnection host, long generation, JsonNode context, string id)
+    {
+        for (var attempt = 0; ; attempt++)
+        {
+            var read = await host.RequestAsync("achievements.read", generation: generation, accountContext: context);
+            if (read["payload"]?["earnedAt"]?[id] is not null || attempt == 40) return read;
+            await Task.Delay(250);
+        }
+    }
+
+    /// <summary>
+    /// A completed, owned run of the TSG station strike without a death, as the contract tracker
+    /// records it from the game's contract events into the account's contract store.
+    /// </summary>
+    private static void RecordStrike(string root, JsonNode context, string handle, DateTimeOffset accepted)
+    {
+        var owner = new BridgeAccountContext(Text(context["environment"])!, Text(context["authority"])!, Text(context["subject"])!);
+        var mission = Guid.NewGuid().ToString("D");
+        FleetEvent Event(FleetEventType type, TimeSpan after, string? objective = null, string? state = null, string? text = null) =>
+            new(type, accepted + after, new ContractLogEvidence(mission, objective, ContractAchievementPolicy.Tsg,
+                ContractAchievementPolicy.TsgDefinition, state, objective is not null, text));
+        var tracker = new ContractRunTracker(new ContractAchievementStore(root));
+        Assert.True(tracker.Observe(owner, FirstEntryObservation.HashHandle(handle),
+        [
+            (Event(FleetEventType.ContractOffer, TimeSpan.Zero, "travel", text: "Go to QV Mining Station"), true),
+            (Event(FleetEventType.ContractAccepted, TimeSpan.FromSeconds(1)), true),
+            (Event(FleetEventType.ContractObjectiveChanged, TimeSpan.FromMinutes(8), "travel", "COMPLETED"), true),
+            (Event(FleetEventType.ContractStateChanged, TimeSpan.FromMinutes(12), state: "COMPLETED"), true),
+        ], () => true, ownershipCovered: true));
+    }
+
+    [Fact]
+    public async Task TheBoardShowsAPlayerOnlyAfterConsent()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        using var browser = stub.Browser();
+        await using var host = await HostConnection.StartAsync(null, stub.Settings(browser));
+        var (context, generation) = await SignInVerifiedAsync(host, stub, browser, "Nova_Pilot");
+        await host.RequestAsync("achievements.read", generation: generation, accountContext: context);
+
+        RecordStrike(host.DataRoot, context, "Nova_Pilot", DateTimeOffset.UtcNow.AddMinutes(-30));
+        var read = await ReadUntilAsync(host, generation, context, "contract-tsg-complete");
+        var undecided = await host.RequestAsync("achievements.leaderboard.consent.read", generation: generation, accountContext: context);
+        var hidden = await host.RequestAsync("achievements.leaderboard.read", generation: generation, accountContext: context);
+        var noChoice = await host.RequestAsync("achievements.leaderboard.consent.write", generation: generation, accountContext: context);
+        var consent = await host.RequestAsync("achievements.leaderboard.consent.write", new { schemaVersion = 1, optIn = true },
+            generation, context);
+        var board = await host.RequestAsync("achievements.leaderboard.read", generation: generation, accountContext: context);
+
+        Assert.Equal(["contract-first", "contract-tsg-complete", "contract-tsg-deathless", "contract-tsg-lead"],
+            read["payload"]!["earnedAt"]!.AsObject().Select(p => p.Key).Order());
+        Assert.Equal("undecided", Text(undecided["payload"]!["consent"]!["state"]));
+        Assert.Empty(hidden["payload"]!["leaderboard"]!["entries"]!.AsArray());
+        Assert.Null(hidden["payload"]!["leaderboard"]!["me"]!["rank"]);
+        Assert.Equal(719_000, hidden["payload"]!["leaderboard"]!["me"]!["bestMs"]!.GetValue<long>());
+        Assert.Equal("achievements.invalid_request", Code(noChoice));
+        Assert.True(consent["payload"]!["consent"]!["optedIn"]!.GetValue<bool>());
+        var entry = board["payload"]!["leaderboard"]!["entries"]![0]!;
+        Assert.Equal("Nova_Pilot", Text(entry["handle"]));
+        Assert.Equal(1, board["payload"]!["leaderboard"]!["me"]!["rank"]!.GetValue<int>());
     }
 }
