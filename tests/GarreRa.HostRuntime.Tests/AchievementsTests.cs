@@ -118,11 +118,16 @@ public sealed class AchievementsTests
     {
         await using var stub = await WebApiStub.StartAsync();
         using var browser = stub.Browser();
-        await using var host = await HostConnection.StartAsync(null, stub.Settings(browser));
-        var (context, generation) = await SignInVerifiedAsync(host, stub, browser, "Nova_Pilot");
-        await host.RequestAsync("achievements.read", generation: generation, accountContext: context);
+        var root = HostConnection.NewDataRoot();
+        JsonNode context;
+        await using (var first = await HostConnection.StartAsync(root, stub.Settings(browser)))
+            context = (await SignInVerifiedAsync(first, stub, browser, "Nova_Pilot")).Context;
+        // Recorded while no host runs, as the tracker of the last session left it.
+        RecordStrike(root, context, "Nova_Pilot", DateTimeOffset.UtcNow.AddMinutes(-30));
+        await using var host = await HostConnection.StartAsync(root, stub.Settings(browser));
+        await host.RequestAsync("account.getCurrent");
+        var generation = await EventAsync(host, "account.changed");
 
-        RecordStrike(host.DataRoot, context, "Nova_Pilot", DateTimeOffset.UtcNow.AddMinutes(-30));
         var read = await ReadUntilAsync(host, generation, context, "contract-tsg-complete");
         var undecided = await host.RequestAsync("achievements.leaderboard.consent.read", generation: generation, accountContext: context);
         var hidden = await host.RequestAsync("achievements.leaderboard.read", generation: generation, accountContext: context);

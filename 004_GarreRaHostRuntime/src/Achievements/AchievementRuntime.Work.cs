@@ -1,6 +1,7 @@
 using System.Text.Json;
 using GarreRa.Core.Achievements;
 using GarreRa.HostRuntime.Account;
+using GarreRa.HostRuntime.Lifecycle;
 using GarreRa.NativeBridge;
 
 namespace GarreRa.HostRuntime.Achievements;
@@ -23,6 +24,12 @@ internal sealed partial class AchievementRuntime : IBridgeRequestDispatcher
     /// A successful rarity read holds for an hour.
     /// </summary>
     static readonly TimeSpan RarityInterval = TimeSpan.FromHours(1);
+
+    /// <summary>
+    /// The device's peer-network admission: a pass or rarity read runs only inside one of its
+    /// leases, so a mode change that pauses the network waits for it to end.
+    /// </summary>
+    internal DeviceNetworkAdmission? Network { get; init; }
 
     public event Action<BridgeEnvelope>? EventReady { add { } remove { } }
 
@@ -60,7 +67,9 @@ internal sealed partial class AchievementRuntime : IBridgeRequestDispatcher
         }
         if (_disposed || owner.Owner is not { } account) return;
         var generation = owner.Generation;
-        using var active = CancellationTokenSource.CreateLinkedTokenSource(token);
+        using var network = Network?.Enter(token);
+        if (Network is not null && network is null) return;
+        using var active = CancellationTokenSource.CreateLinkedTokenSource(token, network?.Token ?? default);
         Volatile.Write(ref _active, active);
         token = active.Token;
         bool Current() => !_disposed && !token.IsCancellationRequested && _current() == owner;
@@ -154,12 +163,13 @@ internal sealed partial class AchievementRuntime : IBridgeRequestDispatcher
         try
         {
             using var work = _retirement.Enter();
-            if (work is null) return;
+            using var network = Network?.Enter(work?.Token ?? default);
+            if (work is null || Network is not null && network is null) return;
             if (_rarityOwner != owner) { _rarityOwner = owner; _rarityNextAttempt = 0; }
             if (_time.GetUtcNow().UtcTicks < _rarityNextAttempt) return;
             try
             {
-                var value = await _remote.ReadRarityAsync(account, owner.Generation, work.Token).ConfigureAwait(false);
+                var value = await _remote.ReadRarityAsync(account, owner.Generation, network?.Token ?? work.Token).ConfigureAwait(false);
                 if (_current() != owner) return;
                 value?.Validate();
                 _rarityNextAttempt = _time.GetUtcNow().Add(RarityInterval).UtcTicks;

@@ -36,7 +36,8 @@ internal sealed partial class HostComposition
             seriesEarned: (generation, id, rank, at) => delivery.SeriesEarned(generation, id, rank, at, rarity: Rarity(id, rank)),
             confirmed: offline.ObserveAchievements, cached: offline.ReadSelectedAchievements,
             cityStore: new CityAchievementOutbox(root), contractStore: new ContractAchievementStore(root),
-            contractRecords: new ContractRecordStore(root));
+            contractRecords: new ContractRecordStore(root), startTimer: false) { Network = account.DeviceNetwork };
+        runtime.StartDeferredWork();
         Route(runtime, AchievementRuntime.Requests.Contains, AchievementRuntime.Capability);
         var ideaImage = new AchievementIdeaImageBridge(new NoDialogLogoPicker(), () => Current()!);
         Route(new IdeaImageRoute(ideaImage), static name => name is "ideaImage.choose" or "ideaImage.clear", IdeaImageCapability);
