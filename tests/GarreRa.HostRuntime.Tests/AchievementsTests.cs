@@ -148,4 +148,44 @@ public sealed class AchievementsTests
         Assert.Equal("Nova_Pilot", Text(entry["handle"]));
         Assert.Equal(1, board["payload"]!["leaderboard"]!["me"]!["rank"]!.GetValue<int>());
     }
+
+    private sealed class Cards : IAchievementCelebrationSink
+    {
+        internal List<AchievementCelebration> Shown { get; } = [];
+        public void Submit(AchievementCelebration notice) { lock (Shown) Shown.Add(notice); }
+        public void Clear() { }
+    }
+
+    private static string Location(DateTimeOffset at, string marker, string code) =>
+        $"<{at:yyyy-MM-ddTHH:mm:ss.fff}Z> [Notice] <{marker}> Player[Nova_Pilot] Location[{code}]";
+
+    /// <summary>
+    /// Off Windows no game log is selected, so the rows the running game's log would give are
+    /// appended to the start's journal through its own API.
+    /// </summary>
+    [Fact]
+    public async Task ArrivalsInTheJournalAreAwardedOnceEach()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        using var browser = stub.Browser();
+        var cards = new Cards();
+        Support.LocalGameEventJournal journal = null!;
+        await using var host = await HostConnection.StartAsync(null, stub.Settings(browser), cards, composition => journal = composition.Journal);
+        var (context, generation) = await SignInVerifiedAsync(host, stub, browser, "Nova_Pilot");
+        var at = DateTimeOffset.UtcNow.AddMinutes(-10);
+        var lorville = Location(at, "RequestLocationInventory", "Stanton1_Lorville_Hospital");
+
+        journal.ObserveLine(lorville);
+        journal.ObserveLine(Location(at.AddMinutes(1), "PLAYER_LOCATION", "Stanton3_Area18_Plaza"));
+        journal.ObserveLine(Location(at.AddMinutes(2), "RequestLocationInventory", "Stanton1_Lorville_Hospital"));
+        journal.ObserveLine(Location(at.AddMinutes(3), "PLAYER_LOCATION", "Stanton2_Crusader_Orbit"));
+        journal.ObserveLine(Location(at.AddMinutes(4), "RequestLocationInventory", "RR_P1_L2_Station"));
+        journal.ObserveLine(lorville);
+        var read = await ReadUntilAsync(host, generation, context, "journey-station-rr-p1-l2");
+
+        Assert.Equal(["journey-area18", "journey-lorville", "journey-station-rr-p1-l2"],
+            read["payload"]!["earnedAt"]!.AsObject().Select(p => p.Key).Order());
+        Assert.Equal(2, read["payload"]!["progress"]!["journey-stanton"]!.GetValue<int>());
+        Assert.Equal(["journey-lorville", "journey-area18"], cards.Shown.Select(c => c.AchievementId));
+    }
 }

@@ -35,16 +35,18 @@ internal sealed class HostConnection : IAsyncDisposable
 
     /// <summary>
     /// <paramref name="configure"/> may change the settings, for example to point the host at a
-    /// stand-in server.
+    /// stand-in server; <paramref name="celebrations"/> and <paramref name="composed"/> are given
+    /// to the start as a start that embeds the host gives them.
     /// </summary>
-    internal static async Task<HostConnection> StartAsync(string? dataRoot = null, Func<HostSettings, HostSettings>? configure = null)
+    internal static async Task<HostConnection> StartAsync(string? dataRoot = null, Func<HostSettings, HostSettings>? configure = null,
+        Achievements.IAchievementCelebrationSink? celebrations = null, Action<HostComposition>? composed = null)
     {
         dataRoot ??= NewDataRoot();
         var pipeName = "garrera-test-" + Guid.NewGuid().ToString("N");
         var settings = new HostSettings(dataRoot, new Uri("http://127.0.0.1:9/"), new Uri("http://127.0.0.1:9/"), pipeName);
         if (configure is not null) settings = configure(settings);
         var stop = new CancellationTokenSource(TimeSpan.FromMinutes(2));
-        var host = Task.Run(() => Program.RunAsync(settings, stop.Token));
+        var host = Task.Run(() => Program.RunAsync(settings, stop.Token, celebrations, composed));
         var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
         await pipe.ConnectAsync(30_000);
         var connection = new HostConnection(dataRoot, host, pipe);

@@ -1,3 +1,4 @@
+using GarreRa.Core.Identity;
 using GarreRa.HostRuntime.Account;
 using GarreRa.HostRuntime.Achievements;
 using GarreRa.HostRuntime.Communities;
@@ -12,7 +13,8 @@ internal sealed partial class HostComposition
 
     /// <summary>
     /// The achievements of the signed-in account: read from and reported to the relay's
-    /// achievement service, pending reports kept in the device's outboxes, the confirmed
+    /// achievement service, awarded from the game event journal's rows, pending reports kept in
+    /// the device's outboxes, the confirmed
     /// collection kept in the offline account store (which serves it while offline), and
     /// celebrations handed to <paramref name="celebrations"/> (held while there is none). A change
     /// of the collection or its rarity is the event achievements.changed. The idea image is chosen
@@ -39,6 +41,17 @@ internal sealed partial class HostComposition
             contractRecords: new ContractRecordStore(root), startTimer: false) { Network = account.DeviceNetwork };
         runtime.StartDeferredWork();
         Route(runtime, AchievementRuntime.Requests.Contains, AchievementRuntime.Capability);
+        // Each arrival at a place the journey achievements know, as the journal's location rows
+        // name it, is a city observation under the hash of the account's verified game handle.
+        Own(journal.SubscribeNewEntries(entry =>
+        {
+            var (owner, generation) = Current();
+            if (entry is not { EventType: "PlayerLocationChanged", Place: { } place } || owner is null
+                || host.CurrentSession?.AuthoritativeGameIdentity is not { } identity
+                || IdentityBindingPolicy.Evaluate(identity, null).State != IdentityVerificationState.Verified
+                || identity.CanonicalHandle is not { } handle) return;
+            runtime.ObserveCity(new(owner, generation, new CityObservation(1, FirstEntryObservation.HashHandle(handle), place.Token, place.Evidence)));
+        }));
         var ideaImage = new AchievementIdeaImageBridge(new NoDialogLogoPicker(), () => Current()!);
         Route(new IdeaImageRoute(ideaImage), static name => name is "ideaImage.choose" or "ideaImage.clear", IdeaImageCapability);
         host.AccountChanged += generation =>

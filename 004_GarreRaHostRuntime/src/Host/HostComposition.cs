@@ -28,6 +28,11 @@ internal sealed partial class HostComposition : IAsyncDisposable
 
     internal IReadOnlyList<HostRoute> Routes => _routes;
     internal Func<long> Generation { get; private set; } = static () => -1;
+
+    /// <summary>
+    /// The journal of the running game's events, for the parts that read them.
+    /// </summary>
+    internal Support.LocalGameEventJournal Journal { get; private set; } = null!;
     internal IReadOnlyList<string> Capabilities => [.. _routes.SelectMany(static route => route.Capabilities)];
 
     /// <summary>
@@ -112,7 +117,7 @@ internal sealed partial class HostComposition : IAsyncDisposable
             MissionRecordsRuntime.Handles);
         // Game log events: the journal of the running game, fed every two seconds from the selected
         // game log while listening to it was not stopped.
-        var journal = composition.Own(new LocalGameEventJournal(new GarreRa.Core.Parsing.GameLogEventParser()));
+        var journal = composition.Journal = composition.Own(new LocalGameEventJournal(new GarreRa.Core.Parsing.GameLogEventParser()));
         composition.Own(new LocalGameEventFeed(journal, Presence.SharedGameProcesses.Session, () => SelectedGameLog(root, listening: true)));
         // The signed-in account's achievements, awarded from the journal's rows.
         composition.ComposeAchievements(root, settings, account, accountHost, journal, celebrations);

@@ -19,11 +19,20 @@ public static class Program
         return 0;
     }
 
-    public static async Task RunAsync(HostSettings settings, CancellationToken cancellationToken)
+    public static Task RunAsync(HostSettings settings, CancellationToken cancellationToken) =>
+        RunAsync(settings, cancellationToken, null, null);
+
+    /// <summary>
+    /// A start that embeds the host (the Windows desktop) passes its achievement card sink and
+    /// sees the composition once it is built.
+    /// </summary>
+    internal static async Task RunAsync(HostSettings settings, CancellationToken cancellationToken,
+        Achievements.IAchievementCelebrationSink? celebrations, Action<HostComposition>? composed)
     {
         Directory.CreateDirectory(settings.DataRoot);
         HostDataRoot.CurrentRoot = Path.GetFullPath(settings.DataRoot);
-        await using var composition = HostComposition.Create(settings);
+        await using var composition = HostComposition.Create(settings, celebrations);
+        composed?.Invoke(composition);
         await using var pipe = new NamedPipeServerStream(settings.PipeName, PipeDirection.InOut, 1,
             PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         await pipe.WaitForConnectionAsync(cancellationToken).ConfigureAwait(false);

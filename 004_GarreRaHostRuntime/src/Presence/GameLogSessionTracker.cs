@@ -29,9 +29,15 @@ internal sealed partial class GameLogSessionTracker
             ["grimhex"] = ("Grim HEX", "六角湾"),
         };
 
-    private (string Token, DateTimeOffset? At)? _location;
+    private (string Token, DateTimeOffset? At, string Evidence)? _location;
 
     internal void Reset() => _location = null;
+
+    /// <summary>
+    /// The journey token of the place the lines read so far put the player at and the marker of
+    /// the line that said so; null when the place is unknown.
+    /// </summary>
+    internal (string Token, string Evidence)? Arrival => _location is { } seen ? (seen.Token, seen.Evidence) : null;
 
     internal void Observe(string line)
     {
@@ -42,7 +48,8 @@ internal sealed partial class GameLogSessionTracker
 
         // A location line whose codes have no known root moves the player somewhere unknown.
         _location = JourneyAchievementPolicy.ResolveCity(Hierarchy(line)) is { } token
-            ? (token, LocalGameIdentityLine.TryTimestamp(line, DateTimeOffset.MaxValue, out var at, out _) ? at : null)
+            ? (token, LocalGameIdentityLine.TryTimestamp(line, DateTimeOffset.MaxValue, out var at, out _) ? at : null,
+                LocationEvidence.First(marker => line.Contains(marker, StringComparison.Ordinal)))
             : null;
     }
 

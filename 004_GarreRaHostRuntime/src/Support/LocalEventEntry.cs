@@ -27,6 +27,12 @@ public sealed record LocalEventEntry(
 
     [JsonIgnore]
     public string DisplayPlayer { get; init; }
+
+    /// <summary>
+    /// On a location row, the journey token of the place and the marker of the line that named it.
+    /// </summary>
+    [JsonIgnore]
+    public (string Token, string Evidence)? Place { get; init; }
 }
 
 /// <summary>

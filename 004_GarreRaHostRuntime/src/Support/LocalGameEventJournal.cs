@@ -8,7 +8,8 @@ namespace GarreRa.HostRuntime.Support;
 
 /// <summary>
 /// What happened to the local player's game, as rows: the game starting and stopping (from the
-/// game process), the player's location changing (from the log's location lines) and the
+/// game process), the player's location changing (from the log's location lines, each row with
+/// the place's journey token when the journey achievements know it) and the
 /// player's deaths and respawns (from the parser's events). Each new row goes to every
 /// subscriber once; a line or session seen again adds nothing. The caller serializes
 /// ObserveProcess and ObserveLine.
@@ -67,13 +68,13 @@ public sealed class LocalGameEventJournal : IDisposable
     internal void ObserveLine(string line)
     {
         var at = LocalGameIdentityLine.TryTimestamp(line, DateTimeOffset.MaxValue, out var stamp, out _) ? stamp : (DateTimeOffset?)null;
-        var before = _location.Snapshot(DateTimeOffset.MaxValue).Location;
+        var before = _location.Arrival;
         _location.Observe(line);
         var after = _location.Snapshot(DateTimeOffset.MaxValue).Location;
-        if (after != before && at is { } moved)
+        if (_location.Arrival?.Token != before?.Token && at is { } moved)
         {
             Add("location", "PlayerLocationChanged", moved, "位置：" + (after.ChineseName ?? "未知地点"),
-                after.EnglishName ?? "", "location|" + line);
+                after.EnglishName ?? "", "location|" + line, _location.Arrival);
         }
 
         var parsed = _parser.TryParse(line);
@@ -141,7 +142,8 @@ public sealed class LocalGameEventJournal : IDisposable
         }
     }
 
-    private void Add(string category, string type, DateTimeOffset at, string title, string detail, string source)
+    private void Add(string category, string type, DateTimeOffset at, string title, string detail, string source,
+        (string Token, string Evidence)? place = null)
     {
         var id = "game-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(type + "|" + source)));
         Action<LocalEventEntry>[] subscribers;
@@ -165,6 +167,7 @@ public sealed class LocalGameEventJournal : IDisposable
         {
             DisplayValue = "",
             DisplayPlayer = "",
+            Place = place,
         };
         foreach (var subscriber in subscribers)
         {
