@@ -1,7 +1,9 @@
 // Stand-in for the app relay's achievement service: each member's awards with the time they were
 // earned, from the first entry, journey arrivals and contract runs it is told of; the fastest
 // completed run of the TSG station strike per member, listed on the leaderboard only while the
-// member consents; and the awards' rarity among the members. Kept in memory from what it is sent.
+// member consents; and the awards' rarity among the members. Also the platform's own achievements
+// of a member (its app API's list and trigger), as its website records them for the member of the
+// fenlaria_member cookie (POST /account/achievements). Kept in memory from what it is sent.
 using System.Text.Json;
 
 internal static class AchievementService
@@ -10,6 +12,10 @@ internal static class AchievementService
     private static readonly string[] StantonCities = ["lorville", "area18", "orison", "new-babbage"];
     private static readonly object Gate = new();
     private static readonly Dictionary<Member, Collection> Collections = [];
+    private static readonly Dictionary<Member, Dictionary<long, PlatformAchievement>> Granted = [];
+
+    private sealed record PlatformAchievement(long Id, string Name, string? Title, string Type, bool Unlocked,
+        DateTimeOffset? UnlockedAt, int Sort);
 
     private sealed class Collection
     {
@@ -130,6 +136,41 @@ internal static class AchievementService
                     tiers = percentages.Where(p => p.Value < 2_000).ToDictionary(p => p.Key, p => p.Value < 500 ? "veryRare" : "rare"),
                 });
             }));
+    }
+
+    internal static void MapPlatformAchievements(this WebApplication app, Platform platform)
+    {
+        // The website records an achievement of the member, unlocked now when it says so.
+        app.MapPost("/account/achievements", async (HttpContext http) =>
+        {
+            var body = await http.Request.ReadFromJsonAsync<JsonElement>();
+            if (!http.Request.Cookies.TryGetValue(Platform.MemberCookie, out var cookie) || !long.TryParse(cookie, out var memberId)
+                || platform.Member(memberId) is not { } member || !body.TryGetProperty("id", out var id) || !id.TryGetInt64(out var number)
+                || Platform.Text(body, "name") is not { } name || Platform.Text(body, "type") is not { } type
+                || !body.TryGetProperty("unlocked", out var unlocked))
+                return Results.BadRequest();
+            lock (Gate)
+            {
+                var items = Granted.TryGetValue(member, out var held) ? held : Granted[member] = [];
+                items[number] = new(number, name, Platform.Text(body, "title"), type, unlocked.GetBoolean(),
+                    unlocked.GetBoolean() ? DateTimeOffset.UtcNow : null, items.Count);
+            }
+            return Results.Ok();
+        });
+
+        app.MapGet("/app-api/member/achievement/list", (HttpContext http) =>
+        {
+            if (platform.Bearer(http) is not { } family) return Results.Unauthorized();
+            lock (Gate)
+                return Platform.Ok(Granted.GetValueOrDefault(family.Member)?.Values.Select(item => new
+                {
+                    item.Id, item.Name, item.Title, item.Type, item.Unlocked, item.UnlockedAt, item.Sort,
+                }).ToArray() ?? []);
+        });
+
+        // The platform evaluates the member's achievements again; nothing here changes them.
+        app.MapPost("/app-api/member/achievement/trigger", (HttpContext http) =>
+            platform.Bearer(http) is null ? Results.Unauthorized() : Platform.Ok(new { triggered = true }));
     }
 
     private static IResult With(Platform platform, HttpContext http, Func<Member, Collection, IResult> answer)

@@ -188,4 +188,39 @@ public sealed class AchievementsTests
         Assert.Equal(2, read["payload"]!["progress"]!["journey-stanton"]!.GetValue<int>());
         Assert.Equal(["journey-lorville", "journey-area18"], cards.Shown.Select(c => c.AchievementId));
     }
+
+    [Fact]
+    public async Task APlatformUnlockIsShownOnceAndItsCatalogKeptForOfflineUse()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        using var browser = stub.Browser();
+        using (var form = new FormUrlEncodedContent([new("nickname", "Trader")]))
+            (await browser.PostAsync(new Uri(stub.Address, "account/register"), form)).EnsureSuccessStatusCode();
+        await stub.PostAsync(browser, "account/achievements", new { id = 7, name = "商业精英", type = "NORMAL", unlocked = true });
+        await stub.PostAsync(browser, "account/achievements", new { id = 8, name = "商业大亨", type = "NORMAL", unlocked = false });
+        var cards = new Cards();
+        var root = HostConnection.NewDataRoot();
+        long revision;
+        await using (var host = await HostConnection.StartAsync(root, stub.Settings(browser), cards))
+        {
+            await host.RequestAsync("account.login");
+            var generation = await EventAsync(host, "account.changed");
+            for (var wait = 0; wait < 40 && cards.Shown.Count == 0; wait++) await Task.Delay(250);
+
+            Assert.Equal("fenlaria-7", Assert.Single(cards.Shown).AchievementId);
+            Assert.Equal("商业精英", cards.Shown[0].DisplayName);
+            Assert.Equal("ok", Status(await ExecuteAsync(host, generation, "applyMode", "mode", "local")));
+            revision = (await host.RequestAsync("onboarding.mode.read", generation: generation))["payload"]!["revision"]!.GetValue<long>();
+        }
+        await using (var restarted = await HostConnection.StartAsync(root, stub.Settings(browser), cards))
+        {
+            var kept = await restarted.RequestAsync("onboarding.mode.fenlariaAchievements", new { schemaVersion = 1, revision });
+
+            Assert.Equal("ok", Status(kept));
+            var items = kept["payload"]!["items"]!.AsArray();
+            Assert.Equal(["fenlaria-7", "fenlaria-8"], items.Select(item => Text(item!["id"])));
+            Assert.Equal([true, false], items.Select(item => item!["unlocked"]!.GetValue<bool>()));
+            Assert.Single(cards.Shown);
+        }
+    }
 }

@@ -31,7 +31,7 @@ public sealed record FenlariaAchievementCatalog(
             // "fenlaria-012" fails the round-trip comparison.
             if (item?.Id is not { Length: > 4 and <= 24 } id
                 || !id.StartsWith("fenlaria-", StringComparison.Ordinal)
-                || !long.TryParse(id.AsSpan(4), NumberStyles.None, CultureInfo.InvariantCulture, out var numericId)
+                || !long.TryParse(id.AsSpan("fenlaria-".Length), NumberStyles.None, CultureInfo.InvariantCulture, out var numericId)
                 || numericId <= 0
                 || id != $"fenlaria-{numericId}"
                 || !ids.Add(id)

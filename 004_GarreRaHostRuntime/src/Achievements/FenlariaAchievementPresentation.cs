@@ -56,7 +56,7 @@ internal static class FenlariaAchievementPresentation
         return id?.Length is > 4 and <= 24
             && id.StartsWith("fenlaria-", StringComparison.Ordinal)
             && long.TryParse(
-                id.AsSpan(4), NumberStyles.None,
+                id.AsSpan("fenlaria-".Length), NumberStyles.None,
                 CultureInfo.InvariantCulture, out var numericId)
             && numericId > 0
             && id == $"fenlaria-{numericId}";

@@ -14,8 +14,8 @@ internal sealed partial class HostComposition
     /// <summary>
     /// The achievements of the signed-in account: read from and reported to the relay's
     /// achievement service, awarded from the game event journal's rows, pending reports kept in
-    /// the device's outboxes, the confirmed
-    /// collection kept in the offline account store (which serves it while offline), and
+    /// the device's outboxes, the confirmed collection kept in the offline account store (which
+    /// serves it while offline), the platform's own achievements and their unlocks, and
     /// celebrations handed to <paramref name="celebrations"/> (held while there is none). A change
     /// of the collection or its rarity is the event achievements.changed. The idea image is chosen
     /// with this host's picker. A root that never starts an account host has no achievements.
@@ -27,7 +27,10 @@ internal sealed partial class HostComposition
         (BridgeAccountContext? Owner, long Generation) Current() => account.CurrentOverlaySourceScope;
         var delivery = Own(new AchievementCelebrationDelivery(Current, root));
         if (celebrations is not null) delivery.Configure(celebrations);
+        // The store takes one writer at a time; the collection and the platform catalog are
+        // written one after the other.
         var offline = new OfflineAccountStore(root);
+        var offlineWrites = new object();
         AchievementRuntime? runtime = null;
         (string? Tier, int? Basis) Rarity(string id, int rank) =>
             runtime?.ReadRarity(Current())?.ForCelebration(id, rank) ?? default;
@@ -36,7 +39,8 @@ internal sealed partial class HostComposition
             generation => account.Publish(account.HostEvent(generation, "achievements.changed", new { schemaVersion = 1 })),
             earned: (generation, at) => delivery.FirstEntryEarned(generation, at, Rarity(GarreRa.Core.Achievements.FirstEntryAchievementPolicy.Id, 0)),
             seriesEarned: (generation, id, rank, at) => delivery.SeriesEarned(generation, id, rank, at, rarity: Rarity(id, rank)),
-            confirmed: offline.ObserveAchievements, cached: offline.ReadSelectedAchievements,
+            confirmed: (owner, snapshot, current) => { lock (offlineWrites) offline.ObserveAchievements(owner, snapshot, current); },
+            cached: offline.ReadSelectedAchievements,
             cityStore: new CityAchievementOutbox(root), contractStore: new ContractAchievementStore(root),
             contractRecords: new ContractRecordStore(root), startTimer: false) { Network = account.DeviceNetwork };
         runtime.StartDeferredWork();
@@ -52,11 +56,34 @@ internal sealed partial class HostComposition
                 || identity.CanonicalHandle is not { } handle) return;
             runtime.ObserveCity(new(owner, generation, new CityObservation(1, FirstEntryObservation.HashHandle(handle), place.Token, place.Evidence)));
         }));
+        // The platform's own achievements: read into the offline account store, their unlocks
+        // shown as cards; work for the network runs inside the device's network admission.
+        var platform = new FenlariaAchievementClient(host);
+        async Task<T> Admitted<T>(Func<CancellationToken, Task<T>> work, CancellationToken token)
+        {
+            using var lease = account.DeviceNetwork.Enter(token) ?? throw new OperationCanceledException("The network is paused.");
+            using var linked = CancellationTokenSource.CreateLinkedTokenSource(token, lease.Token);
+            return await work(linked.Token).ConfigureAwait(false);
+        }
+        var unlocks = Own(new FenlariaAchievementUnlockRuntime(root, Current,
+            (context, token) => Admitted(async ct => { await platform.TriggerAsync(context, ct).ConfigureAwait(false); return true; }, token),
+            (context, token) => Admitted(async ct =>
+            {
+                var catalog = await platform.ReadAsync(context, ct).ConfigureAwait(false);
+                lock (offlineWrites)
+                    offline.ObserveFenlariaAchievements(context, catalog, () => !ct.IsCancellationRequested && Current().Owner == context);
+                return catalog;
+            }, token),
+            (generation, item, receipt) => delivery.FenlariaEarned(generation, item.Id, item.UnlockedAtUtc!.Value,
+                FenlariaAchievementPresentation.DisplayName(item), FenlariaAchievementPresentation.Artwork(item), receipt),
+            trustedStartedAt: DateTimeOffset.UtcNow,
+            summary: (generation, pending) => delivery.FenlariaSummary(generation, [.. pending.Select(p => p.Receipt)], DateTimeOffset.UtcNow)));
         var ideaImage = new AchievementIdeaImageBridge(new NoDialogLogoPicker(), () => Current()!);
         Route(new IdeaImageRoute(ideaImage), static name => name is "ideaImage.choose" or "ideaImage.clear", IdeaImageCapability);
         host.AccountChanged += generation =>
         {
             runtime.Invalidate(generation);
+            unlocks.Invalidate(generation);
             ideaImage.Invalidate();
             runtime.Wake();
         };
