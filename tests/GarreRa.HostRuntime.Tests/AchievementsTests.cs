@@ -4,6 +4,7 @@ using GarreRa.Core.Events;
 using GarreRa.HostRuntime.Achievements;
 using GarreRa.NativeBridge;
 using static GarreRa.HostRuntime.Tests.AccountTests;
+using static GarreRa.HostRuntime.Tests.OfflineModeTests;
 
 namespace GarreRa.HostRuntime.Tests;
 
@@ -13,19 +14,6 @@ namespace GarreRa.HostRuntime.Tests;
 /// </summary>
 public sealed class AchievementsTests
 {
-    private static async Task<JsonNode> ExecuteAsync(HostConnection host, long generation, string action, string step, string? mode)
-    {
-        var read = await host.RequestAsync("onboarding.read", generation: generation);
-        var facts = read["payload"]![3]!;
-        return await host.RequestAsync("onboarding.execute", new
-        {
-            schemaVersion = 1,
-            expectedStateKey = read["payload"]![0]!.GetValue<string>(),
-            checkpoint = new { step, mode, sourceKey = Text(facts["sourceKey"]), evidenceKey = Text(facts["evidenceKey"]) },
-            action,
-        }, generation);
-    }
-
     [Fact]
     public async Task TheCollectionIsReadAndKeptForOfflineUseAcrossARestart()
     {
@@ -79,15 +67,15 @@ public sealed class AchievementsTests
     }
 
     /// <summary>
-    /// Reads the collection until it holds <paramref name="id"/>; a read answers from what was
-    /// published and refreshes in the background.
+    /// Reads the collection until it holds <paramref name="id"/> and its rarity; a read answers
+    /// from what was published and refreshes both in the background.
     /// </summary>
     internal static async Task<JsonNode> ReadUntilAsync(HostConnection host, long generation, JsonNode context, string id)
     {
         for (var attempt = 0; ; attempt++)
         {
             var read = await host.RequestAsync("achievements.read", generation: generation, accountContext: context);
-            if (read["payload"]?["earnedAt"]?[id] is not null || attempt == 40) return read;
+            if (read["payload"]?["earnedAt"]?[id] is not null && read["payload"]?["rarity"] is not null || attempt == 40) return read;
             await Task.Delay(250);
         }
     }
@@ -186,6 +174,7 @@ public sealed class AchievementsTests
         Assert.Equal(["journey-area18", "journey-lorville", "journey-station-rr-p1-l2"],
             read["payload"]!["earnedAt"]!.AsObject().Select(p => p.Key).Order());
         Assert.Equal(2, read["payload"]!["progress"]!["journey-stanton"]!.GetValue<int>());
+        Assert.Equal(30, read["payload"]!["rarity"]!["windowDays"]!.GetValue<int>());
         Assert.Equal(["journey-lorville", "journey-area18"], cards.Shown.Select(c => c.AchievementId));
     }
 

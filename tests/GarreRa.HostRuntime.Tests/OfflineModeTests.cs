@@ -9,7 +9,7 @@ namespace GarreRa.HostRuntime.Tests;
 /// </summary>
 public sealed class OfflineModeTests
 {
-    private static async Task<JsonNode> ExecuteAsync(HostConnection host, long generation, string action, string step, string? mode)
+    internal static async Task<JsonNode> ExecuteAsync(HostConnection host, long generation, string action, string step, string? mode)
     {
         var read = await host.RequestAsync("onboarding.read", generation: generation);
         var facts = read["payload"]![3]!;
