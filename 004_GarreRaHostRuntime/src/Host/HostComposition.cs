@@ -22,13 +22,18 @@ internal sealed record HostRoute(IBridgeRequestDispatcher Dispatcher, Func<strin
 /// <summary>
 /// Creates the real classes under the data root and owns them; disposal runs in reverse order.
 /// </summary>
-internal sealed class HostComposition : IAsyncDisposable
+internal sealed partial class HostComposition : IAsyncDisposable
 {
     private readonly List<HostRoute> _routes = [];
     private readonly List<object> _owned = [];
 
     internal IReadOnlyList<HostRoute> Routes => _routes;
     internal Func<long> Generation { get; private set; } = static () => -1;
+
+    /// <summary>
+    /// The journal of the running game's events, for the parts that read them.
+    /// </summary>
+    internal Support.LocalGameEventJournal Journal { get; private set; } = null!;
     internal IReadOnlyList<string> Capabilities => [.. _routes.SelectMany(static route => route.Capabilities)];
 
     /// <summary>
@@ -133,8 +138,10 @@ internal sealed class HostComposition : IAsyncDisposable
             MissionRecordsRuntime.Handles);
         // Game log events: the journal of the running game, fed every two seconds from the selected
         // game log while listening to it was not stopped.
-        var journal = composition.Own(new LocalGameEventJournal(new GarreRa.Core.Parsing.GameLogEventParser()));
+        var journal = composition.Journal = composition.Own(new LocalGameEventJournal(new GarreRa.Core.Parsing.GameLogEventParser()));
         composition.Own(new LocalGameEventFeed(journal, Presence.SharedGameProcesses.Session, () => SelectedGameLog(root, listening: true)));
+        // The signed-in account's achievements, awarded from the journal's rows.
+        composition.ComposeAchievements(root, settings, account, account.Host, journal, desktop.Celebrations);
         // The online review of first use: the online candidate's sign-in, identity review and game
         // identity steps, v1 and v2.
         composition.Route(new FirstUseOnlineReviewBridgeDispatcher(mode, Generation), FirstUseOnlineReviewBridgeDispatcher.Handles,

@@ -23,11 +23,19 @@ public static class Program
     /// Serves one connection; the Windows desktop start passes its <paramref name="desktop"/> parts,
     /// this start none.
     /// </summary>
-    public static async Task RunAsync(HostSettings settings, CancellationToken cancellationToken, DesktopParts? desktop = null)
+    public static Task RunAsync(HostSettings settings, CancellationToken cancellationToken, DesktopParts? desktop = null) =>
+        RunAsync(settings, cancellationToken, desktop, null);
+
+    /// <summary>
+    /// As above; <paramref name="composed"/> sees the composition once it is built.
+    /// </summary>
+    internal static async Task RunAsync(HostSettings settings, CancellationToken cancellationToken, DesktopParts? desktop,
+        Action<HostComposition>? composed)
     {
         Directory.CreateDirectory(settings.DataRoot);
         HostDataRoot.CurrentRoot = Path.GetFullPath(settings.DataRoot);
         await using var composition = HostComposition.Create(settings, desktop);
+        composed?.Invoke(composition);
         await using var pipe = new NamedPipeServerStream(settings.PipeName, PipeDirection.InOut, 1,
             PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         await pipe.WaitForConnectionAsync(cancellationToken).ConfigureAwait(false);
