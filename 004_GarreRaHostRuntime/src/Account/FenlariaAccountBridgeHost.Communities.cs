@@ -306,17 +306,23 @@ internal sealed partial class FenlariaAccountBridgeHost : ICommunityNotification
     }
 
     /// <summary>
-    /// The payload with its logo (path and square crop x, y, size) replaced by the checked image
-    /// as logoImageData. A logo that cannot be picked, cropped or accepted answers
-    /// communities.logoInvalid.
+    /// The desktop's file dialog for logos; without one the logo file is the one a request names.
     /// </summary>
-    private static async Task<object> WithLogoAsync(JsonElement payload, CancellationToken token)
+    internal ICommunityLogoPicker? LogoPicker { get; init; }
+
+    /// <summary>
+    /// The payload with its logo (square crop x, y, size of the image the desktop dialog picks or,
+    /// without one, of the file at path) replaced by the checked image as logoImageData. A logo that
+    /// cannot be picked, cropped or accepted answers communities.logoInvalid.
+    /// </summary>
+    private async Task<object> WithLogoAsync(JsonElement payload, CancellationToken token)
     {
         if (payload.ValueKind != JsonValueKind.Object || !payload.TryGetProperty("logo", out var logo) || logo.ValueKind == JsonValueKind.Null)
             return payload;
         var body = JsonObject.Create(payload)!;
         body.Remove("logo");
-        using var picker = new RequestPathLogoPicker(logo.GetProperty("path").GetString()!);
+        using var requested = LogoPicker is null ? new RequestPathLogoPicker(logo.GetProperty("path").GetString()!) : null;
+        var picker = (ICommunityLogoPicker?)requested ?? LogoPicker!;
         try
         {
             var source = await picker.PickAsync(token).ConfigureAwait(false);

@@ -18,10 +18,12 @@ internal sealed partial class HostComposition
     /// serves it while offline), the platform's own achievements and their unlocks, and
     /// celebrations handed to <paramref name="celebrations"/> (held while there is none). A change
     /// of the collection or its rarity is the event achievements.changed. The idea image is chosen
-    /// with this host's picker. A root that never starts an account host has no achievements.
+    /// with the desktop's <paramref name="logoPicker"/>; without one nothing is picked. A root that
+    /// never starts an account host has no achievements.
     /// </summary>
     private void ComposeAchievements(string root, HostSettings settings, AccountBridgeRuntime account,
-        FenlariaAccountBridgeHost? host, LocalGameEventJournal journal, IAchievementCelebrationSink? celebrations)
+        FenlariaAccountBridgeHost? host, LocalGameEventJournal journal, IAchievementCelebrationSink? celebrations,
+        ICommunityLogoPicker? logoPicker)
     {
         if (host is null) return;
         (BridgeAccountContext? Owner, long Generation) Current() => account.CurrentOverlaySourceScope;
@@ -78,7 +80,7 @@ internal sealed partial class HostComposition
                 FenlariaAchievementPresentation.DisplayName(item), FenlariaAchievementPresentation.Artwork(item), receipt),
             trustedStartedAt: DateTimeOffset.UtcNow,
             summary: (generation, pending) => delivery.FenlariaSummary(generation, [.. pending.Select(p => p.Receipt)], DateTimeOffset.UtcNow)));
-        var ideaImage = new AchievementIdeaImageBridge(new NoDialogLogoPicker(), () => Current()!);
+        var ideaImage = new AchievementIdeaImageBridge(logoPicker ?? new NoDialogLogoPicker(), () => Current()!);
         Route(new IdeaImageRoute(ideaImage), static name => name is "ideaImage.choose" or "ideaImage.clear", IdeaImageCapability);
         host.AccountChanged += generation =>
         {

@@ -60,7 +60,7 @@ internal sealed partial class HostComposition : IAsyncDisposable
         var openUrl = settings.OpenUrl ?? ExternalBrowser.Opener(settings.BrowserCommand);
         var account = composition.Own(AccountBridgeRuntime.CreateRoot(root,
             new FirstUseOwners(application, overlay, notifications, reminder),
-            () => new FenlariaAccountBridgeHost(root, environment, openUrl, settings.RsiProfileUrl)));
+            () => new FenlariaAccountBridgeHost(root, environment, openUrl, settings.RsiProfileUrl) { LogoPicker = desktop.LogoPicker }));
         native = composition.Own(new NativeAccountRuntimeBinding(account));
         var mode = account.FirstUseMode!;
         composition.Generation = Generation;
@@ -141,7 +141,7 @@ internal sealed partial class HostComposition : IAsyncDisposable
         var journal = composition.Journal = composition.Own(new LocalGameEventJournal(new GarreRa.Core.Parsing.GameLogEventParser()));
         composition.Own(new LocalGameEventFeed(journal, Presence.SharedGameProcesses.Session, () => SelectedGameLog(root, listening: true)));
         // The signed-in account's achievements, awarded from the journal's rows.
-        composition.ComposeAchievements(root, settings, account, account.Host, journal, desktop.Celebrations);
+        composition.ComposeAchievements(root, settings, account, account.Host, journal, desktop.Celebrations, desktop.LogoPicker);
         // The online review of first use: the online candidate's sign-in, identity review and game
         // identity steps, v1 and v2.
         composition.Route(new FirstUseOnlineReviewBridgeDispatcher(mode, Generation), FirstUseOnlineReviewBridgeDispatcher.Handles,
