@@ -1,13 +1,16 @@
 // Stand-in for the relay's communities (player-created groups): their directory and creation,
 // profile and logo, members, roles, admissions, invitations, chat, announcements, audit log,
 // hangar sharing and ship image reports, the long-poll activity wait and the notification feed.
+// Each change is also pushed to the members it concerns as a realtime event: community.chat.message,
+// community.announcements.changed, community.members.changed, community.invitation, else
+// community.changed, each with the community's code.
 // One POST path per operation, api/communities/v1/<operation>, with the platform bearer; it keeps
 // everything it is sent in memory. A refusal answers 403/404/409 with {"code":"communities.<reason>"}.
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
-internal sealed class Communities(Platform platform)
+internal sealed class Communities(Platform platform, RelayRealtime realtime)
 {
     private const string ManageAnnouncements = "announcements.manage";
     private const string ViewAudit = "audit.view";
@@ -152,14 +155,14 @@ internal sealed class Communities(Platform platform)
                         if (community.Admission == "approval")
                         {
                             community.Applicants[me.Id] = (me, now);
-                            Touch(community);
+                            Touch(community, type: "community.members.changed");
                             return new { schemaVersion = 1, code = community.Code, state = "applied" };
                         }
                         Join(community, me, now);
                         return new { schemaVersion = 1, code = community.Code, state = "joined" };
                     case "cancelJoin":
                         if (!community.Applicants.Remove(me.Id)) throw new Refusal(404, "notFound");
-                        Touch(community);
+                        Touch(community, type: "community.members.changed");
                         return new { schemaVersion = 1, code = community.Code, state = "none" };
                     case "leave":
                         Joined(body, me);
@@ -183,7 +186,7 @@ internal sealed class Communities(Platform platform)
                 if (!community.Applicants.Remove(id, out var applicant)) throw new Refusal(404, "notFound");
                 var approve = Text(body, "decision") == "approve";
                 if (approve) Join(community, applicant.Member, now);
-                else Touch(community);
+                else Touch(community, type: "community.members.changed");
                 Log(community, me, approve ? "admissionApproved" : "admissionRejected", applicant.Member.Nickname);
                 return new { schemaVersion = 1, code = community.Code, memberId = id.ToString(), state = approve ? "joined" : "rejected" };
             }
@@ -195,7 +198,7 @@ internal sealed class Communities(Platform platform)
                 var invitee = Text(body, "memberId") is { } target ? long.Parse(target) : (long?)null;
                 var invite = new Invite(Convert.ToHexString(RandomNumberGenerator.GetBytes(8)), community.Code, me, invitee, now, now + hours);
                 _invites[invite.Code] = invite;
-                if (invitee is { } id) Bump(id);
+                if (invitee is { } id) Bump(id, "community.invitation", community.Code);
                 Log(community, me, "inviteSent", invitee?.ToString() ?? "link");
                 return InviteView(invite, now);
             }
@@ -209,7 +212,7 @@ internal sealed class Communities(Platform platform)
                 invite.AcceptedBy = me.Id;
                 community.Applicants.Remove(me.Id);
                 Join(community, me, now);
-                Bump(invite.Inviter.Id);
+                Bump(invite.Inviter.Id, "community.members.changed", community.Code);
                 return new { schemaVersion = 1, code = community.Code, state = "joined" };
             }
             case "resumeInvite":
@@ -259,7 +262,7 @@ internal sealed class Communities(Platform platform)
                 if (target.Role == "owner" || role == "owner" || community.Roles.All(r => r.Key != role)) throw new Refusal(409, "roleInvalid");
                 target.Role = role!;
                 Log(community, me, "memberRoleChanged", target.Member.Nickname + ":" + role);
-                Touch(community);
+                Touch(community, type: "community.members.changed");
                 return new { schemaVersion = 1, code = community.Code, memberId = target.Member.Id.ToString(), role };
             }
             case "memberRemoval":
@@ -294,7 +297,7 @@ internal sealed class Communities(Platform platform)
                 community.Members[me.Id].Role = community.Roles.Any(r => r.Key == "member") ? "member" : community.Roles[^1].Key;
                 Log(community, me, "ownershipTransferred", target.Member.Nickname);
                 if (operation == "leaveWithSuccessor") Leave(community, me);
-                else Touch(community);
+                else Touch(community, type: "community.members.changed");
                 return new { schemaVersion = 1, code = community.Code, ownerId = target.Member.Id.ToString(), left = operation == "leaveWithSuccessor" };
             }
             case "chat":
@@ -315,7 +318,7 @@ internal sealed class Communities(Platform platform)
                 if (string.IsNullOrWhiteSpace(text) || text.Length > 2000) throw new Refusal(409, "messageInvalid");
                 var message = new Message(community.Chat.Count == 0 ? 1 : community.Chat[^1].Sequence + 1, me, text, now);
                 community.Chat.Add(message);
-                Touch(community, me.Id);
+                Touch(community, me.Id, "community.chat.message");
                 return new { schemaVersion = 1, code = community.Code, message = ChatView(message) };
             }
             case "markChatRead":
@@ -379,7 +382,7 @@ internal sealed class Communities(Platform platform)
                 item.Revision++;
                 item.UpdatedAt = now;
                 Log(community, me, "announcement." + action, item.Title);
-                Touch(community);
+                Touch(community, type: "community.announcements.changed");
                 return new { schemaVersion = 1, code = community.Code, announcement = AnnouncementView(item, true) };
             }
             case "hangarSharing":
@@ -463,30 +466,31 @@ internal sealed class Communities(Platform platform)
         }
     }
 
-    private void Touch(Community community, long except = 0)
+    private void Touch(Community community, long except = 0, string type = "community.changed")
     {
-        foreach (var id in community.Members.Keys.Concat(community.Applicants.Keys)) if (id != except) Bump(id);
+        foreach (var id in community.Members.Keys.Concat(community.Applicants.Keys)) if (id != except) Bump(id, type, community.Code);
     }
 
-    private void Bump(long member)
+    private void Bump(long member, string type, string code)
     {
         _activity[member] = ++_cursor;
         Interlocked.Exchange(ref _changed, new(TaskCreationOptions.RunContinuationsAsynchronously)).TrySetResult();
+        realtime.Push(member, type, new { code });
     }
 
     private void Join(Community community, Member member, DateTimeOffset now)
     {
         community.Members[member.Id] = new Membership(member, "member", now) { Community = community };
         Log(community, member, "joined", member.Nickname);
-        Touch(community);
+        Touch(community, type: "community.members.changed");
     }
 
     private void Leave(Community community, Member member)
     {
         community.Members.Remove(member.Id);
-        Bump(member.Id);
+        Bump(member.Id, "community.members.changed", community.Code);
         Log(community, member, "left", member.Nickname);
-        Touch(community);
+        Touch(community, type: "community.members.changed");
     }
 
     private static void Log(Community community, Member actor, string action, string detail) =>

@@ -230,21 +230,27 @@ public sealed class CommunitiesTests
     }
 
     [Fact]
-    public async Task MembersChatReadAnnouncementsAndTheActivityWaitEndsOnAChange()
+    public async Task MembersChatReadAnnouncementsAndAMessageWakesTheRealtimeWait()
     {
         await using var stub = await WebApiStub.StartAsync();
         var (owner, pilot, code) = await CommunityAsync(stub);
         await using var _ = owner;
         await using var __ = pilot;
 
-        var cursor = (await pilot.OkAsync("communities.wait", new { schemaVersion = 1, cursor = 0, timeoutSeconds = 1 }))["cursor"]!.GetValue<long>();
-        var wait = pilot.SendAsync("communities.wait", new { schemaVersion = 1, cursor, timeoutSeconds = 20 });
+        var cursor = await pilot.OkAsync("communities.wait", new { schemaVersion = 1, waitMs = 0 });
+        for (var tries = 0; Text(cursor["mode"]) != "realtime" && tries < 50; tries++)
+            cursor = await pilot.OkAsync("communities.wait", new { schemaVersion = 1, instance = Text(cursor["instance"]),
+                version = cursor["version"]!.GetValue<long>(), waitMs = 100 });
+        Assert.Equal("realtime", Text(cursor["mode"]));
+        var wait = pilot.SendAsync("communities.wait", new { schemaVersion = 1, instance = Text(cursor["instance"]),
+            version = cursor["version"]!.GetValue<long>(), waitMs = 20000 });
         await Task.Delay(300);
         foreach (var text in new[] { "o7", "Jump at 20:00", "Bring fuel" })
             await owner.OkAsync("communities.sendChat", new { schemaVersion = 1, code, text });
         var woke = (await wait.WaitAsync(TimeSpan.FromSeconds(15)))["payload"]!;
+        Assert.Equal("realtime", Text(woke["mode"]));
         Assert.True(woke["changed"]!.GetValue<bool>());
-        Assert.True(woke["cursor"]!.GetValue<long>() > cursor);
+        Assert.True(woke["version"]!.GetValue<long>() > cursor["version"]!.GetValue<long>());
         Assert.Equal("communities.messageInvalid", Code(await owner.SendAsync("communities.sendChat", new { schemaVersion = 1, code, text = " " })));
 
         Assert.Equal(3, (await pilot.OkAsync("communities.chat"))["conversations"]![0]!["unread"]!.GetValue<int>());

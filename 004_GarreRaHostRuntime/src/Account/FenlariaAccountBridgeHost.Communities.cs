@@ -225,14 +225,25 @@ internal sealed partial class FenlariaAccountBridgeHost : ICommunityNotification
         RelayCommunityAsync(context, "invitationOutbox", payload, token);
 
     /// <summary>
-    /// The long-poll activity wait: it ends when something in the player's communities changed
-    /// after the payload's cursor, or after at most 25 seconds, with the cursor to wait from next.
+    /// Waits up to waitMs (at most 25 s) for activity in the player's communities after the cursor
+    /// (instance, version) of the last wait: through the relay's realtime connection (its
+    /// community.* events) once it is connected, else the relay's long-poll wait. The answer is the
+    /// new cursor and whether it moved.
     /// </summary>
     public async Task<object> WaitCommunityActivityAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token)
     {
         var session = RequireSession(context);
-        return await CommunityCallAsync(() => _client.SendResourceRequestAsync(session,
-            (active, ct) => CommunityRelay.SendAsync(active, "wait", payload, TimeSpan.FromSeconds(40), ct), token, null), token).ConfigureAwait(false);
+        var instance = Optional(payload, "instance", JsonValueKind.String)?.GetString() ?? "";
+        var version = Optional(payload, "version", JsonValueKind.Number)?.GetInt64() ?? -1;
+        var wait = TimeSpan.FromMilliseconds(Math.Clamp(Optional(payload, "waitMs", JsonValueKind.Number)?.GetInt32() ?? 25000, 0, 25000));
+        if (await _realtime.TryWaitAsync(session.AccessToken, true, instance, version, wait, token).ConfigureAwait(false) is { } cursor)
+            return new { schemaVersion = 1, mode = "realtime", instance = cursor.Instance, version = cursor.Version,
+                changed = cursor.Instance != instance || cursor.Version != version };
+        var data = await CommunityCallAsync(() => _client.SendResourceRequestAsync(session,
+            (active, ct) => CommunityRelay.SendAsync(active, "wait", new { schemaVersion = 1, cursor = instance == PollInstance ? version : -1,
+                timeoutSeconds = (int)wait.TotalSeconds }, TimeSpan.FromSeconds(40), ct), token, null), token).ConfigureAwait(false);
+        var polled = data.GetProperty("cursor").GetInt64();
+        return new { schemaVersion = 1, mode = "poll", instance = PollInstance, version = polled, changed = instance != PollInstance || polled != version };
     }
 
     /// <summary>
