@@ -28,7 +28,7 @@ public sealed class UpdatesTests
     }
 
     [Fact]
-    public async Task TheUpdateCheckRefusesAManifestSignedByAnUnknownKey()
+    public async Task TheUpdateCheckRefusesAManifestSignedByAnUnknownKeyAndLeavesNothingToInstall()
     {
         await using var stub = await WebApiStub.StartAsync();
         using var key = RSA.Create(2048);
@@ -45,6 +45,58 @@ public sealed class UpdatesTests
         Assert.Equal("manifest-invalid", check["payload"]!["error"]!.GetValue<string>());
         Assert.Contains(host.Events, e => e["name"]!.GetValue<string>() == "applicationUpdates.progress"
             && e["payload"]!["state"]!.GetValue<string>() == "checking");
+        Assert.Equal("applicationUpdates.not_ready", AccountTests.Code(await host.RequestAsync("applicationUpdates.install")));
+    }
+
+    [Fact]
+    public void AReadyInstallerIsInstalledOnlyOnWindowsWithTheFrontEndKnown()
+    {
+        var path = Path.GetTempFileName();
+        try
+        {
+            using var ready = new VerifiedInstallerDownload(path, new FlutterInstallerUpdateSource.Manifest("flutter", Platform, "inno-setup",
+                "9.1.0", "https://mirror.example/garrera-9.1.0.exe", new string('a', 64), "", "test-key", ""), File.OpenRead(path));
+
+            Assert.Equal("applicationUpdates.not_ready", FlutterUpdateInstall.Refusal(null, "client.exe"));
+            Assert.Equal("applicationUpdates.unavailable", FlutterUpdateInstall.Refusal(ready, null));
+            Assert.Equal(OperatingSystem.IsWindows() ? null : "applicationUpdates.unavailable", FlutterUpdateInstall.Refusal(ready, "client.exe"));
+        }
+        finally { File.Delete(path); }
+    }
+
+    [Fact]
+    public async Task AFailedProbeRollsBackInOrderAndAnAnsweredOneKeepsTheCandidate()
+    {
+        var failed = new RecordingOperations(answers: false);
+        var answered = new RecordingOperations(answers: true);
+
+        Assert.False(await FlutterUpdateInstall.RunAsync(failed, "9.1.0", "backup.json", CancellationToken.None));
+        Assert.True(await FlutterUpdateInstall.RunAsync(answered, "9.1.0", "backup.json", CancellationToken.None));
+
+        Assert.Equal(["validate", "capture backup.json", "wait", "install", "probe 9.1.0", "stop", "restore backup.json", "restart"], failed.Calls);
+        Assert.Equal(["validate", "capture backup.json", "wait", "install", "probe 9.1.0"], answered.Calls);
+        Assert.Equal(64, failed.Nonce!.Length);
+        Assert.NotEqual(failed.Nonce, answered.Nonce);
+    }
+
+    private sealed class RecordingOperations(bool answers) : IInstalledUpdateOperations
+    {
+        internal List<string> Calls { get; } = [];
+        internal string? Nonce { get; private set; }
+
+        public void ValidateOriginal() => Calls.Add("validate");
+        public void CaptureRegistration(string path) => Calls.Add($"capture {path}");
+        public void RestoreRegistration(string path) => Calls.Add($"restore {path}");
+        public Task WaitForOwnersAsync(CancellationToken cancellation) { Calls.Add("wait"); return Task.CompletedTask; }
+        public Task InstallAsync(CancellationToken cancellation) { Calls.Add("install"); return Task.CompletedTask; }
+        public Task<bool> ProbeAsync(string version, string nonce, CancellationToken cancellation)
+        {
+            Calls.Add($"probe {version}");
+            Nonce = nonce;
+            return Task.FromResult(answers);
+        }
+        public Task StopCandidateAsync(CancellationToken cancellation) { Calls.Add("stop"); return Task.CompletedTask; }
+        public Task RestartRestoredAsync(CancellationToken cancellation) { Calls.Add("restart"); return Task.CompletedTask; }
     }
 
     [Fact]

@@ -109,8 +109,9 @@ internal sealed partial class HostComposition : IAsyncDisposable
                 account.Host?.SendAppearanceProgressAsync(scope.Account, request, token) ?? throw new InvalidOperationException("No account host.")),
             () => account.CurrentOverlaySourceScope is ({ } owner, var scope) ? new ProgressScope(owner, scope) : null, Guid.NewGuid()))));
         composition.Own(new AppearanceProgressDriver(appearance, desktop.AppearanceUse));
-        // The application update check against the manifest the settings name.
-        composition.Route(new Updates.ApplicationUpdatesBridgeDispatcher(settings.UpdateManifest, root, native, Generation),
+        // The application update check against the manifest the settings name, and the install of
+        // its verified installer for the front end the settings name.
+        composition.Route(new Updates.ApplicationUpdatesBridgeDispatcher(settings.UpdateManifest, root, native, Generation, settings.ClientExecutable),
             Updates.ApplicationUpdatesBridgeDispatcher.Handles, Updates.ApplicationUpdatesBridgeDispatcher.Capability);
         // The overlay workspace's own requests, advertised under their own capability.
         composition.Route(overlay, static name => name is OverlayBridgeDispatcher.WorkspaceReadRequest or OverlayBridgeDispatcher.WorkspaceMutateRequest,
