@@ -8,7 +8,13 @@ internal enum OverlayVisorVitals
     Unknown,
     Alive,
     Downed,
-    Dead
+    Dead,
+    /// <summary>The reading was lost (the member left the game or its reading stopped).</summary>
+    Lost,
+    /// <summary>No reading: the same value as Unknown.</summary>
+    None = Unknown,
+    /// <summary>The life ended: the same value as Dead.</summary>
+    Ended = Dead
 }
 
 /// <summary>

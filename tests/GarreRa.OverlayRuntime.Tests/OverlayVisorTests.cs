@@ -1,0 +1,73 @@
+using GarreRa.Desktop;
+
+namespace GarreRa.OverlayRuntime.Tests;
+
+/// <summary>The in-game information overlay's pure rules: roster paging cues, shard labels and the own health ring.</summary>
+public sealed class OverlayVisorTests
+{
+    private static readonly DateTimeOffset T0 = new(2026, 12, 14, 9, 0, 0, TimeSpan.Zero);
+
+    private static (PlayerRow, bool, bool, bool) Member(string name, string shard, string live = "InGame") =>
+        (new PlayerRow(name) { SharedLiveStatusValue = live, ServerShard = shard }, false, false, true);
+
+    [Fact]
+    public void A_visible_member_who_changes_is_cued_and_a_hidden_one_moving_to_a_station_waits_for_its_page()
+    {
+        var tracker = new OverlayMemberPagingTracker();
+        var visible = new HashSet<string> { "Ana" };
+        tracker.Observe([Member("Ana", "pub_euw1b_1_001"), Member("Bo", "pub_euw1b_1_001")], visible, true, T0);
+        // The first frame is the baseline: nothing cues.
+        Assert.Null(tracker.CueStartedAt("Ana", T0));
+
+        var later = T0.AddSeconds(1);
+        tracker.Observe([Member("Ana", "pub_usw2a_2_004"), Member("Bo", "pub_euw1b_1_001", "InStation")], visible, true, later);
+        Assert.Equal(later, tracker.CueStartedAt("Ana", later));
+        Assert.Null(tracker.CueStartedAt("Ana", later.AddMilliseconds(2800)));
+        Assert.True(tracker.TryHold(["Ana"], later.AddSeconds(1), out var wait));
+        Assert.Equal(TimeSpan.FromMilliseconds(2200), wait);
+
+        var pages = new Dictionary<string, int> { ["Ana"] = 0, ["Bo"] = 1 };
+        Assert.Equal([1], tracker.PendingPages(pages, 0));
+        Assert.True(tracker.TryTakeJump(pages, 0, later, out var page));
+        Assert.Equal(1, page);
+        Assert.Empty(tracker.PendingPages(pages, 0));
+    }
+
+    [Fact]
+    public void A_member_whose_realtime_state_is_unknown_or_missing_never_cues()
+    {
+        var tracker = new OverlayMemberPagingTracker();
+        var visible = new HashSet<string> { "Ana" };
+        tracker.Observe([Member("Ana", "pub_euw1b_1_001")], visible, true, T0);
+        tracker.Observe([(new PlayerRow("Ana") { ServerShard = "pub_usw2a_2_004" }, false, false, true)], visible, true, T0.AddSeconds(1));
+        Assert.Null(tracker.CueStartedAt("Ana", T0.AddSeconds(1)));
+        tracker.Observe([(new PlayerRow("Ana") { SharedLiveStatusValue = "InGame", ServerShard = "pub_euw1b_1_001", RealtimeStateUnknown = true }, false, false, true)], visible, true, T0.AddSeconds(2));
+        Assert.Null(tracker.CueStartedAt("Ana", T0.AddSeconds(2)));
+    }
+
+    [Fact]
+    public void Shards_are_labelled_by_region_and_grouped_with_the_own_shard_first()
+    {
+        Assert.Equal("欧服 #090", OverlayShardPresentation.Label("pub_euw1b_9586424_090", true));
+        Assert.Equal("US #004", OverlayShardPresentation.Label("PUB_usw2a_2_004", false));
+        Assert.Null(OverlayShardPresentation.Label("not a shard", false));
+
+        var groups = OverlayShardPresentation.Group(
+            [("pub_usw2a_2_004", "en"), ("pub_euw1b_9586424_090", "en"), ("pub_euw1b_9586424_090", "en"), ("eu", "en"), ("???", "en")],
+            "pub_usw2a_2_004", false);
+        Assert.Equal(["pub_usw2a_2_004", "pub_euw1b_9586424_090", "region:eu"], groups.Select(g => g.Id));
+        Assert.True(groups[0].IsOwn);
+        Assert.Equal(2, groups[1].Count);
+    }
+
+    [Fact]
+    public void The_own_health_ring_shows_only_with_a_reading_the_team_panel_and_a_self_row_carrying_vitals()
+    {
+        OverlayVisorMember Row(OverlayVisorVitals vitals) => new("Ana", "", "", "", OverlayVisorMemberState.InGame, false, true, vitals);
+        Assert.Equal((false, "reading"), OverlayVisorSelfRingWatch.SelfRing(true, [Row(OverlayVisorVitals.Alive)], 1, OverlayVisorVitals.None));
+        Assert.Equal((false, "panel"), OverlayVisorSelfRingWatch.SelfRing(false, [Row(OverlayVisorVitals.Alive)], 1, OverlayVisorVitals.Alive));
+        Assert.Equal((false, "noSelfRow"), OverlayVisorSelfRingWatch.SelfRing(true, [Row(OverlayVisorVitals.Alive)], 0, OverlayVisorVitals.Alive));
+        Assert.Equal((false, "nameShared"), OverlayVisorSelfRingWatch.SelfRing(true, [Row(OverlayVisorVitals.None), Row(OverlayVisorVitals.Alive)], 2, OverlayVisorVitals.Alive));
+        Assert.Equal((true, null), OverlayVisorSelfRingWatch.SelfRing(true, [Row(OverlayVisorVitals.Downed)], 1, OverlayVisorVitals.Downed));
+    }
+}
