@@ -8,4 +8,6 @@ internal enum ChromeKind
     Ordinary = 0,
     Announcement = 1,
     Event = 2,
+    /// <summary>The ordinary module card: the same value as Ordinary.</summary>
+    Module = Ordinary,
 }
