@@ -10,7 +10,8 @@ namespace GarreRa.HostRuntime.Host;
 
 /// <summary>
 /// What the Windows desktop part (003) hands to the start: its notification cards, celebration
-/// cards, in-game hangar card, global menu hotkey, native overlay observation and file dialogs.
+/// cards, in-game hangar card, global menu hotkey, native overlay observation, overlay usage and file
+/// dialogs.
 /// Each is optional; the Linux start passes <see cref="None"/>, and the owners then report the
 /// part unavailable or use their own fallback (no dialog, no native overlay).
 /// </summary>
@@ -29,6 +30,9 @@ public sealed record DesktopParts
     public Func<Func<MenuHotkeyRegistration, bool>, IMenuHotkeyRuntime>? MenuHotkey { get; init; }
 
     public INativeOverlayObservationReader? OverlayObservation { get; init; }
+
+    /// <summary>The in-game information overlay's open time, for the usage heartbeat.</summary>
+    public IInformationOverlayUsageMeter? OverlayUsage { get; init; }
 
     public IFirstUseLogPicker? LogPicker { get; init; }
 

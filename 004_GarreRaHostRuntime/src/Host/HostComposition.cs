@@ -94,7 +94,7 @@ internal sealed class HostComposition : IAsyncDisposable
         composition.Route(menu, MenuHotkeyBridgeDispatcher.Handles, MenuHotkeyBridgeDispatcher.Capability);
         // The usage heartbeat to the relay every 30 seconds while the device may use the network;
         // this host draws no overlay, so it reports the overlay closed.
-        composition.Own(new AppStatsHeartbeatRuntime(settings.RelayOrigin, new ClosedOverlayUsageMeter(), account.DeviceNetwork,
+        composition.Own(new AppStatsHeartbeatRuntime(settings.RelayOrigin, desktop.OverlayUsage ?? new ClosedOverlayUsageMeter(), account.DeviceNetwork,
             typeof(HostComposition).Assembly.GetName().Version!.ToString(3), TimeProvider.System, root));
         // The application update check against the manifest the settings name.
         composition.Route(new Updates.ApplicationUpdatesBridgeDispatcher(settings.UpdateManifest, root, native, Generation),

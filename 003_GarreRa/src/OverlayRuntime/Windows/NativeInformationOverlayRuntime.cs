@@ -1,0 +1,192 @@
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using System.Runtime.Versioning;
+using System.Windows.Interop;
+using System.Windows.Threading;
+using GarreRa.Core.Overlay;
+using GarreRa.Desktop;
+using GarreRa.HostRuntime.HealthReading;
+using GarreRa.HostRuntime.Onboarding;
+using GarreRa.HostRuntime.Overlay;
+
+namespace GarreRa.OverlayRuntime.Windows;
+
+/// <summary>
+/// The in-game information overlay on Windows: it owns the overlay window
+/// (<see cref="OverlayCompositionHudWindow"/>) and the overlay's toggle hotkey on its own STA
+/// thread, applies the workspace the host gives it (Sync, Open, Close, Retry), reports its state
+/// (to the host's state subscribers and the native overlay observation), counts the seconds it is
+/// open for the usage heartbeat, and takes the own health reading for the visor's ring.
+/// </summary>
+[SupportedOSPlatform("windows")]
+public sealed class NativeInformationOverlayRuntime : IInformationOverlayRuntime, IInformationOverlayRuntimeStateSource,
+    IInformationOverlayUsageMeter, INativeOverlayObservationReader
+{
+    private const int HotkeyMessage = 0x0312;
+    /// <summary>The first id of the range the overlay's hotkeys use.</summary>
+    private const int HotkeyId = 23360;
+    private const uint NoRepeat = 0x4000;
+    [DllImport("user32.dll", SetLastError = true)] private static extern bool RegisterHotKey(nint hwnd, int id, uint modifiers, uint key);
+    [DllImport("user32.dll")] private static extern bool UnregisterHotKey(nint hwnd, int id);
+
+    private readonly string _runtimeId = Guid.NewGuid().ToString("N");
+    private readonly OverlayUsageClock _usage = new();
+    private readonly Thread _thread;
+    private readonly ManualResetEventSlim _started = new();
+    private Dispatcher? _dispatcher;
+    private HwndSource? _messages;
+    private OverlayCompositionHudWindow? _window;
+    private InformationOverlayRuntimeWorkspace? _workspace;
+    private volatile InformationOverlayRuntimeSnapshot _state = new(0, "closed", false, nameof(OverlaySkin.Default), false);
+    private volatile NativeOverlayHotkeyObservation _hotkey = new("unavailable", null!, 0, 0, null!);
+    private string? _registered;
+    private volatile bool _disposed;
+
+    public event Action<InformationOverlayRuntimeSnapshot>? StateChanged;
+
+    public NativeInformationOverlayRuntime()
+    {
+        _thread = new(Run) { IsBackground = true, Name = "GarreRa.InformationOverlay" };
+        _thread.SetApartmentState(ApartmentState.STA); _thread.Start(); _started.Wait(TimeSpan.FromSeconds(3));
+    }
+
+    /// <summary>The own health as last read from the game's HUD, for the visor's ring.</summary>
+    internal (OverlayVisorVitals Vitals, float Fill) LocalVitals { get; private set; }
+
+    internal void ReportLocalVitals(SelfHealthVisorKind kind, float fill) =>
+        LocalVitals = (kind switch
+        {
+            SelfHealthVisorKind.Alive => OverlayVisorVitals.Alive,
+            SelfHealthVisorKind.Downed => OverlayVisorVitals.Downed,
+            SelfHealthVisorKind.Dead => OverlayVisorVitals.Ended,
+            _ => OverlayVisorVitals.None,
+        }, fill);
+
+    public bool IsOverlayOpen => _usage.IsOpen;
+
+    public long TakeOpenSeconds()
+    {
+        _usage.Sample(_state.IsVisible, Stopwatch.GetTimestamp());
+        return _usage.TakeSeconds();
+    }
+
+    public async ValueTask<InformationOverlayRuntimeSnapshot> ExecuteAsync(InformationOverlayRuntimeCommand command,
+        InformationOverlayRuntimeWorkspace workspace, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(workspace);
+        if (_disposed || _dispatcher is not { HasShutdownStarted: false } dispatcher)
+            return _state with { WindowState = "unavailable", IsVisible = false };
+        return await dispatcher.InvokeAsync(() => Apply(command, workspace), DispatcherPriority.Send, cancellationToken);
+    }
+
+    public ValueTask<NativeOverlayObservation> ReadNativeOverlayObservationAsync(CancellationToken token = default)
+    {
+        token.ThrowIfCancellationRequested();
+        var state = _state;
+        var window = _disposed ? "unavailable" : state.WindowState;
+        return ValueTask.FromResult(new NativeOverlayObservation(_runtimeId, state.AppliedRevision, window,
+            state.IsVisible && !_disposed, false, _hotkey, new NativeOverlayPreviewObservation(null!, null, false, false)));
+    }
+
+    /// <summary>
+    /// Applies the workspace (its revision, skin and hotkey), then the command: Open shows the window
+    /// unless the workspace is invalid (then "failed"), Close hides it, Retry opens a failed overlay
+    /// again, Sync keeps the window as it is.
+    /// </summary>
+    private InformationOverlayRuntimeSnapshot Apply(InformationOverlayRuntimeCommand command, InformationOverlayRuntimeWorkspace workspace)
+    {
+        _workspace = workspace;
+        ConfigureHotkey(workspace);
+        var skin = workspace.Settings.Skin;
+        var fallback = !Enum.IsDefined(skin);
+        var state = command switch
+        {
+            InformationOverlayRuntimeCommand.Open => workspace.HasInvalidConfiguration ? "failed" : "open",
+            InformationOverlayRuntimeCommand.Close => "closed",
+            InformationOverlayRuntimeCommand.Retry when _state.WindowState == "failed" => workspace.HasInvalidConfiguration ? "failed" : "open",
+            _ => _state.WindowState,
+        };
+        Show(state == "open");
+        return Publish(new(workspace.Revision, state, state == "open", (fallback ? OverlaySkin.Default : skin).ToString(), fallback));
+    }
+
+    private void Show(bool visible)
+    {
+        _usage.Sample(visible, Stopwatch.GetTimestamp());
+        _window?.SetVisible(visible);
+    }
+
+    private InformationOverlayRuntimeSnapshot Publish(InformationOverlayRuntimeSnapshot state)
+    {
+        _state = state;
+        // A failing subscriber does not stop the overlay.
+        try { StateChanged?.Invoke(state); } catch (Exception) { }
+        return state;
+    }
+
+    /// <summary>Registers the workspace's toggle hotkey on the message window, replacing the one before.</summary>
+    private void ConfigureHotkey(InformationOverlayRuntimeWorkspace workspace)
+    {
+        var binding = workspace.HotkeyEnabled ? workspace.HotkeyBinding : null;
+        var previous = _hotkey;
+        if (binding == _registered && previous.State != "unavailable") return;
+        if (_messages is { } window) UnregisterHotKey(window.Handle, HotkeyId);
+        _registered = binding;
+        string state;
+        if (!workspace.HotkeyEnabled) state = "disabled";
+        else if (OverlayHotkeyChord.TryParse(binding) is not { } chord) state = "invalid";
+        else
+        {
+            var registered = _messages is { } messages && RegisterHotKey(messages.Handle, HotkeyId, chord.Modifiers | NoRepeat, chord.VirtualKey);
+            // 1409 is ERROR_HOTKEY_ALREADY_REGISTERED: another program holds the chord.
+            state = InformationHotkeyChannel.State(workspace.UseRegisteredHotkey, registered, false, !registered && Marshal.GetLastWin32Error() == 1409);
+        }
+        _hotkey = previous with { State = state, Binding = workspace.HotkeyEnabled ? binding! : null!, ConfigurationRevision = previous.ConfigurationRevision + 1 };
+    }
+
+    /// <summary>A press of the toggle hotkey opens a closed overlay and closes an open one.</summary>
+    private void Toggle()
+    {
+        if (_workspace is not { } workspace) return;
+        var state = Apply(_state.IsVisible ? InformationOverlayRuntimeCommand.Close : InformationOverlayRuntimeCommand.Open, workspace);
+        var hotkey = _hotkey;
+        _hotkey = hotkey with { AcceptedInputCount = hotkey.AcceptedInputCount + 1, LastOutcome = state.WindowState };
+    }
+
+    private void Run()
+    {
+        try
+        {
+            _dispatcher = Dispatcher.CurrentDispatcher;
+            // HWND_MESSAGE (-3) as parent: a window that only receives the hotkey's messages.
+            _messages = new HwndSource(new HwndSourceParameters("GarreRa.InformationOverlay") { ParentWindow = -3, WindowStyle = 0 });
+            _messages.AddHook((nint _, int message, nint wParam, nint _, ref bool handled) =>
+            {
+                if (message == HotkeyMessage && (int)wParam == HotkeyId) { handled = true; Toggle(); }
+                return 0;
+            });
+            _window = new OverlayCompositionHudWindow();
+            // Open time is counted from samples at least every second (the clock drops longer gaps).
+            var usage = new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background,
+                (_, _) => _usage.Sample(_state.IsVisible, Stopwatch.GetTimestamp()), _dispatcher);
+            _started.Set();
+            if (!_disposed) Dispatcher.Run();
+            usage.Stop();
+        }
+        finally
+        {
+            if (_messages is { } messages) UnregisterHotKey(messages.Handle, HotkeyId);
+            _window?.Dispose();
+            _messages?.Dispose();
+            _started.Set();
+        }
+    }
+
+    public void Dispose()
+    {
+        if (_disposed) return;
+        _disposed = true;
+        _dispatcher?.BeginInvokeShutdown(DispatcherPriority.Send);
+        if (!ReferenceEquals(Thread.CurrentThread, _thread)) _thread.Join(TimeSpan.FromSeconds(2));
+    }
+}
