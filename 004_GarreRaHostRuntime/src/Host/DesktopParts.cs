@@ -31,6 +31,9 @@ public sealed record DesktopParts
 
     public INativeOverlayObservationReader? OverlayObservation { get; init; }
 
+    /// <summary>The in-game information overlay, synced with the overlay workspace.</summary>
+    public IInformationOverlayRuntime? Overlay { get; init; }
+
     /// <summary>The in-game information overlay's open time, for the usage heartbeat.</summary>
     public IInformationOverlayUsageMeter? OverlayUsage { get; init; }
 

@@ -44,7 +44,7 @@ internal sealed class HostComposition : IAsyncDisposable
 
         var application = composition.Own(new ApplicationPreferencesBridgeDispatcher(root, Generation));
         var notifications = composition.Own(new NotificationSettingsBridgeDispatcher(root, Generation));
-        var overlay = composition.Own(new OverlayBridgeDispatcher(root, Generation));
+        var overlay = composition.Own(new OverlayBridgeDispatcher(root, Generation, desktop.Overlay));
         var reminder = composition.Own(new ContinuousPlayReminderRuntime(root, Generation, Presence.SharedGameProcesses.Startup,
             desktop.Notifications is { } cards ? new ContinuousPlayDesktopSink(notifications, cards, () => native) : null));
         composition.Own(new ContinuousPlayReminderDriver(reminder));

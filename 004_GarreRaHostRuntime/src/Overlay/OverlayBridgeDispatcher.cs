@@ -1,4 +1,5 @@
 using System.Text.Json;
+using GarreRa.HostRuntime.Presence;
 using GarreRa.HostRuntime.Settings;
 using GarreRa.NativeBridge;
 
@@ -10,7 +11,8 @@ namespace GarreRa.HostRuntime.Overlay;
 /// hotkey and display settings. <c>overlay.workspace.read</c> and <c>overlay.workspace.mutate</c>
 /// cover the whole workspace: its presets, their layouts, sources and appearance options, and which
 /// preset is active. A change names the revision it read; a workspace that is corrupt or still
-/// waits for migration is not overwritten.
+/// waits for migration is not overwritten. The desktop's overlay runtime, where there is one, is
+/// synced with the workspace each request reads or saves.
 /// </summary>
 public sealed class OverlayBridgeDispatcher : IBridgeRequestDispatcher
 {
@@ -24,13 +26,15 @@ public sealed class OverlayBridgeDispatcher : IBridgeRequestDispatcher
         ["presetId", "name", "settings", "layout", "renderMode", "hotkey", "sources", "replaceAutoSwitchPresetId", "appearanceOptions"];
     private readonly OverlayWorkspaceStore _store;
     private readonly Func<long> _generation;
+    private readonly IInformationOverlayRuntime? _runtime;
     private readonly object _gate = new();
     private volatile bool _disposed;
 
-    public OverlayBridgeDispatcher(string root, Func<long> generation)
+    public OverlayBridgeDispatcher(string root, Func<long> generation, IInformationOverlayRuntime? runtime = null)
     {
         _store = new OverlayWorkspaceStore(root);
         _generation = generation;
+        _runtime = runtime;
     }
 
     public static bool Handles(string name) => name is GetRequest or UpdateRequest or WorkspaceReadRequest or WorkspaceMutateRequest;
@@ -92,6 +96,7 @@ public sealed class OverlayBridgeDispatcher : IBridgeRequestDispatcher
                         Optional(payload, "appearanceOptions", OverlayWorkspaceWireProjection.ParseAppearanceOptions)), Current);
                 }
                 if (!Current()) return Error(request, "overlay.context_changed");
+                Sync(result);
                 return ValueTask.FromResult(new BridgeDispatchBatch(BridgeEnvelope.Response(request,
                     request.Name is GetRequest or UpdateRequest ? Project(result) : OverlayWorkspaceWireProjection.Project(result)), []));
             }
@@ -109,6 +114,19 @@ public sealed class OverlayBridgeDispatcher : IBridgeRequestDispatcher
             }
             catch { return Error(request, "overlay.storage_failed"); }
         }
+    }
+
+    /// <summary>
+    /// Hands the active preset to the overlay runtime without waiting for it; the runtime reports
+    /// its own state to its subscribers.
+    /// </summary>
+    private void Sync(OverlayWorkspaceReadResult result)
+    {
+        if (_runtime is null || result.StorageState is not ("ready" or "defaulted")) return;
+        var active = result.Active;
+        _ = _runtime.ExecuteAsync(InformationOverlayRuntimeCommand.Sync, new(result.Revision, active.Settings, active.Layout,
+            result.Hotkey.Binding, result.Hotkey.Enabled, GameLogSessionSnapshot.Empty, InformationOverlayLanguage.Resolve(""),
+            active.Sources)).AsTask();
     }
 
     private static T? Optional<T>(JsonElement payload, string name, Func<JsonElement, T> parse) where T : class =>
