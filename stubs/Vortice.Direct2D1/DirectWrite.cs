@@ -39,6 +39,13 @@ internal static class StandIn
         new("Vortice.DirectWrite stand-in: DirectWrite needs the real package on Windows.");
 }
 
+public enum FactoryType { Shared = 0, Isolated = 1 }
+
+public static class DWrite
+{
+    public static T DWriteCreateFactory<T>(FactoryType factoryType = FactoryType.Shared) where T : ComObject => throw StandIn.Fail();
+}
+
 public class IDWriteFactory5 : ComObject
 {
     public IDWriteFactory5(nint nativePtr) : base(nativePtr) { }

@@ -70,4 +70,38 @@ public sealed class OverlayVisorTests
         Assert.Equal((false, "nameShared"), OverlayVisorSelfRingWatch.SelfRing(true, [Row(OverlayVisorVitals.None), Row(OverlayVisorVitals.Alive)], 2, OverlayVisorVitals.Alive));
         Assert.Equal((true, null), OverlayVisorSelfRingWatch.SelfRing(true, [Row(OverlayVisorVitals.Downed)], 1, OverlayVisorVitals.Downed));
     }
+
+    [Fact]
+    public void The_visor_boxes_grow_with_their_rows_and_fitted_team_columns_stay_within_the_configured_width()
+    {
+        Assert.Equal(172, OverlayVisorDraw.EventsBoxHeight(3));
+        Assert.Equal(144, OverlayVisorDraw.ChatBoxHeight(4));
+        Assert.Equal(40, OverlayVisorDraw.ChatBoxHeight(-2));
+        Assert.Equal(2 * 8 + 404 + 3 * 10, OverlayVisorDraw.TeamWidth());
+        // The renderer shares the configured width out by the columns' bases, after insets and gaps.
+        const float configured = 364;
+        var unsized = configured - 16 - 10 * (OverlayVisorDraw.MemberColumns.Length - 1);
+        var caps = OverlayVisorDraw.MemberColumns.Select(c => MathF.Floor(c.basis * unsized / OverlayVisorDraw.MemberColumns.Sum(c => c.basis))).ToArray();
+        Assert.InRange(OverlayVisorDraw.TeamWidth(caps), configured - 4, configured);
+        Assert.True(OverlayVisorDraw.TopAnimating(0.3));
+        Assert.False(OverlayVisorDraw.TopAnimating(0.6));
+        Assert.False(OverlayVisorDraw.TopAnimating(-1));
+    }
+
+    [Fact]
+    public void A_marquee_holds_travels_to_its_overflow_holds_and_returns_and_two_lanes_take_turns()
+    {
+        var run = new OverlayVisorRun("a long ship name", false, Vortice.DirectWrite.FontWeight.Medium, 14, default);
+        var field = new OverlayVisorDraw.ScrollField(run, 0, 0, 100, 200, 0, 0);
+        var overflow = 108f;
+        Assert.Equal(0, OverlayVisorRenderer.ScrollOffsets([field], 1.0)[0]);
+        Assert.Equal(28, OverlayVisorRenderer.ScrollOffsets([field], 2.75)[0], 3);
+        Assert.Equal(overflow, OverlayVisorRenderer.ScrollOffsets([field], 1.75 + overflow / 28 + 0.5)[0], 3);
+        Assert.Equal(OverlayVisorRenderer.ScrollRun(field), 1.75f + overflow / 28 + 1 + overflow / 84, 3);
+        // Fields of the same lane wait for each other: the second starts once the first has run.
+        var third = field with { Row = 2 };
+        var offsets = OverlayVisorRenderer.ScrollOffsets([field, field with { Row = 1 }, third], 2.75);
+        Assert.Equal(28, offsets[0], 3);
+        Assert.Equal(0, offsets[2]);
+    }
 }

@@ -1047,7 +1047,7 @@ internal sealed class OverlayVisorRenderer : IDisposable
     public OverlayVisorRenderer(ID2D1DeviceContext dc)
     {
         _dc = dc;
-        _p = new OverlayVisorPainter(dc);
+        _p = new OverlayVisorPainter(dc, DWrite.DWriteCreateFactory<IDWriteFactory5>());
         _pf = new PixelFormat(Vortice.DXGI.Format.B8G8R8A8_UNorm, AlphaMode.Premultiplied);
     }
 
