@@ -96,7 +96,7 @@ public sealed class NativeInformationOverlayRuntime : IInformationOverlayRuntime
     private InformationOverlayRuntimeSnapshot Apply(InformationOverlayRuntimeCommand command, InformationOverlayRuntimeWorkspace workspace)
     {
         _workspace = workspace;
-        ConfigureHotkey(workspace);
+        ConfigureHotkey(workspace, command == InformationOverlayRuntimeCommand.Retry);
         var skin = workspace.Settings.Skin;
         var fallback = !Enum.IsDefined(skin);
         var state = command switch
@@ -124,22 +124,27 @@ public sealed class NativeInformationOverlayRuntime : IInformationOverlayRuntime
         return state;
     }
 
-    /// <summary>Registers the workspace's toggle hotkey on the message window, replacing the one before.</summary>
-    private void ConfigureHotkey(InformationOverlayRuntimeWorkspace workspace)
+    /// <summary>
+    /// Registers the workspace's toggle hotkey on the message window, replacing the one before; an
+    /// unchanged binding is registered again only on Retry. The registered hotkey is the only
+    /// channel here (there is no raw in-game channel), so a registered chord reports "desktopOnly".
+    /// </summary>
+    private void ConfigureHotkey(InformationOverlayRuntimeWorkspace workspace, bool retry)
     {
         var binding = workspace.HotkeyEnabled ? workspace.HotkeyBinding : null;
         var previous = _hotkey;
-        if (binding == _registered && previous.State != "unavailable") return;
+        if (binding == _registered && previous.State != "unavailable" && !retry) return;
         if (_messages is { } window) UnregisterHotKey(window.Handle, HotkeyId);
         _registered = binding;
+        var plan = OverlayHotkeyBindingPolicy.Build(binding, workspace.HotkeyEnabled, null, false);
         string state;
-        if (!workspace.HotkeyEnabled) state = "disabled";
-        else if (OverlayHotkeyChord.TryParse(binding) is not { } chord) state = "invalid";
+        if (plan.InformationState == OverlayHotkeyBindingState.Disabled) state = "disabled";
+        else if (plan.InformationHotkey is not { } chord) state = "invalid";
         else
         {
             var registered = _messages is { } messages && RegisterHotKey(messages.Handle, HotkeyId, chord.Modifiers | NoRepeat, chord.VirtualKey);
             // 1409 is ERROR_HOTKEY_ALREADY_REGISTERED: another program holds the chord.
-            state = InformationHotkeyChannel.State(workspace.UseRegisteredHotkey, registered, false, !registered && Marshal.GetLastWin32Error() == 1409);
+            state = InformationHotkeyChannel.State(true, registered, false, !registered && Marshal.GetLastWin32Error() == 1409);
         }
         _hotkey = previous with { State = state, Binding = workspace.HotkeyEnabled ? binding! : null!, ConfigurationRevision = previous.ConfigurationRevision + 1 };
     }
