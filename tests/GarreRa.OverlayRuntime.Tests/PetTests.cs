@@ -59,4 +59,32 @@ public sealed class PetTests
         var tooSmall = new PetShellGeometry.Module("team", 400, 300, 120, 200);
         Assert.Equal("模块空间不足", Assert.Single(PetDecorationLayout.Resolve([new("team", PetDecorationLayout.Slot.Top, PetDecorationLayout.Kind.Box)], [tooSmall], Screen)).Status);
     }
+
+    [Fact]
+    public void Usage_counts_only_while_the_GaldaLia_overlay_shows_and_is_saved_when_it_stops_counting()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "garrera-pet-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var open = new GarreRa.HostRuntime.Overlay.InformationOverlayRuntimeSnapshot(1, "open", true, "GaldaLia", false);
+            using (var progress = new PetUsageProgress(root))
+            {
+                for (long t = 0; t <= 10_000; t += 1_000) progress.Sample(t, open, true);
+                // A gap longer than five seconds is not counted; another skin ends the session.
+                progress.Sample(20_000, open, true);
+                progress.Sample(21_000, open with { EffectiveSkin = "Default" }, true);
+                Assert.Equal(11_000, progress.SavedMs);
+                progress.Sample(22_000, open with { UsedFallbackSkin = true }, true);
+                Assert.Equal(11_000, progress.TotalMs);
+                Assert.Equal(11_000, progress.ReadCollection().SavedMs);
+            }
+            // A later session goes on from the saved total.
+            using var next = new PetUsageProgress(root);
+            next.Sample(0, open, true);
+            next.Sample(4_000, open, false);
+            Assert.Equal(15_000, next.SavedMs);
+            Assert.Equal("savedCheckpoint", next.ReadCollection().Evidence);
+        }
+        finally { Directory.Delete(root, true); }
+    }
 }
