@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace GarreRa.Core.Overlay;
 
 /// <summary>
@@ -14,6 +16,13 @@ public sealed record OverlayDisplaySettings
     public double Opacity { get; init; }
     public OverlaySkin Skin { get; init; }
     public OverlaySkin RequestedSkin { get; init; }
+
+    /// <summary>
+    /// The appearance options a preview draws with. The workspace keeps them per preset, so saved
+    /// settings carry none.
+    /// </summary>
+    [JsonIgnore]
+    public OverlayAppearanceOptions? AppearanceOptions { get; init; }
     public OverlayVisualTheme Theme { get; init; }
     public bool AutoThemeByShip { get; init; }
     public OverlayAnimationFrameRate AnimationFrameRate { get; init; }
