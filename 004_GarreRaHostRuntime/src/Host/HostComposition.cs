@@ -50,7 +50,7 @@ internal sealed partial class HostComposition : IAsyncDisposable
 
         var application = composition.Own(new ApplicationPreferencesBridgeDispatcher(root, Generation));
         var notifications = composition.Own(new NotificationSettingsBridgeDispatcher(root, Generation));
-        var overlay = composition.Own(new OverlayBridgeDispatcher(root, Generation));
+        var overlay = composition.Own(new OverlayBridgeDispatcher(root, Generation, desktop.Overlay));
         var reminder = composition.Own(new ContinuousPlayReminderRuntime(root, Generation, Presence.SharedGameProcesses.Startup,
             desktop.Notifications is { } cards ? new ContinuousPlayDesktopSink(notifications, cards, () => native) : null));
         composition.Own(new ContinuousPlayReminderDriver(reminder));
@@ -100,7 +100,7 @@ internal sealed partial class HostComposition : IAsyncDisposable
         composition.Route(menu, MenuHotkeyBridgeDispatcher.Handles, MenuHotkeyBridgeDispatcher.Capability);
         // The usage heartbeat to the relay every 30 seconds while the device may use the network;
         // this host draws no overlay, so it reports the overlay closed.
-        composition.Own(new AppStatsHeartbeatRuntime(settings.RelayOrigin, new ClosedOverlayUsageMeter(), account.DeviceNetwork,
+        composition.Own(new AppStatsHeartbeatRuntime(settings.RelayOrigin, desktop.OverlayUsage ?? new ClosedOverlayUsageMeter(), account.DeviceNetwork,
             typeof(HostComposition).Assembly.GetName().Version!.ToString(3), TimeProvider.System, root));
         // The pet decoration progress of the signed-in account on the relay, fed by the overlay's
         // eligible use as the desktop part reports it (none on a host without the overlay).
