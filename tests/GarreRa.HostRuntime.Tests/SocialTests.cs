@@ -22,10 +22,10 @@ public sealed class SocialTests
         internal string Name { get; }
         internal string Ref => Text(Context["subject"])!;
 
-        internal static async Task<Player> SignInAsync(WebApiStub stub)
+        internal static async Task<Player> SignInAsync(WebApiStub stub, string? dataRoot = null)
         {
             var browser = stub.Browser();
-            var host = await HostConnection.StartAsync(null, stub.Settings(browser));
+            var host = await HostConnection.StartAsync(dataRoot, stub.Settings(browser));
             var login = await host.RequestAsync("account.login");
             var generation = await EventAsync(host, "account.changed");
             return new(host, browser, login["accountContext"]!, generation, Text(login["payload"]!["displayName"])!);
@@ -203,13 +203,7 @@ public sealed class SocialTests
         await using var stub = await WebApiStub.StartAsync();
         await using var nova = await Player.SignInAsync(stub);
         await using var vega = await Player.SignInAsync(stub);
-        var code = await nova.PayloadAsync("account.gameIdentity.requestCode", new { schemaVersion = 1, handle = "Nova_Pilot" });
-        await stub.SaveRsiBioAsync(nova.Browser, "Nova_Pilot", "o7 " + Text(code["code"]));
-        await nova.PayloadAsync("account.gameIdentity.verify", new { schemaVersion = 1, handle = "Nova_Pilot" });
-        await nova.PayloadAsync("friends.read");
-        await vega.PayloadAsync("friends.read");
-        await nova.PayloadAsync("friends.execute", new { schemaVersion = 1, action = "add", targetRef = vega.Ref });
-        await vega.PayloadAsync("friends.execute", new { schemaVersion = 1, action = "accept", targetRef = nova.Ref });
+        await VerifiedFriendsAsync(stub, nova, vega);
 
         async Task<JsonNode?> SharedAsync() => (await vega.PayloadAsync("friends.read"))["friends"]![0]!["shared"];
         // Sharing is off until Nova chooses what friends see: a publication tick passes with nothing.
@@ -229,6 +223,37 @@ public sealed class SocialTests
 
         await nova.PayloadAsync("account.logout");
         Assert.Null(await SharedAsync());
+    }
+
+    [Fact]
+    public async Task AFriendSeesNothingLiveWhileThePlayerChoseToBeHiddenOnTheDevice()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        var root = HostConnection.NewDataRoot();
+        File.WriteAllText(Path.Combine(root, "privacy.v1.json"), """{"schemaVersion":1,"revision":1,"visibility":"hidden"}""");
+        await using var nova = await Player.SignInAsync(stub, root);
+        await using var vega = await Player.SignInAsync(stub);
+        await VerifiedFriendsAsync(stub, nova, vega);
+        await stub.PostAsync(nova.Browser, "account/friend-sharing", new { fields = 1 });
+        await nova.SignInAgainAsync();
+
+        // Two publication ticks pass with the presence field shared and nothing reaches the friend.
+        await Task.Delay(TimeSpan.FromSeconds(11));
+        Assert.Null((await vega.PayloadAsync("friends.read"))["friends"]![0]!["shared"]);
+    }
+
+    /// <summary>
+    /// Nova verifies the game handle Nova_Pilot and becomes Vega's friend.
+    /// </summary>
+    private static async Task VerifiedFriendsAsync(WebApiStub stub, Player nova, Player vega)
+    {
+        var code = await nova.PayloadAsync("account.gameIdentity.requestCode", new { schemaVersion = 1, handle = "Nova_Pilot" });
+        await stub.SaveRsiBioAsync(nova.Browser, "Nova_Pilot", "o7 " + Text(code["code"]));
+        await nova.PayloadAsync("account.gameIdentity.verify", new { schemaVersion = 1, handle = "Nova_Pilot" });
+        await nova.PayloadAsync("friends.read");
+        await vega.PayloadAsync("friends.read");
+        await nova.PayloadAsync("friends.execute", new { schemaVersion = 1, action = "add", targetRef = vega.Ref });
+        await vega.PayloadAsync("friends.execute", new { schemaVersion = 1, action = "accept", targetRef = nova.Ref });
     }
 
     [Fact]

@@ -54,8 +54,10 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         _legacy = new(settings.RelayOrigin, _device.CreateHandler());
         _social = new(settings.RelayOrigin, _device.CreateHandler());
         _realtime = new(settings.RelayOrigin);
-        // The live activity goes to friends only; the relay's friend sharing settings choose its fields.
-        _sharing = new(this, PublicationInput, static () => true, static () => GarreRa.Core.Presence.PlayerPresenceVisibilityMode.FriendsOnly);
+        // The live activity goes to friends as the player's presence visibility on this device
+        // allows; the relay's friend sharing settings choose its fields.
+        var privacy = new Privacy.LocalPrivacyStore(root);
+        _sharing = new(this, PublicationInput, static () => true, () => privacy.ReadVisibility().Visibility);
         _recovery = new(_legacy.Http);
         _ideas = new(settings.RelayOrigin, _device.CreateHandler());
         _legacyCredentials = new(root);

@@ -99,9 +99,12 @@ internal sealed partial class HostComposition : IAsyncDisposable
         menu = new MenuHotkeyBridgeDispatcher(root, native, desktop.MenuHotkey is { } hotkey ? composition.Own(hotkey(r => menu!.Pressed(r))) : null);
         composition.Route(menu, MenuHotkeyBridgeDispatcher.Handles, MenuHotkeyBridgeDispatcher.Capability);
         // The usage heartbeat to the relay every 30 seconds while the device may use the network;
-        // this host draws no overlay, so it reports the overlay closed.
+        // this host draws no overlay, so it reports the overlay closed. It counts the player online
+        // as the presence visibility chosen on this device allows.
+        var privacy = new Privacy.LocalPrivacyStore(root);
         composition.Own(new AppStatsHeartbeatRuntime(settings.RelayOrigin, new ClosedOverlayUsageMeter(), account.DeviceNetwork,
-            typeof(HostComposition).Assembly.GetName().Version!.ToString(3), TimeProvider.System, root));
+            typeof(HostComposition).Assembly.GetName().Version!.ToString(3), TimeProvider.System, root,
+            visibility: () => privacy.ReadVisibility().Visibility));
         // The pet decoration progress of the signed-in account on the relay, fed by the overlay's
         // eligible use as the desktop part reports it (none on a host without the overlay).
         var appearance = composition.Own(new ElteroInstalledAppearanceProgress(composition.Own(new ElteroAccountProgress(
