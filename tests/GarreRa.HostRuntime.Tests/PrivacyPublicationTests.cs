@@ -1,0 +1,87 @@
+using System.Text.Json;
+using GarreRa.Core.Presence;
+using GarreRa.HostRuntime.Account;
+using GarreRa.HostRuntime.Privacy;
+using GarreRa.NativeBridge;
+
+namespace GarreRa.HostRuntime.Tests;
+
+/// <summary>
+/// The two publication lanes on made inputs: nothing in the program creates the pair yet.
+/// </summary>
+public sealed class PrivacyPublicationTests
+{
+    private static readonly BridgeAccountContext Owner = new("local", "platform", "nova");
+    private static readonly PrivacyPublicationInput Input =
+        new(Owner, 1, true, PlayerPresenceKind.InGame, Presence.GameLogSessionSnapshot.Empty);
+
+    private sealed class Relay
+    {
+        internal List<(string Lane, string? Presence)> Sent { get; } = [];
+        internal bool RefuseOrdinary { get; set; }
+
+        internal Task SendAsync(PrivacyPublicationInput input, JsonElement payload, CancellationToken token)
+        {
+            var lane = payload.GetProperty("lane").GetString()!;
+            if (RefuseOrdinary && lane == "ordinary") throw new AccountBridgeHostException("privacy_publication.forbidden");
+            Sent.Add((lane, payload.GetProperty("presence").GetString()));
+            return Task.CompletedTask;
+        }
+    }
+
+    [Fact]
+    public async Task BothLanesPublishTheActivityAndAnOrdinaryFailureNeverStopsTheOfficialLane()
+    {
+        var relay = new Relay();
+        using var pair = new PrivacyPublicationPair(new LocalPrivacyStore(HostConnection.NewDataRoot()), () => Input, relay.SendAsync,
+            startTimer: false);
+
+        Assert.Equal("applied", (await pair.ApplyAsync(Owner, 1, 3, default)).State);
+        Assert.Equal([("official", "inGame"), ("ordinary", "inGame")], relay.Sent.Order());
+
+        relay.RefuseOrdinary = true;
+        pair.Invalidate();
+        await pair.TickAsync();
+        Assert.Equal("privacy_publication.forbidden", pair.Status.ErrorCode);
+        Assert.Equal("applied", pair.OfficialStatus.State);
+        Assert.Equal(3, relay.Sent.Count);
+    }
+
+    [Fact]
+    public async Task AnExplicitStopPausesBothLanesUntilTheChosenVisibilityShowsThePlayerAgain()
+    {
+        var relay = new Relay();
+        var visibility = new PublicationVisibilitySnapshot(1, PlayerPresenceVisibilityMode.Online);
+        var resumes = 0;
+        using var pair = new PrivacyPublicationPair(new LocalPrivacyStore(HostConnection.NewDataRoot()), () => Input, relay.SendAsync,
+            startTimer: false, visibilitySnapshot: () => visibility,
+            consumeExplicitOnlineResume: (_, _) => { resumes++; return true; });
+        await pair.ApplyAsync(Owner, 1, 3, default);
+
+        Assert.True(await pair.StopAsync(default, explicitRequest: true));
+        Assert.Equal("paused", pair.Status.State);
+        Assert.Throws<AccountBridgeHostException>(() => pair.RequireNoObservedPause(Input));
+        relay.Sent.Clear();
+        pair.Invalidate();
+        await pair.TickAsync();
+        Assert.Empty(relay.Sent);
+
+        Assert.False(await pair.ChangeVisibilityAsync(Owner, 1, _ =>
+        {
+            visibility = new(2, PlayerPresenceVisibilityMode.Hidden);
+            return Task.CompletedTask;
+        }, default));
+        Assert.True(pair.IsPublicationSuspended(Owner, 1));
+        Assert.Equal(0, resumes);
+
+        Assert.True(await pair.ChangeVisibilityAsync(Owner, 1, _ =>
+        {
+            visibility = new(3, PlayerPresenceVisibilityMode.Online);
+            return Task.CompletedTask;
+        }, default));
+        // Both lanes resume on the one explicit resume the transition consumed.
+        Assert.Equal(1, resumes);
+        Assert.True(pair.IsPositivePublicationAllowed(Owner, 1));
+        Assert.Equal([("official", "inGame"), ("ordinary", "inGame")], relay.Sent.Order());
+    }
+}
