@@ -1,4 +1,6 @@
+using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using GarreRa.Core.Presence;
 using GarreRa.HostRuntime.Account;
 using GarreRa.HostRuntime.Privacy;
@@ -7,7 +9,8 @@ using GarreRa.NativeBridge;
 namespace GarreRa.HostRuntime.Tests;
 
 /// <summary>
-/// The two publication lanes on made inputs: nothing in the program creates the pair yet.
+/// The presence visibility chosen on the device, and the two publication lanes on made inputs
+/// (nothing in the program creates the pair yet).
 /// </summary>
 public sealed class PrivacyPublicationTests
 {
@@ -27,6 +30,26 @@ public sealed class PrivacyPublicationTests
             Sent.Add((lane, payload.GetProperty("presence").GetString()));
             return Task.CompletedTask;
         }
+    }
+
+    [Fact]
+    public async Task TheHeartbeatDoesNotCountAPlayerHiddenOnTheDeviceOnline()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        using var http = new HttpClient();
+        var root = HostConnection.NewDataRoot();
+        File.WriteAllText(Path.Combine(root, LocalPrivacyStore.FileName), """{"schemaVersion":1,"revision":1,"visibility":"hidden"}""");
+        await using var host = await HostConnection.StartAsync(root, stub.Settings);
+
+        // The first heartbeat goes out 30 seconds after the start.
+        JsonObject clients;
+        var deadline = DateTime.UtcNow.AddSeconds(50);
+        do
+        {
+            await Task.Delay(500);
+            clients = (await http.GetFromJsonAsync<JsonObject>(new Uri(stub.Address, "app-stats")))!;
+        } while (clients.Count == 0 && DateTime.UtcNow < deadline);
+        Assert.False(Assert.Single(clients).Value!["CountedOnline"]!.GetValue<bool>());
     }
 
     [Fact]
