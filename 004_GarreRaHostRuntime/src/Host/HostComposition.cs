@@ -98,10 +98,13 @@ internal sealed partial class HostComposition : IAsyncDisposable
         MenuHotkeyBridgeDispatcher? menu = null;
         menu = new MenuHotkeyBridgeDispatcher(root, native, desktop.MenuHotkey is { } hotkey ? composition.Own(hotkey(r => menu!.Pressed(r))) : null);
         composition.Route(menu, MenuHotkeyBridgeDispatcher.Handles, MenuHotkeyBridgeDispatcher.Capability);
-        // The usage heartbeat to the relay every 30 seconds while the device may use the network;
-        // this host draws no overlay, so it reports the overlay closed.
+        // The usage heartbeat to the relay every 30 seconds while the device may use the network,
+        // with the overlay's use as the desktop part reports it (a host without the overlay reports
+        // it closed). It counts the player online as the presence visibility chosen on this device allows.
+        var privacy = new Privacy.LocalPrivacyStore(root);
         composition.Own(new AppStatsHeartbeatRuntime(settings.RelayOrigin, desktop.OverlayUsage ?? new ClosedOverlayUsageMeter(), account.DeviceNetwork,
-            typeof(HostComposition).Assembly.GetName().Version!.ToString(3), TimeProvider.System, root));
+            typeof(HostComposition).Assembly.GetName().Version!.ToString(3), TimeProvider.System, root,
+            visibility: () => privacy.ReadVisibility().Visibility));
         // The pet decoration progress of the signed-in account on the relay, fed by the overlay's
         // eligible use as the desktop part reports it (none on a host without the overlay).
         var appearance = composition.Own(new ElteroInstalledAppearanceProgress(composition.Own(new ElteroAccountProgress(
