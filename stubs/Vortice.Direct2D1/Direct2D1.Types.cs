@@ -22,6 +22,9 @@ public enum ExtendMode { Clamp = 0, Wrap = 1, Mirror = 2 }
 [Flags] public enum LayerOptions { None = 0, InitializeForClearType = 1 }
 [Flags] public enum LayerOptions1 { None = 0, InitializeFromBackground = 1, IgnoreAlpha = 2 }
 [Flags] public enum BitmapOptions { None = 0, Target = 1, CannotDraw = 2, CpuRead = 4, GdiCompatible = 8 }
+public enum FactoryType { SingleThreaded = 0, MultiThreaded = 1 }
+[Flags] public enum DeviceContextOptions { None = 0, EnableMultithreadedOptimizations = 1 }
+[Flags] public enum MapOptions { None = 0, Read = 1, Write = 2, Discard = 4 }
 public enum InterpolationMode { NearestNeighbor = 0, Linear = 1, Cubic = 2, MultiSampleLinear = 3, Anisotropic = 4, HighQualityCubic = 5 }
 public enum CompositeMode
 {
@@ -112,6 +115,12 @@ public struct LayerParameters1
     public float Opacity;
     public ID2D1Brush? OpacityBrush;
     public LayerOptions1 LayerOptions;
+}
+
+public struct MappedRectangle
+{
+    public uint Pitch;
+    public nint Bits;
 }
 
 public struct BitmapProperties1

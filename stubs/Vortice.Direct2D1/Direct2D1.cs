@@ -26,6 +26,23 @@ public class ID2D1Factory : ComObject
     public ID2D1StrokeStyle CreateStrokeStyle(StrokeStyleProperties properties, float[]? dashes = null) => throw StandIn.Fail();
 }
 
+public static class D2D1
+{
+    public static T D2D1CreateFactory<T>(FactoryType factoryType = FactoryType.SingleThreaded) where T : ID2D1Factory => throw StandIn.Fail();
+}
+
+public class ID2D1Factory1 : ID2D1Factory
+{
+    public ID2D1Factory1(nint nativePtr) : base(nativePtr) { }
+    public ID2D1Device CreateDevice(Vortice.DXGI.IDXGIDevice dxgiDevice) => throw StandIn.Fail();
+}
+
+public class ID2D1Device : ID2D1Resource
+{
+    public ID2D1Device(nint nativePtr) : base(nativePtr) { }
+    public ID2D1DeviceContext CreateDeviceContext(DeviceContextOptions options) => throw StandIn.Fail();
+}
+
 public class ID2D1Image : ID2D1Resource
 {
     public ID2D1Image(nint nativePtr) : base(nativePtr) { }
@@ -35,11 +52,14 @@ public class ID2D1Bitmap : ID2D1Image
 {
     public ID2D1Bitmap(nint nativePtr) : base(nativePtr) { }
     public SizeI PixelSize => throw StandIn.Fail();
+    public void CopyFromBitmap(ID2D1Bitmap sourceBitmap) => throw StandIn.Fail();
 }
 
 public class ID2D1Bitmap1 : ID2D1Bitmap
 {
     public ID2D1Bitmap1(nint nativePtr) : base(nativePtr) { }
+    public MappedRectangle Map(MapOptions options) => throw StandIn.Fail();
+    public void Unmap() => throw StandIn.Fail();
 }
 
 public class ID2D1Brush : ID2D1Resource

@@ -104,4 +104,32 @@ public sealed class OverlayVisorTests
         Assert.Equal(28, offsets[0], 3);
         Assert.Equal(0, offsets[2]);
     }
+
+    [Fact]
+    public void The_visor_scene_shows_the_modules_the_workspace_shows_and_the_roster_seen_from_the_own_row()
+    {
+        var settings = GarreRa.Core.Overlay.OverlayDisplaySettings.Default with { ShowMembers = true, ShowChat = false, ShowEventNotifications = true };
+        var session = GarreRa.HostRuntime.Presence.GameLogSessionSnapshot.Empty with
+        {
+            Location = new("known", "Area18", "18区"),
+        };
+        var workspace = new GarreRa.HostRuntime.Overlay.InformationOverlayRuntimeWorkspace(3, settings, [], "Ctrl+Alt+O", true, session, "en");
+        PlayerRow Row(string name, string live, string shard) => new(name) { SharedLiveStatusValue = live, ServerShard = shard, RawShip = "Cutlass" };
+        var roster = new OverlaySceneSnapshot([Row("Me", "InGame", "pub_euw1b_1_001"), Row("Ana", "InStation", "pub_euw1b_1_001"),
+            Row("Bo", "AppOnline", "pub_usw2a_2_004"), Row("Cy", "Offline", "")], false, OverlaySceneContext.Local(default));
+
+        var scene = OverlayVisorSceneBuilder.Build(workspace, roster, "me", (OverlayVisorVitals.Alive, 0.6f));
+
+        Assert.True(scene.ShowTeam); Assert.False(scene.ShowChat); Assert.True(scene.ShowEvents);
+        Assert.Equal("Area18", scene.YouAt);
+        Assert.Equal(1f, scene.Opacity);
+        Assert.Equal((3, 2, 1), (scene.Online, scene.InGame, scene.SameServer));
+        Assert.Equal([OverlayVisorMemberState.InGame, OverlayVisorMemberState.InGame, OverlayVisorMemberState.AppOnly, OverlayVisorMemberState.Offline],
+            scene.Members.Select(m => m.State));
+        // Only the own row carries the health reading; the others have no ring.
+        Assert.Equal((OverlayVisorVitals.Alive, 0.6f), (scene.Members[0].Vitals, scene.Members[0].Health));
+        Assert.All(scene.Members.Skip(1), m => Assert.Equal(OverlayVisorVitals.None, m.Vitals));
+        Assert.Equal("Cutlass", scene.Members[1].Ship);
+        Assert.Equal("18区", OverlayVisorSceneBuilder.Build(workspace with { Language = "zh" }, roster, null, default).YouAt);
+    }
 }

@@ -1,6 +1,8 @@
+using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Interop;
 using Wpf = System.Windows.Media;
 
@@ -9,7 +11,8 @@ namespace GarreRa.Desktop;
 /// <summary>
 /// The in-game information overlay's window: borderless, transparent, topmost and click-through
 /// over the primary screen, never activated, so input stays with the game beneath. It lives on
-/// the overlay runtime's STA thread; the visor is drawn into it.
+/// the overlay runtime's STA thread. While it shows, the visor's scene is drawn into it through
+/// <see cref="OverlayVisorSurface"/> on each WPF frame in which the scene changed or still moves.
 /// </summary>
 [SupportedOSPlatform("windows")]
 internal sealed class OverlayCompositionHudWindow : Window, IDisposable
@@ -17,8 +20,15 @@ internal sealed class OverlayCompositionHudWindow : Window, IDisposable
     [DllImport("user32.dll", EntryPoint = "GetWindowLongPtrW")] private static extern nint GetWindowLongPtr(nint hwnd, int index);
     [DllImport("user32.dll", EntryPoint = "SetWindowLongPtrW")] private static extern nint SetWindowLongPtr(nint hwnd, int index, nint value);
 
+    private readonly Image _image = new() { Stretch = Wpf.Stretch.Fill };
+    private OverlayVisorSurface? _surface;
+    private bool _surfaceFailed;
+    private OverlayVisorScene? _scene;
+    private bool _dirty;
+
     internal OverlayCompositionHudWindow()
     {
+        Content = _image;
         WindowStyle = WindowStyle.None; ResizeMode = ResizeMode.NoResize; ShowInTaskbar = false; ShowActivated = false;
         AllowsTransparency = true; Background = Wpf.Brushes.Transparent; Topmost = true; IsHitTestVisible = false;
         Title = "GarreRa Information Overlay";
@@ -41,9 +51,46 @@ internal sealed class OverlayCompositionHudWindow : Window, IDisposable
 
     internal void SetVisible(bool visible)
     {
-        if (visible) { RefreshWithDpi(); Show(); }
-        else Hide();
+        if (visible == IsVisible) return;
+        if (visible) { RefreshWithDpi(); Show(); _dirty = true; Wpf.CompositionTarget.Rendering += OnRendering; }
+        else { Wpf.CompositionTarget.Rendering -= OnRendering; Hide(); }
     }
 
-    public void Dispose() => Close();
+    /// <summary>The scene the next frame draws.</summary>
+    internal void Present(OverlayVisorScene scene)
+    {
+        if (scene == _scene) return;
+        _scene = scene; _dirty = true;
+    }
+
+    private void OnRendering(object? sender, EventArgs e)
+    {
+        if (_scene is not { } scene || _surfaceFailed) return;
+        var now = Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency;
+        if (!_dirty && _surface?.Animating(now) != true) return;
+        _dirty = false;
+        var dpi = Wpf.VisualTreeHelper.GetDpi(this);
+        var width = (int)Math.Ceiling(ActualWidth * dpi.DpiScaleX);
+        var height = (int)Math.Ceiling(ActualHeight * dpi.DpiScaleY);
+        if (width <= 0 || height <= 0) return;
+        try
+        {
+            _surface ??= new OverlayVisorSurface();
+            _surface.Render(scene, width, height, dpi.PixelsPerInchX, now);
+            if (!ReferenceEquals(_image.Source, _surface.Bitmap)) _image.Source = _surface.Bitmap;
+        }
+        catch (Exception ex)
+        {
+            // Without a Direct2D device the window stays empty; the failure is logged once.
+            _surfaceFailed = true;
+            DesktopRuntimeDiagnostics.WriteDiagnosticLog("overlay visor: drawing failed: " + ex.Message);
+        }
+    }
+
+    public void Dispose()
+    {
+        Wpf.CompositionTarget.Rendering -= OnRendering;
+        Close();
+        _surface?.Dispose();
+    }
 }

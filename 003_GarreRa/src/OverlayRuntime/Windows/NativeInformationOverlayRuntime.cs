@@ -107,6 +107,7 @@ public sealed class NativeInformationOverlayRuntime : IInformationOverlayRuntime
             _ => _state.WindowState,
         };
         Show(state == "open");
+        Present();
         return Publish(new(workspace.Revision, state, state == "open", (fallback ? OverlaySkin.Default : skin).ToString(), fallback));
     }
 
@@ -114,6 +115,17 @@ public sealed class NativeInformationOverlayRuntime : IInformationOverlayRuntime
     {
         _usage.Sample(visible, Stopwatch.GetTimestamp());
         _window?.SetVisible(visible);
+    }
+
+    /// <summary>
+    /// Hands the window the visor's scene for the workspace and the own health. The scene is this
+    /// machine's alone: no reader of a fleet or community roster exists in the host yet.
+    /// </summary>
+    private void Present()
+    {
+        if (_workspace is not { } workspace || _window is not { } window) return;
+        var scene = new OverlaySceneSnapshot([], false, OverlaySceneContext.Local(workspace.Settings.ScenePreference));
+        window.Present(OverlayVisorSceneBuilder.Build(workspace, scene, null, LocalVitals));
     }
 
     private InformationOverlayRuntimeSnapshot Publish(InformationOverlayRuntimeSnapshot state)
@@ -172,8 +184,9 @@ public sealed class NativeInformationOverlayRuntime : IInformationOverlayRuntime
             });
             _window = new OverlayCompositionHudWindow();
             // Open time is counted from samples at least every second (the clock drops longer gaps).
+            // The visor's scene follows the own health reading at the same pace.
             var usage = new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background,
-                (_, _) => _usage.Sample(_state.IsVisible, Stopwatch.GetTimestamp()), _dispatcher);
+                (_, _) => { _usage.Sample(_state.IsVisible, Stopwatch.GetTimestamp()); Present(); }, _dispatcher);
             _started.Set();
             if (!_disposed) Dispatcher.Run();
             usage.Stop();
