@@ -87,4 +87,27 @@ public sealed class PetTests
         }
         finally { Directory.Delete(root, true); }
     }
+
+    [Fact]
+    public void A_pet_session_takes_its_first_snapshot_as_baseline_and_starts_a_new_epoch_after_a_suspend()
+    {
+        var session = new PetRuntimeSession();
+        session.ObserveSnapshot([1], eligible: true, now: 5);
+        Assert.Equal(1, session.BaselineRows);
+
+        session.Start(10);
+        var life = session.Life;
+        session.ObserveSnapshot([2, 3, 3, 0], eligible: true, now: 11);
+        Assert.Equal((3, 3), (session.Consumed, session.BaselineRows));
+        // After the baseline, new rows reach the pet's life; rows already taken are dropped.
+        session.ObserveSnapshot([3, 4], eligible: true, now: 12);
+        session.ObserveSignal(new(4, 12), 13);
+        Assert.Equal((4, 3), (session.Consumed, session.BaselineRows));
+
+        session.Suspend(20);
+        Assert.False(session.Active);
+        session.Start(15);
+        Assert.Equal(2, session.Epoch);
+        Assert.NotSame(life, session.Life);
+    }
 }

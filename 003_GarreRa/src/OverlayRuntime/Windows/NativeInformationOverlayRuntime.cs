@@ -16,7 +16,8 @@ namespace GarreRa.OverlayRuntime.Windows;
 /// (<see cref="OverlayCompositionHudWindow"/>) and the overlay's toggle hotkey on its own STA
 /// thread, applies the workspace the host gives it (Sync, Open, Close, Retry), reports its state
 /// (to the host's state subscribers and the native overlay observation), counts the seconds it is
-/// open for the usage heartbeat, and takes the own health reading for the visor's ring.
+/// open for the usage heartbeat, and takes the own health reading for the visor's ring. While the
+/// GaldaLia pet shows in the open window, its session runs and its usage progress counts.
 /// </summary>
 [SupportedOSPlatform("windows")]
 public sealed class NativeInformationOverlayRuntime : IInformationOverlayRuntime, IInformationOverlayRuntimeStateSource,
@@ -31,6 +32,8 @@ public sealed class NativeInformationOverlayRuntime : IInformationOverlayRuntime
 
     private readonly string _runtimeId = Guid.NewGuid().ToString("N");
     private readonly OverlayUsageClock _usage = new();
+    private readonly PetUsageProgress _petUsage;
+    private readonly PetRuntimeSession _pet = new();
     private readonly Thread _thread;
     private readonly ManualResetEventSlim _started = new();
     private Dispatcher? _dispatcher;
@@ -44,8 +47,10 @@ public sealed class NativeInformationOverlayRuntime : IInformationOverlayRuntime
 
     public event Action<InformationOverlayRuntimeSnapshot>? StateChanged;
 
-    public NativeInformationOverlayRuntime()
+    /// <param name="productRoot">The data root the pet's usage progress is kept under; null keeps it in memory only.</param>
+    public NativeInformationOverlayRuntime(string? productRoot = null)
     {
+        _petUsage = new(productRoot);
         _thread = new(Run) { IsBackground = true, Name = "GarreRa.InformationOverlay" };
         _thread.SetApartmentState(ApartmentState.STA); _thread.Start(); _started.Wait(TimeSpan.FromSeconds(3));
     }
@@ -128,6 +133,19 @@ public sealed class NativeInformationOverlayRuntime : IInformationOverlayRuntime
         window.Present(OverlayVisorSceneBuilder.Build(workspace, scene, null, LocalVitals));
     }
 
+    /// <summary>
+    /// Counts the pet's usage and runs its session while it is eligible (the GaldaLia skin in the
+    /// open, shown window), suspending the session when it stops being so.
+    /// </summary>
+    private void SamplePet()
+    {
+        var now = Environment.TickCount64;
+        var shown = _window?.IsVisible == true;
+        _petUsage.Sample(now, _state, shown);
+        if (PetUsageCounter.IsEligible(_state, shown)) _pet.Start(now);
+        else if (_pet.Active) _pet.Suspend(now);
+    }
+
     private InformationOverlayRuntimeSnapshot Publish(InformationOverlayRuntimeSnapshot state)
     {
         _state = state;
@@ -186,7 +204,7 @@ public sealed class NativeInformationOverlayRuntime : IInformationOverlayRuntime
             // Open time is counted from samples at least every second (the clock drops longer gaps).
             // The visor's scene follows the own health reading at the same pace.
             var usage = new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background,
-                (_, _) => { _usage.Sample(_state.IsVisible, Stopwatch.GetTimestamp()); Present(); }, _dispatcher);
+                (_, _) => { _usage.Sample(_state.IsVisible, Stopwatch.GetTimestamp()); Present(); SamplePet(); }, _dispatcher);
             _started.Set();
             if (!_disposed) Dispatcher.Run();
             usage.Stop();
@@ -196,6 +214,7 @@ public sealed class NativeInformationOverlayRuntime : IInformationOverlayRuntime
             if (_messages is { } messages) UnregisterHotKey(messages.Handle, HotkeyId);
             _window?.Dispose();
             _messages?.Dispose();
+            _petUsage.Dispose();
             _started.Set();
         }
     }
