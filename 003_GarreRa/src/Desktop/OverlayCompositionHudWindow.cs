@@ -23,7 +23,10 @@ internal sealed class OverlayCompositionHudWindow : Window, IDisposable
     private readonly Image _image = new() { Stretch = Wpf.Stretch.Fill };
     private OverlayVisorSurface? _surface;
     private bool _surfaceFailed;
+    private readonly OverlayVisorSelfRingWatch _ringWatch = new(DesktopRuntimeDiagnostics.WriteDiagnosticLog);
     private OverlayVisorScene? _scene;
+    private int _selfRows;
+    private OverlayVisorVitals _local;
     private bool _dirty;
 
     internal OverlayCompositionHudWindow()
@@ -56,9 +59,10 @@ internal sealed class OverlayCompositionHudWindow : Window, IDisposable
         else { Wpf.CompositionTarget.Rendering -= OnRendering; Hide(); }
     }
 
-    /// <summary>The scene the next frame draws.</summary>
-    internal void Present(OverlayVisorScene scene)
+    /// <summary>The scene the next frame draws, with how many of its rows are the own one and the own health reading.</summary>
+    internal void Present(OverlayVisorScene scene, int selfRows, OverlayVisorVitals local)
     {
+        (_selfRows, _local) = (selfRows, local);
         if (scene == _scene) return;
         _scene = scene; _dirty = true;
     }
@@ -78,6 +82,7 @@ internal sealed class OverlayCompositionHudWindow : Window, IDisposable
             _surface ??= new OverlayVisorSurface();
             _surface.Render(scene, width, height, dpi.PixelsPerInchX, now);
             if (!ReferenceEquals(_image.Source, _surface.Bitmap)) _image.Source = _surface.Bitmap;
+            _ringWatch.Observe(now, scene.ShowTeam, scene.Members, _selfRows, _local, _surface.Counts);
         }
         catch (Exception ex)
         {

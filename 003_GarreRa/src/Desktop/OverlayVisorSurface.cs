@@ -47,6 +47,10 @@ internal sealed class OverlayVisorSurface : IDisposable
     /// <summary>The last frame drawn, in device pixels.</summary>
     internal WriteableBitmap? Bitmap { get; private set; }
 
+    /// <summary>The renderer's running totals and the process-wide refresh totals, for the self-ring watch.</summary>
+    internal OverlayVisorRenderCounts Counts => new(_renderer.RingFlashes, _renderer.IntroFrames, _renderer.LiveClears,
+        RingMissing: !_renderer.LastFrameRingComposed, Refresh: OverlayVisorRefreshCounts.Read());
+
     /// <summary>Whether the visor still moves (marquees, rings, the notice), so another frame is due.</summary>
     internal bool Animating(double now) => _renderer.Animating(now);
 

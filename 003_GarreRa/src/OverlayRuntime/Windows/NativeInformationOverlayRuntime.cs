@@ -112,6 +112,7 @@ public sealed class NativeInformationOverlayRuntime : IInformationOverlayRuntime
             _ => _state.WindowState,
         };
         Show(state == "open");
+        OverlayVisorRefreshCounts.Sync();
         Present();
         return Publish(new(workspace.Revision, state, state == "open", (fallback ? OverlaySkin.Default : skin).ToString(), fallback));
     }
@@ -130,7 +131,7 @@ public sealed class NativeInformationOverlayRuntime : IInformationOverlayRuntime
     {
         if (_workspace is not { } workspace || _window is not { } window) return;
         var scene = new OverlaySceneSnapshot([], false, OverlaySceneContext.Local(workspace.Settings.ScenePreference));
-        window.Present(OverlayVisorSceneBuilder.Build(workspace, scene, null, LocalVitals));
+        window.Present(OverlayVisorSceneBuilder.Build(workspace, scene, null, LocalVitals), 0, LocalVitals.Vitals);
     }
 
     /// <summary>
@@ -204,7 +205,7 @@ public sealed class NativeInformationOverlayRuntime : IInformationOverlayRuntime
             // Open time is counted from samples at least every second (the clock drops longer gaps).
             // The visor's scene follows the own health reading at the same pace.
             var usage = new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background,
-                (_, _) => { _usage.Sample(_state.IsVisible, Stopwatch.GetTimestamp()); Present(); SamplePet(); }, _dispatcher);
+                (_, _) => { _usage.Sample(_state.IsVisible, Stopwatch.GetTimestamp()); OverlayVisorRefreshCounts.Timer(); Present(); SamplePet(); }, _dispatcher);
             _started.Set();
             if (!_disposed) Dispatcher.Run();
             usage.Stop();
