@@ -54,9 +54,10 @@ internal sealed class OverlayCompositionHudWindow : Window, IDisposable
 
     internal void SetVisible(bool visible)
     {
-        if (visible == IsVisible) return;
+        // Frames are drawn only while the window shows.
+        Wpf.CompositionTarget.Rendering -= OnRendering;
         if (visible) { RefreshWithDpi(); Show(); _dirty = true; Wpf.CompositionTarget.Rendering += OnRendering; }
-        else { Wpf.CompositionTarget.Rendering -= OnRendering; Hide(); }
+        else Hide();
     }
 
     /// <summary>The scene the next frame draws, with how many of its rows are the own one and the own health reading.</summary>
