@@ -2,7 +2,7 @@ using GarreRa.Desktop;
 
 namespace GarreRa.OverlayRuntime.Tests;
 
-/// <summary>The in-game information overlay's pure rules: roster paging cues, shard labels and the own health ring.</summary>
+/// <summary>The in-game information overlay's pure rules: the visor's scene, roster paging cues, shard labels and the own health ring.</summary>
 public sealed class OverlayVisorTests
 {
     private static readonly DateTimeOffset T0 = new(2026, 12, 14, 9, 0, 0, TimeSpan.Zero);
