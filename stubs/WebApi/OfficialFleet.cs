@@ -3,7 +3,9 @@
 // the RSI site lists it, sent to POST /rsi/orgs: its short code (sid), name, description and its
 // members by game handle with their rank (1 the top rank). A signed-in member belongs to the
 // organization that lists the handle the game identity check verified for it; the members the
-// service knows are those that called it with that handle verified. Everything is kept in memory.
+// service knows are those that called it with that handle verified. It also stands in for the
+// relay's privacy publication paths, whose official lane gives each member its live status.
+// Everything is kept in memory.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -51,6 +53,18 @@ internal static class OfficialFleetEndpoints
 
         app.MapGet("/app-api/official-fleet/runtime-members", (HttpContext http, string sid) =>
             ForMember(http, sid, org => org.Runtime()));
+
+        // The relay's side of the app's privacy publication, one path per lane: each keeps the
+        // member's last publication; the official lane's presence (none once withdrawn, or while
+        // the player is hidden) is the member's live status in its organization.
+        app.MapPost("/api/privacy/v1/publication/{lane:regex(^(ordinary|official)$)}", async (HttpContext http, string lane) =>
+        {
+            if (platform.Bearer(http) is not { } family) return Results.Unauthorized();
+            if (!platform.OwnsSession(family, http)) return Platform.Refused(409, "session.replaced");
+            var body = await http.Request.ReadFromJsonAsync<JsonElement>();
+            fleets.Publish(family.Member, lane, body);
+            return Results.Json(new { lane, revision = body.GetProperty("revision").GetInt64() });
+        });
 
         // Announcements and rally broadcasts. A change is applied once per clientRequestId, made
         // under the current policy revision; an edit or withdrawal names the item revision it saw.
@@ -156,6 +170,7 @@ internal sealed class Fleets
     private readonly object _gate = new();
     private readonly Dictionary<long, FleetOrg> _orgs = [];
     private readonly Dictionary<string, Member> _members = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<(long Member, string Lane), JsonElement> _published = [];
     private long _next = 7000;
 
     internal long? Register(JsonElement body)
@@ -172,6 +187,22 @@ internal sealed class Fleets
             _orgs.Add(org.Id, org);
             return org.Id;
         }
+    }
+
+    /// <summary>
+    /// Keeps the member's last publication of <paramref name="lane"/>.
+    /// </summary>
+    internal void Publish(Member member, string lane, JsonElement body)
+    {
+        lock (_gate) _published[(member.Id, lane)] = body.Clone();
+    }
+
+    /// <summary>
+    /// The presence the member's official lane last published, or null.
+    /// </summary>
+    internal string? LiveStatus(Member member)
+    {
+        lock (_gate) return _published.TryGetValue((member.Id, "official"), out var body) ? Platform.Text(body, "presence") : null;
     }
 
     internal FleetOrg? Find(string sid)
@@ -625,8 +656,9 @@ internal sealed class FleetOrg(Fleets fleets, long id, string sid, string name, 
     }
 
     /// <summary>
-    /// The known members with whether they are signed in on a device now, each identity observed
-    /// just now and vouched for five seconds. The revision moves whenever who is signed in changes.
+    /// The known members with whether they are signed in on a device now and the live status their
+    /// official publication lane gave, each identity observed just now and vouched for five
+    /// seconds. The revision moves whenever who is signed in, or a live status, changes.
     /// </summary>
     internal long RuntimeRevision()
     {
@@ -645,11 +677,11 @@ internal sealed class FleetOrg(Fleets fleets, long id, string sid, string name, 
             identityObservedAtUtc = now,
             identityValidUntilUtc = now.AddSeconds(5),
             online = row.Member.ActiveFamily is { Replaced: false },
-            liveStatus = "appOnline",
+            liveStatus = fleets.LiveStatus(row.Member),
         }).ToArray();
         lock (this)
         {
-            var state = string.Join(",", members.Select(m => m.memberId + ":" + m.online));
+            var state = string.Join(",", members.Select(m => m.memberId + ":" + m.online + ":" + m.liveStatus));
             if (state != _runtimeState) { _runtimeState = state; _runtimeRevision++; }
             return new { revision = _runtimeRevision, members };
         }

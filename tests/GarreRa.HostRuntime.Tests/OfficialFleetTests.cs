@@ -8,7 +8,7 @@ public sealed class OfficialFleetTests
     /// <summary>
     /// A member signed in on its own host (and browser) whose game handle is verified.
     /// </summary>
-    private sealed record Pilot(HostConnection Host, HttpClient Browser, JsonNode Context, long Generation) : IAsyncDisposable
+    internal sealed record Pilot(HostConnection Host, HttpClient Browser, JsonNode Context, long Generation) : IAsyncDisposable
     {
         internal Task<JsonNode> RequestAsync(string name, object? payload = null) => Host.RequestAsync(name, payload, Generation, Context);
 
@@ -19,7 +19,7 @@ public sealed class OfficialFleetTests
         }
     }
 
-    private static async Task<Pilot> PilotAsync(WebApiStub stub, string handle)
+    internal static async Task<Pilot> PilotAsync(WebApiStub stub, string handle)
     {
         var browser = stub.Browser();
         var host = await HostConnection.StartAsync(null, stub.Settings(browser));
@@ -55,7 +55,7 @@ public sealed class OfficialFleetTests
     /// GRA on a started stand-in with its leader and its editor signed in, both known to the fleet
     /// service once each read its fleet.
     /// </summary>
-    private sealed record Fleet(WebApiStub Stub, Pilot Lead, Pilot Editor, string SourceRef) : IAsyncDisposable
+    internal sealed record Fleet(WebApiStub Stub, Pilot Lead, Pilot Editor, string SourceRef) : IAsyncDisposable
     {
         public async ValueTask DisposeAsync()
         {
@@ -65,7 +65,7 @@ public sealed class OfficialFleetTests
         }
     }
 
-    private static async Task<Fleet> FleetAsync()
+    internal static async Task<Fleet> FleetAsync()
     {
         var stub = await WebApiStub.StartAsync();
         await RegisterFleetAsync(stub);

@@ -9,8 +9,8 @@ using GarreRa.NativeBridge;
 namespace GarreRa.HostRuntime.Tests;
 
 /// <summary>
-/// The presence visibility chosen on the device, and the two publication lanes on made inputs
-/// (nothing in the program creates the pair yet).
+/// The presence visibility chosen on the device, and the two publication lanes: through the
+/// started host, and on made inputs.
 /// </summary>
 public sealed class PrivacyPublicationTests
 {
@@ -50,6 +50,33 @@ public sealed class PrivacyPublicationTests
             clients = (await http.GetFromJsonAsync<JsonObject>(new Uri(stub.Address, "app-stats")))!;
         } while (clients.Count == 0 && DateTime.UtcNow < deadline);
         Assert.False(Assert.Single(clients).Value!["CountedOnline"]!.GetValue<bool>());
+    }
+
+    [Fact]
+    public async Task AFleetMemberSeesThePresenceAnotherMembersHostPublishesAndNothingWhileThatPlayerIsHidden()
+    {
+        await using var fleet = await OfficialFleetTests.FleetAsync();
+
+        // The lanes publish every five seconds when the activity changed.
+        async Task<string?> EditorSeenAsync(string expected)
+        {
+            string? seen;
+            var deadline = DateTime.UtcNow.AddSeconds(20);
+            do
+            {
+                var members = (await fleet.Lead.RequestAsync("officialFleet.getRuntimeMembers",
+                    new { schemaVersion = 2, sourceRef = fleet.SourceRef }))["payload"]!["members"]!.AsArray();
+                seen = members.Single(m => m!["handle"]!.GetValue<string>() == "Vega_Editor")!["presence"]!.GetValue<string>();
+                if (seen == expected) break;
+                await Task.Delay(500);
+            } while (DateTime.UtcNow < deadline);
+            return seen;
+        }
+
+        Assert.Equal("appOnline", await EditorSeenAsync("appOnline"));
+        File.WriteAllText(Path.Combine(fleet.Editor.Host.DataRoot, LocalPrivacyStore.FileName),
+            """{"schemaVersion":1,"revision":2,"visibility":"hidden"}""");
+        Assert.Equal("offline", await EditorSeenAsync("offline"));
     }
 
     [Fact]

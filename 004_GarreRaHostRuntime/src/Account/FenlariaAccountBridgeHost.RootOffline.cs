@@ -33,6 +33,7 @@ internal sealed partial class FenlariaAccountBridgeHost
         }
         await CancelLoginAsync().ConfigureAwait(false);
         _gameplayTime.Invalidate();
+        await StopSharingAsync(CancellationToken.None, shutdown: true).ConfigureAwait(false);
         await _device.ReleaseAsync().ConfigureAwait(false);
         return IsCurrent(account) && generation == Generation;
     }

@@ -345,10 +345,12 @@ internal sealed partial class FenlariaAccountBridgeHost : IFriendSharingRemote
     }
 
     /// <summary>
-    /// Ends the live publication; with <paramref name="shutdown"/> the relay is told the account
-    /// went offline. False when it could not be confirmed.
+    /// Ends the live publication to friends and withdraws both privacy publication lanes; with
+    /// <paramref name="shutdown"/> friends are told the account went offline. False when either
+    /// could not be confirmed.
     /// </summary>
-    internal Task<bool> StopSharingAsync(CancellationToken token, bool shutdown = false) => _sharing.StopAsync(token, shutdown);
+    internal async Task<bool> StopSharingAsync(CancellationToken token, bool shutdown = false) =>
+        (await Task.WhenAll(_sharing.StopAsync(token, shutdown), _publication.StopAsync(token)).ConfigureAwait(false)).All(static v => v);
 
     public async Task<FriendSharingRemoteSnapshot> ReadFriendSharingAsync(BridgeAccountContext owner, long generation, CancellationToken token) =>
         (await SharingAsync(owner, generation, HttpMethod.Get, "api/social/v1/sharing", null, token).ConfigureAwait(false))

@@ -58,6 +58,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
         // allows; the relay's friend sharing settings choose its fields.
         var privacy = new Privacy.LocalPrivacyStore(root);
         _sharing = new(this, PublicationInput, static () => true, () => privacy.ReadVisibility().Visibility);
+        StartPrivacyPublication(privacy);
         _recovery = new(_legacy.Http);
         _ideas = new(settings.RelayOrigin, _device.CreateHandler());
         _legacyCredentials = new(root);
@@ -284,7 +285,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
             if (_account is null || _context != context) throw new AccountBridgeHostException("account.context_changed");
             account = _account;
         }
-        await _sharing.StopAsync(token).ConfigureAwait(false);
+        await StopSharingAsync(token).ConfigureAwait(false);
         await _device.ReleaseAsync(token).ConfigureAwait(false);
         try
         {
@@ -385,6 +386,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
             account = _account;
         }
         _gameplayTime.Invalidate();
+        await StopSharingAsync(CancellationToken.None, shutdown: true).ConfigureAwait(false);
         await _device.ReleaseAsync().ConfigureAwait(false);
         var stamp = _vault.Retire(OAuthPkceClient.AccountKey(account.Session.AuthorityId, account.Session.Subject),
             () => IsCurrent(account) && generation == Generation);
@@ -433,6 +435,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeHost, IA
             _login?.Cancel();
         }
         _sharing.Dispose();
+        _publication.Dispose();
         _gameplayTime.Dispose();
         _legacy.Dispose();
         _ideas.Dispose();
