@@ -102,7 +102,14 @@ public sealed class OfficialFleetTests
             new { schemaVersion = 1, sourceRef, search = "", page = 1, pageSize = 25, memberSource = "publicRsiRoster" }))["payload"]!;
         Assert.Equal(3, roster["total"]!.GetValue<int>());
         Assert.Equal("Recruit", Text(roster["members"]![2]!["rank"]));
-        var online = (await lead.RequestAsync("officialFleet.getRuntimeMembers", new { schemaVersion = 2, sourceRef }))["payload"]!;
+        // Each member's host publishes its presence shortly after its identity check.
+        JsonNode online;
+        for (var tries = 0; ; tries++)
+        {
+            online = (await lead.RequestAsync("officialFleet.getRuntimeMembers", new { schemaVersion = 2, sourceRef }))["payload"]!;
+            if (tries == 40 || online["members"]!.AsArray().All(m => Text(m!["presence"]) == "appOnline")) break;
+            await Task.Delay(250);
+        }
         Assert.All(online["members"]!.AsArray(), m => Assert.Equal("appOnline", Text(m!["presence"])));
 
         var otherFleet = await lead.RequestAsync("officialFleet.getMembers",
