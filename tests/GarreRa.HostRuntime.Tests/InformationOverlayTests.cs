@@ -9,7 +9,7 @@ namespace GarreRa.HostRuntime.Tests;
 public sealed class InformationOverlayTests
 {
     /// <summary>An overlay runtime that keeps the workspaces it is given.</summary>
-    private sealed class Runtime : IInformationOverlayRuntime
+    internal sealed class Runtime : IInformationOverlayRuntime
     {
         internal List<(InformationOverlayRuntimeCommand Command, InformationOverlayRuntimeWorkspace Workspace)> Given { get; } = [];
         public ValueTask<InformationOverlayRuntimeSnapshot> ExecuteAsync(InformationOverlayRuntimeCommand command,

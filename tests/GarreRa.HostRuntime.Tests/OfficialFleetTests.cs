@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using GarreRa.HostRuntime.Host;
 using static GarreRa.HostRuntime.Tests.AccountTests;
 
 namespace GarreRa.HostRuntime.Tests;
@@ -8,7 +9,7 @@ public sealed class OfficialFleetTests
     /// <summary>
     /// A member signed in on its own host (and browser) whose game handle is verified.
     /// </summary>
-    private sealed record Pilot(HostConnection Host, HttpClient Browser, JsonNode Context, long Generation) : IAsyncDisposable
+    internal sealed record Pilot(HostConnection Host, HttpClient Browser, JsonNode Context, long Generation) : IAsyncDisposable
     {
         internal Task<JsonNode> RequestAsync(string name, object? payload = null) => Host.RequestAsync(name, payload, Generation, Context);
 
@@ -19,10 +20,10 @@ public sealed class OfficialFleetTests
         }
     }
 
-    private static async Task<Pilot> PilotAsync(WebApiStub stub, string handle)
+    internal static async Task<Pilot> PilotAsync(WebApiStub stub, string handle, DesktopParts? desktop = null)
     {
         var browser = stub.Browser();
-        var host = await HostConnection.StartAsync(null, stub.Settings(browser));
+        var host = await HostConnection.StartAsync(null, stub.Settings(browser), desktop);
         var login = await host.RequestAsync("account.login");
         var context = login["accountContext"]!;
         var generation = await EventAsync(host, "account.changed");
@@ -36,7 +37,7 @@ public sealed class OfficialFleetTests
     /// The organization GRA as the RSI site lists it: Nova_Lead at the top rank, Vega_Editor at
     /// rank 4 and Orion_Quiet, who does not use the app, at rank 5.
     /// </summary>
-    private static async Task RegisterFleetAsync(WebApiStub stub)
+    internal static async Task RegisterFleetAsync(WebApiStub stub)
     {
         using var site = stub.Browser();
         await stub.PostAsync(site, "rsi/orgs", new

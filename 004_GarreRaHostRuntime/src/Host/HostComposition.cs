@@ -64,6 +64,9 @@ internal sealed partial class HostComposition : IAsyncDisposable
         native = composition.Own(new NativeAccountRuntimeBinding(account));
         var mode = account.FirstUseMode!;
         composition.Generation = Generation;
+        // The rosters of the overlay's module sources (the official fleet, the communities) are read
+        // for the signed-in account from its account host.
+        overlay.Modules = new OverlayModuleSourceReader(() => account.CurrentOverlaySourceScope, account.Host, account.Host);
 
         // The front end's executable is not known to this host, so no installer source is read.
         var startup = new FirstUseStartupReader(root, static () => null);

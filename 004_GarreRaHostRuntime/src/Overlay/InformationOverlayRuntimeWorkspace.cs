@@ -28,4 +28,10 @@ public sealed record InformationOverlayRuntimeWorkspace(
     public bool IsPresetCorrupt { get; init; }
 
     public bool HasInvalidConfiguration => IsPresetCorrupt || HasInvalidSourceConfiguration;
+
+    /// <summary>
+    /// Where each module of the preset reads from and the rosters read for it, as the host last
+    /// read them for the signed-in account; null until they are read.
+    /// </summary>
+    public InformationOverlayModuleReadResult? Modules { get; init; }
 }

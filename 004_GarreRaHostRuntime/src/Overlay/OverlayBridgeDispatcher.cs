@@ -28,6 +28,7 @@ public sealed class OverlayBridgeDispatcher : IBridgeRequestDispatcher
     private readonly Func<long> _generation;
     private readonly IInformationOverlayRuntime? _runtime;
     private readonly object _gate = new();
+    private long _syncs;
     private volatile bool _disposed;
 
     public OverlayBridgeDispatcher(string root, Func<long> generation, IInformationOverlayRuntime? runtime = null)
@@ -36,6 +37,12 @@ public sealed class OverlayBridgeDispatcher : IBridgeRequestDispatcher
         _generation = generation;
         _runtime = runtime;
     }
+
+    /// <summary>
+    /// The read of the active preset's module sources for the signed-in account, whose rosters the
+    /// runtime is handed after each sync; without it the runtime gets the workspace alone.
+    /// </summary>
+    internal OverlayModuleSourceReader? Modules { get; set; }
 
     public static bool Handles(string name) => name is GetRequest or UpdateRequest or WorkspaceReadRequest or WorkspaceMutateRequest;
 
@@ -118,15 +125,25 @@ public sealed class OverlayBridgeDispatcher : IBridgeRequestDispatcher
 
     /// <summary>
     /// Hands the active preset to the overlay runtime without waiting for it; the runtime reports
-    /// its own state to its subscribers.
+    /// its own state to its subscribers. Once its module sources are read for the signed-in
+    /// account, the preset is handed again with them, unless a newer sync came meanwhile.
     /// </summary>
     private void Sync(OverlayWorkspaceReadResult result)
     {
-        if (_runtime is null || result.StorageState is not ("ready" or "defaulted")) return;
+        if (_runtime is not { } runtime || result.StorageState is not ("ready" or "defaulted")) return;
         var active = result.Active;
-        _ = _runtime.ExecuteAsync(InformationOverlayRuntimeCommand.Sync, new(result.Revision, active.Settings, active.Layout,
+        var workspace = new InformationOverlayRuntimeWorkspace(result.Revision, active.Settings, active.Layout,
             result.Hotkey.Binding, result.Hotkey.Enabled, GameLogSessionSnapshot.Empty, InformationOverlayLanguage.Resolve(""),
-            active.Sources)).AsTask();
+            active.Sources);
+        _ = runtime.ExecuteAsync(InformationOverlayRuntimeCommand.Sync, workspace).AsTask();
+        if (Modules is not { } modules) return;
+        var sync = Interlocked.Increment(ref _syncs);
+        _ = Task.Run(async () =>
+        {
+            var read = await modules.ReadAsync(workspace, CancellationToken.None).ConfigureAwait(false);
+            if (read.Frame is not null && !_disposed && Interlocked.Read(ref _syncs) == sync)
+                await runtime.ExecuteAsync(InformationOverlayRuntimeCommand.Sync, workspace with { Modules = read }).ConfigureAwait(false);
+        });
     }
 
     private static T? Optional<T>(JsonElement payload, string name, Func<JsonElement, T> parse) where T : class =>
