@@ -132,4 +132,33 @@ public sealed class OverlayVisorTests
         Assert.Equal("Cutlass", scene.Members[1].Ship);
         Assert.Equal("18区", OverlayVisorSceneBuilder.Build(workspace with { Language = "zh" }, roster, null, default).YouAt);
     }
+
+    [Fact]
+    public void The_visor_shows_the_members_roster_the_host_read_with_the_own_member_as_the_own_row()
+    {
+        var settings = GarreRa.Core.Overlay.OverlayDisplaySettings.Default with { ShowMembers = true };
+        var workspace = new GarreRa.HostRuntime.Overlay.InformationOverlayRuntimeWorkspace(3, settings, [], "Ctrl+Alt+O", true,
+            GarreRa.HostRuntime.Presence.GameLogSessionSnapshot.Empty, "en");
+        Assert.Empty(OverlayVisorSceneBuilder.Roster(workspace).Scene.Players);
+
+        GarreRa.HostRuntime.Overlay.InformationOverlayCommunityMember Member(string name, string presence, bool self) =>
+            new(name, name, "", presence, "Cutlass", "Area18", "", self);
+        var fleet = new GarreRa.HostRuntime.Overlay.InformationOverlayModuleContent(new(GarreRa.Core.Overlay.OverlaySourceMode.Fleet,
+                "organization:GRA", true), new(null, new("GRA", "Garrison Rangers", [Member("Nova", "inGame", true), Member("Vega", "appOnline", false)])),
+            false) { ChatSources = [] };
+        var read = new GarreRa.HostRuntime.Overlay.InformationOverlayModuleReadResult(new("owner", 1,
+            new Dictionary<GarreRa.Core.Overlay.OverlaySourceModule, GarreRa.HostRuntime.Overlay.InformationOverlayModuleContent>
+            {
+                [GarreRa.Core.Overlay.OverlaySourceModule.Members] = fleet,
+            }));
+
+        var (roster, self) = OverlayVisorSceneBuilder.Roster(workspace with { Modules = read });
+        var scene = OverlayVisorSceneBuilder.Build(workspace, roster, self, (OverlayVisorVitals.Alive, 0.5f));
+
+        Assert.Equal("Nova", self);
+        Assert.Equal(["Nova", "Vega"], scene.Members.Select(m => m.Name));
+        Assert.Equal([OverlayVisorMemberState.InGame, OverlayVisorMemberState.AppOnly], scene.Members.Select(m => m.State));
+        Assert.Equal((OverlayVisorVitals.Alive, OverlayVisorVitals.None), (scene.Members[0].Vitals, scene.Members[1].Vitals));
+        Assert.Equal("Cutlass", scene.Members[1].Ship);
+    }
 }

@@ -8,7 +8,8 @@ namespace GarreRa.Desktop;
 /// <summary>
 /// Builds the visor's scene from what the overlay has: the workspace the host hands it (which
 /// modules show, the opacity, the language, the own session from the game log), the roster of the
-/// scene it shows, and the own health reading for the ring on the own row.
+/// scene it shows (the one the host read for the workspace, <see cref="Roster"/>), and the own
+/// health reading for the ring on the own row.
 /// </summary>
 internal static class OverlayVisorSceneBuilder
 {
@@ -62,6 +63,23 @@ internal static class OverlayVisorSceneBuilder
             CountLabels = zh ? ["在线", "游戏中", "同服"] : ["Online", "In game", "Same server"],
             RealtimeUnknown = scene.Syncing ? (zh ? "同步中" : "Syncing") : "",
         };
+    }
+
+    /// <summary>
+    /// The roster the host read for the workspace: the members module's roster (the fleet or a
+    /// community its source names), each member a row with its presence, ship, location and shard,
+    /// and the name of the own member; without one the scene is this machine's alone.
+    /// </summary>
+    internal static (OverlaySceneSnapshot Scene, string? SelfName) Roster(InformationOverlayRuntimeWorkspace workspace)
+    {
+        var context = OverlaySceneContext.Local(workspace.Settings.ScenePreference);
+        if (workspace.Modules?.Frame?.Modules.GetValueOrDefault(OverlaySourceModule.Members) is not { Snapshot.Community: { } roster })
+            return (new([], false, context), null);
+        var players = roster.Members.Select(static member => new PlayerRow(member.Callsign)
+        {
+            SharedOnlineStatusValue = member.Presence, Ship = member.Ship, SharedLocation = member.Location, ServerShard = member.ServerShard,
+        }).ToArray();
+        return (new(players, false, context), roster.Members.FirstOrDefault(static member => member.IsSelf)?.Callsign);
     }
 
     /// <summary>The row state of a presence: in game (also paused, in a station or city), in the app only, away, or offline.</summary>

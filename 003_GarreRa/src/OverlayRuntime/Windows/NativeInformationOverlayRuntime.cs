@@ -124,14 +124,14 @@ public sealed class NativeInformationOverlayRuntime : IInformationOverlayRuntime
     }
 
     /// <summary>
-    /// Hands the window the visor's scene for the workspace and the own health. The scene is this
-    /// machine's alone: no reader of a fleet or community roster exists in the host yet.
+    /// Hands the window the visor's scene for the workspace, the roster the host read for it and
+    /// the own health.
     /// </summary>
     private void Present()
     {
         if (_workspace is not { } workspace || _window is not { } window) return;
-        var scene = new OverlaySceneSnapshot([], false, OverlaySceneContext.Local(workspace.Settings.ScenePreference));
-        window.Present(OverlayVisorSceneBuilder.Build(workspace, scene, null, LocalVitals), 0, LocalVitals.Vitals);
+        var (scene, self) = OverlayVisorSceneBuilder.Roster(workspace);
+        window.Present(OverlayVisorSceneBuilder.Build(workspace, scene, self, LocalVitals), 0, LocalVitals.Vitals);
     }
 
     /// <summary>
