@@ -4,7 +4,10 @@
 // from non-friends, recently played). A member chooses on the website (/account/friend-sharing,
 // by the member cookie) which fields of its live activity friends see; the app publishes that
 // activity live, and friends see it in their directory. What changes for another member is pushed
-// to it through the realtime stand-in.
+// to it through the realtime stand-in. Asked for the durable online clock (X-GarreRa-Last-Online:
+// hour-v1), a friend's row carries the whole UTC hour the friend last published its presence, kept
+// after it goes offline, while its settings share presence.
+using System.Globalization;
 using System.Text.Json;
 
 /// <summary>
@@ -26,7 +29,8 @@ internal sealed class SocialRelay(Platform platform, RelayRealtime realtime)
     {
         var social = new SocialRelay(platform, realtime);
         app.MapGet("/api/social/v1/friends", (HttpContext http, string? query) =>
-            social.Member(http) is not { } member ? Results.Unauthorized() : Results.Json(social.Directory(member, query)));
+            social.Member(http) is not { } member ? Results.Unauthorized()
+            : Results.Json(social.Directory(member, query, http.Request.Headers["X-GarreRa-Last-Online"] == "hour-v1")));
         app.MapPost("/api/social/v1/friends/{action}", async (HttpContext http, string action) =>
         {
             if (social.Writer(http) is not { } member) return social.Refusal(http);
@@ -112,9 +116,9 @@ internal sealed class SocialRelay(Platform platform, RelayRealtime realtime)
 
     /// <summary>
     /// The member's friends, requests both ways and blocks, and with a query the members whose
-    /// name or handle holds it.
+    /// name or handle holds it; with <paramref name="hours"/> each friend's last-online hour.
     /// </summary>
-    private object Directory(Member member, string? query)
+    private object Directory(Member member, string? query, bool hours)
     {
         lock (_gate)
         {
@@ -129,7 +133,7 @@ internal sealed class SocialRelay(Platform platform, RelayRealtime realtime)
                 conversationKey = relationship == "friend" ? ConversationKey(member.Id, other.Id) : null,
                 chatTargetRef = relationship == "friend" ? other.Id.ToString() : null,
                 actions,
-                shared = relationship == "friend" && _sharing.GetValueOrDefault(other.Id)?.Shared is { } shared ? shared : (JsonElement?)null,
+                shared = relationship == "friend" ? Shared(other.Id, hours) : null,
             };
             var results = string.IsNullOrWhiteSpace(query) ? [] : _seen.Values
                 .Where(other => other.Id != member.Id && (other.Nickname.Contains(query.Trim(), StringComparison.OrdinalIgnoreCase)
@@ -153,6 +157,20 @@ internal sealed class SocialRelay(Platform platform, RelayRealtime realtime)
                 results,
             };
         }
+    }
+
+    /// <summary>
+    /// What a friend shares live and, with <paramref name="hours"/> while it shares presence, the
+    /// whole UTC hour it last published its presence; null when neither is there.
+    /// </summary>
+    private Dictionary<string, JsonElement>? Shared(long friend, bool hours)
+    {
+        var sharing = _sharing.GetValueOrDefault(friend);
+        var shared = sharing?.Shared?.Deserialize<Dictionary<string, JsonElement>>();
+        if (hours && sharing is { LastOnline: { } at } && (sharing.Fields & 1) != 0)
+            (shared ??= [])["lastOnlineHour"] = JsonSerializer.SerializeToElement(
+                at.UtcDateTime.ToString("yyyy-MM-dd'T'HH':00:00Z'", CultureInfo.InvariantCulture));
+        return shared;
     }
 
     private string Relationship(long member, long other) =>
@@ -428,6 +446,7 @@ internal sealed class SocialRelay(Platform platform, RelayRealtime realtime)
                     foreach (var (field, bit) in new[] { ("presence", 1), ("ship", 2), ("location", 4), ("serverId", 8), ("serverRegion", 8), ("sameServer", 8) })
                         if ((sharing.Fields & bit) != 0 && body.GetProperty("shared").TryGetProperty(field, out var value)) shared[field] = value.Clone();
                     (sharing.Sequence, sharing.Shared) = (sequence, JsonSerializer.SerializeToElement(shared));
+                    if (shared.GetValueOrDefault("presence").ValueKind == JsonValueKind.String) sharing.LastOnline = DateTimeOffset.UtcNow;
                     break;
                 case "stop" or "offline":
                     if (session is not null && session == sharing.Session) (sharing.Session, sharing.Shared) = (null, null);
@@ -451,6 +470,7 @@ internal sealed class SocialRelay(Platform platform, RelayRealtime realtime)
         internal string? Session { get; set; }
         internal long Sequence { get; set; }
         internal JsonElement? Shared { get; set; }
+        internal DateTimeOffset? LastOnline { get; set; }
     }
 
     private sealed class Privacy

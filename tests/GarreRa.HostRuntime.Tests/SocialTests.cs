@@ -221,8 +221,11 @@ public sealed class SocialTests
         Assert.Equal("appOnline", Text(shared?["presence"]));
         Assert.Null(shared!["ship"]);
 
+        // Signed out, Nova shares nothing live; the row keeps the hour it was last online, today.
         await nova.PayloadAsync("account.logout");
-        Assert.Null(await SharedAsync());
+        var offline = await SharedAsync();
+        Assert.Null(offline?["presence"]);
+        Assert.Equal(0, offline?["lastOnlineDays"]?.GetValue<int>());
     }
 
     [Fact]

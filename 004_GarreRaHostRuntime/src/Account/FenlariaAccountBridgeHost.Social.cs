@@ -5,6 +5,7 @@ using GarreRa.Core.Presence;
 using GarreRa.HostRuntime.Auth;
 using GarreRa.HostRuntime.Friends;
 using GarreRa.HostRuntime.Privacy;
+using GarreRa.HostRuntime.Support;
 using GarreRa.NativeBridge;
 using FriendSharedFields = GarreRa.Core.Presence.PlayerSharedStateFields;
 
@@ -117,16 +118,28 @@ internal sealed partial class FenlariaAccountBridgeHost : IFriendSharingRemote
         try
         {
             data = await _social.SendAsync(session, HttpMethod.Get,
-                "api/social/v1/friends" + (string.IsNullOrEmpty(query) ? "" : "?query=" + Uri.EscapeDataString(query)), null, token).ConfigureAwait(false);
+                "api/social/v1/friends" + (string.IsNullOrEmpty(query) ? "" : "?query=" + Uri.EscapeDataString(query)), null, token,
+                lastOnline: true).ConfigureAwait(false);
         }
         catch (SocialRelayRefusal refusal)
         {
             throw FriendsReadFailures.FromStatus(refusal.Status);
         }
         var view = data.Deserialize<FriendsView>(BridgeProtocol.JsonOptions);
-        return view is { Friends: not null, Incoming: not null, Outgoing: not null, Blocked: not null, Results: not null }
-            && FriendsDirectoryPages.Groups.All(group => data.TryGetProperty(group, out _))
-            ? view : throw new AccountBridgeHostException("friends.data_invalid");
+        if (view is not { Friends: not null, Incoming: not null, Outgoing: not null, Blocked: not null, Results: not null }
+            || !FriendsDirectoryPages.Groups.All(group => data.TryGetProperty(group, out _)))
+            throw new AccountBridgeHostException("friends.data_invalid");
+        // Each shared row shows its last-online hour (else its legacy instant) as local calendar days.
+        var now = DateTimeOffset.UtcNow;
+        FriendView[] Days(FriendView[] rows, string group) => [.. rows.Select((row, index) => row.Shared is { } shared
+            ? row with { Shared = shared with { LastOnlineDays = LastOnlineDays.Resolve(
+                LastOnlineDays.ReadHour(data.GetProperty(group)[index].GetProperty("shared")), shared.LastOnlineAt, now) } }
+            : row)];
+        return view with
+        {
+            Friends = Days(view.Friends, "friends"), Incoming = Days(view.Incoming, "incoming"), Outgoing = Days(view.Outgoing, "outgoing"),
+            Blocked = Days(view.Blocked, "blocked"), Results = Days(view.Results, "results"),
+        };
     }
 
     /// <summary>

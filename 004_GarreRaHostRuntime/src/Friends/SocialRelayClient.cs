@@ -29,13 +29,15 @@ internal sealed class SocialRelayClient : IDisposable
     /// One relay call with the platform bearer; returns the answer's JSON object. A refused bearer
     /// throws <see cref="FenlariaApiAuthenticationException"/>, a refusal with a reason
     /// <see cref="SocialRelayRefusal"/>, any other failure <see cref="HttpRequestException"/> with
-    /// its status.
+    /// its status. With <paramref name="lastOnline"/> the relay is asked for the rows' last-online
+    /// hour (<see cref="LastOnlineDays"/>).
     /// </summary>
     internal async Task<JsonElement> SendAsync(FenlariaOAuthSession session, HttpMethod method, string route, object? body,
-        CancellationToken token)
+        CancellationToken token, bool lastOnline = false)
     {
         using var request = new HttpRequestMessage(method, route);
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", session.AccessToken);
+        if (lastOnline) LastOnlineDays.Apply(request);
         if (body is not null) request.Content = JsonContent.Create(body);
         using var response = await _http.SendAsync(request, token).ConfigureAwait(false);
         if (response.StatusCode == HttpStatusCode.Unauthorized) throw new FenlariaApiAuthenticationException("The relay refused the bearer.");
