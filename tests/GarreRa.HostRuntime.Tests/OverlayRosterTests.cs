@@ -45,4 +45,36 @@ public sealed class OverlayRosterTests
         }
         throw new TimeoutException();
     }
+
+    [Fact]
+    public async Task A_member_signing_in_later_reaches_the_overlay_while_the_preset_is_bound_to_the_fleet()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        await RegisterFleetAsync(stub);
+        var runtime = new InformationOverlayTests.Runtime();
+        await using var lead = await PilotAsync(stub, "Nova_Lead", new DesktopParts { Overlay = runtime });
+        await lead.RequestAsync("officialFleet.getCurrent");
+        var read = (await lead.Host.RequestAsync("overlay.workspace.read", null, lead.Generation))["payload"]!;
+        await lead.Host.RequestAsync("overlay.settings.update",
+            new { schemaVersion = 1, revision = read["revision"]!.GetValue<long>(), settings = new { showMembers = true } }, lead.Generation);
+        await lead.Host.RequestAsync("overlay.workspace.mutate", new
+        {
+            schemaVersion = 1, revision = read["revision"]!.GetValue<long>() + 1, kind = "configurePresetSources",
+            presetId = Text(read["activePresetId"]),
+            sources = new { binding = new { mode = "fleet" }, modules = new { }, chatSources = Array.Empty<object>() },
+        }, lead.Generation);
+
+        await using var editor = await PilotAsync(stub, "Vega_Editor");
+        await editor.RequestAsync("officialFleet.getCurrent");
+
+        for (var deadline = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < deadline; await Task.Delay(200))
+        {
+            lock (runtime.Given)
+                if (runtime.Given.Select(given => given.Workspace.Modules?.Frame).OfType<InformationOverlayModuleFrame>()
+                    .Any(frame => frame.Modules[Core.Overlay.OverlaySourceModule.Members].Snapshot?.Community?.Members
+                        .Any(m => m is { Callsign: "Vega_Editor", Presence: "appOnline" }) == true))
+                    return;
+        }
+        throw new TimeoutException();
+    }
 }

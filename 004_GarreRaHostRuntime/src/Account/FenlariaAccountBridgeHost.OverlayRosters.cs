@@ -7,9 +7,10 @@ namespace GarreRa.HostRuntime.Account;
 /// <summary>
 /// The rosters the information overlay shows for the signed-in account: its official fleet (the
 /// members who use the app now, as <c>officialFleet.getRuntimeMembers</c> reads them) and its
-/// communities (their members, as <c>communities.workspace</c> reads them).
+/// communities (their members, as <c>communities.workspace</c> reads them), and the waits on
+/// their changes.
 /// </summary>
-internal sealed partial class FenlariaAccountBridgeHost : IOverlayFleetReader, IOverlayCommunityReader
+internal sealed partial class FenlariaAccountBridgeHost : IOverlayFleetReader, IOverlayCommunityReader, IOverlayCommunityChangeReader
 {
     /// <summary>
     /// The account's organization (its sid as the code, its sourceRef as the reference), or null
@@ -76,5 +77,18 @@ internal sealed partial class FenlariaAccountBridgeHost : IOverlayFleetReader, I
         return new(target.Code, data.GetProperty("name").GetString()!, [.. data.GetProperty("members").EnumerateArray().Select(row =>
             new InformationOverlayCommunityMember(row.GetProperty("memberId").GetString()!, row.GetProperty("callsign").GetString()!,
                 row.GetProperty("role").GetString()!, "", "", "", "", false))]);
+    }
+
+    /// <summary>
+    /// Waits until the account's communities moved past the cursor, as <c>communities.wait</c>
+    /// does (the relay's realtime connection, else its long poll), within the generation.
+    /// </summary>
+    public async Task<OverlayActivityCursor> WaitForChangesAsync(BridgeAccountContext owner, long generation, OverlayActivityCursor after,
+        CancellationToken token)
+    {
+        if (generation != Generation) throw new AccountBridgeHostException("account.context_changed");
+        var waited = JsonSerializer.SerializeToElement(await WaitCommunityActivityAsync(owner,
+            JsonSerializer.SerializeToElement(new { instance = after.Instance, version = after.Version }), token).ConfigureAwait(false));
+        return after with { Instance = waited.GetProperty("instance").GetString()!, Version = waited.GetProperty("version").GetInt64() };
     }
 }

@@ -65,8 +65,9 @@ internal sealed partial class HostComposition : IAsyncDisposable
         var mode = account.FirstUseMode!;
         composition.Generation = Generation;
         // The rosters of the overlay's module sources (the official fleet, the communities) are read
-        // for the signed-in account from its account host.
-        overlay.Modules = new OverlayModuleSourceReader(() => account.CurrentOverlaySourceScope, account.Host, account.Host);
+        // for the signed-in account from its account host, and read again when the account changes.
+        overlay.Modules = new OverlayModuleSourceReader(() => account.CurrentOverlaySourceScope, account.Host, account.Host, account.Host);
+        if (account.Host is { } overlayAccount) overlayAccount.AccountChanged += _ => overlay.Resync();
 
         // The front end's executable is not known to this host, so no installer source is read.
         var startup = new FirstUseStartupReader(root, static () => null);

@@ -12,7 +12,8 @@ namespace GarreRa.HostRuntime.Overlay;
 /// cover the whole workspace: its presets, their layouts, sources and appearance options, and which
 /// preset is active. A change names the revision it read; a workspace that is corrupt or still
 /// waits for migration is not overwritten. The desktop's overlay runtime, where there is one, is
-/// synced with the workspace each request reads or saves.
+/// synced with the workspace each request reads or saves, when the account changes, and when a
+/// roster the active preset's sources show changes.
 /// </summary>
 public sealed class OverlayBridgeDispatcher : IBridgeRequestDispatcher
 {
@@ -29,6 +30,8 @@ public sealed class OverlayBridgeDispatcher : IBridgeRequestDispatcher
     private readonly IInformationOverlayRuntime? _runtime;
     private readonly object _gate = new();
     private long _syncs;
+    private OverlayRosterWatch? _watched;
+    private CancellationTokenSource? _watch;
     private volatile bool _disposed;
 
     public OverlayBridgeDispatcher(string root, Func<long> generation, IInformationOverlayRuntime? runtime = null)
@@ -124,9 +127,24 @@ public sealed class OverlayBridgeDispatcher : IBridgeRequestDispatcher
     }
 
     /// <summary>
+    /// Syncs the overlay runtime again with the saved workspace: the account changed, or a roster
+    /// the active preset's sources show moved. A workspace that cannot be read is left as it was.
+    /// </summary>
+    internal void Resync()
+    {
+        lock (_gate)
+        {
+            if (_disposed) return;
+            try { Sync(_store.Load()); }
+            catch (Exception) { }
+        }
+    }
+
+    /// <summary>
     /// Hands the active preset to the overlay runtime without waiting for it; the runtime reports
     /// its own state to its subscribers. Once its module sources are read for the signed-in
-    /// account, the preset is handed again with them, unless a newer sync came meanwhile.
+    /// account, the preset is handed again with them, unless a newer sync came meanwhile. While the
+    /// preset binds a source to a roster, that roster's changes are waited on and resync it.
     /// </summary>
     private void Sync(OverlayWorkspaceReadResult result)
     {
@@ -137,6 +155,14 @@ public sealed class OverlayBridgeDispatcher : IBridgeRequestDispatcher
             active.Sources);
         _ = runtime.ExecuteAsync(InformationOverlayRuntimeCommand.Sync, workspace).AsTask();
         if (Modules is not { } modules) return;
+        var watch = modules.Watch(workspace);
+        if (watch != _watched)
+        {
+            _watch?.Cancel();
+            _watched = watch;
+            _watch = watch is null ? null : new();
+            if (watch is not null) _ = modules.WatchAsync(watch, Resync, _watch!.Token);
+        }
         var sync = Interlocked.Increment(ref _syncs);
         _ = Task.Run(async () =>
         {
@@ -168,5 +194,9 @@ public sealed class OverlayBridgeDispatcher : IBridgeRequestDispatcher
         ValueTask.FromResult(new BridgeDispatchBatch(
             BridgeEnvelope.ErrorResponse(request, new BridgeError(code, "Overlay settings could not be read or saved.")), []));
 
-    public void Dispose() => _disposed = true;
+    public void Dispose()
+    {
+        _disposed = true;
+        lock (_gate) _watch?.Cancel();
+    }
 }

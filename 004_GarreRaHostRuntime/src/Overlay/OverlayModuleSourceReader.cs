@@ -7,12 +7,14 @@ namespace GarreRa.HostRuntime.Overlay;
 /// Reads the modules of a preset's sources for the signed-in account: the rosters its bindings
 /// name (the official fleet for an organization binding, a joined community for a community
 /// binding) are read from the account's readers, and each module is resolved against them. A
-/// roster that cannot be read leaves its source unavailable.
+/// roster that cannot be read leaves its source unavailable. While a preset binds a source to a
+/// roster, the roster's changes are waited on so that the preset is read again when they come.
 /// </summary>
 internal sealed class OverlayModuleSourceReader(
     Func<(BridgeAccountContext? Context, long Generation)> scope,
     IOverlayFleetReader? fleet,
-    IOverlayCommunityReader? communities)
+    IOverlayCommunityReader? communities,
+    IOverlayCommunityChangeReader? communityChanges = null)
 {
     internal async Task<InformationOverlayModuleReadResult> ReadAsync(InformationOverlayRuntimeWorkspace workspace, CancellationToken token)
     {
@@ -54,4 +56,53 @@ internal sealed class OverlayModuleSourceReader(
         return InformationOverlayModuleFrame.TryCapture(sources, context, key => snapshots.GetValueOrDefault(key), Current,
             snapshots.ContainsKey, OverlayModuleSourceResolver.VisibleModules(workspace.Settings));
     }
+
+    /// <summary>
+    /// The rosters whose changes the workspace's sources wait on for the signed-in account (the
+    /// official fleet, the communities), or null when it binds none or no account is signed in.
+    /// </summary>
+    internal OverlayRosterWatch? Watch(InformationOverlayRuntimeWorkspace workspace)
+    {
+        var (owner, generation) = scope();
+        if (owner is null || workspace.HasInvalidConfiguration || !workspace.UsesModuleSources) return null;
+        var sources = workspace.Sources!;
+        OverlaySourceBinding[] bindings = [sources.Binding, .. sources.Modules.Values, .. sources.ChatSources];
+        var watch = new OverlayRosterWatch(owner, generation,
+            fleet is not null && bindings.Any(static b => b.Mode is OverlaySourceMode.Organization or OverlaySourceMode.Channel or OverlaySourceMode.Fleet),
+            communityChanges is not null && bindings.Any(static b => b.Mode is OverlaySourceMode.Community or OverlaySourceMode.Account));
+        return watch.Fleet || watch.Communities ? watch : null;
+    }
+
+    /// <summary>
+    /// Waits on the watched rosters' changes until the account changes or the token is cancelled,
+    /// and calls <paramref name="changed"/> each time one moved; a failed wait is tried again
+    /// after a pause.
+    /// </summary>
+    internal Task WatchAsync(OverlayRosterWatch watch, Action changed, CancellationToken token)
+    {
+        async Task Wait(Func<OverlayActivityCursor, Task<OverlayActivityCursor>> next)
+        {
+            var cursor = new OverlayActivityCursor();
+            while (!token.IsCancellationRequested && scope() == (watch.Owner, watch.Generation))
+            {
+                try
+                {
+                    var moved = await next(cursor).ConfigureAwait(false);
+                    if (moved != cursor && !token.IsCancellationRequested) changed();
+                    cursor = moved;
+                }
+                catch (Exception) when (!token.IsCancellationRequested)
+                {
+                    await Task.Delay(TimeSpan.FromSeconds(5), token).ContinueWith(static _ => { }).ConfigureAwait(false);
+                }
+                catch (OperationCanceledException) { }
+            }
+        }
+        return Task.WhenAll(
+            watch.Fleet ? Wait(cursor => fleet!.WaitFleetChangesAsync(watch.Owner, watch.Generation, cursor, token)) : Task.CompletedTask,
+            watch.Communities ? Wait(cursor => communityChanges!.WaitForChangesAsync(watch.Owner, watch.Generation, cursor, token)) : Task.CompletedTask);
+    }
 }
+
+/// <summary>The account and generation a preset's rosters are watched for, and which rosters.</summary>
+internal sealed record OverlayRosterWatch(BridgeAccountContext Owner, long Generation, bool Fleet, bool Communities);
