@@ -161,7 +161,7 @@ public sealed class OverlayBridgeDispatcher : IBridgeRequestDispatcher
             _watch?.Cancel();
             _watched = watch;
             _watch = watch is null ? null : new();
-            if (watch is not null) _ = modules.WatchAsync(watch, Resync, _watch!.Token);
+            if (_watch?.Token is { } token) _ = Task.Run(() => modules.WatchAsync(watch!, Resync, token));
         }
         var sync = Interlocked.Increment(ref _syncs);
         _ = Task.Run(async () =>
