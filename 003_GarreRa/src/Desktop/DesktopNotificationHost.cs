@@ -53,7 +53,11 @@ public sealed class DesktopNotificationHost : IDesktopNotificationSink, IDisposa
         }
     }
 
-    /// <summary>The notice takes this host's language, theme and motion, then waits its turn.</summary>
+    /// <summary>
+    /// The notice takes this host's language, theme and motion, then waits its turn. The game
+    /// startup hint does not wait: the answer is whether it was placed over the game now, so a
+    /// launch whose game window is not in front yet is tried again.
+    /// </summary>
     private bool Accept(DesktopNotification notification)
     {
         if (_disposed) return false;
@@ -63,6 +67,8 @@ public sealed class DesktopNotificationHost : IDesktopNotificationSink, IDisposa
             Appearance = _light() ? "light" : "dark",
             ReduceMotion = _reduce(),
         };
+        if (notice.GameStartupHint is not null)
+            return DesktopCelebrationDeferral.CanDrain(AchievementCelebrationActivity.Shared, _visible.Count, _serial()) && Show(notice, DateTimeOffset.UtcNow);
         if (!DesktopCelebrationDeferral.Enqueue(_pending, notice, DateTimeOffset.UtcNow)) return false;
         Drain();
         return true;
@@ -77,9 +83,10 @@ public sealed class DesktopNotificationHost : IDesktopNotificationSink, IDisposa
             Show(_pending.Dequeue(), now);
     }
 
-    private void Show(DesktopNotification notice, DateTimeOffset now)
+    /// <summary>Shows the notice; false when it expired or could not be shown (or placed).</summary>
+    private bool Show(DesktopNotification notice, DateTimeOffset now)
     {
-        if (!DesktopCelebrationDeferral.Current(notice, now)) { notice.ReportDiagnostic("expired"); return; }
+        if (!DesktopCelebrationDeferral.Current(notice, now)) { notice.ReportDiagnostic("expired"); return false; }
         DesktopToastWindow? toast = null;
         void Dismiss() => toast?.Close();
         void Open()
@@ -94,7 +101,7 @@ public sealed class DesktopNotificationHost : IDesktopNotificationSink, IDisposa
                 var hint = new GameStartupHintCard(notice);
                 toast = new DesktopToastWindow(notice, hint, clickThrough: true);
                 toast.Show();
-                if (!toast.PlaceOverGame(hint.VisibleWidth)) { toast.Close(); notice.ReportDiagnostic("failed"); return; }
+                if (!toast.PlaceOverGame(hint.VisibleWidth)) { toast.Close(); notice.ReportDiagnostic("failed"); return false; }
                 hint.BeginPresentation(DesktopNotificationMotion.Enabled(notice.ReduceMotion), Dismiss);
             }
             else
@@ -108,13 +115,14 @@ public sealed class DesktopNotificationHost : IDesktopNotificationSink, IDisposa
         {
             toast?.Close();
             notice.ReportDiagnostic("failed");
-            return;
+            return false;
         }
         _visible.Add(toast);
         toast.Closed += (_, _) => { _visible.Remove(toast); Place(); Drain(); };
         Place();
         if (notice.PlaySound) System.Media.SystemSounds.Asterisk.Play();
         notice.ReportDiagnostic("shown");
+        return true;
     }
 
     /// <summary>Stacks the toasts of each corner in the order they came, each slot as high as the tallest.</summary>
