@@ -41,7 +41,8 @@ public sealed record DesktopParts
 
     public ILegacyHangarFilePicker? LegacyHangarPicker { get; init; }
 
-    public ICommunityLogoPicker? LogoPicker { get; init; }
+    /// <summary>Creates an image picker; each owner (community logo, ship image, idea image) takes its own.</summary>
+    public Func<ICommunityLogoPicker>? LogoPicker { get; init; }
 
     /// <summary>
     /// Whether the overlay is in eligible normal use of the pet appearance, as the overlay runtime

@@ -60,7 +60,7 @@ internal sealed partial class HostComposition : IAsyncDisposable
         var openUrl = settings.OpenUrl ?? ExternalBrowser.Opener(settings.BrowserCommand);
         var account = composition.Own(AccountBridgeRuntime.CreateRoot(root,
             new FirstUseOwners(application, overlay, notifications, reminder),
-            () => new FenlariaAccountBridgeHost(root, environment, openUrl, settings.RsiProfileUrl) { LogoPicker = desktop.LogoPicker }));
+            () => new FenlariaAccountBridgeHost(root, environment, openUrl, settings.RsiProfileUrl) { LogoPicker = desktop.LogoPicker?.Invoke() }));
         native = composition.Own(new NativeAccountRuntimeBinding(account));
         var mode = account.FirstUseMode!;
         composition.Generation = Generation;
@@ -149,7 +149,7 @@ internal sealed partial class HostComposition : IAsyncDisposable
         var journal = composition.Journal = composition.Own(new LocalGameEventJournal(new GarreRa.Core.Parsing.GameLogEventParser()));
         composition.Own(new LocalGameEventFeed(journal, Presence.SharedGameProcesses.Session, () => SelectedGameLog(root, listening: true)));
         // The signed-in account's achievements, awarded from the journal's rows.
-        composition.ComposeAchievements(root, settings, account, account.Host, journal, desktop.Celebrations, desktop.LogoPicker);
+        composition.ComposeAchievements(root, settings, account, account.Host, journal, desktop.Celebrations, desktop.LogoPicker?.Invoke());
         // The online review of first use: the online candidate's sign-in, identity review and game
         // identity steps, v1 and v2.
         composition.Route(new FirstUseOnlineReviewBridgeDispatcher(mode, Generation), FirstUseOnlineReviewBridgeDispatcher.Handles,
@@ -175,7 +175,7 @@ internal sealed partial class HostComposition : IAsyncDisposable
             static name => Hangar.HangarReaderDispatcher.Requests.Contains(name), Hangar.HangarReaderDispatcher.Capability);
         // Its ship images, published at the relay; the image comes from the desktop file dialog or,
         // without one, is the file a pick request names.
-        composition.Route(new Hangar.HangarImageDraftBridge(desktop.LogoPicker ?? new Communities.RequestPathLogoPicker(""),
+        composition.Route(new Hangar.HangarImageDraftBridge(desktop.LogoPicker?.Invoke() ?? new Communities.RequestPathLogoPicker(""),
                 () => account.CurrentOverlaySourceScope is var (owner, generation) ? (owner!, generation) : default,
                 owner => new Hangar.LocalHangarStore(root).Read(owner), new Hangar.LocalHangarStore(root))
             {
