@@ -7,8 +7,8 @@ namespace GarreRa.HostRuntime.Tests;
 
 /// <summary>
 /// The start with the parts the Windows desktop brings, stood in here: hangar notices reach its
-/// cards, a pinned in-game hangar card gets frames, and a press of its global hotkey raises the
-/// menu intent.
+/// cards (placed and previewed as the notification settings say), a pinned in-game hangar card
+/// gets frames, and a press of its global hotkey raises the menu intent.
 /// </summary>
 public sealed class DesktopTests
 {
@@ -59,6 +59,7 @@ public sealed class DesktopTests
         };
         await using var host = await HostConnection.StartAsync(configure: settings => settings with { ApiBase = server.Base }, desktop: desktop);
 
+        await host.RequestAsync("notificationSettings.update", new { schemaVersion = 1, revision = 0, position = "topLeft", preview = "hiddenDetails" });
         await host.RequestAsync("execHangar.read");
         var tested = await host.RequestAsync("execHangar.test");
         var pinned = await host.RequestAsync("execHangar.gameOverlay.pin", new { schemaVersion = 1, position = "topRight" });
@@ -69,6 +70,7 @@ public sealed class DesktopTests
         Assert.Equal("delivered", tested["payload"]!["deliveryState"]!.GetValue<string>());
         var card = Assert.Single(cards.Shown);
         Assert.True(card.ExecHangar!.Test);
+        Assert.Equal(("topLeft", "hiddenDetails"), (card.Position, card.Preview));
         Assert.True(pinned["payload"]!["pinned"]!.GetValue<bool>());
         for (var wait = 0; wait < 50 && inGame.Frames.Count == 0; wait++) await Task.Delay(100);
         lock (inGame.Frames) Assert.Equal("topRight", inGame.Frames[0].Position);

@@ -130,7 +130,7 @@ internal sealed partial class HostComposition : IAsyncDisposable
         // its pinned in-game card over the game, both from the Windows desktop: without them the
         // notices have nowhere to show and the overlay requests answer unavailable.
         var execHangar = composition.Own(new ExecHangarRuntime(root, composition.Own(new ExecHangarConfigClient(settings.ApiBase)),
-            new ExecHangarNoticeSender(desktop.Notifications).DeliverAsync, game: Presence.SharedGameProcesses.Session, network: account.DeviceNetwork));
+            new ExecHangarNoticeSender(desktop.Notifications, () => notifications.InspectLocalSetup()).DeliverAsync, game: Presence.SharedGameProcesses.Session, network: account.DeviceNetwork));
         composition.Own(new ExecHangarDriver(execHangar));
         var gameOverlay = desktop.ExecHangarOverlay is { } inGame
             ? composition.Own(new ExecHangarGameOverlay(token => execHangar.ReadAsync(false, token), inGame, Generation)) : null;

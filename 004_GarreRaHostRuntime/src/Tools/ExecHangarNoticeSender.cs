@@ -7,9 +7,10 @@ namespace GarreRa.HostRuntime.Tools;
 /// The runtime's delivery edge: one batch of notices (one boundary) becomes one desktop card. The
 /// answer is the delivery state the runtime keeps: "delivered" when the card was shown,
 /// "suppressed" when the batch was no longer current, "failed" when the desktop did not show it,
-/// and "unavailable" without a desktop (as off Windows).
+/// and "unavailable" without a desktop (as off Windows). The card is placed and previewed as the
+/// notification settings say.
 /// </summary>
-internal sealed class ExecHangarNoticeSender(IDesktopNotificationSink? desktop)
+internal sealed class ExecHangarNoticeSender(IDesktopNotificationSink? desktop, Func<LocalNotificationSettings> settings)
 {
     internal async ValueTask<string> DeliverAsync(ExecHangarDelivery delivery, CancellationToken token)
     {
@@ -25,7 +26,8 @@ internal sealed class ExecHangarNoticeSender(IDesktopNotificationSink? desktop)
         var body = notice.Boundary.ToLocalTime().ToString("HH:mm:ss");
         var content = new ExecHangarNotificationContent(notice.Opening, atBoundary, notice.Boundary, delivery.Config,
             delivery.MonitoringEndsAt, delivery.Mute, notice.Kind == "leave", delivery.Test);
-        var card = new DesktopNotification(Guid.NewGuid(), true, 0, 0, "fullContent", "bottomRight", title, body, delivery.IsCurrent,
+        var local = settings();
+        var card = new DesktopNotification(Guid.NewGuid(), true, 0, 0, local.Preview, local.Position, title, body, delivery.IsCurrent,
             false, null, null, false, content, null, delivery.Notices.Count, delivery.Test, null, null);
         return await desktop.TryPresentAsync(card, token).ConfigureAwait(false) ? "delivered"
             : delivery.IsCurrent() ? "failed" : "suppressed";
