@@ -2,6 +2,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
+using GarreRa.HostRuntime.Notifications;
 using static GarreRa.HostRuntime.Tests.AccountTests;
 
 namespace GarreRa.HostRuntime.Tests;
@@ -104,14 +105,17 @@ public sealed class MarketplaceTests
         internal HostConnection Host => host;
         internal JsonNode Context => context;
 
-        internal static async Task<Trader> SignInAsync(WebApiStub stub, HttpClient browser, string? root = null)
+        internal static async Task<Trader> SignInAsync(WebApiStub stub, HttpClient browser, string? root = null, IDesktopNotificationSink? desktop = null)
         {
-            var host = await HostConnection.StartAsync(root, stub.Settings(browser));
+            var host = await HostConnection.StartAsync(root, stub.Settings(browser), new Host.DesktopParts { Notifications = desktop });
             var login = await host.RequestAsync("account.login");
             return new(host, login["accountContext"]!, await EventAsync(host, "account.changed"));
         }
 
         internal Task<JsonNode> Request(string name, object payload) => host.RequestAsync(name, payload, generation, context);
+
+        /// <summary>A device request (no account context) at the trader's generation.</summary>
+        internal Task<JsonNode> DeviceRequest(string name, object payload) => host.RequestAsync(name, payload, generation);
 
         public ValueTask DisposeAsync() => host.DisposeAsync();
     }
@@ -174,6 +178,51 @@ public sealed class MarketplaceTests
         Assert.Equal("review", Text(Payload(received)["data"]!["action"]));
         Assert.Equal(5, Payload(reviews)["data"]!["rows"]![0]!["rating"]!.GetValue<int>());
         Assert.Equal(1, Payload(listings)["data"]!["items"]![0]!["remaining"]!.GetValue<int>());
+    }
+
+    private sealed class Cards : IDesktopNotificationSink
+    {
+        internal readonly List<DesktopNotification> Shown = [];
+        public ValueTask<bool> TryPresentAsync(DesktopNotification notification, CancellationToken cancellationToken = default)
+        {
+            lock (Shown) Shown.Add(notification);
+            return ValueTask.FromResult(true);
+        }
+    }
+
+    [Fact]
+    public async Task ATradeAtANewStageIsADesktopCardWhileTradeCardsAreOn()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        using var editor = stub.Browser();
+        await stub.PostAsync(editor, "market/items", new { id = 11, categoryId = 3, itemName = "石英", itemNameEn = "Quartz" });
+        await stub.PostAsync(editor, "market/locations", new { id = 1, name = "Area18" });
+        using var sellerBrowser = stub.Browser();
+        using var buyerBrowser = stub.Browser();
+        var cards = new Cards();
+        await using var seller = await Trader.SignInAsync(stub, sellerBrowser, desktop: cards);
+        await using var buyer = await Trader.SignInAsync(stub, buyerBrowser);
+        await seller.Request("tradeProfile.update", new { schemaVersion = 1, changes = new { tradeTime = new[] { 1, 1, 1, 1, 1, 1, 1 },
+            tradeStartTime = "00:00", tradeEndTime = "23:59", timezoneId = 1, userMobile = "qq 123456" } });
+        var created = await seller.Request("marketplace.listing.create", new { schemaVersion = 1, side = "sell", itemId = 11, quantity = 3, price = 500,
+            location = 1, visible = false, expiryDays = 7 });
+        await seller.Request("marketplace.trades", new { schemaVersion = 1 });
+        await seller.DeviceRequest("notificationSettings.update", new { schemaVersion = 1, revision = 0, tradeWindowsEnabled = false });
+
+        var started = await buyer.Request("marketplace.trade.start", new { schemaVersion = 1, orderNumber = Text(Payload(created)["data"]!["orderNumber"]), quantity = 1 });
+        var trade = Text(Payload(started)["data"]!["transactionNumber"]);
+        await seller.Request("marketplace.trades", new { schemaVersion = 1 });
+        var whileOff = cards.Shown.Count;
+        await seller.DeviceRequest("notificationSettings.update", new { schemaVersion = 1, revision = 1, tradeWindowsEnabled = true,
+            position = "topLeft", preview = "hiddenDetails" });
+        await seller.Request("marketplace.trade.ship", new { schemaVersion = 1, transactionNumber = trade });
+        await buyer.Request("marketplace.trade.receive", new { schemaVersion = 1, transactionNumber = trade });
+        await seller.Request("marketplace.trades", new { schemaVersion = 1 });
+
+        Assert.Equal(0, whileOff);
+        var card = Assert.Single(cards.Shown);
+        Assert.Equal("completed", card.Trade!.Kind);
+        Assert.Equal(("topLeft", "hiddenDetails"), (card.Position, card.Preview));
     }
 
     [Fact]

@@ -206,12 +206,12 @@ internal sealed partial class HostComposition : IAsyncDisposable
             Catalog.CatalogBridgeDispatcher.Capabilities);
         // The marketplace: its public reads on the game web API (HTTPS, or this machine), and the
         // signed-in trader's listings, contracts, trades and records through the account host, the
-        // local preferences and trade notices under the notification settings.
+        // local preferences and trade notices (in-app, and desktop cards) under the notification settings.
         var market = settings.ApiBase.Scheme == Uri.UriSchemeHttps || settings.ApiBase.IsLoopback
             ? composition.Own(new Marketplace.FenlariaMarketplaceReader(settings.ApiBase)) : null;
         composition.Route(new Marketplace.MarketplaceBridgeDispatcher(market, Generation, new(settings.ApiBase, () => account.Host,
                 new Marketplace.MarketplacePreferencesStore(root), () => notifications.InspectLocalSetup(), native.SocialNotification,
-                static () => CultureInfo.CurrentUICulture.Name)),
+                static () => CultureInfo.CurrentUICulture.Name, desktop.Notifications)),
             Marketplace.MarketplaceBridgeDispatcher.Handles, [.. Marketplace.MarketplaceBridgeDispatcher.Capabilities]);
         // The account itself: the requests of the account areas that work.
         composition.Route(native, static name => FenlariaAccountBridgeHost.EnabledRequests.Contains(name),

@@ -25,7 +25,8 @@ namespace GarreRa.HostRuntime.Marketplace;
 /// local preferences of the signed-in account, or of this device without an account context.</item>
 /// </list>
 /// Lists take page; trader chat is in MarketplaceBridgeDispatcher.Chat.cs. A trade read that finds a trade at a new stage sends <c>social.notification</c>
-/// with its <see cref="TradeNotificationContent"/> while in-app notifications are on.
+/// with its <see cref="TradeNotificationContent"/> while in-app notifications are on, and hands it to the desktop's notification
+/// cards, when there are any, while trade cards are on.
 /// </summary>
 internal sealed partial class MarketplaceBridgeDispatcher : IMarketplaceTraderProfileTargets
 {
@@ -36,10 +37,11 @@ internal sealed partial class MarketplaceBridgeDispatcher : IMarketplaceTraderPr
     /// <summary>
     /// What the trader's requests go through: the game web API base (for the chat link), the
     /// account host, the local preferences, the notification settings, the in-app notice event of a
-    /// generation and the notice language.
+    /// generation, the notice language and the desktop's notification cards (none off Windows).
     /// </summary>
     internal sealed record TraderServices(Uri Api, Func<FenlariaAccountBridgeHost?> Account, MarketplacePreferencesStore Preferences,
-        Func<LocalNotificationSettings> Notifications, Func<long, object, BridgeEnvelope> Notice, Func<string> Language);
+        Func<LocalNotificationSettings> Notifications, Func<long, object, BridgeEnvelope> Notice, Func<string> Language,
+        IDesktopNotificationSink? Desktop);
 
     private async Task<BridgeDispatchBatch> TraderAsync(BridgeEnvelope request, CancellationToken token)
     {
@@ -89,7 +91,15 @@ internal sealed partial class MarketplaceBridgeDispatcher : IMarketplaceTraderPr
             case "marketplace.trades":
                 var trades = await Call(HttpMethod.Get, "sc/transactions/my-page?pageNo=" + page);
                 var projected = RawRows(trades).Select(row => JsonSerializer.SerializeToElement(MarketplaceTradePolicy.Project(row, Chat))).ToArray();
-                var notices = Stages(owner, projected, notify: true)
+                var found = Stages(owner, projected, notify: true);
+                var settings = found.Length > 0 ? trader.Notifications() : null;
+                // Each is also a desktop card, placed and previewed as the notification settings say.
+                if (trader.Desktop is { } desktop && settings is { TradeWindowsEnabled: true })
+                    foreach (var notice in found)
+                        await desktop.TryPresentAsync(new DesktopNotification(Guid.NewGuid(), true, request.SessionGeneration, 0, settings.Preview,
+                            settings.Position, notice.Content.Title, notice.Content.Body, () => request.SessionGeneration == generation(), false,
+                            null, notice.Content, false, null, null, 0, false, null, null), token).ConfigureAwait(false);
+                var notices = (settings is { InAppEnabled: true } ? found : [])
                     .Select(notice => trader.Notice(request.SessionGeneration, new { schemaVersion = 1, kind = "trade", notice.TransactionNumber, notice.Stage, trade = notice.Content })).ToArray();
                 return new(BridgeEnvelope.Response(request, new { schemaVersion = 1, data = new { items = projected, total = Total(trades) } }), notices);
             case "marketplace.trade.start":
@@ -154,8 +164,7 @@ internal sealed partial class MarketplaceBridgeDispatcher : IMarketplaceTraderPr
 
     /// <summary>
     /// Notes the stage of each trade and returns the notices of those seen before at another stage,
-    /// or new since an earlier read; the first read of an owner only notes. No notice while in-app
-    /// notifications are off.
+    /// or new since an earlier read; the first read of an owner only notes.
     /// </summary>
     private TradeNotificationEvent[] Stages(string owner, JsonElement[] trades, bool notify)
     {
@@ -172,7 +181,7 @@ internal sealed partial class MarketplaceBridgeDispatcher : IMarketplaceTraderPr
                 seen![number] = stage;
             }
         }
-        return notices.Count > 0 && trader.Notifications().InAppEnabled ? [.. notices] : [];
+        return [.. notices];
     }
 
     /// <summary>
