@@ -81,6 +81,9 @@ public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDi
     internal LocalGameplayTimeRuntime? FirstUseStatistics => _sources?.Statistics;
     internal LocalDeviceSetupReviewRuntime? DeviceReview { get; private set; }
 
+    /// <summary>The overlay's view of the confirmed profile's live game-log session, from the local sources now running.</summary>
+    internal Overlay.IInformationOverlayLocalSource LocalOverlaySource => new LocalOverlaySourceBinding(() => _sources?.Overlay);
+
     /// <summary>The account host of this runtime; a device-only root has none.</summary>
     internal FenlariaAccountBridgeHost? Host => _host;
 
@@ -432,7 +435,7 @@ public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDi
 
     /// <summary>
     /// The game log reader of local mode and its play-time statistics, sampled every two seconds
-    /// until retired.
+    /// until retired, and the overlay's view of its session.
     /// </summary>
     private sealed class LocalSources
     {
@@ -441,20 +444,22 @@ public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDi
         private readonly LocalGameLogRuntime _game;
         private Task _sampling = Task.CompletedTask;
 
-        private LocalSources(LocalGameLogRuntime game, LocalGameplayTimeRuntime statistics)
+        private LocalSources(LocalGameLogRuntime game, LocalGameplayTimeRuntime statistics, LocalOverlaySourceRuntime overlay)
         {
             _game = game;
             Statistics = statistics;
+            Overlay = overlay;
         }
 
         internal LocalGameplayTimeRuntime Statistics { get; }
+        internal LocalOverlaySourceRuntime Overlay { get; }
 
         internal static LocalSources Start(string root, LocalFirstUseStore identities, FirstUseModeRuntime mode)
         {
             var game = new LocalGameLogRuntime(identities, () => mode.LocalMode());
             var statistics = new LocalGameplayTimeRuntime(identities, new LocalGameplayTimeStore(root), game, () => mode.LocalMode());
             game.AttachStatistics(statistics);
-            var sources = new LocalSources(game, statistics);
+            var sources = new LocalSources(game, statistics, new LocalOverlaySourceRuntime(identities, game, () => mode.LocalMode()));
             sources._sampling = sources.SampleAsync();
             return sources;
         }
@@ -475,6 +480,7 @@ public sealed partial class AccountBridgeRuntime : IBridgeRequestDispatcher, IDi
             await _sampling.ConfigureAwait(false);
             await _game.RetireAsync().ConfigureAwait(false);
             await Statistics.RetireAsync().ConfigureAwait(false);
+            await Overlay.RetireAsync().ConfigureAwait(false);
             _stop.Dispose();
         }
     }

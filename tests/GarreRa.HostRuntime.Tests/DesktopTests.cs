@@ -7,8 +7,8 @@ namespace GarreRa.HostRuntime.Tests;
 
 /// <summary>
 /// The start with the parts the Windows desktop brings, stood in here: hangar notices reach its
-/// cards, a pinned in-game hangar card gets frames, and a press of its global hotkey raises the
-/// menu intent.
+/// cards, a pinned in-game hangar card gets frames, a press of its global hotkey raises the
+/// menu intent, and its own health reading gets the host's game event journal.
 /// </summary>
 public sealed class DesktopTests
 {
@@ -75,5 +75,16 @@ public sealed class DesktopTests
         Assert.Equal("registered", hotkey["payload"]!["state"]!.GetValue<string>());
         Assert.Equal("menuHotkey.intent", intent["name"]!.GetValue<string>());
         Assert.Equal("Ctrl+Shift+M", intent["payload"]!["binding"]!.GetValue<string>());
+    }
+
+    [Fact]
+    public async Task TheHealthReadingGetsTheJournalTheGameEventFeedFills()
+    {
+        Support.LocalGameEventJournal? handed = null, fed = null;
+        // The reading subscribes to the journal's new rows for its life context, as SelfHealthLifeContext does.
+        await using var host = await HostConnection.StartAsync(desktop: new DesktopParts { HealthReading = journal => (handed = journal).SubscribeNewEntries(static _ => { }) },
+            composed: composition => fed = composition.Journal);
+        Assert.NotNull(handed);
+        Assert.Same(fed, handed);
     }
 }

@@ -10,8 +10,8 @@ namespace GarreRa.HostRuntime.Host;
 
 /// <summary>
 /// What the Windows desktop part (003) hands to the start: its notification cards, celebration
-/// cards, in-game hangar card, global menu hotkey, native overlay observation, overlay usage and file
-/// dialogs.
+/// cards, in-game hangar card, global menu hotkey, native overlay observation, overlay usage, own
+/// health reading and file dialogs.
 /// Each is optional; the Linux start passes <see cref="None"/>, and the owners then report the
 /// part unavailable or use their own fallback (no dialog, no native overlay).
 /// </summary>
@@ -42,6 +42,12 @@ public sealed record DesktopParts
     public ILegacyHangarFilePicker? LegacyHangarPicker { get; init; }
 
     public ICommunityLogoPicker? LogoPicker { get; init; }
+
+    /// <summary>
+    /// Creates the own health reading, given the journal of the running game's events that the
+    /// host's game event feed fills (its life context: dead, downed).
+    /// </summary>
+    public Func<Support.LocalGameEventJournal, IDisposable>? HealthReading { get; init; }
 
     /// <summary>
     /// Whether the overlay is in eligible normal use of the pet appearance, as the overlay runtime

@@ -68,6 +68,8 @@ internal sealed partial class HostComposition : IAsyncDisposable
         // for the signed-in account from its account host, and read again when the account changes.
         overlay.Modules = new OverlayModuleSourceReader(() => account.CurrentOverlaySourceScope, account.Host, account.Host, account.Host);
         if (account.Host is { } overlayAccount) overlayAccount.AccountChanged += _ => overlay.Resync();
+        // Its own location is the confirmed profile's live game-log session, from the local sources.
+        overlay.Local = account.LocalOverlaySource;
 
         // The front end's executable is not known to this host, so no installer source is read.
         var startup = new FirstUseStartupReader(root, static () => null);
@@ -148,6 +150,8 @@ internal sealed partial class HostComposition : IAsyncDisposable
         // game log while listening to it was not stopped.
         var journal = composition.Journal = composition.Own(new LocalGameEventJournal(new GarreRa.Core.Parsing.GameLogEventParser()));
         composition.Own(new LocalGameEventFeed(journal, Presence.SharedGameProcesses.Session, () => SelectedGameLog(root, listening: true)));
+        // The desktop's own health reading takes its life context from the journal.
+        if (desktop.HealthReading is { } health) composition.Own(health(journal));
         // The signed-in account's achievements, awarded from the journal's rows.
         composition.ComposeAchievements(root, settings, account, account.Host, journal, desktop.Celebrations, desktop.LogoPicker);
         // The online review of first use: the online candidate's sign-in, identity review and game

@@ -47,6 +47,12 @@ public sealed class OverlayBridgeDispatcher : IBridgeRequestDispatcher
     /// </summary>
     internal OverlayModuleSourceReader? Modules { get; set; }
 
+    /// <summary>
+    /// The confirmed profile's live game-log session (the own location) that each sync hands the
+    /// runtime; without it, or while it captures none, the session is empty.
+    /// </summary>
+    internal IInformationOverlayLocalSource? Local { get; set; }
+
     public static bool Handles(string name) => name is GetRequest or UpdateRequest or WorkspaceReadRequest or WorkspaceMutateRequest;
 
     /// <summary>
@@ -151,7 +157,7 @@ public sealed class OverlayBridgeDispatcher : IBridgeRequestDispatcher
         if (_runtime is not { } runtime || result.StorageState is not ("ready" or "defaulted")) return;
         var active = result.Active;
         var workspace = new InformationOverlayRuntimeWorkspace(result.Revision, active.Settings, active.Layout,
-            result.Hotkey.Binding, result.Hotkey.Enabled, GameLogSessionSnapshot.Empty, InformationOverlayLanguage.Resolve(""),
+            result.Hotkey.Binding, result.Hotkey.Enabled, Local?.Capture()?.Read().Session ?? GameLogSessionSnapshot.Empty, InformationOverlayLanguage.Resolve(""),
             active.Sources);
         _ = runtime.ExecuteAsync(InformationOverlayRuntimeCommand.Sync, workspace).AsTask();
         if (Modules is not { } modules) return;
