@@ -72,6 +72,19 @@ public sealed class OverlayVisorTests
     }
 
     [Fact]
+    public void The_overlay_opens_when_the_game_starts_and_closes_when_its_window_leaves_the_foreground_as_the_settings_ask()
+    {
+        var settings = GarreRa.Core.Overlay.OverlayDisplaySettings.Default with { AutoOpenOverlayOnGameStart = true, AutoCloseOverlayOnGameBackground = true };
+        static GarreRa.HostRuntime.Overlay.InformationOverlayRuntimeCommand? Follow(GarreRa.Core.Overlay.OverlayDisplaySettings settings,
+            (bool, bool) before, (bool, bool) now) => GarreRa.OverlayRuntime.Windows.NativeInformationOverlayRuntime.Follow(settings, before, now);
+        Assert.Equal(GarreRa.HostRuntime.Overlay.InformationOverlayRuntimeCommand.Open, Follow(settings, (false, false), (true, false)));
+        // Coming to the foreground opens only with its own setting.
+        Assert.Null(Follow(settings, (true, false), (true, true)));
+        Assert.Equal(GarreRa.HostRuntime.Overlay.InformationOverlayRuntimeCommand.Close, Follow(settings, (true, true), (true, false)));
+        Assert.Null(Follow(GarreRa.Core.Overlay.OverlayDisplaySettings.Default, (false, false), (true, true)));
+    }
+
+    [Fact]
     public void The_visor_boxes_grow_with_their_rows_and_fitted_team_columns_stay_within_the_configured_width()
     {
         Assert.Equal(172, OverlayVisorDraw.EventsBoxHeight(3));

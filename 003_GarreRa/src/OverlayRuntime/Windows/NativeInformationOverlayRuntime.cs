@@ -8,6 +8,8 @@ using GarreRa.Desktop;
 using GarreRa.HostRuntime.HealthReading;
 using GarreRa.HostRuntime.Onboarding;
 using GarreRa.HostRuntime.Overlay;
+using GarreRa.HostRuntime.Presence;
+using GarreRa.OverlayRuntime.Windows.HealthReading;
 
 namespace GarreRa.OverlayRuntime.Windows;
 
@@ -16,8 +18,10 @@ namespace GarreRa.OverlayRuntime.Windows;
 /// (<see cref="OverlayCompositionHudWindow"/>) and the overlay's toggle hotkey on its own STA
 /// thread, applies the workspace the host gives it (Sync, Open, Close, Retry), reports its state
 /// (to the host's state subscribers and the native overlay observation), counts the seconds it is
-/// open for the usage heartbeat, and takes the own health reading for the visor's ring. While the
-/// GaldaLia pet shows in the open window, its session runs and its usage progress counts.
+/// open for the usage heartbeat, and takes the own health reading for the visor's ring. It opens,
+/// closes and focuses the game as the workspace's settings ask when the game starts, comes to the
+/// foreground or leaves it. While the GaldaLia pet shows in the open window, its session runs and
+/// its usage progress counts.
 /// </summary>
 [SupportedOSPlatform("windows")]
 public sealed class NativeInformationOverlayRuntime : IInformationOverlayRuntime, IInformationOverlayRuntimeStateSource,
@@ -29,6 +33,7 @@ public sealed class NativeInformationOverlayRuntime : IInformationOverlayRuntime
     private const uint NoRepeat = 0x4000;
     [DllImport("user32.dll", SetLastError = true)] private static extern bool RegisterHotKey(nint hwnd, int id, uint modifiers, uint key);
     [DllImport("user32.dll")] private static extern bool UnregisterHotKey(nint hwnd, int id);
+    [DllImport("user32.dll")] private static extern bool SetForegroundWindow(nint hwnd);
 
     private readonly string _runtimeId = Guid.NewGuid().ToString("N");
     private readonly OverlayUsageClock _usage = new();
@@ -43,6 +48,8 @@ public sealed class NativeInformationOverlayRuntime : IInformationOverlayRuntime
     private volatile InformationOverlayRuntimeSnapshot _state = new(0, "closed", false, nameof(OverlaySkin.Default), false);
     private volatile NativeOverlayHotkeyObservation _hotkey = new("unavailable", null!, 0, 0, null!);
     private string? _registered;
+    /// <summary>Whether the game ran and its window was in the foreground at the last look; null before the first.</summary>
+    private (bool Running, bool Foreground)? _game;
     private volatile bool _disposed;
 
     public event Action<InformationOverlayRuntimeSnapshot>? StateChanged;
@@ -96,7 +103,8 @@ public sealed class NativeInformationOverlayRuntime : IInformationOverlayRuntime
     /// <summary>
     /// Applies the workspace (its revision, skin and hotkey), then the command: Open shows the window
     /// unless the workspace is invalid (then "failed"), Close hides it, Retry opens a failed overlay
-    /// again, Sync keeps the window as it is.
+    /// again, Sync keeps the window as it is. An overlay that opens hands the foreground to the game's
+    /// window when the settings ask it.
     /// </summary>
     private InformationOverlayRuntimeSnapshot Apply(InformationOverlayRuntimeCommand command, InformationOverlayRuntimeWorkspace workspace)
     {
@@ -111,7 +119,10 @@ public sealed class NativeInformationOverlayRuntime : IInformationOverlayRuntime
             InformationOverlayRuntimeCommand.Retry when _state.WindowState == "failed" => workspace.HasInvalidConfiguration ? "failed" : "open",
             _ => _state.WindowState,
         };
+        var opened = state == "open" && !_state.IsVisible;
         Show(state == "open");
+        if (opened && workspace.Settings.AutoFocusGameWindowOnOpen && HudGameWindow.ReadableGameWindow(true) is var game && game != 0)
+            SetForegroundWindow(game);
         OverlayVisorRefreshCounts.Sync();
         Present();
         return Publish(new(workspace.Revision, state, state == "open", (fallback ? OverlaySkin.Default : skin).ToString(), fallback));
@@ -125,13 +136,14 @@ public sealed class NativeInformationOverlayRuntime : IInformationOverlayRuntime
 
     /// <summary>
     /// Hands the window the visor's scene for the workspace, the roster the host read for it and
-    /// the own health.
+    /// the own health, with how many of the roster's rows are the own member's.
     /// </summary>
     private void Present()
     {
         if (_workspace is not { } workspace || _window is not { } window) return;
         var (scene, self) = OverlayVisorSceneBuilder.Roster(workspace);
-        window.Present(OverlayVisorSceneBuilder.Build(workspace, scene, self, LocalVitals), 0, LocalVitals.Vitals);
+        var own = self is null ? 0 : scene.Players.Count(p => string.Equals(p.Name, self, StringComparison.OrdinalIgnoreCase));
+        window.Present(OverlayVisorSceneBuilder.Build(workspace, scene, self, LocalVitals), own, LocalVitals.Vitals);
     }
 
     /// <summary>
@@ -180,6 +192,33 @@ public sealed class NativeInformationOverlayRuntime : IInformationOverlayRuntime
         _hotkey = previous with { State = state, Binding = workspace.HotkeyEnabled ? binding! : null!, ConfigurationRevision = previous.ConfigurationRevision + 1 };
     }
 
+    /// <summary>
+    /// Opens or closes the overlay as <see cref="Follow"/> asks, from the game process the desktop
+    /// watches and whether the game's window is in the foreground; the first look only sets the baseline.
+    /// </summary>
+    private void FollowGame()
+    {
+        var now = (SharedGameProcesses.IsRunning(), HudGameWindow.IsGameForeground());
+        var before = _game ?? now;
+        _game = now;
+        if (_workspace is { } workspace && Follow(workspace.Settings, before, now) is { } command &&
+            command == InformationOverlayRuntimeCommand.Open != _state.IsVisible)
+            Apply(command, workspace);
+    }
+
+    /// <summary>
+    /// What a change of the game asks of the overlay: open when the game starts
+    /// (AutoOpenOverlayOnGameStart) or its window comes to the foreground
+    /// (AutoOpenOverlayOnGameForeground), close when its window leaves the foreground
+    /// (AutoCloseOverlayOnGameBackground); null when the settings ask nothing.
+    /// </summary>
+    internal static InformationOverlayRuntimeCommand? Follow(OverlayDisplaySettings settings,
+        (bool Running, bool Foreground) before, (bool Running, bool Foreground) now) =>
+        settings.AutoOpenOverlayOnGameStart && now.Running && !before.Running ||
+        settings.AutoOpenOverlayOnGameForeground && now.Foreground && !before.Foreground ? InformationOverlayRuntimeCommand.Open
+        : settings.AutoCloseOverlayOnGameBackground && before.Foreground && !now.Foreground ? InformationOverlayRuntimeCommand.Close
+        : null;
+
     /// <summary>A press of the toggle hotkey opens a closed overlay and closes an open one.</summary>
     private void Toggle()
     {
@@ -203,9 +242,9 @@ public sealed class NativeInformationOverlayRuntime : IInformationOverlayRuntime
             });
             _window = new OverlayCompositionHudWindow();
             // Open time is counted from samples at least every second (the clock drops longer gaps).
-            // The visor's scene follows the own health reading at the same pace.
+            // The visor's scene follows the own health reading, and the window the game, at the same pace.
             var usage = new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background,
-                (_, _) => { _usage.Sample(_state.IsVisible, Stopwatch.GetTimestamp()); OverlayVisorRefreshCounts.Timer(); Present(); SamplePet(); }, _dispatcher);
+                (_, _) => { FollowGame(); _usage.Sample(_state.IsVisible, Stopwatch.GetTimestamp()); OverlayVisorRefreshCounts.Timer(); Present(); SamplePet(); }, _dispatcher);
             _started.Set();
             if (!_disposed) Dispatcher.Run();
             usage.Stop();
