@@ -95,6 +95,25 @@ public sealed class MarketplaceTests
         Assert.Equal("marketplace.unavailable", Code(unknown));
     }
 
+    [Fact]
+    public async Task AQualityBandWithoutOffersIsAnEmptyBand()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        using var editor = stub.Browser();
+        await stub.PostAsync(editor, "market/items", new { id = 11, categoryId = 3, itemName = "石英", itemNameEn = "Quartz", qualityInfo = new { min = 0, max = 1000 } });
+        await stub.PostAsync(editor, "market/orders", new { creatorType = 1, unitPrice = 300, remainingQuantity = 4, nickname = "Nova",
+            itemDetails = new[] { new { itemId = 11, quantity = 4, unitPrice = 300, qualityData = "{\"quality\":500}" } } });
+        await using var host = await HostConnection.StartAsync(null, stub.Settings);
+
+        var tiers = await host.RequestAsync("marketplace.qualityTiers", new { schemaVersion = 1, keyword = "11" });
+
+        Assert.Equal("ok", Status(tiers));
+        var bands = Payload(tiers)["data"]!["tiers"]!.AsArray().ToDictionary(t => Text(t!["key"])!);
+        Assert.Null(bands["legendary"]!["best"]);
+        Assert.Equal(0, bands["legendary"]!["count"]!.GetValue<long>());
+        Assert.Equal(500, bands["normal"]!["best"]!["quality"]!.GetValue<long>());
+    }
+
     /// <summary>
     /// A trader signed in on its own host (its own browser, so its own member), whose requests
     /// carry its account context and generation.

@@ -26,7 +26,7 @@ internal sealed partial class FenlariaMarketplaceReader
             if (total is null or < 0 || list.ValueKind != JsonValueKind.Array) { return UnknownQuality; }
             var rows = list.EnumerateArray().Where(r => r.ValueKind == JsonValueKind.Object).ToArray();
             var rated = rows.Select(r => (Row: r, Quality: OrderQuality(r))).Where(r => r.Quality is not null).ToArray();
-            var top = rated.MaxBy(r => r.Quality);
+            var top = rated.Length == 0 ? default : rated.MaxBy(r => r.Quality);
             var best = rated.Length == 0 ? null : new { price = Number(top.Row, "unitPrice"), quality = top.Quality };
             return rows.Length == 0
                 ? new QualityPage(null, null, total, best, true, total == 0, 0, 0)
