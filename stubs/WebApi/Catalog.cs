@@ -3,7 +3,10 @@
 // and /catalog/blueprints (each a JSON object in the platform's own fields) and answers the catalogue
 // reads from them: pages with keyword and field filters (and the blueprints that use a material,
 // by the material guids a blueprint lists), filter options, details, and the missions that reward a
-// blueprint.
+// blueprint. A mission is filtered by its missionType, systems, category, factionName, issuerName,
+// blueprintPoolGuid (with its blueprintPoolName), illegal, canBeShared and rewardBlueprints; a
+// blueprint by its categoryName, subcategory, grade, manufacturer, itemClass and whether a held
+// mission rewards it. Each option list is built from the held missions and blueprints.
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -23,7 +26,11 @@ internal sealed class CatalogStandIn
             lock (_gate)
             {
                 var rows = _missions.Where(m => Matches(m, "title", q["keyword"]) && Equal(m, "missionType", q["missionType"])
-                    && (string.IsNullOrEmpty(q["system"]) || Strings(m, "systems").Contains(q["system"].ToString())));
+                    && (string.IsNullOrEmpty(q["system"]) || Strings(m, "systems").Contains(q["system"].ToString()))
+                    && Equal(m, "category", q["category"]) && Equal(m, "factionName", q["faction"]) && Equal(m, "issuerName", q["issuer"])
+                    && Is((bool?)m["illegal"] ?? false, q["illegal"]) && Is((bool?)m["canBeShared"] ?? false, q["canBeShared"])
+                    && (string.IsNullOrEmpty(q["blueprintPoolGuid"]) || string.Equals((string?)m["blueprintPoolGuid"], q["blueprintPoolGuid"], StringComparison.OrdinalIgnoreCase))
+                    && Is(Rewards(m).Length > 0, q["hasBlueprintRewards"]));
                 rows = q["sortField"] == "title" ? rows.OrderBy(m => (string?)m["title"], StringComparer.Ordinal)
                     : rows.OrderBy(m => (long?)m["rewardUec"] ?? 0);
                 if (q["sortOrder"] != "asc") rows = rows.Reverse();
@@ -37,6 +44,10 @@ internal sealed class CatalogStandIn
                 {
                     missionTypes = _missions.Select(m => (string?)m["missionType"]).OfType<string>().Distinct().ToArray(),
                     systems = _missions.SelectMany(m => Strings(m, "systems")).Distinct().ToArray(),
+                    missionTypeOptions = Options("missionType"),
+                    categories = Options("category"), factions = Options("factionName"), issuers = Options("issuerName"),
+                    blueprintPools = _missions.Where(m => m["blueprintPoolGuid"] is not null).GroupBy(m => m["blueprintPoolGuid"]!.ToString())
+                        .Select(pool => new { poolGuid = pool.Key, poolName = (string?)pool.First()["blueprintPoolName"], missionCount = pool.Count() }).ToArray(),
                 });
         });
         app.MapGet("/app-api/product/blueprint/mission-by-guid", (string guid) =>
@@ -49,16 +60,25 @@ internal sealed class CatalogStandIn
             lock (_gate)
                 return Page(_blueprints.Where(b => Matches(b, "blueprintName", q["keyword"]) && Equal(b, "categoryName", q["categoryName"])
                     && Equal(b, "grade", q["grade"]) && Equal(b, "manufacturer", q["manufacturer"])
+                    && Equal(b, "subcategory", q["subcategory"]) && Equal(b, "itemClass", q["itemClass"])
+                    && Is(RewardedBy(b).Any(), q["isReward"])
                     && (string.IsNullOrEmpty(q["materialGuid"]) || Strings(b, "materialGuids").Contains(q["materialGuid"].ToString()))).ToList(), q);
         });
-        app.MapGet("/app-api/product/blueprint/filter-options", (string? categoryName) =>
+        app.MapGet("/app-api/product/blueprint/filter-options", (string? categoryName, string? subcategory) =>
         {
             lock (_gate)
             {
-                var rows = _blueprints.Where(b => Equal(b, "categoryName", categoryName)).ToList();
+                var rows = _blueprints.Where(b => Equal(b, "categoryName", categoryName) && Equal(b, "subcategory", subcategory)).ToList();
                 return Platform.Ok(new
                 {
                     grades = Distinct(rows, "grade"), manufacturers = Distinct(rows, "manufacturer"), itemClasses = Distinct(rows, "itemClass"),
+                    // The mission types that reward the blueprints, with how many of them each rewards.
+                    missionTypes = rows.SelectMany(b => RewardedBy(b).Select(m => (Blueprint: b, Mission: m))).Where(p => p.Mission["missionType"] is not null)
+                        .GroupBy(p => p.Mission["missionType"]!.ToString()).Select(type => new
+                        {
+                            name = type.Key, nameCn = (string?)type.First().Mission["missionTypeCn"], count = type.Select(p => p.Blueprint).Distinct().Count(),
+                            missionTypeCn = (string?)type.First().Mission["missionTypeCn"],
+                        }).ToArray(),
                 });
             }
         });
@@ -102,6 +122,30 @@ internal sealed class CatalogStandIn
 
     private static string[] Strings(JsonObject row, string field) =>
         row[field] is JsonArray values ? [.. values.Select(v => v?.ToString()).OfType<string>()] : [];
+
+    /// <summary>
+    /// The ids of the blueprints a mission rewards.
+    /// </summary>
+    private static long?[] Rewards(JsonObject mission) =>
+        mission["rewardBlueprints"] is JsonArray rewards ? [.. rewards.Select(r => (long?)r?["id"])] : [];
+
+    /// <summary>
+    /// The held missions that reward a blueprint.
+    /// </summary>
+    private IEnumerable<JsonObject> RewardedBy(JsonObject blueprint) => _missions.Where(m => Rewards(m).Contains((long?)blueprint["id"]));
+
+    /// <summary>
+    /// The values of a mission field (its label, and its Chinese label from the field's Cn twin)
+    /// with how many held missions carry each.
+    /// </summary>
+    private object[] Options(string field) =>
+        [.. _missions.Where(m => m[field] is not null).GroupBy(m => m[field]!.ToString())
+            .Select(g => new { value = g.Key, label = g.Key, labelCn = (string?)g.First()[field + "Cn"], missionCount = g.Count() })];
+
+    /// <summary>
+    /// Whether a row's flag is the one asked for ("true" or "false"), when one is asked for.
+    /// </summary>
+    private static bool Is(bool flag, string? wanted) => string.IsNullOrEmpty(wanted) || flag == (wanted == "true");
 
     private static string[] Distinct(List<JsonObject> rows, string field) =>
         [.. rows.Select(r => r[field]?.ToString()).OfType<string>().Distinct()];
