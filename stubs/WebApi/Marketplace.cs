@@ -5,8 +5,10 @@
 // and answers the public reads from them; order counts, best prices, trends and trending items are
 // worked out from the orders held. For a signed-in trader (its bearer) it keeps the trade profile,
 // the listings it places, hides and changes, its contracts, the trades it takes part in through
-// their stages (approve, ship, receive, review, cancel, report), reviews, reports, blocks and the
-// trade notices sent to it, and refuses as the platform does: a listing needs a trade time and a
+// their stages (approve, ship, receive, review, cancel, report), reviews (of its trades, and of its
+// contracts as the website sends them: /account/contract-reviews), reports, blocks and the trade
+// notices sent to it (titled by the trade's new stage), with times in the platform's zone-less UTC+8,
+// and refuses as the platform does: a listing needs a trade time and a
 // contact in the trade profile, a trader cannot trade with its own listing, only the owner changes a
 // listing, and a trade moves only from the stage its role may move it from. Trader chat: a ticket
 // (app-api/chat/ticket) opens the chat WebSocket (app-api/chat/ws?ticket=), whose frames
@@ -149,6 +151,7 @@ internal sealed class MarketplaceStandIn(Platform platform)
     private readonly List<JsonObject> _contracts = [];
     private readonly List<JsonObject> _trades = [];
     private readonly List<JsonObject> _reviews = [];
+    private readonly List<JsonObject> _contractReviews = [];
     private readonly List<JsonObject> _reports = [];
     private readonly List<JsonObject> _blocks = [];
     private readonly List<JsonObject> _notices = [];
@@ -247,7 +250,7 @@ internal sealed class MarketplaceStandIn(Platform platform)
                 ["orderOwnerId"] = (long?)order["creatorId"], ["orderOwnerName"] = (string?)order["nickname"], ["tradingerId"] = member.Id, ["tradingerName"] = member.Nickname,
                 ["itemsId"] = ItemId(order), ["itemsName"] = (string?)order["itemName"], ["displayType"] = (int?)order["displayType"], ["number"] = quantity,
                 ["amount"] = ((decimal?)order["unitPrice"] ?? 0) * quantity, ["transactionStatus"] = 1, ["deliveryStatus"] = (int?)order["creatorType"] == 0 ? 0 : 1,
-                ["locationName"] = (string?)order["locationName"], ["createTime"] = Now(), ["receiptDeadline"] = DateTimeOffset.UtcNow.AddDays(3).ToString("O"),
+                ["locationName"] = (string?)order["locationName"], ["createTime"] = Now(), ["receiptDeadline"] = Now(3),
                 ["itemDetails"] = order["itemDetails"]?.DeepClone(), ["reporters"] = new JsonArray(),
             };
             _trades.Add(trade);
@@ -298,12 +301,27 @@ internal sealed class MarketplaceStandIn(Platform platform)
                             ["reportTypeName"] = "trade", ["reportContent"] = (string?)body["content"], ["handleStatusName"] = "pending", ["createTime"] = Now() });
                         break;
                 }
-                if (action is not ("review" or "report")) Notify(trade, member.Id, action);
+                if (action is not ("review" or "report")) Notify(trade, member.Id, Stage(trade));
                 return Platform.Ok(Seen(trade, member));
             });
         Trader("GET", "sc/comments/page", (member, _, q) => Page(_reviews.Where(r => (long?)r["aboutId"] == member.Id).ToList(), q));
-        // No path here writes contract reviews, so none are held.
-        Trader("GET", "sc/contracts/comments/page", (_, _, q) => Page([], q));
+        Trader("GET", "sc/contracts/comments/page", (member, _, q) => Page(_contractReviews.Where(r => (long?)r["aboutId"] == member.Id).ToList(), q));
+        // The website, as the member of its cookie, reviews another trader's contract.
+        app.MapPost("/account/contract-reviews", async (HttpContext http) =>
+        {
+            var body = await http.Request.ReadFromJsonAsync<JsonObject>() ?? new JsonObject();
+            if (!http.Request.Cookies.TryGetValue(Platform.MemberCookie, out var cookie) || !long.TryParse(cookie, out var id)
+                || platform.Member(id) is not { } member) return Results.Unauthorized();
+            lock (_gate)
+            {
+                if (_contracts.FirstOrDefault(c => (long?)c["id"] == (long?)body["contractId"]) is not { } contract || (long?)contract["creatorId"] == member.Id
+                    || (int?)body["rating"] is not (>= 1 and <= 5)) return Refused("marketplace.invalid_request");
+                var review = new JsonObject { ["id"] = ++_next, ["contractId"] = (long?)contract["id"], ["contractTitle"] = (string?)contract["title"], ["reviewerName"] = member.Nickname,
+                    ["rating"] = (int?)body["rating"], ["comment"] = (string?)body["comment"], ["createTime"] = Now(), ["aboutId"] = (long?)contract["creatorId"] };
+                _contractReviews.Add(review);
+                return Platform.Ok(review);
+            }
+        }).DisableAntiforgery();
         Trader("GET", "sc/reports/my-page", (member, _, q) => Page(_reports.Where(r => (long?)r["reporterId"] == member.Id).ToList(), q));
         Trader("GET", "sc/blocks/page", (member, _, q) => Page(_blocks.Where(b => (long?)b["blockerId"] == member.Id).ToList(), q));
         Trader("POST", "sc/blocks/create", (member, body, _) =>
@@ -492,7 +510,8 @@ internal sealed class MarketplaceStandIn(Platform platform)
             ["id"] = ++_next, ["memberId"] = other, ["type"] = "trade", ["subType"] = title, ["title"] = title, ["isRead"] = 0, ["createTime"] = Now(),
             ["orderInfo"] = new JsonObject
             {
-                ["orderId"] = (long?)trade["orderId"], ["transactionId"] = (string?)trade["transactionNumber"], ["productName"] = (string?)trade["itemsName"],
+                ["orderId"] = (long?)trade["orderId"], ["orderNumber"] = (string?)_orders.FirstOrDefault(o => (long?)o["id"] == (long?)trade["orderId"])?["orderNumber"],
+                ["transactionId"] = (string?)trade["transactionNumber"], ["productName"] = (string?)trade["itemsName"],
                 ["quantity"] = (long?)trade["number"], ["amount"] = trade["amount"]?.DeepClone(), ["traderId"] = actor,
                 ["traderName"] = actor == (long?)trade["orderOwnerId"] ? (string?)trade["orderOwnerName"] : (string?)trade["tradingerName"],
             },
@@ -504,7 +523,20 @@ internal sealed class MarketplaceStandIn(Platform platform)
     /// </summary>
     private static IResult Refused(string code) => Results.Json(new { code = 1400, data = (object?)null, msg = code });
 
-    private static string Now() => DateTimeOffset.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
+    /// <summary>
+    /// The title of a trade notice: the stage the trade has reached, as the platform words it.
+    /// </summary>
+    private static string Stage(JsonObject trade) => (int?)trade["transactionStatus"] switch
+    {
+        3 => "交易已取消",
+        2 => "交易已完成",
+        _ => (int?)trade["deliveryStatus"] == 2 ? "卖家已交付，请确认收货" : "交易进行中，请交付物品",
+    };
+
+    /// <summary>
+    /// A time as the platform writes it: its own zone, UTC+8, without the zone.
+    /// </summary>
+    private static string Now(int days = 0) => DateTimeOffset.UtcNow.AddDays(days).ToOffset(TimeSpan.FromHours(8)).ToString("yyyy-MM-dd HH:mm:ss");
 
     /// <summary>
     /// Holds an order: a number, active, its time, and its first item's name and image from the
@@ -517,7 +549,7 @@ internal sealed class MarketplaceStandIn(Platform platform)
         order["orderNumber"] ??= "SC" + id;
         order["status"] ??= 1;
         order["displayType"] ??= 1;
-        order["createTime"] ??= DateTimeOffset.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
+        order["createTime"] ??= Now();
         if (creator is not null) { order["creatorId"] = creator.Id; order["nickname"] = creator.Nickname; }
         if (Item(ItemId(order)) is { } item)
         {
