@@ -127,6 +127,26 @@ public sealed class ProfileTests
     }
 
     [Fact]
+    public async Task AccountFactsShowTheUtcOffsetOfTheMembersTimeZone()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        using var ownerBrowser = stub.Browser();
+        using var visitorBrowser = stub.Browser();
+        await using var owner = await HostConnection.StartAsync(null, stub.Settings(ownerBrowser));
+        await using var visitor = await HostConnection.StartAsync(null, stub.Settings(visitorBrowser));
+        var (ownerContext, ownerGeneration) = await SignInAsync(owner);
+        var (context, generation) = await SignInAsync(visitor);
+        await owner.RequestAsync("profile.patchPreferences", new { schemaVersion = 1, patch = new { locale = "zh", timeZone = "Asia/Tokyo" } },
+            ownerGeneration, ownerContext);
+
+        var own = await owner.RequestAsync("personalProfile.readAccountFacts", null, ownerGeneration, ownerContext);
+        var seen = await visitor.RequestAsync("users.profile", new { schemaVersion = 1, userId = Text(ownerContext["subject"]) }, generation, context);
+
+        Assert.Equal(540, own["payload"]!["facts"]!["utcOffsetMinutes"]!.GetValue<int>());
+        Assert.Equal(540, seen["payload"]!["accountFacts"]!["utcOffsetMinutes"]!.GetValue<int>());
+    }
+
+    [Fact]
     public async Task SanctionsReachTheInboxAndOneAppealIsTakenPerSanction()
     {
         await using var stub = await WebApiStub.StartAsync();

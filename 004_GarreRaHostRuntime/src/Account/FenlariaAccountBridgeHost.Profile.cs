@@ -147,11 +147,26 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeStagedPr
         CallAsync(context, HttpMethod.Get, "profile.getSelf", null, (data, session) => CacheProfile(context, data, session),
             AccountProfileReadFailures.Classify, token);
 
-    public Task<IReadOnlyList<AccountBridgeTimeZone>> GetProfileTimeZoneDirectoryAsync(BridgeAccountContext context, CancellationToken token) =>
-        CallAsync<IReadOnlyList<AccountBridgeTimeZone>>(context, HttpMethod.Get, "profile.getTimeZoneDirectory", null,
-            static (data, _) => [.. (data.Deserialize<FenlariaTimeZoneDirectoryEntry[]>(ProfileJson) ?? throw new JsonException())
-                .Select(static entry => new AccountBridgeTimeZone(entry.Value, entry.Label, entry.Offset, entry.OffsetMinutes))],
-            AccountProfileReadFailures.Directory, token);
+    public async Task<IReadOnlyList<AccountBridgeTimeZone>> GetProfileTimeZoneDirectoryAsync(BridgeAccountContext context, CancellationToken token) =>
+        [.. (await TimeZoneEntriesAsync(context, AccountProfileReadFailures.Directory, token).ConfigureAwait(false))
+            .Select(static entry => new AccountBridgeTimeZone(entry.Value, entry.Label, entry.Offset, entry.OffsetMinutes))];
+
+    private Task<FenlariaTimeZoneDirectoryEntry[]> TimeZoneEntriesAsync(BridgeAccountContext context,
+        Func<Exception, AccountBridgeHostException?> failure, CancellationToken token) =>
+        CallAsync(context, HttpMethod.Get, "profile.getTimeZoneDirectory", null,
+            static (data, _) => data.Deserialize<FenlariaTimeZoneDirectoryEntry[]>(ProfileJson) ?? throw new JsonException(), failure, token);
+
+    /// <summary>
+    /// The facts with the UTC offset of the directory entry whose id is their time zone id; an id
+    /// the directory lacks leaves it null.
+    /// </summary>
+    private async Task<PersonalProfilePublicFacts?> WithOffsetAsync(BridgeAccountContext context, PersonalProfilePublicFacts? facts,
+        Func<Exception, AccountBridgeHostException?> failure, CancellationToken token) =>
+        facts?.TimezoneId is not { } id ? facts : facts with
+        {
+            UtcOffsetMinutes = (await TimeZoneEntriesAsync(context, failure, token).ConfigureAwait(false))
+                .FirstOrDefault(entry => entry.Id == id)?.OffsetMinutes,
+        };
 
     public Task<PersonalProfileDocumentContract> GetPersonalProfileAsync(BridgeAccountContext context, CancellationToken token) =>
         CallAsync(context, HttpMethod.Get, "personalProfile.getSelf", null, Document,
@@ -191,9 +206,10 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeStagedPr
     public async Task<object> ReadAccountFactsAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token)
     {
         AreaFields(payload, "personalProfile.invalid_request");
-        return await CallAsync(context, HttpMethod.Get, "personalProfile.readAccountFacts", null,
-            static (data, _) => new { schemaVersion = 1, facts = PersonalProfileAccountFacts.Parse(data)?.ToPayload() },
-            error => PersonalProfileReadFailures.FromException(error, token), token).ConfigureAwait(false);
+        Func<Exception, AccountBridgeHostException?> failure = error => PersonalProfileReadFailures.FromException(error, token);
+        var facts = await CallAsync(context, HttpMethod.Get, "personalProfile.readAccountFacts", null,
+            static (data, _) => PersonalProfileAccountFacts.Parse(data), failure, token).ConfigureAwait(false);
+        return new { schemaVersion = 1, facts = (await WithOffsetAsync(context, facts, failure, token).ConfigureAwait(false))?.ToPayload() };
     }
 
     /// <summary>
@@ -290,6 +306,7 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeStagedPr
                     message.Headers.Add(PersonalProfilePublicHeader.AcceptHeader, PersonalProfilePublicHeader.AcceptValues);
                     message.Options.Set(VisitorReadDiagnostics.VisitorRequest, true);
                 }).ConfigureAwait(false);
+            result = result with { AccountFacts = await WithOffsetAsync(context, result.AccountFacts, VisitorFailure, token).ConfigureAwait(false) };
             VisitorReadDiagnostics.Write(VisitorReadDiagnostics.Phase.Completed);
             return result;
         }
