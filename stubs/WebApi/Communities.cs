@@ -46,6 +46,16 @@ internal sealed class Communities(Platform platform, RelayRealtime realtime)
         }
     });
 
+    /// <summary>
+    /// Whether both members belong to the community of <paramref name="code"/>.
+    /// </summary>
+    internal bool AreMembers(string code, long member, long other)
+    {
+        lock (_gate)
+            return _communities.TryGetValue(code, out var community) && community.Members.ContainsKey(member)
+                && community.Members.ContainsKey(other);
+    }
+
     private object Handle(string operation, Member me, JsonElement body, bool ownsSession)
     {
         // Changes are written only for the device that holds the account's session.

@@ -1,5 +1,6 @@
 // Stand-in for the relay's party rooms: members who used the app open a room, invite other members
-// (the invitation also comes as a direct message from the inviter), join a room (one at a time, up
+// (the invitation also comes as a direct message from the inviter; a member who blocked the inviter
+// is not invited), join a room (one at a time, up
 // to its capacity), decline an invitation and leave; a room whose last member left is gone, and a
 // host who leaves hands the room to the next member. Every member
 // reads the directory of open rooms with the invitations it received and sent; what changes for a
@@ -51,6 +52,7 @@ internal sealed class PartyRoomsRelay(Platform platform, RelayRealtime realtime,
                 }).ToArray(),
                 currentRoomId = RoomOf(member)?.Id,
                 serverTime = now,
+                supportsHostTransfer = true,
                 receivedInvitations = _invitations.Values.Where(invitation => invitation.To == member).Select(View).ToArray(),
                 sentInvitations = _invitations.Values.Where(invitation => invitation.From == member).Select(View).ToArray(),
             };
@@ -60,8 +62,8 @@ internal sealed class PartyRoomsRelay(Platform platform, RelayRealtime realtime,
     private Room? RoomOf(long member) => _rooms.Values.FirstOrDefault(room => room.Members.Contains(member));
 
     /// <summary>
-    /// One room command; an unknown room or invitation, a full room, a second room and an
-    /// invitation from outside the room are refused with their reason.
+    /// One room command; an unknown room or invitation, a full room, a second room, an invitation
+    /// from outside the room and one to a member who blocked the inviter are refused with their reason.
     /// </summary>
     private IResult Execute(Member member, string action, JsonElement body)
     {
@@ -89,6 +91,7 @@ internal sealed class PartyRoomsRelay(Platform platform, RelayRealtime realtime,
                     if (!long.TryParse(Platform.Text(body, "targetRef"), out var target) || platform.Member(target) is null)
                         return Platform.Refused(404, "partyRooms.target_unknown");
                     if (room.Members.Contains(target)) return Platform.Refused(409, "partyRooms.already_in_room");
+                    if (social.Blocked(target, member.Id)) return Platform.Refused(403, "partyRooms.blocked");
                     var invitation = new Invitation(Guid.NewGuid().ToString("N"), room.Id, member.Id, target, DateTimeOffset.UtcNow + InvitationLifetime);
                     _invitations.Add(invitation.InvitationId, invitation);
                     social.PostInvitation(member.Id, target, $"{member.Nickname} invites you to {room.Title}", new

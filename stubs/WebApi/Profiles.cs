@@ -1,16 +1,18 @@
 // Stand-in for the platform's profile API: each member's account profile (call sign, avatar,
 // locale and time zone preferences), its personal profile page (visibility, wallpaper, layout,
 // content) with a revision that every change advances, the play time the member publishes, and the
-// facts it shows, to the member and to other members as the page's visibility allows. It keeps what the
-// members send in memory; the time zone directory is this machine's list of time zones. Each
-// request has one path: /app-api/ and the request name with its dot as a slash.
+// facts it shows, to the member and to other members as the page's visibility allows (a community
+// member's page only to a fellow member of that community), and how a member stands to another
+// (the friendships, requests and blocks of the social relay). It keeps what the members send in
+// memory; the time zone directory is this machine's list of time zones. Each request has one path:
+// /app-api/ and the request name with its dot as a slash.
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
 /// <summary>
 /// The members' profiles.
 /// </summary>
-internal sealed class Profiles(Platform platform)
+internal sealed class Profiles(Platform platform, SocialRelay social, Communities communities)
 {
     /// <summary>The locales members may choose, the languages their public facts name.</summary>
     private static readonly string[] Locales = ["zh", "en"];
@@ -19,9 +21,9 @@ internal sealed class Profiles(Platform platform)
     private readonly object _gate = new();
     private readonly Dictionary<long, Held> _held = [];
 
-    internal static void Map(WebApplication app, Platform platform)
+    internal static void Map(WebApplication app, Platform platform, SocialRelay social, Communities communities)
     {
-        var profiles = new Profiles(platform);
+        var profiles = new Profiles(platform, social, communities);
         void Get(string request, Func<Held, IResult> answer) =>
             app.MapGet("/app-api/" + request, (HttpContext http) => profiles.With(http, answer));
         void Post(string request, Func<Held, JsonElement, IResult> answer) =>
@@ -33,8 +35,7 @@ internal sealed class Profiles(Platform platform)
 
         app.MapGet("/app-api/users/profile", (HttpContext http) => profiles.Visit(http, false));
         app.MapGet("/app-api/users/social", (HttpContext http) => profiles.Visit(http, true));
-        // A community member's page is seen as any member's; the community itself is not looked at here.
-        app.MapGet("/app-api/communities/memberPersonalProfile", (HttpContext http) => profiles.Visit(http, false));
+        app.MapGet("/app-api/communities/memberPersonalProfile", (HttpContext http) => profiles.Visit(http, false, http.Request.Query["communityId"].ToString()));
         Get("profile/getSelf", profiles.Self);
         Get("profile/getTimeZoneDirectory", _ => Platform.Ok(Zones.Select((zone, index) => new
         {
@@ -70,23 +71,27 @@ internal sealed class Profiles(Platform platform)
     }
 
     /// <summary>
-    /// Another member's page (or, for social, how the visitor stands to it) as the visitor of the
-    /// request's bearer may see it: the whole page when it is the visitor's own or public, else only
-    /// its public header, and that only to a visitor that accepts one. This stand-in knows no
-    /// friends or fleets, so a page that is not public shows every other visitor its header.
+    /// Another member's page (or, for social, how the visitor stands to it: self, or the relation the
+    /// social relay holds) as the visitor of the request's bearer may see it: the whole page when it
+    /// is the visitor's own or public, else only its public header, and that only to a visitor that
+    /// accepts one. Named through a community, the page is there only when both are its members.
+    /// The page's visibility knows no friends or fleets, so a page that is not public shows every
+    /// other visitor its header.
     /// </summary>
-    private IResult Visit(HttpContext http, bool social)
+    private IResult Visit(HttpContext http, bool relation, string? community = null)
     {
         if (platform.Bearer(http) is not { } family) return Results.Unauthorized();
         if (!long.TryParse(http.Request.Query["userId"], out var id)) return Refused("users.invalid_request");
-        if (platform.Member(id) is not { } member) return Refused("profile.visitor_unavailable");
+        if (platform.Member(id) is not { } member
+            || community is not null && !communities.AreMembers(community, family.Member.Id, id)) return Refused("profile.visitor_unavailable");
         lock (_gate)
         {
             var held = Of(member);
             var document = held.Document;
             document["identity"]!["gameId"] = member.Handle ?? "";
             var callsign = document["identity"]!["callsign"]!.GetValue<string>();
-            if (social) return Platform.Ok(new { userId = id.ToString(), callsign, relation = member == family.Member ? "self" : "none" });
+            if (relation) return Platform.Ok(new { userId = id.ToString(), callsign,
+                relation = member == family.Member ? "self" : social.Relation(family.Member.Id, id) });
             var visibility = document["visibility"]!.GetValue<string>();
             if (member == family.Member || visibility == "public")
                 return Platform.Ok(new { profile = document.DeepClone(), accountFacts = new { schemaVersion = 1, facts = Facts(held) } });

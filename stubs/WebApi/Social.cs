@@ -110,6 +110,20 @@ internal sealed class SocialRelay(Platform platform, RelayRealtime realtime)
         lock (_gate) return _friends.ContainsKey(Pair(a, b));
     }
 
+    /// <summary>
+    /// How <paramref name="member"/> stands to <paramref name="other"/>: friend, incoming, outgoing,
+    /// blocked (by the member) or none.
+    /// </summary>
+    internal string Relation(long member, long other)
+    {
+        lock (_gate) return Relationship(member, other);
+    }
+
+    internal bool Blocked(long by, long whom)
+    {
+        lock (_gate) return _blocks.ContainsKey((by, whom));
+    }
+
     internal static (long, long) Pair(long a, long b) => a < b ? (a, b) : (b, a);
 
     private Privacy PrivacyOf(long member) => _privacy.TryGetValue(member, out var privacy) ? privacy : _privacy[member] = new();

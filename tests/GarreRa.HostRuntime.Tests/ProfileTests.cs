@@ -113,7 +113,10 @@ public sealed class ProfileTests
 
         await owner.RequestAsync("personalProfile.saveVisibility", new { schemaVersion = 1, visibility = "public" }, ownerGeneration, ownerContext);
         await owner.RequestAsync("account.updateCallSign", new { schemaVersion = 1, callSign = "Nova" }, ownerGeneration, ownerContext);
-        var seen = await Visit("communities.memberPersonalProfile", new { schemaVersion = 1, communityId = "c-1", userId });
+        var community = await owner.RequestAsync("communities.create", new { schemaVersion = 1, name = "Nova Wing" }, ownerGeneration, ownerContext);
+        var communityId = Text(community["payload"]!["code"]);
+        await Visit("communities.execute", new { schemaVersion = 1, code = communityId, action = "join" });
+        var seen = await Visit("communities.memberPersonalProfile", new { schemaVersion = 1, communityId, userId });
         Assert.False(seen["payload"]!["editable"]!.GetValue<bool>());
         Assert.Equal("Nova", Text(seen["payload"]!["profile"]!["identity"]!["callsign"]));
         Assert.NotNull(seen["payload"]!["accountFacts"]!["lastOnlineDay"]);

@@ -279,7 +279,8 @@ internal sealed partial class FenlariaAccountBridgeHost : IAccountBridgeStagedPr
             "?userId=" + Uri.EscapeDataString(UserId(AreaFields(payload, "users.invalid_request", "userId")["userId"])), token);
 
     /// <summary>
-    /// How this account stands to another player: its call sign and their relation (self or none).
+    /// How this account stands to another player: its call sign and their relation (self, friend, incoming,
+    /// outgoing, blocked or none).
     /// </summary>
     public async Task<object> ReadUserSocialAsync(BridgeAccountContext context, JsonElement payload, CancellationToken token)
     {
