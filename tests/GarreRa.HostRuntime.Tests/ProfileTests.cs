@@ -113,7 +113,10 @@ public sealed class ProfileTests
 
         await owner.RequestAsync("personalProfile.saveVisibility", new { schemaVersion = 1, visibility = "public" }, ownerGeneration, ownerContext);
         await owner.RequestAsync("account.updateCallSign", new { schemaVersion = 1, callSign = "Nova" }, ownerGeneration, ownerContext);
-        var seen = await Visit("communities.memberPersonalProfile", new { schemaVersion = 1, communityId = "c-1", userId });
+        var community = await owner.RequestAsync("communities.create", new { schemaVersion = 1, name = "Nova Wing" }, ownerGeneration, ownerContext);
+        var communityId = Text(community["payload"]!["code"]);
+        await Visit("communities.execute", new { schemaVersion = 1, code = communityId, action = "join" });
+        var seen = await Visit("communities.memberPersonalProfile", new { schemaVersion = 1, communityId, userId });
         Assert.False(seen["payload"]!["editable"]!.GetValue<bool>());
         Assert.Equal("Nova", Text(seen["payload"]!["profile"]!["identity"]!["callsign"]));
         Assert.NotNull(seen["payload"]!["accountFacts"]!["lastOnlineDay"]);
@@ -124,6 +127,26 @@ public sealed class ProfileTests
         Assert.Equal("profile.visitor_unavailable", Code(unknown));
         var invalid = await Visit("users.profile", new { schemaVersion = 1, userId = "" });
         Assert.Equal("users.invalid_request", Code(invalid));
+    }
+
+    [Fact]
+    public async Task AccountFactsShowTheUtcOffsetOfTheMembersTimeZone()
+    {
+        await using var stub = await WebApiStub.StartAsync();
+        using var ownerBrowser = stub.Browser();
+        using var visitorBrowser = stub.Browser();
+        await using var owner = await HostConnection.StartAsync(null, stub.Settings(ownerBrowser));
+        await using var visitor = await HostConnection.StartAsync(null, stub.Settings(visitorBrowser));
+        var (ownerContext, ownerGeneration) = await SignInAsync(owner);
+        var (context, generation) = await SignInAsync(visitor);
+        await owner.RequestAsync("profile.patchPreferences", new { schemaVersion = 1, patch = new { locale = "zh", timeZone = "Asia/Tokyo" } },
+            ownerGeneration, ownerContext);
+
+        var own = await owner.RequestAsync("personalProfile.readAccountFacts", null, ownerGeneration, ownerContext);
+        var seen = await visitor.RequestAsync("users.profile", new { schemaVersion = 1, userId = Text(ownerContext["subject"]) }, generation, context);
+
+        Assert.Equal(540, own["payload"]!["facts"]!["utcOffsetMinutes"]!.GetValue<int>());
+        Assert.Equal(540, seen["payload"]!["accountFacts"]!["utcOffsetMinutes"]!.GetValue<int>());
     }
 
     [Fact]
