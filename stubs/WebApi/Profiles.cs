@@ -73,10 +73,10 @@ internal sealed class Profiles(Platform platform, SocialRelay social, Communitie
     /// <summary>
     /// Another member's page (or, for social, how the visitor stands to it: self, or the relation the
     /// social relay holds) as the visitor of the request's bearer may see it: the whole page when it
-    /// is the visitor's own or public, else only its public header, and that only to a visitor that
-    /// accepts one. Named through a community, the page is there only when both are its members.
-    /// The page's visibility knows no friends or fleets, so a page that is not public shows every
-    /// other visitor its header.
+    /// is the visitor's own, public, or for friends and the visitor is a friend, else only its public
+    /// header, and that only to a visitor that accepts one. Named through a community, the page is
+    /// there only when both are its members. The main fleet is not known here, so a page for friends
+    /// and the main fleet shows its whole page to friends alone.
     /// </summary>
     private IResult Visit(HttpContext http, bool relation, string? community = null)
     {
@@ -93,7 +93,8 @@ internal sealed class Profiles(Platform platform, SocialRelay social, Communitie
             if (relation) return Platform.Ok(new { userId = id.ToString(), callsign,
                 relation = member == family.Member ? "self" : social.Relation(family.Member.Id, id) });
             var visibility = document["visibility"]!.GetValue<string>();
-            if (member == family.Member || visibility == "public")
+            if (member == family.Member || visibility == "public"
+                || visibility is "friendsOnly" or "friendsAndMainFleet" && social.Relation(family.Member.Id, id) == "friend")
                 return Platform.Ok(new { profile = document.DeepClone(), accountFacts = new { schemaVersion = 1, facts = Facts(held) } });
             if (!http.Request.Headers["X-GarreRa-Profile-Accept"].ToString().Contains("public-header-v1", StringComparison.Ordinal))
                 return Refused("profile.visitor_not_visible");
