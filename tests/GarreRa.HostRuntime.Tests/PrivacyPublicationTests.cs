@@ -52,31 +52,47 @@ public sealed class PrivacyPublicationTests
         Assert.False(Assert.Single(clients).Value!["CountedOnline"]!.GetValue<bool>());
     }
 
+    /// <summary>
+    /// Vega_Editor's presence as the leader reads it, once it is <paramref name="expected"/> or
+    /// after 20 seconds: the lanes publish every five seconds when the activity changed.
+    /// </summary>
+    private static async Task<string?> EditorSeenAsync(OfficialFleetTests.Fleet fleet, string expected)
+    {
+        string? seen;
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        do
+        {
+            var members = (await fleet.Lead.RequestAsync("officialFleet.getRuntimeMembers",
+                new { schemaVersion = 2, sourceRef = fleet.SourceRef }))["payload"]!["members"]!.AsArray();
+            seen = members.Single(m => m!["handle"]!.GetValue<string>() == "Vega_Editor")!["presence"]!.GetValue<string>();
+            if (seen == expected) break;
+            await Task.Delay(500);
+        } while (DateTime.UtcNow < deadline);
+        return seen;
+    }
+
     [Fact]
     public async Task AFleetMemberSeesThePresenceAnotherMembersHostPublishesAndNothingWhileThatPlayerIsHidden()
     {
         await using var fleet = await OfficialFleetTests.FleetAsync();
 
-        // The lanes publish every five seconds when the activity changed.
-        async Task<string?> EditorSeenAsync(string expected)
-        {
-            string? seen;
-            var deadline = DateTime.UtcNow.AddSeconds(20);
-            do
-            {
-                var members = (await fleet.Lead.RequestAsync("officialFleet.getRuntimeMembers",
-                    new { schemaVersion = 2, sourceRef = fleet.SourceRef }))["payload"]!["members"]!.AsArray();
-                seen = members.Single(m => m!["handle"]!.GetValue<string>() == "Vega_Editor")!["presence"]!.GetValue<string>();
-                if (seen == expected) break;
-                await Task.Delay(500);
-            } while (DateTime.UtcNow < deadline);
-            return seen;
-        }
-
-        Assert.Equal("appOnline", await EditorSeenAsync("appOnline"));
+        Assert.Equal("appOnline", await EditorSeenAsync(fleet, "appOnline"));
         File.WriteAllText(Path.Combine(fleet.Editor.Host.DataRoot, LocalPrivacyStore.FileName),
             """{"schemaVersion":1,"revision":2,"visibility":"hidden"}""");
-        Assert.Equal("offline", await EditorSeenAsync("offline"));
+        Assert.Equal("offline", await EditorSeenAsync(fleet, "offline"));
+    }
+
+    [Fact]
+    public async Task AMemberWhoseAppQuitsWithoutSigningOutIsOfflineToItsFleetOnceItsHostStopped()
+    {
+        await using var fleet = await OfficialFleetTests.FleetAsync();
+        Assert.Equal("appOnline", await EditorSeenAsync(fleet, "appOnline"));
+
+        // The editor's front end goes away; its host stops (its device claim is still held).
+        await fleet.Editor.DisposeAsync();
+        var members = (await fleet.Lead.RequestAsync("officialFleet.getRuntimeMembers",
+            new { schemaVersion = 2, sourceRef = fleet.SourceRef }))["payload"]!["members"]!.AsArray();
+        Assert.Equal("offline", members.Single(m => m!["handle"]!.GetValue<string>() == "Vega_Editor")!["presence"]!.GetValue<string>());
     }
 
     [Fact]

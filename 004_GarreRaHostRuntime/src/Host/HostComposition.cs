@@ -251,6 +251,10 @@ internal sealed partial class HostComposition : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
+        // The host stops: friends are told the account went offline and both privacy lanes are
+        // withdrawn while the account host still runs.
+        if (_owned.OfType<NativeAccountRuntimeBinding>().FirstOrDefault() is { } native)
+            await native.StopPrivacyPublicationAsync().ConfigureAwait(false);
         for (var i = _owned.Count - 1; i >= 0; i--)
         {
             if (_owned[i] is IAsyncDisposable asyncDisposable) await asyncDisposable.DisposeAsync().ConfigureAwait(false);
