@@ -344,16 +344,22 @@ internal sealed partial class FenlariaAccountBridgeHost : IFriendSharingRemote
     // ---- live sharing with friends ----
 
     /// <summary>
+    /// The running game's session as the selected game log tells it; without one, Empty.
+    /// </summary>
+    internal Func<Presence.GameLogSessionSnapshot> GameSession { get; init; } = static () => Presence.GameLogSessionSnapshot.Empty;
+
+    /// <summary>
     /// The signed-in account's activity for the live publication: its game identity is confirmed
-    /// when verified, and it is in game while the game runs on this device.
+    /// when verified, it is in game while the game runs on this device, and its session is what
+    /// the selected game log said.
     /// </summary>
     private PrivacyPublicationInput? PublicationInput()
     {
+        var session = GameSession();
         lock (_gate)
             return _account is { } account && _context is { } context && !_disposed
                 ? new(context, Generation, account.Session.AuthoritativeGameIdentity.Status == FenlariaGameIdentityStatus.Verified,
-                    Presence.SharedGameProcesses.IsRunning() ? PlayerPresenceKind.InGame : PlayerPresenceKind.AppOnline,
-                    Presence.GameLogSessionSnapshot.Empty)
+                    Presence.SharedGameProcesses.IsRunning() ? PlayerPresenceKind.InGame : PlayerPresenceKind.AppOnline, session)
                 : null;
     }
 

@@ -46,6 +46,7 @@ internal sealed partial class HostComposition : IAsyncDisposable
         var composition = new HostComposition();
         var root = Path.GetFullPath(settings.DataRoot);
         NativeAccountRuntimeBinding? native = null;
+        LocalGameEventFeed? feed = null;
         long Generation() => native?.Generation ?? -1;
 
         var application = composition.Own(new ApplicationPreferencesBridgeDispatcher(root, Generation));
@@ -55,12 +56,14 @@ internal sealed partial class HostComposition : IAsyncDisposable
             desktop.Notifications is { } cards ? new ContinuousPlayDesktopSink(notifications, cards, () => native) : null));
         composition.Own(new ContinuousPlayReminderDriver(reminder));
         // The account host signs in to the platform at the settings' API base and claims the relay
-        // session at its origin; sign-in pages open in the browser the settings name.
+        // session at its origin; sign-in pages open in the browser the settings name. It publishes the
+        // running game's session as the game event feed reads it from the selected game log.
         var environment = FenlariaEnvironmentSettings.For(settings.ApiBase, settings.RelayOrigin);
         var openUrl = settings.OpenUrl ?? ExternalBrowser.Opener(settings.BrowserCommand);
         var account = composition.Own(AccountBridgeRuntime.CreateRoot(root,
             new FirstUseOwners(application, overlay, notifications, reminder),
-            () => new FenlariaAccountBridgeHost(root, environment, openUrl, settings.RsiProfileUrl) { LogoPicker = desktop.LogoPicker }));
+            () => new FenlariaAccountBridgeHost(root, environment, openUrl, settings.RsiProfileUrl) { LogoPicker = desktop.LogoPicker,
+                GameSession = () => feed?.Session ?? Presence.GameLogSessionSnapshot.Empty }));
         native = composition.Own(new NativeAccountRuntimeBinding(account));
         var mode = account.FirstUseMode!;
         composition.Generation = Generation;
@@ -147,7 +150,7 @@ internal sealed partial class HostComposition : IAsyncDisposable
         // Game log events: the journal of the running game, fed every two seconds from the selected
         // game log while listening to it was not stopped.
         var journal = composition.Journal = composition.Own(new LocalGameEventJournal(new GarreRa.Core.Parsing.GameLogEventParser()));
-        composition.Own(new LocalGameEventFeed(journal, Presence.SharedGameProcesses.Session, () => SelectedGameLog(root, listening: true)));
+        feed = composition.Own(new LocalGameEventFeed(journal, Presence.SharedGameProcesses.Session, () => SelectedGameLog(root, listening: true)));
         // The signed-in account's achievements, awarded from the journal's rows.
         composition.ComposeAchievements(root, settings, account, account.Host, journal, desktop.Celebrations, desktop.LogoPicker);
         // The online review of first use: the online candidate's sign-in, identity review and game

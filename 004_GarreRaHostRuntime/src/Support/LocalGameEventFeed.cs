@@ -36,6 +36,19 @@ internal sealed class LocalGameEventFeed : IAsyncDisposable
         _sampling = SampleAsync();
     }
 
+    /// <summary>
+    /// The running game's session as the selected game log tells it; Empty while no game log is
+    /// selected (or listening to it was stopped).
+    /// </summary>
+    internal GameLogSessionSnapshot Session
+    {
+        get
+        {
+            if (_selected() is null) return GameLogSessionSnapshot.Empty;
+            lock (_gate) return _journal.Session(_time.GetUtcNow());
+        }
+    }
+
     private async Task SampleAsync()
     {
         using var timer = new PeriodicTimer(Interval, _time);

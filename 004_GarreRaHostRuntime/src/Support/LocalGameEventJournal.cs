@@ -95,6 +95,12 @@ public sealed class LocalGameEventJournal : IDisposable
     }
 
     /// <summary>
+    /// What the lines read so far said about the running game's session up to <paramref name="at"/>;
+    /// Empty while no game runs. The caller serializes it with ObserveProcess and ObserveLine.
+    /// </summary>
+    internal GameLogSessionSnapshot Session(DateTimeOffset at) => _session is null ? GameLogSessionSnapshot.Empty : _location.Snapshot(at);
+
+    /// <summary>
     /// Control characters and runs of white space become one space, the ends are trimmed and the
     /// text is cut to limit characters without splitting a surrogate pair. Nothing left gives
     /// fallback.
