@@ -436,8 +436,16 @@ internal sealed class FleetOrg(Fleets fleets, long id, string sid, string name, 
                     break;
                 case "role":
                     var role = Read<FleetRole>(body, "role");
+                    // The grants the change names take the role binding sent, their ceilings as they
+                    // were; a grant not held, or one of the role bound to another version, is refused.
+                    var rebound = body.TryGetProperty("grants", out _) ? Read<FleetGrant[]>(body, "grants") : [];
+                    if (rebound.Any(sent => !_grants.Any(g => g.Id == sent.Id && g.RoleKey == sent.RoleKey)
+                        || sent.RoleKey == role.Key && sent.RolePermissionVersion != role.PermissionVersion)) return null;
                     _roles.RemoveAll(r => r.Key == role.Key);
                     _roles.Add(role);
+                    for (var i = 0; i < _grants.Count; i++)
+                        if (rebound.FirstOrDefault(g => g.Id == _grants[i].Id) is { } binding)
+                            _grants[i] = _grants[i] with { RolePermissionVersion = binding.RolePermissionVersion };
                     break;
                 case "grant":
                     var grant = Read<FleetGrant>(body, "grant");

@@ -303,4 +303,34 @@ public sealed class OfficialFleetTests
             new { schemaVersion = 1, sourceRef, expectedRevision = 6, rankPermissions = policy["rankPermissions"] });
         Assert.Equal("official_fleet.not_allowed", Code(rankPolicy));
     }
+
+    [Fact]
+    public async Task AMembersGrantHoldsWhenTheLeaderWidensItsRoleAndStaysWithinItsOwnCeiling()
+    {
+        await using var fleet = await FleetAsync();
+        var (lead, editor, sourceRef) = (fleet.Lead, fleet.Editor, fleet.SourceRef);
+        await lead.RequestAsync("officialFleet.governance.activate", new { schemaVersion = 1, sourceRef, expectedRevision = 0 });
+        var rally = new { capability = "rally.manage", canUse = true, canDelegate = false };
+        await lead.RequestAsync("officialFleet.manageRoleTemplates", new
+        {
+            schemaVersion = 1, sourceRef, requestId = Guid.NewGuid().ToString("N"), action = "create", roleKey = "signaller", policyRevision = 1,
+            metadata = new { displayName = "Signaller", description = "", color = "#ff8800", sortOrder = 1 }, permissions = new[] { rally },
+        });
+        var roles = (await lead.RequestAsync("officialFleet.readMemberRoles", new { schemaVersion = 1, sourceRef }))["payload"]!;
+        var editorRef = Text(roles["members"]!.AsArray().Single(m => Text(m!["handle"]) == "Vega_Editor")!["memberRef"]);
+        await lead.RequestAsync("officialFleet.assignRole", new { schemaVersion = 1, sourceRef, expectedRevision = 2, memberRef = editorRef, roleKey = "signaller" });
+
+        var widened = await lead.RequestAsync("officialFleet.updateRolePermissions", new
+        {
+            schemaVersion = 1, sourceRef, expectedRevision = 3, roleKey = "signaller", enabled = true,
+            permissions = new[] { rally, new { capability = "audit.view", canUse = true, canDelegate = false } },
+        });
+        Assert.Equal("ok", Status(widened));
+        var appearance = new { accentColor = "#ff8800", backgroundColor = "#000000", textColor = "#ffffff", durationSeconds = 8.0, repeatCount = 2, fontScale = 1.0 };
+        var rallied = await editor.RequestAsync("officialFleet.rally",
+            new { schemaVersion = 1, sourceRef, message = "Form up", appearance, clientRequestId = Guid.NewGuid().ToString("N") });
+        Assert.Equal("ok", Status(rallied));
+        var audit = await editor.RequestAsync("officialFleet.readGovernanceAudit", new { schemaVersion = 1, sourceRef });
+        Assert.Equal("official_fleet.not_allowed", Code(audit));
+    }
 }

@@ -120,8 +120,17 @@ internal sealed partial class FenlariaAccountBridgeHost
                     var enabled = payload.TryGetProperty("enabled", out var value) ? value.GetBoolean() : role.Enabled;
                     var changed = role.Enabled != enabled || role.Permissions.Count != permissions.Length || !role.Permissions.All(permissions.Contains);
                     var proposed = role with { PermissionVersion = role.PermissionVersion + (changed ? 1 : 0), Enabled = enabled, Permissions = permissions };
-                    return (OrganizationAuthorizationValidation.ValidateRoleChange(governance.Context, governance.Context.Policy.Revision, proposed).Decision,
-                        new() { ["role"] = RoleWire(proposed, governance.Wire.RoleMetadata.GetValueOrDefault(role.Key)) });
+                    var change = OrganizationAuthorizationValidation.ValidateRoleChange(governance.Context, governance.Context.Policy.Revision, proposed);
+                    // The role's grants are bound to its new permission version, each keeping its own ceiling.
+                    var grants = change.RequiresGrantRevalidation
+                        ? (governance.Context.Policy.Grants ?? []).Where(grant => change.AffectedGrantIds.Contains(grant.Id))
+                            .Select(grant => grant.RoleKey == role.Key ? grant with { RolePermissionVersion = proposed.PermissionVersion } : grant).ToArray()
+                        : [];
+                    return (change.Decision, new()
+                    {
+                        ["role"] = RoleWire(proposed, governance.Wire.RoleMetadata.GetValueOrDefault(role.Key)),
+                        ["grants"] = grants,
+                    });
                 }, token).ConfigureAwait(false);
             case "readGovernanceAudit":
             {
