@@ -664,9 +664,10 @@ internal sealed class FleetOrg(Fleets fleets, long id, string sid, string name, 
     }
 
     /// <summary>
-    /// The known members with whether they are signed in on a device now and the live status their
-    /// official publication lane gave, each identity observed just now and vouched for five
-    /// seconds. The revision moves whenever who is signed in, or a live status, changes.
+    /// The known members with whether they are signed in on a device now (its claim held, not
+    /// lapsed) and the live status their official publication lane gave, each identity observed
+    /// just now and vouched for five seconds. The revision moves whenever who is signed in, or a
+    /// live status, changes.
     /// </summary>
     internal long RuntimeRevision()
     {
@@ -684,7 +685,7 @@ internal sealed class FleetOrg(Fleets fleets, long id, string sid, string name, 
             callsign = row.Member.Handle,
             identityObservedAtUtc = now,
             identityValidUntilUtc = now.AddSeconds(5),
-            online = row.Member.ActiveFamily is { Replaced: false },
+            online = row.Member.Holder is { Replaced: false },
             liveStatus = fleets.LiveStatus(row.Member),
         }).ToArray();
         lock (this)
