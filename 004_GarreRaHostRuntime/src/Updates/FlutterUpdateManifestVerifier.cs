@@ -15,7 +15,7 @@ internal static class FlutterUpdateManifestVerifier
 {
     /// <summary>
     /// The publisher's RSA public keys (XML) by <c>signatureKeyId</c>. None is in this tree, so every
-    /// manifest is refused as signed by an unknown key.
+    /// well-formed signed manifest is refused as signed by an unknown key.
     /// </summary>
     internal static readonly IReadOnlyDictionary<string, string> TrustedKeys = new Dictionary<string, string>(StringComparer.Ordinal);
 
