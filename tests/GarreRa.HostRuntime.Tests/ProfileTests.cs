@@ -113,6 +113,8 @@ public sealed class ProfileTests
 
         await owner.RequestAsync("personalProfile.saveVisibility", new { schemaVersion = 1, visibility = "public" }, ownerGeneration, ownerContext);
         await owner.RequestAsync("account.updateCallSign", new { schemaVersion = 1, callSign = "Nova" }, ownerGeneration, ownerContext);
+        await owner.RequestAsync("profile.patchPreferences", new { schemaVersion = 1, patch = new { locale = "zh", timeZone = "Asia/Tokyo" } },
+            ownerGeneration, ownerContext);
         var community = await owner.RequestAsync("communities.create", new { schemaVersion = 1, name = "Nova Wing" }, ownerGeneration, ownerContext);
         var communityId = Text(community["payload"]!["code"]);
         await Visit("communities.execute", new { schemaVersion = 1, code = communityId, action = "join" });
@@ -120,6 +122,9 @@ public sealed class ProfileTests
         Assert.False(seen["payload"]!["editable"]!.GetValue<bool>());
         Assert.Equal("Nova", Text(seen["payload"]!["profile"]!["identity"]!["callsign"]));
         Assert.NotNull(seen["payload"]!["accountFacts"]!["lastOnlineDay"]);
+        Assert.Equal(540, seen["payload"]!["accountFacts"]!["utcOffsetMinutes"]!.GetValue<int>());
+        var own = await owner.RequestAsync("personalProfile.readAccountFacts", null, ownerGeneration, ownerContext);
+        Assert.Equal(540, own["payload"]!["facts"]!["utcOffsetMinutes"]!.GetValue<int>());
         var social = await Visit("users.social", new { schemaVersion = 1, userId });
         Assert.Equal("none", Text(social["payload"]!["relation"]));
 
@@ -127,26 +132,6 @@ public sealed class ProfileTests
         Assert.Equal("profile.visitor_unavailable", Code(unknown));
         var invalid = await Visit("users.profile", new { schemaVersion = 1, userId = "" });
         Assert.Equal("users.invalid_request", Code(invalid));
-    }
-
-    [Fact]
-    public async Task AccountFactsShowTheUtcOffsetOfTheMembersTimeZone()
-    {
-        await using var stub = await WebApiStub.StartAsync();
-        using var ownerBrowser = stub.Browser();
-        using var visitorBrowser = stub.Browser();
-        await using var owner = await HostConnection.StartAsync(null, stub.Settings(ownerBrowser));
-        await using var visitor = await HostConnection.StartAsync(null, stub.Settings(visitorBrowser));
-        var (ownerContext, ownerGeneration) = await SignInAsync(owner);
-        var (context, generation) = await SignInAsync(visitor);
-        await owner.RequestAsync("profile.patchPreferences", new { schemaVersion = 1, patch = new { locale = "zh", timeZone = "Asia/Tokyo" } },
-            ownerGeneration, ownerContext);
-
-        var own = await owner.RequestAsync("personalProfile.readAccountFacts", null, ownerGeneration, ownerContext);
-        var seen = await visitor.RequestAsync("users.profile", new { schemaVersion = 1, userId = Text(ownerContext["subject"]) }, generation, context);
-
-        Assert.Equal(540, own["payload"]!["facts"]!["utcOffsetMinutes"]!.GetValue<int>());
-        Assert.Equal(540, seen["payload"]!["accountFacts"]!["utcOffsetMinutes"]!.GetValue<int>());
     }
 
     [Fact]
