@@ -369,9 +369,9 @@ internal sealed class FleetOrg(Fleets fleets, long id, string sid, string name, 
     {
         var now = DateTimeOffset.UtcNow;
         var subject = Fleets.Subject(member);
-        return (new { state = "Active", subject, scope = Scope, membershipEpoch = Epoch(rank.Handle), sourceDefinition = "fenlariaRsiRoster",
+        return (new { state = "Current", subject, scope = Scope, membershipEpoch = Epoch(rank.Handle), sourceDefinition = "fenlariaRsiRoster",
                 observedAt = now.AddSeconds(-1), validUntil = now.AddMinutes(5) },
-            new { state = rank.Value == 1 ? "ValidatedChair" : rank.Value <= 6 ? "ValidatedCouncil" : "Ineligible", basis = "fenlariaRankValue",
+            new { state = rank.Value <= 6 ? "Eligible" : "Ineligible", basis = "fenlariaRankValue",
                 subject, scope = Scope, membershipEpoch = Epoch(rank.Handle), proofDefinition = "FENLARIA_RSI_RANK_V2",
                 observedAt = now.AddSeconds(-1), validUntil = now.AddMinutes(5), rankValue = rank.Value });
     }

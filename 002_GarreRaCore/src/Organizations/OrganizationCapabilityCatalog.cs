@@ -24,13 +24,13 @@ public static class OrganizationRankAuthority
         var context=new OrganizationAuthorizationContext(member,proof,new(OrganizationPolicyReadState.Available,0,member.Scope,null,null,null,null),now,null,null);
         // Returns the rank only if the membership is active and fresh, the rank proof was observed
         // within the last 48 hours, and Current accepts it; otherwise null.
-        return member.State!=OrganizationMembershipState.Active||OrganizationAuthorizationValidation.Fresh(member.ObservedAt,member.ValidUntil,now,"membership").Outcome!=OrganizationAuthorizationOutcome.Allowed||proof.ObservedAt is not {} observed||now-observed>TimeSpan.FromHours(48)||!Current(proof,member,context)?null:proof.RankValue;
+        return member.State!=OrganizationMembershipState.Current||OrganizationAuthorizationValidation.Fresh(member.ObservedAt,member.ValidUntil,now,"membership").Outcome!=OrganizationAuthorizationOutcome.Allowed||proof.ObservedAt is not {} observed||now-observed>TimeSpan.FromHours(48)||!Current(proof,member,context)?null:proof.RankValue;
     }
     internal static bool Current(OrganizationRootEligibilityEvidence proof,OrganizationMembershipEvidence member,OrganizationAuthorizationContext context)
     {
-        // Rank 1 must carry ValidatedChair and ranks 2 to 6 ValidatedCouncil, and the proof must
+        // Ranks 1 to 6 must carry Eligible, and the proof must
         // match the member's subject, scope and membership epoch.
-        return proof.ProofDefinition==Definition&&proof.Basis==Basis&&proof.RankValue is >=1 and <=6&&proof.State==(proof.RankValue==1?OrganizationRootEligibilityState.ValidatedChair:OrganizationRootEligibilityState.ValidatedCouncil)&&proof.Reason!=StaleReason&&proof.Subject==member.Subject&&proof.Scope==member.Scope&&proof.MembershipEpoch==member.MembershipEpoch&&proof.ObservedAt is {} observed&&proof.ValidUntil is {} validUntil&&OrganizationAuthorizationValidation.Fresh(observed,validUntil,context.Now,"rank").Outcome==OrganizationAuthorizationOutcome.Allowed;
+        return proof.ProofDefinition==Definition&&proof.Basis==Basis&&proof.RankValue is >=1 and <=6&&proof.State==OrganizationRootEligibilityState.Eligible&&proof.Reason!=StaleReason&&proof.Subject==member.Subject&&proof.Scope==member.Scope&&proof.MembershipEpoch==member.MembershipEpoch&&proof.ObservedAt is {} observed&&proof.ValidUntil is {} validUntil&&OrganizationAuthorizationValidation.Fresh(observed,validUntil,context.Now,"rank").Outcome==OrganizationAuthorizationOutcome.Allowed;
     }
     public static string Role(OrganizationAuthorizationContext context)
     {

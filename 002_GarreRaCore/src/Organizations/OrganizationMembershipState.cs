@@ -7,6 +7,5 @@ public enum OrganizationMembershipState
 {
     Current,
     NotCurrent,
-    Unavailable,
-    Active
+    Unavailable
 }

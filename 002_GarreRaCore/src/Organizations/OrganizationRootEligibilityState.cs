@@ -9,7 +9,5 @@ public enum OrganizationRootEligibilityState
     Unavailable,
     Ineligible,
     NotCurrent,
-    ValidatedChair,
-    ValidatedCouncil,
     Eligible
 }
