@@ -250,13 +250,13 @@ internal sealed class VerdictModule : FrameworkElement
         dc.PushOpacity(Math.Clamp(ChromeOpacity, 0, 1) * frame.Anchor);
         dc.DrawGeometry(null, new Pen(Gray, .85), screen);
         // One top-left corner plate is drawn four times. The mirror transforms flip it about the
-        // panel's horizontal centre (leftWing+rightWing) and about y=(8+h)/2, to reach the other
+        // panel's horizontal centre (leftWing+rightWing) and about y=h/2, to reach the other
         // three corners.
         for (var horizontal = 0; horizontal < 2; horizontal++)
             for (var vertical = 0; vertical < 2; vertical++)
             {
                 if (horizontal == 1) dc.PushTransform(new MatrixTransform(-1, 0, 0, 1, leftWing + rightWing, 0));
-                if (vertical == 1) dc.PushTransform(new MatrixTransform(1, 0, 0, -1, 0, 8 + h));
+                if (vertical == 1) dc.PushTransform(new MatrixTransform(1, 0, 0, -1, 0, h));
                 Plate(dc, White,
                     new Point(leftWing - .5, 20), new Point(leftWing + 12, 7.5), new Point(leftWing + join, 7.5),
                     new Point(leftWing + join - 4, 11), new Point(leftWing + 14, 11),
