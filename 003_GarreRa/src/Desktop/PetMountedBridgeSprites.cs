@@ -99,9 +99,13 @@ internal static class PetMountedBridgeSprites
         {
             // Phase 1 moves this small top region two pixels right; ToArray takes a snapshot
             // first, so the dictionary can change inside the loop.
-            foreach (var front in cells.Where(c => c.Key.X >= 18 && c.Key.X <= 24 && c.Key.Y <= 14).ToArray())
+            var moved = cells.Where(c => c.Key.X >= 18 && c.Key.X <= 24 && c.Key.Y <= 14).ToArray();
+            foreach (var front in moved)
             {
                 cells.Remove(front.Key);
+            }
+            foreach (var front in moved)
+            {
                 cells[(front.Key.X + 2, front.Key.Y)] = front.Value;
             }
         }
