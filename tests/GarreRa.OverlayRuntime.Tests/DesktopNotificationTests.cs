@@ -1,6 +1,7 @@
 using GarreRa.Desktop;
 using GarreRa.HostRuntime.Achievements;
 using GarreRa.HostRuntime.Notifications;
+using GarreRa.OverlayRuntime.Windows;
 
 namespace GarreRa.OverlayRuntime.Tests;
 
@@ -72,5 +73,32 @@ public sealed class DesktopNotificationTests
             Assert.Equal(timeline.Sample(part, 2200), timeline.Sample(part, 6700));
         Assert.Equal(1, timeline.Sample(".c-text", 2200).Opacity);
         Assert.Equal(0, timeline.Sample(".c-text", 8000).Opacity);
+    }
+
+    [Fact]
+    public void A_stalled_frame_hides_the_shown_celebration_and_the_next_frame_shows_it_again_before_the_queued_one()
+    {
+        var made = new List<Card>();
+        var playback = new AchievementCelebrationPlayback(_ => { var card = new Card(); made.Add(card); return card; }, () => true, _ => true, () => { });
+        playback.Submit(new AchievementCelebration("fenlaria-summary", Now, 1, () => true) { SummaryCount = 1 });
+        playback.Submit(new AchievementCelebration("fenlaria-summary", Now.AddSeconds(1), 1, () => true) { SummaryCount = 2 });
+
+        playback.Advance(16);
+        playback.Advance(1500);
+        Assert.False(made[0].IsVisible);
+        playback.Advance(16);
+
+        Assert.True(Assert.Single(made).IsVisible);
+    }
+
+    private sealed class Card : IAchievementCelebrationSurface
+    {
+        public double LifetimeMilliseconds => 5000;
+        public bool IsVisible { get; private set; }
+        public void Show() => IsVisible = true;
+        public void Hide() => IsVisible = false;
+        public void Advance(double elapsed, int remaining) { }
+        public void UpdatePosition() { }
+        public void Dispose() { }
     }
 }

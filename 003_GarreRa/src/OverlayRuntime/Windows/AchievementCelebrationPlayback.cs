@@ -176,6 +176,10 @@ internal sealed class AchievementCelebrationPlayback : IDisposable
         if (delta > 1000)
         {
             Pause();
+            if (_surface is not null)
+            {
+                return;
+            }
         }
         else if (_surface is not null)
         {
