@@ -383,11 +383,7 @@ internal sealed partial class OfflineAccountStore
         if (!current())
             return;
         Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
-        using FileStream lockStream = new(
-            path + ".lock",
-            FileMode.OpenOrCreate,
-            FileAccess.ReadWrite,
-            FileShare.None);
+        using FileStream lockStream = WaitForWriteLock(current);
         if (!current())
             return;
         Document previous = Read();
@@ -399,6 +395,27 @@ internal sealed partial class OfflineAccountStore
         PublishProtectedBytes(
             path, JsonSerializer.SerializeToUtf8Bytes(document, Json),
             Entropy, Limit, current);
+    }
+
+    private FileStream WaitForWriteLock(Func<bool> current)
+    {
+        var spin = new SpinWait();
+        while (current())
+        {
+            try
+            {
+                return new FileStream(
+                    path + ".lock",
+                    FileMode.OpenOrCreate,
+                    FileAccess.ReadWrite,
+                    FileShare.None);
+            }
+            catch (IOException exception) when ((exception.HResult & 0xFFFF) == 32)
+            {
+                spin.SpinOnce();
+            }
+        }
+        return null;
     }
 
     /// <summary>
