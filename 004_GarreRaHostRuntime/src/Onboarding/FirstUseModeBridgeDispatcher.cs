@@ -38,7 +38,10 @@ public sealed class FirstUseModeBridgeDispatcher : IBridgeRequestDispatcher, IDi
         // Profile requests are rejected up front unless the native side can publish the local read
         // model and the payload revision matches.
         if (request.Name == ProfileRequest && (!Current() || !_native.CanPublishLocalReadModel
-            || request.Payload.GetProperty("revision").GetInt64() != _mode.Current.Revision))
+            || !request.Payload.TryGetProperty("revision", out var profileRevision)
+            || profileRevision.ValueKind != System.Text.Json.JsonValueKind.Number
+            || !profileRevision.TryGetInt64(out var profileRevisionValue)
+            || profileRevisionValue != _mode.Current.Revision))
             return Error(request, "firstUse.context_changed");
         FirstUseModeObservation observed;
         if (request.Name == ReadRequest)
@@ -46,7 +49,15 @@ public sealed class FirstUseModeBridgeDispatcher : IBridgeRequestDispatcher, IDi
             if (!Current()) return Error(request, "firstUse.context_changed");
             observed = _mode.Current;
         }
-        else if (request.Name == HangarRequest) return ReadHangar(request, Current);
+        else if (request.Name == HangarRequest)
+        {
+            try { return ReadHangar(request, Current); }
+            catch (Exception exception) when (exception is System.Text.Json.JsonException
+                or InvalidOperationException or KeyNotFoundException or FormatException or OverflowException)
+            {
+                return Error(request, "firstUse.invalid_request");
+            }
+        }
         else if (request.Name is OrganizationsRequest or OrganizationMediaRequest) return ReadOrganizations(request, Current);
         else
         {
