@@ -66,7 +66,7 @@ internal sealed class LocalGameplayTimeRuntime
                 // Consent already matches. Any pending or failed state left from an earlier
                 // attempt is settled by reloading the stored record as the truth.
                 var entry = EntryFor(owner);
-                entry.Lease ??= statistics.Open(owner.Profile.Id, Current);
+                entry.Lease ??= statistics.Open(owner.Profile.Id, () => IsCurrent(owner));
                 // Opening the lease must not have changed the record. Otherwise the saved value
                 // compared above is stale.
                 if (statistics.Read(owner.Profile.Id) != saved)
