@@ -187,6 +187,15 @@ public sealed class SocialTests
         Assert.True(woken["version"]!.GetValue<long>() > cursor["version"]!.GetValue<long>());
 
         await vega.PayloadAsync("friends.execute", new { schemaVersion = 1, action = "accept", targetRef = nova.Ref });
+        // Vega has not read its friends since, so the new conversation is unknown and asks for a full refresh.
+        var settled = woken;
+        do settled = await vega.PayloadAsync("social.wait", new { schemaVersion = 1, instance = Text(settled["instance"]),
+            version = settled["version"]!.GetValue<long>(), waitMs = 300 });
+        while (settled["changed"]!.GetValue<bool>());
+        waiting = await vega.Host.SendAsync("social.wait", new { schemaVersion = 1, instance = Text(settled["instance"]),
+            version = settled["version"]!.GetValue<long>() }, vega.Generation, vega.Context);
+        await nova.PayloadAsync("directMessages.send", new { schemaVersion = 1, targetRef = vega.Ref, text = "o7" });
+        Assert.Null((await vega.ResponseAsync(waiting))["directMessageTargets"]);
         await vega.PayloadAsync("friends.read");
         var before = await vega.PayloadAsync("social.wait", new { schemaVersion = 1, instance = Text(woken["instance"]),
             version = woken["version"]!.GetValue<long>(), waitMs = 0 });

@@ -88,10 +88,10 @@ internal sealed partial class RelayRealtimeClient
 
     void InvalidateUnknownDirectHint()
     {
-        // An unmatched or malformed hint forces one refresh per cursor.
-        if (_unknownDirectHintObserved) return;
+        // An unmatched or malformed hint forces a full refresh.
         _unknownDirectHintObserved = true;
         _socialVersion++;
+        _genericSocialVersion = _socialVersion;
         Signal();
     }
 
