@@ -56,7 +56,7 @@ internal sealed partial class RelayRealtimeClient : IDisposable
         _changed = NewSignal();
         _origin = origin;
         HttpMessageHandler owned = handler ?? new HttpClientHandler { AllowAutoRedirect = false };
-        _http = new HttpClient(owned, disposeHandler: handler == null) { BaseAddress = origin, Timeout = TimeSpan.FromSeconds(12) };
+        _http = new HttpClient(owned, disposeHandler: handler == null) { Timeout = TimeSpan.FromSeconds(12) };
         Support.RelayClientVersion.Apply(_http);
         _socketFactory = socketFactory ?? (() => new System.Net.WebSockets.ClientWebSocket());
         // Track only E2EE conversation metadata locally.
@@ -249,7 +249,7 @@ internal sealed partial class RelayRealtimeClient : IDisposable
 
     async Task<Outcome> ConnectOnceAsync(string bearer, CancellationToken token)
     {
-        using var negotiate = new HttpRequestMessage(HttpMethod.Post, "/api/client/realtime");
+        using var negotiate = new HttpRequestMessage(HttpMethod.Post, new Uri(_origin, "/api/client/realtime"));
         negotiate.Headers.TryAddWithoutValidation("Authorization", "Bearer " + bearer);
         using HttpResponseMessage response = await _http.SendAsync(negotiate, HttpCompletionOption.ResponseHeadersRead, token);
         string body = await response.Content.ReadAsStringAsync(token);
@@ -293,7 +293,7 @@ internal sealed partial class RelayRealtimeClient : IDisposable
                     }
                     // Do not publish Connected before Ready.
                     // A connection that cannot reach Ready must not become Connected.
-                    return op == "error" ? Outcome.Reauthenticate : Outcome.Failed;
+                    return Outcome.Failed;
                 }
             }
         }
