@@ -58,9 +58,9 @@ public sealed class LocalContractHistory : IDisposable, IAsyncDisposable
             if (evidence.Type == FleetEventType.ContractAccepted)
             {
                 _names[mission] = Acceptance(data.Text);
-                // Bounded by evicting the first key in enumeration order, which is not guaranteed
-                // to be the oldest once removals have happened.
-                if (_names.Count > 8192) _names.Remove(_names.Keys.First());
+                // Bounded by evicting the first key in enumeration order; compacting after the
+                // removal keeps the next new name from reusing the freed first slot.
+                if (_names.Count > 8192) { _names.Remove(_names.Keys.First()); Compact(_names); }
             }
             // Acceptance names are recorded before the revision check, so a title learned while a
             // clear is in flight still labels later entries; only the entry itself is dropped when
@@ -74,8 +74,12 @@ public sealed class LocalContractHistory : IDisposable, IAsyncDisposable
                 {
                     // Remove then re-add moves the key toward the end of enumeration order in
                     // practice, so a refreshed text is less likely to be evicted first.
-                    _objectiveTexts.Remove(textKey); _objectiveTexts[textKey] = text;
-                    if (_objectiveTexts.Count > maxObjectiveTexts) _objectiveTexts.Remove(_objectiveTexts.Keys.First());
+                    var removed = _objectiveTexts.Remove(textKey);
+                    if (_objectiveTexts.Count >= maxObjectiveTexts) removed |= _objectiveTexts.Remove(_objectiveTexts.Keys.First());
+                    // Rebuilding after a removal drops freed slots, so the key below is appended
+                    // last in enumeration order instead of reusing the slot just freed.
+                    if (removed) Compact(_objectiveTexts);
+                    _objectiveTexts[textKey] = text;
                 }
             }
             var known = _names.TryGetValue(mission, out var remembered); if (!known) remembered = ("未知合约", "");
@@ -268,6 +272,12 @@ public sealed class LocalContractHistory : IDisposable, IAsyncDisposable
         string title = opening >= 0 && closing > opening ? (opening == 0 ? clean[(closing + 1)..] : clean[..opening]).Trim() : clean;
         title = title.TrimEnd(' ', ':', '：');
         return (string.IsNullOrWhiteSpace(title) ? "未知合约" : title, region);
+    }
+    internal static void Compact<TKey, TValue>(Dictionary<TKey, TValue> map) where TKey : notnull
+    {
+        var kept = map.ToArray();
+        map.Clear();
+        foreach (var pair in kept) map.Add(pair.Key, pair.Value);
     }
     private static string Clean(string text, int limit) => LocalGameEventJournal.NormalizeText(text, limit, "").TrimEnd(' ', ':', '：');
     private static string Join(string first, string second) { var list = new List<string>(); if (first.Length > 0) list.Add(first); if (second.Length > 0) list.Add(second); return string.Join(" · ", list); }

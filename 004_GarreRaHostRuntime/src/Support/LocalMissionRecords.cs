@@ -132,9 +132,13 @@ public sealed class LocalMissionRecords : IAsyncDisposable
                 if (value.Record("live") is { } record)
                     rows[record.MissionId] = record;
             }
-            // Caps live evidence at 20000 entries so a long session cannot grow without limit.
+            // Caps live evidence at 20000 entries so a long session cannot grow without limit;
+            // compacting after each removal keeps a new mission from reusing the freed first slot.
             while (_live.Count > 20000)
+            {
                 _live.Remove(_live.Keys.First());
+                LocalContractHistory.Compact(_live);
+            }
             if (rows.Count == 0)
                 return;
             var before = _writer;
