@@ -186,7 +186,12 @@ internal sealed class MissionEvidence
     private DateTimeOffset? _completed;
     private void AddObjective((DateTimeOffset At, string State, bool Created) objective) =>
         _objectives.Add(objective);
-    internal void ForgetMarkers() => _markers.Clear();
+    internal void ForgetMarkers()
+    {
+        // Markers only matter until an invite time is known, since an invite time wins.
+        if (_accepted is not null)
+            _markers.Clear();
+    }
     internal void Identify(string? selfPlayerId)
     {
         if (String.IsNullOrEmpty(selfPlayerId))
