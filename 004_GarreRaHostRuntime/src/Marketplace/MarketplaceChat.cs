@@ -87,14 +87,14 @@ internal static class MarketplaceChat
         return output;
     }
 
-    internal static object Message(JsonElement row, long peer)
+    internal static object Message(JsonElement row, long self)
     {
         var sender = Id(row, "fromUserId");
         // When the sender is unknown (0), the message is shown as outgoing.
         return new
         {
             id = Value(row, "id"),
-            incoming = sender != 0 && sender != peer,
+            incoming = sender != 0 && sender != self,
             text = Value(row, "content", 1000),
             quote = Quote(row),
             risky = Flag(row, "hasRiskyLink"),
