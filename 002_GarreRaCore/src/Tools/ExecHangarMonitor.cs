@@ -1,6 +1,6 @@
 namespace GarreRa.Core.Tools;
 
-/// <summary>Retention and bounds of a monitoring sight (spec §9).</summary>
+/// <summary>Retention and bounds of a monitoring sight.</summary>
 /// <param name="Id">The unguessable monitor session identifier.</param>
 /// <param name="StartedAt">Reference instant for due times at start.</param>
 /// <param name="EndsAt">StartedAt plus Duration; at most two days later.</param>
@@ -27,13 +27,13 @@ public sealed record ExecHangarMonitoring(
             throw new ArgumentException("Invalid monitoring session.");
     }
 
-    /// <summary>True while the watcher run may deliver notices (spec §9.1).</summary>
+    /// <summary>True while the watcher run may deliver notices.</summary>
     public bool Active(DateTimeOffset now) => now >= StartedAt && now <= EndsAt &&
                                                 (!OnlyNext || Target is null || now <= Target.Value);
 }
 
-/// <summary>Notice selection state for one enabled calendar (spec §9.5).</summary>
-/// <param name="Active">Whether delivery is enabled (EXECHANGAR/NOTICE-001).</param>
+/// <summary>Notice selection state for one enabled calendar.</summary>
+/// <param name="Active">Whether delivery is enabled.</param>
 /// <param name="State">Diagnostic state: watching, waiting, noRules, noEvent, muted, complete, expired, stopped.</param>
 /// <param name="Next">The earliest unrecorded due notice while active, or null.</param>
 /// <param name="Outside">The first eligible notice outside a due boundary, or null.</param>
@@ -55,10 +55,10 @@ public sealed record ExecHangarPlan(
     DateTimeOffset? MutedBoundary = null,
     DateTimeOffset? StartedAt = null);
 
-/// <summary>The pure timetable toll and state machine (spec §9.6).</summary>
+/// <summary>The pure timetable toll and state machine.</summary>
 public static class ExecHangarMonitor
 {
-    /// <summary>Immutable duplicate identity of <see cref="notice" /> within the monitoring (spec §9.3).</summary>
+    /// <summary>Immutable duplicate identity of <see cref="notice" /> within the monitoring.</summary>
     /// <param name="notice">The candidate.</param>
     /// <param name="watch">The monitoring, or null for the disabled-time scope.</param>
     /// <returns>monitor-unguessable-id:normalized-receipt-key</returns>
@@ -69,7 +69,7 @@ public static class ExecHangarMonitor
         return watch is null ? notice.Key : $"{watch.Id:N}:{notice.Key}";
     }
 
-    /// <summary>Notices of one kind eligible inside the monitoring instant and bound (spec §9.4).</summary>
+    /// <summary>Notices of one kind eligible inside the monitoring instant and bound.</summary>
     /// <param name="schedule">The resolved Timetable.</param>
     /// <param name="now">Injected monitoring instant.</param>
     /// <param name="rules">Effective notice bundle (already selected via ExecHangarIngestor.Select).</param>
@@ -111,7 +111,7 @@ public static class ExecHangarMonitor
         return notice.Boundary != (watch?.MutedBoundary ?? mutedBoundary);
     }
 
-    /// <summary>Computes the state machine from persisted receipts (spec §9.6).</summary>
+    /// <summary>Computes the state machine from persisted receipts.</summary>
     /// <param name="schedule">The resolved Timetable.</param>
     /// <param name="now">Injected monitoring instant.</param>
     /// <param name="rules">Effective notice bundle.</param>
@@ -176,7 +176,7 @@ public static class ExecHangarMonitor
         return new ExecHangarPlan(active, state, next, outside, finite, watch?.OnlyNext == true, watch?.Target, active ? selectable : null, watch?.MutedBoundary ?? mutedBoundary, watch?.StartedAt);
     }
 
-    /// <summary>The earliest due still-unrecorded notice at or before now, normalised to now (spec §9.6 step 4).</summary>
+    /// <summary>The earliest due still-unrecorded notice at or before now, normalised to now.</summary>
     /// <param name="schedule">The resolved Timetable.</param>
     /// <param name="now">Injected instant.</param>
     /// <param name="rules">Effective notice bundle.</param>

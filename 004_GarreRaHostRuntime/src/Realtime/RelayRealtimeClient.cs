@@ -5,7 +5,7 @@ using System.Text.Json;
 namespace GarreRa.HostRuntime.Realtime;
 
 /// <summary>
-/// Long-lived relay WebSocket client (docs/realtime.md §10). One instance per host
+/// Long-lived relay WebSocket client. One instance per host
 /// process; it follows the session of whichever bearer last asked to wait.
 /// Long polling remains untouched as the fallback when this client is not Connected.
 ///
