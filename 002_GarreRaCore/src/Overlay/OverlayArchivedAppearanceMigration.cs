@@ -36,11 +36,11 @@ public static class OverlayArchivedAppearanceMigration
     {
         // Prefer the v4 preview model. A legacy row usually has Skin == Theme. A normal
         // non-Latin custom skin is impossible once skin holds the old English token.
-        var skin = Fields.Take(2).Any(item => IsArchivedValue(item.Field, valueOf(item.Field)));
+        var skinArchived = Fields.Take(2).Any(item => IsArchivedValue(item.Field, valueOf(item.Field)));
         // If either skin field holds an archived value, every listed field is restored, even
         // fields whose own value is not archived.
         return Fields
-            .Where(item => skin || IsArchivedValue(item.Field, valueOf(item.Field)))
+            .Where(item => skinArchived || IsArchivedValue(item.Field, valueOf(item.Field)))
             .ToDictionary(
                 item => item.Field,
                 item => item.RestoredValue,

@@ -35,8 +35,8 @@ public sealed class GameLogEventParser : ILogEventParser
 
     public FleetEvent? TryParse(string line)
     {
-        var kind = Array.FindIndex(Kinds, kind => line.Contains(kind.Tag, StringComparison.Ordinal));
-        if (line.Length > 65_536 || kind < 0)
+        var kindIndex = Array.FindIndex(Kinds, kind => line.Contains(kind.Tag, StringComparison.Ordinal));
+        if (line.Length > 65_536 || kindIndex < 0)
         {
             return null;
         }
@@ -58,7 +58,7 @@ public sealed class GameLogEventParser : ILogEventParser
             return null;
         }
 
-        var type = Kinds[kind].Type;
+        var type = Kinds[kindIndex].Type;
         var state = type == FleetEventType.GroupContractOutcome && values.GetValueOrDefault("completiontype") is { } completion
             ? completion.ToUpperInvariant() switch
             {

@@ -139,7 +139,7 @@ public static class ExecHangarMonitor
         // This lookup is independent of the eligible set. It starts at now, skips the muted
         // boundary, and with a session keeps only boundaries after EndsAt, so it can name the
         // first notice the session does not cover.
-        var nextName = schedule.Notices(now, now.AddDays(2), rules)
+        var firstUncovered = schedule.Notices(now, now.AddDays(2), rules)
             .Where(n => n.Boundary != (watch?.MutedBoundary ?? mutedBoundary) &&
                         (watch is null || n.Boundary > watch.EndsAt))
             .OrderBy(n => n.Boundary).ThenBy(n => n.Due).FirstOrDefault();
@@ -167,13 +167,13 @@ public static class ExecHangarMonitor
         var next = active ? due : null;
         // Outside is filled only when nothing is due and nothing lies ahead among the eligible
         // notices.
-        var outside = due is null && selectable is null ? nextName : null;
+        var outside = due is null && selectable is null ? firstUncovered : null;
         // The reported end is Target when OnlyNext and Target falls before EndsAt, otherwise the
         // session end, or null with no session.
-        var finite = watch?.OnlyNext == true && watch.Target is { } nextTarget && nextTarget < watch.EndsAt
+        var endsAt = watch?.OnlyNext == true && watch.Target is { } nextTarget && nextTarget < watch.EndsAt
             ? (DateTimeOffset?)nextTarget
             : watch?.EndsAt;
-        return new ExecHangarPlan(active, state, next, outside, finite, watch?.OnlyNext == true, watch?.Target, active ? selectable : null, watch?.MutedBoundary ?? mutedBoundary, watch?.StartedAt);
+        return new ExecHangarPlan(active, state, next, outside, endsAt, watch?.OnlyNext == true, watch?.Target, active ? selectable : null, watch?.MutedBoundary ?? mutedBoundary, watch?.StartedAt);
     }
 
     /// <summary>The earliest due still-unrecorded notice at or before now, normalised to now.</summary>
