@@ -101,7 +101,7 @@ internal sealed class ExecHangarNotificationPanel : StackPanel
             : _content.Opening
                 ? _local("等待行政机库开启", "等待行政機庫開啟", "Waiting for hangar opening")
                 : _local("等待行政机库关闭", "等待行政機庫關閉", "Waiting for hangar closure");
-        var event_boundary = _content.Boundary;
+        var eventBoundary = _content.Boundary;
         ExecHangarPhase? phase = null;
         if (_content.Config is { } hangarConfiguration)
         {
@@ -113,7 +113,7 @@ internal sealed class ExecHangarNotificationPanel : StackPanel
                 var windows = schedule.Windows(now, 6);
                 // After the event, the countdown moves to the next change: the current window's
                 // close if open, otherwise the following window's open.
-                event_boundary = phase.Open ? windows[0].Close : windows[1].Open;
+                eventBoundary = phase.Open ? windows[0].Close : windows[1].Open;
             }
         }
         _phase.Text = phase is null ? _local("指示灯未获取", "指示燈未取得", "Lights unavailable")
@@ -122,8 +122,8 @@ internal sealed class ExecHangarNotificationPanel : StackPanel
             : _local("关闭中", "關閉中", "Closed");
         // The leave warning applies only before the boundary, either when the content asks for it
         // or when an open phase has run out of lights.
-        var departure_window = !opening && (_content.LeaveWarning || phase is { Open: true } && phase.GreenLights == 0 && phase.RedLights == 0);
-        if (departure_window)
+        var departureWindow = !opening && (_content.LeaveWarning || phase is { Open: true } && phase.GreenLights == 0 && phase.RedLights == 0);
+        if (departureWindow)
         {
             _title.Text = _compact
                 ? _local("行政机库即将关闭 · 请离场", "行政機庫即將關閉 · 請離場", "Executive hangar · Leave now")
@@ -147,15 +147,15 @@ internal sealed class ExecHangarNotificationPanel : StackPanel
             : _light ? "#B8C2C8" : "#47606E")!);
         // After the event with a schedule, direction follows the live phase: a closed phase is
         // waiting to open.
-        var tracking_opening = opening && phase is not null ? !phase.Open : _content.Opening;
-        var remaining = Duration(event_boundary - now, _local);
-        var local = event_boundary.ToLocalTime().ToString("HH:mm:ss");
+        var trackingOpening = opening && phase is not null ? !phase.Open : _content.Opening;
+        var remaining = Duration(eventBoundary - now, _local);
+        var local = eventBoundary.ToLocalTime().ToString("HH:mm:ss");
         // After the event with no schedule there is no next boundary to count to, so the phase
         // text is shown instead.
         _remaining.Text = opening && _content.Config is null ? _phase.Text
-            : tracking_opening ? _local("还有 " + remaining + " 开启", "還有 " + remaining + " 開啟", "Opens in " + remaining)
+            : trackingOpening ? _local("还有 " + remaining + " 开启", "還有 " + remaining + " 開啟", "Opens in " + remaining)
             : _local("还有 " + remaining + " 关闭", "還有 " + remaining + " 關閉", "Closes in " + remaining);
-        _time.Text = tracking_opening ? _local(local + " 开启", local + " 開啟", "Opens at " + local) : _local(local + " 关闭", local + " 關閉", "Closes at " + local);
+        _time.Text = trackingOpening ? _local(local + " 开启", local + " 開啟", "Opens at " + local) : _local(local + " 关闭", local + " 關閉", "Closes at " + local);
         AutomationProperties.SetName(this, $"{_title.Text}. {_phase.Text}. {_remaining.Text}. {_time.Text}");
     }
 

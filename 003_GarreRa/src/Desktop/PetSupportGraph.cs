@@ -16,29 +16,29 @@ internal static class PetSupportGraph
         foreach (var module in modules.Where(PetConnectedBeam.SupportsRail).OrderBy(m => m.Key, StringComparer.Ordinal))
         foreach (var upper in new[] { true, false })
         {
-            var module_key = module.Key;
+            var moduleKey = module.Key;
             var coincident = upper;
             var join = PetShellGeometry.ResolveJoin(module, modules);
             // A joined top edge is skipped unless a seam makes it a shared ledge with the module
             // above.
-            if (upper && (join & PetShellGeometry.Join.Top) != 0 && !seams.Any(s => s.Lower.Key == module_key)) continue;
-            if (!upper && (join & PetShellGeometry.Join.Bottom) != 0 && !seams.Any(s => s.Upper.Key == module_key)) continue;
+            if (upper && (join & PetShellGeometry.Join.Top) != 0 && !seams.Any(s => s.Lower.Key == moduleKey)) continue;
+            if (!upper && (join & PetShellGeometry.Join.Bottom) != 0 && !seams.Any(s => s.Upper.Key == moduleKey)) continue;
             if (!upper)
             {
-                var seam = seams.FirstOrDefault(s => s.Upper.Key == module_key);
+                var seam = seams.FirstOrDefault(s => s.Upper.Key == moduleKey);
                 // A bottom edge over a seam becomes the coincident top of the module below, so
                 // both keys resolve to one node.
-                if (seam.Lower.Key is not null) { module_key = seam.Lower.Key; coincident = true; }
+                if (seam.Lower.Key is not null) { moduleKey = seam.Lower.Key; coincident = true; }
             }
-            var owners = PetConnectedBeam.Resolve(module_key, modules, coincident);
+            var owners = PetConnectedBeam.Resolve(moduleKey, modules, coincident);
             if (owners.Count == 0) continue;
             // Coincident owners are keyed by their ordinal-first key, so either side of a seam
             // maps to the same node and the duplicate is skipped.
-            if (coincident) module_key = owners.Select(m => m.Key).Order(StringComparer.Ordinal).First();
-            if (nodes.ContainsKey((module_key, coincident))) continue;
-            var space = PetIdleSpace.Resolve(module_key, modules, props, screen, content, coincident);
+            if (coincident) moduleKey = owners.Select(m => m.Key).Order(StringComparer.Ordinal).First();
+            if (nodes.ContainsKey((moduleKey, coincident))) continue;
+            var space = PetIdleSpace.Resolve(moduleKey, modules, props, screen, content, coincident);
             if (space.Places.Count == 0) continue;
-            nodes[(module_key, coincident)] = new Node(module_key, coincident, epoch, space, owners.Select(m => m.Key).Order(StringComparer.Ordinal).ToArray());
+            nodes[(moduleKey, coincident)] = new Node(moduleKey, coincident, epoch, space, owners.Select(m => m.Key).Order(StringComparer.Ordinal).ToArray());
         }
         // Ordering by floor, key, then upper first keeps the result stable across calls.
         return nodes.Values.OrderBy(n => n.Space.Floor).ThenBy(n => n.Module, StringComparer.Ordinal).ThenByDescending(n => n.Upper).ToArray();

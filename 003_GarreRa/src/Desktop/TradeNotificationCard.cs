@@ -57,8 +57,8 @@ internal sealed class TradeNotificationCard : Border
             if (look.Step is { } step) copy.Children.Add(look.Track(step));
         }
         Grid.SetRow(copy, 1); body.Children.Add(copy);
-        var footer = new DockPanel(); var open_button = DesktopNotificationCard.MakeButton(look.Action(notice.Activated is null), look.Fenlaria, open, look.Light);
-        DockPanel.SetDock(open_button, Dock.Right); footer.Children.Add(open_button);
+        var footer = new DockPanel(); var openButton = DesktopNotificationCard.MakeButton(look.Action(notice.Activated is null), look.Fenlaria, open, look.Light);
+        DockPanel.SetDock(openButton, Dock.Right); footer.Children.Add(openButton);
         // The hint text tells the user that hovering pauses auto-dismiss; SetHovered swaps between
         // the two strings.
         _idleHint = look.Local("悬停暂停收起", "游標停留時暫停收起", "Hover to keep open"); _pausedHint = look.Local("已暂停自动收起", "已暫停自動收起", "Auto-dismiss paused");
