@@ -102,10 +102,10 @@ internal sealed class PetContinuousLife
             oldUpper=_planePlan.To.Upper;
         }
         if(first||reset||_module!=module||_slot!=slot||_supportLease is {} requestedLease&&!modules.Any(m=>m.Key==requestedLease.Module&&GarreRa.Desktop.PetConnectedBeam.SupportsRail(m))) _supportLease=null;
-        var module2=modules.FirstOrDefault(m=>m.Key==(_module==module?oldOwner.Key:module));bool upper=_supportLease?.Upper??UsesUpperBeam(module,slot,decorations);
+        var newOwner=modules.FirstOrDefault(m=>m.Key==(_module==module?oldOwner.Key:module));bool upper=_supportLease?.Upper??UsesUpperBeam(module,slot,decorations);
         bool carried=!first&&_module==module&&oldUpper==upper;
         if(!oldHidden&&oldOwner.Key!=null)_supportOrigin=new SupportOrigin(oldOwner.Key,oldUpper,oldX-oldOwner.X,oldFloor-oldOwner.Y,oldRight,oldGeometryGrounded);
-        if(!carried&&module2.Key!=null)_supportOrigin=new SupportOrigin(module,upper,(module2.Width-96)/2f,0,oldRight,false);
+        if(!carried&&newOwner.Key!=null)_supportOrigin=new SupportOrigin(module,upper,(newOwner.Width-96)/2f,0,oldRight,false);
         if(!same)
         {
             _module=module;_slot=slot;_modules=[.. modules];_decorations=[.. decorations];_screen=screen;_baseContent=[.. content];_transientContent=[.. transientContent??[]];
@@ -120,10 +120,10 @@ internal sealed class PetContinuousLife
         CancelPlaneTransfer(); _configured=true;_reduced=reduced;_route=null;_step=0;_stepElapsed=0;_lastRouteTick=_clock;_contextResponse=null;_responseStep=0;_responseElapsed=0;_pendingAttentionUntil=0;
         _bedEvents.Clear();
         _routineClock=_clock;_supportStable=0;_supportClock=_clock;AwaitingSupport=false;
-        bool movedFootprint=carried&&oldOwner.Key!=null&&module2.Key!=null&&(oldOwner.X!=module2.X||oldOwner.Y!=module2.Y);
+        bool movedFootprint=carried&&oldOwner.Key!=null&&newOwner.Key!=null&&(oldOwner.X!=newOwner.X||oldOwner.Y!=newOwner.Y);
         bool carriedSpace=!oldHidden && !movedFootprint && oldGeometryGrounded && _hasAnchor&&oldKey==_space.Key&&oldFloor==_space.Floor&&_space.Places.Contains(oldX);
-        float movedX=oldX+(module2.X-oldOwner.X);
-        bool transform=!oldHidden&&carried&&oldGeometryGrounded&&_hasAnchor&&oldOwner.Key!=null&&module2.Key!=null&&_space.Floor == oldFloor + module2.Y - oldOwner.Y&&_space.Places.Contains(movedX);
+        float movedX=oldX+(newOwner.X-oldOwner.X);
+        bool transform=!oldHidden&&carried&&oldGeometryGrounded&&_hasAnchor&&oldOwner.Key!=null&&newOwner.Key!=null&&_space.Floor == oldFloor + newOwner.Y - oldOwner.Y&&_space.Places.Contains(movedX);
         if(first||reset&&(oldHidden||!carriedSpace)){Idle.Configure(_space,reduced,_clock,true);_hasAnchor=Idle.State!=PetIdleLife.Mood.Hidden;_hiddenAt=null;Status="预览重置：在合法木沿停驻";AwaitingSupport=Idle.State==PetIdleLife.Mood.Hidden;}
         else if(carriedSpace){if(oldTransferring)Idle.RebindAt(_space,oldX,oldRight,reduced,_clock,false);else if(oldMoving)Idle.ResumeAt(_space,oldX,oldRight,reduced,_clock);else Idle.RebindAt(_space,oldX,oldRight,reduced,_clock,true);_hiddenAt=null;Status = oldMoving ? "路线已取消：在当前木沿停驻，不补播" : "布局已复核：保持当前位置";}
         else if(transform){Idle.RebindAt(_space,movedX,oldRight,reduced,_clock,!oldMoving);_hiddenAt=null;SupportFollows++;Status="跟随所属木沿：保留朝向与休息，不重播动作";}

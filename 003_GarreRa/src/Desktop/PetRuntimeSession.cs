@@ -55,12 +55,12 @@ internal sealed record PetIdleSpace(string Key,float Floor,IReadOnlyList<float> 
         float first=MathF.Ceiling(Math.Max(left+6,screen.X)/2)*2,x2=Math.Min(right-6,screen.X+screen.W)-96;
         if(!float.IsFinite(first)||!float.IsFinite(x2)||!float.IsFinite(floor)||floor-64<screen.Y||floor>screen.Y+screen.H) return new(key,floor,Array.Empty<float>(),Array.Empty<float>());
         var outside=new List<float>();
-        for(float left2=first,next;left2<=x2;left2=next) {
-            var box=new PetDecorationLayout.Box(left2,floor-64,96,64);
+        for(float x=first,next;x<=x2;x=next) {
+            var box=new PetDecorationLayout.Box(x,floor-64,96,64);
             if(screen.Contains(box)&&!content.Any(box.Intersects)&&!props.Any(p=>p.Pixels.Count>0&&box.Intersects(p.Bounds))&&!modules.Any(other=>PetConnectedBeam.Valid(other)&&other.Key!=key&&(!floorShared||!upper||other.Key!=seam.Upper.Key)&&box.Intersects(new(other.X,other.Y,other.Width,other.Height))))
-                outside.Add(left2);
+                outside.Add(x);
             // Stops the loop if adding 2 no longer changes a very large float.
-            next=left2+2;if(next<=left2) break;
+            next=x+2;if(next<=x) break;
         }
         var stops=new List<float>();
         // Each unbroken run of places gives up to three stops: its start, middle and end.
