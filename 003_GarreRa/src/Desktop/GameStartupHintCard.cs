@@ -29,7 +29,7 @@ internal void BeginPresentation(bool animated,Action completed){Stop();_complete
 /// middle of the animation costs one tick instead of hundreds; e.g. at 2300 ms the next tick is
 /// 4400 ms away. Outside that window ticks run every 16 ms.
 /// </summary>
-void Tick(){if(!_active)return;if(!_animated||_clock.Elapsed.TotalMilliseconds>=Total){var done=_completed;Stop();_time=Total;InvalidateVisual();done?.Invoke();return;}_time=_clock.Elapsed.TotalMilliseconds;InvalidateVisual();_timer.Interval=TimeSpan.FromMilliseconds(_time>=2200&&_time<6700?Math.Max(1,6700-_time):16);}
+void Tick(){if(!_active)return;if(!_animated||_clock.Elapsed.TotalMilliseconds>=Total){var done=_completed;Stop();_time=Total;InvalidateVisual();done?.Invoke();return;}_time=_clock.Elapsed.TotalMilliseconds;InvalidateVisual();_timer.Interval=TimeSpan.FromMilliseconds(_time>=ReadAt&&_time<ExitAt?Math.Max(1,ExitAt-_time):16);}
 internal void Stop(){_active=false;_timer.Stop();_clock.Stop();_completed=null;}internal void SeekForTest(double time){Stop();_time=Math.Clamp(time,0,Total);InvalidateVisual();}
 /// <summary>
 /// The window is wider than the visible card by TravelLeft and OffscreenRight, and is shifted right

@@ -606,7 +606,7 @@ internal static class PetCompanionBinding
             : default;
         // Upper and Lower motions run 22 frames because frames 13 and up come from
         // PetFeatherFollowup; Bell and Look stop at 13.
-        for (var i = 0; i < (action is Action.Upper or Action.Lower ? 22 : 13); i++)
+        for (var i = 0; i < (action is Action.Upper or Action.Lower ? PetFeatherFollowup.FrameCount : 13); i++)
         {
             var pixels = Cat(plan, i);
             var accessory = action == Action.Look

@@ -67,8 +67,8 @@ internal static class PetPixelAction
         using var document = JsonDocument.Parse(stream);
         // The builder hard-codes a 48 by 36 grid, so any other size is rejected before pixels are
         // indexed as y * 48 + x.
-        if (document.RootElement.GetProperty("width").GetInt32() != 48 ||
-            document.RootElement.GetProperty("height").GetInt32() != 36)
+        if (document.RootElement.GetProperty("width").GetInt32() != Columns ||
+            document.RootElement.GetProperty("height").GetInt32() != Rows)
             throw new InvalidOperationException("Unexpected calico dimensions.");
         // A null pixel becomes ".", the transparent ink skipped when patches are built.
         return [.. document.RootElement.GetProperty("pixels").EnumerateArray()
@@ -78,7 +78,7 @@ internal static class PetPixelAction
     private static IReadOnlyList<PetShellGeometry.Patch>[] BuildFrames()
     {
         var source = Source();
-        const int w = 48, h = 36;
+        const int w = Columns, h = Rows;
         var palette = new Dictionary<string, uint>
         {
             ["w"] = 0xF0E6D2u, ["s"] = 0xD0BFA5u, ["o"] = 0xD59A5Bu, ["r"] = 0xAF7647u,

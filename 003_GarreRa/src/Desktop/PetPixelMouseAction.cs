@@ -103,7 +103,7 @@ internal static class PetPixelMouseAction
             for (var x = 6; x <= 23; x++)
             {
                 // Source art is read as a 48-column grid of one-letter ink codes; "." means empty.
-                var ink = art[y * 48 + x];
+                var ink = art[y * PetPixelAction.Columns + x];
                 if (ink == ".")
                 {
                     continue;

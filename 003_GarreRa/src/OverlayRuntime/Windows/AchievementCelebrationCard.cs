@@ -18,7 +18,7 @@ internal sealed class AchievementCelebrationCard : FrameworkElement
     internal const double HoldMilliseconds = 4500;
     internal const double ExitMilliseconds = 300;
     private static readonly Rect Plate = new(0, 0, CardWidth, CardHeight);
-    private static readonly Rect Art = new(18, 14, 80, 80);
+    private static readonly Rect Art = new(18, 14, ArtSize, ArtSize);
     private static readonly Rect Etch = new(196, -40, 188, 188);
     internal const double CutWidth = 22;
     internal const double CutHeight = 12;
@@ -611,7 +611,7 @@ internal sealed class AchievementCelebrationCard : FrameworkElement
     /// Scale is the pixels-per-DIP value, so glyphs are hinted for the target DPI. Text past the
     /// width or line count is cut with an ellipsis.
     /// </summary>
-    private FormattedText Format(string value, double size, bool bold, Brush brush, double scale, int lines = 1, double maxWidth = 232)
+    private FormattedText Format(string value, double size, bool bold, Brush brush, double scale, int lines = 1, double maxWidth = TextWidth)
     {
         var typeface = new Typeface(new FontFamily(English ? "Segoe UI, Microsoft YaHei UI" : "Microsoft YaHei UI, Segoe UI"),
             FontStyles.Normal, bold ? FontWeights.SemiBold : FontWeights.Normal, FontStretches.Normal);
