@@ -1129,10 +1129,10 @@ internal sealed partial class FenlariaMarketplaceReader : IDisposable
                     if (data.ValueKind != JsonValueKind.Array || data.GetArrayLength() > 1000) { throw new JsonException("Invalid attachments."); }
                     foreach (var item in data.EnumerateArray())
                     {
-                        var item_id = Long(item, "id");
+                        var itemId = Long(item, "id");
                         // An item reachable through several ports is kept once, keyed by id, with
                         // the last copy winning.
-                        if (item_id is > 0) { rows[item_id.Value] = Item(item); }
+                        if (itemId is > 0) { rows[itemId.Value] = Item(item); }
                     }
                 }
             }

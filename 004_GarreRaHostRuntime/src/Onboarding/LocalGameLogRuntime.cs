@@ -183,8 +183,8 @@ internal sealed class LocalGameLogRuntime
 			Sample();
 			var fresh = _store.Read();
 			if (fresh.SelectedSourceKey != sourceKey ||
-				Selected(fresh) is not { } fresh_selected ||
-				fresh_selected.ListeningEnabled != enabled ||
+				Selected(fresh) is not { } freshSelected ||
+				freshSelected.ListeningEnabled != enabled ||
 				ReadMode() != mode)
 				throw new LocalFirstUseException("firstUse.context_changed");
 			return Current;
@@ -243,12 +243,12 @@ internal sealed class LocalGameLogRuntime
 				Suspend();
 				return;
 			}
-			var observed_mode = ReadMode();
+			var observedMode = ReadMode();
 			var fresh = _store.Read();
 			// The mode and owner are checked again after the read, and a clock that moved
 			// backwards past the sample time also discards the result. This stops a stale
 			// observation from being published.
-			if (observed_mode != mode || Resolve(fresh, mode.Generation) != owner ||
+			if (observedMode != mode || Resolve(fresh, mode.Generation) != owner ||
 				_clock.GetUtcNow() < sampled)
 			{
 				Suspend();
@@ -298,8 +298,8 @@ internal sealed class LocalGameLogRuntime
 		DateTimeOffset at,
 		GameLogSessionSnapshot? session = null)
 	{
-		var observed_mode = ReadMode();
-		if (observed_mode != mode ||
+		var observedMode = ReadMode();
+		if (observedMode != mode ||
 			Resolve(_store.Read(), mode.Generation) != owner)
 		{
 			Suspend();

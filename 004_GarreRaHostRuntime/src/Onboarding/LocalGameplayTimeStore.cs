@@ -229,7 +229,7 @@ internal sealed class LocalGameplayTimeStore
         // A reset is accepted only over an existing record (revision above 0) and only when it
         // clears the seconds, first-play date and import fields while keeping the consent. So a
         // reset cannot change consent or be used as an ordinary save.
-        var reset_noop = reset && previous.Revision != 0 &&
+        var validReset = reset && previous.Revision != 0 &&
             desired == previous with
             {
                 Seconds = 0,
@@ -238,7 +238,7 @@ internal sealed class LocalGameplayTimeStore
                 HistoricalSeconds = null,
                 ImportReceipt = null,
             };
-        if (!(reset ? reset_noop : monotonic))
+        if (!(reset ? validReset : monotonic))
         {
             throw new LocalFirstUseException("firstUse.invalid_request");
         }
@@ -388,8 +388,8 @@ internal sealed class LocalGameplayTimeStore
             (value.HistoricalSeconds is null) ||
             (value.HistoryImportedAt is null) !=
             (value.ImportReceipt is null) ||
-            (value.HistoryImportedAt is { Offset: var imported_offset } imported &&
-             (imported_offset != TimeSpan.Zero ||
+            (value.HistoryImportedAt is { Offset: var importedOffset } imported &&
+             (importedOffset != TimeSpan.Zero ||
               imported < DateTimeOffset.UnixEpoch ||
               imported > _time.GetUtcNow())))
         {
