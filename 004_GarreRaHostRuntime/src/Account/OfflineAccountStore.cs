@@ -901,29 +901,29 @@ internal sealed partial class OfflineAccountStore
         // Only one image epoch is created per policy. The double check under the lock keeps two
         // callers from each minting one.
         if (!OnlineOrganizationOwner(owner, current)) return null;
-        OrganizationReadPolicy current0 = ReadOrganizationPolicy();
-        if (current0 is not null && current0.Owner != owner) return null;
-        if (current0?.ImageEpoch is null)
+        OrganizationReadPolicy policy = ReadOrganizationPolicy();
+        if (policy is not null && policy.Owner != owner) return null;
+        if (policy?.ImageEpoch is null)
         {
             using FileStream _ = OrganizationWriter();
             if (!OnlineOrganizationOwner(owner, current)) return null;
-            current0 = ReadOrganizationPolicy();
-            if (current0 is not null && current0.Owner != owner) return null;
-            if (current0?.ImageEpoch is null)
+            policy = ReadOrganizationPolicy();
+            if (policy is not null && policy.Owner != owner) return null;
+            if (policy?.ImageEpoch is null)
             {
                 OrganizationsDocument document = ReadOrganizations();
                 string stable = document?.Owner == owner ? document.Version : null;
-                current0 = (current0 ?? new OrganizationReadPolicy(
+                policy = (policy ?? new OrganizationReadPolicy(
                     1, owner, Guid.NewGuid().ToString("N"), stable, stable, []))
                     with
                     {
                         ImageEpoch = Guid.NewGuid().ToString("N")
                     };
-                if (!PublishOrganizationPolicy(current0, current)) return null;
+                if (!PublishOrganizationPolicy(policy, current)) return null;
             }
         }
         return current()
-            ? new OfflineOrganizationImageRead(owner, current0?.ImageEpoch)
+            ? new OfflineOrganizationImageRead(owner, policy?.ImageEpoch)
             : null;
     }
 
@@ -1233,7 +1233,7 @@ internal sealed partial class OfflineAccountStore
         }
         bool complete = next is null && !truncated;
         TrimOrganizationImages(rows);
-        var next0 = new OrganizationsDocument(
+        var updated = new OrganizationsDocument(
             1,
             owner,
             Guid.NewGuid().ToString("N"),
@@ -1241,14 +1241,14 @@ internal sealed partial class OfflineAccountStore
             complete,
             rows.ToArray());
         if (!PublishOrganizations(
-            next0,
+            updated,
             () => OnlineOrganizationOwner(owner, current),
             lease)) return;
         lock (_organizationsGate)
         {
             _organizationCursor = new OrganizationCursor(
-                owner, generation, next, next0.Version, truncated,
-                next0.MetadataVersion ?? next0.Version);
+                owner, generation, next, updated.Version, truncated,
+                updated.MetadataVersion ?? updated.Version);
         }
     }
 
@@ -1379,8 +1379,8 @@ internal sealed partial class OfflineAccountStore
         if (!published) return false;
         if (lease is not null)
         {
-            OrganizationReadPolicy current0 = ReadOrganizationPolicy();
-            return PublishOrganizationPolicy(current0 with
+            OrganizationReadPolicy latest = ReadOrganizationPolicy();
+            return PublishOrganizationPolicy(latest with
             {
                 CandidateVersion = document.Version
             }, current);

@@ -133,14 +133,14 @@ internal sealed class AchievementCelebrationDelivery(Func<(BridgeAccountContext?
             {
                 var store = _receiptStore;
                 var account = captured.Account!;
-                var receipts2 = summary ?? (IReadOnlyList<string>)[receipt];
+                var shownReceipts = summary ?? (IReadOnlyList<string>)[receipt];
                 celebration = celebration with
                 {
                     Acceptance = new CelebrationReceiptAcceptance(() =>
-                        Admissible(store, account, receipts2,
+                        Admissible(store, account, shownReceipts,
                             () => !_disposed && owner() is var o && o.Account == captured.Account &&
                             o.Generation == captured.Generation)),
-                    Presented = () => Task.Run(() => Acknowledge(store, account, receipts2))
+                    Presented = () => Task.Run(() => Acknowledge(store, account, shownReceipts))
                 };
             }
             // A receipt-backed unlock is never held without a display, because the receipt store

@@ -56,7 +56,7 @@ internal sealed class ContractRecordStore
         foreach (var id in receipt.NewlyEarned) if (saved.Lines(id) is not null) state.Awards.TryAdd(id, new(receipt.EarnedAt[id], saved));
         if (observation.Outcome == "completed" && observation.Contract == "InterSec_Nyx_TSG_FullStrikeOnStation" && observation.CompleteRun &&
             saved.ArrivedAt is { } arrived && saved.CompletedAt - arrived <= TimeSpan.FromMinutes(90) && receipt.EarnedAt.TryGetValue("contract-tsg-swift", out var swift) &&
-            (!state.Awards.TryGetValue("contract-tsg-swift", out var current2) || current2.EarnedAt == swift && (current2.Run.ArrivedAt is not { } previous || saved.CompletedAt - arrived < current2.Run.CompletedAt - previous)))
+            (!state.Awards.TryGetValue("contract-tsg-swift", out var existing) || existing.EarnedAt == swift && (existing.Run.ArrivedAt is not { } previous || saved.CompletedAt - arrived < existing.Run.CompletedAt - previous)))
             state.Awards["contract-tsg-swift"] = new(swift, saved);
         lease.Save(state, current);
     }

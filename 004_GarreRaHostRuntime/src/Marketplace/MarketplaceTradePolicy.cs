@@ -53,8 +53,8 @@ internal static class MarketplaceTradePolicy {
             "sellerCommentId", "sellerRating", "sellerContent", "sellerCommentTime",
             "hasReported", "reportHandleStatus", "itemCount"
         }) if (row.TryGetProperty(name, out var value)) result[name] = value.Clone();
-        var name0 = Text(row, "itemsName");
-        if (name0 is not null) result["itemsNameHant"] = FenlariaMarketplaceReader.Traditional(name0);
+        var itemsName = Text(row, "itemsName");
+        if (itemsName is not null) result["itemsNameHant"] = FenlariaMarketplaceReader.Traditional(itemsName);
         MarketplaceTradeDetails.ProjectItems(row, result);
         // The counterparty is the trading side when the actor's role matches the creator flag,
         // else the order owner; for example a buyer on a creator type 0 order sees tradingerName.

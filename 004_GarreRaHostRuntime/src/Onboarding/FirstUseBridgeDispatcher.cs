@@ -535,11 +535,11 @@ public sealed class FirstUseBridgeDispatcher : IBridgeRequestDispatcher, IDispos
         // receipt absent.
         if (completed is null && completion.State == "completed")
         {
-            var local2 = _local.Read();
-            var sourceKey = local2.SelectedSourceKey;
-            var source = local2.Sources.FirstOrDefault(s => s.SourceKey == sourceKey);
-            var profile = local2.Profiles.FirstOrDefault(p => p.Id == source?.ConfirmedProfileId)
-                ?? (local2.Profiles.Count > 0 ? local2.Profiles[0] : null);
+            var latest = _local.Read();
+            var sourceKey = latest.SelectedSourceKey;
+            var source = latest.Sources.FirstOrDefault(s => s.SourceKey == sourceKey);
+            var profile = latest.Profiles.FirstOrDefault(p => p.Id == source?.ConfirmedProfileId)
+                ?? (latest.Profiles.Count > 0 ? latest.Profiles[0] : null);
             if (sourceKey is not null && profile is not null)
             {
                 try

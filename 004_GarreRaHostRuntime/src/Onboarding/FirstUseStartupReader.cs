@@ -155,10 +155,10 @@ internal sealed class FirstUseStartupReader
     private static bool HasAny(string root, bool directories,
         params string[] names)
     {
-        var base0 = Path.GetFullPath(root);
+        var fullRoot = Path.GetFullPath(root);
         foreach (var name in names)
         {
-            var path = Path.Combine(base0, name);
+            var path = Path.Combine(fullRoot, name);
             var owner = false;
             for (var current = path; current is not null;
                  current = Path.GetDirectoryName(current))

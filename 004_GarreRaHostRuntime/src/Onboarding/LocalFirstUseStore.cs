@@ -61,11 +61,11 @@ internal sealed class LocalFirstUseStore
                 // Rejects repeated property names at any depth before typed deserialization, which
                 // would otherwise silently keep only one of the duplicates.
                 Unique(document.RootElement);
-                var document2 = JsonSerializer.Deserialize<Document>(bytes, Json);
+                var stored = JsonSerializer.Deserialize<Document>(bytes, Json);
                 // Only schema 3 is accepted; any other version is refused as corrupt rather than
                 // migrated.
-                if (document2 is null || document2.SchemaVersion != 3 || document2.Value is null) throw new InvalidDataException();
-                var main = document2.Value.Current();
+                if (stored is null || stored.SchemaVersion != 3 || stored.Value is null) throw new InvalidDataException();
+                var main = stored.Value.Current();
                 LocalFirstUseValidation.Check(main);
                 // The deferred side file can override LogDeferred, consent, progress, sources and
                 // LogSetupPending, but only when its recorded hash matches these exact encrypted

@@ -102,8 +102,8 @@ internal sealed class FenlariaShipSpecificationReader : IDisposable
             ?!RuntimeMatches(keyWord,required):NameKey(ShipSpecificationProjection.Text(item,"itemNameEn")??"")!=NameKey(found.Name))))throw new JsonException("Catalogue model changed.");
         if(model.Mapping?.RequiredRole is {} role&&!string.Equals(ShipSpecificationProjection.Text(
             ShipSpecificationProjection.At(item,"extendedAttrs"),"role"),role,StringComparison.OrdinalIgnoreCase))throw new JsonException("Catalogue module changed.");
-        if(model.Mapping?.RequiredOriginalName is {} required2&&!string.Equals(ShipSpecificationProjection.Text(
-            ShipSpecificationProjection.At(item,"extendedAttrs"),"originalName"),required2,StringComparison.OrdinalIgnoreCase))throw new JsonException("Catalogue reproduction identity changed.");
+        if(model.Mapping?.RequiredOriginalName is {} originalName&&!string.Equals(ShipSpecificationProjection.Text(
+            ShipSpecificationProjection.At(item,"extendedAttrs"),"originalName"),originalName,StringComparison.OrdinalIgnoreCase))throw new JsonException("Catalogue reproduction identity changed.");
         // A thumbnail is taken only when the mapping names no paint or bundle base model.
         return ShipSpecificationProjection.Project(item,model.EnglishName,now) with
         {PaintBaseModel=model.Mapping?.PaintBaseModel,BundleBaseModel=model.Mapping?.BundleBaseModel,ThumbnailUrl=model.Mapping?.PaintBaseModel is null&&model.Mapping?.BundleBaseModel is null?FenlariaShipThumbnail.From(item):null};

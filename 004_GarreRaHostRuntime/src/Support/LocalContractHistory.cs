@@ -107,8 +107,8 @@ public sealed class LocalContractHistory : IDisposable, IAsyncDisposable
                     // Elapsed time is whole minutes, truncated; 125 minutes renders as 2 hours 5
                     // minutes. It is skipped when the acceptance time is later than the
                     // completion.
-                    if (end is null) return; var detail2 = data.State == "COMPLETED" ? remembered.Region : ""; if (data.State == "COMPLETED" && run.AcceptedAt is { } accepted && accepted <= evidence.Timestamp.Value) { var elapsed = (long)(evidence.Timestamp.Value - accepted).TotalMinutes; detail2 = Join(detail2, $"接单到完成 {elapsed / 60} 小时 {elapsed % 60} 分"); }
-                    entry = (end + remembered.Title, detail2, Id(data.MissionId, "ended"), evidence.Type); break;
+                    if (end is null) return; var endDetail = data.State == "COMPLETED" ? remembered.Region : ""; if (data.State == "COMPLETED" && run.AcceptedAt is { } accepted && accepted <= evidence.Timestamp.Value) { var elapsed = (long)(evidence.Timestamp.Value - accepted).TotalMinutes; endDetail = Join(endDetail, $"接单到完成 {elapsed / 60} 小时 {elapsed % 60} 分"); }
+                    entry = (end + remembered.Title, endDetail, Id(data.MissionId, "ended"), evidence.Type); break;
                 default: return;
             }
             if (_seen.Contains((owner, entry.Id))) return;
