@@ -60,17 +60,17 @@ internal sealed class CommunityNotificationRuntime : IDisposable
     {
         lock (_stateGate)
         {
-            var (item, item2) = _owner();
-            if (!(item == context && item2 == generation))
+            var (ownerContext, ownerGeneration) = _owner();
+            if (!(ownerContext == context && ownerGeneration == generation))
                 return;
             _announcements?.ObserveOfficialMembership(
                 context,
                 source,
                 () =>
                 {
-                    var (context2, num) = _owner();
-                    if (context2 == context)
-                        return num == generation;
+                    var (currentContext, currentGeneration) = _owner();
+                    if (currentContext == context)
+                        return currentGeneration == generation;
                     return false;
                 });
         }
@@ -83,23 +83,23 @@ internal sealed class CommunityNotificationRuntime : IDisposable
     {
         lock (_stateGate)
         {
-            var (item, item2) = _owner();
-            if (item == context && item2 == generation)
+            var (ownerContext, ownerGeneration) = _owner();
+            if (ownerContext == context && ownerGeneration == generation)
                 _announcements?.ConfirmCommunities(
                     context,
                     new[] { code },
                     () =>
                 {
-                    var (context2, num) = _owner();
-                    if (context2 == context)
-                        return num == generation;
+                    var (currentContext, currentGeneration) = _owner();
+                    if (currentContext == context)
+                        return currentGeneration == generation;
                     return false;
                 },
                     removed: true);
-            (item, item2) = _owner();
+            (ownerContext, ownerGeneration) = _owner();
             // Only a source this runtime already accepted triggers a fresh poll; revoking an
             // unknown community changes nothing here.
-            if (item == context && item2 == generation &&
+            if (ownerContext == context && ownerGeneration == generation &&
                 _confirmedSources.Any(source =>
                     source.AnnouncementIdentity == "community:" +
                     code.ToUpperInvariant()))
@@ -117,23 +117,23 @@ internal sealed class CommunityNotificationRuntime : IDisposable
             .ToHashSet(StringComparer.Ordinal);
         lock (_stateGate)
         {
-            var (item, item2) = _owner();
-            if (item == context && item2 == generation)
+            var (ownerContext, ownerGeneration) = _owner();
+            if (ownerContext == context && ownerGeneration == generation)
                 _announcements?.ConfirmCommunities(
                     context,
                     codes,
                     () =>
                 {
-                    var (context2, num) = _owner();
-                    if (context2 == context)
-                        return num == generation;
+                    var (currentContext, currentGeneration) = _owner();
+                    if (currentContext == context)
+                        return currentGeneration == generation;
                     return false;
                 },
                     removed: false);
-            (item, item2) = _owner();
+            (ownerContext, ownerGeneration) = _owner();
             // Any confirmed community source absent from the new directory forces a reset and a
             // new poll in 5 seconds.
-            if (item == context && item2 == generation &&
+            if (ownerContext == context && ownerGeneration == generation &&
                 _confirmedSources.Any(source =>
                     source.SourceKind == OrganizationNotificationSourceKind.Community &&
                     source.AnnouncementIdentity is not null &&
