@@ -7,21 +7,21 @@ namespace GarreRa.HostRuntime.Auth;
 public sealed record HangarArchiveReadResult(
     HangarArchiveOutcome Outcome,
     bool Exists,
-    // v0.7.31 Phase 5: the FENLARIA-assigned optimistic-concurrency revision of the ciphertext.
+    // The FENLARIA-assigned optimistic-concurrency revision of the ciphertext.
     long Revision,
     JsonElement? Archive);
 
 /// <summary>
-/// v0.7.31 Phase 5: the result of persisting a profile-equity archive ciphertext to Starship Comm
+/// The result of persisting a profile-equity archive ciphertext to Starship Comm
 /// Manager, carrying the outcome and the stored revision.
 /// </summary>
 public sealed record HangarArchiveWriteResult(HangarArchiveOutcome Outcome, long Revision);
 
-// v0.7.31 Phase 2: the structured display-owner token read beside the archive.
+// The structured display-owner token read beside the archive.
 internal sealed record FenlariaOfflineDisplayOwner(string Authority, string Subject, FenlariaCredentialRetirementStamp CredentialVersion);
 
 internal sealed record FirstUseSessionResume(string State, FenlariaOAuthSession? Session = null);
-// v0.7.30 Phase 2 (same-user realtime signaling): the WebSocket client the chat protocol runs over.
+// Same-user realtime signaling: the WebSocket client the chat protocol runs over.
 internal sealed class ClientWebSocketChatTransport(bool realtime = false) : IFenlariaChatTransport, IAsyncDisposable
 {
     private readonly bool _realtime = realtime;
