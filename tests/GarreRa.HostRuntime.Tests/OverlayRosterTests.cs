@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using GarreRa.HostRuntime.Host;
 using GarreRa.HostRuntime.Overlay;
 using static GarreRa.HostRuntime.Tests.AccountTests;
@@ -19,16 +20,7 @@ public sealed class OverlayRosterTests
         await using var lead = await PilotAsync(stub, "Nova_Lead", new DesktopParts { Overlay = runtime });
         await lead.RequestAsync("officialFleet.getCurrent");
 
-        var read = (await lead.Host.RequestAsync("overlay.workspace.read", null, lead.Generation))["payload"]!;
-        await lead.Host.RequestAsync("overlay.settings.update",
-            new { schemaVersion = 1, revision = read["revision"]!.GetValue<long>(), settings = new { showMembers = true } }, lead.Generation);
-        var configured = await lead.Host.RequestAsync("overlay.workspace.mutate", new
-        {
-            schemaVersion = 1, revision = read["revision"]!.GetValue<long>() + 1, kind = "configurePresetSources",
-            presetId = Text(read["activePresetId"]),
-            sources = new { binding = new { mode = "fleet" }, modules = new { }, chatSources = Array.Empty<object>() },
-        }, lead.Generation);
-        Assert.Equal("ok", Text(configured["status"]));
+        Assert.Equal("ok", Text((await BindToFleetAsync(lead))["status"]));
 
         for (var deadline = DateTime.UtcNow.AddSeconds(20); DateTime.UtcNow < deadline; await Task.Delay(200))
         {
@@ -54,15 +46,7 @@ public sealed class OverlayRosterTests
         var runtime = new InformationOverlayTests.Runtime();
         await using var lead = await PilotAsync(stub, "Nova_Lead", new DesktopParts { Overlay = runtime });
         await lead.RequestAsync("officialFleet.getCurrent");
-        var read = (await lead.Host.RequestAsync("overlay.workspace.read", null, lead.Generation))["payload"]!;
-        await lead.Host.RequestAsync("overlay.settings.update",
-            new { schemaVersion = 1, revision = read["revision"]!.GetValue<long>(), settings = new { showMembers = true } }, lead.Generation);
-        await lead.Host.RequestAsync("overlay.workspace.mutate", new
-        {
-            schemaVersion = 1, revision = read["revision"]!.GetValue<long>() + 1, kind = "configurePresetSources",
-            presetId = Text(read["activePresetId"]),
-            sources = new { binding = new { mode = "fleet" }, modules = new { }, chatSources = Array.Empty<object>() },
-        }, lead.Generation);
+        await BindToFleetAsync(lead);
 
         await using var editor = await PilotAsync(stub, "Vega_Editor");
         await editor.RequestAsync("officialFleet.getCurrent");
@@ -76,5 +60,19 @@ public sealed class OverlayRosterTests
                     return;
         }
         throw new TimeoutException();
+    }
+
+    /// <summary>Shows the members module and binds the active preset's sources to the fleet.</summary>
+    private static async Task<JsonNode> BindToFleetAsync(Pilot lead)
+    {
+        var read = (await lead.Host.RequestAsync("overlay.workspace.read", null, lead.Generation))["payload"]!;
+        await lead.Host.RequestAsync("overlay.settings.update",
+            new { schemaVersion = 1, revision = read["revision"]!.GetValue<long>(), settings = new { showMembers = true } }, lead.Generation);
+        return await lead.Host.RequestAsync("overlay.workspace.mutate", new
+        {
+            schemaVersion = 1, revision = read["revision"]!.GetValue<long>() + 1, kind = "configurePresetSources",
+            presetId = Text(read["activePresetId"]),
+            sources = new { binding = new { mode = "fleet" }, modules = new { }, chatSources = Array.Empty<object>() },
+        }, lead.Generation);
     }
 }
