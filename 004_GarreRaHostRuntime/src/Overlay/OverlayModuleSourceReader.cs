@@ -24,7 +24,7 @@ internal sealed class OverlayModuleSourceReader(
         var sources = workspace.Sources!;
         var ownerKey = BridgeAccountContextCodec.Format(owner);
         bool Current() => scope() == (owner, generation);
-        OverlaySourceBinding[] bindings = [sources.Binding, .. sources.Modules.Values, .. sources.ChatSources];
+        var bindings = Bindings(sources);
         var snapshots = new Dictionary<string, InformationOverlaySourceSnapshot>();
         async Task<T?> Read<T>(Func<Task<T>> read) where T : class
         {
@@ -32,14 +32,14 @@ internal sealed class OverlayModuleSourceReader(
             catch (Exception) when (!token.IsCancellationRequested) { return null; }
         }
         OverlayCommunityTarget? organization = null;
-        if (fleet is not null && bindings.Any(static b => b.Mode is OverlaySourceMode.Organization or OverlaySourceMode.Channel or OverlaySourceMode.Fleet))
+        if (fleet is not null && bindings.Any(OfFleet))
         {
             organization = await Read(() => fleet.ReadFleetTargetAsync(owner, token)).ConfigureAwait(false);
             if (organization is not null &&
                 await Read(() => fleet.ReadFleetContentAsync(owner, organization, static _ => { }, false, token)).ConfigureAwait(false) is { } content)
                 snapshots["organization:" + organization.Code] = new(null, content);
         }
-        var codes = bindings.Where(static b => b.Mode is OverlaySourceMode.Community or OverlaySourceMode.Account)
+        var codes = bindings.Where(OfCommunity)
             .Select(static b => b.CommunityCode).OfType<string>().ToHashSet(StringComparer.Ordinal);
         if (communities is not null && codes.Count > 0)
         {
@@ -65,13 +65,22 @@ internal sealed class OverlayModuleSourceReader(
     {
         var (owner, generation) = scope();
         if (owner is null || workspace.HasInvalidConfiguration || !workspace.UsesModuleSources) return null;
-        var sources = workspace.Sources!;
-        OverlaySourceBinding[] bindings = [sources.Binding, .. sources.Modules.Values, .. sources.ChatSources];
-        var watch = new OverlayRosterWatch(owner, generation,
-            fleet is not null && bindings.Any(static b => b.Mode is OverlaySourceMode.Organization or OverlaySourceMode.Channel or OverlaySourceMode.Fleet),
-            communityChanges is not null && bindings.Any(static b => b.Mode is OverlaySourceMode.Community or OverlaySourceMode.Account));
+        var bindings = Bindings(workspace.Sources!);
+        var watch = new OverlayRosterWatch(owner, generation, fleet is not null && bindings.Any(OfFleet),
+            communityChanges is not null && bindings.Any(OfCommunity));
         return watch.Fleet || watch.Communities ? watch : null;
     }
+
+    private static OverlaySourceBinding[] Bindings(OverlayPresetSources sources) =>
+        [sources.Binding, .. sources.Modules.Values, .. sources.ChatSources];
+
+    /// <summary>Whether a binding reads the official fleet's roster.</summary>
+    private static bool OfFleet(OverlaySourceBinding binding) =>
+        binding.Mode is OverlaySourceMode.Organization or OverlaySourceMode.Channel or OverlaySourceMode.Fleet;
+
+    /// <summary>Whether a binding reads a joined community's roster.</summary>
+    private static bool OfCommunity(OverlaySourceBinding binding) =>
+        binding.Mode is OverlaySourceMode.Community or OverlaySourceMode.Account;
 
     /// <summary>
     /// Waits on the watched rosters' changes until the account changes or the token is cancelled,
