@@ -79,6 +79,17 @@ public sealed class OnboardingTests
     }
 
     [Fact]
+    public async Task AnEmptyCompletionRecordIsAFailedReadOfTheStore()
+    {
+        var root = HostConnection.NewDataRoot();
+        Directory.CreateDirectory(Path.Combine(root, "first-use-completion-v1"));
+        File.WriteAllBytes(Path.Combine(root, "first-use-completion-v1", "state.bin"), []);
+        await using var host = await HostConnection.StartAsync(root);
+
+        Assert.Equal("firstUse.completion_read_failed", Code(await host.RequestAsync("onboarding.read")));
+    }
+
+    [Fact]
     public async Task AStaleStateKeyIsRefused()
     {
         await using var host = await HostConnection.StartAsync();

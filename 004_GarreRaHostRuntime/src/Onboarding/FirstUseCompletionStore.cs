@@ -350,7 +350,7 @@ internal sealed class FirstUseCompletionStore
     }
 
     private static bool StorageError(Exception error) => error is IOException or UnauthorizedAccessException
-        or CryptographicException or JsonException or NotSupportedException or System.Security.SecurityException;
+        or CryptographicException or JsonException or InvalidDataException or NotSupportedException or System.Security.SecurityException;
 
     private static void Safe(string path)
     {
