@@ -1,5 +1,6 @@
 using GarreRa.Core.Overlay;
 using GarreRa.Desktop;
+using GarreRa.DesignPreviews.VerdictNext;
 
 namespace GarreRa.OverlayRuntime.Tests;
 
@@ -47,5 +48,12 @@ public sealed class AppearancePreviewTests
         Assert.Throws<ArgumentException>(() => Frame(OverlaySkin.Default, "en", Item("Chat", 0.01)));
         Assert.Throws<ArgumentException>(() => Frame(OverlaySkin.Default, "en", Enumerable.Repeat(0, 9).Select(_ => Item("Chat")).ToArray()));
         Assert.Throws<ArgumentOutOfRangeException>(() => new OverlayAppearancePreviewFrame(-1, OverlaySkin.Default, settings, [Item("Chat")], OverlayAppearanceOptions.Empty, "en"));
+    }
+
+    [Fact]
+    public void The_event_rail_locks_near_the_end_of_its_reveal_not_with_its_spine()
+    {
+        Assert.Equal(0, RibbonRevealProfile.At(ChromeKind.Event, .5).Lock);
+        Assert.Equal(1, RibbonRevealProfile.At(ChromeKind.Event, 1).Lock);
     }
 }

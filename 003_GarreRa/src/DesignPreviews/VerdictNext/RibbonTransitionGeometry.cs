@@ -12,7 +12,7 @@ internal readonly record struct RibbonRevealProfile (double Anchor, double Rail,
         var progress01 = Math.Clamp (progress, 0, 1);
         if (kind == ChromeKind.Event) {
             EventRailFrame frame = EventRailFrame.At (progress01);
-            return new (frame.Spine, frame.Shell, frame.Shell, frame.Content, frame.Spine, 1 - frame.Shell);
+            return new (frame.Spine, frame.Shell, frame.Shell, frame.Content, frame.Lock, 1 - frame.Shell);
         }
 
         if (kind == ChromeKind.Announcement) {
